@@ -1,0 +1,36 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.Globalization;
+using System.Resources;
+
+[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+[DebuggerNonUserCode]
+internal sealed class ResourceText
+{
+	private static ResourceManager resourceManager;
+
+	private static CultureInfo resourceCulture;
+
+	internal ResourceText()
+	{
+	}
+
+	internal static ResourceManager GetResourceManager()
+	{
+		if (resourceManager == null)
+		{
+			resourceManager = new ResourceManager("CoraUpdater.Properties.Resources", typeof(ResourceText).Assembly);
+		}
+		return resourceManager;
+	}
+
+	internal static CultureInfo GetResourceCulture()
+	{
+		return resourceCulture;
+	}
+
+	internal static void SetResourceCulture(CultureInfo culture)
+	{
+		resourceCulture = culture;
+	}
+}

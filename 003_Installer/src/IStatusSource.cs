@@ -1,0 +1,7 @@
+/// <summary>
+/// Supplies the install status object.
+/// </summary>
+internal interface IStatusSource
+{
+	IInstallStatus GetInstallStatus();
+}

@@ -1,0 +1,11 @@
+namespace LordaFen.Services.CanvasBoard;
+
+/// <summary>
+/// ThemeToken is zero, so an unset fill reads as ThemeToken.
+/// </summary>
+public enum CanvasBackdropFill
+{
+    ThemeToken,
+    Solid,
+    Checkerboard
+}

@@ -1,0 +1,9 @@
+namespace LordaFen.Services.CanvasBoard;
+
+/// <summary>
+/// Image is the single member and so also the default.
+/// </summary>
+public enum CanvasObjectKind
+{
+    Image
+}

@@ -1,0 +1,11 @@
+namespace LordaFen.Services.CanvasBoard;
+
+/// <summary>
+/// Proceed is zero. Hint and Reject share names with MaskBudgetSeverity.
+/// </summary>
+public enum MaskGateAction
+{
+    Proceed,
+    Hint,
+    Reject
+}

@@ -1,0 +1,10 @@
+namespace LordaFen.Services.CanvasBoard;
+
+/// <summary>
+/// CommonOps is zero and the default view.
+/// </summary>
+public enum RailView
+{
+    CommonOps,
+    ObjectInfo
+}

@@ -1,0 +1,11 @@
+namespace LordaFen.Services.CanvasBoard;
+
+/// <summary>
+/// Single is zero, so an unset scope reads as Single.
+/// </summary>
+public enum SelectionScope
+{
+    Single,
+    Multiple,
+    Either
+}

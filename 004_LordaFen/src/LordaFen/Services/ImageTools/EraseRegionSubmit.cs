@@ -1,0 +1,8 @@
+namespace LordaFen.Services.ImageTools;
+
+/// <summary>
+/// 图像工具「区域擦除」入口。
+/// </summary>
+public static class EraseRegionSubmit
+{
+}

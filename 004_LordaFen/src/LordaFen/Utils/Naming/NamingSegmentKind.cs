@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace LordaFen.Utils.Naming;
+
+/// <summary>
+/// StringEnumConverter writes member names to JSON, so renaming a member changes the JSON text.
+/// </summary>
+[JsonConverter(typeof(StringEnumConverter))]
+public enum NamingSegmentKind
+{
+    Custom,
+    Builtin
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace BrareRia.SelroNex.Views
+{
+    /// <summary>
+    /// 广告管主框架 UserControl。
+    /// </summary>
+    public sealed partial class SelroNexMainView : System.Windows.Controls.UserControl
+    {
+    }
+}

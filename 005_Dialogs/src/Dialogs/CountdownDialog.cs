@@ -1,0 +1,107 @@
+using CoraShared.UI.Controls;
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using System.Windows.Markup;
+
+#nullable enable
+
+namespace Dialogs
+{
+    internal sealed class CountdownDialog : SelroNexDialogBase, IComponentConnector
+    {
+        private readonly DispatcherTimer countdownTimer;
+
+        private bool canClose;
+
+        internal Button confirmButton;
+
+        private bool contentLoaded;
+
+        private int remainingSeconds = 10;
+
+        public CountdownDialog()
+        {
+            InitializeComponent();
+            countdownTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromSeconds(1.0)
+            };
+            countdownTimer.Tick += CountdownTimer_Tick;
+            countdownTimer.Start();
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (!canClose)
+            {
+                e.Cancel = true;
+                return;
+            }
+            countdownTimer.Stop();
+            base.OnClosing(e);
+        }
+
+        private void ConfirmButton_Click(object? sender, RoutedEventArgs e)
+        {
+            canClose = true;
+            Close();
+        }
+
+        public static void ShowForOwner(Window? owner)
+        {
+            ShowDialogWithOverlay(new CountdownDialog
+            {
+                Owner = owner
+            });
+        }
+
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            if (!contentLoaded)
+            {
+                contentLoaded = true;
+                Uri resourceLocator = new Uri(ResourceStrings.Get(-1226119569), UriKind.Relative);
+                Application.LoadComponent(this, resourceLocator);
+            }
+        }
+
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            if (connectionId == 1)
+            {
+                confirmButton = (Button)target;
+                confirmButton.Click += ConfirmButton_Click;
+            }
+            else
+            {
+                contentLoaded = true;
+            }
+        }
+
+        private void CountdownTimer_Tick(object? sender, EventArgs e)
+        {
+            remainingSeconds--;
+            if (remainingSeconds <= 0)
+            {
+                countdownTimer.Stop();
+                canClose = true;
+                confirmButton.IsEnabled = true;
+                confirmButton.Content = ResourceStrings.Get(-1226119252);
+            }
+            else
+            {
+                confirmButton.Content = string.Format(ResourceStrings.Get(-1226119203), remainingSeconds);
+            }
+        }
+    }
+}

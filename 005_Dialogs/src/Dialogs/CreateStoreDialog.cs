@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
+
+namespace Dialogs
+{
+    public sealed class CreateStoreDialog : SelroNexDialogBase, System.Windows.Markup.IComponentConnector
+    {
+        private readonly ISelroNexService selroNexService;
+        private readonly StoreCreateRequest request;
+        private TaskCompletionSource<StoreInfo> completionSource;
+        internal System.Windows.Controls.TextBox NameTextBox;
+        internal System.Windows.Controls.TextBox DescriptionTextBox;
+        internal System.Windows.Controls.TextBox AddressTextBox;
+        internal System.Windows.Controls.TextBox PhoneTextBox;
+        internal System.Windows.Controls.Button CreateButton;
+        internal System.Windows.Controls.TextBlock ErrorTextBlock;
+        private bool contentLoaded;
+
+        internal CreateStoreDialog(ISelroNexService selroNexService)
+        {
+            this.InitializeComponent();
+            this.selroNexService = selroNexService;
+            this.request = new StoreCreateRequest();
+            this.DataContext = this.request;
+        }
+
+        internal async Task<StoreInfo> ShowDialogAsync(Window parentWindow)
+        {
+            this.Owner = parentWindow;
+            TaskCompletionSource<StoreInfo> completion = new TaskCompletionSource<StoreInfo>();
+            this.completionSource = completion;
+            this.ShowDialog();
+            if (!completion.Task.IsCompleted)
+            {
+                completion.TrySetResult(null);
+            }
+            return await completion.Task;
+        }
+
+        private void OnAvatarAreaMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
+            dialog.Title = ResourceStrings.fqv(-1226125761);
+            dialog.Filter = ResourceStrings.fqv(-1226125780);
+            dialog.FilterIndex = 1;
+
+            if (dialog.ShowDialog(this).GetValueOrDefault())
+            {
+                FileInfo fileInfo = new FileInfo(dialog.FileName);
+                if (fileInfo.Length > 2 * 1024 * 1024)
+                {
+                    System.Windows.MessageBox.Show(ResourceStrings.fqv(-1226125415), ResourceStrings.fqv(-1226175372), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
+
+                this.request.AvatarFilePath = dialog.FileName;
+                this.request.ErrorMessage = null;
+            }
+        }
+
+        private async void OnCreateButtonClick(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(this.request.Name))
+            {
+                this.request.ErrorMessage = ResourceStrings.fqv(-1226125628);
+                this.NameTextBox.Focus();
+                return;
+            }
+
+            try
+            {
+                this.request.IsCreating = true;
+                this.request.ErrorMessage = null;
+
+                var storeInfo = await this.SubmitAsync();
+
+                if (storeInfo != null)
+                {
+                    this.completionSource.TrySetResult(storeInfo);
+                    this.DialogResult = true;
+                    this.Close();
+                }
+                else
+                {
+                    this.request.ErrorMessage = ResourceStrings.fqv(-1226125587);
+                }
+            }
+            catch (Exception ex)
+            {
+                this.request.ErrorMessage = ResourceStrings.fqv(-1226125808) + ex.Message;
+            }
+            finally
+            {
+                this.request.IsCreating = false;
+            }
+        }
+
+        private async Task<StoreInfo> SubmitAsync()
+        {
+            return await this.selroNexService.CreateStoreAsync(this.request);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            if (this.contentLoaded)
+            {
+                return;
+            }
+            this.contentLoaded = true;
+            System.Uri  resourceLocater = new System.Uri(ResourceStrings.fqv(-1226125386), System.UriKind.Relative);
+            System.Windows.Application.LoadComponent((object)this, resourceLocater);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 1:
+                    ((System.Windows.Controls.Grid)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnAvatarAreaMouseLeftButtonDown);
+                    return;
+                case 2:
+                    this.NameTextBox = ((System.Windows.Controls.TextBox)(target));
+                    return;
+                case 3:
+                    this.DescriptionTextBox = ((System.Windows.Controls.TextBox)(target));
+                    return;
+                case 4:
+                    this.AddressTextBox = ((System.Windows.Controls.TextBox)(target));
+                    return;
+                case 5:
+                    this.PhoneTextBox = ((System.Windows.Controls.TextBox)(target));
+                    return;
+                case 6:
+                    this.CreateButton = ((System.Windows.Controls.Button)(target));
+                    this.CreateButton.Click += new System.Windows.RoutedEventHandler(this.OnCreateButtonClick);
+                    return;
+                case 7:
+                    this.ErrorTextBlock = ((System.Windows.Controls.TextBlock)(target));
+                    return;
+                default:
+                    this.contentLoaded = true;
+                    return;
+            }
+        }
+    }
+}

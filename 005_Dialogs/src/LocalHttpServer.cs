@@ -1,0 +1,127 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using LordaFen;
+using BrareRia.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+/// <summary>
+/// 本机 HTTP 推送监听（127.0.0.1）：/push/{op} 交给 AttachBridge 处理，会话推送交给 SessionProvider。
+/// </summary>
+internal sealed class LocalHttpServer
+{
+    private readonly int             _httpPort;
+    private readonly SessionProvider _sessionProvider;
+
+    public LocalHttpServer(int httpPort, SessionProvider sessionProvider)
+    {
+        _httpPort        = httpPort;
+        _sessionProvider = sessionProvider;
+    }
+
+    /// <summary>启动 HTTP 监听（端口 &gt; 0 时），在后台线程运行。</summary>
+    public void Start()
+    {
+        if (_httpPort <= 0)
+        {
+            return;
+        }
+
+        Task.Run(() => StartListen());
+    }
+
+    /// <summary>单次监听启动；失败只记日志，不重试。</summary>
+    private void StartListen()
+    {
+        HttpListener listener = new HttpListener();
+        try
+        {
+            listener.Prefixes.Add($"http://127.0.0.1:{_httpPort}/");
+            listener.Start();
+            LocalLogger.Info(nameof(LocalHttpServer), $"HTTP 推送监听已启动，端口 {_httpPort}", string.Empty, 0);
+            try { _sessionProvider.fse(); } catch { }
+
+            while (true)
+            {
+                HttpListenerContext ctx = listener.GetContext();
+                this.HandleRequest(ctx);
+            }
+        }
+        catch (Exception ex)
+        {
+            LocalLogger.Warn(nameof(LocalHttpServer), "HTTP 监听器异常：" + ex.Message, string.Empty, 0);
+        }
+        finally
+        {
+            try { listener.Stop(); } catch { }
+        }
+    }
+
+    private void HandleRequest(HttpListenerContext ctx)
+    {
+        try
+        {
+            var request = ctx.Request;
+            string path = request.Url.AbsolutePath ?? "/";
+            if (!path.StartsWith("/push/", StringComparison.OrdinalIgnoreCase))
+            {
+                RespondJson(ctx, new JObject { ["ok"] = false });
+                return;
+            }
+            string op = path.Substring("/push/".Length).Trim('/');
+            if (op.Equals("health", StringComparison.OrdinalIgnoreCase))
+            {
+                HandleSessionPush(ctx);
+                return;
+            }
+            string body;
+            using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
+            {
+                body = reader.ReadToEnd();
+            }
+            if (!AttachBridge.HasPush(op))
+            {
+                LocalLogger.Warn(nameof(LocalHttpServer), "/push/" + op + "：未知 op，忽略", string.Empty, 0);
+                RespondJson(ctx, new JObject { ["ok"] = false });
+                return;
+            }
+            Task.Run(() => AttachBridge.ProcessPush(op, body));
+            RespondJson(ctx, new JObject { ["ok"] = true });
+
+        }
+        catch (Exception ex)
+        {
+            LocalLogger.Warn(nameof(LocalHttpServer), "HTTP 请求处理异常：" + ex.Message, string.Empty, 0);
+            try { RespondJson(ctx, new JObject { ["ok"] = false }); } catch { }
+        }
+    }
+
+    /// <summary>会话推送：读取登录标记、令牌与会话快照，交给 SessionProvider。</summary>
+    private void HandleSessionPush(HttpListenerContext ctx)
+    {
+        JObject body;
+        using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+        {
+            body = JObject.Parse(reader.ReadToEnd());
+        }
+        bool loggedIn = body.Value<bool?>("loggedIn").GetValueOrDefault();
+        string token = body["token"]?.ToString() ?? string.Empty;
+        LordaFen.Bridge.UserSessionSnapshot snapshot = body["session"]?.ToObject<LordaFen.Bridge.UserSessionSnapshot>();
+        LocalLogger.Info(nameof(LocalHttpServer), string.Format("会话推送：loggedIn={0}，token 长度={1}", loggedIn, token.Length), string.Empty, 0);
+        _sessionProvider.ApplySessionState(loggedIn, token, snapshot);
+        RespondJson(ctx, new JObject { ["ok"] = true });
+    }
+
+    /// <summary>HTTP 应答 JSON。</summary>
+    private static void RespondJson(HttpListenerContext ctx, JObject body)
+    {
+        byte[] bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
+        ctx.Response.StatusCode = 200;
+        ctx.Response.ContentType = "application/json";
+        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        ctx.Response.Close();
+    }
+}

@@ -1,0 +1,5 @@
+using CoraShared.UI.Services;
+
+internal sealed partial class SelroNexService : ISelroNexService
+{
+}

@@ -1,0 +1,200 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
+using Newtonsoft.Json.Linq;
+
+internal sealed partial class SelroNexService2 : ISelroNexService
+{
+    public async Task UpdateSettingsAsync(ShopSettings settings)
+    {
+        if (settings == null) return;
+        var body = new JObject
+        {
+            ["shop_name"] = settings.ShopName ?? string.Empty,
+            ["avatar_url"] = settings.AvatarUrl ?? string.Empty,
+            ["address"] = settings.Address ?? string.Empty,
+            ["contact_phone"] = settings.ContactPhone ?? string.Empty,
+            ["shop_code"] = settings.ShopCode ?? string.Empty,
+        };
+
+        var templates = new JArray();
+        if (settings.Templates != null)
+        {
+            foreach (var t in settings.Templates)
+            {
+                // Every item gets the same fixed unit string; widths and heights are sent as
+                // stored.
+                var items = new JArray();
+                if (t.Items != null)
+                    foreach (var it in t.Items)
+                        items.Add(new JObject
+                        {
+                            ["product_id"] = it.ProductId ?? string.Empty,
+                            ["product_name"] = it.ProductName ?? string.Empty,
+                            ["material_id"] = it.MaterialId ?? string.Empty,
+                            ["material_name"] = it.MaterialName ?? string.Empty,
+                            ["width"] = it.Width,
+                            ["height"] = it.Height,
+                            ["unit"] = "公分",
+                        });
+                templates.Add(new JObject
+                {
+                    ["name"] = t.Name ?? string.Empty,
+                    ["items"] = items,
+                });
+            }
+        }
+        body["templates"] = templates;
+        // Payment methods are not part of ShopSettings. The cached list is sent, or defaults
+        // including inactive entries when nothing has been cached yet.
+        var methods = cachedPaymentMethods ?? BuildDefaultPaymentMethods(true);
+        var pmArr = new JArray();
+        foreach (var m in methods)
+        {
+            pmArr.Add(new JObject
+            {
+                ["method_id"] = m.MethodId,
+                ["name"] = m.Name,
+                ["color"] = m.Color,
+                ["sort_order"] = m.SortOrder,
+                ["is_active"] = m.IsActive,
+                ["remark"] = m.Remark ?? string.Empty,
+            });
+        }
+        body["payment_methods"] = pmArr;
+        await PostJsonAsync("api/selronex/settings", body);
+    }
+
+    public async Task<List<PaymentMethod>> GetPaymentMethodsAsync(bool includeInactive = false)
+    {
+        // When the settings load throws, defaults are returned instead of propagating. The cache
+        // is re-checked below because the load may still leave it null.
+        if (cachedPaymentMethods == null)
+        {
+            try
+            {
+                await GetSettingsAsync();
+            }
+            catch
+            {
+                return BuildDefaultPaymentMethods(includeInactive);
+            }
+        }
+        var all = cachedPaymentMethods;
+        if (all == null) return BuildDefaultPaymentMethods(includeInactive);
+        // OrderBy is stable, so methods with equal SortOrder keep their cached order. Sorting
+        // happens before the active filter so both branches share one order.
+        var ordered = all.OrderBy(m => m.SortOrder).ToList();
+        return includeInactive ? ordered : ordered.Where(m => m.IsActive).ToList();
+    }
+
+    public async Task<StoreInfo> CreateStoreAsync(StoreCreateRequest request)
+    {
+        if (request == null || string.IsNullOrWhiteSpace(request.Name)) return null;
+
+        JToken data;
+        // Multipart is used only when the path points to an existing file. Otherwise the request
+        // falls back to JSON and the avatar file is ignored.
+        if (!string.IsNullOrEmpty(request.AvatarFilePath) && File.Exists(request.AvatarFilePath))
+        {
+            data = await MultipartPostStore("api/selronex/stores", request);
+        }
+        else
+        {
+            var jo = new JObject { ["name"] = request.Name.Trim() };
+            // A blank nickname is sent as an explicit JSON null rather than omitted.
+            jo["nickname"] = !string.IsNullOrWhiteSpace(request.Nickname) ? request.Nickname.Trim() : null;
+            jo["address"] = request.Address ?? string.Empty;
+            jo["contact_phone"] = request.ContactPhone ?? string.Empty;
+            // avatar_url is left out entirely when empty, unlike address and phone, which are sent
+            // as empty strings.
+            if (!string.IsNullOrEmpty(request.AvatarUrl)) jo["avatar_url"] = request.AvatarUrl;
+            data = await PostJsonAsync("api/selronex/stores", jo);
+        }
+
+        return data == null ? null : ParseStoreInfo(data);
+    }
+
+    public async Task<List<Customer>> FindCustomersByPhoneAsync(string phone)
+    {
+        var customers = await SearchCustomersAsync(phone);
+        // Server results are filtered again locally by phone. A null search result becomes an
+        // empty list.
+        return customers?.Where(c => IsCustomerPhoneMatch(c, phone)).ToList() ?? new List<Customer>();
+    }
+
+    public async Task<RoleDetail> GetRoleDetailAsync(string roleName)
+    {
+        var r = await GetDataAsync($"api/nest/lormevia/roles/name/{roleName}");
+        // A JSON null payload counts as not found.
+        if (r == null || r.Type == JTokenType.Null) return null;
+        return ParseRoleDetail(r);
+    }
+
+    public async Task<OrderModel> PostOrderRemarkAsync(string orderId, string remark)
+    {
+        var body = new JObject();
+        // An empty remark leaves the key out, so an empty object is posted.
+        if (!string.IsNullOrEmpty(remark))
+            body["remark"] = remark;
+        var data = await PostJsonAsync(
+            ResourceStrings.fqv(-1226177697) + orderId + ResourceStrings.fqv(-1226151568), body);
+        return data == null ? null : ParseOrderDetail(data);
+    }
+
+    public async Task<SubscriptionUpgradeResult> CreateSubscriptionUpgradeOrderAsync(string targetLevel)
+    {
+        var result = await PostJsonAsync(
+            "api/selronex/subscription/upgrade",
+            new { target_level = targetLevel ?? string.Empty });
+        if (result == null) return null;
+
+        return new SubscriptionUpgradeResult
+        {
+            OrderId = (string)result["order_id"],
+            PayUrl = (string)result["pay_url"],
+            DeductionCents = (int)(result["deduction_cents"] ?? 0),
+        };
+    }
+
+    public async Task<List<PriceBook>> GetPriceBooksAsync(
+        string category = null, string productName = null, string colorName = null)
+    {
+        var query = new StringBuilder("api/selronex/pricing?");
+        if (!string.IsNullOrEmpty(category))
+            query.Append($"category={System.Uri.EscapeDataString(category)}&");
+        if (!string.IsNullOrEmpty(productName))
+            query.Append($"product_name={System.Uri.EscapeDataString(productName)}&");
+        if (!string.IsNullOrEmpty(colorName))
+            query.Append($"color_name={System.Uri.EscapeDataString(colorName)}&");
+
+        // Drops the trailing separator. With only category "a", "api/selronex/pricing?category=a&"
+        // becomes "api/selronex/pricing?category=a". With no filters it becomes
+        // "api/selronex/pricing".
+        var data = await GetJsonAsync(query.ToString().TrimEnd(new[] { '&', '?' }), false, null, false);
+        // A null response returns null so callers can tell a failed call from an empty list. A
+        // non-array payload yields an empty list.
+        if (data == null) return null;
+        var list = new List<PriceBook>();
+        foreach (var item in data as JArray ?? new JArray())
+            list.Add(ParsePriceBook(item));
+        return list;
+    }
+
+    public async Task DeletePriceBookAsync(string key)
+    {
+        // An empty key sends no request.
+        if (string.IsNullOrEmpty(key)) return;
+        await SendRequestAsync(
+            ResourceStrings.fqv(-1226176374),
+            ResourceStrings.fqv(-1226172416) + key + ResourceStrings.fqv(-1226172275),
+            ResourceStrings.fqv(-1226172379),
+            true,
+            null,
+            true);
+    }
+}
