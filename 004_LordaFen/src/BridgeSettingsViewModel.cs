@@ -1,9 +1,9 @@
 using System;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using CoraInterface.Cdr;
+using DrareriaInterface.Cdr;
 using Newtonsoft.Json.Linq;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using LordaFen.Common;
 
 /// <summary>

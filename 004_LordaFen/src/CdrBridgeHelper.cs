@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using CoraInterface.Cdr;
-using CoraInterface.Cdr.Models;
+using DrareriaInterface.Cdr;
+using DrareriaInterface.Cdr.Models;
 
 /// <summary>留边相关的 CDR 图形读取、调整与导出辅助方法</summary>
 internal static partial class CdrBridgeHelper

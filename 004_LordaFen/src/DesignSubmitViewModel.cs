@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 sealed partial class DesignSubmitViewModel : ViewModelBase
 {
@@ -536,7 +536,7 @@ sealed partial class DesignSubmitViewModel : ViewModelBase
         }
         try
         {
-            LordaFen.Services.ICoraStateStore state = LordaFen.AttachBridge.Services?.State;
+            LordaFen.Services.IDrareriaStateStore state = LordaFen.AttachBridge.Services?.State;
             // Saved only in mark mode, so the forced export setting never overwrites the user's
             // stored choice. A failure to save does not block confirmation.
             if (state != null && !IsExportMode)

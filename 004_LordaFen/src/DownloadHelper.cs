@@ -7,13 +7,14 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using AttachHttp = LordaFen.AttachBridge.Services.Http;
 
 /// <summary>
 /// 文件下载辅助方法
 /// </summary>
 internal static class DownloadHelper
 {
+    private static LordaFen.Services.IDrareriaHttpClient AttachHttp => LordaFen.AttachBridge.Services.Http;
+
     /// <summary>
     /// Built once on first use of the class, so the process-wide TLS flags are set before any
     /// request goes through this client.

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using LordaFen.Common;
 using LordaFen.Common.Models;
 using LordaFen.Services.IconSource;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 

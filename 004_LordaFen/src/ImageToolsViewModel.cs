@@ -3,7 +3,7 @@ using LordaFen.Common;
 using LordaFen.HoldPlate;
 using LordaFen.Models;
 using LordaFen.Views;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using Corel.Interop.VGCore;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;

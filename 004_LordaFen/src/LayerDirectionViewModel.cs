@@ -1,4 +1,4 @@
-using CoraInterface.Cdr;
+using DrareriaInterface.Cdr;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 

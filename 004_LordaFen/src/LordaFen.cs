@@ -1,4 +1,4 @@
-using CoraInterface.Cdr;
+using DrareriaInterface.Cdr;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -5,7 +5,7 @@ using LordaFen.Common;
 using LordaFen.Services;
 using LordaFen.Services.ImageTools;
 using LordaFen.Views;
-using CoraInterface.Cdr;
+using DrareriaInterface.Cdr;
 using SilverUtil.FileNameUtil;
 
 /// <summary>
@@ -166,10 +166,10 @@ internal static class ServiceCommands
         }
     }
 
-    private static void InvokeNavigationAction(string actionName, Action<ICoraNavigation> action)
+    private static void InvokeNavigationAction(string actionName, Action<IDrareriaNavigation> action)
     {
         // The navigation lookup is outside the try, and a missing navigation is only logged.
-        ICoraNavigation navigation = AttachBridge.Services?.Navigation;
+        IDrareriaNavigation navigation = AttachBridge.Services?.Navigation;
         if (navigation == null)
         {
             LocalLogger.Warn("Hold", actionName + " skipped: navigation is null.", string.Empty, 0);

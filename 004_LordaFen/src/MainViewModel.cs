@@ -606,7 +606,7 @@ internal sealed partial class MainViewModel : ViewModelBase
 
         var popup = new AnnouncementPopupWindow();
         popup.Initialize(announcement.Title, (announcement.Summary ?? string.Empty));
-        popup.Owner = DrareriaToolBoxView.Current;
+        popup.Owner = CoraToolBoxView.Current;
         popup.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
 
         if (popup.ShowDialog() == DialogOutcome.Confirmed)

@@ -8,7 +8,7 @@ using LordaFen.Views;
 
 /// <summary>
 /// 积分不足提示服务
-/// 订阅 CoraSessionEvents.PromptDialogRequested 事件，复用单窗口切换内容
+/// 订阅 DrareriaSessionEvents.PromptDialogRequested 事件，复用单窗口切换内容
 /// </summary>
 internal static class PointsDialogController
 {
@@ -34,7 +34,7 @@ internal static class PointsDialogController
         // other threads are then marshalled to it.
         _uiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         _isInitialized = true;
-        CoraSessionEvents.PromptDialogRequested += OnPromptDialogRequested;
+        DrareriaSessionEvents.PromptDialogRequested += OnPromptDialogRequested;
         CoraLogger.LogInfo(
             $"Initialize() 完成，事件已订阅 uiDispatcherAvailable={_uiDispatcher != null}");
     }

@@ -6,10 +6,11 @@ using LordaFen.Common;
 using LordaFen.Common.Api;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Http = LordaFen.AttachBridge.Services.Http;
 
 internal static class PromptTemplateApi
 {
+    private static LordaFen.Services.IDrareriaHttpClient Http => LordaFen.AttachBridge.Services.Http;
+
     /// <summary>
     /// 提交名称列表
     /// </summary>

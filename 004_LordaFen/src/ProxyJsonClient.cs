@@ -29,7 +29,7 @@ internal static class ProxyJsonClient
         string tag,
         object parameters,
         int timeoutMs,
-        ICoraHttpClient httpClient)
+        IDrareriaHttpClient httpClient)
     {
         // Checked before any work, so an empty tag throws synchronously rather than inside the
         // returned task.
@@ -49,7 +49,7 @@ internal static class ProxyJsonClient
         string endpoint,
         string requestBody,
         int timeoutMs,
-        ICoraHttpClient httpClient)
+        IDrareriaHttpClient httpClient)
     {
         if (string.IsNullOrWhiteSpace(endpoint))
         {

@@ -60,7 +60,7 @@ internal static partial class RechargeDialogLauncher
 		}
 		catch (Exception ex)
 		{
-			DrareriaLogger.LogWarning("[RechargeDialogWindow:kqh]: " + ex.Message);
+			CoraLogger.LogWarning("[RechargeDialogWindow:kqh]: " + ex.Message);
 		}
 		bool result;
 		if (RechargeDialogLauncher.sessionMonitor.IsUserLoggedIn())

@@ -21,19 +21,19 @@ internal sealed partial class RechargeViewModel
     {
         if (_isCreatingOrder)
         {
-            DrareriaLogger.LogDebug("[Legacy支付前端原因] 下单被忽略：前单正在下单中");
+            CoraLogger.LogDebug("[Legacy支付前端原因] 下单被忽略：前单正在下单中");
             return;
         }
         if (!_currentUser.IsUserLoggedIn())
         {
-            DrareriaLogger.LogWarning("[Legacy支付前端原因] 下单被忽略：当前未登录");
+            CoraLogger.LogWarning("[Legacy支付前端原因] 下单被忽略：当前未登录");
             PointsDialogController.ShowPromptDialog(PromptDialogPayload.CreateLoginRequired("请先登录后再进行充值", false));
             return;
         }
 
         if (SelectedGoods == null)
         {
-            DrareriaLogger.LogWarning("[Legacy支付前端原因] 下单被忽略：未选择充值套餐");
+            CoraLogger.LogWarning("[Legacy支付前端原因] 下单被忽略：未选择充值套餐");
             SetPageMessage("请先选择充值套餐", RechargeMessageTone.Attention);
             return;
         }
@@ -51,7 +51,7 @@ internal sealed partial class RechargeViewModel
 
         try
         {
-            DrareriaLogger.LogInfo($"[Legacy支付前端原因] Creating recharge order | GoodsId={SelectedGoods.Id} | Subject={SelectedGoods.Subject} | Price={SelectedGoods.PriceCents}");
+            CoraLogger.LogInfo($"[Legacy支付前端原因] Creating recharge order | GoodsId={SelectedGoods.Id} | Subject={SelectedGoods.Subject} | Price={SelectedGoods.PriceCents}");
 
             string requestBody = JsonConvert.SerializeObject(new Dictionary<string, string>
             {
@@ -63,7 +63,7 @@ internal sealed partial class RechargeViewModel
                 requestBody).ConfigureAwait(true);
 
             var createOrderPayload = ParseCreateOrderPayload(createOrderResponse);
-            DrareriaLogger.LogInfo($"[Legacy支付前端原因] Recharge order created | OrderId={createOrderPayload.GetOrderId()} | PaymentLength={createOrderPayload.GetPaymentUrl()?.Length ?? 0} | Price={createOrderPayload.GetPriceCents()}");
+            CoraLogger.LogInfo($"[Legacy支付前端原因] Recharge order created | OrderId={createOrderPayload.GetOrderId()} | PaymentLength={createOrderPayload.GetPaymentUrl()?.Length ?? 0} | Price={createOrderPayload.GetPriceCents()}");
 
             // ParseCreateOrderPayload throws on a blank order id, so HasCurrentOrder is always
             // true at this point.
@@ -88,7 +88,7 @@ internal sealed partial class RechargeViewModel
             // it.
             if (!paymentBrowserResult.Success)
             {
-                DrareriaLogger.LogError($"{OperationLogPrefix} Payment page could not be shown | OrderId={createOrderPayload.GetOrderId()}");
+                CoraLogger.LogError($"{OperationLogPrefix} Payment page could not be shown | OrderId={createOrderPayload.GetOrderId()}");
                 PaymentStatus = RechargeStatusFailure;
                 PaymentStatusText = StringTable.Get(-533103746);
                 PaymentStatusDetail = StringTable.Get(-533103791);
@@ -106,7 +106,7 @@ internal sealed partial class RechargeViewModel
             {
                 _hasBoundPaymentWindow = true;
                 _currentBrowserWindowId = paymentBrowserResult.BrowserWindowId;
-                DrareriaLogger.LogInfo(StringTable.Get(-533103844) + _currentBrowserWindowId + StringTable.Get(-533103654) + createOrderPayload.GetOrderId());
+                CoraLogger.LogInfo(StringTable.Get(-533103844) + _currentBrowserWindowId + StringTable.Get(-533103654) + createOrderPayload.GetOrderId());
                 _paymentBrowserDispatcher = Dispatcher.CurrentDispatcher;
                 StartStatusPolling();
             }
@@ -114,7 +114,7 @@ internal sealed partial class RechargeViewModel
             {
                 _hasBoundPaymentWindow = false;
                 _currentBrowserWindowId = null;
-                DrareriaLogger.LogInfo($"[Legacy支付前端原因] Payment page opened through external browser | OrderId={createOrderPayload.GetOrderId()}");
+                CoraLogger.LogInfo($"[Legacy支付前端原因] Payment page opened through external browser | OrderId={createOrderPayload.GetOrderId()}");
                 PaymentProgressManager.ShowCaption(createOrderPayload.GetOrderId(), StringTable.Get(-533103742));
                 StartStatusPolling();
             }
@@ -123,7 +123,7 @@ internal sealed partial class RechargeViewModel
         {
             // CurrentOrderId is assigned only after parsing succeeds, so here it may still hold
             // the previous order's id or be empty.
-            DrareriaLogger.LogError($"{OperationLogPrefix} Create order failed | OrderId={CurrentOrderId ?? string.Empty} | Message={ex.Message}");
+            CoraLogger.LogError($"{OperationLogPrefix} Create order failed | OrderId={CurrentOrderId ?? string.Empty} | Message={ex.Message}");
             PaymentStatus = RechargeStatusFailure;
             PaymentStatusText = StringTable.Get(-533103602);
             PaymentStatusDetail = ex.Message;
@@ -148,11 +148,11 @@ internal sealed partial class RechargeViewModel
         {
             if (_isQueryingStatus)
             {
-                DrareriaLogger.LogDebug(StringTable.Get(-533103306) + CurrentOrderId);
+                CoraLogger.LogDebug(StringTable.Get(-533103306) + CurrentOrderId);
             }
             else
             {
-                DrareriaLogger.LogDebug(StringTable.Get(-533103121));
+                CoraLogger.LogDebug(StringTable.Get(-533103121));
             }
             return;
         }
@@ -161,13 +161,13 @@ internal sealed partial class RechargeViewModel
         // still runs.
         if (fromUser && _isPaymentCancelled)
         {
-            DrareriaLogger.LogWarning(StringTable.Get(-533103216) + CurrentOrderId);
+            CoraLogger.LogWarning(StringTable.Get(-533103216) + CurrentOrderId);
             return;
         }
 
         _isQueryingStatus = true;
         NotifyCommandStateChanged();
-        DrareriaLogger.LogInfo(string.Format(StringTable.Get(-533103028), fromUser, CurrentOrderId, PaymentStatus, TradeStatus));
+        CoraLogger.LogInfo(string.Format(StringTable.Get(-533103028), fromUser, CurrentOrderId, PaymentStatus, TradeStatus));
         if (!fromUser)
         {
             SetPageMessage(StringTable.Get(-533102887), RechargeMessageTone.Normal);
@@ -186,12 +186,12 @@ internal sealed partial class RechargeViewModel
                 requestBody).ConfigureAwait(true);
 
             var statusPayload = ParseOrderStatusPayload(response);
-            DrareriaLogger.LogInfo(string.Format(StringTable.Get(-533102744), CurrentOrderId, statusPayload.GetPaymentStatus() ?? "<null>", statusPayload.GetTradeStatus() ?? "<null>", fromUser));
+            CoraLogger.LogInfo(string.Format(StringTable.Get(-533102744), CurrentOrderId, statusPayload.GetPaymentStatus() ?? "<null>", statusPayload.GetTradeStatus() ?? "<null>", fromUser));
             ApplyResolvedPaymentStatus(statusPayload, fromUser);
         }
         catch (Exception ex)
         {
-            DrareriaLogger.LogError(string.Format(StringTable.Get(-533102604), CurrentOrderId, fromUser, ex.Message));
+            CoraLogger.LogError(string.Format(StringTable.Get(-533102604), CurrentOrderId, fromUser, ex.Message));
             // Errors from polling queries are only logged, so a transient failure does not
             // overwrite the page every 3 seconds.
             if (!fromUser)
@@ -222,7 +222,7 @@ internal sealed partial class RechargeViewModel
             ? RechargeStatusFailure
             : statusPayload.GetPaymentStatus();
         TradeStatus = statusPayload.GetTradeStatus() ?? string.Empty;
-        DrareriaLogger.LogInfo($"[Legacy支付前端原因] Status query result | OrderId={CurrentOrderId} | PaymentStatus={PaymentStatus} | TradeStatus={TradeStatus} | FromPaymentWindowClosed={fromUser}");
+        CoraLogger.LogInfo($"[Legacy支付前端原因] Status query result | OrderId={CurrentOrderId} | PaymentStatus={PaymentStatus} | TradeStatus={TradeStatus} | FromPaymentWindowClosed={fromUser}");
 
         string paymentStatusSnapshot = PaymentStatus;
         if (paymentStatusSnapshot == RechargeStatusSuccess)
@@ -244,7 +244,7 @@ internal sealed partial class RechargeViewModel
             // This call is not awaited. It waits 1.5 s and then closes only a bound payment
             // window.
             CloseBrowserAsync();
-            DrareriaLogger.LogInfo($"{OperationLogPrefix} Recharge succeeded | OrderId={CurrentOrderId} | TradeStatus={TradeStatus}");
+            CoraLogger.LogInfo($"{OperationLogPrefix} Recharge succeeded | OrderId={CurrentOrderId} | TradeStatus={TradeStatus}");
             return;
         }
 
@@ -255,7 +255,7 @@ internal sealed partial class RechargeViewModel
                 ? StringTable.Get(-533104661)
                 : TradeStatusPrefix + TradeStatus;
             SetPageMessage("支付结果正在等待中", RechargeMessageTone.Attention);
-            DrareriaLogger.LogInfo($"{OperationLogPrefix} Recharge still pending | OrderId={CurrentOrderId} | TradeStatus={TradeStatus}");
+            CoraLogger.LogInfo($"{OperationLogPrefix} Recharge still pending | OrderId={CurrentOrderId} | TradeStatus={TradeStatus}");
             return;
         }
 
@@ -276,7 +276,7 @@ internal sealed partial class RechargeViewModel
                 : StringTable.Get(-533133278) + TradeStatus);
         }
         SetPageMessage(StringTable.Get(-533133102), RechargeMessageTone.Danger);
-        DrareriaLogger.LogWarning($"{OperationLogPrefix} Recharge ended with non-success status | OrderId={CurrentOrderId} | PaymentStatus={statusPayload.GetPaymentStatus() ?? "<null>"} | TradeStatus={TradeStatus}");
+        CoraLogger.LogWarning($"{OperationLogPrefix} Recharge ended with non-success status | OrderId={CurrentOrderId} | PaymentStatus={statusPayload.GetPaymentStatus() ?? "<null>"} | TradeStatus={TradeStatus}");
     }
 
     /// <summary>
@@ -287,7 +287,7 @@ internal sealed partial class RechargeViewModel
     {
         if (_isPaymentCancelled)
         {
-            DrareriaLogger.LogWarning(StringTable.Get(-533132973) + CurrentOrderId);
+            CoraLogger.LogWarning(StringTable.Get(-533132973) + CurrentOrderId);
             return;
         }
 
@@ -296,7 +296,7 @@ internal sealed partial class RechargeViewModel
         _statusPollingCancellationTokenSource?.Dispose();
         _statusPollingStartedUtc = DateTime.UtcNow;
         _statusPollingCancellationTokenSource = new CancellationTokenSource();
-        DrareriaLogger.LogInfo($"{OperationLogPrefix} Poll scheduled | OrderId={CurrentOrderId} | Interval={IntervalSeconds}s | Timeout={StatusPollingTimeout.TotalMinutes} minutes");
+        CoraLogger.LogInfo($"{OperationLogPrefix} Poll scheduled | OrderId={CurrentOrderId} | Interval={IntervalSeconds}s | Timeout={StatusPollingTimeout.TotalMinutes} minutes");
         // An immediate query runs without being awaited. If it is still running when the first
         // tick comes, that tick is skipped.
         _ = LegacyWebQueryStatusAsync(true);
@@ -306,7 +306,7 @@ internal sealed partial class RechargeViewModel
     private void StopStatusPolling()
     {
         bool hadCancellationTokenSource = _statusPollingCancellationTokenSource != null;
-        DrareriaLogger.LogInfo(string.Format(StringTable.Get(-533132860), CurrentOrderId, PaymentStatus, TradeStatus, hadCancellationTokenSource, _isBrowserClosePolling));
+        CoraLogger.LogInfo(string.Format(StringTable.Get(-533132860), CurrentOrderId, PaymentStatus, TradeStatus, hadCancellationTokenSource, _isBrowserClosePolling));
         // default(DateTime) means "not started", and the poll loop skips the timeout check for it.
         // With no loop running, this method only resets the flags and timestamps.
         _statusPollingStartedUtc = default(DateTime);
@@ -326,7 +326,7 @@ internal sealed partial class RechargeViewModel
     /// </summary>
     private async Task PollOrderStatusAsync(CancellationToken cancellationToken)
     {
-        DrareriaLogger.LogInfo(string.Format(StringTable.Get(-533102679), CurrentOrderId, IntervalSeconds));
+        CoraLogger.LogInfo(string.Format(StringTable.Get(-533102679), CurrentOrderId, IntervalSeconds));
         while (!cancellationToken.IsCancellationRequested)
         {
             try
@@ -353,7 +353,7 @@ internal sealed partial class RechargeViewModel
 
             if (_isPaymentCancelled)
             {
-                DrareriaLogger.LogWarning(StringTable.Get(-533106579) + CurrentOrderId);
+                CoraLogger.LogWarning(StringTable.Get(-533106579) + CurrentOrderId);
                 StopStatusPolling();
                 break;
             }
@@ -365,7 +365,7 @@ internal sealed partial class RechargeViewModel
             if (pollingStartedUtc != default(DateTime) && DateTime.UtcNow - pollingStartedUtc >= activeTimeout)
             {
                 bool wasBrowserClosePolling = _isBrowserClosePolling;
-                DrareriaLogger.LogWarning(string.Format(StringTable.Get(-533106657), CurrentOrderId, _isBrowserClosePolling, (DateTime.UtcNow - pollingStartedUtc).TotalSeconds));
+                CoraLogger.LogWarning(string.Format(StringTable.Get(-533106657), CurrentOrderId, _isBrowserClosePolling, (DateTime.UtcNow - pollingStartedUtc).TotalSeconds));
                 if (PaymentStatus == RechargeStatusPending)
                 {
                     if (wasBrowserClosePolling)
@@ -394,7 +394,7 @@ internal sealed partial class RechargeViewModel
             await LegacyWebQueryStatusAsync(true).ConfigureAwait(true);
         }
 
-        DrareriaLogger.LogInfo(string.Format(StringTable.Get(-533106274), CurrentOrderId, PaymentStatus, TradeStatus, cancellationToken.IsCancellationRequested));
+        CoraLogger.LogInfo(string.Format(StringTable.Get(-533106274), CurrentOrderId, PaymentStatus, TradeStatus, cancellationToken.IsCancellationRequested));
     }
 
     #endregion

@@ -69,11 +69,11 @@ internal sealed partial class RechargeViewModel
     {
         if (!IsPaymentPending)
         {
-            DrareriaLogger.LogDebug(StringTable.Get(-533132712) + CurrentOrderId + StringTable.Get(-533132551) + PaymentStatus);
+            CoraLogger.LogDebug(StringTable.Get(-533132712) + CurrentOrderId + StringTable.Get(-533132551) + PaymentStatus);
             return;
         }
 
-        DrareriaLogger.LogWarning(StringTable.Get(-533132590) + CurrentOrderId);
+        CoraLogger.LogWarning(StringTable.Get(-533132590) + CurrentOrderId);
         PaymentStatus = RechargeStatusNone;
         PaymentStatusText = StringTable.Get(-533132667);
         PaymentStatusDetail = StringTable.Get(-533132434);

@@ -36,7 +36,7 @@ internal sealed partial class RechargeViewModel
             return;
         }
 
-        DrareriaLogger.LogInfo(StringTable.Get(-533132497) + args.BrowserWindowId + StringTable.Get(-533132551) + PaymentStatus);
+        CoraLogger.LogInfo(StringTable.Get(-533132497) + args.BrowserWindowId + StringTable.Get(-533132551) + PaymentStatus);
         _currentBrowserWindowId = null;
 
         if (_ignoreNextBrowserClosedEvent)
@@ -95,11 +95,11 @@ internal sealed partial class RechargeViewModel
             string paymentUrl = _currentPaymentUrl;
             if (string.IsNullOrWhiteSpace(paymentUrl))
             {
-                DrareriaLogger.LogWarning(StringTable.Get(-533132529));
+                CoraLogger.LogWarning(StringTable.Get(-533132529));
                 return;
             }
 
-            DrareriaLogger.LogInfo(StringTable.Get(-533132342) + CurrentOrderId);
+            CoraLogger.LogInfo(StringTable.Get(-533132342) + CurrentOrderId);
             var paymentBrowserResult = WebPageOpener.Open(new WebPageOpenRequest
             {
                 Url = paymentUrl,
@@ -126,11 +126,11 @@ internal sealed partial class RechargeViewModel
             // Restarts polling with a fresh 5-minute window. The close handler has already cleared
             // browser-close mode.
             StartStatusPolling();
-            DrareriaLogger.LogInfo(StringTable.Get(-533132167) + _currentBrowserWindowId);
+            CoraLogger.LogInfo(StringTable.Get(-533132167) + _currentBrowserWindowId);
         }
         catch (Exception ex)
         {
-            DrareriaLogger.LogError(StringTable.Get(-533132238) + ex.Message);
+            CoraLogger.LogError(StringTable.Get(-533132238) + ex.Message);
         }
     }
 
@@ -140,7 +140,7 @@ internal sealed partial class RechargeViewModel
     /// </summary>
     private void ContinueWaitingAfterBrowserClosed()
     {
-        DrareriaLogger.LogInfo(StringTable.Get(-533132266) + CurrentOrderId);
+        CoraLogger.LogInfo(StringTable.Get(-533132266) + CurrentOrderId);
         _isBrowserClosePolling = true;
         _browserClosePollingStartedUtc = DateTime.UtcNow;
         PaymentProgressManager.ShowSupport(CurrentOrderId, StringTable.Get(-533132033));
@@ -163,14 +163,14 @@ internal sealed partial class RechargeViewModel
 
         // Set before closing, so that the resulting close event does not raise the prompt.
         _ignoreNextBrowserClosedEvent = true;
-        DrareriaLogger.LogInfo(StringTable.Get(-533104536) + browserWindowId);
+        CoraLogger.LogInfo(StringTable.Get(-533104536) + browserWindowId);
         try
         {
             LordaFen.AttachBridge.Services.Browser?.CloseBrowser(browserWindowId);
         }
         catch (Exception ex)
         {
-            DrareriaLogger.LogWarning(StringTable.Get(-533104585) + ex.Message);
+            CoraLogger.LogWarning(StringTable.Get(-533104585) + ex.Message);
         }
 
         if (string.Equals(_currentBrowserWindowId, browserWindowId, StringComparison.OrdinalIgnoreCase))

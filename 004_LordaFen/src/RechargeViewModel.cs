@@ -352,12 +352,12 @@ internal sealed partial class RechargeViewModel : ViewModelBase, IDisposable
     {
         if (_isActive)
         {
-            DrareriaLogger.LogDebug(StringTable.Get(-533105481));
+            CoraLogger.LogDebug(StringTable.Get(-533105481));
             return;
         }
 
         _isActive = true;
-        DrareriaLogger.LogInfo(StringTable.Get(-533105284));
+        CoraLogger.LogInfo(StringTable.Get(-533105284));
         _currentUser.Start();
         _ = LoadGoodsAsync(true);
     }
@@ -369,7 +369,7 @@ internal sealed partial class RechargeViewModel : ViewModelBase, IDisposable
     public void Deactivate()
     {
         _isActive = false;
-        DrareriaLogger.LogInfo(StringTable.Get(-533105385));
+        CoraLogger.LogInfo(StringTable.Get(-533105385));
         StopStatusPolling();
         _currentBrowserWindowId = null;
     }

@@ -28,7 +28,7 @@ internal sealed class SessionStateMonitor : IDisposable
     private SessionStateMonitor()
     {
         // This subscription lasts until Dispose.
-        CoraSessionEvents.LoginExpiredDetected += OnLoginExpiredDetected;
+        DrareriaSessionEvents.LoginExpiredDetected += OnLoginExpiredDetected;
     }
 
     public static SessionStateMonitor GetInstance()
@@ -134,7 +134,7 @@ internal sealed class SessionStateMonitor : IDisposable
 
     private UserSessionSnapshot CreateSnapshotFromShared()
     {
-        ICoraSessionProvider provider = AttachBridge.Services.Session;
+        IDrareriaSessionProvider provider = AttachBridge.Services.Session;
         if (provider == null)
         {
             // Without a provider the user is treated as logged out.
@@ -204,7 +204,7 @@ internal sealed class SessionStateMonitor : IDisposable
     public void Dispose()
     {
         // Dispose only unsubscribes. The Lazy still returns this same instance afterwards.
-        CoraSessionEvents.LoginExpiredDetected -= OnLoginExpiredDetected;
+        DrareriaSessionEvents.LoginExpiredDetected -= OnLoginExpiredDetected;
 
         if (AttachBridge.Services.Session != null)
         {

@@ -4,8 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using LordaFen;
 using LordaFen.Services;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 
 /// <summary>
 /// Holds the signed-in user's current store with its active products and materials, reloads them
@@ -30,7 +30,7 @@ internal sealed class StoreCatalogViewModel
     private bool _requiresMaterialRecovery;
     private Action _stateChanged;
     private ISelroNexService _selroNexService;
-    private ICoraSessionProvider _sessionProvider;
+    private IDrareriaSessionProvider _sessionProvider;
     /// <summary>
     /// Ordinal comparers make every lookup an exact, case-sensitive match.
     /// </summary>
@@ -190,7 +190,7 @@ internal sealed class StoreCatalogViewModel
     /// A null argument keeps the current service. The same instance is skipped so its handler is
     /// not subscribed twice, and a replaced service is unsubscribed so it stops triggering reloads.
     /// </summary>
-    private void AttachServices(ISelroNexService selroNexService, ICoraSessionProvider sessionProvider)
+    private void AttachServices(ISelroNexService selroNexService, IDrareriaSessionProvider sessionProvider)
     {
         if (selroNexService != null && !ReferenceEquals(_selroNexService, selroNexService))
         {

@@ -8,7 +8,7 @@ using GalaSoft.MvvmLight;
 using LordaFen.Common;
 using LordaFen.Common.Models.DTOs;
 using LordaFen.ViewModels.Tasks;
-using CoraInterface.Cdr.Models;
+using DrareriaInterface.Cdr.Models;
 
 /// <summary>
 /// 任务中心 ViewModel(服务端任务 + 轮询状态机)

@@ -264,7 +264,7 @@ internal sealed class ToolWindowManager
 
 	private void ShowFloatingWindow(Window window)
 	{
-		DrareriaToolBoxView drareriaToolBoxView = DrareriaToolBoxView.Current;
+		CoraToolBoxView drareriaToolBoxView = CoraToolBoxView.Current;
 		bool flag = drareriaToolBoxView != null;
 		double left = 0.0;
 		double top = 0.0;
@@ -375,7 +375,7 @@ internal sealed class ToolWindowManager
 	{
 		// Without a toolbox view there is no dispatcher, and the action runs inline on the current
 		// thread.
-		Dispatcher dispatcher = ((DispatcherObject)DrareriaToolBoxView.Current)?.Dispatcher;
+		Dispatcher dispatcher = ((DispatcherObject)CoraToolBoxView.Current)?.Dispatcher;
 		if (dispatcher == null)
 		{
 			return true;

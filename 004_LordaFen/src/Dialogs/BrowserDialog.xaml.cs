@@ -1,6 +1,6 @@
 using System;
 using LordaFen.Services;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using System.Windows;
 using System.Windows.Input;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {

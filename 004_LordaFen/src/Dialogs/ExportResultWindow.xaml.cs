@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using LordaFen.Utils;
 using LordaFen.ViewModels.ToolUnits;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {

@@ -1,6 +1,6 @@
 using System.Windows;
 using LordaFen.Views;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {

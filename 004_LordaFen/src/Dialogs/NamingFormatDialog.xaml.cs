@@ -8,7 +8,7 @@ using System.Windows.Input;
 using LordaFen.Utils;
 using LordaFen.Utils.Naming;
 using LordaFen.ViewModels;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using LordaFen.Utils;
 using LordaFen.ViewModels;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {

@@ -6,8 +6,8 @@ using System.Windows;
 using LordaFen.Services;
 using LordaFen.Utils;
 using LordaFen.Views;
-using CoraInterface;
-using CoraShared.UI.Controls;
+using DrareriaInterface;
+using DrareriaShared.UI.Controls;
 using SilverInvokeCppLib.SilverLog;
 
 namespace LordaFen
@@ -282,7 +282,7 @@ namespace LordaFen
 
         private static string BuildHoldVersionText()
         {
-            return "{\"bridge\":\"" + Common.CoraVersion.Hold.ToString();
+            return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString();
         }
 
         // ═══════════ 静态工具服务（由 Hold 在 Init 时注入）═══════════
@@ -291,7 +291,7 @@ namespace LordaFen
         /// <summary>
         /// 工具箱门面服务。
         /// </summary>
-        public static ICoraToolboxServices Services { get; set; }
+        public static IDrareriaToolboxServices Services { get; set; }
 
         /// <summary>宿主日志等级。</summary>
         public static SilverUtil.Logging.LogLevel? LogLevel { get; set; }
@@ -332,7 +332,7 @@ namespace LordaFen
         public static void ShowToast(
             IntPtr hostHandle,
             string message,
-            CoraShared.UI.Controls.ToastKind kind,
+            DrareriaShared.UI.Controls.ToastKind kind,
             int durationMs = 3000)
         {
             ToastNotifier.ShowToast(hostHandle, message, kind, durationMs);

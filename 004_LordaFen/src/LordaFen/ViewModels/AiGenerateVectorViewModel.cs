@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using SilverUtil.Logging;
 using LordaFen.Common;
 using LordaFen.Bridge;
-using CoraInterface.Cdr;
+using DrareriaInterface.Cdr;
 
 namespace LordaFen.ViewModels
 {

@@ -683,9 +683,9 @@ namespace LordaFen.ViewModels
                 {
                     new System.Windows.Interop.WindowInteropHelper(window).Owner = cdrHandle;
                 }
-                else if (LordaFen.Views.DrareriaToolBoxView.Current != null)
+                else if (LordaFen.Views.CoraToolBoxView.Current != null)
                 {
-                    window.Owner = LordaFen.Views.DrareriaToolBoxView.Current;
+                    window.Owner = LordaFen.Views.CoraToolBoxView.Current;
                 }
             }
             catch { }

@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 namespace LordaFen.ViewModels
 {

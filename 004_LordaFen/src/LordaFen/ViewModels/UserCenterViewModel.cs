@@ -13,7 +13,7 @@ using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Services;
 using LordaFen.Views;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json;
@@ -710,7 +710,7 @@ namespace LordaFen.ViewModels
         {
             try
             {
-                OpenPageInAppBrowser(CoraEnvironment.Combine("/document/member/benifits"));
+                OpenPageInAppBrowser(DrareriaEnvironment.Combine("/document/member/benifits"));
             }
             catch (Exception ex)
             {

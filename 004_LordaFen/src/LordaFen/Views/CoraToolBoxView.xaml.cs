@@ -11,9 +11,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 using LordaFen.Utils;
-using CoraInterface.Cdr;
-using CoraShared.UI.Services;
-using CoraShared.UI.Controls;
+using DrareriaInterface.Cdr;
+using DrareriaShared.UI.Services;
+using DrareriaShared.UI.Controls;
 using System.Net.Http;
 using LordaFen.Common;
 using System.Threading.Tasks;
@@ -262,7 +262,7 @@ namespace LordaFen.Views
             // parse.
             if (string.Equals(tag, "dark", StringComparison.OrdinalIgnoreCase))
             {
-                ThemeManager.Apply(CoraTheme.Dark);
+                ThemeManager.Apply(DrareriaTheme.Dark);
             }
             else
             {
@@ -300,7 +300,7 @@ namespace LordaFen.Views
         {
             // Dark overrides the family: while dark, no palette option is marked even though
             // Family keeps its value.
-            var isDark = ThemeManager.Current == CoraTheme.Dark;
+            var isDark = ThemeManager.Current == DrareriaTheme.Dark;
             var family = ThemeManager.Family;
             SetThemeOptionActive(tealButton, tealSwatch, tealLabel, !isDark && family == CoraPalette.Teal);
             SetThemeOptionActive(irisButton, irisSwatch, irisLabel, !isDark && family == CoraPalette.Iris);
@@ -353,7 +353,7 @@ namespace LordaFen.Views
         /// </summary>
         private void RefreshLogo()
         {
-            var isDark = ThemeManager.Current == CoraTheme.Dark;
+            var isDark = ThemeManager.Current == DrareriaTheme.Dark;
             var uri = isDark
                 ? "pack://application:,,,/LordaFen;component/Images/Logo_dark.png"
                 : "pack://application:,,,/LordaFen;component/Images/Logo_light.png";

@@ -8,9 +8,9 @@ using System.Windows.Media;
 using LordaFen.Common;
 using LordaFen.Services.FeatureSearch;
 using LordaFen.Utils;
-using CoraInterface;
-using CoraInterface.Cdr;
-using CoraShared.UI.Services;
+using DrareriaInterface;
+using DrareriaInterface.Cdr;
+using DrareriaShared.UI.Services;
 
 namespace LordaFen.Views
 {

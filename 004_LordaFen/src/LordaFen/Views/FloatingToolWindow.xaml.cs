@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using LordaFen.Common;
-using CoraInterface;
+using DrareriaInterface;
 using SilverUtil.Logging;
 
 namespace LordaFen.Views

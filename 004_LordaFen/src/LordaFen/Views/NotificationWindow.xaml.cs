@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using SilverInvokeCppLib.SilverLog;
 
 namespace LordaFen.Views

@@ -1,7 +1,6 @@
-using AttachBridge.Services;
 using LordaFen.Common;
-using CoraShared.UI.Controls;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
 using System;
 using System.Windows;
 using System.Windows.Controls;

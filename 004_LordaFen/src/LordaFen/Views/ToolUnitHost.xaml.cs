@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using AttachBridge.Services;
 using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Services;

@@ -15,7 +15,7 @@ namespace LordaFen.Services.CanvasBoard
         public const int TimeoutMs = 120000;
         private readonly Func<int, Task> _jobPollDelay;
 
-        private readonly ICoraHttpClient _client;
+        private readonly IDrareriaHttpClient _client;
         private readonly Func<byte[], byte[]> _toPng;
         private readonly string _logCategory;
         private readonly SilverUtil.FileUpload.IOssObjectPutter _putter;
@@ -30,7 +30,7 @@ namespace LordaFen.Services.CanvasBoard
         {
         }
 
-        public EditSubmitter(ICoraHttpClient client, Func<byte[], byte[]> toPng,
+        public EditSubmitter(IDrareriaHttpClient client, Func<byte[], byte[]> toPng,
             string logCategory = DefaultLogCategory, SilverUtil.FileUpload.IOssObjectPutter putter = null,
             Func<int, Task> jobPollDelay = null)
         {
@@ -103,7 +103,7 @@ namespace LordaFen.Services.CanvasBoard
             // Url, yields null.
             if (result.Kind == EditResultKind.Image) { return result.Bytes; }
             if (result.Kind != EditResultKind.Url || string.IsNullOrWhiteSpace(result.Url)) { return null; }
-            ICoraHttpClient client = ResolveClient();
+            IDrareriaHttpClient client = ResolveClient();
             if (client == null) throw new InvalidOperationException(StringTable.bgg(-533179012));
             byte[] b = await client.GetBytesAsync(result.Url, TimeoutMs).ConfigureAwait(false);
             // A download that is null or empty is an error, not an empty image.
@@ -182,7 +182,7 @@ namespace LordaFen.Services.CanvasBoard
 
         private async Task<string> SendAsync(string endpoint, string body)
         {
-            ICoraHttpClient client = ResolveClient();
+            IDrareriaHttpClient client = ResolveClient();
             if (client == null) throw new InvalidOperationException(StringTable.bgg(-533179012));
             HttpProxyResponse resp = await client.SendHttpRequestAsync(new HttpProxyRequest
             {
@@ -251,14 +251,14 @@ namespace LordaFen.Services.CanvasBoard
             source.ReplaceBytes(converted, StringTable.bgg(-533173772));
         }
 
-        private ICoraHttpClient ResolveClient()
+        private IDrareriaHttpClient ResolveClient()
         {
             // An injected client always wins. Otherwise the host services are looked up again on
             // every call.
             if (_client != null) return _client;
             try
             {
-                ICoraToolboxServices services = AttachBridge.Services;
+                IDrareriaToolboxServices services = AttachBridge.Services;
                 return services == null ? null : services.Http;
             }
             catch (Exception ex)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AttachBridge.Services;
 using LordaFen.Bridge;
 using Newtonsoft.Json.Linq;
 using SilverUtil.Logging;

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using AttachBridge;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LordaFen.Common;
