@@ -306,7 +306,7 @@ internal sealed partial class MainViewModel : ViewModelBase
 
             if (nameSpace == GetString(-533154807) || nameSpace == GetString(-533154603))
             {
-                var launchMode = nameSpace == GetString(-533154807) ? AiFeatureKind.ImageToolbox : AiFeatureKind.PromptTemplates;
+                var launchMode = nameSpace == GetString(-533154807) ? AiFeatureKind.AiPainting : AiFeatureKind.PromptTemplate;
                 dispatcher.BeginInvoke(new Action(() => RestoreToolboxHostAsync(launchMode)), DispatcherPriority.Loaded);
                 return;
             }
@@ -1060,5 +1060,26 @@ internal sealed partial class MainViewModel : ViewModelBase
     private void OnLoginExpiredToastClicked()
     {
         ShowLogin();
+    }
+
+    /// <summary>The home section (tool units), created with the default menu.</summary>
+    internal ToolUnitHost HomeTab => toolUnitHost;
+
+    /// <summary>The home section is the default one.</summary>
+    private static bool IsDefaultMenuOption(NamespaceOption option)
+    {
+        return option != null && option.NameSpace == GetString(-533194597);
+    }
+
+    /// <summary>Once the AI section is laid out, shows its intro notice until the user accepts it.</summary>
+    private void RestoreToolboxHostAsync(AiFeatureKind launchMode)
+    {
+        IntroNoticeService.ShowNoticeIfNotAccepted(launchMode);
+    }
+
+    /// <summary>A notice sent through the messenger shows as a toast on the toolbox.</summary>
+    private void HandleNotice(NoticeItem message)
+    {
+        CoraToolBoxView.ShowToastStatic(message.Text, message.IsFlagged() ? DrareriaShared.UI.Controls.ToastKind.Error : DrareriaShared.UI.Controls.ToastKind.Info);
     }
 }

@@ -40,7 +40,7 @@ internal sealed partial class TaskListViewModel : ViewModelBase, IDisposable
     {
         _dispatcher = Dispatcher.CurrentDispatcher;
         _service = TaskPoller.GetInstance();
-        _appContext = TaskCenterState.CreateDefault();
+        _appContext = TaskCenterState.GetInstance();
         // Tasks is the poller's own collection, which this view model only observes.
         // CollectionChanged reports only later changes, so the items already present are
         // subscribed here by hand.

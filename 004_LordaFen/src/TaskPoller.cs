@@ -47,7 +47,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
         dispatcher = Dispatcher.CurrentDispatcher;
         tasks = new ObservableCollection<TaskItemViewModel>();
         requestSender = new ProxyRequestSender2();
-        taskCenterState = TaskCenterState.bfp();
+        taskCenterState = TaskCenterState.GetInstance();
         serverTaskIds = new HashSet<string>();
         completedTaskIds = new HashSet<string>();
 

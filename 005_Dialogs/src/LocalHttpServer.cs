@@ -88,7 +88,7 @@ internal sealed class LocalHttpServer
                 RespondJson(ctx, new JObject { ["ok"] = false });
                 return;
             }
-            Task.Run(() => AttachBridge.ProcessPush(op, body));
+            Task.Run(() => AttachBridge.DispatchPush(op, body));
             RespondJson(ctx, new JObject { ["ok"] = true });
 
         }

@@ -218,7 +218,13 @@ namespace LordaFen
             _widget.Dispatcher.Invoke(new Action(() =>
             {
                 _widget.HomeTab.SetHostWindowHandle(hostHwnd);
+                _toolboxVisualStateMachine = new ToolboxVisualStateMachine(_widget);
+                _autoCollapseSvc = new ToolboxAutoCollapseService(_widget);
+                _widget.AutoCollapseService = _autoCollapseSvc;
+                _hostFollowSvc = new HostWindowFollowService(_widget, hostHwnd);
             }));
+            RegisterToolboxWindow(_widget);
+            RegisterAboutWindow(hostHwnd);
             // This replaces any toolbox-toggle handler registered earlier, such as the one from
             // RegisterToolboxWindow, with SwitchShow. A later RegisterToolboxWindow call would
             // take the name back.
@@ -284,6 +290,9 @@ namespace LordaFen
         {
             return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString();
         }
+
+        /// <summary>The theme the shell's state reports while none was chosen.</summary>
+        public const string DEFAULT_THEME_MODE = "Light";
 
         // ═══════════ 静态工具服务（由 Hold 在 Init 时注入）═══════════
         public static Corel.Interop.VGCore.Application CdrApplication { get; private set; }

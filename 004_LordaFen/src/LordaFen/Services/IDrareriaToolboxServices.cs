@@ -45,4 +45,7 @@ public interface IDrareriaToolboxServices
     ICdrLicenseGate LicenseGate { get; }
 
     ICdrTarget CdrTarget { get; }
+
+    /// <summary>Shows the shell's About window, owned by the given host window.</summary>
+    void ShowAbout(IntPtr owner);
 }

@@ -109,8 +109,8 @@ namespace LordaFen.Views
             {
                 // Task-centre errors only disable the notification dot; they are logged and the
                 // window still opens.
-                TaskCenterState.bfp().PropertyChanged += OnTaskCenterPropertyChanged;
-                _wm.HasTaskNotification = TaskCenterState.bfp().HasNotification;
+                TaskCenterState.GetInstance().PropertyChanged += OnTaskCenterPropertyChanged;
+                _wm.HasTaskNotification = TaskCenterState.GetInstance().HasNotification;
             }
             catch (Exception ex)
             {
@@ -207,7 +207,7 @@ namespace LordaFen.Views
         {
             try
             {
-                TaskCenterState.bfp().PropertyChanged -= OnTaskCenterPropertyChanged;
+                TaskCenterState.GetInstance().PropertyChanged -= OnTaskCenterPropertyChanged;
             }
             catch
             {
@@ -3108,7 +3108,7 @@ namespace LordaFen.Views
         {
             try
             {
-                _wm.HasTaskNotification = TaskCenterState.bfp().HasNotification;
+                _wm.HasTaskNotification = TaskCenterState.GetInstance().HasNotification;
             }
             catch
             {

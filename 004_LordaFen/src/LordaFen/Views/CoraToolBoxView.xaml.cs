@@ -117,7 +117,10 @@ namespace LordaFen.Views
                 helper.Owner = (IntPtr)AttachBridge.CdrApplication.AppWindow.Handle;
             }
 
-            this.DataContext = new MainViewModel();
+            var viewModel = new MainViewModel();
+            this.DataContext = viewModel;
+            // The home section opens first, so HomeTab exists before the host hands it its window.
+            viewModel.RestoreDefaultMenu();
             // Loaded now has two handlers, run in this order: CoraToolBoxView_Loaded, then
             // OnToolboxLoaded.
             this.Loaded += OnToolboxLoaded;
@@ -127,6 +130,46 @@ namespace LordaFen.Views
 
             // ✅ 绑定窗口显示事件（每次重新显示时恢复高度）
             this.IsVisibleChanged += OnToolboxVisibilityChanged;
+        }
+
+        private const string LOG_TAG = "CoraToolBoxView";
+        private const string KEY_184 = "logo theme={0} uri={1} width={2}";
+        private const string KEY_185 = "logo load failed theme=";
+        private const string KEY_186 = " uri=";
+        private const string KEY_187 = " error=";
+
+        /// <summary>The home section of the toolbox (its tool units).</summary>
+        public ToolUnitHost HomeTab => (DataContext as MainViewModel)?.HomeTab;
+
+        /// <summary>
+        /// Set when the toolbox is asked to show before it has loaded; it is then placed near the
+        /// tool menu once Loaded runs.
+        /// </summary>
+        public bool PositionReady { get; set; }
+
+        /// <summary>
+        /// Places the toolbox beside the mouse pointer, where the host's tool menu was clicked,
+        /// kept inside that screen's working area.
+        /// </summary>
+        public void MoveNearToolMenu()
+        {
+            PositionReady = false;
+            var cursor = System.Windows.Forms.Cursor.Position;
+            var area = System.Windows.Forms.Screen.FromPoint(cursor).WorkingArea;
+            var dpi = DpiHelper.GetDpiScale(this);
+            double scaleX = Math.Abs(dpi.ScaleX) < 0.001 ? 1 : dpi.ScaleX;
+            double scaleY = Math.Abs(dpi.ScaleY) < 0.001 ? 1 : dpi.ScaleY;
+            double width = ActualWidth > 0 ? ActualWidth : Width;
+            double height = ActualHeight > 0 ? ActualHeight : Height;
+            double left = cursor.X / scaleX + 16;
+            double top = cursor.Y / scaleY;
+            // Past the right edge the toolbox goes to the pointer's left instead.
+            if (left + width > area.Right / scaleX)
+            {
+                left = cursor.X / scaleX - 16 - width;
+            }
+            this.Left = Math.Max(area.Left / scaleX, left);
+            this.Top = Math.Max(area.Top / scaleY, Math.Min(top, area.Bottom / scaleY - height));
         }
 
         public ICdrService InstanceCdrService
@@ -652,6 +695,10 @@ namespace LordaFen.Views
             SubscribeViewModelEvents();
             RestoreLastSavedHeight();
             ApplyPinnedState();
+            if (PositionReady)
+            {
+                MoveNearToolMenu();
+            }
         }
 
         private void OnWindowMouseMove(object sender, MouseEventArgs e)

@@ -276,7 +276,7 @@ namespace LordaFen.Views
             {
                 // ConfigureAwait(false) can resume off the UI thread, so BannerHost is only set
                 // through the dispatcher in that case.
-                var list = await Banner.GetBannersAsync().ConfigureAwait( false );
+                var list = await AttachBridge.Services.Banner.GetBannersAsync().ConfigureAwait( false );
                 // A null or empty result leaves the current banners in place.
                 if ( ( list == null) || ( list.Count == 0 ) ) return;
 
@@ -600,7 +600,25 @@ namespace LordaFen.Views
         private void OpenFeatureMarket()
         {
             // Modal, and owned by the host window so it stays above it.
-            new FeatureMarketWindow(_featureManager) { Owner = Window.GetWindow(this) }.ShowDialog();
+            var market = new FeatureMarketWindow(_featureManager) { Owner = Window.GetWindow(this) };
+            // A home tab that sits in no window yet has the market owned by the host window.
+            if (market.Owner == null && _hostWindowHandle != IntPtr.Zero)
+                new System.Windows.Interop.WindowInteropHelper(market).Owner = _hostWindowHandle;
+            market.ShowDialog();
+        }
+
+        private IntPtr _hostWindowHandle;
+
+        /// <summary>The host (CorelDRAW) window that owns the windows this tab opens.</summary>
+        public void SetHostWindowHandle(IntPtr hostHwnd)
+        {
+            _hostWindowHandle = hostHwnd;
+        }
+
+        /// <summary>Shows the footer's status dot while the manual bridge mode runs.</summary>
+        public void SetManualMode(bool isManual)
+        {
+            ManualModeBorder.Visibility = isManual ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private IReadOnlyList<ToolPanel> BuildMenuItems()
