@@ -1,0 +1,12 @@
+using System;
+
+/// <summary>
+/// How CallerGuard's static constructor judged the frame that first touched it.
+/// </summary>
+[Flags]
+internal enum ag
+{
+    Reflection = 1,
+    Trusted = 2,
+    Unresolved = 4
+}
