@@ -43,7 +43,7 @@ internal sealed partial class UpdateRunner
 	private void LaunchInstaller()
 	{
 		string downloadCRUpdateFilePath = GetRootPath().GetDownloadCRUpdateFilePath();
-		EnsureDownloadedFile("Cora Install File Not Found");
+		EnsureDownloadedFile("CoraSetup.exe");
 		try
 		{
 			ProcessStartInfo startInfo = new ProcessStartInfo

@@ -9,7 +9,7 @@ public sealed class WpfApp : Application
 	[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
 	public void SetStartupUri()
 	{
-		base.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+		base.StartupUri = new Uri("CoraUpdater/Shell/MainWindow.xaml", UriKind.Relative);
 	}
 
 	[STAThread]

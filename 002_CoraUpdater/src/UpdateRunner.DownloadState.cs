@@ -1,0 +1,15 @@
+using System;
+
+internal sealed partial class UpdateRunner
+{
+	private sealed partial class DownloadState
+	{
+		/// <summary>
+		/// ProcbarWin.OnComplitedDownload: the installer is downloaded whole.
+		/// </summary>
+		public void at(object sender, EventArgs e)
+		{
+			completed = true;
+		}
+	}
+}
