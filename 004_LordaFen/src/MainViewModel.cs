@@ -492,7 +492,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            LordaFen.Common.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), a, ex));
+            SilverUtil.Logging.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), a, ex));
             return CreateFallbackView(a, ex.Message);
         }
     }
@@ -1010,7 +1010,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            LordaFen.Common.LocalLogger.Write(GetString(-533154911), GetString(-533116311) + ex.Message, SilverUtil.Logging.LogLevel.Info);
+            SilverUtil.Logging.LocalLogger.Write(GetString(-533154911), GetString(-533116311) + ex.Message, SilverUtil.Logging.LogLevel.Info);
         }
 
         return null;

@@ -56,7 +56,7 @@ sealed class ToolPanel
         if (_view == null)
         {
             _view = _factory();
-            LordaFen.Common.LocalLogger.Write("IkasaPage", "已按需创建子页面 '" + Key + "' 的视图", LogLevel.Debug, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Write("IkasaPage", "已按需创建子页面 '" + Key + "' 的视图", LogLevel.Debug, string.Empty, 0);
         }
         return _view;
     }

@@ -63,7 +63,7 @@ namespace Dialogs
                 }
                 catch (Exception ex)
                 {
-                    LordaFen.Common.LocalLogger.Warn(nameof(CallbackDialog), "宿主句柄设置失败:" + ex.Message, string.Empty, 0);
+                    SilverUtil.Logging.LocalLogger.Warn(nameof(CallbackDialog), "宿主句柄设置失败:" + ex.Message, string.Empty, 0);
                 }
                 _instance = dlg;
                 dlg.Show();
@@ -102,7 +102,7 @@ namespace Dialogs
             }
             catch (Exception ex)
             {
-                LordaFen.Common.LocalLogger.Warn(nameof(CallbackDialog), "回调执行失败:" + ex.Message, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Warn(nameof(CallbackDialog), "回调执行失败:" + ex.Message, string.Empty, 0);
             }
         }
 

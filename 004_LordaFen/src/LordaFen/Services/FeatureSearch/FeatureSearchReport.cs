@@ -37,7 +37,7 @@ namespace LordaFen.Services.FeatureSearch
                     return;
                 }
             }
-            LordaFen.Common.LocalLogger.Write("feature_search", "feature_search_no_result query=" + trimmed, SilverUtil.Logging.LogLevel.Info, System.String.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Write("feature_search", "feature_search_no_result query=" + trimmed, SilverUtil.Logging.LogLevel.Info, System.String.Empty, 0);
         }
     }
 }
