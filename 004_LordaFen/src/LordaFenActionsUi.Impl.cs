@@ -33,6 +33,33 @@ internal static class ServiceCommands
         return path;
     }
 
+    /// <summary>Saves a copy of the active document to the desktop.</summary>
+    public static async void RunExportAsync()
+    {
+        ICdrService cdrService = CdrServiceLocator.Current;
+        IntPtr hwnd = cdrService?.GetHostWindowHandle() ?? IntPtr.Zero;
+        if (cdrService == null || !cdrService.IsConnected)
+        {
+            LocalLogger.Warn("Hold", "RunExportAsync skipped: not connected.", string.Empty, 0);
+            ToastNotifier.ShowToast(hwnd, "未连接 Cdr", true, 2500);
+            return;
+        }
+
+        string path = BuildDefaultExportFileName();
+        bool saved = await System.Threading.Tasks.Task.Run(() => cdrService.SaveDocumentAs(path));
+        ToastNotifier.ShowToast(hwnd, saved ? path : "导出失败", !saved, 3000);
+    }
+
+    public static void RunFirstNavigationAction()
+    {
+        InvokeNavigationAction("OpenCdrConvert", navigation => navigation.OpenCdrConvert());
+    }
+
+    public static void RunSecondNavigationAction()
+    {
+        InvokeNavigationAction("OpenThumbnailRepair", navigation => navigation.OpenThumbnailRepair());
+    }
+
     /// <summary>擦图片专家。</summary>
     public static async void RunEraseRegionAsync()
     {

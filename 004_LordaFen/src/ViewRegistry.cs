@@ -14,34 +14,37 @@ internal sealed partial class ViewRegistry
     public ViewRegistry()
     {
         // Each entry stores a factory, not a control instance. The caller decides when to invoke
-        // it.
-        RegisterControl("Panel01", CreatePanel01);
-        RegisterControl("Panel02", CreatePanel02);
-        RegisterControl("Panel03", CreatePanel03);
-        RegisterControl("Panel04", CreatePanel04);
-        RegisterControl("Panel05", CreatePanel05);
-        RegisterControl("Panel06", CreatePanel06);
-        RegisterControl("Panel07", CreatePanel07);
-        RegisterControl("Panel08", CreatePanel08);
-        RegisterControl("Panel09", CreatePanel09);
-        RegisterControl("Panel10", CreatePanel10);
-        RegisterControl("Panel11", CreatePanel11);
-        RegisterControl("Panel12", CreatePanel12);
-        RegisterControl("Panel13", CreatePanel13);
+        // it. Keys are FeatureManager's feature ids: the actions go to the features whose
+        // description names the same job (cut-and-export, split objects, the online AI board, AI
+        // cutout, and the two login-only features to the shell's pages), the rest in catalogue
+        // order.
+        RegisterControl("FrmColorPicker", CreatePanel01);
+        RegisterControl("FrmGetColorChart", CreatePanel02);
+        RegisterControl("FrmTexturePainter", CreatePanel03);
+        RegisterControl("MovePosition", CreatePanel04);
+        RegisterControl("SceneHelper", CreatePanel05);
+        RegisterControl("FrmShadow", CreatePanel06);
+        RegisterControl("FrmImportMockup", CreatePanel07);
+        RegisterControl("FrmChToEn", CreatePanel08);
+        RegisterControl("FrmPasteAsNewLayer", CreatePanel09);
+        RegisterControl("FrmCoverEnhancer", CreatePanel10);
+        RegisterControl("FrmPerspecPower", CreatePanel11);
+        RegisterControl("FrmFontTemplate", CreatePanel12);
+        RegisterControl("FrmCommonReplace", CreatePanel13);
 
-        RegisterAction("Export", ServiceCommands.RunExportAsync);
-        RegisterAction("FirstCdrCheck", ServiceCommands.RunFirstCdrCheck);
-        RegisterAction("SecondCdrCheck", ServiceCommands.RunSecondCdrCheck);
-        RegisterAction("NestingStatus", ServiceCommands.ShowNestingStatus);
-        RegisterAction("ConvertDocument", ServiceCommands.ConvertDocumentAsync);
-        RegisterAction("VectorizePro", ServiceCommands.RunVectorizeProAsync);
-        RegisterAction("CanvasBoard2", ServiceCommands.OpenCanvasBoard2);
-        RegisterAction("WatermarkRemove", ServiceCommands.RunWatermarkRemoveAsync);
-        RegisterAction("EraseRegion", ServiceCommands.RunEraseRegionAsync);
-        RegisterAction("BreakPng", ServiceCommands.RunBreakPngAsync);
-        RegisterAction("FirstNavigation", ServiceCommands.RunFirstNavigationAction);
-        RegisterAction("SecondNavigation", ServiceCommands.RunSecondNavigationAction);
-        RegisterAction("ImageCompare", ServiceCommands.ShowImageCompare);
+        RegisterAction("FrmAssCutAndExport", ServiceCommands.RunExportAsync);
+        RegisterAction("FrmFeature13", ServiceCommands.RunFirstCdrCheck);
+        RegisterAction("FrmFeature14", ServiceCommands.RunSecondCdrCheck);
+        RegisterAction("MoveLayer", ServiceCommands.ShowNestingStatus);
+        RegisterAction("FrmPdfReaderChuck", ServiceCommands.ConvertDocumentAsync);
+        RegisterAction("FrmPoliceThreeRules", ServiceCommands.RunVectorizeProAsync);
+        RegisterAction("FrmAiImageCollection", ServiceCommands.OpenCanvasBoard2);
+        RegisterAction("FrmRoadMapView", ServiceCommands.RunWatermarkRemoveAsync);
+        RegisterAction("FrmPhotoWindow", ServiceCommands.RunEraseRegionAsync);
+        RegisterAction("FrmSplitObjects", ServiceCommands.RunBreakPngAsync);
+        RegisterAction("FrmMockupYou", ServiceCommands.RunFirstNavigationAction);
+        RegisterAction("FrmPrompt", ServiceCommands.RunSecondNavigationAction);
+        RegisterAction("FrmBaoZhong", ServiceCommands.ShowImageCompare);
     }
 
     public void RegisterControl(string key, Func<UserControl> factory)
