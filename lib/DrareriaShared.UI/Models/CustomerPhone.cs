@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class CustomerPhone
+    {
+        // TODO method Contains ['(string) => ~bool']
+        public bool IsPrimary { get; set; }
+        public string Label { get; set; }
+        public string Masked { get; set; }
+        public string Number { get; set; }
+        public int PhoneId { get; set; }
+    
+
+        public string Phone => Number;
+
+        public string Nickname => Label;
+}
+}

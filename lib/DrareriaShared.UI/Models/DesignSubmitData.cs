@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class DesignSubmitData
+    {
+        public List<DesignSubmitLine> Lines { get; set; }
+        public string OrderNo { get; set; }
+    }
+}

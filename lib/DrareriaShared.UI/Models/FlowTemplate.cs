@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class FlowTemplate
+    {
+        public List<FlowStage> Stages { get; set; }
+        public string TemplateKey { get; set; }
+    }
+}

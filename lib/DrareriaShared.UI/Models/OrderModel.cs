@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace DrareriaShared.UI.Models
+{
+    public class OrderModel
+    {
+        /// <summary>The stage the order is in now: the stage whose code is <see cref="CurrentStage"/>.</summary>
+        public StageRecord ActiveStage => Stages?.FirstOrDefault(s => s.StageCode == CurrentStage);
+        public int Amount { get; set; }
+        public string AssignedTo { get; set; }
+        public StaffMemberBrief Assignee { get; set; }
+        public ObservableCollection<OrderAttachment> Attachments { get; set; }
+        public decimal Balance { get; set; }
+        public bool CanCancel { get; set; }
+        public DateTime? CancelledAt { get; set; }
+        public bool CanHardDelete { get; set; }
+        public DateTime? CompletedAt { get; set; }
+        public DateTime? ConfirmedAt { get; set; }
+        public string ContactPhone { get; set; }
+        public int? ContactPhoneId { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public string CreatedBy { get; set; }
+        public StaffMemberBrief Creator { get; set; }
+        public string CreatorAccount { get; set; }
+        public string CurrentStage { get; set; }
+        public string Customer { get; set; }
+        public string CustomerDisplay { get; set; }
+        public string CustomerId { get; set; }
+        public string CustomerName { get; set; }
+        public string CustomerPhone { get; set; }
+        public int CustomerPhoneId { get; set; }
+        public string DeliveryAddress { get; set; }
+        public DateTime? DeliveryDeadline { get; set; }
+        public string DeliveryType { get; set; }
+        public decimal? DepositAmount { get; set; }
+        public DateTime? DesignDoneAt { get; set; }
+        public string DesignStatus { get; set; }
+        public decimal DiscountAmount { get; set; }
+        public int HasPendingAdvanceRequest { get; set; }
+        public bool Invoiced { get; set; }
+        public DateTime? InvoicedAt { get; set; }
+        public string InvoicedDisplay { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsDeleted { get; set; }
+        public bool IsFormal { get; set; }
+        public bool IsQuotation { get; set; }
+        public bool IsReceiptCancelled { get; set; }
+        public bool IsUnsettledReceivable { get; set; }
+        public bool IsUrgent { get; set; }
+        public ObservableCollection<OrderLineModel> Lines { get; set; }
+        public ObservableCollection<OperationLogEntry> Logs { get; set; }
+        public string MemberId { get; set; }
+        public string No { get; set; }
+        public string Order { get; set; }
+        public string OrderDate { get; set; }
+        public DateTime Ordered { get; set; }
+        public int OrderFlags { get; set; }
+        public string OrderId { get; set; }
+        public string OrderMode { get; set; }
+        public string OrderName { get; set; }
+        public string OrderNo { get; set; }
+        public decimal PaidAmount { get; set; }
+        public string PaidAt { get; set; }
+        public string PaymentRecords { get; set; }
+        public ObservableCollection<PaymentRecordModel> Payments { get; set; }
+        public string PaymentStatus { get; set; }
+        public string PreviousStatus { get; set; }
+        public string PrintStatus { get; set; }
+        public string PrioritySortValue { get; set; }
+        public string ProcessingStatus { get; set; }
+        public string ProductSummary { get; set; }
+        public string ReceiptNo { get; set; }
+        public string Remark { get; set; }
+        public StaffMemberBrief Reviewer { get; set; }
+        public DateTime? SettledAt { get; set; }
+        public string StageCode { get; set; }
+        public DateTime StageEnteredAt { get; set; }
+        public string StageName { get; set; }
+        public ObservableCollection<StageRecord> Stages { get; set; }
+        public string StageStatus { get; set; }
+        public string Status { get; set; }
+        public string StatusDisplay { get; set; }
+        public string ThumbnailUrl { get; set; }
+        public decimal TotalAmount { get; set; }
+        public int UnpaidAmount { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public string Urgency { get; set; }
+        public string WechatSourceName { get; set; }
+    
+
+        public int RowIndex { get; set; }
+}
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class OrderPageRequest
+    {
+        public int CurrentPage { get; set; }
+        public string[] CustomerIds { get; set; }
+        public int PageSize { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class QuotationGenerateResult
+    {
+
+    }
+}

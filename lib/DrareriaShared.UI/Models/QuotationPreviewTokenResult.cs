@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class QuotationPreviewTokenResult
+    {
+        public int ExpiresIn { get; set; }
+        public string Token { get; set; }
+        public string Url { get; set; }
+    }
+}

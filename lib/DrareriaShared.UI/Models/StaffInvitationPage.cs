@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace DrareriaShared.UI.Models
+{
+    public class StaffInvitationPage
+    {
+        public List<StaffInvitation> Items { get; set; }
+        public int PageNumber { get; set; }
+        public int PageSize { get; set; }
+        public List<StaffInvitation> Received { get; set; }
+        public List<StaffInvitation> Sent { get; set; }
+        public int TotalElements { get; set; }
+        public int TotalPages { get; set; }
+    }
+}

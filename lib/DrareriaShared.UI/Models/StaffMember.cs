@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace DrareriaShared.UI.Models
+{
+    public class StaffMember
+    {
+        public bool CanCreateOrder { get; set; }
+        public bool CanDeleteOrders { get; set; }
+        public bool CanEditOrder { get; set; }
+        public bool CanEditPermissions { get; set; }
+        public bool CanEditPricing { get; set; }
+        public bool CanExportCustomers { get; set; }
+        public bool CanManageStaff { get; set; }
+        public bool CanPayment { get; set; }
+        public bool CanViewProfit { get; set; }
+        public string CreatedAt { get; set; }
+        public string CurrentUser { get; set; }
+        // TODO method HasPermission ['(?)', '(?) => bool', '(string)']
+        public string InviteeUid { get; set; }
+        public bool IsActive { get; set; }
+        public bool? IsOverflow { get; set; }
+        public bool IsOwner { get; set; }
+        public DateTime JoinedAt { get; set; }
+        public DateTime LastActive { get; set; }
+        public string LoginName { get; set; }
+        public int MemberId { get; set; }
+        public string Name { get; set; }
+        public string Nickname { get; set; }
+        public string Password { get; set; }
+        public string Phone { get; set; }
+        public int? RemainSeats { get; set; }
+        public string Role { get; set; }
+        public string RoleCode { get; set; }
+        public string ShopRole { get; set; }
+        public int StaffId { get; set; }
+        public string StaffNo { get; set; }
+        public string Uid { get; set; }
+        // TODO method GetRoleDefaultPermissions ['(string) => argof:SelroNexPermission.ExpandTiers#0', '(string) => var']
+    
+
+        public bool IsCurrentUser { get; set; }
+
+        /// <summary>The permission codes granted to this member beyond the role's defaults.</summary>
+        public List<string> Permissions { get; set; } = new List<string>();
+
+        /// <summary>The owner holds every permission; others hold their role's and their own grants.</summary>
+        public bool HasPermission(string permission)
+        {
+            if (string.IsNullOrEmpty(permission)) return true;
+            if (IsOwner) return true;
+            var granted = new HashSet<string>(SelroNexPermission.ExpandTiers(GetRoleDefaultPermissions(RoleCode ?? Role)));
+            if (Permissions != null) granted.UnionWith(SelroNexPermission.ExpandTiers(Permissions));
+            return granted.Contains(permission);
+        }
+
+        /// <summary>The permission codes a preset role grants; an unknown role grants none.</summary>
+        public static List<string> GetRoleDefaultPermissions(string roleCode)
+        {
+            switch (roleCode)
+            {
+                case "owner":
+                    return new List<string>(SelroNexPermission.All);
+                case "admin":
+                    return SelroNexPermission.All.Where(c => c != SelroNexPermission.StaffManage).ToList();
+                case "leader":
+                    return new List<string> { SelroNexPermission.SubmissionEdit, SelroNexPermission.StageAssign };
+                case "warehouse_keeper":
+                    return new List<string> { SelroNexPermission.SubmissionView, SelroNexPermission.StageSubmit, SelroNexPermission.MaterialManage };
+                case "sales_contract":
+                    return new List<string> { SelroNexPermission.SubmissionCreate, SelroNexPermission.CustomerShowPhone };
+                default:
+                    return new List<string>();
+            }
+        }
+}
+}

@@ -1,0 +1,9 @@
+using DrareriaShared.UI.Models;
+
+namespace DrareriaShared.UI.Util
+{
+    public static class PermissionHelper
+    {
+        public const string VoidRefund = SelroNexPermission.SubmissionVoidPayment;
+    }
+}
