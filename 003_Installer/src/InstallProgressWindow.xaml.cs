@@ -77,7 +77,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     {
         foreach (var info in InstalledInfos)
         {
-            info.UpdateUninstallButton(false);
+            info.UpdateUninstallButton(IsSetupMode);
         }
     }
 

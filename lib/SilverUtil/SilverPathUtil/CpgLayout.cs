@@ -6,7 +6,7 @@ namespace SilverUtil.SilverPathUtil
 {
 	/// <summary>
 	/// Where the CorelDRAW plug-in payload lies below a folder: cpg\&lt;version&gt;\x64\Drareria.cpg and
-	/// cpg\&lt;version&gt;\x86\Drareria.cpg.
+	/// cpg\&lt;version&gt;\x86\Drareria.cpg, as in a plug-in package.
 	/// </summary>
 	public static class CpgLayout
 	{
@@ -51,25 +51,21 @@ namespace SilverUtil.SilverPathUtil
 		}
 
 		/// <summary>
-		/// The latest payload of that bitness under the program's folder, or null.
+		/// The plug-in file of that bitness that the installer keeps beside itself (x64\Drareria.cpg or
+		/// x86\Drareria.cpg: the content of a package's cpg\&lt;version&gt; folder), or null when it is absent.
 		/// </summary>
 		public static string ResolveStubSource(string baseDir, bool is64)
 		{
-			return GetPayloadPath(baseDir, GetLatestPayloadVersion(baseDir), is64);
+			string path = Path.Combine(baseDir, is64 ? "x64" : "x86", CpgFileName);
+			return File.Exists(path) ? path : null;
 		}
 
 		/// <summary>
-		/// A payload may be deployed when it lies in the program's cpg folder and is a DLL built for the
-		/// CorelDRAW's bitness (x64 or x86); otherwise reason says why not.
+		/// A plug-in file may be deployed when it is a DLL built for the CorelDRAW's bitness (x64 or x86);
+		/// otherwise reason says why not.
 		/// </summary>
 		public static bool CanDeploySource(string baseDir, string sourcePath, bool is64, out string reason)
 		{
-			string cpgDir = Path.GetFullPath(GetCpgDir(baseDir)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-			if (!Path.GetFullPath(sourcePath).StartsWith(cpgDir, StringComparison.OrdinalIgnoreCase))
-			{
-				reason = "插件资源不在安装器的 cpg 目录中: " + sourcePath;
-				return false;
-			}
 			ushort machine = ReadPeMachine(sourcePath);
 			if (machine == 0)
 			{

@@ -11,7 +11,7 @@ namespace Installer.Ui
 		public MainWindow(bool setupMode = false)
 		{
 			this.InitializeComponent();
-			this.DataContext = new MainViewModel(this, setupMode);
+			this.DataContext = new PluginSetupViewModel(this, setupMode);
 			this.SourceInitialized += new EventHandler(this.OnSourceInitialized);
 		}
 
@@ -33,7 +33,7 @@ namespace Installer.Ui
 			// The button stays disabled for 500 ms before the refresh runs, so repeated clicks
 			// can't stack.
 			await Task.Delay(500);
-			((MainViewModel)this.DataContext).RefreshCommand.Execute(null);
+			((PluginSetupViewModel)this.DataContext).RefreshCommand.Execute(null);
 			this.RefreshButton.Content = "---------";
 			this.RefreshButton.IsEnabled = true;
 		}
@@ -42,9 +42,9 @@ namespace Installer.Ui
 		{
 			// In setup mode, Close skips setup through the view model instead of closing the
 			// window.
-			if (((MainViewModel)this.DataContext).IsSetupMode)
+			if (((PluginSetupViewModel)this.DataContext).IsSetupMode)
 			{
-				((MainViewModel)this.DataContext).SkipCommand.Execute(null);
+				((PluginSetupViewModel)this.DataContext).SkipCommand.Execute(null);
 				return;
 			}
 			this.Close();
