@@ -6,8 +6,8 @@ using System.Windows;
 using LordaFen.Services;
 using LordaFen.Utils;
 using LordaFen.Views;
-using CoraInterface;
-using CoraShared.UI.Controls;
+using DrareriaInterface;
+using DrareriaShared.UI.Controls;
 using SilverInvokeCppLib.SilverLog;
 
 namespace LordaFen
@@ -218,7 +218,13 @@ namespace LordaFen
             _widget.Dispatcher.Invoke(new Action(() =>
             {
                 _widget.HomeTab.SetHostWindowHandle(hostHwnd);
+                _toolboxVisualStateMachine = new ToolboxVisualStateMachine(_widget);
+                _autoCollapseSvc = new ToolboxAutoCollapseService(_widget);
+                _widget.AutoCollapseService = _autoCollapseSvc;
+                _hostFollowSvc = new HostWindowFollowService(_widget, hostHwnd);
             }));
+            RegisterToolboxWindow(_widget);
+            RegisterAboutWindow(hostHwnd);
             // This replaces any toolbox-toggle handler registered earlier, such as the one from
             // RegisterToolboxWindow, with SwitchShow. A later RegisterToolboxWindow call would
             // take the name back.
@@ -282,8 +288,11 @@ namespace LordaFen
 
         private static string BuildHoldVersionText()
         {
-            return "{\"bridge\":\"" + Common.CoraVersion.Hold.ToString();
+            return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString();
         }
+
+        /// <summary>The theme the shell's state reports while none was chosen.</summary>
+        public const string DEFAULT_THEME_MODE = "Light";
 
         // ═══════════ 静态工具服务（由 Hold 在 Init 时注入）═══════════
         public static Corel.Interop.VGCore.Application CdrApplication { get; private set; }
@@ -291,7 +300,7 @@ namespace LordaFen
         /// <summary>
         /// 工具箱门面服务。
         /// </summary>
-        public static ICoraToolboxServices Services { get; set; }
+        public static IDrareriaToolboxServices Services { get; set; }
 
         /// <summary>宿主日志等级。</summary>
         public static SilverUtil.Logging.LogLevel? LogLevel { get; set; }
@@ -332,7 +341,7 @@ namespace LordaFen
         public static void ShowToast(
             IntPtr hostHandle,
             string message,
-            CoraShared.UI.Controls.ToastKind kind,
+            DrareriaShared.UI.Controls.ToastKind kind,
             int durationMs = 3000)
         {
             ToastNotifier.ShowToast(hostHandle, message, kind, durationMs);
