@@ -6,7 +6,7 @@ namespace SilverUtil.Logging
 {
     /// <summary>
     /// The app's own log: one line per call, appended to a daily file under
-    /// %LOCALAPPDATA%\Drareria\logs. Logging never throws into the caller.
+    /// %LOCALAPPDATA%\Drareria\Log (beside the system log). Logging never throws into the caller.
     /// </summary>
     public static class LocalLogger
     {
@@ -26,7 +26,7 @@ namespace SilverUtil.Logging
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drareria", "logs");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drareria", "Log");
             }
         }
 
