@@ -1,7 +1,5 @@
 using LordaFen;
 using LordaFen.Common;
-using LordaFen.HoldPlate;
-using LordaFen.Models;
 using LordaFen.Views;
 using DrareriaShared.UI.Controls;
 using Corel.Interop.VGCore;

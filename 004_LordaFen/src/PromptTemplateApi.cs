@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LordaFen.Bridge;
 using LordaFen.Common;
-using LordaFen.Common.Api;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Configuration;
+using SilverUtil.Logging;
 
 internal static class PromptTemplateApi
 {
@@ -24,7 +25,7 @@ internal static class PromptTemplateApi
             var resp = await Http.SendHttpRequestAsync(new HttpProxyRequest
             {
                 Method = "POST",
-                Url = CoraApiClient.BaseUrl + "/files/ossKey",
+                Url = DrareriaEnvironment.Combine("/files/ossKey"),
                 Body = body,
                 Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "Content-Type", "application/json" } }
             }, 30000).ConfigureAwait(false);
@@ -54,6 +55,38 @@ internal static class PromptTemplateApi
             // This method never throws; every failure path returns false after logging.
             LocalLogger.Warn("OssUploadService", "ConfirmPendingOssKeysAsync 异常: " + ex.Message, string.Empty, 0);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Reads the list that SubmitNamesAsync stores (output_files.files). Null means the read failed,
+    /// so the caller keeps its local list.
+    /// </summary>
+    public static async Task<IReadOnlyList<string>> GetNamesAsync()
+    {
+        try
+        {
+            var resp = await Http.SendHttpRequestAsync(new HttpProxyRequest
+            {
+                Method = "GET",
+                Url = DrareriaEnvironment.Combine("/files/ossKey")
+            }, 30000).ConfigureAwait(false);
+            if (resp == null || !resp.Success)
+            {
+                return null;
+            }
+
+            JObject data = ExtractData(resp.Body);
+            if (data == null)
+            {
+                return null;
+            }
+            return data["files"]?.ToObject<List<string>>() ?? new List<string>();
+        }
+        catch (Exception ex)
+        {
+            LocalLogger.Warn("OssUploadService", "GetNamesAsync 异常: " + ex.Message, string.Empty, 0);
+            return null;
         }
     }
 

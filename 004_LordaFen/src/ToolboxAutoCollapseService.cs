@@ -6,7 +6,7 @@ using LordaFen;
 /// Collapses the toolbox when it loses focus, unless it is pinned or a job holds a busy scope.
 /// The pin is kept in the shell's state store.
 /// </summary>
-internal sealed class ToolboxAutoCollapseService : IDisposable
+public sealed class ToolboxAutoCollapseService : IDisposable
 {
     private readonly Window _toolbox;
     private int _busyCount;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using LordaFen.Bridge;
 using LordaFen.Common;
-using LordaFen.Infrastructure;
 
 namespace LordaFen.Services.CanvasBoard
 {
