@@ -1,0 +1,8 @@
+namespace DrareriaShared.UI.Services
+{
+    public enum DrareriaTheme
+    {
+        Light,
+        Dark
+    }
+}
