@@ -1,4 +1,4 @@
-namespace DrareriaInterface.Cdr.Models
+namespace DrareriaInterface.Cdr
 {
     /// <summary>A named colour offered for dimension annotations.</summary>
     public class ColorOption
