@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Services;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 文章通知队列：拉取未读数、置顶卡片与推送文章，并按顺序逐条展示
@@ -406,7 +407,7 @@ internal sealed partial class ArticleQueue
     {
         try
         {
-            var body = JsonConvert.SerializeObject(new ArticleIdPayload { ArticleId = articleId });
+            var body = JsonConvert.SerializeObject(new ArticleIdRequest { ArticleId = articleId });
             LordaFen.AttachBridge.Services.Http.SendHttpRequest(new HttpProxyRequest
             {
                 Method = LordaFen.Bridge.HttpProxyMethods.Post,
@@ -541,7 +542,7 @@ internal sealed partial class ArticleQueue
         });
         // A close callback is stored only when there is an embedded-browser window id to match in
         // OnBrowserClosed. Pages opened another way get no callback.
-        if (result.Success && result.UsedPath == WebPageOpenPath.EmbeddedBrowser && !string.IsNullOrWhiteSpace(result.BrowserWindowId))
+        if (result.Success && result.UsedPath == WebPageOpenPath.InternalBrowser && !string.IsNullOrWhiteSpace(result.BrowserWindowId))
         {
             _browserClosedCallbacks[result.BrowserWindowId] = onClosed;
         }
@@ -633,6 +634,13 @@ internal sealed partial class ArticleQueue
     }
 
     private void RunInitialFetch()
+    {
+        FetchLatest();
+        FetchUnreadCount();
+    }
+
+    /// <summary>Reads the newest announcement and the unread count again.</summary>
+    private void FetchNotifications()
     {
         FetchLatest();
         FetchUnreadCount();

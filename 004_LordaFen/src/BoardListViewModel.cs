@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using LordaFen.Common;
 using LordaFen.Services.CanvasBoard;
 using GalaSoft.MvvmLight;
+using SilverUtil.Logging;
 
 /// <summary>
 /// “我的画板”页的 ViewModel。

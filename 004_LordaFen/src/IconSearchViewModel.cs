@@ -9,6 +9,7 @@ using LordaFen.Services.IconSource;
 using DrareriaShared.UI.Models;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using SilverUtil.Logging;
 
 internal sealed partial class IconSearchViewModel : ViewModelBase
 {

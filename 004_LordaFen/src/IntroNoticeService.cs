@@ -2,6 +2,7 @@ using LordaFen.Common;
 using LordaFen.Common.Models;
 using LordaFen.Views;
 using System;
+using SilverUtil.Logging;
 
 internal static class IntroNoticeService
 {

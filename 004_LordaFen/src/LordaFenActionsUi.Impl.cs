@@ -7,6 +7,7 @@ using LordaFen.Services.ImageTools;
 using LordaFen.Views;
 using DrareriaInterface.Cdr;
 using SilverUtil.FileNameUtil;
+using SilverUtil.Logging;
 
 /// <summary>
 /// Hold 中「按钮 / UI 动作」的静态入口。

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 internal sealed partial class ProxyRequestSender2
 {

@@ -5,6 +5,7 @@ using GalaSoft.MvvmLight.Command;
 using DrareriaShared.UI.Services;
 using System;
 using System.Windows;
+using SilverUtil.Logging;
 
 
 sealed class SettingsViewModel : ViewModelBase

@@ -14,6 +14,7 @@ using DrareriaShared.UI.Controls;
 using Dialogs;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 任务中心 ViewModel。

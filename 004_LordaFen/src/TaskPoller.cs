@@ -9,6 +9,7 @@ using LordaFen.Common;
 using LordaFen.Common.Models.DTOs;
 using LordaFen.ViewModels.Tasks;
 using DrareriaInterface.Cdr.Models;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 任务中心 ViewModel(服务端任务 + 轮询状态机)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 定期清理临时目录：删除超过保留期的文件，再删除留下的空目录。
@@ -78,6 +79,18 @@ internal sealed partial class TempDirectoryPaths
         {
             Interlocked.Exchange(ref isCleanupRunning, 0);
         }
+    }
+
+    /// <summary>The plug-in's own folders under the system temp folder.</summary>
+    private static System.Collections.Generic.IEnumerable<string> EnumerateCandidateFolders()
+    {
+        string temp = Path.GetTempPath();
+        yield return Path.Combine(temp, "LordaFen");
+        yield return Path.Combine(temp, "LordaFenAIDownloads");
+        yield return Path.Combine(temp, "LordaFenSubmit");
+        yield return Path.Combine(temp, "LordaFenAiEdit");
+        yield return Path.Combine(temp, "CoraDraw");
+        yield return Path.Combine(temp, StringTable.bgg(-533182532));
     }
 
     private static void CleanFolderTree(string folder, DateTime cutoff)

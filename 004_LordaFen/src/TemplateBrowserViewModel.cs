@@ -19,6 +19,7 @@ using DrareriaInterface.Cdr;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using DrareriaShared.UI.Controls;
+using SilverUtil.Logging;
 
 /// <summary>
 /// Prompt 模板主界面 + 模板信息弹窗

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using LordaFen;
 using LordaFen.Common;
 using LordaFen.ViewModels;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 远程图片加载器。进程内缓存 + 单飞，避免同一张图重复 HTTP。

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Windows.Interop;
 using LordaFen.Common;
 using LordaFen.Utils;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 窗口相对 CDR 主窗口居中辅助类。

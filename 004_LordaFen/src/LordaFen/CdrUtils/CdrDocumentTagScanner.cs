@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrareriaCdrConvert;
-using DrareriaShared.Core;
 
 namespace LordaFen.CdrUtils
 {

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LordaFen.Common;
 using DrareriaShared.UI.Services;
+using SilverUtil.Logging;
 
 namespace LordaFen.Controls
 {

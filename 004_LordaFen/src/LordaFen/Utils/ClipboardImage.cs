@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Utils
 {

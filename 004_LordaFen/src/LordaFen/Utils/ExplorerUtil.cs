@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Diagnostics;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Utils
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Utils
 {

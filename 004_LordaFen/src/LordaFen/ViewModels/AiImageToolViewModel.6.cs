@@ -13,6 +13,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using LordaFen.Views;
 using LordaFen.Services;
+using SilverUtil.Logging;
 
 namespace LordaFen.ViewModels
 {

@@ -19,6 +19,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 namespace LordaFen.ViewModels
 {

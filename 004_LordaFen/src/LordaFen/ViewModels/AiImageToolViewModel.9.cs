@@ -18,6 +18,7 @@ using DrareriaInterface.Cdr.Models;
 using DrareriaShared.UI.Controls;
 using LordaFen;
 using System.Windows.Threading;
+using SilverUtil.Logging;
 
 namespace LordaFen.ViewModels
 {

@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using LordaFen.Common;
 using LordaFen.Services;
 using GalaSoft.MvvmLight;
+using SilverUtil.Logging;
 
 namespace LordaFen.ViewModels
 {

@@ -22,6 +22,7 @@ using LordaFen.Utils;
 using DrareriaShared.UI.Controls;
 using Dialogs;
 using Microsoft.Win32;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

@@ -17,6 +17,7 @@ using DrareriaShared.UI.Controls;
 using System.Net.Http;
 using LordaFen.Common;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

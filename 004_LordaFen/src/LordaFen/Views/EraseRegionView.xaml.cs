@@ -25,6 +25,7 @@ using MediaColor = System.Windows.Media.Color;
 using Panel = System.Windows.Controls.Panel;
 using SilverUtil;
 using SilverUtil.SilverEnvUtil;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

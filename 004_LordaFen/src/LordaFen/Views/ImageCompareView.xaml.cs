@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Common;
 using Microsoft.Win32;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

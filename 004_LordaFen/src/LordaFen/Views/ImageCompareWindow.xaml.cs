@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

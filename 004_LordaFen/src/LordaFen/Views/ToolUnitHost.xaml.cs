@@ -7,6 +7,7 @@ using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Services;
 using LordaFen.Utils;
+using SilverUtil.Logging;
 
 namespace LordaFen.Views
 {

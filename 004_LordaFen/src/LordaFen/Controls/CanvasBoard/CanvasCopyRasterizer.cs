@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Common;
 using LordaFen.Services.CanvasBoard;
+using SilverUtil.Logging;
 
 namespace LordaFen.Controls.CanvasBoard
 {

@@ -12,6 +12,7 @@ using System.Windows.Shapes;
 using LordaFen.Common;
 using LordaFen.Services.CanvasBoard;
 using LordaFen.Utils;
+using SilverUtil.Logging;
 
 namespace LordaFen.Controls.CanvasBoard
 {

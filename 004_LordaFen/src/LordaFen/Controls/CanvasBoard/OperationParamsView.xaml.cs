@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using LordaFen.Common;
 using LordaFen.Services.CanvasBoard;
+using SilverUtil.Logging;
 
 namespace LordaFen.Controls.CanvasBoard
 {

@@ -6,6 +6,7 @@ using LordaFen.Common;
 using LordaFen.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 namespace LordaFen.Services.CanvasBoard
 {

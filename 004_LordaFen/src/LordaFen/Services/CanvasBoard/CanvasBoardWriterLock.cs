@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Services.CanvasBoard
 {

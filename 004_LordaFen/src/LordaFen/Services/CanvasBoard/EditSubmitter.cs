@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using LordaFen.Bridge;
 using LordaFen.Common;
+using SilverUtil.Logging;
 
 namespace LordaFen.Services.CanvasBoard
 {

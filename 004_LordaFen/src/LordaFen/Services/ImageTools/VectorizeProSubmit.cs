@@ -8,6 +8,7 @@ using DrareriaInterface.Cdr;
 using DrareriaInterface.Cdr.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 namespace LordaFen.Services.ImageTools;
 

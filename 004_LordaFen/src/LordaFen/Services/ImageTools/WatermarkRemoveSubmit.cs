@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using SilverUtil.Logging;
 
 namespace LordaFen.Services.ImageTools {
     /// <summary>去水印的业务契约：提交与轮询请求的构建、发送与解析。</summary>
