@@ -51,7 +51,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     #region 客户/报价单
 
-    public async Task<Customer> GetCustomerAsync(string customerId)
+    public async Task<Customer> GetCustomerByIdAsync(string customerId)
     {
         var result = await GetJsonAsync("/SelroNex/Customers/" + customerId, false, null, false);
         return result == null || result.Type == JTokenType.Null ? null : ParseCustomer(result);
@@ -62,7 +62,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         await PostJsonAsync("/SelroNex/Customers/" + customerId + "/Addresses/" + addressId + "/Delete", new WildcardValue());
     }
 
-    public async Task<QuotationPreviewTokenResult> EnsureQuotationPreviewTokenAsync(string orderNo)
+    public async Task<QuotationPreviewTokenResult> GenerateQuotationPreviewTokenAsync(string orderNo)
     {
         var result = await PostJsonAsync("/SelroNex/Orders/" + orderNo + "/EnsureQuotationPreviewToken", new WildcardValue());
         if (result == null) return null;
@@ -81,7 +81,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     /// <summary>
     /// 当前商家流程模板
     /// </summary>
-    public async Task<FlowTemplate> GetCurrentFlowTemplateAsync()
+    public async Task<FlowTemplate> GetFlowTemplateAsync()
     {
         var result = await GetJsonAsync("/SelroNex/GetCurrentFlowTemplate", false, null, false);
         // A missing template yields an empty one with no stages, so callers need no null check.
@@ -103,13 +103,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return tpl;
     }
 
-    public async Task<PaymentModel> GetPaymentModelAsync(string paymentNo)
+    public async Task<PaymentModel> GetReceiptAsync(string paymentNo)
     {
         var result = await GetJsonAsync("/SelroNex/GetPayment/" + paymentNo, false, null, false);
         return result == null || result.Type == JTokenType.Null ? null : ParsePaymentDetail(result);
     }
 
-    public async Task SavePaymentMethodAsync(PaymentMethod method)
+    public async Task UpsertPaymentMethodAsync(PaymentMethod method)
     {
         // A null method is ignored without calling the service.
         if (method is null)
@@ -137,7 +137,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         }
     }
 
-    public async Task<OrderModel> GetOrderModelAsync(string orderNo)
+    public async Task<OrderModel> GetOrderDetailAsync(string orderNo)
     {
         var result = await GetJsonAsync("/SelroNex/Orders/" + orderNo, true, errorCodeList, false);
         return result == null || result.Type == JTokenType.Null ? null : ParseOrderDetail(result);

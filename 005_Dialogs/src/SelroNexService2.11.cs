@@ -41,7 +41,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         await PostJsonAsync(ResourceStrings.fqv(-1226177606) + path + ResourceStrings.fqv(-1226151530), jObject);
     }
 
-    public async Task<OrderModel> SaveOrderAsync(OrderModel order)
+    public async Task<OrderModel> UpdateOrderAsync(OrderModel order)
     {
         OrderModel result;
         JToken response;
@@ -64,7 +64,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<SubscriptionUpgradeResult> UpgradeSubscriptionAsync()
+    public async Task<SubscriptionUpgradeResult> RenewSubscriptionAsync()
     {
         JToken response;
         SubscriptionUpgradeResult result;
@@ -91,7 +91,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return await SendRequestAsync(ResourceStrings.fqv(-1226176374), path, text, true, null, true);
     }
 
-    public async Task SortPaymentMethodsAsync(List<(string sku, int qty)> pairs)
+    public async Task SortPaymentMethodsAsync(List<(string id, int sortOrder)> pairs)
     {
         JArray jArray = new JArray();
         // Entries are sent in list order, and that order is what the server stores.
@@ -157,7 +157,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         await PostJsonAsync(ResourceStrings.fqv(-1226174156), jObject);
     }
 
-    public async Task AssignStaffRoleAsync(StaffMember staff)
+    public async Task UpdateStaffAsync(StaffMember staff)
     {
         object obj;
         JObject val;

@@ -81,7 +81,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<OrderPageResult> GetCancelledOrdersPageAsync(
+    public async Task<OrderPageResult> GetRecycleBinAsync(
         string keyword,
         DateTime? fromDate, DateTime? toDate,
         int page, int pageSize)
@@ -142,13 +142,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result == null ? null : ParseOrderDetail(result);
     }
 
-    public async Task<OrderModel> UpdateOrderProgressAsync(
+    public async Task<OrderModel> AssignStageAsync(
         string id,
-        bool allStatuses,
         int statusCode,
         int? level,
         string channel,
         string category,
+        bool allStatuses,
         bool flagged)
     {
         var body = new JObject();
@@ -204,7 +204,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     // 客戶管理
     // ═══════════════════════════════════════════
 
-    public async Task<PointsUsagePage> GetCustomerPointsUsagePageAsync(
+    public async Task<PointsUsagePage> GetPointsLogAsync(
         int? type,
         DateTime? fromDate,
         DateTime? toDate,
@@ -220,7 +220,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             pageSize);
     }
 
-    public async Task<CustomerInfo> GetCustomerInfoAsync(string customerId)
+    public async Task<CustomerInfo> GetCustomerDetailAsync(string customerId)
     {
         var c = await GetCustomerByIdAsync(customerId);
         // Returns null when no customer is found for the id.
@@ -235,7 +235,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<StaffPermissionDetail> GetStaffPermissionAsync(int staffId)
+    public async Task<StaffPermissionDetail> GetStaffPermissionsAsync(int staffId)
     {
         var raw = await GetJsonAsync(string.Format(ApiEndpoints.StaffPermission, staffId), false, null, false);
         // A JSON null body is treated the same as no response.

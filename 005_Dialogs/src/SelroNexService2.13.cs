@@ -97,7 +97,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<Customer>> QuickSearchCustomersAsync(string searchText)
+    public async Task<List<Customer>> SearchCustomersAsync(string searchText)
     {
         // Null search text is sent as an empty query. The text is escaped because it is appended
         // to the URL.
@@ -121,7 +121,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return customers;
     }
 
-    public async Task SaveCustomerTagAsync(CustomerTag customerTag)
+    public async Task UpsertCustomerTagAsync(CustomerTag customerTag)
     {
         // A null tag is ignored and nothing is sent.
         if (customerTag == null)
@@ -170,10 +170,10 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         string channel,
         DateTime? fromDate,
         DateTime? toDate,
-        int pageIndex,
-        int pageSize,
         string sortExpression,
-        bool descending)
+        bool descending,
+        int pageIndex,
+        int pageSize)
     {
         JObject payload = new JObject
         {

@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         var array = response["items"];
         return ParseProductTemplates(array);
     }
-    public async Task<MyTasksSummary> GetMyTasksSummaryAsync()
+    public async Task<MyTasksSummary> GetMyTasksAsync()
     {
         try
         {
@@ -83,23 +83,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return await SendRequestAsync("[unreadable]", url, null, flag, values, option);
     }
 
-    public async Task<Subscription> GetSubscriptionAsync()
-    {
-        try
-        {
-            var response = await GetJsonAsync("[unreadable]", false, null, true);
-            var data = response?["[unreadable]"];
-            if (data == null)
-                return CreateDefaultSubscription();
-            return ParseSubscription(data);
-        }
-        catch
-        {
-            // Errors and a missing data node both fall back to the default subscription.
-            return CreateDefaultSubscription();
-        }
-    }
-
     public async Task<OrderModel> GetOrderDetailAsync(string orderId, string merchantId)
     {
         var body = new JObject
@@ -112,7 +95,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // order.
         return response != null && response.Type != JTokenType.Null ? ParseOrderDetail(response) : null;
     }
-    public async Task<ShopSettings> GetShopSettingsAsync()
+    public async Task<ShopSettings> GetSettingsAsync()
     {
         var response = await GetJsonAsync("api/merchant/settings", false, null, false);
         if (response == null || response.Type == JTokenType.Null)

@@ -53,12 +53,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		return ParsePaymentDetail(val);
 	}
 
-	private async Task<JToken> PostJsonAsync(string path, object body)
-	{
-		// A null body sends a fixed string instead of serialized JSON.
-		return await SendRequestAsync(ResourceStrings.fqv(-1226176374), path, (body != null) ? JsonConvert.SerializeObject(body, Formatting.None, jsonSettings) : ResourceStrings.fqv(-1226172379), false, null, false);
-	}
-
 	public async Task<OrderModel> GetOrderAsync(string orderNo)
 	{
 		JToken val = await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226177697), orderNo, ResourceStrings.fqv(-1226151662)), new WildcardValue());
@@ -69,14 +63,14 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		return ParseOrderDetail(val);
 	}
 
-	public async Task<string> GetStringFieldAsync(string customerId, int index)
+	public async Task<string> RevealPhoneAsync(string customerId, int index)
 	{
 		// A null response yields null through the null-conditional. Otherwise the field is cast to
 		// string.
 		return (string)(await PostJsonAsync(string.Format(ResourceStrings.fqv(-1226172601), customerId, index), new WildcardValue()))?[ResourceStrings.fqv(-1226177583)];
 	}
 
-	public async Task<bool> SaveCustomerAsync(string code, string name, string contact)
+	public async Task<bool> UpdateReceiptMetaAsync(string code, string name, string contact)
 	{
 		JObject value = new JObject
 		{
@@ -134,45 +128,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		foreach (JToken item in (val2 != null) ? val2 : new JArray())
 		{
 			list.Add(ParseCustomerTag(item));
-		}
-		return list;
-	}
-
-	public async Task<List<Product>> GetProductsAsync(string name = null, string sku = null, bool? isActive = null, string categoryId = null)
-	{
-		StringBuilder sb = new StringBuilder(ResourceStrings.fqv(-1226174141));
-		if (!string.IsNullOrEmpty(name))
-		{
-			sb.Append(string.Concat(ResourceStrings.fqv(-1226170789), Uri.EscapeDataString(name), ResourceStrings.fqv(-1226170798)));
-		}
-		if (!string.IsNullOrEmpty(sku))
-		{
-			sb.Append(string.Concat(ResourceStrings.fqv(-1226174101), Uri.EscapeDataString(sku), ResourceStrings.fqv(-1226170798)));
-		}
-		if (isActive.HasValue)
-		{
-			// bool.ToString gives "True" or "False"; lowering it sends "true" or "false".
-			sb.Append(string.Concat(ResourceStrings.fqv(-1226170806), isActive.Value.ToString().ToLower(), ResourceStrings.fqv(-1226170798)));
-		}
-		if (!string.IsNullOrEmpty(categoryId))
-		{
-			sb.Append(string.Concat(ResourceStrings.fqv(-1226173799), Uri.EscapeDataString(categoryId), ResourceStrings.fqv(-1226170798)));
-		}
-		// Trailing '&' and '?' characters, in any mix, are trimmed from the built path before it
-		// is sent.
-		string path = sb.ToString().TrimEnd(new char[2] { '&', '?' });
-		JToken val = await GetJsonAsync(path, false, null, false);
-		// A null response returns null here, unlike the tag list, which returns an empty list. A
-		// non-array response still gives an empty list.
-		if (val == null)
-		{
-			return null;
-		}
-		List<Product> list = new List<Product>();
-		JArray val2 = val as JArray;
-		foreach (JToken item in (val2 != null) ? val2 : new JArray())
-		{
-			list.Add(ParseProduct(item));
 		}
 		return list;
 	}

@@ -75,7 +75,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     // ==================== 员工管理 ====================
 
-    public async Task<StaffMember> GetMyStaffAsync()
+    public async Task<StaffMember> GetCurrentUserAsync()
     {
         try
         {
@@ -123,7 +123,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         }
     }
 
-    public async Task<List<StaffMember>> ListStaffAsync()
+    public async Task<List<StaffMember>> GetStaffAsync()
     {
         var body = new JObject
         {
@@ -144,7 +144,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return list;
     }
 
-    public async Task InviteStaffAsync(StaffMember staff)
+    public async Task AddStaffAsync(StaffMember staff)
     {
         // Without an invitee uid nothing is sent, and the caller gets no error.
         if (staff == null || string.IsNullOrEmpty(staff.InviteeUid)) return;
@@ -167,7 +167,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             new JObject { [ResourceStrings.Get(-1226177843)] = enabled });
     }
 
-    public async Task<PlanListResult> ListPlansAsync()
+    public async Task<PlanListResult> GetSubscriptionPlansAsync()
     {
         var root = await GetJsonAsync("selronex/store/plan/list", false, null, false);
         if (root == null) return new PlanListResult();
@@ -221,32 +221,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             : null;
     }
 
-    public async Task UpdateMaterialAsync(Material material)
-    {
-        if (material == null || string.IsNullOrEmpty(material.MaterialId)) return;
-
-        // Null text fields are left out of the body. The sort order and the active flag are always
-        // sent.
-        var body = new JObject();
-        if (material.Name != null)
-        {
-            body[ResourceStrings.Get(-1226177881)] = material.Name;
-        }
-        if (material.Unit != null)
-        {
-            body[ResourceStrings.Get(-1226176871)] = material.Unit;
-        }
-        body["sortOrd"] = material.SortOrder;
-        if (material.Remark != null)
-        {
-            body[ResourceStrings.Get(-1226176843)] = material.Remark;
-        }
-        body[ResourceStrings.Get(-1226177843)] = material.IsActive;
-
-        await PostJsonAsync(ResourceStrings.Get(-1226172165) + material.MaterialId + ResourceStrings.Get(-1226151268), body);
-    }
-
-    public async Task DeleteByIdAsync(int id)
+    public async Task RemoveStaffAsync(int id)
     {
         await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172822), id), new WildcardValue());
     }

@@ -52,13 +52,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             // is sent. The stream is disposed together with the form at the end of the using
             // block.
             StreamContent avatarContent = new StreamContent(File.OpenRead(request.AvatarFilePath));
-            avatarContent.Headers.ContentType = new MediaTypeHeaderValue(GetMimeType(request.AvatarFilePath));
+            avatarContent.Headers.ContentType = new MediaTypeHeaderValue(GetContentType(request.AvatarFilePath));
             // Only the file name part of the path is sent, so the local directory never reaches
             // the server.
             formContent.Add(avatarContent, ResourceStrings.Get(-1226173142), Path.GetFileName(request.AvatarFilePath));
 
             HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Post, url) { Content = formContent };
-            AttachAuth(httpRequest);
+            ApplyAuthHeaders(httpRequest);
             HttpResponseMessage response = await http.SendAsync(httpRequest);
             // The body is read and logged whatever the status code; UnwrapData gets the content
             // even for error responses.
@@ -68,12 +68,12 @@ internal sealed partial class SelroNexService2 : ISelroNexService
                 string.Format(ResourceStrings.Get(-1226173091), endpoint, (int)response.StatusCode, Truncate(content, 5000)),
                 LogLevel.Debug, string.Empty);
 
-            return UnwrapData(content, endpoint);
+            return ParseResult(content, endpoint);
         }
     }
 
     /// <summary>提交一组（键, 数值）条目。</summary>
-    public async Task SendItemsAsync(List<(string, int)> items)
+    public async Task SortCustomerTagsAsync(List<(string id, int sortOrder)> items)
     {
         JArray itemsArray = new JArray();
         // One object per pair, in list order. A null list throws.
@@ -89,7 +89,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>按订单 ID 提交标记与备注，返回订单详情；无 data 时返回 null。</summary>
-    public async Task<OrderModel> FetchOrderAsync(string orderId, bool flag, string reference)
+    public async Task<OrderModel> ReviewStageAsync(string orderId, bool flag, string reference)
     {
         // A null reference is sent as an empty string, so the key is always present.
         JObject payload = new JObject
@@ -103,7 +103,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>编辑角色：提交权限码列表，名称非 null 时一并提交；无返回时为 null。</summary>
-    public async Task<RoleSummary> EditRoleAsync(string roleCode, string roleName, List<string> permissionCodes)
+    public async Task<RoleSummary> UpdateRoleAsync(string roleCode, string roleName, List<string> permissionCodes)
     {
         // A null permission list is sent as an empty array, so the key is always present.
         JObject payload = new JObject
@@ -143,7 +143,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>新建角色：描述非空时一并提交；无返回时为 null。</summary>
-    public async Task<RoleSummary> AddRoleAsync(string roleName, List<string> permissionCodes, string description)
+    public async Task<RoleSummary> CreateRoleAsync(string roleName, List<string> permissionCodes, string description)
     {
         JObject payload = new JObject
         {
@@ -172,7 +172,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>按关键字搜索顾客（第 1 页，最多 200 条）。</summary>
-    public async Task<List<CustomerInfo>> ListCustomersAsync(string keyword)
+    public async Task<List<CustomerInfo>> GetCustomersAsync(string keyword)
     {
         // Only the first page of 200 is requested, so matches beyond 200 are never returned.
         JObject payload = new JObject

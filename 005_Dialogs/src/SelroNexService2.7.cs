@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-	public async Task SavePermissionOverridesAsync(int targetId, List<PermissionOverride> permissions)
+	public async Task SetStaffPermissionOverridesAsync(int targetId, List<PermissionOverride> permissions)
 	{
 		// A null list is sent as an empty array.
 		JObject obj = new JObject
@@ -24,7 +24,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PutJsonAsync(string.Format(ResourceStrings.fqv(-1226151427), targetId), obj);
 	}
 
-	public async Task SaveCategoryAsync(ProductCategory category)
+	public async Task UpdateProductCategoryAsync(ProductCategory category)
 	{
 		// A null category or empty id is skipped silently, with no request.
 		if (category == null || string.IsNullOrEmpty(category.CategoryId))
@@ -42,7 +42,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PostJsonAsync(ResourceStrings.fqv(-1226172348) + category.CategoryId + ResourceStrings.fqv(-1226151268), obj);
 	}
 
-	public async Task<string> GetStringFieldAsync(string itemId)
+	public async Task<string> RevealOrderPhoneAsync(string itemId)
 	{
 		JToken result = await PostJsonAsync(ResourceStrings.fqv(-1226177697) + itemId + ResourceStrings.fqv(-1226172581), new WildcardValue());
 		return (string)result?[ResourceStrings.fqv(-1226176727)];
@@ -63,7 +63,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		return Volatile.Read(ref retryCount) != version;
 	}
 
-	public async Task<PaymentModel> GetPaymentAsync(string paymentKey, string note)
+	public async Task<PaymentModel> VoidPaymentAsync(string paymentKey, string note)
 	{
 		JObject obj = new JObject
 		{
@@ -117,45 +117,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PostJsonAsync(ResourceStrings.fqv(-1226177606) + resourceId + ResourceStrings.fqv(-1226172225) + subResourceId + ResourceStrings.fqv(-1226172275), new WildcardValue());
 	}
 
-	public async Task<List<Material>> GetMaterialsAsync(string keyword, bool? isActive)
-	{
-		StringBuilder stringBuilder = new StringBuilder(ResourceStrings.fqv(-1226170828));
-		if (!string.IsNullOrEmpty(keyword))
-		{
-			stringBuilder.Append(ResourceStrings.fqv(-1226170789) + Uri.EscapeDataString(keyword) + ResourceStrings.fqv(-1226170798));
-		}
-		if (isActive.HasValue)
-		{
-			// bool.ToString gives "True"/"False", so it is lowered to "true"/"false".
-			stringBuilder.Append(ResourceStrings.fqv(-1226170806) + isActive.Value.ToString().ToLower() + ResourceStrings.fqv(-1226170798));
-		}
-		// Strips a trailing separator. With no filters the bare base path is left.
-		string text = stringBuilder.ToString().TrimEnd('&', '?');
-		JToken result = await GetJsonAsync(text, false, null, false);
-		if (result == null)
-		{
-			return null;
-		}
-		List<Material> list = new List<Material>();
-		// A non-array result gives an empty list instead of throwing.
-		foreach (JToken item in (IEnumerable<JToken>)(result as JArray) ?? new JArray())
-		{
-			list.Add(new Material
-			{
-				MaterialId = ((string)item[ResourceStrings.fqv(-1226176816)]),
-				Name = ((string)item[ResourceStrings.fqv(-1226177881)]),
-				Unit = ((string)item[ResourceStrings.fqv(-1226176871)]) ?? ResourceStrings.fqv(-1226176882),
-				SortOrder = (int)(item[ResourceStrings.fqv(-1226176891)] ?? 0),
-				IsActive = ((bool?)item[ResourceStrings.fqv(-1226177843)]) ?? true,
-				Remark = ((string)item[ResourceStrings.fqv(-1226176843)]),
-				CreatedAt = ReadDateTime(item, ResourceStrings.fqv(-1226171897)),
-				UpdatedAt = ReadDateTime(item, ResourceStrings.fqv(-1226170758))
-			});
-		}
-		return list;
-	}
-
-	public async Task<List<OrderModel>> GetOrdersAsync(string keyword, DateTime? fromDate, DateTime? toDate, string status, string channel)
+	public async Task<List<OrderModel>> GetReconciliationAsync(string keyword, DateTime? fromDate, DateTime? toDate, string status, string channel)
 	{
 		JObject obj = new JObject
 		{

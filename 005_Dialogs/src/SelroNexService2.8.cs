@@ -10,7 +10,7 @@ using SilverUtil;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task<RoleImpactReport> GetRoleImpactReportAsync(string roleId, List<string> productCodes)
+    public async Task<RoleImpactReport> PreviewRoleImpactAsync(string roleId, List<string> productCodes)
     {
         // A null product list is sent as an empty array, so the request body always carries that
         // field.
@@ -55,7 +55,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return await LoadCustomerInfoAsync(customer.CustomerId);
     }
 
-    public async Task<List<OrderPaymentLine>> GetOrderPaymentLinesAsync(string orderId)
+    public async Task<List<OrderPaymentLine>> GetOrderPaymentsAsync(string orderId)
     {
         JToken data = await this.GetJsonAsync(string.Concat(ResourceStrings.fqv(-1226177697), orderId, ResourceStrings.fqv(-1226170424)), false, null, false);
         if (data == null)
@@ -71,7 +71,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return list;
     }
 
-    public async Task<PointsUsagePage> GetPointsUsagePageAsync(int? statusFilter, DateTime? fromDate, DateTime? toDate, int pageNumber, int pageSize)
+    public async Task<PointsUsagePage> GetPointsUsageAsync(int? statusFilter, DateTime? fromDate, DateTime? toDate, int pageNumber, int pageSize)
     {
         return await this.LoadPointsUsageAsync(ResourceStrings.fqv(-1226174023), statusFilter, fromDate, toDate, pageNumber, pageSize);
     }
@@ -103,7 +103,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return data == null ? null : SelroNexService2.ParseOrderDetail(data);
     }
 
-    public async Task<OrderModel> GetOrderByFlagAsync(string orderId, bool includeItems)
+    public async Task<OrderModel> SetOrderInvoiceAsync(string orderId, bool includeItems)
     {
         JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + orderId + ResourceStrings.fqv(-1226151493), new JObject { [ResourceStrings.fqv(-1226151542)] = includeItems });
         if (data == null || data.Type == JTokenType.Null)
@@ -113,41 +113,12 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return SelroNexService2.ParseOrderDetail(data);
     }
 
-    public async Task<Material> CreateMaterialAsync(Material material)
-    {
-        // A null material returns null without sending any request.
-        if (material == null)
-        {
-            return null;
-        }
-        var payload = new JObject
-        {
-            { ResourceStrings.fqv(-1226177881), (material.Name ?? string.Empty) },
-            { ResourceStrings.fqv(-1226176871), (material.Unit ?? ResourceStrings.fqv(-1226176882)) },
-            { ResourceStrings.fqv(-1226176891), material.SortOrder }
-        };
-        // The remark is left out of the payload entirely when it is null or empty.
-        if (!string.IsNullOrEmpty(material.Remark))
-        {
-            payload[ResourceStrings.fqv(-1226176843)] = material.Remark;
-        }
-        JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226176856), payload);
-        if (data == null)
-        {
-            return null;
-        }
-        // The caller's own instance gets the new id and is returned, so the caller sees the change
-        // on the object it passed in.
-        material.MaterialId = (string)data[ResourceStrings.fqv(-1226176816)];
-        return material;
-    }
-
-    public async Task ExecuteFormattedRequestAsync(int id)
+    public async Task ResetStaffPermissionOverridesAsync(int id)
     {
         await this.PutJsonAsync(string.Format(ResourceStrings.fqv(-1226172451), id), new WildcardValue());
     }
 
-    public async Task<OrderModel> GetOrderFromObjectAsync(string orderId, string subPath, object requestBody)
+    public async Task<OrderModel> UpdateOrderLineAsync(string orderId, string subPath, object requestBody)
     {
         // The body must serialize to a JSON object, because JObject.FromObject throws for arrays
         // or primitive values. A null body is replaced by a WildcardValue.

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task UpdateSettingsAsync(ShopSettings settings)
+    public async Task SaveSettingsAsync(ShopSettings settings)
     {
         if (settings == null) return;
         var body = new JObject
@@ -101,7 +101,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // falls back to JSON and the avatar file is ignored.
         if (!string.IsNullOrEmpty(request.AvatarFilePath) && File.Exists(request.AvatarFilePath))
         {
-            data = await MultipartPostStore("api/selronex/stores", request);
+            data = await PostStoreFormAsync("api/selronex/stores", request);
         }
         else
         {
@@ -146,7 +146,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return data == null ? null : ParseOrderDetail(data);
     }
 
-    public async Task<SubscriptionUpgradeResult> CreateSubscriptionUpgradeOrderAsync(string targetLevel)
+    public async Task<SubscriptionUpgradeResult> UpgradeSubscriptionAsync(string targetLevel)
     {
         var result = await PostJsonAsync(
             "api/selronex/subscription/upgrade",
@@ -161,40 +161,4 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<List<PriceBook>> GetPriceBooksAsync(
-        string category = null, string productName = null, string colorName = null)
-    {
-        var query = new StringBuilder("api/selronex/pricing?");
-        if (!string.IsNullOrEmpty(category))
-            query.Append($"category={System.Uri.EscapeDataString(category)}&");
-        if (!string.IsNullOrEmpty(productName))
-            query.Append($"product_name={System.Uri.EscapeDataString(productName)}&");
-        if (!string.IsNullOrEmpty(colorName))
-            query.Append($"color_name={System.Uri.EscapeDataString(colorName)}&");
-
-        // Drops the trailing separator. With only category "a", "api/selronex/pricing?category=a&"
-        // becomes "api/selronex/pricing?category=a". With no filters it becomes
-        // "api/selronex/pricing".
-        var data = await GetJsonAsync(query.ToString().TrimEnd(new[] { '&', '?' }), false, null, false);
-        // A null response returns null so callers can tell a failed call from an empty list. A
-        // non-array payload yields an empty list.
-        if (data == null) return null;
-        var list = new List<PriceBook>();
-        foreach (var item in data as JArray ?? new JArray())
-            list.Add(ParsePriceBook(item));
-        return list;
-    }
-
-    public async Task DeletePriceBookAsync(string key)
-    {
-        // An empty key sends no request.
-        if (string.IsNullOrEmpty(key)) return;
-        await SendRequestAsync(
-            ResourceStrings.fqv(-1226176374),
-            ResourceStrings.fqv(-1226172416) + key + ResourceStrings.fqv(-1226172275),
-            ResourceStrings.fqv(-1226172379),
-            true,
-            null,
-            true);
-    }
 }
