@@ -159,7 +159,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result == null || result.Type == JTokenType.Null ? CreateDefaultSubscription() : ParseSubscription(result);
     }
 
-    private async Task<PointsUsagePage> LoadPointsUsageAsync(string path, DateTime? startDate, DateTime? endDate, int? orderId, int pageNo, int pageSize)
+    private async Task<PointsUsagePage> LoadPointsUsageAsync(string path, int? orderId, DateTime? startDate, DateTime? endDate, int pageNo, int pageSize)
     {
         var body = new JObject
         {

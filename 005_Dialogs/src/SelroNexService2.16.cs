@@ -109,7 +109,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
                 return null;
             }
 
-            return ParseStaffMember(staff);
+            return ParseStaffMember2(staff);
         }
         catch (CodedException ex) when (ex.GetCode() == 40260)
         {

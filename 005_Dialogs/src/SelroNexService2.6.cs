@@ -27,7 +27,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // Any failure is swallowed, so a store refresh never throws to its caller.
         try
         {
-            await this.FetchStoresAsync(true).ConfigureAwait(false);
+            await this.fetchStoresAsync(true).ConfigureAwait(false);
         }
         catch
         {
@@ -132,7 +132,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<OrderModel>> GetOrdersForCustomerAsync(string customerId)
+    public async Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
     {
         if (string.IsNullOrEmpty(customerId))
         {
