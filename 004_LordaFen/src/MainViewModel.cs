@@ -306,7 +306,7 @@ internal sealed partial class MainViewModel : ViewModelBase
 
             if (nameSpace == GetString(-533154807) || nameSpace == GetString(-533154603))
             {
-                var launchMode = nameSpace == GetString(-533154807) ? AiFeatureKind.ImageToolbox : AiFeatureKind.PromptTemplates;
+                var launchMode = nameSpace == GetString(-533154807) ? AiFeatureKind.AiPainting : AiFeatureKind.PromptTemplate;
                 dispatcher.BeginInvoke(new Action(() => RestoreToolboxHostAsync(launchMode)), DispatcherPriority.Loaded);
                 return;
             }
@@ -492,7 +492,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            LordaFen.Common.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), a, ex));
+            SilverUtil.Logging.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), a, ex));
             return CreateFallbackView(a, ex.Message);
         }
     }
@@ -606,7 +606,7 @@ internal sealed partial class MainViewModel : ViewModelBase
 
         var popup = new AnnouncementPopupWindow();
         popup.Initialize(announcement.Title, (announcement.Summary ?? string.Empty));
-        popup.Owner = DrareriaToolBoxView.Current;
+        popup.Owner = CoraToolBoxView.Current;
         popup.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
 
         if (popup.ShowDialog() == DialogOutcome.Confirmed)
@@ -1010,7 +1010,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            LordaFen.Common.LocalLogger.Write(GetString(-533154911), GetString(-533116311) + ex.Message, SilverUtil.Logging.LogLevel.Info);
+            SilverUtil.Logging.LocalLogger.Write(GetString(-533154911), GetString(-533116311) + ex.Message, SilverUtil.Logging.LogLevel.Info);
         }
 
         return null;
@@ -1060,5 +1060,26 @@ internal sealed partial class MainViewModel : ViewModelBase
     private void OnLoginExpiredToastClicked()
     {
         ShowLogin();
+    }
+
+    /// <summary>The home section (tool units), created with the default menu.</summary>
+    internal ToolUnitHost HomeTab => toolUnitHost;
+
+    /// <summary>The home section is the default one.</summary>
+    private static bool IsDefaultMenuOption(NamespaceOption option)
+    {
+        return option != null && option.NameSpace == GetString(-533194597);
+    }
+
+    /// <summary>Once the AI section is laid out, shows its intro notice until the user accepts it.</summary>
+    private void RestoreToolboxHostAsync(AiFeatureKind launchMode)
+    {
+        IntroNoticeService.ShowNoticeIfNotAccepted(launchMode);
+    }
+
+    /// <summary>A notice sent through the messenger shows as a toast on the toolbox.</summary>
+    private void HandleNotice(NoticeItem message)
+    {
+        CoraToolBoxView.ShowToastStatic(message.Text, message.IsFlagged() ? DrareriaShared.UI.Controls.ToastKind.Error : DrareriaShared.UI.Controls.ToastKind.Info);
     }
 }
