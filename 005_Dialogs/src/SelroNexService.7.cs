@@ -418,5 +418,5 @@ internal sealed partial class SelroNexService : ISelroNexService
     /// All paging and filter arguments are ignored, and the same page is always returned.
     /// </summary>
     public Task<PointsUsagePage> GetPointsUsageAsync(int? page, DateTime? beginTime, DateTime? endTime, int size, int chargeSource)
-        => GetPointsUsagePageAsync(true);
+        => BuildPointsUsagePage(true);
 }
