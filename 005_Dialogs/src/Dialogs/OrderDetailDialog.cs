@@ -17,23 +17,44 @@ using BrareRia.SelroNex.ViewModels;
 
 namespace Dialogs
 {
-	internal sealed partial class OrderDetailDialog : SelroNexDialogBase, IComponentConnector, IStyleConnector
+	internal sealed partial class OrderDetailDialog : SelroNexDialogBase
 	{
 		private readonly ISelroNexFileUploadService fileUploadService;
 
-		internal SelroNexTitleBar titleBar;
+		internal OrderDetailDialog(ISelroNexService service, string orderNo)
+		{
+			fileUploadService = LordaFen.AttachBridge.Services?.Upload;
+			InitializeComponent();
+			base.DataContext = new OrderDetailViewModel(service, fileUploadService, orderNo);
+			AttachRowMenus();
+		}
 
-		internal StageProgressBar stageProgress;
+		private void OnPaymentGridDoubleClick(object sender, MouseButtonEventArgs e)
+		{
+			if (paymentGrid.SelectedItem is OrderPaymentLine payment && base.DataContext is OrderDetailViewModel viewModel)
+			{
+				viewModel.dnm(payment);
+			}
+		}
 
-		internal SelroNexDataGrid lineGrid;
-
-		internal SelroNexDataGrid paymentGrid;
-
-		internal SelroNexDataGrid invoiceGrid;
-
-		internal SelroNexDataGrid attachmentGrid;
-
-		private bool contentLoaded;
+		private static void ForwardMouseWheel(DependencyObject source, MouseWheelEventArgs e)
+		{
+			if (e.Handled || source == null)
+			{
+				return;
+			}
+			UIElement parent = VisualTreeHelper.GetParent(source) as UIElement;
+			if (parent == null)
+			{
+				return;
+			}
+			e.Handled = true;
+			parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
+			{
+				RoutedEvent = UIElement.MouseWheelEvent,
+				Source = source
+			});
+		}
 
 		private void AttachRowMenus()
 		{
@@ -208,92 +229,6 @@ namespace Dialogs
 				parent = VisualTreeHelper.GetParent(parent);
 			}
 			return parent as T;
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (contentLoaded)
-			{
-				return;
-			}
-			contentLoaded = true;
-			Uri resourceLocator = new Uri(ResourceStrings.fqv(-1226113163), UriKind.Relative);
-			Application.LoadComponent(this, resourceLocator);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				titleBar = (SelroNexTitleBar)target;
-				break;
-			case 2:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnCopyClick;
-				break;
-			case 3:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnCopyClick;
-				break;
-			case 4:
-				stageProgress = (StageProgressBar)target;
-				break;
-			case 5:
-				lineGrid = (SelroNexDataGrid)target;
-				((UIElement)lineGrid).PreviewMouseWheel += OnGridPreviewMouseWheel;
-				break;
-			case 8:
-				paymentGrid = (SelroNexDataGrid)target;
-				((UIElement)paymentGrid).PreviewMouseWheel += OnGridPreviewMouseWheel;
-				((Control)paymentGrid).MouseDoubleClick += OnPaymentGridDoubleClick;
-				break;
-			case 11:
-				invoiceGrid = (SelroNexDataGrid)target;
-				((UIElement)invoiceGrid).PreviewMouseWheel += OnGridPreviewMouseWheel;
-				break;
-			case 13:
-				attachmentGrid = (SelroNexDataGrid)target;
-				((UIElement)attachmentGrid).PreviewMouseWheel += OnGridPreviewMouseWheel;
-				break;
-			case 15:
-				((UIElement)(ScrollViewer)target).PreviewMouseWheel += OnScrollViewerPreviewMouseWheel;
-				break;
-			default:
-				contentLoaded = true;
-				break;
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IStyleConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 6:
-				((UIElement)(TextBlock)target).MouseLeftButtonDown += OnLineAttachmentMouseDown;
-				break;
-			case 7:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnLineAttachmentDownloadClick;
-				break;
-			case 9:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnAllocationOrderClick;
-				break;
-			case 10:
-				((UIElement)(TextBlock)target).MouseLeftButtonDown += OnPaymentVoucherMouseDown;
-				break;
-			case 12:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnAttachmentDownloadClick;
-				break;
-			case 14:
-				((System.Windows.Controls.Primitives.ButtonBase)(Button)target).Click += OnAttachmentDownloadClick;
-				break;
-			}
 		}
 
 		private bool HasPermission(string permission)
