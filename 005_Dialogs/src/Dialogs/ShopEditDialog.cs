@@ -19,7 +19,7 @@ using System.Collections.Generic;
 
 namespace Dialogs
 {
-    public sealed partial class ShopEditDialog : SelroNexDialogBase, IComponentConnector
+    public sealed partial class ShopEditDialog : SelroNexDialogBase
     {
         private sealed partial class ShopFormModel : BindableBase
         {
@@ -100,6 +100,21 @@ namespace Dialogs
                 }
             }
 
+            public void SetRemoteAvatar(string url)
+            {
+                remoteAvatar = url;
+                RaisePropertyChanged(nameof(AvatarPreview));
+                RaisePropertyChanged(nameof(HasAvatar));
+                RaisePropertyChanged(nameof(ShowStoreIcon));
+                RaisePropertyChanged(nameof(ShowInitialBadge));
+            }
+
+            public void SetPendingAvatar(string path)
+            {
+                PendingLocalPath = path;
+                SetRemoteAvatar(remoteAvatar);
+            }
+
             public string AvatarPreview
             {
                 get
@@ -151,9 +166,16 @@ namespace Dialogs
 
         private readonly ISelroNexFileUploadService? fileUploadService;
 
-        internal Button saveButton;
-
-        private bool contentLoaded;
+        internal ShopEditDialog(ISelroNexService service, string shopCode)
+        {
+            selroNexService = service;
+            uploadPath = shopCode;
+            fileUploadService = LordaFen.AttachBridge.Services?.Upload;
+            form = new ShopFormModel();
+            InitializeComponent();
+            DataContext = form;
+            Loaded += OnLoaded;
+        }
 
         private async Task LoadSettingsAsync()
         {
@@ -271,41 +293,6 @@ namespace Dialogs
                 return text ?? string.Empty;
             }
             return string.Empty;
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!contentLoaded)
-            {
-                contentLoaded = true;
-                Uri resourceLocator = new Uri(ResourceStrings.Get(-1226129356), UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((Grid)target).MouseLeftButtonDown += AvatarArea_MouseLeftButtonDown;
-                    break;
-                case 2:
-                    ((Button)target).Click += CancelButton_Click;
-                    break;
-                case 3:
-                    saveButton = (Button)target;
-                    saveButton.Click += SaveButton_Click;
-                    break;
-                default:
-                    contentLoaded = true;
-                    break;
-            }
         }
 
         private async void OnLoaded(object? sender, RoutedEventArgs e)
