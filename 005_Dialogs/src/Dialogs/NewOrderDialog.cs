@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Media;
 using CoraShared.UI.Controls;
 using CoraShared.UI.Models;
@@ -24,6 +25,28 @@ namespace Dialogs
         private SelroNexUploadProgressContent _uploadProgressContent;
         private OrderModel _currentOrder;
         private ImageDropDialog _imageDropDialog;
+
+        internal NewOrderDialog(ISelroNexService service)
+        {
+            this._selroNexService = service;
+            this._fileUploadService = LordaFen.AttachBridge.Services?.Upload;
+            this._viewModel = new NewOrderViewModel(service, this._fileUploadService);
+            this._viewModel.PropertyChanged += this.OnViewModelPropertyChanged;
+            this.InitializeComponent();
+            this.DataContext = this._viewModel;
+            this.Loaded += this.OnDialogLoaded;
+        }
+
+        private void OnLinesGridPreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // The lines grid scrolls with the dialog: the wheel is handed on to the parent element.
+            if (e.Handled || !(sender is DependencyObject source) || !(VisualTreeHelper.GetParent(source) is UIElement parent))
+            {
+                return;
+            }
+            e.Handled = true;
+            parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = sender });
+        }
 
         internal OrderModel GetCurrentOrder()
         {

@@ -24,6 +24,17 @@ namespace Dialogs
         private bool _isActionExecuting;
         private string _initialProductId;
 
+        internal ProductManageDialog(ISelroNexService service, string initialProductId)
+        {
+            _selroNexService = service;
+            _fileUploadService = LordaFen.AttachBridge.Services?.Upload;
+            _initialProductId = initialProductId;
+            _viewModel = new ProductManageViewModel(service);
+            InitializeComponent();
+            DataContext = _viewModel;
+            Loaded += OnLoaded;
+        }
+
         internal ProductManageViewModel GetViewModel() => _viewModel;
         internal string GetLocalImagePath() => _initialProductId;
         internal void SetLocalImagePath(string value) => _initialProductId = value;
