@@ -642,14 +642,14 @@ namespace BrareRia.SelroNex.ViewModels
                 }
                 else if (IsDispatchMode)
                 {
+                    // Arguments in the contract's order; the sort flag there is descending.
                     result = await _service.GetDispatchListAsync(
-                        stageCode: SelectedStageCode,
-                        status: null,
-                        assignedToMe: AssignedToMe, submittedByMe: SubmittedByMe, reviewingByMe: ReviewingByMe,
-                        createdByMe: CreatedByMe, urgentOnly: UrgentOnly, unassigned: UnassignedOnly, pendingAdvance: PendingAdvanceOnly,
-                        searchText: SearchText, from: FromDate, to: ToDate,
-                        sortBy: SortColumn, sortDesc: SortAsc,
-                        page: CurrentPage, pageSize: PageSize)
+                        SelectedStageCode, null,
+                        AssignedToMe, SubmittedByMe, ReviewingByMe,
+                        CreatedByMe, UrgentOnly, UnassignedOnly, PendingAdvanceOnly,
+                        SearchText, FromDate, ToDate,
+                        SortColumn, !SortAsc,
+                        CurrentPage, PageSize)
                         ?? new OrderPageResult();
                 }
                 else
