@@ -1416,8 +1416,8 @@ namespace BrareRia.SelroNex.ViewModels
                         var storeList = new StoreListViewModel(_service, HasPermission);
                         // OnStoreSwitching raises the switching flag, and OnStoreChosen clears it
                         // in its finally block after the session reset.
-                        storeList.AddStoreChangedHandler(OnStoreSwitching);
-                        storeList.AddStoreChangedHandler(storeId => OnStoreChosen(storeList, storeId));
+                        storeList.SwitchingStore += OnStoreSwitching;
+                        storeList.CurrentStoreChanged += storeId => OnStoreChosen(storeList, storeId);
                         _storeListView = new CreateStoreView { DataContext = storeList };
                     }
 
@@ -1426,7 +1426,7 @@ namespace BrareRia.SelroNex.ViewModels
                     if (_orderListView == null)
                     {
                         var orderList = new OrderListViewModel(_service, HasPermission);
-                        orderList.AddRefreshRequestedHandler(new Action<string>(ShowOrderDetail));
+                        orderList.AddOpenRequestedHandler(ShowOrderDetail);
                         orderList.AddEditRequestedHandler(EditOrder);
                         orderList.AddRefreshRequestedHandler(new Action(NewOrder));
                         _orderListView = new OrderListView { DataContext = orderList };
