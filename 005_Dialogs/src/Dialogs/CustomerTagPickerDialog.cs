@@ -49,7 +49,7 @@ namespace Dialogs
 
         private async void OnRefreshClick(object sender, RoutedEventArgs e)
         {
-            new DictTableDialog(_service, DictTableViewModel.TableKind.CustomerTag)
+            new DictTableDialog(_service, DictTableViewModel.TableKind.Tag)
             {
                 Owner = this
             }.ShowDialog();

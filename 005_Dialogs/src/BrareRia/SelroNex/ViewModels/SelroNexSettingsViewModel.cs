@@ -76,8 +76,8 @@ namespace BrareRia.SelroNex.ViewModels
             ManageProductTypesCommand = new DelegateCommand(() => { new ProductManageDialog(_service, nameof(StoreModules)) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
             ManagePriceBooksCommand = new DelegateCommand(() => new PriceBookManageDialog(_service) { Owner = Application.Current.MainWindow }.ShowDialog());
             ManageMaterialsCommand = new DelegateCommand(() => { new MaterialManageDialog(_service) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
-            ManageTagsCommand = new DelegateCommand(() => { new DictTableDialog(_service, DictTableViewModel.TableKind.Product) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
-            ManagePaymentMethodsCommand = new DelegateCommand(() => { new DictTableDialog(_service, DictTableViewModel.TableKind.Payment) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
+            ManageTagsCommand = new DelegateCommand(() => { new DictTableDialog(_service, DictTableViewModel.TableKind.Tag) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
+            ManagePaymentMethodsCommand = new DelegateCommand(() => { new DictTableDialog(_service, DictTableViewModel.TableKind.Method) { Owner = Application.Current.MainWindow }.ShowDialog(); _ = LoadAsync(); });
             ManageRolesCommand = new DelegateCommand(ManageRoles);
             CreateStoreCommand = new DelegateCommand(CreateStore);
             ToggleMockCommand = new DelegateCommand(ToggleMock);
