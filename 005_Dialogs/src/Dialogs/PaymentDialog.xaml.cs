@@ -1095,7 +1095,7 @@ namespace Dialogs
             public decimal Amount { get; set; }
         }
 
-        internal sealed class OrderRow : INotifyPropertyChanged, IAllocationRow
+        internal sealed class OrderRow : INotifyPropertyChanged, IAllocationLine
         {
             private bool _isSelected = true;
             private decimal _allocatedAmount;
