@@ -262,7 +262,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         return Task.FromResult<object>(null);
     }
 
-    public Task SortPaymentMethodsAsync(List<(string MethodId, int SortOrder)> orders)
+    public Task SortPaymentMethodsAsync(List<(string id, int sortOrder)> orders)
     {
         foreach (var (methodId, order) in orders)
         {
@@ -337,7 +337,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         return Task.FromResult<object>(null);
     }
 
-    public Task<(int TodayOrders, decimal TodayIncome, decimal TodayPending)> GetTodayStatsAsync()
+    public Task<(int todayOrders, decimal todayReceivable, decimal monthCash)> GetTodayStatsAsync()
     {
         var today = DateTime.Today;
         var allOrders = QueryOrders().ToList();

@@ -118,7 +118,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         return Task.FromResult<object>(null);
     }
 
-    public Task SortCustomerTagsAsync(List<(string TagId, int SortOrder)> items)
+    public Task SortCustomerTagsAsync(List<(string id, int sortOrder)> items)
     {
         // Unknown tag ids are skipped. A null list throws when it is enumerated.
         foreach (var (tagId, sortOrder) in items)
