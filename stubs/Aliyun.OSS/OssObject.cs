@@ -1,0 +1,32 @@
+// Stand-in for the Aliyun OSS SDK's OssObject: a downloaded object, whose Content streams the reply body.
+using System;
+using System.IO;
+using System.Net;
+
+namespace Aliyun.OSS
+{
+    public class OssObject : IDisposable
+    {
+        private readonly HttpWebResponse response;
+
+        internal OssObject(string bucketName, string key, HttpWebResponse response)
+        {
+            this.BucketName = bucketName;
+            this.Key = key;
+            this.response = response;
+            this.Content = response.GetResponseStream();
+        }
+
+        public string BucketName { get; }
+
+        public string Key { get; }
+
+        public Stream Content { get; }
+
+        public void Dispose()
+        {
+            this.Content.Dispose();
+            this.response.Dispose();
+        }
+    }
+}
