@@ -21,35 +21,28 @@ namespace Prism.Regions
 
         public void GoBack()
         {
-            if (!this.CanGoBack)
-            {
-                return;
-            }
-            KeyValuePair<string, NavigationParameters> entry = this.backStack.Peek();
-            this.region.Navigate(entry.Key, entry.Value, result =>
-            {
-                if (result.Success)
-                {
-                    this.backStack.Pop();
-                    this.forwardStack.Push(this.current.Value);
-                    this.current = entry;
-                }
-            }, false);
+            this.Move(this.backStack, this.forwardStack);
         }
 
         public void GoForward()
         {
-            if (!this.CanGoForward)
+            this.Move(this.forwardStack, this.backStack);
+        }
+
+        // Navigates to the top entry of one stack; once there, the page left goes onto the other.
+        private void Move(Stack<KeyValuePair<string, NavigationParameters>> from, Stack<KeyValuePair<string, NavigationParameters>> to)
+        {
+            if (from.Count == 0)
             {
                 return;
             }
-            KeyValuePair<string, NavigationParameters> entry = this.forwardStack.Peek();
+            KeyValuePair<string, NavigationParameters> entry = from.Peek();
             this.region.Navigate(entry.Key, entry.Value, result =>
             {
                 if (result.Success)
                 {
-                    this.forwardStack.Pop();
-                    this.backStack.Push(this.current.Value);
+                    from.Pop();
+                    to.Push(this.current.Value);
                     this.current = entry;
                 }
             }, false);
