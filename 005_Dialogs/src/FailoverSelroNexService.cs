@@ -240,19 +240,19 @@ internal sealed class FailoverSelroNexService : ISelroNexService
     public Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
         => GetActiveService().GetCustomerOrdersByIdAsync(customerId);
 
-    public Task<List<CoraShared.UI.Models.Customer>> SearchCustomersAsync(string keyword)
+    public Task<List<DrareriaShared.UI.Models.Customer>> SearchCustomersAsync(string keyword)
         => GetActiveService().SearchCustomersAsync(keyword);
 
-    public Task<List<CoraShared.UI.Models.Customer>> FindCustomersByPhoneAsync(string phone)
+    public Task<List<DrareriaShared.UI.Models.Customer>> FindCustomersByPhoneAsync(string phone)
         => GetActiveService().FindCustomersByPhoneAsync(phone);
 
-    public Task<CoraShared.UI.Models.Customer> GetCustomerByIdAsync(string id)
+    public Task<DrareriaShared.UI.Models.Customer> GetCustomerByIdAsync(string id)
         => GetActiveService().GetCustomerByIdAsync(id);
 
-    public Task<CoraShared.UI.Models.Customer> CreateCustomerAsync(CoraShared.UI.Models.Customer customer)
+    public Task<DrareriaShared.UI.Models.Customer> CreateCustomerAsync(DrareriaShared.UI.Models.Customer customer)
         => GetActiveService().CreateCustomerAsync(customer);
 
-    public Task<CoraShared.UI.Models.Customer> UpdateCustomerAsync(CoraShared.UI.Models.Customer customer)
+    public Task<DrareriaShared.UI.Models.Customer> UpdateCustomerAsync(DrareriaShared.UI.Models.Customer customer)
         => GetActiveService().UpdateCustomerAsync(customer);
 
     public Task<List<CustomerTag>> GetCustomerTagsAsync()

@@ -137,6 +137,19 @@ internal sealed partial class SelroNexService : ISelroNexService
         shopSettings.Templates = templates;
     }
 
+    public Task SetCustomerTagsAsync(string customerId, List<string> tagIds)
+    {
+        // Unknown customers are ignored; the list is copied so later edits by the caller do not leak in.
+        Customer customer = customers.FirstOrDefault(c => c.CustomerId == customerId);
+        if (customer != null)
+        {
+            customer.TagIds = new List<string>(tagIds ?? new List<string>());
+            customer.Tags = customerTags.Where(t => customer.TagIds.Contains(t.TagId)).ToList();
+            customer.UpdatedAt = DateTime.Now;
+        }
+        return Task.FromResult<object>(null);
+    }
+
     // 点卡流水：usage=true 为 AI 点数消耗，false 为充值/赠送记录；每名在职员工一条
     private Task<PointsUsagePage> BuildPointsUsagePage(bool usage)
     {

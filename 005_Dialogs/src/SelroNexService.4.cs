@@ -274,7 +274,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             if (line != null)
             {
                 // 将任意请求对象转为 JObject 以便按字段读取
-                var json = Newtonsoft.Json.Linq.JObject.FromObject(request ?? new WildcardValue());
+                var json = Newtonsoft.Json.Linq.JObject.FromObject(request ?? new { });
                 // Only properties present on the request are applied. A property present with a
                 // null value still passes this check and clears the field.
                 if (json["LinkedAttachmentId"] != null) line.LinkedAttachmentId = (string)json["LinkedAttachmentId"];

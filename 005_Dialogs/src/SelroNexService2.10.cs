@@ -59,12 +59,12 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task DeleteCustomerAddressAsync(string customerId, string addressId)
     {
-        await PostJsonAsync("/SelroNex/Customers/" + customerId + "/Addresses/" + addressId + "/Delete", new WildcardValue());
+        await PostJsonAsync("/SelroNex/Customers/" + customerId + "/Addresses/" + addressId + "/Delete", new { });
     }
 
     public async Task<QuotationPreviewTokenResult> GenerateQuotationPreviewTokenAsync(string orderNo)
     {
-        var result = await PostJsonAsync("/SelroNex/Orders/" + orderNo + "/EnsureQuotationPreviewToken", new WildcardValue());
+        var result = await PostJsonAsync("/SelroNex/Orders/" + orderNo + "/EnsureQuotationPreviewToken", new { });
         if (result == null) return null;
         return new QuotationPreviewTokenResult
         {
@@ -145,7 +145,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task<bool> DeleteOrderAsync(string orderNo)
     {
-        var result = await PostJsonAsync("/SelroNex/Orders/" + orderNo + "/Delete", new WildcardValue());
+        var result = await PostJsonAsync("/SelroNex/Orders/" + orderNo + "/Delete", new { });
         // Deletion counts as done only when the service echoes back the same order number; a null
         // result or any other number gives false.
         return result != null && (string)result["orderNo"] == orderNo;

@@ -68,7 +68,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     {
         JToken response;
         SubscriptionUpgradeResult result;
-        response = await PostJsonAsync(ResourceStrings.fqv(-1226172533), new WildcardValue());
+        response = await PostJsonAsync(ResourceStrings.fqv(-1226172533), new { });
         if (response == null)
         {
             result = null;

@@ -53,7 +53,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task ReactivateStaffAsync(int id)
     {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172708), id), new WildcardValue());
+        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172708), id), new { });
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task DeactivateStaffAsync(int id)
     {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226176702), id), new WildcardValue());
+        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226176702), id), new { });
     }
 
     public async Task<OrderPageResult> GetDispatchListAsync(

@@ -73,7 +73,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task<int> GetCountAsync(string code)
     {
-        var response = await PostJsonAsync(string.Concat("[unreadable]", code, "[unreadable]"), new WildcardValue());
+        var response = await PostJsonAsync(string.Concat("[unreadable]", code, "[unreadable]"), new { });
         // Both a null response and a missing count field give 0.
         return response != null ? (int?)response["[unreadable]"] ?? 0 : 0;
     }

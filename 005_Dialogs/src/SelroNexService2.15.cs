@@ -55,7 +55,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
 	public async Task<OrderModel> GetOrderAsync(string orderNo)
 	{
-		JToken val = await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226177697), orderNo, ResourceStrings.fqv(-1226151662)), new WildcardValue());
+		JToken val = await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226177697), orderNo, ResourceStrings.fqv(-1226151662)), new { });
 		if (val == null)
 		{
 			return null;
@@ -67,7 +67,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 	{
 		// A null response yields null through the null-conditional. Otherwise the field is cast to
 		// string.
-		return (string)(await PostJsonAsync(string.Format(ResourceStrings.fqv(-1226172601), customerId, index), new WildcardValue()))?[ResourceStrings.fqv(-1226177583)];
+		return (string)(await PostJsonAsync(string.Format(ResourceStrings.fqv(-1226172601), customerId, index), new { }))?[ResourceStrings.fqv(-1226177583)];
 	}
 
 	public async Task<bool> UpdateReceiptMetaAsync(string code, string name, string contact)
@@ -90,7 +90,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		{
 			return;
 		}
-		await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226172348), tag, ResourceStrings.fqv(-1226172275)), new WildcardValue());
+		await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226172348), tag, ResourceStrings.fqv(-1226172275)), new { });
 	}
 
 	public async Task<ProductCategory> CreateProductCategoryAsync(ProductCategory category)

@@ -202,7 +202,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     {
         // An empty id sends no request.
         if (string.IsNullOrEmpty(materialId)) return;
-        await PostJsonAsync(ResourceStrings.Get(-1226172165) + materialId + ResourceStrings.Get(-1226172275), new WildcardValue());
+        await PostJsonAsync(ResourceStrings.Get(-1226172165) + materialId + ResourceStrings.Get(-1226172275), new { });
     }
 
     public async Task<OrderModel> ChangeOrderModeAsync(string orderNo, string orderMode, string tag)
@@ -223,6 +223,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task RemoveStaffAsync(int id)
     {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172822), id), new WildcardValue());
+        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172822), id), new { });
     }
 }

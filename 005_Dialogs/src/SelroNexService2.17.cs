@@ -139,7 +139,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     public async Task DeleteRoleAsync(string roleCode)
     {
         // Deletion is sent as a PUT to the role path, not as an HTTP DELETE.
-        await PutJsonAsync(ResourceStrings.Get(-1226172318) + roleCode + ResourceStrings.Get(-1226172275), new WildcardValue());
+        await PutJsonAsync(ResourceStrings.Get(-1226172318) + roleCode + ResourceStrings.Get(-1226172275), new { });
     }
 
     /// <summary>新建角色：描述非空时一并提交；无返回时为 null。</summary>

@@ -286,6 +286,25 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return (string)descriptions ?? (string)token["description"];
     }
 
+    private static StaffPermissionDetail ParseStaffPermissionDetail(JToken token)
+    {
+        List<string> ReadList(string key) => (token[key] as JArray ?? new JArray()).Select(p => (string)p).ToList();
+        return new StaffPermissionDetail
+        {
+            MemberId = (int)(token[ResourceStrings.Get(-1226178042)] ?? 0),
+            RoleCode = (string)token["roleCode"],
+            Role = (string)token["role"],
+            EditablePermissions = ((bool?)token["editablePermissions"]).GetValueOrDefault(),
+            RoleBaseline = ReadList("roleBaseline"),
+            Effective = ReadList("effective"),
+            Overrides = (token["overrides"] as JArray ?? new JArray()).Select(o => new PermissionOverride
+            {
+                Permission = (string)o["permission"],
+                IsGranted = ((bool?)o["allowed"]).GetValueOrDefault()
+            }).ToList()
+        };
+    }
+
     private static List<OrderModel> ParseUnpaidOrders(JToken json)
     {
         return (json?["data"] as JArray ?? new JArray()).Select(ParseOrder).ToList();

@@ -53,7 +53,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     public async Task DeleteAddressAsync(string customerId, string label)
     {
         if (!string.IsNullOrEmpty(label))
-            await this.PostJsonAsync("/customers/" + label + "/addresses", new WildcardValue());
+            await this.PostJsonAsync("/customers/" + label + "/addresses", new { });
     }
 
     public async Task<Product> ExtendProductAsync(Product product)

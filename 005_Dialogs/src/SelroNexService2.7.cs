@@ -44,7 +44,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
 	public async Task<string> RevealOrderPhoneAsync(string itemId)
 	{
-		JToken result = await PostJsonAsync(ResourceStrings.fqv(-1226177697) + itemId + ResourceStrings.fqv(-1226172581), new WildcardValue());
+		JToken result = await PostJsonAsync(ResourceStrings.fqv(-1226177697) + itemId + ResourceStrings.fqv(-1226172581), new { });
 		return (string)result?[ResourceStrings.fqv(-1226176727)];
 	}
 
@@ -114,7 +114,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
 	public async Task SendVoidRequestAsync(string resourceId, string subResourceId)
 	{
-		await PostJsonAsync(ResourceStrings.fqv(-1226177606) + resourceId + ResourceStrings.fqv(-1226172225) + subResourceId + ResourceStrings.fqv(-1226172275), new WildcardValue());
+		await PostJsonAsync(ResourceStrings.fqv(-1226177606) + resourceId + ResourceStrings.fqv(-1226172225) + subResourceId + ResourceStrings.fqv(-1226172275), new { });
 	}
 
 	public async Task<List<OrderModel>> GetReconciliationAsync(string keyword, DateTime? fromDate, DateTime? toDate, string status, string channel)

@@ -78,7 +78,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task DeleteOrderAttachmentAsync(string parentId, string childId)
     {
-        await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + parentId + ResourceStrings.fqv(-1226172190) + childId + ResourceStrings.fqv(-1226172275), new WildcardValue());
+        await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + parentId + ResourceStrings.fqv(-1226172190) + childId + ResourceStrings.fqv(-1226172275), new { });
     }
 
     public async Task<(int Total, decimal GrossPayAmount, decimal NetPayAmount)> GetPointsSummaryAsync()
@@ -99,7 +99,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task<OrderModel> AdvanceStageAsync(string orderNumber)
     {
-        JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + orderNumber + ResourceStrings.fqv(-1226177669), new WildcardValue());
+        JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + orderNumber + ResourceStrings.fqv(-1226177669), new { });
         return data == null ? null : SelroNexService2.ParseOrderDetail(data);
     }
 
@@ -115,14 +115,14 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task ResetStaffPermissionOverridesAsync(int id)
     {
-        await this.PutJsonAsync(string.Format(ResourceStrings.fqv(-1226172451), id), new WildcardValue());
+        await this.PutJsonAsync(string.Format(ResourceStrings.fqv(-1226172451), id), new { });
     }
 
     public async Task<OrderModel> UpdateOrderLineAsync(string orderId, string subPath, object requestBody)
     {
         // The body must serialize to a JSON object, because JObject.FromObject throws for arrays
-        // or primitive values. A null body is replaced by a WildcardValue.
-        JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + orderId + ResourceStrings.fqv(-1226172402) + subPath, JObject.FromObject(requestBody ?? new WildcardValue()));
+        // or primitive values. A null body is replaced by an empty object.
+        JToken data = await this.PostJsonAsync(ResourceStrings.fqv(-1226177697) + orderId + ResourceStrings.fqv(-1226172402) + subPath, JObject.FromObject(requestBody ?? new { }));
         return data == null ? null : SelroNexService2.ParseOrderDetail(data);
     }
 }

@@ -398,7 +398,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             ["urgency"] = order.Urgency ?? "normal",
             ["orderAmount"] = AmountToCents(order.TotalAmount),
             ["discountAmount"] = AmountToCents(order.DiscountAmount),
-            ["depositAmount"] = AmountToCents(order.DepositAmount),
+            ["depositAmount"] = AmountToNullableCents(order.DepositAmount),
             ["deliveryType"] = order.DeliveryType ?? "pickup",
             ["remark"] = order.Remark ?? string.Empty
         };
