@@ -35,7 +35,12 @@ namespace Dialogs
             this.InitializeComponent();
             this.DataContext = this._viewModel;
             this.Loaded += this.OnDialogLoaded;
+            this.ReadyProductList.ProductPicked += this.AddProductLine;
         }
+
+        private void OnAddReadyProductClick(object sender, RoutedEventArgs e) => this.AddReadyProduct();
+
+        private void OnManageProductsClick(object sender, RoutedEventArgs e) => this.ManageProducts();
 
         private void OnLinesGridPreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
