@@ -7,5 +7,9 @@ namespace BrareRia.SelroNex.Views
     /// </summary>
     public sealed partial class SelroNexMainView : System.Windows.Controls.UserControl
     {
+        public SelroNexMainView()
+        {
+            InitializeComponent();
+        }
     }
 }
