@@ -176,20 +176,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     private Task<JToken> DeleteAsync(string path, string scene) => SendJsonAsync(HttpMethod.Delete, path, null, scene);
 
-    /// <summary>零售后台回复里的字段名。</summary>
-    private static class JsonKeys
-    {
-        public const string StaffId = "staffId";
-        public const string Name = "name";
-        public const string LoginName = "loginName";
-        public const string Role = "role";
-        public const string Disabled = "disabled";
-        public const string Active = "active";
-        public const string RemainSeats = "remainSeats";
-        public const string IsOverflow = "isOverflow";
-        public const string CreatedAt = "createdAt";
-    }
-
     #endregion
 
     #region 会话
