@@ -98,7 +98,6 @@ internal sealed partial class SelroNexService : ISelroNexService
             StaffMemberBrief assignee = staffBriefs[staffKeys[random.Next(staffKeys.Length)]];
             order.Creator = creator;
             order.CreatorAccount = creator.Nickname;
-            order.CreatedBy = creator.Nickname;
             // Every fourth order is left unassigned.
             if (i % 4 != 3)
             {

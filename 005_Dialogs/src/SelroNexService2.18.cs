@@ -262,14 +262,15 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return (tier["descriptions"] as JArray ?? new JArray()).Select(d => (string)d).ToList();
     }
 
-    private static string ParseDescriptions(JToken token)
+    private static List<string> ParseDescriptions(JToken token)
     {
         JToken descriptions = token["descriptions"];
         if (descriptions is JArray list)
         {
-            return string.Join(Environment.NewLine, list.Select(d => (string)d));
+            return list.Select(d => (string)d).ToList();
         }
-        return (string)descriptions ?? (string)token["description"];
+        string single = (string)descriptions ?? (string)token["description"];
+        return single == null ? new List<string>() : new List<string> { single };
     }
 
     private static StaffPermissionDetail ParseStaffPermissionDetail(JToken token)
