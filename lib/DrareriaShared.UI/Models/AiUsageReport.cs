@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class AiUsageReport
     {
-        public List<AiUsageItem> Items { get; set; }
+        public List<AiUsageItem> Items { get; set; } = new List<AiUsageItem>();
         public string Month { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class Customer
     {
-        public List<CustomerAddress> Addresses { get; set; }
+        public List<CustomerAddress> Addresses { get; set; } = new List<CustomerAddress>();
         public string CorpPhone { get; set; }
         public DateTime CreatedAt { get; set; }
         public string CreatedBy { get; set; }
@@ -28,14 +28,14 @@ namespace DrareriaShared.UI.Models
         public string Nickname { get; set; }
         public string Note { get; set; }
         public string Phone { get; set; }
-        public List<CustomerPhone> Phones { get; set; }
+        public List<CustomerPhone> Phones { get; set; } = new List<CustomerPhone>();
         public CustomerAddress PrimaryAddress { get; set; }
         public string PrimaryPhone { get; set; }
         public int QuotationOrderCount { get; set; }
         public string Remark { get; set; }
         public string SourceDetail { get; set; }
-        public List<string> TagIds { get; set; }
-        public List<CustomerTag> Tags { get; set; }
+        public List<string> TagIds { get; set; } = new List<string>();
+        public List<CustomerTag> Tags { get; set; } = new List<CustomerTag>();
         public decimal TotalBalance { get; set; }
         public int TotalOrders { get; set; }
         public DateTime? UpdatedAt { get; set; }

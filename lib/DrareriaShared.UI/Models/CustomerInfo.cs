@@ -18,7 +18,7 @@ namespace DrareriaShared.UI.Models
         public int PhoneId { get; set; }
         public int QuotationOrderCount { get; set; }
         public string Remark { get; set; }
-        public List<CustomerTag> Tags { get; set; }
+        public List<CustomerTag> Tags { get; set; } = new List<CustomerTag>();
         public decimal TotalBalance { get; set; }
         public int TotalOrders { get; set; }
     

@@ -9,7 +9,7 @@ namespace DrareriaShared.UI.Models
         public int ActiveStaffMemberCount { get; set; }
         public decimal? ActivityAwardMoney { get; set; }
         public int[] AlertCounts { get; set; }
-        public List<ChannelSummary> ChannelBreakdown { get; set; }
+        public List<ChannelSummary> ChannelBreakdown { get; set; } = new List<ChannelSummary>();
         public int CompletedOrderCount { get; set; }
         public decimal? CurrentCommissionMoney { get; set; }
         public int CurrentOrderCount { get; set; }
@@ -54,11 +54,11 @@ namespace DrareriaShared.UI.Models
         public decimal SettlementRate { get; set; }
         public int SkuCategoryCount { get; set; }
         public int StaffMemberCount { get; set; }
-        public List<StageCountItem> StageSummary { get; set; }
+        public List<StageCountItem> StageSummary { get; set; } = new List<StageCountItem>();
         public decimal? StockAmount { get; set; }
         public int TodayOrders { get; set; }
         public decimal TodayPayment { get; set; }
-        public List<DebtorSummary> TopDebtors { get; set; }
+        public List<DebtorSummary> TopDebtors { get; set; } = new List<DebtorSummary>();
         public int UnpaidOrders { get; set; }
         public decimal UnpaidTotal { get; set; }
     }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class DesignSubmitData
     {
-        public List<DesignSubmitLine> Lines { get; set; }
+        public List<DesignSubmitLine> Lines { get; set; } = new List<DesignSubmitLine>();
         public string OrderNo { get; set; }
     }
 }

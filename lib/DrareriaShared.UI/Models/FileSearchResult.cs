@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class FileSearchResult
     {
-        public List<FileSearchItem> Items { get; set; }
+        public List<FileSearchItem> Items { get; set; } = new List<FileSearchItem>();
         public int Total { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class FlowTemplate
     {
-        public List<FlowStage> Stages { get; set; }
+        public List<FlowStage> Stages { get; set; } = new List<FlowStage>();
         public string TemplateKey { get; set; }
     }
 }

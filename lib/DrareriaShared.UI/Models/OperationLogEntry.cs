@@ -9,7 +9,7 @@ namespace DrareriaShared.UI.Models
         public string Action { get; set; }
         public bool CanNavigate { get; set; }
         public string Description { get; set; }
-        public List<string> Descriptions { get; set; }
+        public List<string> Descriptions { get; set; } = new List<string>();
         public string EntityDisplay { get; set; }
         public string EntityId { get; set; }
         public string EntityType { get; set; }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class OperationLogPageResult
     {
-        public List<OperationLogEntry> Items { get; set; }
+        public List<OperationLogEntry> Items { get; set; } = new List<OperationLogEntry>();
         public int TotalCount { get; set; }
     }
 }

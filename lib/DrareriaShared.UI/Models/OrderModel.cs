@@ -12,7 +12,7 @@ namespace DrareriaShared.UI.Models
         public int Amount { get; set; }
         public string AssignedTo { get; set; }
         public StaffMemberBrief Assignee { get; set; }
-        public ObservableCollection<OrderAttachment> Attachments { get; set; }
+        public ObservableCollection<OrderAttachment> Attachments { get; set; } = new ObservableCollection<OrderAttachment>();
         public decimal Balance { get; set; }
         public bool CanCancel { get; set; }
         public DateTime? CancelledAt { get; set; }
@@ -50,8 +50,8 @@ namespace DrareriaShared.UI.Models
         public bool IsReceiptCancelled { get; set; }
         public bool IsUnsettledReceivable { get; set; }
         public bool IsUrgent { get; set; }
-        public ObservableCollection<OrderLineModel> Lines { get; set; }
-        public ObservableCollection<OperationLogEntry> Logs { get; set; }
+        public ObservableCollection<OrderLineModel> Lines { get; set; } = new ObservableCollection<OrderLineModel>();
+        public ObservableCollection<OperationLogEntry> Logs { get; set; } = new ObservableCollection<OperationLogEntry>();
         public string MemberId { get; set; }
         public string No { get; set; }
         public string Order { get; set; }
@@ -65,7 +65,7 @@ namespace DrareriaShared.UI.Models
         public decimal PaidAmount { get; set; }
         public string PaidAt { get; set; }
         public string PaymentRecords { get; set; }
-        public ObservableCollection<PaymentRecordModel> Payments { get; set; }
+        public ObservableCollection<PaymentRecordModel> Payments { get; set; } = new ObservableCollection<PaymentRecordModel>();
         public string PaymentStatus { get; set; }
         public string PreviousStatus { get; set; }
         public string PrintStatus { get; set; }
@@ -79,7 +79,7 @@ namespace DrareriaShared.UI.Models
         public string StageCode { get; set; }
         public DateTime StageEnteredAt { get; set; }
         public string StageName { get; set; }
-        public ObservableCollection<StageRecord> Stages { get; set; }
+        public ObservableCollection<StageRecord> Stages { get; set; } = new ObservableCollection<StageRecord>();
         public string StageStatus { get; set; }
         public string Status { get; set; }
         public string StatusDisplay { get; set; }

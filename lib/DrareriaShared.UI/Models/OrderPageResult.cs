@@ -14,7 +14,7 @@ namespace DrareriaShared.UI.Models
         public int DispatchRejectedCount { get; set; }
         public int DispatchSubmittedCount { get; set; }
         public int DispatchUnassignedCount { get; set; }
-        public List<OrderModel> Items { get; set; }
+        public List<OrderModel> Items { get; set; } = new List<OrderModel>();
         public int PendingDesignCount { get; set; }
         public int TotalCount { get; set; }
     }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class OrderPaymentLine
     {
-        public List<AllocationRow> Allocations { get; set; }
+        public List<AllocationRow> Allocations { get; set; } = new List<AllocationRow>();
         public decimal Amount { get; set; }
         public bool IsShared { get; set; }
         public bool IsVoided { get; set; }

@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class PaymentModel
     {
-        public List<PaymentAllocation> Allocations { get; set; }
+        public List<PaymentAllocation> Allocations { get; set; } = new List<PaymentAllocation>();
         public string AmountDisplay { get; set; }
         public string CustomerId { get; set; }
         public string CustomerName { get; set; }

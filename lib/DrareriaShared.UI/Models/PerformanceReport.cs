@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class PerformanceReport
     {
-        public List<PerformanceItem> Items { get; set; }
+        public List<PerformanceItem> Items { get; set; } = new List<PerformanceItem>();
         public string Month { get; set; }
     }
 }

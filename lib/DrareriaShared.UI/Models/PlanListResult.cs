@@ -7,6 +7,6 @@ namespace DrareriaShared.UI.Models
     public class PlanListResult
     {
         public string CurrentPlan { get; set; }
-        public List<PlanInfo> Plans { get; set; }
+        public List<PlanInfo> Plans { get; set; } = new List<PlanInfo>();
     }
 }

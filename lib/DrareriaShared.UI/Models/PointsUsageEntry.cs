@@ -11,7 +11,7 @@ namespace DrareriaShared.UI.Models
         public int BalanceTemp { get; set; }
         public int ChangeAmount { get; set; }
         public DateTime CreatedAt { get; set; }
-        public List<string> Descriptions { get; set; }
+        public List<string> Descriptions { get; set; } = new List<string>();
         public string FlowNo { get; set; }
         public StaffMemberBrief OperatorMember { get; set; }
         public string OperatorMemberId { get; set; }

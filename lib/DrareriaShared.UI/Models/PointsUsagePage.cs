@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class PointsUsagePage
     {
-        public List<PointsUsageEntry> Items { get; set; }
+        public List<PointsUsageEntry> Items { get; set; } = new List<PointsUsageEntry>();
         public int Total { get; set; }
     }
 }

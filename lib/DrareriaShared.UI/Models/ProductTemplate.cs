@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class ProductTemplate
     {
-        public List<ProductTemplateItem> Items { get; set; }
+        public List<ProductTemplateItem> Items { get; set; } = new List<ProductTemplateItem>();
         public string Name { get; set; }
     }
 }

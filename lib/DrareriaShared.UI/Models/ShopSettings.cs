@@ -14,6 +14,6 @@ namespace DrareriaShared.UI.Models
         public string RhType { get; set; }
         public string ShopCode { get; set; }
         public string ShopName { get; set; }
-        public List<ProductTemplate> Templates { get; set; }
+        public List<ProductTemplate> Templates { get; set; } = new List<ProductTemplate>();
     }
 }
