@@ -28,5 +28,19 @@ namespace DrareriaShared.UI.Models
         public string Group { get; set; }
 
         public string SourceDetail { get; set; }
+
+        public string Nickname { get; set; }
+
+        public string Gender { get; set; }
+
+        public decimal Debt { get; set; }
+
+        public decimal Credit { get; set; }
+
+        public decimal CreditAmount { get; set; }
+
+        public DateTime? LatestOrderTime { get; set; }
+
+        public List<CustomerPhone> PhoneList { get; set; } = new List<CustomerPhone>();
 }
 }

@@ -17,5 +17,8 @@ namespace DrareriaShared.UI.Models
         public string Phone => Number;
 
         public string Nickname => Label;
+
+        /// <summary>The full number where the list shows it masked.</summary>
+        public string PhoneFull { get; set; }
 }
 }

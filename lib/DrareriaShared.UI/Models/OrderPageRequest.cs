@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
 {
     public class OrderPageRequest
     {
-        public int CurrentPage { get; set; }
+        public int CurrentPage { get; set; } = 1;
         public string[] CustomerIds { get; set; }
         public int PageSize { get; set; }
     }
