@@ -13,7 +13,7 @@ namespace LordaFen.Utils
             message = null;
             var list = new List<int>();
             if (pageCount <= 0) { message = "文件没有页面。"; return list; }
-            if (mode == PageRangeMode.All)
+            if (mode == PageRangeMode.AllPages)
             {
                 for (int i = 1; i <= pageCount; i++) list.Add(i);
                 return list;
@@ -40,7 +40,7 @@ namespace LordaFen.Utils
         /// <summary>状态栏文案，如“第 3 页” / “第 2–5 页”。</summary>
         public static string Describe(PageRangeMode mode, int from, int to)
         {
-            if (mode == PageRangeMode.All) return "所有";
+            if (mode == PageRangeMode.AllPages) return "所有";
             if (mode == PageRangeMode.CurrentPage) return "当前页";
             // Shows from/to as given, without clamping or swapping.
             return from == to ? ("第 " + from + " 页") : ("第 " + from + "–" + to + " 页");

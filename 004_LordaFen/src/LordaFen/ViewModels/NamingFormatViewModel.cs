@@ -527,7 +527,7 @@ namespace LordaFen.ViewModels
 
         public int PickedExportCount
         {
-            get { return ExportPickRows == null ? 0 : ExportPickRows.Count(r => r.IsChecked); }
+            get { return ExportPickRows == null ? 0 : ExportPickRows.Count(r => r.IsPicked); }
         }
 
         public string ExportPickHint
@@ -824,7 +824,7 @@ namespace LordaFen.ViewModels
         {
             if (dialogKind == DialogMode.ExportTemplates)
             {
-                return ExportPickRows != null && ExportPickRows.Any(r => r.IsChecked);
+                return ExportPickRows != null && ExportPickRows.Any(r => r.IsPicked);
             }
             if (dialogKind == DialogMode.AddTemplate || dialogKind == DialogMode.ReplaceTemplate)
             {
@@ -893,7 +893,7 @@ namespace LordaFen.ViewModels
                         // to false resets the dialog state and clears ExportPickRows, so reading
                         // the rows afterwards would always give an empty list.
                         List<NamingTemplate> picked = ExportPickRows
-                            .Where(r => r.IsChecked).Select(r => r.Template).ToList();
+                            .Where(r => r.IsPicked).Select(r => r.Template).ToList();
                         IsActionDialogOpen = false;
                         if (ExportPrompt == null || picked.Count == 0)
                         {

@@ -5,6 +5,51 @@ using Newtonsoft.Json;
 
 namespace LordaFen.Utils.Naming
 {
+    /// <summary>重命名模板：片段按顺序拼接，片段之间用连接符。</summary>
+    public sealed class NamingTemplate
+    {
+        public NamingTemplate()
+        {
+            Id = Guid.NewGuid().ToString("N");
+            Name = string.Empty;
+            Connector = "_";
+            Segments = new List<NamingSegment>();
+        }
+
+        public string Id { get; set; }
+        public string Name { get; set; }
+        /// <summary>连接符（空 = 直接拼接，"()" = 后续片段加括号）。</summary>
+        public string Connector { get; set; }
+        public List<NamingSegment> Segments { get; set; }
+        /// <summary>内置模板不导出。</summary>
+        public bool IsBuiltin { get; set; }
+
+        /// <summary>默认模板：不加变量，保留原名称。</summary>
+        public static NamingTemplate CreateDefault()
+        {
+            return new NamingTemplate { Name = "默认格式" };
+        }
+
+        public static NamingTemplate CreateNew(string name)
+        {
+            return new NamingTemplate { Name = name ?? string.Empty };
+        }
+
+        /// <summary>深拷贝（片段逐个复制，Id 不变）。</summary>
+        public NamingTemplate Clone()
+        {
+            var c = new NamingTemplate { Id = Id, Name = Name, Connector = Connector, IsBuiltin = IsBuiltin };
+            if (Segments != null)
+            {
+                foreach (var s in Segments)
+                {
+                    if (s != null) c.Segments.Add(s.Clone());
+                }
+            }
+            return c;
+        }
+    }
+
     /// <summary>重命名模板库（可导入/导出 JSON 文件）。</summary>
     public sealed class NamingTemplateLibrary
     {
@@ -18,6 +63,9 @@ namespace LordaFen.Utils.Naming
             CurrentId = string.Empty;
             Templates = new ObservableCollection<NamingTemplate>();
         }
+
+        /// <summary>订单标记导出使用的“自定义”模板 Id。</summary>
+        public const string CustomTemplateId = "custom";
 
         public int Version { get; set; }
         public string CurrentId { get; set; }
