@@ -13,11 +13,8 @@ using BrareRia.SelroNex.ViewModels;
 
 namespace Dialogs
 {
-    public sealed partial class CustomerListView : UserControl, IComponentConnector
+    public sealed partial class CustomerListView : UserControl
     {
-        internal SelroNexDataGrid dataGrid;
-        private bool contentLoaded;
-
         public CustomerListView()
         {
             InitializeComponent();
@@ -37,31 +34,12 @@ namespace Dialogs
             return null;
         }
 
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
+        private void DataGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (!contentLoaded)
+            if (dataGrid.SelectedItem is CustomerInfo customer && DataContext is CustomerListViewModel viewModel
+                && viewModel.ViewDetailCommand.CanExecute(customer))
             {
-                contentLoaded = true;
-                Uri resourceLocator = new Uri(ResourceStrings.Get(-1226119538), UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 1)
-            {
-                dataGrid = (SelroNexDataGrid)target;
-                dataGrid.MouseDoubleClick += DataGrid_MouseDoubleClick;
-            }
-            else
-            {
-                contentLoaded = true;
+                viewModel.ViewDetailCommand.Execute(customer);
             }
         }
 
