@@ -11,18 +11,11 @@ using DrareriaShared.UI.Services;
 
 namespace Dialogs
 {
-    public sealed class CreateStoreDialog : SelroNexDialogBase, System.Windows.Markup.IComponentConnector
+    public sealed partial class CreateStoreDialog : SelroNexDialogBase
     {
         private readonly ISelroNexService selroNexService;
         private readonly StoreCreateRequest request;
         private TaskCompletionSource<StoreInfo> completionSource;
-        internal System.Windows.Controls.TextBox NameTextBox;
-        internal System.Windows.Controls.TextBox DescriptionTextBox;
-        internal System.Windows.Controls.TextBox AddressTextBox;
-        internal System.Windows.Controls.TextBox PhoneTextBox;
-        internal System.Windows.Controls.Button CreateButton;
-        internal System.Windows.Controls.TextBlock ErrorTextBlock;
-        private bool contentLoaded;
 
         internal CreateStoreDialog(ISelroNexService selroNexService)
         {
@@ -106,54 +99,6 @@ namespace Dialogs
         private async Task<StoreInfo> SubmitAsync()
         {
             return await this.selroNexService.CreateStoreAsync(this.request);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this.contentLoaded)
-            {
-                return;
-            }
-            this.contentLoaded = true;
-            System.Uri  resourceLocater = new System.Uri(ResourceStrings.fqv(-1226125386), System.UriKind.Relative);
-            System.Windows.Application.LoadComponent((object)this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((System.Windows.Controls.Grid)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnAvatarAreaMouseLeftButtonDown);
-                    return;
-                case 2:
-                    this.NameTextBox = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 3:
-                    this.DescriptionTextBox = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 4:
-                    this.AddressTextBox = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 5:
-                    this.PhoneTextBox = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 6:
-                    this.CreateButton = ((System.Windows.Controls.Button)(target));
-                    this.CreateButton.Click += new System.Windows.RoutedEventHandler(this.OnCreateButtonClick);
-                    return;
-                case 7:
-                    this.ErrorTextBlock = ((System.Windows.Controls.TextBlock)(target));
-                    return;
-                default:
-                    this.contentLoaded = true;
-                    return;
-            }
         }
     }
 }
