@@ -118,7 +118,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         return Task.FromResult<object>(null);
     }
 
-    public Task SortCustomerTagsAsync(List<(string TagId, int SortOrder)> items)
+    public Task SortCustomerTagsAsync(List<(string id, int sortOrder)> items)
     {
         // Unknown tag ids are skipped. A null list throws when it is enumerated.
         foreach (var (tagId, sortOrder) in items)
@@ -418,5 +418,5 @@ internal sealed partial class SelroNexService : ISelroNexService
     /// All paging and filter arguments are ignored, and the same page is always returned.
     /// </summary>
     public Task<PointsUsagePage> GetPointsUsageAsync(int? page, DateTime? beginTime, DateTime? endTime, int size, int chargeSource)
-        => GetPointsUsagePageAsync(true);
+        => BuildPointsUsagePage(true);
 }

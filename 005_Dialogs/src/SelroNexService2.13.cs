@@ -53,7 +53,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task ReactivateStaffAsync(int id)
     {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172708), id), new WildcardValue());
+        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172708), id), new { });
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<Customer>> QuickSearchCustomersAsync(string searchText)
+    public async Task<List<Customer>> SearchCustomersAsync(string searchText)
     {
         // Null search text is sent as an empty query. The text is escaped because it is appended
         // to the URL.
@@ -121,7 +121,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return customers;
     }
 
-    public async Task SaveCustomerTagAsync(CustomerTag customerTag)
+    public async Task UpsertCustomerTagAsync(CustomerTag customerTag)
     {
         // A null tag is ignored and nothing is sent.
         if (customerTag == null)
@@ -154,7 +154,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task DeactivateStaffAsync(int id)
     {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226176702), id), new WildcardValue());
+        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226176702), id), new { });
     }
 
     public async Task<OrderPageResult> GetDispatchListAsync(
@@ -170,10 +170,10 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         string channel,
         DateTime? fromDate,
         DateTime? toDate,
-        int pageIndex,
-        int pageSize,
         string sortExpression,
-        bool descending)
+        bool descending,
+        int pageIndex,
+        int pageSize)
     {
         JObject payload = new JObject
         {
