@@ -91,6 +91,7 @@ namespace DrareriaShared.UI.Services
             Add("ValidationErrorBrush", Rgb(0xD3, 0x2F, 0x2F));
             Add("Toast.InfoBackground", dark ? Rgb(0x37, 0x47, 0x4F) : Rgb(0x45, 0x5A, 0x64));
             Add("Toast.ErrorBackground", Rgb(0xC6, 0x28, 0x28));
+            Add("VoucherPostedStateBrush", Rgb(0x2E, 0x7D, 0x32));
             return dict;
         }
 
