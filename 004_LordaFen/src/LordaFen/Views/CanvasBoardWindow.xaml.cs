@@ -383,7 +383,7 @@ namespace LordaFen.Views
             }
             // A status other than Succeeded or Failed applies no snapshot. The object list is then
             // synced from the scene as it stands.
-            if (result.Status == CanvasBoardLoadStatus.Succeeded)
+            if (result.Status == CanvasBoardLoadStatus.Ok)
             {
                 ApplySnapshot(result.Snapshot);
             }
@@ -3144,6 +3144,16 @@ namespace LordaFen.Views
             TaskPoller.GetInstance().RemoveTaskStatusListener(new Action<string, TaskRunState, IReadOnlyList<TaskResultItem>>(OnTaskStatusChanged));
         }
 
+        private void OnCanvasBoardSessionClosed(object sender, EventArgs e)
+        {
+            // The static hook is dropped only if it still points at this window.
+            Action deleted = CanvasBoardEditingSession.BoardDeleted;
+            if (deleted != null && deleted.Target == this)
+            {
+                CanvasBoardEditingSession.BoardDeleted = null;
+            }
+        }
+
         private void OnBoardDeleted()
         {
             if (boardList != null)
@@ -3253,6 +3263,20 @@ namespace LordaFen.Views
             public ToastKind Kind;
             public int DurationMs;
             public int Generation;
+
+            public void Reshow()
+            {
+                this.Window.ShowToast(this.Message, this.Kind, this.DurationMs);
+            }
+
+            public void OnFadeCompleted(object sender, EventArgs e)
+            {
+                // A newer toast shown during the fade keeps the border visible.
+                if (this.Generation == this.Window._toastGeneration && this.Window.toastBorder != null)
+                {
+                    this.Window.toastBorder.Visibility = Visibility.Collapsed;
+                }
+            }
         }
 
         private sealed class OperationButton
@@ -3265,6 +3289,11 @@ namespace LordaFen.Views
         private sealed partial class ActivateRequest
         {
             public string BoardId;
+
+            public void Run()
+            {
+                ShowOrActivate(this.BoardId);
+            }
         }
 
         /// <summary>

@@ -589,12 +589,12 @@ namespace LordaFen.Services.CanvasBoard
 
             public void Apply(List<CanvasObject> items)
             {
-                CanvasScene.gdc(items, this.toIndex);
+                CanvasScene.gdc(items, this.target, this.toIndex);
             }
 
             public void Revert(List<CanvasObject> items)
             {
-                CanvasScene.gdc(items, this.fromIndex);
+                CanvasScene.gdc(items, this.target, this.fromIndex);
             }
         }
 
@@ -719,6 +719,31 @@ namespace LordaFen.Services.CanvasBoard
                 // The index is clamped to 0..Count so the insert cannot throw if the list has
                 // shrunk since the delete.
                 items.Insert(CanvasScene.Clamp(this.index, 0, items.Count), this.target);
+            }
+        }
+
+        /// <summary>
+        /// Moves the object to the given index of the z-order list; the index is clamped to the
+        /// list. An object that is not in the list is left out.
+        /// </summary>
+        private static void gdc(List<CanvasObject> items, CanvasObject obj, int index)
+        {
+            if (!items.Remove(obj))
+            {
+                return;
+            }
+            items.Insert(CanvasScene.Clamp(index, 0, items.Count), obj);
+        }
+
+        private sealed partial class ResizeCommand
+        {
+            /// <summary>Sets the target's absolute geometry.</summary>
+            private void gdp(double x, double y, double width, double height)
+            {
+                this.target.X = x;
+                this.target.Y = y;
+                this.target.Width = width;
+                this.target.Height = height;
             }
         }
 

@@ -8,5 +8,6 @@ public enum CanvasTool
     Select,
     Pen,
     Rectangle,
-    Eraser
+    Eraser,
+    Clear
 }
