@@ -1,5 +1,6 @@
 using System;
 using GalaSoft.MvvmLight;
+using DrareriaShared.UI.Controls;
 
 /// <summary>
 /// 尺寸取舍对话框的 ViewModel

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Services.CanvasBoard;
+using SilverEnvUtil = SilverUtil.SilverEnvUtil;
 
 namespace LordaFen.Services {
     /// <summary>放大功能的模式、倍率、点数与导出上限规则。</summary>
@@ -233,7 +234,7 @@ namespace LordaFen.Services {
             // The detail is fetched first so the favorite carries its prompt template. Errors from
             // that call propagate.
             var detail = await GetTemplateDetailAsync(templateId).ConfigureAwait(false);
-            var json = "{\"items\":[{\"templateId\":" + Json(templateId) + ",\"promptTemplate\":" + Json(detail.PromptTemplate) + ",\"removed\":false}]}";
+            var json = "{\"items\":[{\"templateId\":" + Json(templateId) + ",\"promptTemplate\":" + Json(detail.PromptText) + ",\"removed\":false}]}";
             var result = await SendJsonAsync<JToken>("POST", ApiStringConfig.PROMPT_FAVORITES + "/client-batch", json, null, false).ConfigureAwait(false);
             return IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
         }

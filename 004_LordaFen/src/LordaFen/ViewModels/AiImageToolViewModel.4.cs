@@ -229,9 +229,9 @@ namespace LordaFen.ViewModels
             RunOnUiThread(() =>
             {
                 historyEntries.Clear();
-                if (historyFile != null && historyFile.Entries != null)
+                if (historyFile != null && historyFile.Items != null)
                 {
-                    foreach (var dto in historyFile.Entries)
+                    foreach (var dto in historyFile.Items)
                     {
                         historyEntries.Add(new AiImageHistoryEntryVm(dto));
                     }

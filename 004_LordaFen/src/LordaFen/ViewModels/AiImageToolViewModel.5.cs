@@ -2,9 +2,7 @@ using DrareriaCdrConvert;
 using LordaFen.Common;
 using LordaFen.Common.Models;
 using LordaFen.Services.AiImage;
-using LordaFen.UI.Controls;
 using DrareriaInterface.Cdr;
-using DrareriaInterface.SqlModels.variant;
 using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -533,7 +531,7 @@ namespace LordaFen.ViewModels
             i.ModelName = ResolveNanoModelLabel(b);
             i.Resolution = e ?? i.Resolution;
             // Only items with an OriginalPath are kept, each with role "reference".
-            i.InputAssets = (h ?? new List<NanoSelectedImageItem>()).Where(j => j != null && !string.IsNullOrWhiteSpace(j.OriginalPath)).Select(j => new AiImageInputAssetRef { Path = j.OriginalPath, FileName = j.FileName, Role = "reference" }).Where(j => !string.IsNullOrWhiteSpace(j.Path)).ToList();
+            i.InputAssets = (h ?? new List<NanoSelectedImageItem>()).Where(j => j != null && !string.IsNullOrWhiteSpace(j.OriginalPath)).Select(j => new AiImageInputAssetRef { Path = j.OriginalPath, DisplayName = j.FileName, Role = "reference" }).Where(j => !string.IsNullOrWhiteSpace(j.Path)).ToList();
             ReplayHistoryDto(new AiImageHistoryEntryDto { Id = Guid.NewGuid().ToString("N"), CreatedAt = DateTime.Now, SchemaVersion = 1, Snapshot = i });
         }
 
@@ -549,7 +547,7 @@ namespace LordaFen.ViewModels
             h.ModelKey = StringTable.bgg(-533160772);
             h.ModelName = StringTable.bgg(-533159745);
             h.Resolution = b ?? h.Resolution;
-            h.InputAssets = (e ?? new List<NanoSelectedImageItem>()).Where(i => i != null && !string.IsNullOrWhiteSpace(i.OriginalPath)).Select(i => new AiImageInputAssetRef { Path = i.OriginalPath, FileName = i.FileName, Role = "reference" }).Where(i => !string.IsNullOrWhiteSpace(i.Path)).ToList();
+            h.InputAssets = (e ?? new List<NanoSelectedImageItem>()).Where(i => i != null && !string.IsNullOrWhiteSpace(i.OriginalPath)).Select(i => new AiImageInputAssetRef { Path = i.OriginalPath, DisplayName = i.FileName, Role = "reference" }).Where(i => !string.IsNullOrWhiteSpace(i.Path)).ToList();
             ReplayHistoryDto(new AiImageHistoryEntryDto { Id = Guid.NewGuid().ToString("N"), CreatedAt = DateTime.Now, SchemaVersion = 1, Snapshot = h });
         }
     }

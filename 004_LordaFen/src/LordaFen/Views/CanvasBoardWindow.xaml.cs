@@ -1626,6 +1626,28 @@ namespace LordaFen.Views
             RefreshSwatchSelection();
         }
 
+        private void RefreshSwatchSelection()
+        {
+            if (swatchItems == null)
+            {
+                return;
+            }
+            // The swatch of the current mask colour gets a border; the others none.
+            string current = canvasSurface.MaskColorHex;
+            for (int i = 0; i < swatchItems.Items.Count; i++)
+            {
+                ContentPresenter presenter = swatchItems.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter;
+                Button button = presenter == null || VisualTreeHelper.GetChildrenCount(presenter) == 0 ? null : VisualTreeHelper.GetChild(presenter, 0) as Button;
+                if (button == null)
+                {
+                    continue;
+                }
+                bool selected = string.Equals(button.Tag as string, current, StringComparison.OrdinalIgnoreCase);
+                button.BorderBrush = Brushes.White;
+                button.BorderThickness = new Thickness(selected ? 2d : 0d);
+            }
+        }
+
         private void RefreshMaskPanel()
         {
             if (maskPanel == null)

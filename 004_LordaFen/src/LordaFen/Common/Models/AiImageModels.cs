@@ -121,5 +121,9 @@ namespace LordaFen.Common.Models
 
         [JsonProperty("displayName")]
         public string DisplayName { get; set; } = string.Empty;
+
+        /// <summary>"reference" for a reference image the user chose.</summary>
+        [JsonProperty("role")]
+        public string Role { get; set; } = string.Empty;
     }
 }

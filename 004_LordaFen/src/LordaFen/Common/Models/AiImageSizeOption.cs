@@ -12,6 +12,12 @@ namespace LordaFen.Common.Models
         public AiImageSizeOption()
         { }
 
+        public AiImageSizeOption(string value, string label)
+        {
+            this.value = value;
+            this.label = label;
+        }
+
         private bool isSelected;
         private int index;
         private string label;

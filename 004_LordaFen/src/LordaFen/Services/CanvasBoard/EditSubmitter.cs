@@ -83,7 +83,7 @@ namespace LordaFen.Services.CanvasBoard
                 IOperationAdapter responseOp = op;
                 string submitResponse = await SendAsync(spec.Endpoint, payload).ConfigureAwait(false);
                 EditResult submitted = responseOp.ParseResponse(submitResponse);
-                if (submitted.Kind == EditResultKind.Image || submitted.Kind == EditResultKind.Url) return submitted;
+                if (submitted.Kind == EditResultKind.InlineBytes || submitted.Kind == EditResultKind.Url) return submitted;
                 // Any kind other than Image or Url must be a RemoteTask with a task id, or there
                 // is nothing to poll.
                 if (submitted.Kind != EditResultKind.RemoteTask || string.IsNullOrWhiteSpace(submitted.TaskId))
@@ -101,7 +101,7 @@ namespace LordaFen.Services.CanvasBoard
             if (result == null) return null;
             // Image results return their bytes with no network call. Null, or any kind other than
             // Url, yields null.
-            if (result.Kind == EditResultKind.Image) { return result.Bytes; }
+            if (result.Kind == EditResultKind.InlineBytes) { return result.Bytes; }
             if (result.Kind != EditResultKind.Url || string.IsNullOrWhiteSpace(result.Url)) { return null; }
             IDrareriaHttpClient client = ResolveClient();
             if (client == null) throw new InvalidOperationException(StringTable.bgg(-533179012));

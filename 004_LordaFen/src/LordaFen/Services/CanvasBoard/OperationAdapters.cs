@@ -22,6 +22,19 @@ namespace LordaFen.Services.CanvasBoard
             Register(new OperationSubmitBuilder());
             Register(new ImageEditSubmitBuilder());
             Register(new WatermarkRemoveAdapter());
+            // The catalog names its operations apart from the server names the adapters carry, so
+            // each catalog id is joined to the adapter that does its job.
+            Register(OperationCatalog.Erase, Find("anywhere_placeholder"));
+            Register(OperationCatalog.Upscale, Find(OperationSubmitBuilder.Name));
+            Register(OperationCatalog.Cutout, Find(OperationSubmitBuilder.Name));
+            Register(OperationCatalog.Layer, Find(OperationSubmitBuilder.Name));
+            Register(OperationCatalog.Edit, Find(OperationSubmitBuilder.Name));
+            Register(OperationCatalog.WatermarkRemove, new WatermarkRemoveAdapter());
+        }
+
+        private static void Register(string operationId, IOperationAdapter adapter)
+        {
+            AdapterMap[operationId] = adapter;
         }
 
         public static void Register(IOperationAdapter adapter)
