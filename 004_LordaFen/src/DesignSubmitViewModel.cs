@@ -570,4 +570,19 @@ sealed partial class DesignSubmitViewModel : ViewModelBase
     {
         return Lines.Where(IsMarkedLine).ToList();
     }
+    /// <summary>
+    /// A line stands for a mark or an exported product when it still carries its mark guid or row
+    /// key.
+    /// </summary>
+    static bool IsMarkedLine(DesignSubmitLine line)
+    {
+        return line != null && (!string.IsNullOrEmpty(line.MarkGuid) || !string.IsNullOrEmpty(line.RowKey));
+    }
+    /// <summary>
+    /// A line cannot be submitted without a product name or with a quantity below one.
+    /// </summary>
+    static bool IsIncompleteLine(DesignSubmitLine line)
+    {
+        return line == null || string.IsNullOrWhiteSpace(line.ProductName) || line.Quantity < 1;
+    }
 }

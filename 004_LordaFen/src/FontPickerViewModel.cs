@@ -193,4 +193,26 @@ internal sealed partial class FontPickerViewModel : ViewModelBase
             if (trimmedText.Length == 0 || item.Name.IndexOf(trimmedText, StringComparison.OrdinalIgnoreCase) >= 0) Fonts.Add(item);
         }
     }
+
+    /// <summary>Sets the font of the text objects selected on the canvas.</summary>
+    private async void DoApplyFont(FontItem item)
+    {
+        if (item == null) return;
+        var cdr = LordaFen.Common.CdrServiceLocator.Current;
+        IntPtr host = LordaFen.Common.CdrServiceLocator.GetCurrentHostHandle();
+        if (cdr == null || !cdr.IsConnected)
+        {
+            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
+            return;
+        }
+        string face = item.FaceName;
+        int changed = await System.Threading.Tasks.Task.Run(() => cdr.SetTextFont(face));
+        ToastNotifier.ShowToast(host, changed > 0 ? "已应用字体 " + item.Name : "请先选择文字对象", changed <= 0, 2000);
+    }
+
+    /// <summary>Orders the fonts by their shown name in the current culture.</summary>
+    private static int CompareFonts(FontItem a, FontItem b)
+    {
+        return string.Compare(a.Name, b.Name, StringComparison.CurrentCulture);
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using LordaFen.Common;
@@ -9,6 +10,7 @@ using LordaFen.Services.IconSource;
 using DrareriaShared.UI.Models;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using SilverUtil.Logging;
 
 internal sealed partial class IconSearchViewModel : ViewModelBase
 {
@@ -204,6 +206,35 @@ internal sealed partial class IconSearchViewModel : ViewModelBase
         finally
         {
             semaphore.Release();
+        }
+    }
+
+    /// <summary>
+    /// Fetches the icon's SVG in black, writes it to a temp file and imports it into the active
+    /// document.
+    /// </summary>
+    private async void ExecuteImportIcon(IconItemViewModel icon)
+    {
+        if (icon == null || icon.Item == null) return;
+        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
+        try
+        {
+            var svg = await _registry.Sources[0].GetSvgAsync(icon.Item, "#000000");
+            if (string.IsNullOrEmpty(svg))
+            {
+                ToastNotifier.ShowToast(host, "获取图标失败,请稍后再试", true, 2000);
+                return;
+            }
+            string path = Path.Combine(Path.GetTempPath(), "icon_" + Guid.NewGuid().ToString("N") + ".svg");
+            File.WriteAllText(path, svg);
+            var cdr = CdrServiceLocator.Current;
+            bool imported = cdr != null && await Task.Run(() => cdr.ImportFile(path));
+            ToastNotifier.ShowToast(host, imported ? "已导入 " + icon.Name : "导入失败,请确认已打开文档", !imported, 2000);
+        }
+        catch (Exception ex)
+        {
+            LocalLogger.Warn("IconsViewModel", $"Import failed for {icon.Name}: {ex.Message}");
+            ToastNotifier.ShowToast(host, "导入失败", true, 2000);
         }
     }
 }

@@ -1,6 +1,9 @@
 using DrareriaInterface.Cdr;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using System;
+using System.Threading.Tasks;
+using LordaFen.Common;
 
 internal sealed partial class LayerDirectionViewModel : ViewModelBase
 {
@@ -70,6 +73,31 @@ internal sealed partial class LayerDirectionViewModel : ViewModelBase
             {
                 FirstDirection = FixInnerHolesFirstDirections.Original;
             }
+        }
+    }
+
+    /// <summary>
+    /// Fixes the inner holes of the selection: the outer layer gets the chosen winding and each
+    /// hole the opposite one.
+    /// </summary>
+    private async void ExecuteFixInnerHolesAsync()
+    {
+        ICdrService cdr = CdrServiceLocator.Current;
+        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
+        if (cdr == null || !cdr.IsConnected)
+        {
+            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
+            return;
+        }
+        string direction = FirstDirection;
+        try
+        {
+            int filled = await Task.Run(() => cdr.FixInnerHoles(direction));
+            ToastNotifier.ShowToast(host, filled >= 0 ? "已修复 " + filled + " 个内孔" : "修复内孔失败", filled < 0, 2500);
+        }
+        catch (Exception ex)
+        {
+            ToastNotifier.ShowToast(host, ex.Message, true, 3000);
         }
     }
 }

@@ -170,6 +170,23 @@ public bool? Flag;
 public FlagState()
 {
 }
+
+/// <summary>
+/// Windows: the probe counts as passed once visual styles could be set up on the STA thread.
+/// </summary>
+internal void cuk()
+{
+InitializeVisualStyles();
+Flag = true;
+}
+
+/// <summary>
+/// Other platforms have no STA user interface.
+/// </summary>
+internal void cul()
+{
+Flag = false;
+}
 }
 
 private sealed partial class ThreadRunState
@@ -181,6 +198,22 @@ public Exception Failure;
 
 public ThreadRunState()
 {
+}
+
+/// <summary>
+/// Runs the work and records its failure for the waiting caller instead of letting it end the
+/// thread.
+/// </summary>
+internal void cuo()
+{
+try
+{
+Work();
+}
+catch (Exception ex)
+{
+Failure = ex;
+}
 }
 }
 }

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SilverInvokeCppLib.SilverLog;
 using SilverUtil;
-using SilverUtil.API.Response;
 using System;
 using System.Net.Http;
 using System.Security.Authentication;

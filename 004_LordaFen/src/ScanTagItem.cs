@@ -12,7 +12,7 @@ using DrareriaShared.UI.Models;
 /// </summary>
 internal sealed class ScanTagItem : ObservableObject
 {
-    public ScanTagItem(CdrDocumentTagInfo info, byte[] thumbnailBytes)
+    public ScanTagItem(CdrDocumentTagInfo info, byte[] thumbnailBytes = null)
     {
         Info = info;
         // Initial check state comes from MarkScanPolicy. After that it changes only through

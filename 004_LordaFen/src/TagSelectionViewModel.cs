@@ -21,7 +21,7 @@ internal sealed class TagSelectionViewModel : ObservableObject
 	{
 		this.items = new ObservableCollection<ScanTagItem>(source.Select(delegate(CdrDocumentTagInfo info)
 		{
-			byte[] previewFrameBytes2;
+			byte[] previewFrameBytes2 = null;
 			bool flag = previewFrameBytes == null || !previewFrameBytes.TryGetValue(info.SourcePath, out previewFrameBytes2);
 			ScanTagItem result = (flag ? new ScanTagItem(info) : new ScanTagItem(info, previewFrameBytes2));
 			return result;

@@ -9,7 +9,11 @@ namespace DrareriaShared.UI.Models
     {
         public DateTime CreatedAt { get; set; }
         public bool IsActive { get; set; }
+        /// <summary>Still offered by the store.</summary>
+        public bool IsAvailable => IsActive;
         public string MaterialId { get; set; }
+        /// <summary>The same id as <see cref="MaterialId"/>.</summary>
+        public string Id => MaterialId;
         public string Name { get; set; }
         public string Remark { get; set; }
         public int SortOrder { get; set; }

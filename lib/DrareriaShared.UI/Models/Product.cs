@@ -11,10 +11,13 @@ namespace DrareriaShared.UI.Models
         public DateTime CreatedAt { get; set; }
         public double? DefaultHeight { get; set; }
         public double? DefaultWidth { get; set; }
-        public string Id { get; set; }
+        /// <summary>The same id as <see cref="ProductId"/>.</summary>
+        public string Id { get => ProductId; set => ProductId = value; }
         public string ImageFileKey { get; set; }
         public string ImageUrl { get; set; }
         public bool IsActive { get; set; }
+        /// <summary>Still offered by the store (an inactive product keeps its name on old quotes).</summary>
+        public bool IsAvailable => IsActive;
         public string Kind { get; set; }
         public string Name { get; set; }
         public string ProductId { get; set; }

@@ -31,5 +31,11 @@ namespace LordaFen.CdrUtils
         /// </summary>
         public string SourceOrderNo { get; set; }
         public string SourceLineId { get; set; }
+
+        /// <summary>
+        /// The file the mark's preview was exported to, set after the scan; the preview bytes are
+        /// keyed by it.
+        /// </summary>
+        public string SourcePath { get; set; }
     }
 }

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Xml.Linq;
 using DrareriaCdrConvert;
 using LordaFen.Common;
-using SilverUtil.IO;
 using SilverUtil.Models;
 
 using SilverUtil.Utils;

@@ -73,7 +73,7 @@ namespace LordaFen.ViewModels
         private Material _markSelectedMaterial;
         private bool _isMarkHelpOpen;
         private bool _isBusy;
-        private ObservableCollection<sz> _markRegistry;
+        private ObservableCollection<QuoteLineRowViewModel> _markRegistry;
         private OrderLineSummary _selectedOrderLine;
         private readonly RelayCommand _openDesktopStoreCommand;
         private readonly RelayCommand _openOrdersPageCommand;
@@ -87,8 +87,8 @@ namespace LordaFen.ViewModels
         private readonly RelayCommand _bindSelectedLineCommand;
         private readonly RelayCommand _clearAllMarksCommand;
         private readonly RelayCommand _submitOrderCommand;
-        private readonly RelayCommand<sz> _deleteMarkCommand;
-        private readonly RelayCommand<sz> _locateMarkCommand;
+        private readonly RelayCommand<QuoteLineRowViewModel> _deleteMarkCommand;
+        private readonly RelayCommand<QuoteLineRowViewModel> _locateMarkCommand;
         private readonly RelayCommand _scanDocumentCommand;
         private readonly RelayCommand _openOrderDetailCommand;
         private bool _isSearchingOrder;
@@ -121,7 +121,7 @@ namespace LordaFen.ViewModels
             };
             _exportFormat = "PNG";
             _exportMaxEdge = "4096";
-            MarkRegistry = new ObservableCollection<sz>();
+            MarkRegistry = new ObservableCollection<QuoteLineRowViewModel>();
             _productTypes = new ObservableCollection<string>();
             _openDesktopStoreCommand = new RelayCommand(OpenDesktopStore);
             _openOrdersPageCommand = new RelayCommand(OpenOrdersPage);
@@ -135,8 +135,8 @@ namespace LordaFen.ViewModels
             _bindSelectedLineCommand = new RelayCommand(BindSelectedLine);
             _clearAllMarksCommand = new RelayCommand(ClearAllMarks);
             _submitOrderCommand = new RelayCommand(SubmitOrder);
-            _deleteMarkCommand = new RelayCommand<sz>(DeleteMark);
-            _locateMarkCommand = new RelayCommand<sz>(LocateMark);
+            _deleteMarkCommand = new RelayCommand<QuoteLineRowViewModel>(DeleteMark);
+            _locateMarkCommand = new RelayCommand<QuoteLineRowViewModel>(LocateMark);
             _scanDocumentCommand = new RelayCommand(ScanDocument);
             _openOrderDetailCommand = new RelayCommand(OpenOrderDetail);
             _setMarkModeCommand = new RelayCommand(SetMarkMode);
@@ -1144,7 +1144,7 @@ namespace LordaFen.ViewModels
             return true;
         }
 
-        private sz FindRegistryMark(CdrSelectedTagInfo tagInfo, string documentId)
+        private QuoteLineRowViewModel FindRegistryMark(CdrSelectedTagInfo tagInfo, string documentId)
         {
             // Only original tags are matched. An empty DocId on either side matches any document,
             // while document ids compare ignoring case and guids compare exactly.
@@ -1312,7 +1312,7 @@ namespace LordaFen.ViewModels
             }
         }
 
-        private void RelinkMark(sz mark)
+        private void RelinkMark(QuoteLineRowViewModel mark)
         {
             if (QuoteCatalogLinkPolicy.ShouldResolve(_productDictOrigin))
             {
@@ -1399,7 +1399,7 @@ namespace LordaFen.ViewModels
                    / Math.Max(Math.Abs(first.Value), Math.Abs(second.Value)) <= 0.05;
         }
 
-        public ObservableCollection<sz> MarkRegistry
+        public ObservableCollection<QuoteLineRowViewModel> MarkRegistry
         {
             get => _markRegistry;
             set
@@ -1534,9 +1534,9 @@ namespace LordaFen.ViewModels
 
         public RelayCommand SubmitOrderCommand => _submitOrderCommand;
 
-        public RelayCommand<sz> DeleteMarkCommand => _deleteMarkCommand;
+        public RelayCommand<QuoteLineRowViewModel> DeleteMarkCommand => _deleteMarkCommand;
 
-        public RelayCommand<sz> LocateMarkCommand => _locateMarkCommand;
+        public RelayCommand<QuoteLineRowViewModel> LocateMarkCommand => _locateMarkCommand;
 
         public RelayCommand ScanDocumentCommand => _scanDocumentCommand;
 
@@ -1681,10 +1681,10 @@ namespace LordaFen.ViewModels
             return refs;
         }
 
-        private static sz CreateMarkRow(ScanTagItem item, CdrDocumentTagScan scan)
+        private static QuoteLineRowViewModel CreateMarkRow(ScanTagItem item, CdrDocumentTagScan scan)
         {
             CdrDocumentTagInfo info = item.Info;
-            var row = new sz
+            var row = new QuoteLineRowViewModel
             {
                 MarkGuid = info.Guid,
                 RowKey = info.Guid,
@@ -1733,7 +1733,7 @@ namespace LordaFen.ViewModels
             }
         }
 
-        private static sz FindRegistryRow(List<sz> rows, DesignSubmitLine line)
+        private static QuoteLineRowViewModel FindRegistryRow(List<QuoteLineRowViewModel> rows, DesignSubmitLine line)
         {
             if (rows == null || line == null)
             {
@@ -1763,7 +1763,7 @@ namespace LordaFen.ViewModels
             }
             // This is a snapshot of the registry. Later steps remove submitted rows from
             // MarkRegistry while still looking rows up in this list.
-            var rows = new List<sz>(MarkRegistry);
+            var rows = new List<QuoteLineRowViewModel>(MarkRegistry);
             // When no row carries a document id, document preflight is skipped and treated as
             // ready, because there is no document to check.
             bool allUnlinked = rows.All(r => string.IsNullOrEmpty(r.DocId));
@@ -1986,7 +1986,7 @@ namespace LordaFen.ViewModels
             return directory;
         }
 
-        private static string WriteThumbnailFile(string markGuid, List<sz> rows, string directory, List<string> tempFiles)
+        private static string WriteThumbnailFile(string markGuid, List<QuoteLineRowViewModel> rows, string directory, List<string> tempFiles)
         {
             // The first row with this guid supplies the bytes. Rows without thumbnail bytes yield
             // no image path.
@@ -2014,7 +2014,7 @@ namespace LordaFen.ViewModels
             }
         }
 
-        private void ClearLineMark(sz mark)
+        private void ClearLineMark(QuoteLineRowViewModel mark)
         {
             // Only mark rows that came from an order line are cleared, and only when that order is
             // the one currently selected.
@@ -2340,16 +2340,16 @@ namespace LordaFen.ViewModels
 
         private sealed class MarkPreviewResult
         {
-            private readonly List<sz> _rows = new List<sz>();
-            private readonly List<sz> _replacedRows = new List<sz>();
+            private readonly List<QuoteLineRowViewModel> _rows = new List<QuoteLineRowViewModel>();
+            private readonly List<QuoteLineRowViewModel> _replacedRows = new List<QuoteLineRowViewModel>();
             /// <summary>
             /// -1 means the new rows are appended at the end of the registry.
             /// </summary>
             private int _limit = -1;
 
-            public List<sz> Rows => _rows;
+            public List<QuoteLineRowViewModel> Rows => _rows;
 
-            public List<sz> GetReplacedRows()
+            public List<QuoteLineRowViewModel> GetReplacedRows()
             {
                 return _replacedRows;
             }

@@ -7,7 +7,6 @@ using DrareriaInterface.Cdr;
 using DrareriaInterface.Cdr.Models;
 using LordaFen.Utils;
 using GalaSoft.MvvmLight;
-using SilverUtil.UI.Mvvm;
 
 namespace LordaFen.ViewModels
 {

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using SilverUtil.UI.Mvvm;
 using System;
 using System.Globalization;
 

@@ -10,6 +10,7 @@ using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using LordaFen.Common;
+using LordaFen.ViewModels;
 
 namespace LordaFen.Views
 {

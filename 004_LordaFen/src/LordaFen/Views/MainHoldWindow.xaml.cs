@@ -3,8 +3,6 @@ using SilverUtil;
 using SilverUtil.UI;
 using SilverUtil.UI.Models;
 using SilverUtil.UI.Views;
-using SilverUtil.Win32.Api;
-using SilverUtil.Win32.Api.Models;
 using System;
 using System.IO;
 using System.Windows;

@@ -1,4 +1,5 @@
 using LordaFen.Common;
+using LordaFen.ViewModels;
 using DrareriaShared.UI.Controls;
 using DrareriaShared.UI.Models;
 using System;

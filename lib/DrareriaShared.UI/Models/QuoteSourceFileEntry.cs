@@ -1,0 +1,8 @@
+namespace DrareriaShared.UI.Models
+{
+    public class QuoteSourceFileEntry
+    {
+        public string Path { get; set; }
+        public long SizeBytes { get; set; }
+    }
+}
