@@ -290,9 +290,11 @@ internal sealed class CdrFileViewModel : ViewModelBase
         }
         // The request carries the uploaded object key, the target major version and the source
         // major version, in that order.
-        string requestJson = JsonConvert.SerializeObject(new CommandDataPair<string, UpdateDescriptor<string, int, int>>(
-            "CdrVersionCvt",
-            new UpdateDescriptor<string, int, int>(objectName, cdrVersion.CdrVersionMajor, cdrFileInfo.CdrVer.CdrVersionMajor)));
+        string requestJson = JsonConvert.SerializeObject(new
+        {
+            command = "CdrVersionCvt",
+            data = new { objectName = objectName, targetVersion = cdrVersion.CdrVersionMajor, sourceVersion = cdrFileInfo.CdrVer.CdrVersionMajor },
+        });
         SilverLog.WriteSystemLog(SilverLogLevel.Info, "转换请求参数 " + requestJson, currUn, 297);
         try
         {

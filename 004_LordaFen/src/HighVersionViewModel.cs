@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
+using DrareriaCdrConvert.Convert;
+using LordaFen;
+using LordaFen.Services;
 using GalaSoft.MvvmLight;
 using Microsoft.Win32;
 using LordaFen.Common;
@@ -61,5 +66,52 @@ internal sealed partial class HighVersionViewModel : ViewModelBase
 
         // 对选择的文件执行与拖拽相同的逻辑
         OpenFileAsync(openFileDialog.FileName);
+    }
+
+    /// <summary>
+    /// Opens a file saved by a newer CorelDRAW: after the conversion licence check, the file is
+    /// converted to the running CorelDRAW's version in a temp copy, which is then opened.
+    /// </summary>
+    private async void OpenFileAsync(string path)
+    {
+        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
+        ConvertResult refusal = await LicenseChecker.CheckLicenseAsync();
+        if (refusal != null)
+        {
+            ToastNotifier.ShowToast(host, string.IsNullOrEmpty(refusal.Message) ? ConvertResult.DefaultMessage(refusal.Kind) : refusal.Message, true, 3000);
+            return;
+        }
+        ICdrVersionConverter converter = AttachBridge.Services?.Convert;
+        var app = AttachBridge.CdrApplication;
+        if (converter == null || app == null)
+        {
+            ToastNotifier.ShowToast(host, "版本转换服务不可用", true, 2500);
+            return;
+        }
+        int version = app.VersionMajor;
+        string target = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "-v" + version + ".cdr");
+        ConvertResult result;
+        try
+        {
+            result = await Task.Run(() => converter.Convert(path, target, version));
+        }
+        catch (Exception ex)
+        {
+            ToastNotifier.ShowToast(host, "转换失败：" + ex.Message, true, 3000);
+            return;
+        }
+        if (result == null || result.Status != ConvertStatus.Converted)
+        {
+            ToastNotifier.ShowToast(host, result == null || string.IsNullOrEmpty(result.Message) ? ConvertResult.DefaultMessage(result?.Kind ?? RefusalKind.Unexpected) : result.Message, true, 3000);
+            return;
+        }
+        try
+        {
+            app.OpenDocument(string.IsNullOrEmpty(result.DstPath) ? target : result.DstPath);
+        }
+        catch (Exception ex)
+        {
+            ToastNotifier.ShowToast(host, "打开文件失败：" + ex.Message, true, 3000);
+        }
     }
 }

@@ -4,6 +4,7 @@ using DrareriaCdrConvert.Convert;
 using LordaFen;
 using LordaFen.Common;
 using LordaFen.Services;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 转换前的授权检查

@@ -33,4 +33,10 @@ internal sealed class ResourceStrings
     {
         _resourceCulture = culture;
     }
+
+    /// <summary>The placeholder an order line shows for a product or material that is not set yet.</summary>
+    internal static string OrderLineSummary_ProductDisplay_项目未更新
+    {
+        get { return GetResourceManager().GetString("OrderLineSummary_ProductDisplay_项目未更新", _resourceCulture); }
+    }
 }

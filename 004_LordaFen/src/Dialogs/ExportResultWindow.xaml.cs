@@ -53,7 +53,7 @@ namespace Dialogs
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(path) && System.IO.File.Exists(path))
-                        ExplorerUtil.SelectFile(path);
+                        ExplorerUtil.RevealInExplorer(path);
                     else if (!string.IsNullOrWhiteSpace(path) && System.IO.Directory.Exists(path))
                         ExplorerUtil.OpenFolder(path);
                 }

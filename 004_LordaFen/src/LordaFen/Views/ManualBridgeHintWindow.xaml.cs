@@ -43,5 +43,21 @@ namespace LordaFen.Views
         {
             OnSourceInitialized();
         }
+
+        /// <summary>
+        /// A click on the bar never activates it (WM_MOUSEACTIVATE answered with MA_NOACTIVATE), so
+        /// the focus stays in CorelDRAW.
+        /// </summary>
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            const int WM_MOUSEACTIVATE = 0x0021;
+            const int MA_NOACTIVATE = 3;
+            if (msg == WM_MOUSEACTIVATE)
+            {
+                handled = true;
+                return new IntPtr(MA_NOACTIVATE);
+            }
+            return IntPtr.Zero;
+        }
     }
 }

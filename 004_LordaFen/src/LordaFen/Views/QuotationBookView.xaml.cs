@@ -181,7 +181,7 @@ namespace LordaFen.Views
 
         private void SelroNexInviteLink_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Navigation.OpenSelroNexInvitations();
+            AttachBridge.Services?.Navigation?.OpenSelroNexInvitations();
         }
     }
 }

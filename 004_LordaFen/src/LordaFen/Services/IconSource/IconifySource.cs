@@ -179,5 +179,20 @@ namespace LordaFen.Services.IconSource
         {
             return ((collections?[prefix] as JObject)?["license"] as JObject)?["spdx"]?.ToString();
         }
+
+        /// <summary>
+        /// The icon set's grid size from its collection info ("height", a number or a list of
+        /// numbers); 24 when the info gives none.
+        /// </summary>
+        private static System.Int32 lbb(JObject collections, System.String prefix)
+        {
+            JToken height = (collections?[prefix] as JObject)?["height"];
+            if (height is JArray list)
+            {
+                height = list.Count > 0 ? list[0] : null;
+            }
+            System.Int32 size;
+            return height != null && System.Int32.TryParse(height.ToString(), out size) && size > 0 ? size : 24;
+        }
     }
 }
