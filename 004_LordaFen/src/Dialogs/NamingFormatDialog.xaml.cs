@@ -38,7 +38,7 @@ namespace Dialogs
         /// <summary>
         /// 有未保存修改时关闭前的询问：保存、放弃或取消。
         /// </summary>
-        internal static Func<Window, ChoiceDialog.ChoiceResult> UnsavedChangesPrompt = ConfirmUnsavedChanges;
+        internal static Func<Window, ChoiceResult> UnsavedChangesPrompt = ConfirmUnsavedChanges;
 
         internal NamingFormatViewModel GetViewModel()
         {
@@ -262,18 +262,18 @@ namespace Dialogs
                 // window open.
                 e.Cancel = true;
                 var choice = UnsavedChangesPrompt == null
-                    ? ChoiceDialog.ChoiceResult.Cancel
+                    ? ChoiceResult.None
                     : UnsavedChangesPrompt(this);
                 switch (choice)
                 {
-                    case ChoiceDialog.ChoiceResult.Save:
+                    case ChoiceResult.Primary:
                         _closeConfirmed = true;
                         MarkViewModelClean();
                         // Close cannot be called again while Closing is running, so the save-close
                         // is queued; MarkViewModelClean comes first so IsDirty no longer asks.
                         Dispatcher.BeginInvoke(new Action(CloseWithSave));
                         break;
-                    case ChoiceDialog.ChoiceResult.Discard:
+                    case ChoiceResult.Secondary:
                         _closeConfirmed = true;
                         // Closes without a true DialogResult, so Edit returns null and the edits
                         // are dropped.
@@ -289,6 +289,15 @@ namespace Dialogs
         private string ImportFromFile()
         {
             return ImportPrompt(this);
+        }
+
+        /// <summary>
+        /// The default unsaved-changes prompt: the two-way choice dialog, where the primary answer
+        /// saves, the secondary discards and closing it cancels.
+        /// </summary>
+        private static ChoiceResult ConfirmUnsavedChanges(Window owner)
+        {
+            return ChoiceDialog.Prompt(owner);
         }
 
         /// <summary>
