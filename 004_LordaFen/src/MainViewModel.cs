@@ -609,7 +609,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         popup.Owner = CoraToolBoxView.Current;
         popup.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
 
-        if (popup.ShowDialog() == DialogOutcome.Confirmed)
+        if (popup.ShowDialog() == PopupResult.ViewDetail)
         {
             ArticleQueue.GetInstance().PlayArticle(announcement.Id);
             return;

@@ -24,6 +24,11 @@ internal sealed class ResourceStrings
         return _resourceManager;
     }
 
+    internal static string OrderLineSummary_ProductDisplay_项目未更新
+    {
+        get { return GetResourceManager().GetString("OrderLineSummary_ProductDisplay_项目未更新", _resourceCulture); }
+    }
+
     internal static CultureInfo GetCulture()
     {
         return _resourceCulture;

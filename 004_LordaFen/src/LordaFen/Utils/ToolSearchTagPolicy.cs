@@ -11,5 +11,8 @@ namespace LordaFen.Utils
             if (!hasPanel) return null;
             return "内置";
         }
+
+        /// <summary>Among tools not yet added, those usable without login come first.</summary>
+        public static int DisabledSortOrder(bool requiresLogin) => requiresLogin ? 1 : 0;
     }
 }

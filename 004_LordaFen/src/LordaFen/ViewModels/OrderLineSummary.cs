@@ -238,13 +238,13 @@ namespace LordaFen.ViewModels
         /// <summary>（名称）为空时才提示项目未更新
         /// 产品显示
         /// </summary>
-        public string ProductDisplay => string.IsNullOrWhiteSpace(ProductOrName()) ? LordaFen.Properties.Resources
+        public string ProductDisplay => string.IsNullOrWhiteSpace(ProductOrName()) ? ResourceStrings
            .OrderLineSummary_ProductDisplay_项目未更新: ProductOrName();
 
         /// <summary>
         /// 材料显示
         /// </summary>
-        public string MaterialDisplay => string.IsNullOrWhiteSpace(MaterialOrName()) ? LordaFen.Properties.Resources
+        public string MaterialDisplay => string.IsNullOrWhiteSpace(MaterialOrName()) ? ResourceStrings
            .OrderLineSummary_ProductDisplay_项目未更新: MaterialOrName();
 
         /// <summary>

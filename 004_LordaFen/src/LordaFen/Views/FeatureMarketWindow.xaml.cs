@@ -202,7 +202,7 @@ namespace LordaFen.Views
             {
                 // Toggles first, then rebuilds, so the label, badge and filter membership reflect
                 // the new state. Under the enabled or disabled filter, the card disappears.
-                _manager.ToggleEnabled(item.Key);
+                _manager.SetEnabled(item.Id, !item.Enabled);
                 ApplyFilter();
             };
 

@@ -238,7 +238,7 @@ namespace LordaFen.Views {
                 seedOrder[_seeds[i].Key] = i;
             }
 
-            List<FeatureSearchHit> hits = FeatureSearch.Search(query, _features);
+            IReadOnlyList<FeatureSearchHit> hits = FeatureSearch.Search(query, _features);
             List<FeatureSearchHit> enabledHits = new List<FeatureSearchHit>();
             List<FeatureSearchHit> disabledHits = new List<FeatureSearchHit>();
             foreach (FeatureSearchHit hit in hits) {
@@ -257,7 +257,7 @@ namespace LordaFen.Views {
                 .ToList();
             // Also stable: hits with the same DisabledSortOrder keep their search order.
             var disabled = disabledHits
-                .OrderBy(r => ToolSearchTagPolicy.DisabledSortOrder(r.Item.RequiresLogin, r.Item.RequiresActive))
+                .OrderBy(r => ToolSearchTagPolicy.DisabledSortOrder(r.Item.RequiresLogin))
                 .ToList();
 
             resultsPanel.Children.Clear();
@@ -297,7 +297,7 @@ namespace LordaFen.Views {
             FontFamily iconFamily = (FontFamily)FindResource("UnpackToolSwitcherIcon");
             bool completed = _completedIds.Contains(hit.Item.Id);
 
-            FrameworkElement icon = GlyphIcon.Build(hit.Item.Icon, iconFamily, 13);
+            FrameworkElement icon = GlyphIcon.CreateTextGlyph(hit.Item.Icon, iconFamily, 13);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
             TextBlock nameText = new TextBlock {
@@ -462,7 +462,7 @@ namespace LordaFen.Views {
         private FrameworkElement BuildSeedContent(ToolPanel seed) {
             FontFamily iconFamily = (FontFamily)FindResource("UnpackToolSwitcherIcon");
 
-            FrameworkElement icon = GlyphIcon.Build(seed.GetTag(), iconFamily, 12);
+            FrameworkElement icon = GlyphIcon.CreateTextGlyph(seed.GetTag(), iconFamily, 12);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
             TextBlock label = new TextBlock {
