@@ -24,6 +24,11 @@ internal sealed class ResourceStrings
         return _resourceManager;
     }
 
+    internal static string OrderLineSummary_ProductDisplay_项目未更新
+    {
+        get { return GetResourceManager().GetString("OrderLineSummary_ProductDisplay_项目未更新", _resourceCulture); }
+    }
+
     internal static CultureInfo GetCulture()
     {
         return _resourceCulture;
@@ -32,11 +37,5 @@ internal sealed class ResourceStrings
     internal static void SetCulture(CultureInfo culture)
     {
         _resourceCulture = culture;
-    }
-
-    /// <summary>The placeholder an order line shows for a product or material that is not set yet.</summary>
-    internal static string OrderLineSummary_ProductDisplay_项目未更新
-    {
-        get { return GetResourceManager().GetString("OrderLineSummary_ProductDisplay_项目未更新", _resourceCulture); }
     }
 }

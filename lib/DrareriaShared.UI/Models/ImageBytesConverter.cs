@@ -1,19 +1,14 @@
-using System;
 using System.IO;
 using System.Windows.Media.Imaging;
 
 namespace DrareriaShared.UI.Models
 {
-    /// <summary>Turns encoded image bytes (PNG, JPEG, ...) into a frozen bitmap for binding.</summary>
     public static class ImageBytesConverter
     {
-        /// <summary>Null or empty bytes, or bytes that do not decode, give null.</summary>
+        /// <summary>A frozen image decoded from encoded bytes; null for no bytes or bytes that are no image.</summary>
         public static BitmapImage ToBitmapImage(byte[] bytes)
         {
-            if (bytes == null || bytes.Length == 0)
-            {
-                return null;
-            }
+            if (bytes == null || bytes.Length == 0) return null;
             try
             {
                 var image = new BitmapImage();
@@ -27,7 +22,7 @@ namespace DrareriaShared.UI.Models
                 image.Freeze();
                 return image;
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 return null;
             }

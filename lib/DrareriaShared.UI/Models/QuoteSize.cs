@@ -2,22 +2,14 @@ using System.Globalization;
 
 namespace DrareriaShared.UI.Models
 {
-    /// <summary>The size text of a quote line, such as "600×400mm".</summary>
     public static class QuoteSize
     {
-        /// <summary>Up to two decimals, trailing zeros dropped; a missing side shows as "?", both missing give "".</summary>
+        /// <summary>"width×height unit", or empty while either side is unknown.</summary>
         public static string Format(double? width, double? height, string unit)
         {
-            if (!width.HasValue && !height.HasValue)
-            {
-                return string.Empty;
-            }
-            return Side(width) + "×" + Side(height) + (unit ?? string.Empty);
-        }
-
-        private static string Side(double? value)
-        {
-            return value.HasValue ? value.Value.ToString("0.##", CultureInfo.InvariantCulture) : "?";
+            if (width == null || height == null) return string.Empty;
+            string text = width.Value.ToString("0.##", CultureInfo.InvariantCulture) + "×" + height.Value.ToString("0.##", CultureInfo.InvariantCulture);
+            return string.IsNullOrEmpty(unit) ? text : text + " " + unit;
         }
     }
 }

@@ -6,32 +6,21 @@ namespace DrareriaShared.UI.Models
     public static class QuoteSourceFilePolicy
     {
         /// <summary>
-        /// Rows of unsaved documents are counted and left out, rows without an existing file too;
-        /// each file is taken once (paths ignore case) while the total stays within maxBytes.
+        /// Each saved file once, in row order, while the total stays within <paramref name="maxTotalBytes"/>.
+        /// Rows whose document has no saved file, or unsaved changes, are counted instead.
         /// </summary>
-        public static QuoteSourceFileSelection Select(IEnumerable<QuoteSourceFileCandidate> candidates, long maxBytes)
+        public static QuoteSourceFileSelection Select(List<QuoteSourceFileCandidate> candidates, long maxTotalBytes)
         {
             var selection = new QuoteSourceFileSelection();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (candidates == null) return selection;
-            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (QuoteSourceFileCandidate c in candidates)
+            foreach (var c in candidates)
             {
                 if (c == null) continue;
-                if (c.DocDirty)
-                {
-                    selection.RowsDirty++;
-                    continue;
-                }
-                if (string.IsNullOrEmpty(c.FilePath) || !c.FileExists)
-                {
-                    selection.RowsWithoutFile++;
-                    continue;
-                }
-                if (taken.Contains(c.FilePath) || selection.TotalBytes + c.SizeBytes > maxBytes)
-                {
-                    continue;
-                }
-                taken.Add(c.FilePath);
+                if (c.DocDirty) { selection.RowsDirty++; continue; }
+                if (string.IsNullOrEmpty(c.FilePath) || !c.FileExists) { selection.RowsWithoutFile++; continue; }
+                if (!seen.Add(c.FilePath)) continue;
+                if (selection.TotalBytes + c.SizeBytes > maxTotalBytes) continue;
                 selection.Files.Add(new QuoteSourceFileEntry { Path = c.FilePath, SizeBytes = c.SizeBytes });
                 selection.TotalBytes += c.SizeBytes;
             }
