@@ -10,13 +10,9 @@ internal sealed partial class AnnotationOptionsViewModel
 {
     private async void Annotate()
     {
-        ICdrService cdr = CdrServiceLocator.Current;
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        ICdrService cdr = CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         var request = new DimensionRequest
         {
             Mode = SelectedMode,
@@ -40,13 +36,9 @@ internal sealed partial class AnnotationOptionsViewModel
 
     private async void Clear()
     {
-        ICdrService cdr = CdrServiceLocator.Current;
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        ICdrService cdr = CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         await Task.Run(() => cdr.ExecuteRawCommand("cdr_dimension_clear"));
         ToastNotifier.ShowToast(host, "已清除标注", false, 2000);
     }

@@ -12,8 +12,8 @@ internal sealed partial class BridgeSettingsViewModel
 {
     private async void Run()
     {
-        ICdrService svc = CdrServiceLocator.Current;
-        if (!EnsureConnected(svc)) return;
+        ICdrService svc = CdrServiceLocator.RequireConnected();
+        if (svc == null) return;
         string options = new JObject
         {
             ["width"] = EffectiveWidth,
@@ -40,8 +40,8 @@ internal sealed partial class BridgeSettingsViewModel
 
     private async void WeldSelected()
     {
-        ICdrService svc = CdrServiceLocator.Current;
-        if (!EnsureConnected(svc)) return;
+        ICdrService svc = CdrServiceLocator.RequireConnected();
+        if (svc == null) return;
         try
         {
             int welded = await Task.Run(() => svc.WeldBridges());
@@ -61,8 +61,8 @@ internal sealed partial class BridgeSettingsViewModel
     /// <summary>Rotates, aligns, lengthens, shortens or deletes the selected bridges.</summary>
     private async void ExecuteBridgeCommand(string operation)
     {
-        ICdrService svc = CdrServiceLocator.Current;
-        if (!EnsureConnected(svc)) return;
+        ICdrService svc = CdrServiceLocator.RequireConnected();
+        if (svc == null) return;
         string args = new JObject
         {
             ["op"] = operation,
@@ -136,12 +136,5 @@ internal sealed partial class BridgeSettingsViewModel
         {
             SetIsRealtimePreviewWithoutNotifyHost(false);
         }
-    }
-
-    private static bool EnsureConnected(ICdrService svc)
-    {
-        if (svc != null && svc.IsConnected) return true;
-        ToastNotifier.ShowToast(svc != null ? svc.GetHostWindowHandle() : IntPtr.Zero, "未连接 CorelDRAW", true, 2500);
-        return false;
     }
 }

@@ -11,13 +11,9 @@ internal sealed partial class CdrCleanupViewModel
 {
     private async void RunBrokenChar()
     {
-        ICdrService cdr = CdrServiceLocator.Current;
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        ICdrService cdr = CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         try
         {
             int broken = await Task.Run(() => cdr.BrokenElements());
@@ -31,13 +27,9 @@ internal sealed partial class CdrCleanupViewModel
 
     private async void RunDeleteCharRectShapes()
     {
-        ICdrService cdr = CdrServiceLocator.Current;
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        ICdrService cdr = CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         string reply = await Task.Run(() => cdr.ExecuteRawCommand("delete_char_rect_shapes"));
         int deleted = 0;
         bool ok = false;

@@ -56,19 +56,6 @@ internal sealed partial class ExportViewModel
         }
     }
 
-    private static ICdrService ConnectedService()
-    {
-        try
-        {
-            ICdrService svc = CdrServiceLocator.Current;
-            return svc != null && svc.IsConnected ? svc : null;
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
     private NamingTemplateLibrary ReadNamingLibrary()
     {
         IDrareriaStateStore state = State;
@@ -263,7 +250,7 @@ internal sealed partial class ExportViewModel
         try
         {
             _ = _storeCatalog.ReloadAsync();
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.Connected;
             if (svc == null)
             {
                 SelectedCount = 0;
@@ -371,13 +358,12 @@ internal sealed partial class ExportViewModel
     /// </summary>
     private async void Export()
     {
-        ICdrService svc = ConnectedService();
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
+        ICdrService svc = CdrServiceLocator.RequireConnected();
         if (svc == null)
         {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
             return;
         }
+        IntPtr host = svc.GetHostWindowHandle();
         if (!CanExport)
         {
             ToastNotifier.ShowToast(host, "请先填写命名所需的内容", true, 2500);

@@ -198,13 +198,9 @@ internal sealed partial class FontPickerViewModel : ViewModelBase
     private async void DoApplyFont(FontItem item)
     {
         if (item == null) return;
-        var cdr = LordaFen.Common.CdrServiceLocator.Current;
-        IntPtr host = LordaFen.Common.CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        var cdr = LordaFen.Common.CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         string face = item.FaceName;
         int changed = await System.Threading.Tasks.Task.Run(() => cdr.SetTextFont(face));
         ToastNotifier.ShowToast(host, changed > 0 ? "已应用字体 " + item.Name : "请先选择文字对象", changed <= 0, 2000);

@@ -82,13 +82,9 @@ internal sealed partial class LayerDirectionViewModel : ViewModelBase
     /// </summary>
     private async void ExecuteFixInnerHolesAsync()
     {
-        ICdrService cdr = CdrServiceLocator.Current;
-        IntPtr host = CdrServiceLocator.GetCurrentHostHandle();
-        if (cdr == null || !cdr.IsConnected)
-        {
-            ToastNotifier.ShowToast(host, "未连接 CorelDRAW", true, 2500);
-            return;
-        }
+        ICdrService cdr = CdrServiceLocator.RequireConnected();
+        if (cdr == null) return;
+        IntPtr host = cdr.GetHostWindowHandle();
         string direction = FirstDirection;
         try
         {

@@ -41,26 +41,13 @@ namespace LordaFen.ViewModels
             SetIsMiniWindowOpen(isVisible);
         }
 
-        private static ICdrService ConnectedService()
-        {
-            try
-            {
-                ICdrService svc = CdrServiceLocator.Current;
-                return svc != null && svc.IsConnected ? svc : null;
-            }
-            catch
-            {
-                return null;
-            }
-        }
-
         /// <summary>
         /// Reads the selection's size (mm) for the naming preview; a single tagged shape also loads
         /// its product and material into the mark fields.
         /// </summary>
         private async void RefreshSelection()
         {
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.Connected;
             if (svc == null)
             {
                 return;
@@ -123,7 +110,7 @@ namespace LordaFen.ViewModels
             string productId, string materialId, string sourceOrderNo, string sourceLineId,
             bool bindToLine, bool groupFirst, double? orderWidth, double? orderHeight)
         {
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.Connected;
             var tagExt = svc as ICdrMarkTagExt;
             if (tagExt == null)
             {
@@ -289,10 +276,9 @@ namespace LordaFen.ViewModels
             {
                 return;
             }
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.RequireConnected();
             if (svc == null)
             {
-                SetStatus("未连接 CorelDRAW", true);
                 return;
             }
             // Sizes are compared either way round, since a design may be placed rotated.
@@ -333,7 +319,7 @@ namespace LordaFen.ViewModels
         /// </summary>
         private async Task ScanDocumentTagsAsync()
         {
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.Connected;
             var tagExt = svc as ICdrMarkTagExt;
             if (tagExt == null)
             {
@@ -404,10 +390,9 @@ namespace LordaFen.ViewModels
             {
                 return;
             }
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.RequireConnected();
             if (svc == null)
             {
-                SetStatus("未连接 CorelDRAW", true);
                 return;
             }
             bool found = await Task.Run(() =>
@@ -472,7 +457,7 @@ namespace LordaFen.ViewModels
         private async Task<ExportPreflightResult> PreflightDocumentsAsync(List<QuoteLineRowViewModel> rows)
         {
             var result = new ExportPreflightResult();
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.Connected;
             if (svc == null)
             {
                 return result;
@@ -504,10 +489,9 @@ namespace LordaFen.ViewModels
         /// </summary>
         private async Task AddExportedProductAsync()
         {
-            ICdrService svc = ConnectedService();
+            ICdrService svc = CdrServiceLocator.RequireConnected();
             if (svc == null)
             {
-                SetStatus("未连接 CorelDRAW", true);
                 return;
             }
             if (await Task.Run(() => svc.GetSelectionCount()) <= 0)
