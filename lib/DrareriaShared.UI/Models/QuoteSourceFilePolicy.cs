@@ -17,8 +17,8 @@ namespace DrareriaShared.UI.Models
             foreach (var c in candidates)
             {
                 if (c == null) continue;
+                if (c.DocDirty) { selection.RowsDirty++; continue; }
                 if (string.IsNullOrEmpty(c.FilePath) || !c.FileExists) { selection.RowsWithoutFile++; continue; }
-                if (c.DocDirty) selection.RowsDirty++;
                 if (!seen.Add(c.FilePath)) continue;
                 if (selection.TotalBytes + c.SizeBytes > maxTotalBytes) continue;
                 selection.Files.Add(new QuoteSourceFileEntry { Path = c.FilePath, SizeBytes = c.SizeBytes });

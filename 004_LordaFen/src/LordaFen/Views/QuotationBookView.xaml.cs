@@ -1,4 +1,5 @@
 using LordaFen.Common;
+using LordaFen.ViewModels;
 using DrareriaShared.UI.Controls;
 using DrareriaShared.UI.Models;
 using System;
@@ -180,7 +181,7 @@ namespace LordaFen.Views
 
         private void SelroNexInviteLink_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Navigation.OpenSelroNexInvitations();
+            AttachBridge.Services?.Navigation?.OpenSelroNexInvitations();
         }
     }
 }
