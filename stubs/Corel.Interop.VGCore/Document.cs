@@ -67,6 +67,14 @@ namespace Corel.Interop.VGCore
                 }
                 return;
             }
+            if (filter == cdrFilter.cdrPNG && !Bitmap.IsPng(source))
+            {
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
+                {
+                    image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
+                }
+                return;
+            }
             File.Copy(source, fileName, true);
         }
     }

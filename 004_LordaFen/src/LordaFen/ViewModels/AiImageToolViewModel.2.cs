@@ -64,7 +64,7 @@ namespace LordaFen.ViewModels
             }
         }
 
-        public RelayCommand<AiImageProviderOption> SelectProviderCommand => hit;
+        public RelayCommand<AiImageProviderOption> SelectProviderCommand => selectProviderCommand;
 
         public string SelectedProviderKey => SelectedAiImageProvider?.Key;
 

@@ -616,8 +616,8 @@ namespace LordaFen.ViewModels
             try
             {
                 var response = SendProxyRequest(
+                    "POST",
                     "/svc_property/v1/userAIImageTask",
-                    "text/plain",
                     new { pageIndex, pageSize },
                     30000,
                     new[] { 200 });

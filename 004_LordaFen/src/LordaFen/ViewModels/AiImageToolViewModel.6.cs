@@ -27,14 +27,14 @@ namespace LordaFen.ViewModels
                 return;
             }
 
-            snapshot.ModelKey = state.FirstDraft ?? string.Empty;
-            snapshot.ModelName = state.SecondDraft ?? string.Empty;
-            snapshot.SizeValue = state.Size ?? string.Empty;
-            snapshot.SizeLabel = state.Quality ?? string.Empty;
+            snapshot.ModelKey = state.FirstDraft() ?? string.Empty;
+            snapshot.ModelName = state.SecondDraft() ?? string.Empty;
+            snapshot.SizeValue = state.Size() ?? string.Empty;
+            snapshot.SizeLabel = state.Quality() ?? string.Empty;
             // Resolution is kept only for the extended model. Otherwise it is cleared, even if it
             // was set before.
-            snapshot.Resolution = state.IsV25ExtendedModel ? (state.Ratio ?? string.Empty) : string.Empty;
-            if (state.IsV25ExtendedModel)
+            snapshot.Resolution = state.IsV25ExtendedModel() ? (state.Ratio() ?? string.Empty) : string.Empty;
+            if (state.IsV25ExtendedModel())
             {
                 if (snapshot.Extras == null)
                 {
@@ -43,7 +43,7 @@ namespace LordaFen.ViewModels
                     snapshot.Extras = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 }
 
-                snapshot.Extras["background"] = state.Style ?? string.Empty;
+                snapshot.Extras["background"] = state.Style() ?? string.Empty;
                 snapshot.Extras["webSearchEnabled"] = state.Background ?? string.Empty;
             }
         }
@@ -63,11 +63,11 @@ namespace LordaFen.ViewModels
             // provider, not only the one read from the UI.
             CopySettingsToSnapshot(snapshot, uiSnapshot);
             // The captured reference items replace the assets built from the current selection. A
-            // null list gives an empty list, and only assets with House_id > 0 are kept.
+            // null list gives an empty list, and only assets with a path are kept.
             snapshot.InputAssets = (referenceItems ?? new List<NanoSelectedImageItem>())
                 .Where(item => item != null)
                 .Select(item => item.ToRequestInputAsset())
-                .Where(item => item != null && item.House_id > 0)
+                .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Path))
                 .ToList();
 
             var entry = new AiImageHistoryEntryDto
@@ -114,7 +114,7 @@ namespace LordaFen.ViewModels
                     snapshot.InputAssets = nanoSelectedImages
                         .Where(item => IsNanoReferenceItem(item))
                         .Select(item => item.ToRequestInputAsset())
-                        .Where(item => item != null && item.House_id > 0)
+                        .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Path))
                         .ToList();
                 }
                 return snapshot;
@@ -132,7 +132,7 @@ namespace LordaFen.ViewModels
                     snapshot.InputAssets = jimengSelectedImages
                         .Where(item => IsNanoReferenceItem(item))
                         .Select(item => item.ToRequestInputAsset())
-                        .Where(item => item != null && item.House_id > 0)
+                        .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Path))
                         .ToList();
                     snapshot.ModelKey = AiImageDefaults.JimengModelKey;
                     snapshot.ModelName = AiImageDefaults.JimengModelLabel;
@@ -148,7 +148,7 @@ namespace LordaFen.ViewModels
                     snapshot.InputAssets = gptSelectedImages
                         .Where(item => IsNanoReferenceItem(item))
                         .Select(item => item.ToRequestInputAsset())
-                        .Where(item => item != null && item.House_id > 0)
+                        .Where(item => item != null && !string.IsNullOrWhiteSpace(item.Path))
                         .ToList();
                 }
                 return snapshot;
@@ -468,7 +468,7 @@ namespace LordaFen.ViewModels
             }
 
             // This counts every item in the selected provider's collection without the
-            // reference-item and House_id filters that BuildRequestSnapshot applies, so it can
+            // reference-item and path filters that BuildRequestSnapshot applies, so it can
             // differ from the number of InputAssets sent. Jimeng counts only when 4.5 is selected,
             // and any other provider counts 0.
             var actual = CountSelectedReferenceImages();
@@ -634,7 +634,7 @@ namespace LordaFen.ViewModels
                 Items = historyEntries.Select(x => x.ToDto()).ToList()
             };
 
-            fileStore.SaveEntries(file);
+            fileStore.SaveHistory(file);
         }
 
         private void RaiseHistoryCountChanged()
@@ -672,7 +672,7 @@ namespace LordaFen.ViewModels
             // 设置父窗口为 CorelDRAW 主窗口，使模态对话框正确居中到画布而不是屏幕中心
             try
             {
-                var cdrApp = LordaFen.Bridge.AttachBridge.CdrApplication;
+                var cdrApp = LordaFen.AttachBridge.CdrApplication;
                 // The locator's handle is preferred. If it gives null, the application's own
                 // window handle is used.
                 var cdrHandle = cdrApp == null

@@ -411,8 +411,8 @@ namespace LordaFen.ViewModels
             {
                 // Only the authorization exception reaches this branch. The session call runs
                 // before the message is rethrown, so the next attempt starts from whatever state
-                // kty() leaves.
-                authSession.kty();
+                // ResetSession() leaves.
+                authSession.ResetSession();
                 AiImageLastError = ex.Message;
                 throw new Exception(ex.Message);
             }

@@ -132,7 +132,7 @@ namespace LordaFen.ViewModels
                         snapshotJson = StringTable.Get(-533183909);
                     }
 
-                    var payload = new SnapshotRecord<string, string, string, int, int>(favoriteEntry.ProviderKey, prompt, snapshotJson, favoriteEntry.Dto.ReferenceImageCount, 1);
+                    var payload = new { InterfaceProvider = favoriteEntry.ProviderKey, Name = prompt, Parameters = snapshotJson, ReferenceImageCount = favoriteEntry.Dto.ReferenceImageCount, SchemaVersion = 1 };
                     // Only HTTP 200 is accepted, and the request times out after 30 seconds.
                     JObject response = SendProxyRequest(StringTable.Get(-533177776), StringTable.Get(-533144366), payload, 30000, new[] { 200 });
                     // A null response or a missing code reads as 0, which falls into the generic
@@ -168,7 +168,7 @@ namespace LordaFen.ViewModels
             {
                 try
                 {
-                    var payload = new IdNamePair<string, string>(favoriteEntry.Id, prompt);
+                    var payload = new { TaskID = favoriteEntry.Id, Name = prompt };
                     JObject response = SendProxyRequest(StringTable.Get(-533177776), StringTable.Get(-533160395), payload, 30000, new[] { 200 });
                     int code = (response?.Value<int?>(StringTable.Get(-533180142))).GetValueOrDefault();
                     if (code == 20001)
@@ -377,7 +377,7 @@ namespace LordaFen.ViewModels
         private async Task<string> GenerateAndUploadAsync()
         {
             // Prompts are trimmed, and null stays null. With no size selected, index 0 is sent.
-            var parameters = new PromptParameters<string, string, int>(AiImagePrompt?.Trim(), AiImageNegativePrompt?.Trim(), SelectedAiImageSize?.Index ?? 0);
+            var parameters = new { prompt = AiImagePrompt?.Trim(), negativePrompt = AiImageNegativePrompt?.Trim(), size = SelectedAiImageSize?.Index ?? 0 };
             LocalLogger.Write(StringTable.Get(-533162757), string.Concat(StringTable.Get(-533157557), JsonConvert.SerializeObject(parameters)), LogLevel.Info, string.Empty, 0);
 
             // A two-minute timeout is used for generation, longer than the 30 seconds used for
@@ -449,7 +449,7 @@ namespace LordaFen.ViewModels
                 try
                 {
                     // The endpoint takes an array of ids, and here it always holds exactly one.
-                    var payload = new IdsPayload<string[]>(new[] { favoriteEntry.Id });
+                    var payload = new { ids = new[] { favoriteEntry.Id } };
                     JObject response = SendProxyRequest(StringTable.Get(-533177776), StringTable.Get(-533160501), payload, 30000, new[] { 200 });
                     int code = (response?.Value<int?>(StringTable.Get(-533180142))).GetValueOrDefault();
                     if (code == 20001)

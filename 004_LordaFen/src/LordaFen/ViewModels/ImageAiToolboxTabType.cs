@@ -7,5 +7,6 @@ public enum ImageAiToolboxTabType
 {
     AiImage,
     ImageEnhance,
-    InspirationLibrary
+    InspirationLibrary,
+    Placeholder
 }

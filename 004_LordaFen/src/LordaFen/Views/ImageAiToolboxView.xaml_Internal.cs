@@ -72,6 +72,17 @@ namespace LordaFen.Views
 			public static DispatcherUnhandledExceptionEventHandler DispatcherExceptionHandler;
 			public static UnhandledExceptionEventHandler DomainExceptionHandler;
 			public static readonly UnhandledExceptionHandlers Shared = new UnhandledExceptionHandlers();
+
+			/// <summary>Logs an exception the UI thread did not handle; handling is left to the host.</summary>
+			internal void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+			{
+				LocalLogger.Error(StringTable.Get(-533098440), e.Exception == null ? string.Empty : e.Exception.ToString(), string.Empty, 0);
+			}
+
+			internal void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+			{
+				LocalLogger.Error(StringTable.Get(-533098440), e.ExceptionObject == null ? string.Empty : e.ExceptionObject.ToString(), string.Empty, 0);
+			}
 		}
 	}
 }
