@@ -214,6 +214,14 @@ namespace LordaFen.Behaviors
       }
     }
     /// <summary>
+    /// Keys are matched as written, without surrounding spaces; null reads as empty.
+    /// </summary>
+    private static string NormalizeKey(string key)
+    {
+      return (key ?? string.Empty).Trim();
+    }
+
+    /// <summary>
     /// Any theme other than Dark counts as light.
     /// </summary>
     private static bool IsDarkTheme()

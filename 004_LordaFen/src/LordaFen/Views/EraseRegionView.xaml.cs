@@ -919,8 +919,8 @@ namespace LordaFen.Views
                 LocalModuleGate gate = LocalModuleGatePolicy.Decide(
                     () => OsSupport.GetLocalInferenceSupport()
                     == LocalInferenceSupport.Supported,
-                    () => moduleService != null && moduleService.IsEraseReady());
-                if (gate == LocalModuleGate.Unsupported)
+                    () => moduleService != null && moduleService.IsModuleAvailable(EraseModuleName));
+                if (gate == LocalModuleGate.OsUnsupported)
                 {
                     // The support status is queried again only to give the log entry and the
                     // message their reason.

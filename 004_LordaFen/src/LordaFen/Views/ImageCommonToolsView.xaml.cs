@@ -17,6 +17,21 @@ namespace LordaFen.Views
             this.DataContext = new ImageToolsViewModel();
         }
 
+        private void OnVectorizeClick(object sender, RoutedEventArgs e)
+        {
+            ServiceCommands.RunVectorizeProAsync();
+        }
+
+        private void OnNestingStatusClick(object sender, RoutedEventArgs e)
+        {
+            ServiceCommands.ShowNestingStatus();
+        }
+
+        private void OnImageCompareClick(object sender, RoutedEventArgs e)
+        {
+            ServiceCommands.ShowImageCompare();
+        }
+
         private void BackToPrevious_OnClick(object sender, RoutedEventArgs e)
         {
             // Navigation is by message; the page name must match what the recipient expects.

@@ -470,6 +470,22 @@ namespace LordaFen.Views
             await ReloadSlotAsync(1);
         }
 
+        /// <summary>Reads the slot's file again (a changed file shows its new content).</summary>
+        private async Task ReloadSlotAsync(int slot)
+        {
+            LoadedImage current = slot == 0 ? leftImage : rightImage;
+            if (current == null)
+            {
+                return;
+            }
+
+            // The reload replaces this same file, so it must not be deleted as the previous
+            // temporary image; the new load takes over its temporary mark.
+            bool temporary = current.IsTemporary;
+            current.IsTemporary = false;
+            await LoadFileInternalAsync(slot, current.FilePath, temporary);
+        }
+
         private void OnClearLeftClick(object sender, RoutedEventArgs e)
         {
             ClearSlot(0);

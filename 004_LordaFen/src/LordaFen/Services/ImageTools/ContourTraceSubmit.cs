@@ -3,7 +3,7 @@ namespace LordaFen.Services.ImageTools;
 /// <summary>
 /// 图像工具「轮廓巡边」入口。
 /// </summary>
-public static class ContourTraceSubmit
+public static partial class ContourTraceSubmit
 {
     /// <summary>操作名</summary>
     public const string Title = "轮廓巡边";
