@@ -23,7 +23,7 @@ internal sealed class AuthTokenClient
     /// <summary>
     /// The URL is resolved once, when the type is first used.
     /// </summary>
-    private static readonly string LoginUrl = CoraEnvironment.Combine("OAuthLoginInt");
+    private static readonly string LoginUrl = DrareriaEnvironment.Combine("OAuthLoginInt");
     private static readonly TimeSpan[] RetryDelays = new TimeSpan[]
     {
         TimeSpan.FromMilliseconds(300),
@@ -194,7 +194,7 @@ internal sealed class AuthTokenClient
     }
 }
 
-internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.Services.ICdrMarkTagExt
+internal sealed class StubCdrService : DrareriaInterface.Cdr.ICdrService, LordaFen.Services.ICdrMarkTagExt
 {
     #region 连接与基础信息
     /// <summary>
@@ -218,7 +218,7 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// <summary>
     /// 获取选中图形信息
     /// </summary>
-    public List<CoraInterface.Cdr.Models.CdrShapeInfo> GetSelectedInUnit(string unit = "mm")
+    public List<DrareriaInterface.Cdr.Models.CdrShapeInfo> GetSelectedInUnit(string unit = "mm")
     {
         // The unit is ignored; the same three shapes come back every time.
         return GetSelection();
@@ -227,15 +227,15 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// <summary>
     /// 获取所有页面信息
     /// </summary>
-    public CoraInterface.Cdr.Models.CdrPagesInfo GetPages(string unit = "mm")
+    public DrareriaInterface.Cdr.Models.CdrPagesInfo GetPages(string unit = "mm")
     {
-        return new CoraInterface.Cdr.Models.CdrPagesInfo
+        return new DrareriaInterface.Cdr.Models.CdrPagesInfo
         {
             CurrentPage = 1,
             Pages = 
             {
-                new CoraInterface.Cdr.Models.CdrPageInfo { Index = 1, Name = "页面1", Width = 297, Height = 420, ShapeCount = 3 },
-                new CoraInterface.Cdr.Models.CdrPageInfo { Index = 2, Name = "页面2", Width = 297, Height = 420, ShapeCount = 3 }
+                new DrareriaInterface.Cdr.Models.CdrPageInfo { Index = 1, Name = "页面1", Width = 297, Height = 420, ShapeCount = 3 },
+                new DrareriaInterface.Cdr.Models.CdrPageInfo { Index = 2, Name = "页面2", Width = 297, Height = 420, ShapeCount = 3 }
             }
         };
     }
@@ -243,7 +243,7 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// <summary>
     /// 获取指定页的图形
     /// </summary>
-    public List<CoraInterface.Cdr.Models.CdrShapeInfo> GetPageShapes(int pageIndex, string unit = "mm")
+    public List<DrareriaInterface.Cdr.Models.CdrShapeInfo> GetPageShapes(int pageIndex, string unit = "mm")
     {
         // The page index and unit are ignored.
         return GetSelection();
@@ -263,9 +263,9 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// <summary>
     /// 获取活动位图的精确像素尺寸
     /// </summary>
-    public CoraInterface.Cdr.Models.CdrBitmapPixelInfo GetBitmapPixelInfo()
+    public DrareriaInterface.Cdr.Models.CdrBitmapPixelInfo GetBitmapPixelInfo()
     {
-        return new CoraInterface.Cdr.Models.CdrBitmapPixelInfo
+        return new DrareriaInterface.Cdr.Models.CdrBitmapPixelInfo
         {
             PixelWidth = 1920,
             PixelHeight = 1080,
@@ -278,24 +278,24 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// <summary>
     /// 获取选中的图形
     /// </summary>
-    public List<CoraInterface.Cdr.Models.CdrShapeInfo> GetSelection()
+    public List<DrareriaInterface.Cdr.Models.CdrShapeInfo> GetSelection()
     {
         // A new list is built on each call, so callers may change it freely. Y grows upward (TopY
         // > BottomY) and the derived fields agree with the edges. For the rectangle, Width = 210 -
         // 10 = 200, Height = 110 - 10 = 100 and CenterX = (10 + 210) / 2 = 110.
-        return new List<CoraInterface.Cdr.Models.CdrShapeInfo>
+        return new List<DrareriaInterface.Cdr.Models.CdrShapeInfo>
         {
-            new CoraInterface.Cdr.Models.CdrShapeInfo { Name = "矩形.1", Type = "Shape", TypeName = "矩形", LeftX = 10, RightX = 210, TopY = 110, BottomY = 10, Width = 200, Height = 100, CenterX = 110, CenterY = 60, Rotation = 0, FillColor = "Red" },
-            new CoraInterface.Cdr.Models.CdrShapeInfo { Name = "椭圆.2", Type = "Shape", TypeName = "椭圆", LeftX = 50, RightX = 250, TopY = 250, BottomY = 150, Width = 200, Height = 100, CenterX = 150, CenterY = 200, Rotation = 15, FillColor = "Blue" },
-            new CoraInterface.Cdr.Models.CdrShapeInfo { Name = "文本.3", Type = "ShapeRange", TypeName = "文本", LeftX = 30, RightX = 180, TopY = 350, BottomY = 320, Width = 150, Height = 30, CenterX = 105, CenterY = 335, Rotation = 0, FillColor = "Black" }
+            new DrareriaInterface.Cdr.Models.CdrShapeInfo { Name = "矩形.1", Type = "Shape", TypeName = "矩形", LeftX = 10, RightX = 210, TopY = 110, BottomY = 10, Width = 200, Height = 100, CenterX = 110, CenterY = 60, Rotation = 0, FillColor = "Red" },
+            new DrareriaInterface.Cdr.Models.CdrShapeInfo { Name = "椭圆.2", Type = "Shape", TypeName = "椭圆", LeftX = 50, RightX = 250, TopY = 250, BottomY = 150, Width = 200, Height = 100, CenterX = 150, CenterY = 200, Rotation = 15, FillColor = "Blue" },
+            new DrareriaInterface.Cdr.Models.CdrShapeInfo { Name = "文本.3", Type = "ShapeRange", TypeName = "文本", LeftX = 30, RightX = 180, TopY = 350, BottomY = 320, Width = 150, Height = 30, CenterX = 105, CenterY = 335, Rotation = 0, FillColor = "Black" }
         };
     }
     #endregion
 
     #region 文档管理
-    public CoraInterface.Cdr.Models.CdrDocumentInfo GetDocumentInfo()
+    public DrareriaInterface.Cdr.Models.CdrDocumentInfo GetDocumentInfo()
     {
-        return new CoraInterface.Cdr.Models.CdrDocumentInfo { Path = @"E:\Demo\document.cdr", FileName = "document.cdr", FullFileName = @"E:\Demo\document.cdr", IsDirty = false, Pages = 3, PageWidth = 210, PageHeight = 297, PageIndex = 1, PageName = "页面1" };
+        return new DrareriaInterface.Cdr.Models.CdrDocumentInfo { Path = @"E:\Demo\document.cdr", FileName = "document.cdr", FullFileName = @"E:\Demo\document.cdr", IsDirty = false, Pages = 3, PageWidth = 210, PageHeight = 297, PageIndex = 1, PageName = "页面1" };
     }
 
     public bool ImportFile(string filePath)
@@ -303,7 +303,7 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
         return true;
     }
 
-    public bool ImportFile(string filePath, CoraInterface.Cdr.Models.CdrImportContext context)
+    public bool ImportFile(string filePath, DrareriaInterface.Cdr.Models.CdrImportContext context)
     {
         return true;
     }
@@ -381,7 +381,7 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
     /// </summary>
     public string GetSelectedTags(string jobId)
     {
-        List<CoraInterface.Cdr.Models.CdrShapeInfo> shapes = GetSelection();
+        List<DrareriaInterface.Cdr.Models.CdrShapeInfo> shapes = GetSelection();
         List<string> items = new List<string>();
         for (int i = 0; i < shapes.Count; i++)
         {
@@ -507,24 +507,24 @@ internal sealed class StubCdrService : CoraInterface.Cdr.ICdrService, LordaFen.S
         return itemCussArray.Length;
     }
 
-    public CoraInterface.Cdr.Models.ExportItemOutcome ExportSelectionItem(int ordinal, string fileName, string directory, string prefix, string jobGuid, int startIndex, int maxSize)
+    public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportSelectionItem(int ordinal, string fileName, string directory, string prefix, string jobGuid, int startIndex, int maxSize)
     {
-        return CoraInterface.Cdr.Models.ExportItemOutcome.Success();
+        return DrareriaInterface.Cdr.Models.ExportItemOutcome.Success();
     }
 
-    public CoraInterface.Cdr.Models.ExportItemOutcome ExportPageWhole(int ordinal, string fileName, string directory, string prefix, string jobGuid, int pageIndex, int maxSize)
+    public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportPageWhole(int ordinal, string fileName, string directory, string prefix, string jobGuid, int pageIndex, int maxSize)
     {
-        return CoraInterface.Cdr.Models.ExportItemOutcome.Success();
+        return DrareriaInterface.Cdr.Models.ExportItemOutcome.Success();
     }
 
-    public CoraInterface.Cdr.Models.ExportItemOutcome ExportPageItem(int ordinal, int displayIndex, string cuid, string fileName, string directory, string jobGuid, int pageIndex, int maxSize)
+    public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportPageItem(int ordinal, int displayIndex, string cuid, string fileName, string directory, string jobGuid, int pageIndex, int maxSize)
     {
-        return CoraInterface.Cdr.Models.ExportItemOutcome.Success();
+        return DrareriaInterface.Cdr.Models.ExportItemOutcome.Success();
     }
     #endregion
 
     #region 其他功能
-    public int AnnotateDimensions(CoraInterface.Cdr.Models.DimensionRequest request)
+    public int AnnotateDimensions(DrareriaInterface.Cdr.Models.DimensionRequest request)
     {
         return 2;
     }

@@ -314,5 +314,5 @@ internal sealed class AuthSessionManager : ITextReader
     private static DateTime? lastSessionValidationUtc;
     private static readonly object validationTimeLock = new object();
     private static readonly TimeSpan avatarWarmupTimeout = TimeSpan.FromSeconds(5);
-    private static readonly string authSessionApiUrl = CoraEnvironment.Combine("api/commerce/v1/cora/auth/session");
+    private static readonly string authSessionApiUrl = DrareriaEnvironment.Combine("api/commerce/v1/cora/auth/session");
 }

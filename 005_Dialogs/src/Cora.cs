@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using Prism.Mvvm;
-using CoraInterface.Cdr;
-using CoraInterface.Cdr.Models;
-using CoraShared.UI.Services;
+using DrareriaInterface.Cdr;
+using DrareriaInterface.Cdr.Models;
+using DrareriaShared.UI.Services;
 using global::BrareRia.Common;
 using LordaFen.Services;
 
@@ -482,20 +482,20 @@ internal sealed class CdrInstance : BindableBase
 /// Holds whatever the constructor receives, with no null checks. Any member may be null, and
 /// callers must check before use.
 /// </summary>
-internal sealed class ToolboxServices : ICoraToolboxServices
+internal sealed class ToolboxServices : IDrareriaToolboxServices
 {
     private readonly ICdrService cdr;
-    private readonly ICoraHttpClient http;
-    private readonly ICoraSessionProvider session;
+    private readonly IDrareriaHttpClient http;
+    private readonly IDrareriaSessionProvider session;
     private readonly IBrowserService browser;
     private readonly IQrLoginService qrLogin;
     private readonly IModuleService module;
     private readonly ISelroNexService selroNex;
     private readonly IBannerService banner;
     private readonly ISelroNexFileUploadService upload;
-    private readonly ICoraStateStore state;
-    private readonly ICoraNavigation navigation;
-    private readonly ICoraSelroNexQueries selroNexQueries;
+    private readonly IDrareriaStateStore state;
+    private readonly IDrareriaNavigation navigation;
+    private readonly IDrareriaSelroNexQueries selroNexQueries;
     private readonly Func<string, string> silverRender;
     private readonly Func<string, string> cutoutLocal;
     private readonly Func<byte[], byte[], byte[]> eraseLocal;
@@ -503,7 +503,7 @@ internal sealed class ToolboxServices : ICoraToolboxServices
     private readonly ICdrLicenseGate licenseGate;
     private readonly ICdrTarget cdrTarget;
 
-    public ToolboxServices(ICdrService cdr, ICoraHttpClient http, ICoraSessionProvider session, IBrowserService browser, IQrLoginService qrLogin, IModuleService module, ISelroNexService selroNex, IBannerService banner, ISelroNexFileUploadService upload, ICoraStateStore state, ICoraNavigation navigation, ICoraSelroNexQueries selroNexQueries, Func<string, string> silverRender, Func<string, string> cutoutLocal, Func<byte[], byte[], byte[]> eraseLocal, ICdrVersionConverter convert, ICdrLicenseGate licenseGate, ICdrTarget cdrTarget)
+    public ToolboxServices(ICdrService cdr, IDrareriaHttpClient http, IDrareriaSessionProvider session, IBrowserService browser, IQrLoginService qrLogin, IModuleService module, ISelroNexService selroNex, IBannerService banner, ISelroNexFileUploadService upload, IDrareriaStateStore state, IDrareriaNavigation navigation, IDrareriaSelroNexQueries selroNexQueries, Func<string, string> silverRender, Func<string, string> cutoutLocal, Func<byte[], byte[], byte[]> eraseLocal, ICdrVersionConverter convert, ICdrLicenseGate licenseGate, ICdrTarget cdrTarget)
     {
         this.cdr = cdr;
         this.http = http;
@@ -530,12 +530,12 @@ internal sealed class ToolboxServices : ICoraToolboxServices
         get { return cdr; }
     }
 
-    public ICoraHttpClient Http
+    public IDrareriaHttpClient Http
     {
         get { return http; }
     }
 
-    public ICoraSessionProvider Session
+    public IDrareriaSessionProvider Session
     {
         get { return session; }
     }
@@ -570,17 +570,17 @@ internal sealed class ToolboxServices : ICoraToolboxServices
         get { return upload; }
     }
 
-    public ICoraStateStore State
+    public IDrareriaStateStore State
     {
         get { return state; }
     }
 
-    public ICoraNavigation Navigation
+    public IDrareriaNavigation Navigation
     {
         get { return navigation; }
     }
 
-    public ICoraSelroNexQueries SelroNexQueries
+    public IDrareriaSelroNexQueries SelroNexQueries
     {
         get { return selroNexQueries; }
     }

@@ -1,7 +1,7 @@
 using System;
 using LordaFen.Services;
 
-internal sealed class NavigationActions : ICoraNavigation
+internal sealed class NavigationActions : IDrareriaNavigation
 {
     private readonly Action _navigateToSelroNex;
     private readonly Action _navigateToSelroNexStores;

@@ -2,8 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 
 /// <summary>
 /// 适配器：组合 SelroNexService 和 SelroNexService2
@@ -240,19 +240,19 @@ internal sealed class FailoverSelroNexService : ISelroNexService
     public Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
         => GetActiveService().GetCustomerOrdersByIdAsync(customerId);
 
-    public Task<List<CoraShared.UI.Models.Customer>> SearchCustomersAsync(string keyword)
+    public Task<List<DrareriaShared.UI.Models.Customer>> SearchCustomersAsync(string keyword)
         => GetActiveService().SearchCustomersAsync(keyword);
 
-    public Task<List<CoraShared.UI.Models.Customer>> FindCustomersByPhoneAsync(string phone)
+    public Task<List<DrareriaShared.UI.Models.Customer>> FindCustomersByPhoneAsync(string phone)
         => GetActiveService().FindCustomersByPhoneAsync(phone);
 
-    public Task<CoraShared.UI.Models.Customer> GetCustomerByIdAsync(string id)
+    public Task<DrareriaShared.UI.Models.Customer> GetCustomerByIdAsync(string id)
         => GetActiveService().GetCustomerByIdAsync(id);
 
-    public Task<CoraShared.UI.Models.Customer> CreateCustomerAsync(CoraShared.UI.Models.Customer customer)
+    public Task<DrareriaShared.UI.Models.Customer> CreateCustomerAsync(DrareriaShared.UI.Models.Customer customer)
         => GetActiveService().CreateCustomerAsync(customer);
 
-    public Task<CoraShared.UI.Models.Customer> UpdateCustomerAsync(CoraShared.UI.Models.Customer customer)
+    public Task<DrareriaShared.UI.Models.Customer> UpdateCustomerAsync(DrareriaShared.UI.Models.Customer customer)
         => GetActiveService().UpdateCustomerAsync(customer);
 
     public Task<List<CustomerTag>> GetCustomerTagsAsync()

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 /// <summary>
 /// Plain holder. The setters store the caller's lists as given, so later changes to those lists

@@ -17,11 +17,11 @@ using BrareRia.Common;
 
 internal sealed class PackageUpdater
 {
-    private readonly ICoraHttpClient httpClient;
+    private readonly IDrareriaHttpClient httpClient;
     private readonly string baseDirectory;
     private Dictionary<string, string> fileHashes;
 
-    public PackageUpdater(ICoraHttpClient httpClient)
+    public PackageUpdater(IDrareriaHttpClient httpClient)
     {
         this.httpClient = httpClient ?? throw new ArgumentNullException(ResourceStrings.fqv(-1226074745));
         baseDirectory = AppDomain.CurrentDomain.BaseDirectory;

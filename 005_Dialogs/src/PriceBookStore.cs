@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 /// <summary>
 /// 商品×物料 绑定报价 的前端内存态。
 ///
 /// 数据结构：以 productId + 分隔符 + materialId 作为 key 的字典，
-/// 每条存 CoraShared.UI.Models.PriceBook。
+/// 每条存 DrareriaShared.UI.Models.PriceBook。
 /// </summary>
 public static class PriceBookStore
 {

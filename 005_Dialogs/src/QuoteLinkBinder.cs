@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 internal static class QuoteLinkBinder
 {

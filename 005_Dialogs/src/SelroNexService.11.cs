@@ -1,4 +1,4 @@
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Services;
 
 internal sealed partial class SelroNexService : ISelroNexService
 {

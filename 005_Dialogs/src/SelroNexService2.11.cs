@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CoraShared.UI;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {

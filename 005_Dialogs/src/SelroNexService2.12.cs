@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CoraShared.UI;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 /// <summary>
 /// 後台服務（客戶管理、訂單管理）的 API 實作。

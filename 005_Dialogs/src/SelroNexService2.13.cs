@@ -1,6 +1,6 @@
-using CoraShared.UI;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -6,9 +6,9 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CoraShared.UI;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using SilverUtil;
 
 internal sealed partial class SelroNexService2 : ISelroNexService

@@ -1,5 +1,5 @@
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using BrareRia.Common;
 using Newtonsoft.Json.Linq;
 using SilverUtil.Configuration;
@@ -18,7 +18,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     {
         // An endpoint that cannot be combined into a URL fails here, before anything is logged or
         // the avatar file is opened.
-        string url = CoraEnvironment.Combine(endpoint);
+        string url = DrareriaEnvironment.Combine(endpoint);
         if (url == null)
         {
             throw new Exception(ResourceStrings.Get(-1226172934) + endpoint);

@@ -17,8 +17,8 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using LordaFen.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -516,7 +516,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     /// </summary>
     private void ApplyAuthHeaders(HttpRequestMessage req)
     {
-        ICoraSessionProvider session = this.sessionProvider;
+        IDrareriaSessionProvider session = this.sessionProvider;
         string text = (session != null) ? session.AccessToken : null;
         if (!string.IsNullOrEmpty(text))
         {

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
-using CoraShared.UI;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
 
 internal sealed partial class SelroNexService2 : ISelroNexService

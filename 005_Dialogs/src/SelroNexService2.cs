@@ -8,15 +8,15 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
-using CoraCdrConvert.IPCShare;
+using DrareriaCdrConvert.IPCShare;
 using LordaFen;
 using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Services;
 using LordaFen.Views;
-using CoraShared.UI;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
@@ -34,8 +34,8 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 {
     #region 字段
 
-    private readonly ICoraHttpClient httpClient;
-    private readonly ICoraSessionProvider sessionProvider;
+    private readonly IDrareriaHttpClient httpClient;
+    private readonly IDrareriaSessionProvider sessionProvider;
 
     private readonly System.Net.Http.HttpClient http;
 
@@ -68,7 +68,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     #region 构造函数
 
-    public SelroNexService2(ICoraHttpClient httpClient, ICoraSessionProvider sessionProvider)
+    public SelroNexService2(IDrareriaHttpClient httpClient, IDrareriaSessionProvider sessionProvider)
     {
         this.httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         this.sessionProvider = sessionProvider;
@@ -152,7 +152,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     /// <summary>
     /// 会话级状态保护。
-    /// 宿主在切环境 / 登出 / 用户切换时发布 <see cref="ICoraSessionProvider.SessionChanged"/>，
+    /// 宿主在切环境 / 登出 / 用户切换时发布 <see cref="IDrareriaSessionProvider.SessionChanged"/>，
     /// 没有活动会话时立即清空 token / 店铺码以及缓存。
     /// </summary>
     private void OnSessionChanged(object sender, EventArgs e)
@@ -329,7 +329,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             return path;
         }
 
-        return CoraEnvironment.Combine(ResourceStrings.fqv(-1226150734) + path + ResourceStrings.fqv(-1226150689));
+        return DrareriaEnvironment.Combine(ResourceStrings.fqv(-1226150734) + path + ResourceStrings.fqv(-1226150689));
     }
 
     #endregion

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 /// <summary>
 /// Every field starts null and nothing checks the values, so handlers must allow null ids and a

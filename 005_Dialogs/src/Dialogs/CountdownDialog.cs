@@ -1,4 +1,4 @@
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;

@@ -1,6 +1,6 @@
-using CoraShared.UI;
-using CoraShared.UI.Controls;
-using CoraShared.UI.Models;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
 using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;

@@ -7,12 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using LordaFen.Utils;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using BrareRia.SelroNex.ViewModels;
 using BrareRia.Common;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 using Strings = Resources.Strings;
 
 namespace Dialogs

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 using BrareRia.SelroNex.ViewModels;
 
 namespace Dialogs

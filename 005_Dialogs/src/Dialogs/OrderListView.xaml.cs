@@ -2,8 +2,8 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CoraShared.UI;
-using CoraShared.UI.Models;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Models;
 using BrareRia.SelroNex.ViewModels;
 using MD = MaterialDesignThemes.Wpf;
 

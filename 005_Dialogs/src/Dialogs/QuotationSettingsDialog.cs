@@ -1,5 +1,5 @@
 using System.Windows;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using BrareRia.SelroNex.ViewModels;
 
 namespace Dialogs

@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CoraShared.UI.Controls;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using MaterialDesignThemes.Wpf;
 
 namespace Dialogs

@@ -1,6 +1,6 @@
-using CoraShared.UI.Controls;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Microsoft.Win32;
 using Prism.Mvvm;
 using System.CodeDom.Compiler;

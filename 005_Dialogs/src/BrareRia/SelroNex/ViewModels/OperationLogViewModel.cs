@@ -4,8 +4,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Prism.Commands;
 using Prism.Mvvm;
 

@@ -1,10 +1,10 @@
 using BrareRia.SelroNex.Views;
 using BrareRia.Common;
-using CoraShared.UI.Controls;
+using DrareriaShared.UI.Controls;
 using Dialogs;
 using Prism.Commands;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Prism.Mvvm;
 using System;
 using System.Collections.ObjectModel;
