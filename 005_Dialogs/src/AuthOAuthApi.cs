@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using BrareRia.Common;
 using BrareRia.Services;
 using SilverUtil.Configuration;
+using SilverUtil.Logging;
 
 internal sealed class AuthTokenClient
 {

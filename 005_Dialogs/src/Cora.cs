@@ -8,6 +8,7 @@ using DrareriaInterface.Cdr.Models;
 using DrareriaShared.UI.Services;
 using global::BrareRia.Common;
 using LordaFen.Services;
+using SilverUtil.Logging;
 
 internal sealed partial class CdrTargetAdapter : ICdrTarget
 {

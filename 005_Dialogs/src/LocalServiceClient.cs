@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 /// <summary>
 /// HTTP client for a local service on a given port. Each call opens a fresh request.

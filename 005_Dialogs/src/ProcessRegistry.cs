@@ -15,6 +15,7 @@ using BrareRia.Common;
 using Dialogs;
 using System.IO.Pipes;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 sealed class ProcessRegistry : IDisposable
 {

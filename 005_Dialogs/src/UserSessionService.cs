@@ -4,6 +4,7 @@ using LordaFen.Bridge;
 using LordaFen.Services;
 using BrareRia.Common;
 using BrareRia.Services;
+using SilverUtil.Logging;
 
 #nullable enable
 

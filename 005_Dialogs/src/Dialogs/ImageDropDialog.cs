@@ -13,6 +13,7 @@ using BrareRia.Common;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using DrareriaShared.UI.Models;
+using SilverUtil.Logging;
 using Strings = Resources.Strings;
 
 namespace Dialogs

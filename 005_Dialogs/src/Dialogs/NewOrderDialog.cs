@@ -12,6 +12,7 @@ using DrareriaShared.UI.Services;
 using BrareRia.SelroNex.ViewModels;
 using BrareRia.Common;
 using MaterialDesignThemes.Wpf;
+using SilverUtil.Logging;
 
 namespace Dialogs
 {

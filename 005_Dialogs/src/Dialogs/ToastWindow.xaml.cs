@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using BrareRia.Common;
 using BrareRia.Views;
+using SilverUtil.Logging;
 
 namespace Dialogs
 {

@@ -16,6 +16,7 @@ using BrareRia.SelroNex.Views;
 using BrareRia.Common;
 using Prism.Commands;
 using Prism.Mvvm;
+using SilverUtil.Logging;
 
 namespace BrareRia.SelroNex.ViewModels
 {

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using SilverUtil.Logging;
 
 namespace BrareRia.SelroNex.ViewModels
 {
