@@ -425,14 +425,14 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
                 LogInfo(string.Format(ResourceStrings.fqv(-1226069272), result.StatusCode));
                 if (bba(result.Body, out int retryErrorCode) && retryErrorCode == 20001)
                 {
-                    BrareRia.Common.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069460), string.Empty, 0);
+                    SilverUtil.Logging.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069460), string.Empty, 0);
                     try
                     {
                         textReader.Reset();
                     }
                     catch (Exception ex)
                     {
-                        BrareRia.Common.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069392) + ex.GetType().Name + ResourceStrings.fqv(-1226174468) + ex.Message, string.Empty, 0);
+                        SilverUtil.Logging.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069392) + ex.GetType().Name + ResourceStrings.fqv(-1226174468) + ex.Message, string.Empty, 0);
                     }
 
                     if (hadActiveSession)
@@ -446,7 +446,7 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
             }
             else
             {
-                BrareRia.Common.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069052), string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069052), string.Empty, 0);
                 if (hadActiveSession)
                 {
                     MarkLoginExpired(session);
@@ -988,12 +988,12 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
 
     private static void LogInfo(string message)
     {
-        BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226069503), message, LogLevel.Info, string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226069503), message, LogLevel.Info, string.Empty, 0);
     }
 
     private static void LogDebug(string message)
     {
-        BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226069503), message, LogLevel.Debug, string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226069503), message, LogLevel.Debug, string.Empty, 0);
     }
 
     private static string Truncate(string text, int maxLength)
@@ -1044,11 +1044,11 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
         string message   = string.Format(ResourceStrings.fqv(-1226068449), method, url, statusCode, elapsedMs, sizeText, errorText);
         if (isFailure)
         {
-            BrareRia.Common.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), message, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), message, string.Empty, 0);
         }
         else
         {
-            BrareRia.Common.LocalLogger.Info(ResourceStrings.fqv(-1226069503), message, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Info(ResourceStrings.fqv(-1226069503), message, string.Empty, 0);
         }
     }
 

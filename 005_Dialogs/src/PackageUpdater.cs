@@ -42,7 +42,7 @@ internal sealed class PackageUpdater
             {
                 WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
                 var exception = new Exception(response.Error ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
                 return null;
             }
             if ((response.Body ?? new JObject())[ResourceStrings.fqv(-1226076051)] == null)
@@ -50,7 +50,7 @@ internal sealed class PackageUpdater
                 string rawBody = response.RawBody ?? "<empty>";
                 WriteLog("版本检测返回内容为空");
                 var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
                 return null;
             }
             return response.Body ?? new JObject();
@@ -58,7 +58,7 @@ internal sealed class PackageUpdater
         catch (Exception ex)
         {
             WriteLog("版本检测接口请求异常: " + ex.Message);
-            BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
             return null;
         }
     }
@@ -459,7 +459,7 @@ internal sealed class PackageUpdater
             }
             else
             {
-                BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
             }
             foreach (string file in Directory.GetFiles(cpgDir, ResourceStrings.fqv(-1226147590), SearchOption.AllDirectories))
             {
@@ -609,7 +609,7 @@ internal sealed class PackageUpdater
 
     private static void WriteLog(string message)
     {
-        BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
     }
 
     private async Task RunUpdateAsync()

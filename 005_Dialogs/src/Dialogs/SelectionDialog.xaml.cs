@@ -91,7 +91,7 @@ namespace Dialogs
                 if (owner != null && owner.IsVisible)
                 {
                     dialog.Owner = owner;
-                    mainView?.mnu();
+                    mainView?.PrepareOwnerForDialog();
                 }
                 else
                 {
@@ -112,7 +112,7 @@ namespace Dialogs
             }
             finally
             {
-                (System.Windows.Application.Current?.MainWindow as MainView)?.mnv();
+                (System.Windows.Application.Current?.MainWindow as MainView)?.RestoreOwnerOccupancy();
             }
         }
         private bool contentLoaded;

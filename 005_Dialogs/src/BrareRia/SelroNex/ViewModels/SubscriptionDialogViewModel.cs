@@ -135,7 +135,7 @@ namespace BrareRia.SelroNex.ViewModels
 
             // GetLeftPart(Path) drops the query, so the log records the origin, where the token
             // came from and its length, but never the token itself.
-            BrareRia.Common.LocalLogger.Write("SelroNex", String.Format("续费页面打开参数: origin={0}, tokenSource={1}, tokenLength={2}", new System.Uri(url).GetLeftPart(System.UriPartial.Path), tokenFromSdk ? "SDK" : String.Intern("ViewModel"), token.Length), SilverUtil.Logging.LogLevel.Info);
+            SilverUtil.Logging.LocalLogger.Write("SelroNex", String.Format("续费页面打开参数: origin={0}, tokenSource={1}, tokenLength={2}", new System.Uri(url).GetLeftPart(System.UriPartial.Path), tokenFromSdk ? "SDK" : String.Intern("ViewModel"), token.Length), SilverUtil.Logging.LogLevel.Info);
 
             var result = LordaFen.Services.WebPageOpener.Open(new LordaFen.Bridge.WebPageOpenRequest
             {
@@ -190,7 +190,7 @@ namespace BrareRia.SelroNex.ViewModels
             }
             catch (Exception ex)
             {
-                BrareRia.Common.LocalLogger.Warn("SelroNex", "通过主框架 SDK 读取当前用户 Token 失败: " + ex.Message);
+                SilverUtil.Logging.LocalLogger.Warn("SelroNex", "通过主框架 SDK 读取当前用户 Token 失败: " + ex.Message);
                 return null;
             }
         }
