@@ -10,14 +10,13 @@ using SilverUtil.ProcessUtil;
 
 namespace Dialogs
 {
-    public sealed class PluginHostWindow : Window, IComponentConnector
+    public sealed partial class PluginHostWindow : Window
     {
         private double lastLeft;
         private double lastTop;
         private bool position;
         private CdrProcessManager cdrProcessManager;
         private bool listenCdrProcess;
-        private bool _contentLoaded;
 
         public PluginHostWindow()
         {
@@ -107,46 +106,6 @@ namespace Dialogs
         {
             MessageBox.Show("DrareriaDraw is Closed");
             listenCdrProcess = false;
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/BrareRia;component/mainwindow.xaml", UriKind.Relative);
-
-#line 1 "..\..\MainWindow.xaml"
-            Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((PluginHostWindow)target).Closing += MainWindow_Closing;
-                    break;
-                case 2:
-                    ((Button)target).Click += OpenDrareriaTools_Click;
-                    break;
-                case 3:
-                    ((Button)target).Click += StartListen_Click;
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
-            }
         }
     }
 }

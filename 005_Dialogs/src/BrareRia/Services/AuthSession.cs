@@ -5,7 +5,7 @@ namespace BrareRia.Services
     /// <summary>
     /// The outcome of one sign-in, as the QR login window hands it to the main window.
     /// </summary>
-    internal sealed class AuthSession
+    public sealed class AuthSession
     {
         private string accessToken;
         private string refreshToken;
@@ -18,7 +18,7 @@ namespace BrareRia.Services
         /// <summary>
         /// A sign-in with no error message has succeeded. The raw reply is not kept.
         /// </summary>
-        public static AuthSession eci(string accessToken, string refreshToken, DateTimeOffset? expiresAt, string rawResponse, string errorMessage, string deviceId)
+        internal static AuthSession eci(string accessToken, string refreshToken, DateTimeOffset? expiresAt, string rawResponse, string errorMessage, string deviceId)
         {
             return new AuthSession
             {

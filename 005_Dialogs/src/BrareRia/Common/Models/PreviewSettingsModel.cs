@@ -1,0 +1,20 @@
+namespace BrareRia.Common.Models
+{
+    /// <summary>
+    /// The preview windows' saved settings.
+    /// </summary>
+    internal sealed class PreviewSettingsModel
+    {
+        public int ColumnCount { get; set; } = 4;
+
+        public int ScanInterval { get; set; }
+
+        public System.Windows.Size ShowMinContent { get; set; }
+
+        public System.Windows.Thickness ShowCropMargin { get; set; }
+
+        public double MultiPreviewWindowWidth { get; set; }
+
+        public double MultiPreviewWindowHeight { get; set; }
+    }
+}
