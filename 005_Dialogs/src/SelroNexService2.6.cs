@@ -27,14 +27,14 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // Any failure is swallowed, so a store refresh never throws to its caller.
         try
         {
-            await this.FetchStoresAsync(true).ConfigureAwait(false);
+            await this.fetchStoresAsync(true).ConfigureAwait(false);
         }
         catch
         {
         }
     }
 
-    public async Task<CustomerAddress> AddAddressAsync(string customerId, string label, string detail, bool isPrimary)
+    public async Task<CustomerAddress> AddCustomerAddressAsync(string customerId, string label, string detail, bool isPrimary)
     {
         // Null label or detail is sent as an empty string. A missing isPrimary in the reply reads
         // as false.
@@ -53,7 +53,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     public async Task DeleteAddressAsync(string customerId, string label)
     {
         if (!string.IsNullOrEmpty(label))
-            await this.PostJsonAsync("/customers/" + label + "/addresses", new WildcardValue());
+            await this.PostJsonAsync("/customers/" + label + "/addresses", new { });
     }
 
     public async Task<Product> ExtendProductAsync(Product product)
@@ -132,7 +132,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<OrderModel>> GetOrdersForCustomerAsync(string customerId)
+    public async Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
     {
         if (string.IsNullOrEmpty(customerId))
         {

@@ -18,7 +18,7 @@ namespace DrareriaShared.UI.Models
         public int PhoneId { get; set; }
         public int QuotationOrderCount { get; set; }
         public string Remark { get; set; }
-        public List<CustomerTag> Tags { get; set; }
+        public List<CustomerTag> Tags { get; set; } = new List<CustomerTag>();
         public decimal TotalBalance { get; set; }
         public int TotalOrders { get; set; }
     
@@ -28,5 +28,19 @@ namespace DrareriaShared.UI.Models
         public string Group { get; set; }
 
         public string SourceDetail { get; set; }
+
+        public string Nickname { get; set; }
+
+        public string Gender { get; set; }
+
+        public decimal Debt { get; set; }
+
+        public decimal Credit { get; set; }
+
+        public decimal CreditAmount { get; set; }
+
+        public DateTime? LatestOrderTime { get; set; }
+
+        public List<CustomerPhone> PhoneList { get; set; } = new List<CustomerPhone>();
 }
 }
