@@ -889,6 +889,30 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
         return null;
     }
 
+    /// <summary>
+    /// Reads the error code of a reply envelope; false when the body is not JSON or has no numeric
+    /// code.
+    /// </summary>
+    private static bool bba(string body, out int errorCode)
+    {
+        errorCode = 0;
+        if (string.IsNullOrWhiteSpace(body))
+        {
+            return false;
+        }
+
+        try
+        {
+            int? code = JObject.Parse(body).Value<int?>(ResourceStrings.fqv(-1226164381));
+            errorCode = code.GetValueOrDefault();
+            return code.HasValue;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     private static void HandleErrorCode(HttpProxyResponse response, RequestSessionState session)
     {
         if (response == null || !bba(response.Body, out int errorCode))

@@ -1,7 +1,5 @@
 using System.Windows;
-using System.Windows.Controls;
 using Prism.Regions;
-using BrareRia.ViewModels;
 using Dialogs;
 
 namespace BrareRia.Views
@@ -40,17 +38,6 @@ namespace BrareRia.Views
             if (ownerOccupancy == 0)
             {
                 ownerMask.Visibility = Visibility.Collapsed;
-            }
-        }
-
-        /// <summary>
-        /// Choosing a menu item navigates the primary region to its page.
-        /// </summary>
-        private void OnMenuSelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            if (DataContext is MainViewModel viewModel && menuList.SelectedItem is ToolItemViewModel item)
-            {
-                viewModel.NavigateCommand.Execute(item);
             }
         }
     }

@@ -1,4 +1,4 @@
-namespace BrareRia.Services
+namespace BrareRia.Common
 {
     /// <summary>
     /// The client's identity for this run, as the login calls send it: the device id (kept as the
