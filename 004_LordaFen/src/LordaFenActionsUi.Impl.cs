@@ -4,6 +4,7 @@ using LordaFen;
 using LordaFen.Common;
 using LordaFen.Services;
 using LordaFen.Services.ImageTools;
+using LordaFen.Utils;
 using LordaFen.Views;
 using DrareriaInterface.Cdr;
 using SilverUtil.FileNameUtil;
@@ -49,6 +50,53 @@ internal static class ServiceCommands
         string path = BuildDefaultExportFileName();
         bool saved = await System.Threading.Tasks.Task.Run(() => cdrService.SaveDocumentAs(path));
         ToastNotifier.ShowToast(hwnd, saved ? path : "导出失败", !saved, 3000);
+    }
+
+    /// <summary>撤销 CorelDRAW 中的上一步。</summary>
+    public static void RunFirstCdrCheck()
+    {
+        InvokeCdrAction("FirstCdrCheck", cdr => cdr.Undo());
+    }
+
+    /// <summary>重做 CorelDRAW 中撤销的一步。</summary>
+    public static void RunSecondCdrCheck()
+    {
+        InvokeCdrAction("SecondCdrCheck", cdr => cdr.Redo());
+    }
+
+    /// <summary>
+    /// 当前文档转为 CorelDRAW X4（14）版本，另存到原文件旁；先经过转换授权检查。
+    /// </summary>
+    public static async void ConvertDocumentAsync()
+    {
+        ICdrService cdrService = CdrServiceLocator.RequireConnected();
+        if (cdrService == null)
+        {
+            return;
+        }
+        IntPtr hwnd = cdrService.GetHostWindowHandle();
+        string source = DocumentInfoHelper.GetDocumentFullPath();
+        if (string.IsNullOrEmpty(source) || !File.Exists(source))
+        {
+            ToastNotifier.ShowToast(hwnd, "请先保存当前文档", true, 2500);
+            return;
+        }
+        DrareriaCdrConvert.Convert.ConvertResult refusal = await LicenseChecker.CheckLicenseAsync();
+        ICdrVersionConverter converter = AttachBridge.Services?.Convert;
+        if (refusal != null || converter == null)
+        {
+            ToastNotifier.ShowToast(hwnd, refusal != null ? refusal.Message : "版本转换服务不可用", true, 3000);
+            return;
+        }
+        const int targetVersion = 14;
+        string target = Path.Combine(Path.GetDirectoryName(source), Path.GetFileNameWithoutExtension(source) + "-v" + targetVersion + ".cdr");
+        DrareriaCdrConvert.Convert.ConvertResult result = await System.Threading.Tasks.Task.Run(() => converter.Convert(source, target, targetVersion));
+        bool converted = result != null && result.Status == DrareriaCdrConvert.Convert.ConvertStatus.Converted;
+        ToastNotifier.ShowToast(hwnd, converted ? (result.DstPath ?? target) : (result?.Message ?? "转换失败"), !converted, 3000);
+        if (converted)
+        {
+            ExplorerUtil.RevealInExplorer(result.DstPath ?? target);
+        }
     }
 
     public static void RunFirstNavigationAction()

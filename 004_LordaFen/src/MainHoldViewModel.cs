@@ -3,9 +3,8 @@ using GalaSoft.MvvmLight.Command;
 using LordaFen.Views;
 
 /// <summary>
-/// The small CorelDRAW tools of the plug-in page, one view model each: fonts, icons, bridges,
-/// inner-hole direction, broken characters, dimensions and newer-version files; the plug-in
-/// window (ellipse, update) opens from here.
+/// The plug-in page: draw a circle on the active layer, and open the plug-in window, which also
+/// checks for a new bridge installer.
 /// </summary>
 internal sealed class MainHoldViewModel : ViewModelBase
 {
@@ -13,29 +12,11 @@ internal sealed class MainHoldViewModel : ViewModelBase
 
     public MainHoldViewModel()
     {
-        FontPicker = new FontPickerViewModel();
-        IconSearch = new IconSearchViewModel();
-        Bridge = new BridgeSettingsViewModel();
-        LayerDirection = new LayerDirectionViewModel();
-        Cleanup = new CdrCleanupViewModel();
-        Annotation = new AnnotationOptionsViewModel();
-        HighVersion = new HighVersionViewModel();
+        Ellipse = new EllipseViewModel();
         OpenHoldWindowCommand = new RelayCommand(OpenHoldWindow);
     }
 
-    public FontPickerViewModel FontPicker { get; }
-
-    public IconSearchViewModel IconSearch { get; }
-
-    public BridgeSettingsViewModel Bridge { get; }
-
-    public LayerDirectionViewModel LayerDirection { get; }
-
-    public CdrCleanupViewModel Cleanup { get; }
-
-    public AnnotationOptionsViewModel Annotation { get; }
-
-    public HighVersionViewModel HighVersion { get; }
+    public EllipseViewModel Ellipse { get; }
 
     public RelayCommand OpenHoldWindowCommand { get; }
 
