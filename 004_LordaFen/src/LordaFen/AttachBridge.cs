@@ -225,6 +225,14 @@ namespace LordaFen
             }));
             RegisterToolboxWindow(_widget);
             RegisterAboutWindow(hostHwnd);
+            // The theme push carries a theme name: "dark" or a light palette family.
+            RegisterPush(PushTheme, name => _widget.Dispatcher.Invoke(new Action(() =>
+            {
+                if (string.Equals(name, "dark", StringComparison.OrdinalIgnoreCase))
+                    DrareriaShared.UI.Services.ThemeManager.Apply(DrareriaShared.UI.Services.DrareriaTheme.Dark);
+                else if (Enum.TryParse(name, true, out DrareriaShared.UI.Services.CoraPalette family))
+                    DrareriaShared.UI.Services.ThemeManager.SetFamily(family);
+            })));
             // This replaces any toolbox-toggle handler registered earlier, such as the one from
             // RegisterToolboxWindow, with SwitchShow. A later RegisterToolboxWindow call would
             // take the name back.
@@ -291,8 +299,8 @@ namespace LordaFen
             return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString();
         }
 
-        /// <summary>The theme the shell's state reports while none was chosen.</summary>
-        public const string DEFAULT_THEME_MODE = "Light";
+        /// <summary>The theme name (as ThemeManager.CurrentName gives it) the shell's state reports while none was chosen.</summary>
+        public const string DEFAULT_THEME_MODE = "teal";
 
         // ═══════════ 静态工具服务（由 Hold 在 Init 时注入）═══════════
         public static Corel.Interop.VGCore.Application CdrApplication { get; private set; }
