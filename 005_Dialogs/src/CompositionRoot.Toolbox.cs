@@ -10,7 +10,8 @@ namespace BrareRia
     /// The services handed to the plug-in: ToolboxServices over the shell's services, assigned to
     /// AttachBridge.Services so that the toolbox's jobs reach them. The host features' and the store
     /// module's parts set the fields they own before this runs; one left null is a service the
-    /// program does not have.
+    /// program does not have: the local cut-out and erase tools are modules the shell does not run
+    /// (the plug-in checks for them); SilverRender renders a CDR file to a picture with SilverToolRunner.
     /// </summary>
     internal sealed partial class CompositionRoot
     {
@@ -37,7 +38,14 @@ namespace BrareRia
                 () => indexViewModel.OpenCanvasBoardCommand.Execute(),
                 () => indexViewModel.OpenCdrConvertCommand.Execute(),
                 () => openThumbnailRepair?.Invoke());
-            AttachBridge.Services = new ToolboxServices(cdr, http, session, browser, qrLogin, module, selroNex, banners, upload, state, navigation, selroNexQueries, null, null, null, convert, licenseGate, cdrTarget);
+            AttachBridge.Services = new ToolboxServices(cdr, http, session, browser, qrLogin, module, selroNex, banners, upload, state, navigation, selroNexQueries, SilverToolRunner.ConvertToTempFile, null, null, convert, licenseGate, cdrTarget)
+            {
+                ShowAboutAction = owner =>
+                {
+                    WakeUpWindow();
+                    indexViewModel.NavigateToAboutCommand.Execute();
+                }
+            };
         }
     }
 }

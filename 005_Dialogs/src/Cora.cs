@@ -615,6 +615,16 @@ internal sealed class ToolboxServices : IDrareriaToolboxServices
     {
         get { return cdrTarget; }
     }
+
+    /// <summary>
+    /// How the shell shows its about page for a host window; the composition root sets it.
+    /// </summary>
+    internal Action<IntPtr> ShowAboutAction { get; set; }
+
+    public void ShowAbout(IntPtr owner)
+    {
+        ShowAboutAction?.Invoke(owner);
+    }
 }
 
 /// <summary>

@@ -7,6 +7,7 @@ using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
 using SilverUtil.FileUpload;
 using SilverUtil.Logging;
+using LogLevel = SilverUtil.Logging.LogLevel;
 
 #nullable enable
 
@@ -147,5 +148,19 @@ internal sealed partial class OssFileUploadService : ISelroNexFileUploadService,
 		public int reportState;
 
 		public IProgress<int>? progress;
+
+		/// <summary>
+		/// Turns bytes sent into a whole percentage of the file and reports each new value once.
+		/// </summary>
+		public void ReportBytes(long bytesSent)
+		{
+			int percent = (int)Math.Max(0L, Math.Min(100L, bytesSent * 100L / this.fileLength));
+			if (percent == this.reportState)
+			{
+				return;
+			}
+			this.reportState = percent;
+			this.progress?.Report(percent);
+		}
 	}
 }

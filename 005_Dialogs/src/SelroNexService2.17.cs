@@ -4,6 +4,7 @@ using BrareRia.Common;
 using Newtonsoft.Json.Linq;
 using SilverUtil.Configuration;
 using SilverUtil.Logging;
+using LogLevel = SilverUtil.Logging.LogLevel;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -10,6 +10,7 @@ using Prism.Commands;
 using Prism.Mvvm;
 using BrareRia.Common;
 using SilverUtil.Logging;
+using LogLevel = SilverUtil.Logging.LogLevel;
 
 namespace BrareRia.SelroNex.ViewModels
 {

@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SilverUtil.Logging;
+using LogLevel = SilverUtil.Logging.LogLevel;
 
 namespace BrareRia.SelroNex.ViewModels
 {
