@@ -119,9 +119,10 @@ namespace LordaFen.Views
             }
 
             var viewModel = new MainViewModel();
-            this.DataContext = viewModel;
-            // The home section opens first, so HomeTab exists before the host hands it its window.
+            // The home section opens first, so HomeTab exists before the host hands it its window
+            // and the bindings read it with the view model.
             viewModel.RestoreDefaultMenu();
+            this.DataContext = viewModel;
             // Loaded now has two handlers, run in this order: CoraToolBoxView_Loaded, then
             // OnToolboxLoaded.
             this.Loaded += OnToolboxLoaded;
