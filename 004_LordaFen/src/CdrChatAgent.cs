@@ -103,8 +103,8 @@ internal sealed partial class CdrChatAgent : IChatAgent
 
                 // Either branch of the condition still needs at least one entry; a tool-call
                 // finish reason with no entries falls through to the plain-text path.
-                if ((string.Equals(result.FinishReason, StringTable.Get(-533194514), StringComparison.Ordinal)
-                        || result.FinishReason == null && result.Entries.Count > 0)
+                if ((string.Equals(result.Title, StringTable.Get(-533194514), StringComparison.Ordinal)
+                        || result.Title == null && result.Entries.Count > 0)
                     && result.Entries.Count > 0)
                 {
                     // Each call keeps its key so the results added below can be matched to it by
@@ -311,5 +311,14 @@ internal sealed partial class CdrChatAgent : IChatAgent
             return;
         }
         syncContext.Post(_ => action(), null);
+    }
+
+    /// <summary>
+    /// The built-in tool's display: the content the model hands over is shown to the user in a
+    /// notice dialog.
+    /// </summary>
+    private static void ShowBuiltInContent(string content)
+    {
+        Dialogs.NoticeDialog.ShowNotice(null, content ?? string.Empty, false);
     }
 }

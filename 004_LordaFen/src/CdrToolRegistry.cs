@@ -769,4 +769,32 @@ internal static partial class CdrToolRegistry
             }
         }
     }
+
+    /// <summary>
+    /// Checks the exported picture before it goes into the library: a missing or empty file gives
+    /// null.
+    /// </summary>
+    private static string PrepareAssetImage(string imagePath)
+    {
+        if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath) || new FileInfo(imagePath).Length == 0)
+            return null;
+        return imagePath;
+    }
+
+    /// <summary>
+    /// Copies the picture into the local resource library (data\ai_assets under the suite's root
+    /// folder) under a new name and returns the library file's absolute path; null when there is
+    /// nothing to import.
+    /// </summary>
+    private static string ImportToResourceLibrary(string imagePath)
+    {
+        if (string.IsNullOrWhiteSpace(imagePath))
+            return null;
+        string libraryDir = Path.Combine(new SilverUtil.SilverPathUtil.SilverRootPath().RootFolderPath, "data", "ai_assets");
+        Directory.CreateDirectory(libraryDir);
+        string assetPath = Path.Combine(libraryDir, "asset_" + Guid.NewGuid().ToString("N") + Path.GetExtension(imagePath));
+        File.Copy(imagePath, assetPath, false);
+        return assetPath;
+    }
 }
+

@@ -127,7 +127,7 @@ internal sealed class ChatViewModel : ViewModelBase
 
         Action<string> status = msg =>
         {
-            Messages.Add(new ChatMessage(ChatMessageKind.System, msg));
+            Messages.Add(new ChatMessage(ChatMessageKind.ToolStatus, msg));
         };
 
         try

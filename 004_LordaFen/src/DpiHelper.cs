@@ -22,6 +22,8 @@ internal static class DpiHelper
         public double DpiScaleY => Y;
         public double dex => X;
         public double dey => Y;
+        public double UnitToPxX => X;
+        public double UnitToPxY => Y;
     }
 
     public static DpiScale FromVisual(Visual visual)

@@ -85,6 +85,7 @@ internal sealed class NoticeViewModel : GalaSoft.MvvmLight.ViewModelBase
         RaisePropertyChanged(nameof(DescriptionItems));
         RaisePropertyChanged(nameof(Checkbox1Text));
         RaisePropertyChanged(nameof(Checkbox1UncheckedStyle));
+        RaisePropertyChanged(nameof(Checkbox2Text));
         RaisePropertyChanged(nameof(Checkbox2Visible));
         RaisePropertyChanged(nameof(IsCloseButtonVisible));
         RaisePropertyChanged(nameof(IsDismissButtonVisible));

@@ -159,6 +159,8 @@ internal static partial class PaymentProgressManager
 
                 // Clearing currentWindow on close makes the next Show call create a new window.
                 currentWindow.Closed += OnWindowClosed;
+                currentWindow.SupportRequested += OnSupportRequested;
+                currentWindow.Closed += DetachWindowHandlers;
                 window = currentWindow;
                 isNew = true;
             }
@@ -215,35 +217,65 @@ internal static partial class PaymentProgressManager
     {
         public static readonly ProgressActionCache instance = new ProgressActionCache();
         public static Action<PaymentProgressWindow> cachedAction;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowOpeningBrowser();
+        }
     }
 
     private sealed partial class ShowStatusArgs
     {
         public string title;
         public string message;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowSuccess(title, message);
+        }
     }
 
     private sealed partial class ShowPromptArgs
     {
         public string title;
         public string message;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowTimeoutPending(title, message);
+        }
     }
 
     private sealed partial class ShowSupportArgs
     {
         public string title;
         public string message;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowQuerying(title, message);
+        }
     }
 
     private sealed partial class ShowNoticeArgs
     {
         public string title;
         public string message;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowFailed(title, message);
+        }
     }
 
     private sealed partial class ShowCaptionArgs
     {
         public string title;
         public string message;
+
+        public void Apply(PaymentProgressWindow window)
+        {
+            window.ShowPending(title, message);
+        }
     }
 }

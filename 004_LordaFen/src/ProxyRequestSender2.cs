@@ -6,6 +6,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Globalization;
+using SilverUtil.Configuration;
 
 internal sealed partial class ProxyRequestSender2
 {
@@ -142,5 +144,95 @@ internal sealed partial class ProxyRequestSender2
 			}
 		}
 		return result;
+	}
+	/// <summary>
+	/// One page of the user's tasks (newest first).
+	/// </summary>
+	public Task<UserTaskListResponse> dql(int page, int pageSize)
+	{
+		string url = AppendQuery(DrareriaEnvironment.Combine("api/user-tasks"), new Dictionary<string, string>
+		{
+			{ "page", page.ToString(CultureInfo.InvariantCulture) },
+			{ "page_size", pageSize.ToString(CultureInfo.InvariantCulture) }
+		});
+		return SendAsync<UserTaskListResponse>(new HttpProxyRequest { Method = "GET", Url = url });
+	}
+
+	/// <summary>
+	/// The detail of one task.
+	/// </summary>
+	public Task<UserTaskDetailDto> dql(string taskId)
+	{
+		return SendAsync<UserTaskDetailDto>(new HttpProxyRequest
+		{
+			Method = "GET",
+			Url = DrareriaEnvironment.Combine("api/user-tasks/" + Uri.EscapeDataString(taskId))
+		});
+	}
+
+	/// <summary>
+	/// Asks the server to run a task again; the reply names the new task.
+	/// </summary>
+	public Task<RegenerateResponseDto> kxh(string taskId)
+	{
+		return SendAsync<RegenerateResponseDto>(new HttpProxyRequest
+		{
+			Method = "POST",
+			Url = DrareriaEnvironment.Combine("api/user-tasks/" + Uri.EscapeDataString(taskId) + "/regenerate"),
+			Body = "{}"
+		});
+	}
+
+	/// <summary>
+	/// The prompt templates offered to the user.
+	/// </summary>
+	public Task<PromptTemplateListResponse> GetTemplatesAsync()
+	{
+		return SendAsync<PromptTemplateListResponse>(new HttpProxyRequest
+		{
+			Method = "GET",
+			Url = DrareriaEnvironment.Combine("api/prompt-templates")
+		});
+	}
+
+	public Task<PromptTemplateDetailDto> GetTemplateDetailAsync(string templateId)
+	{
+		return SendAsync<PromptTemplateDetailDto>(new HttpProxyRequest
+		{
+			Method = "GET",
+			Url = DrareriaEnvironment.Combine("api/prompt-templates/" + Uri.EscapeDataString(templateId))
+		});
+	}
+
+	/// <summary>
+	/// Submits a filled-in template; the reply carries the id of the task it started.
+	/// </summary>
+	public Task<PromptTemplateSubmitResponse> SubmitAsync(PromptTemplateSubmitRequest request)
+	{
+		return SendAsync<PromptTemplateSubmitResponse>(new HttpProxyRequest
+		{
+			Method = "POST",
+			Url = DrareriaEnvironment.Combine("api/prompt-templates/submit"),
+			Body = JsonConvert.SerializeObject(request)
+		});
+	}
+
+	/// <summary>
+	/// Reads a success flag sent as a JSON boolean or as the text "true"/"false". False when the
+	/// token is missing or of another kind.
+	/// </summary>
+	public static bool dql(JToken token, out bool value)
+	{
+		value = false;
+		if (token == null)
+		{
+			return false;
+		}
+		if (token.Type == JTokenType.Boolean)
+		{
+			value = token.Value<bool>();
+			return true;
+		}
+		return token.Type == JTokenType.String && bool.TryParse(token.Value<string>(), out value);
 	}
 }

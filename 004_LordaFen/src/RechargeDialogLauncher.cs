@@ -159,5 +159,11 @@ internal static partial class RechargeDialogLauncher
 	private sealed partial class DialogWindowHolder
 	{
 		public RechargeDialogWindow window;
+
+		public void ShowWindow()
+		{
+			this.window.Show();
+			this.window.Activate();
+		}
 	}
 }

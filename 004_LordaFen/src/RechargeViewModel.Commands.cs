@@ -102,7 +102,7 @@ internal sealed partial class RechargeViewModel
             _ignoreNextBrowserClosedEvent = false;
             // Only this path returns a window id that close events can be matched against. Both
             // branches start polling.
-            if (paymentBrowserResult.UsedPath == WakeUpAppPath.OuterBrowser)
+            if (paymentBrowserResult.UsedPath == WebPageOpenPath.InternalBrowser)
             {
                 _hasBoundPaymentWindow = true;
                 _currentBrowserWindowId = paymentBrowserResult.BrowserWindowId;

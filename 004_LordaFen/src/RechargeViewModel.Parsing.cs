@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 internal sealed partial class RechargeViewModel
@@ -41,6 +42,57 @@ internal sealed partial class RechargeViewModel
         // A missing trade_status becomes empty, so the default detail texts are used.
         paymentResult.SetTradeStatus(json?.Value<string>("trade_status") ?? string.Empty);
         return paymentResult;
+    }
+
+    /// <summary>
+    /// The goods list: "goods" holds the packages, "default_goods_id" the one to preselect. A body
+    /// that is no JSON object throws; a missing list gives no items.
+    /// </summary>
+    private static GoodsListResult ParseGoodsPayload(string responseBody)
+    {
+        JObject json;
+        if (!TryParseJson(responseBody, out json))
+        {
+            throw new InvalidOperationException("商品列表返回的内容无法解析");
+        }
+
+        var result = new GoodsListResult();
+        result.SetSelectedGoodsId(json.Value<string>("default_goods_id"));
+        foreach (var item in (json["goods"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            result.Items.Add(new ProductInfo
+            {
+                Id = item.Value<string>("goods_id") ?? string.Empty,
+                Subject = item.Value<string>("subject") ?? string.Empty,
+                PriceCents = item.Value<int?>("price_cents") ?? 0,
+                Points = item.Value<int?>("points") ?? 0,
+                Tag = item.Value<string>("tag"),
+                SaveText = item.Value<string>("save_text"),
+                BenefitsSummary = item.Value<string>("benefits_summary")
+            });
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// False, with json null, for a blank body or one that is not a JSON object.
+    /// </summary>
+    private static bool TryParseJson(string responseBody, out JObject json)
+    {
+        json = null;
+        if (string.IsNullOrWhiteSpace(responseBody))
+        {
+            return false;
+        }
+        try
+        {
+            json = JToken.Parse(responseBody) as JObject;
+        }
+        catch (Newtonsoft.Json.JsonException)
+        {
+            json = null;
+        }
+        return json != null;
     }
 
     private static string FormatAmount(int priceCents)

@@ -111,7 +111,7 @@ internal sealed partial class RechargeViewModel
                 return;
             }
 
-            if (paymentBrowserResult.UsedPath == WakeUpAppPath.OuterBrowser)
+            if (paymentBrowserResult.UsedPath == WebPageOpenPath.InternalBrowser)
             {
                 _hasBoundPaymentWindow = true;
                 _currentBrowserWindowId = paymentBrowserResult.BrowserWindowId;

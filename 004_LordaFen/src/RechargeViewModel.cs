@@ -58,7 +58,7 @@ internal sealed partial class RechargeViewModel : ViewModelBase, IDisposable
     /// </summary>
     private bool _ignoreNextBrowserClosedEvent;
     /// <summary>
-    /// True only when the page opened through the OuterBrowser path. Only that path returns a
+    /// True only when the page opened through the InternalBrowser path. Only that path returns a
     /// window id that close events can be matched against.
     /// </summary>
     private bool _hasBoundPaymentWindow;
@@ -100,7 +100,7 @@ internal sealed partial class RechargeViewModel : ViewModelBase, IDisposable
         _webCreateOrderCommand = new RelayCommand(() => LegacyWebCreateOrderAsync(), false);
         _webQueryStatusCommand = new RelayCommand(() => LegacyWebQueryStatusAsync(false), false);
         _webOpenResultPageCommand = new RelayCommand(OpenRechargeResultPage, false);
-        PaymentProgressManager.AddProgressClosedHandler(new EventHandler<CancelEventArgs2>(OnProgressClosing));
+        PaymentProgressManager.AddProgressQueryHandler(new EventHandler<CancelEventArgs2>(OnProgressClosing));
         PaymentProgressManager.AddProgressClosedHandler(new EventHandler(OnProgressClosed));
         PaymentProgressManager.AddSupportRequestedHandler(new EventHandler(OnSupportRequested));
     }
@@ -111,7 +111,7 @@ internal sealed partial class RechargeViewModel : ViewModelBase, IDisposable
     {
         // Removing through new delegate instances still works, because delegates compare equal
         // when their target and method match.
-        PaymentProgressManager.RemoveProgressClosedHandler(new EventHandler<CancelEventArgs2>(OnProgressClosing));
+        PaymentProgressManager.RemoveProgressQueryHandler(new EventHandler<CancelEventArgs2>(OnProgressClosing));
         PaymentProgressManager.RemoveProgressClosedHandler(new EventHandler(OnProgressClosed));
         PaymentProgressManager.RemoveSupportRequestedHandler(new EventHandler(OnSupportRequested));
         StopStatusPolling();

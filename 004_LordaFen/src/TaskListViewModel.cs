@@ -217,9 +217,9 @@ internal sealed partial class TaskListViewModel : ViewModelBase, IDisposable
         if (e == null)
             return;
 
-        // On a sign-in change the list reloads only while the task center is open. Polling is
-        // started again in either case.
-        if (e.PropertyName == "IsLoggedIn")
+        // On a sign-in change, or when the task center opens, the list reloads only while the
+        // task center is open. Polling is started again in either case.
+        if (e.PropertyName == "IsLoggedIn" || e.PropertyName == "IsTaskCenterOpen")
         {
             if (_appContext.IsTaskCenterOpen)
             {
@@ -612,6 +612,30 @@ internal sealed partial class TaskListViewModel : ViewModelBase, IDisposable
     public RelayCommand ImportDetailResultCommand
     {
         get { return _importDetailResultCommand ?? (_importDetailResultCommand = new RelayCommand(() => ImportDetailResultAsync())); }
+    }
+
+    /// <summary>详情页「导入」：把详情里的结果导入到 CorelDRAW。</summary>
+    private async Task ImportDetailResultAsync()
+    {
+        var task = SelectedTask;
+        if (IsImporting || task == null || !HasDetailResult)
+            return;
+
+        IsImporting = true;
+        ImportProgress = 0;
+        try
+        {
+            bool imported = await TaskItemViewModel.ImportResultAsync(task.TaskId, DetailResultUrl, p => ImportProgress = p).ConfigureAwait(true);
+            ShowToast(imported ? "已导入到画布" : "导入失败，请确认已打开 CorelDRAW 文档", isError: !imported, durationMs: 2500);
+        }
+        catch (Exception ex)
+        {
+            ShowToast("导入失败: " + ex.Message, isError: true, durationMs: 3000);
+        }
+        finally
+        {
+            IsImporting = false;
+        }
     }
 
     #endregion

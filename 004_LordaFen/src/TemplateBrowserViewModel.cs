@@ -25,7 +25,7 @@ using DrareriaShared.UI.Controls;
 /// </summary>
 internal sealed partial class TemplateBrowserViewModel : ViewModelBase
 {
-    private readonly ProxyRequestSender _api = new ProxyRequestSender();
+    private readonly ProxyRequestSender2 _api = new ProxyRequestSender2();
     private IVGApplication _app;
     private CancellationTokenSource _coverCts;
     private Dictionary<string, PromptTemplateDetailDto> _detailCache;
@@ -752,7 +752,7 @@ internal sealed partial class TemplateBrowserViewModel : ViewModelBase
             {
                 TaskPoller.GetInstance().ReloadCurrentPageAsync();
                 ToastNotifier.ShowToast(owner, "任务已发送，前往「我的任务」查看进度",
-                    () => DockContentActivator.ActivateTabs(tab => tab.Type == DockContentTabType.AsyncTask), ToastKind.Info, 4500, "查看");
+                    () => ToolboxMessenger.Current.Send(new ValueHolder(taskId)), ToastKind.Info, 4500, "查看");
             }
             else
             {
@@ -843,6 +843,55 @@ internal sealed partial class TemplateBrowserViewModel : ViewModelBase
             return;
         }
         CanSubmit = true;
+    }
+
+    /// <summary>
+    /// Fills the slot with the shape selected in CorelDRAW: it is exported to a local PNG that
+    /// the next submit uploads. A slot that already had a picture gets the new one.
+    /// </summary>
+    private void DoSelectImage(CaptureSlotViewModel slot)
+    {
+        if (slot == null || slot.IsCapturing) return;
+        var owner = GetOwnerWindowHandle();
+        var shape = (_app ?? AttachBridge.CdrApplication)?.ActiveSelectionRange?.Shapes.First;
+        if (shape == null)
+        {
+            ToastNotifier.ShowToast(owner, "请先在 CorelDRAW 中选中要作为配图的对象", true, 3000);
+            return;
+        }
+
+        slot.IsCapturing = true;
+        try
+        {
+            var path = ExportShapeImage(shape, "prompt_slot_" + slot.SlotIndex, ReservedMarker2.ExportFormat.Png, 300);
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                ToastNotifier.ShowToast(owner, "导出选中对象失败", true, 3000);
+                return;
+            }
+            DeleteLocalFile(slot.LocalImagePath);
+            slot.LocalImagePath = path;
+            slot.TempFileId = null;
+            slot.PreviewImage = LoadLocalBitmap(path);
+            slot.HasFile = true;
+        }
+        catch (Exception ex)
+        {
+            LocalLogger.Error(PromptTemplateTabLogger.CategoryName, "导出配图失败: " + ex.Message);
+            ToastNotifier.ShowToast(owner, "导出选中对象失败: " + ex.Message, true, 3000);
+        }
+        finally
+        {
+            slot.IsCapturing = false;
+        }
+    }
+
+    /// <summary>
+    /// Uploads a slot picture to the server's temp files and returns its temp_file_id.
+    /// </summary>
+    private static Task<string> UploadInputImageAsync(string localPath)
+    {
+        return Task.Run(() => VectorizeProSubmit.UploadImageAndGetTempFileId(localPath, PromptTemplateTabLogger.CategoryName));
     }
 
     private string ExportShapeImage(Shape shape, string fileName, ReservedMarker2.ExportFormat format, int dpi)

@@ -4,6 +4,7 @@ namespace Corel.Interop.VGCore
     public enum cdrFilter
     {
         cdrAutoSense,
-        cdrJPEG
+        cdrJPEG,
+        cdrPNG
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using DrareriaShared.Models;
 using Newtonsoft.Json.Linq;
 
 namespace LordaFen.Bridge

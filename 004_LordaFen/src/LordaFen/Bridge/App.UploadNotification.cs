@@ -1,5 +1,4 @@
 using System;
-using DrareriaShared.Core;
 using Newtonsoft.Json;
 
 namespace LordaFen.Bridge

@@ -226,14 +226,16 @@ namespace LordaFen.Services {
             var result = await SendJsonAsync<JToken>("PUT", $"{ApiStringConfig.PROMPT_COMMUNITY}{Uri.EscapeDataString(templateId)}{ApiStringConfig.PROMPT_FAVORITE}", json, null, false).ConfigureAwait(false);
             // With requireNonNull false, an empty body or null data comes back as null, and that
             // counts as success.
-            return IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
+            bool done = IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
+            // The caller keeps what this returns as the template's favourite state.
+            return done ? isFavorited : !isFavorited;
         }
 
         public async Task<bool> ImportToPromptFavoritesAsync(string templateId) {
             // The detail is fetched first so the favorite carries its prompt template. Errors from
             // that call propagate.
             var detail = await GetTemplateDetailAsync(templateId).ConfigureAwait(false);
-            var json = "{\"items\":[{\"templateId\":" + Json(templateId) + ",\"promptTemplate\":" + Json(detail.PromptTemplate) + ",\"removed\":false}]}";
+            var json = "{\"items\":[{\"templateId\":" + Json(templateId) + ",\"promptTemplate\":" + Json(detail.PromptText) + ",\"removed\":false}]}";
             var result = await SendJsonAsync<JToken>("POST", ApiStringConfig.PROMPT_FAVORITES + "/client-batch", json, null, false).ConfigureAwait(false);
             return IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
         }

@@ -7,5 +7,6 @@ public enum PromptTemplateStatus
 {
     Published,
     Unlisted,
-    Disabled
+    Disabled,
+    Deleted
 }

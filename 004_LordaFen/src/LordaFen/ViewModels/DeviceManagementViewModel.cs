@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Windows;
 using LordaFen.Common.Models;
-using LordaFen.Properties;
 using LordaFen.Services;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

@@ -96,9 +96,9 @@ namespace LordaFen.ViewModels
         public string ShortDescription => _shortDescription;
         public PromptTemplateStatus Status => _status;
         /// <summary>
-        /// Every status other than Available counts as unavailable.
+        /// Every status other than Published counts as unavailable.
         /// </summary>
-        public bool IsUnavailable => Status != PromptTemplateStatus.Available;
+        public bool IsUnavailable => Status != PromptTemplateStatus.Published;
         public bool CanImport => _canImport;
         public string CannotImportReason => _cannotImportReason;
         public string UploaderDisplayName => _uploaderDisplayName;

@@ -6,7 +6,6 @@ using System.Windows;
 using LordaFen.Services;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using MaterialDesignThemes.Wpf;
 
 namespace LordaFen.ViewModels
 {
@@ -25,6 +24,7 @@ namespace LordaFen.ViewModels
         private int pageIndex = 1;
         private int totalPages = 1;
         private PromptCommunityTemplateDetailVm currentDetail;
+        private PromptCommunityTemplateSummaryVm selectedTemplate;
         private int detailScrollToTopToken;
         /// <summary>
         /// Templates requested per page.
@@ -210,6 +210,21 @@ namespace LordaFen.ViewModels
                 {
                     currentDetail = value;
                     RaisePropertyChanged(nameof(CurrentDetail));
+                }
+            }
+        }
+        /// <summary>
+        /// The list entry whose detail was opened last.
+        /// </summary>
+        public PromptCommunityTemplateSummaryVm SelectedTemplate
+        {
+            get => selectedTemplate;
+            private set
+            {
+                if (!object.ReferenceEquals(selectedTemplate, value))
+                {
+                    selectedTemplate = value;
+                    RaisePropertyChanged(nameof(SelectedTemplate));
                 }
             }
         }
@@ -543,6 +558,7 @@ namespace LordaFen.ViewModels
 
         private void OnOpenDetail(PromptCommunityTemplateSummaryVm item)
         {
+            SelectedTemplate = item;
             _ = OpenTemplateDetailAsync(item);
         }
 

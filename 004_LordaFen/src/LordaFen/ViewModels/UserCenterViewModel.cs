@@ -642,6 +642,7 @@ namespace LordaFen.ViewModels
         private string _userLevelLabel = "等级 — 级";
         private string _pointsSummaryValue = "—";
         private string _tempPointsSummaryValue = "—";
+        private string _experienceProgressText = string.Empty;
 
         private void ExecuteOpenMemberCenter()
         {
@@ -1716,6 +1717,43 @@ namespace LordaFen.ViewModels
         private void OnSessionEvent(object sender, SessionEventArgs e)
         {
             ExecuteOnDispatcherIfPresent(() => HandleSessionEvent(e));
+        }
+
+        /// <summary>
+        /// A finished recharge changes the points, so the user info is loaded again.
+        /// </summary>
+        private void HandleSessionEvent(SessionEventArgs e)
+        {
+            if (e != null && e.Kind == RechargeResultKind.RechargeSucceeded)
+            {
+                AppendDiagnosticsLog("[HandleSessionEvent] 充值成功, 重新加载会话");
+                LoadSession();
+            }
+        }
+
+        /// <summary>
+        /// Decodes a downloaded avatar; bytes that are no picture give the default avatar.
+        /// </summary>
+        private ImageSource TryLoadAvatarFromBytes(byte[] imageBytes)
+        {
+            try
+            {
+                using (var stream = new MemoryStream(imageBytes))
+                {
+                    var avatar = new BitmapImage();
+                    avatar.BeginInit();
+                    avatar.CacheOption = BitmapCacheOption.OnLoad;
+                    avatar.StreamSource = stream;
+                    avatar.EndInit();
+                    avatar.Freeze();
+                    return avatar;
+                }
+            }
+            catch (Exception ex)
+            {
+                AppendDiagnosticsLog($"[TryLoadAvatarFromBytes] 解码头像失败, {ex.Message}");
+                return _defaultAvatar;
+            }
         }
 
         private void ApplyUserSnapshot(UserSessionSnapshot snapshot)

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Linq;
 using System;
 using LordaFen.Common;
-using LordaFen.ViewModels.Home;
 using LordaFen.ViewModels.Tasks;
 
 namespace LordaFen.Views
@@ -20,7 +19,7 @@ namespace LordaFen.Views
             DataContext = TaskListViewModel.GetInstance();
             // 监听工具箱消息
             ToolboxMessenger.Current.Register<TextHolder>(this, OnToolboxReveal, false);
-            TaskPoller.GetInstance().PropertyChanged += OnHomePropertyChanged;
+            TaskCenterState.GetInstance().PropertyChanged += OnHomePropertyChanged;
             // handledEventsToo is true so the wheel is still seen after an inner control has
             // marked it handled.
             AddHandler(PreviewMouseWheelEvent, new MouseWheelEventHandler(OnTaskPanelMouseWheel), true);
@@ -166,7 +165,7 @@ namespace LordaFen.Views
 
         private void OnHomePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e == null || e.PropertyName != nameof(HomeViewModel.IsTaskCenterVisible))
+            if (e == null || e.PropertyName != nameof(TaskCenterState.IsTaskCenterOpen))
             {
                 return;
             }
@@ -182,7 +181,7 @@ namespace LordaFen.Views
             {
                 return;
             }
-            // Runs on every change of IsTaskCenterVisible, both showing and hiding, and resets the
+            // Runs on every change of IsTaskCenterOpen, both showing and hiding, and resets the
             // top area to its start.
             TopScrollViewer.ScrollToTop();
         }

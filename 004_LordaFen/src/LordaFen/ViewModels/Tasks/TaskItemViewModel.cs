@@ -6,8 +6,10 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Windows.Threading;
+using LordaFen.Bridge;
 using LordaFen.Common;
 using LordaFen.Common.Models.DTOs;
+using DrareriaInterface.Cdr.Models;
 using SilverUtil;
 
 namespace LordaFen.ViewModels.Tasks
@@ -339,6 +341,97 @@ namespace LordaFen.ViewModels.Tasks
                     LoadCoverImageAsync(disp);
                 }
             }
+        }
+
+        /// <summary>
+        /// 由服务端列表项创建卡片。The poller supplies the placement recorded for the task and
+        /// whether its result was already imported.
+        /// </summary>
+        internal static TaskItemViewModel isa(UserTaskItemDto item, TaskPoller poller)
+        {
+            var vm = new TaskItemViewModel(MapServerBizType(item.TaskType, item.Scene), item.Title, item.Description);
+            vm.TaskId = item.TaskId;
+            vm.IsServerTask = true;
+            vm.CreatedAt = ParseServerTime(item.Time?.CreatedAt) ?? vm.CreatedAt;
+            vm.Subtitle = item.Subtitle;
+            vm.InputSummary = item.InputSummary;
+            vm.CoverThumbnailUrl = item.Cover?.ThumbnailUrl;
+            vm.CoverUrl = item.Cover?.Url;
+            vm.SemanticStatus = item.SemanticStatus;
+            vm.StatusText = item.StatusText ?? vm.StatusText;
+            vm.ResultPrimaryUrl = item.Result?.PrimaryUrl;
+            vm.CreatedAtString = TimeUtil.FormatDisplayTime(item.Time?.CompletedAt ?? item.Time?.CreatedAt);
+            vm.CanViewResult = item.Actions?.CanViewResult ?? false;
+            vm.CanRegenerate = item.Actions?.CanRegenerate ?? false;
+            if (poller != null)
+            {
+                vm.Tag = poller.GetImportContext<CdrImportContext>(item.TaskId);
+                vm.HasImportAttempted = poller.IsTaskCompleted(item.TaskId);
+            }
+            return vm;
+        }
+
+        /// <summary>卡片「导入」：下载产物并导入到 CorelDRAW。</summary>
+        private async Task ImportFromListAsync()
+        {
+            if (IsImportingFromCard) return;
+            IsImportingFromCard = true;
+            ImportFromCardText = "导入中";
+            try
+            {
+                bool imported = await ImportResultAsync(TaskId, ResultPrimaryUrl, p => ImportProgressFromCard = p).ConfigureAwait(true);
+                HasImportAttempted = true;
+                ToastNotifier.ShowToast(IntPtr.Zero, imported ? "已导入到画布" : "导入失败，请确认已打开 CorelDRAW 文档", !imported, 2500);
+            }
+            catch (Exception ex)
+            {
+                ToastNotifier.ShowToast(IntPtr.Zero, "导入失败：" + ex.Message, true, 3000);
+            }
+            finally
+            {
+                IsImportingFromCard = false;
+                ImportFromCardText = null;
+                ImportProgressFromCard = 0;
+            }
+        }
+
+        /// <summary>
+        /// Downloads a task's result and imports it into the active CorelDRAW document: where a
+        /// placement was recorded for the task the old model is replaced and the import takes its
+        /// size and position, otherwise the view fits the import. Progress runs 0–100.
+        /// </summary>
+        internal static async Task<bool> ImportResultAsync(string taskId, string url, Action<double> onProgress)
+        {
+            var http = AttachBridge.Services.Http;
+            EventHandler<HttpDownloadNotificationEventArgs> onDownload = (sender, e) =>
+            {
+                var progressPercentage = e.Notification.ProgressPercentage;
+                if (progressPercentage.HasValue && string.Equals(e.Notification.Url, url, StringComparison.Ordinal))
+                    onProgress?.Invoke(progressPercentage.Value * 0.9);
+            };
+            string path;
+            http.DownloadProgressChanged += onDownload;
+            try
+            {
+                path = await DownloadHelper.DownloadFileAsync(url, "TaskCenter", ".png", "task_" + taskId).ConfigureAwait(true);
+            }
+            finally
+            {
+                http.DownloadProgressChanged -= onDownload;
+            }
+
+            var poller = TaskPoller.GetInstance();
+            var context = poller.GetImportContext<CdrImportContext>(taskId);
+            var service = CdrServiceLocator.Current;
+            bool imported = context != null
+                ? CdrImportHelper.ImportAndPlace(service, path, context)
+                : CdrImportHelper.ImportAndFitView(service, path);
+            if (imported)
+            {
+                poller.MarkTaskCompleted(taskId);
+                onProgress?.Invoke(100);
+            }
+            return imported;
         }
 
         /// <summary>用服务端 bizType 映射到本地 TaskItemType（未知类型兜底 Generic）。</summary>

@@ -1,0 +1,7 @@
+/// <summary>
+/// Log category of the prompt template tab.
+/// </summary>
+internal static class PromptTemplateTabLogger
+{
+    public const string CategoryName = "PromptTemplateTab";
+}
