@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Globalization;
 using SilverUtil.Configuration;
+using SilverUtil.Logging;
 
 internal sealed partial class ProxyRequestSender2
 {

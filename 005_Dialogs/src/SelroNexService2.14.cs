@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         var array = response["items"];
         return ParseProductTemplates(array);
     }
-    public async Task<MyTasksSummary> GetMyTasksSummaryAsync()
+    public async Task<MyTasksSummary> GetMyTasksAsync()
     {
         try
         {
@@ -73,7 +73,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public async Task<int> GetCountAsync(string code)
     {
-        var response = await PostJsonAsync(string.Concat("[unreadable]", code, "[unreadable]"), new WildcardValue());
+        var response = await PostJsonAsync(string.Concat("[unreadable]", code, "[unreadable]"), new { });
         // Both a null response and a missing count field give 0.
         return response != null ? (int?)response["[unreadable]"] ?? 0 : 0;
     }
@@ -81,23 +81,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     private async Task<JToken> GetJsonAsync(string url, bool flag, int[] values, bool option)
     {
         return await SendRequestAsync("[unreadable]", url, null, flag, values, option);
-    }
-
-    public async Task<Subscription> GetSubscriptionAsync()
-    {
-        try
-        {
-            var response = await GetJsonAsync("[unreadable]", false, null, true);
-            var data = response?["[unreadable]"];
-            if (data == null)
-                return CreateDefaultSubscription();
-            return ParseSubscription(data);
-        }
-        catch
-        {
-            // Errors and a missing data node both fall back to the default subscription.
-            return CreateDefaultSubscription();
-        }
     }
 
     public async Task<OrderModel> GetOrderDetailAsync(string orderId, string merchantId)
@@ -112,7 +95,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // order.
         return response != null && response.Type != JTokenType.Null ? ParseOrderDetail(response) : null;
     }
-    public async Task<ShopSettings> GetShopSettingsAsync()
+    public async Task<ShopSettings> GetSettingsAsync()
     {
         var response = await GetJsonAsync("api/merchant/settings", false, null, false);
         if (response == null || response.Type == JTokenType.Null)
