@@ -151,12 +151,11 @@ internal sealed partial class ProxyRequestSender2
 	/// </summary>
 	public Task<UserTaskListResponse> dql(int page, int pageSize)
 	{
-		string url = AppendQuery(DrareriaEnvironment.Combine("api/user-tasks"), new Dictionary<string, string>
+		return GetAsync<UserTaskListResponse>(AppendQuery("api/user-tasks", new Dictionary<string, string>
 		{
 			{ "page", page.ToString(CultureInfo.InvariantCulture) },
 			{ "page_size", pageSize.ToString(CultureInfo.InvariantCulture) }
-		});
-		return SendAsync<UserTaskListResponse>(new HttpProxyRequest { Method = "GET", Url = url });
+		}));
 	}
 
 	/// <summary>
@@ -164,11 +163,7 @@ internal sealed partial class ProxyRequestSender2
 	/// </summary>
 	public Task<UserTaskDetailDto> dql(string taskId)
 	{
-		return SendAsync<UserTaskDetailDto>(new HttpProxyRequest
-		{
-			Method = "GET",
-			Url = DrareriaEnvironment.Combine("api/user-tasks/" + Uri.EscapeDataString(taskId))
-		});
+		return GetAsync<UserTaskDetailDto>("api/user-tasks/" + Uri.EscapeDataString(taskId));
 	}
 
 	/// <summary>
@@ -176,12 +171,7 @@ internal sealed partial class ProxyRequestSender2
 	/// </summary>
 	public Task<RegenerateResponseDto> kxh(string taskId)
 	{
-		return SendAsync<RegenerateResponseDto>(new HttpProxyRequest
-		{
-			Method = "POST",
-			Url = DrareriaEnvironment.Combine("api/user-tasks/" + Uri.EscapeDataString(taskId) + "/regenerate"),
-			Body = "{}"
-		});
+		return PostAsync<RegenerateResponseDto>("api/user-tasks/" + Uri.EscapeDataString(taskId) + "/regenerate", "{}");
 	}
 
 	/// <summary>
@@ -189,20 +179,12 @@ internal sealed partial class ProxyRequestSender2
 	/// </summary>
 	public Task<PromptTemplateListResponse> GetTemplatesAsync()
 	{
-		return SendAsync<PromptTemplateListResponse>(new HttpProxyRequest
-		{
-			Method = "GET",
-			Url = DrareriaEnvironment.Combine("api/prompt-templates")
-		});
+		return GetAsync<PromptTemplateListResponse>("api/prompt-templates");
 	}
 
 	public Task<PromptTemplateDetailDto> GetTemplateDetailAsync(string templateId)
 	{
-		return SendAsync<PromptTemplateDetailDto>(new HttpProxyRequest
-		{
-			Method = "GET",
-			Url = DrareriaEnvironment.Combine("api/prompt-templates/" + Uri.EscapeDataString(templateId))
-		});
+		return GetAsync<PromptTemplateDetailDto>("api/prompt-templates/" + Uri.EscapeDataString(templateId));
 	}
 
 	/// <summary>
@@ -210,12 +192,20 @@ internal sealed partial class ProxyRequestSender2
 	/// </summary>
 	public Task<PromptTemplateSubmitResponse> SubmitAsync(PromptTemplateSubmitRequest request)
 	{
-		return SendAsync<PromptTemplateSubmitResponse>(new HttpProxyRequest
-		{
-			Method = "POST",
-			Url = DrareriaEnvironment.Combine("api/prompt-templates/submit"),
-			Body = JsonConvert.SerializeObject(request)
-		});
+		return PostAsync<PromptTemplateSubmitResponse>("api/prompt-templates/submit", JsonConvert.SerializeObject(request));
+	}
+
+	/// <summary>
+	/// The paths are relative to the web back end's base URL.
+	/// </summary>
+	private Task<T> GetAsync<T>(string path)
+	{
+		return SendAsync<T>(new HttpProxyRequest { Method = "GET", Url = DrareriaEnvironment.Combine(path) });
+	}
+
+	private Task<T> PostAsync<T>(string path, string body)
+	{
+		return SendAsync<T>(new HttpProxyRequest { Method = "POST", Url = DrareriaEnvironment.Combine(path), Body = body });
 	}
 
 	/// <summary>

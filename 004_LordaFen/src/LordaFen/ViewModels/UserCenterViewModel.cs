@@ -1736,24 +1736,7 @@ namespace LordaFen.ViewModels
         /// </summary>
         private ImageSource TryLoadAvatarFromBytes(byte[] imageBytes)
         {
-            try
-            {
-                using (var stream = new MemoryStream(imageBytes))
-                {
-                    var avatar = new BitmapImage();
-                    avatar.BeginInit();
-                    avatar.CacheOption = BitmapCacheOption.OnLoad;
-                    avatar.StreamSource = stream;
-                    avatar.EndInit();
-                    avatar.Freeze();
-                    return avatar;
-                }
-            }
-            catch (Exception ex)
-            {
-                AppendDiagnosticsLog($"[TryLoadAvatarFromBytes] 解码头像失败, {ex.Message}");
-                return _defaultAvatar;
-            }
+            return DrareriaShared.UI.Models.ImageBytesConverter.ToBitmapImage(imageBytes) ?? _defaultAvatar;
         }
 
         private void ApplyUserSnapshot(UserSessionSnapshot snapshot)
