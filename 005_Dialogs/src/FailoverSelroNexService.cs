@@ -2,8 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 
 /// <summary>
 /// 适配器：组合 SelroNexService 和 SelroNexService2
