@@ -6,6 +6,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Globalization;
+using SilverUtil.Configuration;
 using SilverUtil.Logging;
 
 internal sealed partial class ProxyRequestSender2
@@ -143,5 +145,85 @@ internal sealed partial class ProxyRequestSender2
 			}
 		}
 		return result;
+	}
+	/// <summary>
+	/// One page of the user's tasks (newest first).
+	/// </summary>
+	public Task<UserTaskListResponse> dql(int page, int pageSize)
+	{
+		return GetAsync<UserTaskListResponse>(AppendQuery("api/user-tasks", new Dictionary<string, string>
+		{
+			{ "page", page.ToString(CultureInfo.InvariantCulture) },
+			{ "page_size", pageSize.ToString(CultureInfo.InvariantCulture) }
+		}));
+	}
+
+	/// <summary>
+	/// The detail of one task.
+	/// </summary>
+	public Task<UserTaskDetailDto> dql(string taskId)
+	{
+		return GetAsync<UserTaskDetailDto>("api/user-tasks/" + Uri.EscapeDataString(taskId));
+	}
+
+	/// <summary>
+	/// Asks the server to run a task again; the reply names the new task.
+	/// </summary>
+	public Task<RegenerateResponseDto> kxh(string taskId)
+	{
+		return PostAsync<RegenerateResponseDto>("api/user-tasks/" + Uri.EscapeDataString(taskId) + "/regenerate", "{}");
+	}
+
+	/// <summary>
+	/// The prompt templates offered to the user.
+	/// </summary>
+	public Task<PromptTemplateListResponse> GetTemplatesAsync()
+	{
+		return GetAsync<PromptTemplateListResponse>("api/prompt-templates");
+	}
+
+	public Task<PromptTemplateDetailDto> GetTemplateDetailAsync(string templateId)
+	{
+		return GetAsync<PromptTemplateDetailDto>("api/prompt-templates/" + Uri.EscapeDataString(templateId));
+	}
+
+	/// <summary>
+	/// Submits a filled-in template; the reply carries the id of the task it started.
+	/// </summary>
+	public Task<PromptTemplateSubmitResponse> SubmitAsync(PromptTemplateSubmitRequest request)
+	{
+		return PostAsync<PromptTemplateSubmitResponse>("api/prompt-templates/submit", JsonConvert.SerializeObject(request));
+	}
+
+	/// <summary>
+	/// The paths are relative to the web back end's base URL.
+	/// </summary>
+	private Task<T> GetAsync<T>(string path)
+	{
+		return SendAsync<T>(new HttpProxyRequest { Method = "GET", Url = DrareriaEnvironment.Combine(path) });
+	}
+
+	private Task<T> PostAsync<T>(string path, string body)
+	{
+		return SendAsync<T>(new HttpProxyRequest { Method = "POST", Url = DrareriaEnvironment.Combine(path), Body = body });
+	}
+
+	/// <summary>
+	/// Reads a success flag sent as a JSON boolean or as the text "true"/"false". False when the
+	/// token is missing or of another kind.
+	/// </summary>
+	public static bool dql(JToken token, out bool value)
+	{
+		value = false;
+		if (token == null)
+		{
+			return false;
+		}
+		if (token.Type == JTokenType.Boolean)
+		{
+			value = token.Value<bool>();
+			return true;
+		}
+		return token.Type == JTokenType.String && bool.TryParse(token.Value<string>(), out value);
 	}
 }

@@ -642,6 +642,7 @@ namespace LordaFen.ViewModels
         private string _userLevelLabel = "等级 — 级";
         private string _pointsSummaryValue = "—";
         private string _tempPointsSummaryValue = "—";
+        private string _experienceProgressText = string.Empty;
 
         private void ExecuteOpenMemberCenter()
         {
@@ -1716,6 +1717,26 @@ namespace LordaFen.ViewModels
         private void OnSessionEvent(object sender, SessionEventArgs e)
         {
             ExecuteOnDispatcherIfPresent(() => HandleSessionEvent(e));
+        }
+
+        /// <summary>
+        /// A finished recharge changes the points, so the user info is loaded again.
+        /// </summary>
+        private void HandleSessionEvent(SessionEventArgs e)
+        {
+            if (e != null && e.Kind == RechargeResultKind.RechargeSucceeded)
+            {
+                AppendDiagnosticsLog("[HandleSessionEvent] 充值成功, 重新加载会话");
+                LoadSession();
+            }
+        }
+
+        /// <summary>
+        /// Decodes a downloaded avatar; bytes that are no picture give the default avatar.
+        /// </summary>
+        private ImageSource TryLoadAvatarFromBytes(byte[] imageBytes)
+        {
+            return DrareriaShared.UI.Models.ImageBytesConverter.ToBitmapImage(imageBytes) ?? _defaultAvatar;
         }
 
         private void ApplyUserSnapshot(UserSessionSnapshot snapshot)
