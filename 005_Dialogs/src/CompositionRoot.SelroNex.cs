@@ -1,15 +1,56 @@
+using BrareRia.SelroNex.ViewModels;
+using BrareRia.SelroNex.Views;
+using Prism.Regions;
+
 namespace BrareRia
 {
     /// <summary>
-    /// The store module's part of the composition: its services, the fields of the toolbox services
-    /// it owns (selroNex, upload, selroNexQueries), the store page of the menu
-    /// (ResourceStrings.Get(-1226049049)) and the navigation actions navigateToSelroNex*,
-    /// openSelroNexInvitations and navigateToOrderDetail.
+    /// The store module's part of the composition: the store service (the online client with the
+    /// offline demo data behind it), the upload service, the plug-in's store lookups, the store page
+    /// of the menu (MainViewModel.MenuBars[2]) and the navigation actions into it. Still open for the
+    /// store module: the design-submit override of FailoverSelroNexService (the new-order dialog) and
+    /// navigateToOrderDetail.
     /// </summary>
     internal sealed partial class CompositionRoot
     {
+        private SelroNexWindowViewModel store;
+
         partial void ComposeSelroNex()
         {
+            selroNex = new FailoverSelroNexService(new SelroNexService(), new SelroNexService2(http, session));
+            upload = new OssFileUploadService(http);
+            selroNexQueries = new SelroNexQueries(selroNex);
+            store = new SelroNexWindowViewModel(selroNex, session, loginRequests);
+            RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226049049), () => new SelroNexMainView { DataContext = store });
+            navigateToSelroNex = () => ShowStorePage(null);
+            navigateToSelroNexStores = () => ShowStorePage("stores");
+            navigateToSelroNexOrders = () => ShowStorePage("orderlist");
+            openSelroNexInvitations = () =>
+            {
+                ShowStorePage(null);
+                if (store.IsReady)
+                {
+                    store.OpenInvitationsCommand.Execute();
+                    return;
+                }
+
+                mainViewModel.DeferUntilSelroNexReady(() => store.OpenInvitationsCommand.Execute());
+            };
+        }
+
+        /// <summary>
+        /// Brings the shell to the store page; a page key opens that page of the module, now or, while
+        /// the module is still loading, as its pending route.
+        /// </summary>
+        private void ShowStorePage(string pageKey)
+        {
+            WakeUpWindow();
+            SelroNexWindowViewModel.SetPendingRoute(pageKey);
+            mainViewModel.NavigateCommand.Execute(mainViewModel.MenuBars[2]);
+            if (pageKey != null && store.IsReady)
+            {
+                store.NavigateTo(pageKey);
+            }
         }
     }
 }
