@@ -48,6 +48,8 @@ namespace BrareRia
             http = new DrareriaHttpClient(session, authSession);
             qrLogin = new QrLoginService(new Messages(), session);
             sessionProvider = new SessionProvider(session);
+            session.SessionChanged += (sender, e) => sessionProvider.fse();
+            authSession.RefreshInBackground();
 
             ComposeHost();
             ComposeSelroNex();
