@@ -774,6 +774,7 @@ namespace LordaFen.ViewModels
                 if (_namingTemplate == null)
                 {
                     var seed = NamingTemplate.CreateNew("自定义");
+                    seed.Id = NamingTemplateLibrary.CustomTemplateId;
                     seed.Segments.Add(NamingSegment.Product());
                     seed.Segments.Add(NamingSegment.Material());
                     seed.Segments.Add(NamingSegment.Size("mm", 0));
