@@ -27,7 +27,7 @@ public sealed class CdrConversionService
     /// </summary>
     public static readonly TimeSpan LockTimeout = TimeSpan.Zero;
 
-    private static ConvertResult CheckLicense()
+    internal static ConvertResult CheckLicense()
     {
         string machineInfo;
         // No machine id means no licence, and the token is then not read.

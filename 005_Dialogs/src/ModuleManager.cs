@@ -235,7 +235,7 @@ internal sealed class ModuleManager : IDisposable
                 // null while ManifestJson keeps its previous value.
                 row.DisplayName   = serverAppInfo?.DisplayName;
                 row.Description    = serverAppInfo?.Description;
-                row.MinHostVersion = serverAppInfo?.MinHostVersion;
+                row.MinHostVersion = serverAppInfo?.MinAppVersion;
                 row.DisplayAreaType = serverAppInfo?.DisplayNaviType;
                 row.ManifestJson  = serverAppInfo != null ? JsonConvert.SerializeObject(serverAppInfo) : row.ManifestJson;
                 // Version and install date only change when the local manifest has a non-blank

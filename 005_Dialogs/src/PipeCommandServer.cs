@@ -257,7 +257,7 @@ internal sealed class PipeCommandServer : IDisposable
                 string.Format(ResourceStrings.fqv(-1226095302), processId, windowHandle, versionText, clientPath));
 
             _registry.RegisterInstance(processId, new IntPtr(windowHandle), versionText, major,
-                clientPath, installRoot, defaultRoot, sessionTag, rootHint);
+                pipePrefix: clientPath, protocolDir: defaultRoot, installRoot: installRoot, protocolVersion: sessionTag, bitness: null);
 
             return new JObject
             {

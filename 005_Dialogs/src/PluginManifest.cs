@@ -26,6 +26,9 @@ internal sealed class PluginManifest
     [JsonProperty("arch")]
     public List<string> Architectures { get; set; }
 
+    [JsonProperty("display_navi_type")]
+    public string DisplayNaviType { get; set; }
+
     [JsonProperty("category")]
     public string Category { get; set; }
 

@@ -275,7 +275,7 @@ sealed class ProcessRegistry : IDisposable
             instance.State = ConnectionState.Registered;
         }
 
-        instance.CdrService = new CdrService(new JsonResolverAdapter(instance.CommandClient), instance.Pid, instance.Hwnd, instance.Bitness, instance.CdrVersionMajor);
+        instance.CdrService = new CdrService(new JsonResolverAdapter(instance.CommandClient), instance.Pid, instance.Hwnd);
         // Exceptions from subscribers are swallowed so that one failing handler cannot abort the
         // attach. The same applies wherever instanceAdded, instanceRemoved and eventReceived are
         // raised.
@@ -784,7 +784,7 @@ sealed class ProcessRegistry : IDisposable
             pipe.Flush();
             byte[] buffer = new byte[4096];
             int read;
-            if (PipeIo.asn(pipe, buffer, buffer.Length, deadline, out read) != WaitForPipeRequest.Success)
+            if (PipeIo.asn(pipe, buffer, buffer.Length, deadline, out read) != PipeIo.PipeIoResult.Success)
                 return false;
 
             // The reply must fit in one message of at most 4096 bytes. A trailing CR/LF is

@@ -227,7 +227,7 @@ namespace BrareRia.ViewModels
             // Sorting into a separate list first lets the collection be rearranged with Move. The
             // same item instances stay in place and bound views receive move notifications instead
             // of a reset.
-            List<CdrFileItemViewModel> sorted = Files.OrderBy(item => item.SortOrderVersion).ThenBy(item => item.FileName, StringComparer.OrdinalIgnoreCase).ToList();
+            List<CdrFileItemViewModel> sorted = Files.OrderBy(item => item.SourceVersionCode).ThenBy(item => item.FileName, StringComparer.OrdinalIgnoreCase).ToList();
             for (int toIndex = 0; toIndex < sorted.Count; toIndex++)
             {
                 // Positions before toIndex are already final, so currentIndex is always at or
@@ -631,7 +631,7 @@ namespace BrareRia.ViewModels
 
             return Task.Run(() =>
             {
-                return _conversionService.Convert(item.FilePath, toVersion, collisionAction, outputPath, cancellationToken, progress);
+                return _conversionService.ConvertFile(item.FilePath, outputPath, toVersion, collisionAction, progress, cancellationToken);
             }, cancellationToken);
         }
 

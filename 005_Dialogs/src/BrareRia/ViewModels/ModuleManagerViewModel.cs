@@ -401,7 +401,7 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
             // call land on the UI thread.
             var progress = new Progress<FailureInfo>(p =>
             {
-                card.ProgressPercent = p.Percent;
+                card.ProgressPercent = p.GetCode();
                 card.ProgressMessage = p.Message;
             });
 

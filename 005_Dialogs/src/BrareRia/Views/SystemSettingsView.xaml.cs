@@ -81,7 +81,7 @@ public sealed partial class SystemSettingsView : UserControl
 
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled     = true;
             settings.Hotkeys.CdrPreview.ModifiersMask = modifiers;
             settings.Hotkeys.CdrPreview.VirtualKey    = vk;
@@ -140,7 +140,7 @@ public sealed partial class SystemSettingsView : UserControl
 
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled      = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask = modifiers;
             settings.Hotkeys.ToolboxToggle.VirtualKey    = vk;
@@ -180,7 +180,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled        = true;
             settings.Hotkeys.CdrPreview.ModifiersMask  = ModControl | ModAlt;
             settings.Hotkeys.CdrPreview.VirtualKey     = VkQ;
@@ -214,7 +214,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled = false;
         }, new[] { MetadataField.Hotkeys });
 
@@ -230,7 +230,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled        = true;
             settings.Hotkeys.CdrPreview.ModifiersMask  = ModControl | ModAlt;
             settings.Hotkeys.CdrPreview.VirtualKey     = VkQ;
@@ -244,7 +244,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled = false;
         }, new[] { MetadataField.Hotkeys });
 
@@ -260,7 +260,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled       = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask  = ModControl | ModShift;
             settings.Hotkeys.ToolboxToggle.VirtualKey     = VkQ;
@@ -274,7 +274,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled       = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask  = ModControl | ModShift;
             settings.Hotkeys.ToolboxToggle.VirtualKey     = VkQ;

@@ -1,0 +1,10 @@
+/// <summary>
+/// The stage a module install reports progress for.
+/// </summary>
+internal enum ProgressStage
+{
+    Downloading,
+    Verifying,
+    Installing,
+    Completed
+}
