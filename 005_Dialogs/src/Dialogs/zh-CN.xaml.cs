@@ -19,7 +19,7 @@ internal enum ModuleStatus
     NotUsable
 }
 
-internal static class InstallerLaunch
+internal static partial class InstallerLaunch
 {
     /// <summary>
     /// Nested type, so callers must write InstallerLaunch.LaunchResult.
