@@ -4,22 +4,26 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using LordaFen;
+using DrareriaInterface.Cdr;
 using BrareRia.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 /// <summary>
-/// 本机 HTTP 推送监听（127.0.0.1）：/push/{op} 交给 AttachBridge 处理，会话推送交给 SessionProvider。
+/// 本机 HTTP 推送监听（127.0.0.1）：/push/{op} 交给 AttachBridge 处理，会话推送交给 SessionProvider；
+/// /command/{action} 的桥接动作经 CommandRouter 交给该 pid 的 ICdrService。
 /// </summary>
 internal sealed class LocalHttpServer
 {
     private readonly int             _httpPort;
     private readonly SessionProvider _sessionProvider;
+    private readonly Func<int, ICdrService> _resolveCdr;
 
-    public LocalHttpServer(int httpPort, SessionProvider sessionProvider)
+    public LocalHttpServer(int httpPort, SessionProvider sessionProvider, Func<int, ICdrService> resolveCdr = null)
     {
         _httpPort        = httpPort;
         _sessionProvider = sessionProvider;
+        _resolveCdr      = resolveCdr;
     }
 
     /// <summary>启动 HTTP 监听（端口 &gt; 0 时），在后台线程运行。</summary>
@@ -66,6 +70,11 @@ internal sealed class LocalHttpServer
         {
             var request = ctx.Request;
             string path = request.Url.AbsolutePath ?? "/";
+            if (path.StartsWith("/command/", StringComparison.OrdinalIgnoreCase))
+            {
+                HandleCommand(ctx, path.Substring("/command/".Length).Trim('/'));
+                return;
+            }
             if (!path.StartsWith("/push/", StringComparison.OrdinalIgnoreCase))
             {
                 RespondJson(ctx, new JObject { ["ok"] = false });
@@ -113,6 +122,19 @@ internal sealed class LocalHttpServer
         LocalLogger.Info(nameof(LocalHttpServer), string.Format("会话推送：loggedIn={0}，token 长度={1}", loggedIn, token.Length), string.Empty, 0);
         _sessionProvider.ApplySessionState(loggedIn, token, snapshot);
         RespondJson(ctx, new JObject { ["ok"] = true });
+    }
+
+    /// <summary>桥接动作：请求体 {pid, args}，应答为 CommandRouter 的结果。</summary>
+    private void HandleCommand(HttpListenerContext ctx, string action)
+    {
+        JObject body;
+        using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+        {
+            body = JObject.Parse(reader.ReadToEnd());
+        }
+        int pid = body.Value<int?>("pid").GetValueOrDefault();
+        ICdrService cdr = _resolveCdr?.Invoke(pid);
+        RespondJson(ctx, CommandRouter.ExecuteCommand(cdr, action, body["args"] as JObject));
     }
 
     /// <summary>HTTP 应答 JSON。</summary>

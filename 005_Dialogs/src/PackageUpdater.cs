@@ -37,23 +37,24 @@ internal sealed class PackageUpdater
         try
         {
             WriteLog("正在检测更新组件版本...");
-            HttpProxyResponse response = await httpClient.GetAsync(ResourceStrings.fqv(-1226076247)).ConfigureAwait(false);
+            HttpProxyResponse response = await httpClient.SendHttpRequestAsync(new HttpProxyRequest { Url = ResourceStrings.fqv(-1226076247) }).ConfigureAwait(false);
             if (!response.Success)
             {
-                WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
-                var exception = new Exception(response.Error ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
+                WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
+                var exception = new Exception(response.ErrorMessage ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
                 BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
                 return null;
             }
-            if ((response.Body ?? new JObject())[ResourceStrings.fqv(-1226076051)] == null)
+            JObject body = string.IsNullOrWhiteSpace(response.Body) ? new JObject() : JObject.Parse(response.Body);
+            if (body[ResourceStrings.fqv(-1226076051)] == null)
             {
-                string rawBody = response.RawBody ?? "<empty>";
+                string rawBody = response.Body ?? "<empty>";
                 WriteLog("版本检测返回内容为空");
-                var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
+                var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
                 BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
                 return null;
             }
-            return response.Body ?? new JObject();
+            return body;
         }
         catch (Exception ex)
         {
@@ -313,7 +314,7 @@ internal sealed class PackageUpdater
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(targetDir, file);
+                    string relativePath = TextUtilities.GetRelativePath(targetDir, file);
                     fileHashes[relativePath] = hash;
                 }
             }
@@ -376,7 +377,7 @@ internal sealed class PackageUpdater
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(installRoot, file);
+                    string relativePath = TextUtilities.GetRelativePath(installRoot, file);
                     fileHashes[relativePath] = hash;
                 }
             }
@@ -466,7 +467,7 @@ internal sealed class PackageUpdater
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(cpgRoot, file);
+                    string relativePath = TextUtilities.GetRelativePath(cpgRoot, file);
                     fileHashes[relativePath] = hash;
                 }
             }

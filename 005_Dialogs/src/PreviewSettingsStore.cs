@@ -18,7 +18,7 @@ internal sealed class PreviewSettingsStore
         // Clamps to 4 through 24, so 2 becomes 4 and 30 becomes 24.
         interval = interval < 4 ? 4 :
                    interval > 24 ? 24 : interval;
-        SettingsStore.UpdateSettings(c => c.Preview.ScanInterval = interval, new MetadataField[1]);
+        SettingsStore.UpdateSettings(c => c.Preview.ColumnCount = interval, new MetadataField[1]);
         if (notifyChanged && oldInterval == interval && previewSettingsChangedProvider != null)
         {
             previewSettingsChangedProvider(null, new PreviewSettingsEventArgs(previewSettings ?? SettingsStore.GetSettings().Preview));
@@ -30,7 +30,7 @@ internal sealed class PreviewSettingsStore
     /// </summary>
     public static void SetPageOffset(double width, double height)
     {
-        SettingsStore.UpdateSettings(c => c.Preview.ShowMinContent = new System.Windows.Size(width, height), new MetadataField[1]);
+        SettingsStore.UpdateSettings(c => { c.Preview.MultiPreviewWindowWidth = width; c.Preview.MultiPreviewWindowHeight = height; }, new MetadataField[1]);
     }
 
     public static void SetPageScale(double width, double height)

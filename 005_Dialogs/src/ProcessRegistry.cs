@@ -12,6 +12,7 @@ using System.Windows.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrareRia.Common;
+using BrareRia.Cdr;
 using Dialogs;
 using System.IO.Pipes;
 using System.Threading.Tasks;

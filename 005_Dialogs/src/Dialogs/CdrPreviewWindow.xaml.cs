@@ -9,13 +9,14 @@ using BrareRia.ViewModels;
 
 namespace Dialogs
 {
-    public sealed class CdrPreviewWindow : Window, System.Windows.Markup.IComponentConnector
+    public sealed partial class CdrPreviewWindow : Window
     {
         private Action<bool> stateListeners;
 
-        internal Button menuButton;
-        internal ZoomImageViewer PickerHost;
-        internal Popup MenuPopup;
+        public CdrPreviewWindow()
+        {
+            InitializeComponent();
+        }
 
         // Public API
         /// <summary>
@@ -78,7 +79,6 @@ namespace Dialogs
         /// Reloads the preview from the given file.
         /// </summary>
         public void SetFilePath(string filePath) => (base.DataContext as CdrFilePreviewViewModel)?.ReloadCdrFile(filePath);
-        private bool contentLoaded;
 
         // Event handlers
         /// <summary>
@@ -252,84 +252,6 @@ namespace Dialogs
         private void CloseWindow()
         {
             Close();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (contentLoaded)
-            {
-                return;
-            }
-            contentLoaded = true;
-            var resourceLocator = new System.Uri(ResourceStrings.fqv(-1226297927), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocator);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            // Connection ids follow the element order in the markup. Cases 2 to 5 share one
-            // handler and are told apart only by each button's Tag.
-            switch (connectionId)
-            {
-                case 1:
-                    ((System.Windows.Controls.Border)target).MouseLeftButtonDown += TitleBar_MouseLeftButtonDown;
-                    break;
-                case 2:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += BackgroundButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 3:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += BackgroundButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 4:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += BackgroundButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 5:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += BackgroundButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 6:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += MaximizeButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 7:
-                    // menuButton, PickerHost and MenuPopup stay null until their cases run.
-                    // MenuPopup is read by the popup handlers.
-                    this.menuButton = ((System.Windows.Controls.Button)(target));
-#pragma warning disable CS0618
-                    this.menuButton.Click += MenuButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 8:
-                    this.PickerHost = ((ZoomImageViewer)(target));
-                    break;
-                case 9:
-                    this.MenuPopup = ((System.Windows.Controls.Primitives.Popup)(target));
-                    break;
-                case 10:
-                    ((System.Windows.Controls.Border)target).MouseLeftButtonDown += PopupContent_MouseLeftButtonDown;
-                    break;
-                case 11:
-#pragma warning disable CS0618
-                    ((System.Windows.Controls.Button)target).Click += ClosePopupButton_Click;
-#pragma warning restore CS0618
-                    break;
-                default:
-                    this.contentLoaded = true;
-                    break;
-            }
         }
     }
 }

@@ -172,7 +172,8 @@ namespace Dialogs
         Loading,
         Svg,
         Png,
-        Degraded
+        Degraded,
+        Failed
     }
 
     internal enum ConnectionState

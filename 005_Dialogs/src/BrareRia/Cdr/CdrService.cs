@@ -1078,7 +1078,7 @@ namespace BrareRia.Cdr
         {
             string error = response?["error"]?.ToString();
             LocalLogger.Warn("CdrService", $"导出失败 PID={_cdrPid} ErrorCode={response?["error_code"]?.ToString() ?? "无"} Response={Excerpt(error, 200)}");
-            return CdrFailureText.FromResponse(response, EcutNestingFailureText, "CDR 服务内部错误");
+            return CdrFailureText.Describe(response?["error_code"]?.ToString(), EcutNestingFailureText, "CDR 服务内部错误");
         }
 
 #endregion

@@ -10,6 +10,7 @@ namespace BrareRia.ViewModels
     using SilverUtil.Logging;
     using SilverUtil.Models;
     using SilverUtil.SilverHttpUtil;
+    using SilverUtil.SilverPathUtil;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -577,7 +578,7 @@ namespace BrareRia.ViewModels
 
         /// <summary>
         /// Runs on a worker thread, and every HdState change is marshalled to the dispatcher. It
-        /// moves Loading to Vector, Degraded, Failed or back to Thumbnail.
+        /// moves Loading to Svg, Degraded, Failed or back to Thumbnail.
         /// </summary>
         private void LoadCdrSvgLog()
         {
@@ -631,7 +632,7 @@ namespace BrareRia.ViewModels
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 CdrThumbnail = drawingImage;
-                                HdState = ImageSourceKind.Vector;
+                                HdState = ImageSourceKind.Svg;
                             });
                             return;
                         }

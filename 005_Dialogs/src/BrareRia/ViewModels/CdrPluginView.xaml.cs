@@ -120,7 +120,7 @@ namespace BrareRia.ViewModels
         /// only after a change notice for ActiveCdr.
         /// </summary>
         public CdrInstance ActiveCdr =>
-            _drareriaDrawManager?.GetMonitor()?.Value();
+            _drareriaDrawManager?.GetMonitor()?.BuildSnapshot();
 
         public bool HasActiveCdr => ActiveCdr != null;
 
@@ -641,9 +641,9 @@ namespace BrareRia.ViewModels
             {
                 // Each subscription here has a matching removal in OnNavigatedFrom. Keep the two
                 // lists in step so the manager stops calling into this page once it is left.
-                _drareriaDrawManager.AddEventReceived(OnCdrStatusChanged);
+                _drareriaDrawManager.AddInstanceAdded(OnCdrStatusChanged);
                 _drareriaDrawManager.AddInstanceRemoved(OnCdrStatusChanged);
-                _drareriaDrawManager.GetMonitor().AddActiveChangedHandler(OnActiveCdrChanged);
+                _drareriaDrawManager.GetMonitor().AddChangedHandler(OnActiveCdrChanged);
             }
 
             // The default "management" is not numeric, so it leaves the tab unchanged (0 on first
@@ -669,9 +669,9 @@ namespace BrareRia.ViewModels
 
             if (_drareriaDrawManager != null)
             {
-                _drareriaDrawManager.RemoveEventReceived(OnCdrStatusChanged);
+                _drareriaDrawManager.RemoveInstanceAdded(OnCdrStatusChanged);
                 _drareriaDrawManager.RemoveInstanceRemoved(OnCdrStatusChanged);
-                _drareriaDrawManager.GetMonitor().RemoveActiveChangedHandler(OnActiveCdrChanged);
+                _drareriaDrawManager.GetMonitor().RemoveChangedHandler(OnActiveCdrChanged);
             }
         }
 
@@ -789,8 +789,8 @@ namespace BrareRia.ViewModels
 
         private void UpdateInstalledCdrsList()
         {
-            var cdrs = _pluginService.Encode();
-            // Encode runs before Clear, so if it throws the list keeps its previous contents.
+            var cdrs = ((InstalledCdrScanner)_pluginService).GetInstalledCdrs();
+            // The scan runs before Clear, so if it throws the list keeps its previous contents.
             // Clear then Add raises a reset followed by one add per item, which bound lists
             // follow.
             _installedCdrs.Clear();

@@ -294,7 +294,7 @@ public sealed partial class SystemSettingsView : UserControl
         _installButton.IsEnabled = false;
         ShowToast(L10n.T("system.toolbox.install.toast_start"), MessageLevel.Info);
 
-        Common.LocalLogger.Info(
+        SilverUtil.Logging.LocalLogger.Info(
             "SystemSettingsView",
             L10n.T("system.toolbox.install.log_entering_service_method"),
             string.Empty,
@@ -304,7 +304,7 @@ public sealed partial class SystemSettingsView : UserControl
         {
             var success = await BrowserWindow.DownloadRuntimeAsync(true);
 
-            Common.LocalLogger.Info(
+            SilverUtil.Logging.LocalLogger.Info(
                 "SystemSettingsView",
                 string.Format(L10n.T("system.toolbox.install.log_result_format"), success),
                 string.Empty,
@@ -331,7 +331,7 @@ public sealed partial class SystemSettingsView : UserControl
         }
         catch (Exception ex)
         {
-            Common.LocalLogger.Error(
+            SilverUtil.Logging.LocalLogger.Error(
                 "SystemSettingsView",
                 string.Format(L10n.T("system.toolbox.install.log_exception_format"), ex),
                 string.Empty,
