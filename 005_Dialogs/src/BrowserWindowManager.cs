@@ -165,7 +165,7 @@ internal sealed class BrowserWindowManager
         }
 
         // 相对路径 → 拼接 ApplicationPath
-        return CoraEnvironment.Combine(url);
+        return DrareriaEnvironment.Combine(url);
     }
 
     private OperationResult CreateWindow(string windowId, string url, IntPtr parentHandle,

@@ -3,6 +3,7 @@ using BrareRia.Common;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using SilverUtil.Logging;
 
 /// <summary>
 /// Processes one bridge message by its action name and returns the result object.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BrareRia.Common;
 using SilverUtil.Models;
+using SilverUtil.Logging;
 
 /// <summary>检测本机已安装的 CorelDRAW 版本及插件状态</summary>
 internal sealed class InstalledCdrScanner : ITextCodec

@@ -31,14 +31,14 @@ internal static class ListenerPortRegistry
     {
         // Registering a pid again replaces its port.
         lock (syncRoot) { portsByProcess[pid] = port; }
-        BrareRia.Common.LocalLogger.Info("A5CefMulti", $"pid={pid} 포트 등록", string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"pid={pid} 포트 등록", string.Empty, 0);
     }
 
     public static void Unregister(int pid)
     {
         // Unregistering an unknown pid does nothing.
         lock (syncRoot) { portsByProcess.Remove(pid); }
-        BrareRia.Common.LocalLogger.Info("A5CefMulti", $"pid={pid} 포트 해제", string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"pid={pid} 포트 해제", string.Empty, 0);
     }
 
     public static void BroadcastState(bool loggedIn, string statusMsg, UserSessionSnapshot snapshot)
@@ -49,7 +49,7 @@ internal static class ListenerPortRegistry
             // call reporting logged-out sends nothing.
             if (loggedIn == lastLoggedIn)
             {
-                BrareRia.Common.LocalLogger.Info("A5CefMulti", $"로그인 상태 변화 없음({loggedIn}) — 전파 생략", string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"로그인 상태 변화 없음({loggedIn}) — 전파 생략", string.Empty, 0);
                 return;
             }
             lastLoggedIn = loggedIn;
@@ -58,7 +58,7 @@ internal static class ListenerPortRegistry
         // Sends work on a copy taken under the lock, so Register and Unregister never wait on HTTP
         // and cannot disturb the loop.
         lock (syncRoot) { targets = new Dictionary<int, int>(portsByProcess); }
-        BrareRia.Common.LocalLogger.Info("A5CefMulti", $"로그인 전파 로그인={loggedIn} len={statusMsg?.Length ?? 0} 대상세션={targets.Count}", string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"로그인 전파 로그인={loggedIn} len={statusMsg?.Length ?? 0} 대상세션={targets.Count}", string.Empty, 0);
         // Sessions are posted one after another, and each can block for up to the 5-second
         // timeout. A failure is only logged and does not stop the rest.
         foreach (KeyValuePair<int, int> kv in targets)
@@ -88,11 +88,11 @@ internal static class ListenerPortRegistry
             using (Stream s = httpRequest.GetRequestStream()) { s.Write(body, 0, body.Length); }
             // A non-success status throws from GetResponse and is logged as a failed send.
             using (HttpWebResponse r = (HttpWebResponse)httpRequest.GetResponse()) { }
-            BrareRia.Common.LocalLogger.Info("A5CefMulti", $"pid={port} path={path} 전파 성공", string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"pid={port} path={path} 전파 성공", string.Empty, 0);
         }
         catch (Exception ex)
         {
-            BrareRia.Common.LocalLogger.Warn("A5CefMulti", $"pid={port} path={path} 전파 실패 {ex.Message}", string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Warn("A5CefMulti", $"pid={port} path={path} 전파 실패 {ex.Message}", string.Empty, 0);
         }
     }
 
@@ -114,11 +114,11 @@ internal static class ListenerPortRegistry
             req.ContentLength = body.Length;
             using (Stream s = req.GetRequestStream()) { s.Write(body, 0, body.Length); }
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) { }
-            BrareRia.Common.LocalLogger.Info("A5CefMulti", $"pid={port} 전이 전파 성공 loggedIn={loggedIn}", string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Info("A5CefMulti", $"pid={port} 전이 전파 성공 loggedIn={loggedIn}", string.Empty, 0);
         }
         catch (Exception ex)
         {
-            BrareRia.Common.LocalLogger.Warn("A5CefMulti", $"pid={port} 전이 전파 실패 {ex.Message}", string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Warn("A5CefMulti", $"pid={port} 전이 전파 실패 {ex.Message}", string.Empty, 0);
         }
     }
 

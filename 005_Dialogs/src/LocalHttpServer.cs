@@ -8,6 +8,7 @@ using DrareriaInterface.Cdr;
 using BrareRia.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 本机 HTTP 推送监听（127.0.0.1）：/push/{op} 交给 AttachBridge 处理，会话推送交给 SessionProvider；

@@ -17,11 +17,11 @@ using BrareRia.Common;
 
 internal sealed class PackageUpdater
 {
-    private readonly ICoraHttpClient httpClient;
+    private readonly IDrareriaHttpClient httpClient;
     private readonly string baseDirectory;
     private Dictionary<string, string> fileHashes;
 
-    public PackageUpdater(ICoraHttpClient httpClient)
+    public PackageUpdater(IDrareriaHttpClient httpClient)
     {
         this.httpClient = httpClient ?? throw new ArgumentNullException(ResourceStrings.fqv(-1226074745));
         baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
@@ -42,7 +42,7 @@ internal sealed class PackageUpdater
             {
                 WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
                 var exception = new Exception(response.ErrorMessage ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
                 return null;
             }
             JObject body = string.IsNullOrWhiteSpace(response.Body) ? new JObject() : JObject.Parse(response.Body);
@@ -51,7 +51,7 @@ internal sealed class PackageUpdater
                 string rawBody = response.Body ?? "<empty>";
                 WriteLog("版本检测返回内容为空");
                 var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
                 return null;
             }
             return body;
@@ -59,7 +59,7 @@ internal sealed class PackageUpdater
         catch (Exception ex)
         {
             WriteLog("版本检测接口请求异常: " + ex.Message);
-            BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
             return null;
         }
     }
@@ -460,7 +460,7 @@ internal sealed class PackageUpdater
             }
             else
             {
-                BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
             }
             foreach (string file in Directory.GetFiles(cpgDir, ResourceStrings.fqv(-1226147590), SearchOption.AllDirectories))
             {
@@ -610,7 +610,7 @@ internal sealed class PackageUpdater
 
     private static void WriteLog(string message)
     {
-        BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
     }
 
     private async Task RunUpdateAsync()

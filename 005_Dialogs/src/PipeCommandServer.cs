@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using BrareRia.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 // ── 进程唯一 Pipe 服务器 ──
 // - 事件循环：循环 WaitForConnection，连接后交由独立任务处理，绝不让坏连接杀死循环

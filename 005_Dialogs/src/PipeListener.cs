@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BrareRia.Common;
 using Newtonsoft.Json.Linq;
+using SilverUtil.Logging;
 
 /// <summary>
 /// 外部プロセス→アプリ一方向 IPC の受信側実装。

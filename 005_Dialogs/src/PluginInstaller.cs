@@ -4,6 +4,7 @@ using System.Windows;
 using BrareRia.Common;
 using BrareRia.ViewModels;
 using Dialogs;
+using SilverUtil.Logging;
 
 internal static partial class PluginInstaller
 {

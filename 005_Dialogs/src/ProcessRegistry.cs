@@ -16,6 +16,7 @@ using BrareRia.Cdr;
 using Dialogs;
 using System.IO.Pipes;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 sealed class ProcessRegistry : IDisposable
 {

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using BrareRia.Common;
+using SilverUtil.Logging;
 
 namespace Dialogs
 {

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LordaFen.Services;
+using SilverUtil.Logging;
 
 namespace BrareRia.Cdr
 {

@@ -11,6 +11,7 @@ using Dialogs;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
+using SilverUtil.Logging;
 
 namespace BrareRia.ViewModels
 {
