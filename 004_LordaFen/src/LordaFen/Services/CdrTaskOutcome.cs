@@ -10,5 +10,6 @@ public enum CdrTaskOutcome
     Disconnected,
     NothingSelected,
     Partial,
-    Rejected
+    Rejected,
+    Failed
 }
