@@ -72,7 +72,7 @@ internal sealed partial class CdrTargetAdapter : ICdrTarget
                 };
                 // Import stops at the first failing file, and later files aren't attempted. Index
                 // i equals the number already imported. With 3 placements and the third failing, i
-                // is 2: two files are in and the result is PartialFailure. A failure on the first
+                // is 2: two files are in and the result is Partial. A failure on the first
                 // file gives Failed. The log shows i + 1 as a 1-based position.
                 if (!service.ImportFile(placement.FilePath, context))
                 {
