@@ -62,7 +62,7 @@ namespace BrareRia
             mainView.Show();
             mainViewModel.NavigateCommand.Execute(mainViewModel.MenuBars[0]);
 
-            new LocalHttpServer(ReadPushPort(), sessionProvider).Start();
+            new LocalHttpServer(ReadPushPort(), sessionProvider, pid => processRegistry.FindInstance(pid)?.CdrService).Start();
         }
 
         partial void ComposeHost();

@@ -615,6 +615,14 @@ internal sealed class ToolboxServices : IDrareriaToolboxServices
     {
         get { return cdrTarget; }
     }
+
+    /// <summary>
+    /// The shell is the suite's About: it is brought to the front.
+    /// </summary>
+    public void ShowAbout(IntPtr owner)
+    {
+        navigation?.WakeUpWindow();
+    }
 }
 
 /// <summary>

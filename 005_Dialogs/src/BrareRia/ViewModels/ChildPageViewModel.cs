@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using Prism.Mvvm;
 using Prism.Regions;
 
@@ -42,24 +43,28 @@ namespace BrareRia.ViewModels
         }
 
         /// <summary>
-        /// The page is made again only when the key changes.
+        /// The page is made again only when the key changes; a page whose view model takes part in
+        /// navigation hears of every visit and every leave.
         /// </summary>
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
             string key = navigationContext.Parameters?[nameof(PageKey)] as string ?? defaultKey;
-            if (key == PageKey && Page != null)
+            if (key != PageKey || Page == null)
             {
-                return;
+                PageKey = key;
+                Page = Pages.TryGetValue(key, out Func<object> createPage) ? createPage() : null;
             }
 
-            PageKey = key;
-            Page = Pages.TryGetValue(key, out Func<object> createPage) ? createPage() : null;
+            PageViewModel?.OnNavigatedTo(navigationContext);
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext) => true;
 
         public void OnNavigatedFrom(NavigationContext navigationContext)
         {
+            PageViewModel?.OnNavigatedFrom(navigationContext);
         }
+
+        private INavigationAware PageViewModel => (Page as FrameworkElement)?.DataContext as INavigationAware;
     }
 }
