@@ -617,11 +617,13 @@ internal sealed class ToolboxServices : IDrareriaToolboxServices
     }
 
     /// <summary>
-    /// The shell is the suite's About: it is brought to the front.
+    /// How the shell shows its about page for a host window; the composition root sets it.
     /// </summary>
+    internal Action<IntPtr> ShowAboutAction { get; set; }
+
     public void ShowAbout(IntPtr owner)
     {
-        navigation?.WakeUpWindow();
+        ShowAboutAction?.Invoke(owner);
     }
 }
 
