@@ -11,6 +11,13 @@ using Xunit;
 
 namespace Program.Tests.BrareRia
 {
+	// The suite's root folder is read from the registry by every part, so these run alone.
+	[CollectionDefinition(nameof(ModuleManagerTests), DisableParallelization = true)]
+	public class ModuleManagerRootCollection
+	{
+	}
+
+	[Collection(nameof(ModuleManagerTests))]
 	public class ModuleManagerTests : IDisposable
 	{
 		private const string RootKey = @"SOFTWARE\Drareria";
