@@ -1,6 +1,9 @@
+using System;
+using BrareRia.Common;
 using BrareRia.ViewModels;
-using Dialogs;
 using BrareRia.Views;
+using Dialogs;
+using LordaFen.Services.CanvasBoard;
 using Prism.Regions;
 
 namespace BrareRia
@@ -8,7 +11,7 @@ namespace BrareRia
     /// <summary>
     /// The host features' part of the composition: the CorelDRAW bridge (ProcessRegistry,
     /// PipeCommandServer), the plug-in, module, preview, conversion and browser services, the fields of
-    /// the toolbox services they own (cdr, browser, module, convert, licenseGate, cdrTarget),
+    /// the toolbox services they own (cdr, browser, module, state, convert, licenseGate, cdrTarget),
     /// their pages (ChildPageViewModel.RegisterPage) and openThumbnailRepair.
     /// </summary>
     internal sealed partial class CompositionRoot
@@ -33,6 +36,7 @@ namespace BrareRia
             browser = new BrowserServiceAdapter(new BrowserWindowManager());
             module = new ModuleService(moduleManager, () => regionManager.Regions[NavigationState.PrimaryRegionKey].RequestNavigate(
                 nameof(Dashboard), new NavigationParameters { { nameof(ChildPageViewModel.PageKey), ModulesPageKey } }));
+            state = CreateStateStore();
             convert = new CdrVersionConverter();
             licenseGate = new LicenseGate(new ConvertLicenseLoader());
 
@@ -42,6 +46,31 @@ namespace BrareRia
             ChildPageViewModel.RegisterPage(ModulesPageKey, () => new ModuleManagerView { DataContext = new ModuleManagerViewModel(moduleManager) });
             ChildPageViewModel.RegisterPage(nameof(Settings), () => new SystemSettingsView());
             openThumbnailRepair = () => PluginInstaller.ShowInstallDialog(out _);
+        }
+
+        /// <summary>
+        /// The toolbox's state across sessions, kept in the shell's saved state (BrareRiaStateStore).
+        /// </summary>
+        private static DelegateStateStore CreateStateStore()
+        {
+            return new DelegateStateStore(
+                () => BrareRiaStateStore.Load().Toolbox.IsPinned, value => BrareRiaStateStore.Update(s => s.Toolbox.IsPinned = value),
+                () => BrareRiaStateStore.Load().FontManager.FavoriteFonts, value => BrareRiaStateStore.Update(s => s.FontManager.FavoriteFonts = value),
+                () => BrareRiaStateStore.Load().BatchExport.RecentDirectories,
+                directory => BrareRiaStateStore.Update(s =>
+                {
+                    // The newest directory comes first, and each directory is listed once.
+                    s.BatchExport.RecentDirectories.RemoveAll(d => string.Equals(d, directory, StringComparison.OrdinalIgnoreCase));
+                    s.BatchExport.RecentDirectories.Insert(0, directory);
+                }),
+                () => BrareRiaStateStore.Load().BatchExport.NamingLibrary, value => BrareRiaStateStore.Update(s => s.BatchExport.NamingLibrary = value),
+                () => BrareRiaStateStore.Load().BatchExport.NamingIntroVersion, value => BrareRiaStateStore.Update(s => s.BatchExport.NamingIntroVersion = value),
+                () => BrareRiaStateStore.Load().OpenHighVersion.NoticeShown, () => BrareRiaStateStore.Update(s => s.OpenHighVersion.NoticeShown = true),
+                () => BrareRiaStateStore.Load().Appearance.Theme, value => BrareRiaStateStore.Update(s => s.Appearance.Theme = value),
+                () => BrareRiaStateStore.Load().CanvasBoard.LargeImageEditNoticeMutedUntilUtc, value => BrareRiaStateStore.Update(s => s.CanvasBoard.LargeImageEditNoticeMutedUntilUtc = value),
+                () => Enum.TryParse(BrareRiaStateStore.Load().CanvasBoard.Backdrop, out CanvasBackdropKind kind) ? kind : CanvasBackdropKind.FollowTheme,
+                value => BrareRiaStateStore.Update(s => s.CanvasBoard.Backdrop = value.ToString()),
+                () => BrareRiaStateStore.Load().Toolbox.UploadCdrSourceFiles, value => BrareRiaStateStore.Update(s => s.Toolbox.UploadCdrSourceFiles = value));
         }
     }
 }

@@ -20,5 +20,10 @@ namespace BrareRia.Common
         /// Zero on a new instance.
         /// </summary>
         public int NamingIntroVersion { get; set; }
+
+        /// <summary>
+        /// The saved naming formats, as the toolbox writes them; null on a new instance.
+        /// </summary>
+        public string NamingLibrary { get; set; }
     }
 }

@@ -4,9 +4,10 @@
 namespace BrareRia.Common
 {
     /// <summary>
-    /// The OpenHighVersion section of the saved state; nothing in this program stores into it yet.
+    /// Whether the notice about opening a file made by a newer CorelDRAW was shown.
     /// </summary>
     internal sealed class OpenHighVersionStateModel
     {
+        public bool NoticeShown { get; set; }
     }
 }

@@ -4,9 +4,12 @@
 namespace BrareRia.Common
 {
     /// <summary>
-    /// The Toolbox section of the saved state; nothing in this program stores into it yet.
+    /// The toolbox's pinned state and whether it uploads the CDR source files with a design.
     /// </summary>
     internal sealed class ToolboxStateModel
     {
+        public bool IsPinned { get; set; }
+
+        public bool UploadCdrSourceFiles { get; set; }
     }
 }
