@@ -73,12 +73,12 @@ internal sealed partial class CdrTargetAdapter : ICdrTarget
                 };
                 // Import stops at the first failing file, and later files aren't attempted. Index
                 // i equals the number already imported. With 3 placements and the third failing, i
-                // is 2: two files are in and the result is PartialFailure. A failure on the first
+                // is 2: two files are in and the result is Partial. A failure on the first
                 // file gives Failed. The log shows i + 1 as a 1-based position.
                 if (!service.ImportFile(placement.FilePath, context))
                 {
                     LocalLogger.Warn(ResourceStrings.fqv(-1226093638), ResourceStrings.fqv(-1226093790) + (i + 1).ToString() + ResourceStrings.fqv(-1226142187) + placements.Count.ToString() + ResourceStrings.fqv(-1226093747) + placement.DisplayName, string.Empty, 0);
-                    return CdrTaskResult.Fail(i == 0 ? CdrTaskOutcome.Failed : CdrTaskOutcome.PartialFailure, ou.dtb(i, placements.Count, placement.DisplayName));
+                    return CdrTaskResult.Fail(i == 0 ? CdrTaskOutcome.Failed : CdrTaskOutcome.Partial, ou.dtb(i, placements.Count, placement.DisplayName));
                 }
             }
             LocalLogger.Info(ResourceStrings.fqv(-1226093638), ResourceStrings.fqv(-1226093702) + placements.Count.ToString() + ResourceStrings.fqv(-1226093715), string.Empty, 0);
