@@ -17,11 +17,11 @@ using BrareRia.Common;
 
 internal sealed class PackageUpdater
 {
-    private readonly ICoraHttpClient httpClient;
+    private readonly IDrareriaHttpClient httpClient;
     private readonly string baseDirectory;
     private Dictionary<string, string> fileHashes;
 
-    public PackageUpdater(ICoraHttpClient httpClient)
+    public PackageUpdater(IDrareriaHttpClient httpClient)
     {
         this.httpClient = httpClient ?? throw new ArgumentNullException(ResourceStrings.fqv(-1226074745));
         baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
@@ -37,28 +37,29 @@ internal sealed class PackageUpdater
         try
         {
             WriteLog("正在检测更新组件版本...");
-            HttpProxyResponse response = await httpClient.GetAsync(ResourceStrings.fqv(-1226076247)).ConfigureAwait(false);
+            HttpProxyResponse response = await httpClient.SendHttpRequestAsync(new HttpProxyRequest { Url = ResourceStrings.fqv(-1226076247) }).ConfigureAwait(false);
             if (!response.Success)
             {
-                WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
-                var exception = new Exception(response.Error ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
+                WriteLog("版本检测接口返回失败状态，请求失败 StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
+                var exception = new Exception(response.ErrorMessage ?? ("版本检测接口返回失败状态! StatusCode=" + (response.StatusCode.ToString() ?? "<empty>")));
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, string.Empty, 0);
                 return null;
             }
-            if ((response.Body ?? new JObject())[ResourceStrings.fqv(-1226076051)] == null)
+            JObject body = string.IsNullOrWhiteSpace(response.Body) ? new JObject() : JObject.Parse(response.Body);
+            if (body[ResourceStrings.fqv(-1226076051)] == null)
             {
-                string rawBody = response.RawBody ?? "<empty>";
+                string rawBody = response.Body ?? "<empty>";
                 WriteLog("版本检测返回内容为空");
-                var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.RawBody ?? "<empty>"));
-                BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
+                var exception = new Exception("版本检测返回内容为空。StatusCode=" + response.StatusCode + " RawBody=" + (response.Body ?? "<empty>"));
+                SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), exception, LogLevel.Error, rawBody, 0);
                 return null;
             }
-            return response.Body ?? new JObject();
+            return body;
         }
         catch (Exception ex)
         {
             WriteLog("版本检测接口请求异常: " + ex.Message);
-            BrareRia.Common.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
+            SilverUtil.Logging.LocalLogger.Exception(ResourceStrings.fqv(-1226072395), ex, LogLevel.Error, string.Empty, 0);
             return null;
         }
     }
@@ -313,7 +314,7 @@ internal sealed class PackageUpdater
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(targetDir, file);
+                    string relativePath = TextUtilities.GetRelativePath(targetDir, file);
                     fileHashes[relativePath] = hash;
                 }
             }
@@ -376,7 +377,7 @@ internal sealed class PackageUpdater
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(installRoot, file);
+                    string relativePath = TextUtilities.GetRelativePath(installRoot, file);
                     fileHashes[relativePath] = hash;
                 }
             }
@@ -459,14 +460,14 @@ internal sealed class PackageUpdater
             }
             else
             {
-                BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
+                SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), ResourceStrings.fqv(-1226072415), LogLevel.Warn, string.Empty, 0);
             }
             foreach (string file in Directory.GetFiles(cpgDir, ResourceStrings.fqv(-1226147590), SearchOption.AllDirectories))
             {
                 string hash = ComputeFileHash(file);
                 if (hash != null)
                 {
-                    string relativePath = ConfigParser.GetRelativePath(cpgRoot, file);
+                    string relativePath = TextUtilities.GetRelativePath(cpgRoot, file);
                     fileHashes[relativePath] = hash;
                 }
             }
@@ -609,7 +610,7 @@ internal sealed class PackageUpdater
 
     private static void WriteLog(string message)
     {
-        BrareRia.Common.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
+        SilverUtil.Logging.LocalLogger.Write(ResourceStrings.fqv(-1226072395), message, LogLevel.Info, string.Empty, 0);
     }
 
     private async Task RunUpdateAsync()
