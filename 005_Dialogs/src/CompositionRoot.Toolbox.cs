@@ -1,30 +1,20 @@
-using System;
-using DrareriaInterface.Cdr;
-using DrareriaShared.UI.Services;
+using System.Configuration;
 using LordaFen;
-using LordaFen.Services;
 
 namespace BrareRia
 {
     /// <summary>
-    /// The services handed to the plug-in: ToolboxServices over the shell's services, assigned to
-    /// AttachBridge.Services so that the toolbox's jobs reach them. The host features' and the store
-    /// module's parts set the fields they own before this runs; one left null is a service the
-    /// program does not have: the local cut-out and erase tools are modules the shell does not run
-    /// (the plug-in checks for them); SilverRender renders a CDR file to a picture with SilverToolRunner.
+    /// The plug-in's part: ToolboxServices over the shell's services, assigned to AttachBridge.Services
+    /// so that the toolbox's jobs reach them, and the local push listener that hands pushes to it. The
+    /// host features' and the store module's parts set the fields they own before this runs; one left
+    /// null is a service the program does not have: the local cut-out and erase tools are modules the
+    /// shell does not run (the plug-in checks for them); SilverRender renders a CDR file to a picture
+    /// with SilverToolRunner.
     /// </summary>
     internal sealed partial class CompositionRoot
     {
-        private ICdrService cdr;
-        private IBrowserService browser;
-        private IModuleService module;
-        private ISelroNexService selroNex;
-        private ISelroNexFileUploadService upload;
-        private IDrareriaStateStore state;
-        private IDrareriaSelroNexQueries selroNexQueries;
-        private ICdrVersionConverter convert;
-        private ICdrLicenseGate licenseGate;
-        private ICdrTarget cdrTarget;
+        /// <summary>appSettings key of the port of the local push listener; 0 or none leaves it off.</summary>
+        internal const string PushPortSetting = "BrareRiaPushPort";
 
         partial void ComposeToolbox()
         {
@@ -35,17 +25,28 @@ namespace BrareRia
                 () => openSelroNexInvitations?.Invoke(),
                 orderId => navigateToOrderDetail?.Invoke(orderId),
                 WakeUpWindow,
-                () => indexViewModel.OpenCanvasBoardCommand.Execute(),
-                () => indexViewModel.OpenCdrConvertCommand.Execute(),
+                () => openCanvasBoard?.Invoke(),
+                () => openCdrConvert?.Invoke(),
                 () => openThumbnailRepair?.Invoke());
             AttachBridge.Services = new ToolboxServices(cdr, http, session, browser, qrLogin, module, selroNex, banners, upload, state, navigation, selroNexQueries, SilverToolRunner.ConvertToTempFile, null, null, convert, licenseGate, cdrTarget)
             {
                 ShowAboutAction = owner =>
                 {
                     WakeUpWindow();
-                    indexViewModel.NavigateToAboutCommand.Execute();
+                    showAboutPage?.Invoke();
                 }
             };
+        }
+
+        partial void StartPushListener()
+        {
+            new LocalHttpServer(ReadPushPort(), sessionProvider, pid => processRegistry.FindInstance(pid)?.CdrService).Start();
+        }
+
+        private static int ReadPushPort()
+        {
+            int port;
+            return int.TryParse(ConfigurationManager.AppSettings[PushPortSetting], out port) ? port : 0;
         }
     }
 }

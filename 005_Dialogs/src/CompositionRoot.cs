@@ -1,24 +1,23 @@
 using System;
-using System.Configuration;
 using System.Windows;
 using BrareRia.ViewModels;
 using BrareRia.Views;
-using Dialogs;
+using DrareriaInterface.Cdr;
+using DrareriaShared.UI.Services;
+using LordaFen.Services;
 using Prism.Regions;
 
 namespace BrareRia
 {
     /// <summary>
     /// The one place that creates the program's services and view models and joins them. The parts of
-    /// the store module (CompositionRoot.SelroNex.cs), of the host features (CompositionRoot.Host.cs)
-    /// and of the toolbox services handed to the plug-in (CompositionRoot.Toolbox.cs) fill their fields
-    /// in the partial methods below.
+    /// the host features (CompositionRoot.Host.cs), the store module (CompositionRoot.SelroNex.cs), the
+    /// home page (CompositionRoot.Home.cs) and the plug-in (CompositionRoot.Toolbox.cs: the toolbox
+    /// services and the local push listener) fill their fields in the partial methods below; a part
+    /// still out of the build leaves its fields null.
     /// </summary>
     internal sealed partial class CompositionRoot
     {
-        /// <summary>appSettings key of the port of the local push listener; 0 or none leaves it off.</summary>
-        internal const string PushPortSetting = "BrareRiaPushPort";
-
         private readonly ChangeNotifier loginRequests = new ChangeNotifier();
         private readonly IRegionManager regionManager = new RegionManager();
         private UserSessionService session;
@@ -28,8 +27,19 @@ namespace BrareRia
         private BannerService banners;
         private SessionProvider sessionProvider;
         private MainViewModel mainViewModel;
-        private IndexViewModel indexViewModel;
         private MainView mainView;
+
+        // The services handed to the plug-in, set by the host features' and the store module's parts.
+        private ICdrService cdr;
+        private IBrowserService browser;
+        private IModuleService module;
+        private ISelroNexService selroNex;
+        private ISelroNexFileUploadService upload;
+        private IDrareriaStateStore state;
+        private IDrareriaSelroNexQueries selroNexQueries;
+        private ICdrVersionConverter convert;
+        private ICdrLicenseGate licenseGate;
+        private ICdrTarget cdrTarget;
 
         // Set by the store module's part: open its window on a page, its invitations, an order.
         private Action navigateToSelroNex;
@@ -40,6 +50,11 @@ namespace BrareRia
 
         // Set by the host features' part.
         private Action openThumbnailRepair;
+
+        // Set by the home page's part: its buttons for the canvas board, CDR conversion and about.
+        private Action openCanvasBoard;
+        private Action openCdrConvert;
+        private Action showAboutPage;
 
         public void Start(Application app)
         {
@@ -54,7 +69,7 @@ namespace BrareRia
             ComposeHost();
             ComposeSelroNex();
             banners = new BannerService(http);
-            indexViewModel = new IndexViewModel(regionManager, banners);
+            ComposeHome();
             ComposeToolbox();
 
             RegisterPages();
@@ -63,24 +78,27 @@ namespace BrareRia
             app.MainWindow = mainView;
             mainView.Show();
             mainViewModel.NavigateCommand.Execute(mainViewModel.MenuBars[0]);
-
-            new LocalHttpServer(ReadPushPort(), sessionProvider, pid => processRegistry.FindInstance(pid)?.CdrService).Start();
+            StartPushListener();
         }
 
         partial void ComposeHost();
 
         partial void ComposeSelroNex();
 
+        partial void ComposeHome();
+
         partial void ComposeToolbox();
 
+        partial void StartPushListener();
+
         /// <summary>
-        /// The menu's pages in the order of MainViewModel.MenuBars (home, CDR tools, store, settings),
-        /// and the user page of the user card. The pages navigated to by type name (Dashboard,
+        /// The menu's pages in the order of MainViewModel.MenuBars (home, CDR tools, store, settings;
+        /// the home page's part and the store module's part register theirs), and the user page of the
+        /// user card. The pages navigated to by type name (Dashboard,
         /// Settings, ChildPage) need no entry.
         /// </summary>
         private void RegisterPages()
         {
-            RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226060736), () => new IndexView { DataContext = indexViewModel });
             RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226127799), () => new Dashboard());
             RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226067094), () => new Settings());
             RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226060657), () => new UserProfileView());
@@ -98,12 +116,6 @@ namespace BrareRia
             }
 
             mainView.Activate();
-        }
-
-        private static int ReadPushPort()
-        {
-            int port;
-            return int.TryParse(ConfigurationManager.AppSettings[PushPortSetting], out port) ? port : 0;
         }
     }
 }
