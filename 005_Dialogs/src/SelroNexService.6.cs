@@ -124,7 +124,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             var count = rand.Next(0, 6);
             points.Add(new DailyTrendPoint
             {
-                Date = d,
+                Date = d.ToString("yyyy-MM-dd"),
                 OrderCount = count,
                 Amount = count * 500m + rand.Next(0, 4) * 100m,
                 PaidAmount = rand.Next(0, count + 1) * 400m,
@@ -290,9 +290,9 @@ internal sealed partial class SelroNexService : ISelroNexService
         // that same day.
         if (endDate.HasValue) q = q.Where(l => l.Timestamp <= endDate.Value);
         if (!string.IsNullOrEmpty(entityType)) q = q.Where(l => l.EntityType == entityType);
-        // memberId is compared as text with OperatorMemberId, which CreateLogEntry leaves null
-        // when the operator name matches no staff member.
-        if (memberId.HasValue) q = q.Where(l => l.OperatorMemberId == memberId.ToString());
+        // OperatorMemberId is left null by CreateLogEntry when the operator name matches no staff
+        // member, so such entries never match a member filter.
+        if (memberId.HasValue) q = q.Where(l => l.OperatorMemberId == memberId);
         if (!string.IsNullOrEmpty(keyword))
         {
             var kw = keyword.Trim().ToLower();

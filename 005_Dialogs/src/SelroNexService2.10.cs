@@ -51,7 +51,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     #region 客户/报价单
 
-    public async Task<Customer> GetCustomerByIdAsync(string customerId)
+    public async Task<Customer> GetCustomerAsync(string customerId)
     {
         var result = await GetJsonAsync("/SelroNex/Customers/" + customerId, false, null, false);
         return result == null || result.Type == JTokenType.Null ? null : ParseCustomer(result);
@@ -103,13 +103,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return tpl;
     }
 
-    public async Task<PaymentModel> GetReceiptAsync(string paymentNo)
+    public async Task<PaymentModel> GetPaymentModelAsync(string paymentNo)
     {
         var result = await GetJsonAsync("/SelroNex/GetPayment/" + paymentNo, false, null, false);
         return result == null || result.Type == JTokenType.Null ? null : ParsePaymentDetail(result);
     }
 
-    public async Task UpsertPaymentMethodAsync(PaymentMethod method)
+    public async Task SavePaymentMethodAsync(PaymentMethod method)
     {
         // A null method is ignored without calling the service.
         if (method is null)

@@ -9,16 +9,6 @@ using DrareriaShared.UI.Services;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task<StaffMember> GetStaffDetailAsync(int memberId)
-    {
-        JToken response = await GetJsonAsync(string.Format(ResourceStrings.fqv(-1226173566), memberId), false, null, false);
-        // A JSON null response is treated the same as no response and returns null.
-        if (response == null || response.Type == JTokenType.Null)
-        {
-            return null;
-        }
-        return ParseStaffMember2(response);
-    }
 
     public async Task<OrderModel> AdvanceOrderStatusAsync(string orderId, string contentValue)
     {
@@ -91,30 +81,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return await SendRequestAsync(ResourceStrings.fqv(-1226176374), path, text, true, null, true);
     }
 
-    public async Task SortPaymentMethodsAsync(List<(string id, int sortOrder)> pairs)
-    {
-        JArray jArray = new JArray();
-        // Entries are sent in list order, and that order is what the server stores.
-        foreach ((string sku, int qty) item in pairs)
-        {
-            string item2 = item.sku;
-            int item3 = item.qty;
-            jArray.Add((JToken)new JObject
-            {
-                [ResourceStrings.fqv(-1226173888)] = (JToken)item2,
-                [ResourceStrings.fqv(-1226176891)] = (JToken)item3
-            });
-        }
-
-        await PostJsonAsync(ResourceStrings.fqv(-1226151597), new JObject
-        {
-            [ResourceStrings.fqv(-1226172088)] = (JToken)jArray
-        });
-        // The cache is cleared only after the post completes, so the next read loads the new
-        // order. If the post throws, the cache is kept.
-        ClearPaymentMethodCache();
-    }
-
     public async Task SaveProductTemplatesAsync(List<ProductTemplate> templates)
     {
         JArray jArray = new JArray();
@@ -157,7 +123,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         await PostJsonAsync(ResourceStrings.fqv(-1226174156), jObject);
     }
 
-    public async Task UpdateStaffAsync(StaffMember staff)
+    public async Task AssignStaffRoleAsync(StaffMember staff)
     {
         object obj;
         JObject val;

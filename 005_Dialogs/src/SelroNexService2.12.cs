@@ -220,7 +220,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             pageSize);
     }
 
-    public async Task<CustomerInfo> GetCustomerDetailAsync(string customerId)
+    public async Task<CustomerInfo> GetCustomerInfoAsync(string customerId)
     {
         var c = await GetCustomerByIdAsync(customerId);
         // Returns null when no customer is found for the id.
@@ -235,7 +235,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<StaffPermissionDetail> GetStaffPermissionsAsync(int staffId)
+    public async Task<StaffPermissionDetail> GetStaffPermissionAsync(int staffId)
     {
         var raw = await GetJsonAsync(string.Format(ApiEndpoints.StaffPermission, staffId), false, null, false);
         // A JSON null body is treated the same as no response.

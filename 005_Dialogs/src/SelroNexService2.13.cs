@@ -10,14 +10,6 @@ using System.Threading.Tasks;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task SetPaymentMethodActiveAsync(string key, bool enabled)
-    {
-        await PostJsonAsync(
-            string.Concat(ResourceStrings.Get(-1226151508), key, ResourceStrings.Get(-1226151836)),
-            new JObject { [ResourceStrings.Get(-1226177843)] = enabled });
-        // Runs only after the post completes. If the post throws, the cache keeps its old entries.
-        ClearPaymentMethodCache();
-    }
 
     public async Task<PriceBook> SavePriceBookAsync(PriceBook priceBook)
     {
@@ -49,11 +41,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         JToken result = await PostJsonAsync(ResourceStrings.Get(-1226172653), payload);
         // A JSON null from the server is returned as null rather than parsed.
         return result == null || result.Type == JTokenType.Null ? null : ParseStaffMember2(result);
-    }
-
-    public async Task ReactivateStaffAsync(int id)
-    {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172708), id), new { });
     }
 
     /// <summary>
@@ -97,7 +84,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<Customer>> SearchCustomersAsync(string searchText)
+    public async Task<List<Customer>> QuickSearchCustomersAsync(string searchText)
     {
         // Null search text is sent as an empty query. The text is escaped because it is appended
         // to the URL.
@@ -121,7 +108,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return customers;
     }
 
-    public async Task UpsertCustomerTagAsync(CustomerTag customerTag)
+    public async Task SaveCustomerTagAsync(CustomerTag customerTag)
     {
         // A null tag is ignored and nothing is sent.
         if (customerTag == null)
@@ -150,11 +137,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
                 customerTag.TagId = tagId;
             }
         }
-    }
-
-    public async Task DeactivateStaffAsync(int id)
-    {
-        await PostJsonAsync(string.Format(ResourceStrings.Get(-1226176702), id), new { });
     }
 
     public async Task<OrderPageResult> GetDispatchListAsync(

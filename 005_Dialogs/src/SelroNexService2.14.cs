@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         var array = response["items"];
         return ParseProductTemplates(array);
     }
-    public async Task<MyTasksSummary> GetMyTasksAsync()
+    public async Task<MyTasksSummary> GetMyTasksSummaryAsync()
     {
         try
         {
@@ -95,7 +95,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // order.
         return response != null && response.Type != JTokenType.Null ? ParseOrderDetail(response) : null;
     }
-    public async Task<ShopSettings> GetSettingsAsync()
+    public async Task<ShopSettings> GetShopSettingsAsync()
     {
         var response = await GetJsonAsync("api/merchant/settings", false, null, false);
         if (response == null || response.Type == JTokenType.Null)
@@ -132,27 +132,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return settings;
     }
 
-    public async Task<CustomerPhone> AddCustomerPhoneAsync(string customerId, string number, string label, bool isPrimary)
-    {
-        // Null number and label are sent as empty strings, so the body always carries all three
-        // fields.
-        var body = new JObject
-        {
-            ["number"] = number ?? string.Empty,
-            ["label"] = label ?? string.Empty,
-            ["isPrimary"] = isPrimary
-        };
-        var response = await PostJsonAsync(string.Concat("api/orders/", customerId, "/phone"), body);
-        // A null response gives null rather than an empty phone, and a missing isPrimary reads as
-        // false.
-        return response != null ? new CustomerPhone
-        {
-            Number = (string)response["number"],
-            Label = (string)response["label"],
-            IsPrimary = (bool?)response["isPrimary"] ?? false
-        } : null;
-    }
-
     public async Task SetPrimaryPhoneAsync(string customerId, bool isPrimary)
     {
         var body = new JObject { ["[unreadable]"] = isPrimary };
@@ -160,20 +139,4 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         await PostJsonAsync(string.Concat("api/orders/", customerId, "[unreadable]"), body);
     }
 
-    public async Task<CustomerPhone> UpdateCustomerPhoneAsync(string customerId, string phoneId, string number, string label, bool isPrimary)
-    {
-        var body = new JObject
-        {
-            ["number"] = number ?? string.Empty,
-            ["label"] = label ?? string.Empty,
-            ["isPrimary"] = isPrimary
-        };
-        var response = await PostJsonAsync(string.Concat(new[] { "api/orders/", customerId, "[unreadable]", phoneId, "[unreadable]" }), body);
-        return response != null ? new CustomerPhone
-        {
-            Number = (string)response["number"],
-            Label = (string)response["label"],
-            IsPrimary = (bool?)response["isPrimary"] ?? false
-        } : null;
-    }
 }

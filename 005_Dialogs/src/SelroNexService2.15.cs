@@ -13,45 +13,6 @@ using SilverUtil;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-	public async Task<PaymentModel> RecordReceiptAsync(PaymentModel payment)
-	{
-		if (payment == null)
-		{
-			return null;
-		}
-		List<PaymentAllocation> list = payment.Allocations ?? new List<PaymentAllocation>();
-		// A null allocation list counts as empty, and a payment with no allocations is never
-		// posted.
-		if (list.Count == 0)
-		{
-			return null;
-		}
-		JObject obj = new JObject
-		{
-			[ResourceStrings.fqv(-1226176636)] = ((payment.CustomerId != null) ? payment.CustomerId : string.Empty),
-			[ResourceStrings.fqv(-1226178269)] = JToken.FromObject((object)(payment.Method ?? ResourceStrings.fqv(-1226172874))),
-			[ResourceStrings.fqv(-1226174309)] = AmountToCents(payment.TotalAmount),
-			[ResourceStrings.fqv(-1226172889)] = (payment.VoucherPath ?? string.Empty),
-			[ResourceStrings.fqv(-1226177157)] = (payment.Note ?? string.Empty)
-		};
-		JArray value = new JArray();
-		foreach (PaymentAllocation item in list)
-		{
-			value.Add(new JObject
-			{
-				[ResourceStrings.fqv(-1226177026)] = ((item.OrderNo != null) ? item.OrderNo : string.Empty),
-				[ResourceStrings.fqv(-1226178218)] = AmountToCents(item.Amount)
-			});
-		}
-		obj[ResourceStrings.fqv(-1226172846)] = value;
-		JToken val = await PostJsonAsync(ResourceStrings.fqv(-1226172864), obj);
-		// Both a missing response and a JSON null response give null.
-		if (val == null || val.Type == JTokenType.Null)
-		{
-			return null;
-		}
-		return ParsePaymentDetail(val);
-	}
 
 	public async Task<OrderModel> GetOrderAsync(string orderNo)
 	{
@@ -63,14 +24,14 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		return ParseOrderDetail(val);
 	}
 
-	public async Task<string> RevealPhoneAsync(string customerId, int index)
+	public async Task<string> GetStringFieldAsync(string customerId, int index)
 	{
 		// A null response yields null through the null-conditional. Otherwise the field is cast to
 		// string.
 		return (string)(await PostJsonAsync(string.Format(ResourceStrings.fqv(-1226172601), customerId, index), new { }))?[ResourceStrings.fqv(-1226177583)];
 	}
 
-	public async Task<bool> UpdateReceiptMetaAsync(string code, string name, string contact)
+	public async Task<bool> SaveCustomerAsync(string code, string name, string contact)
 	{
 		JObject value = new JObject
 		{
@@ -81,16 +42,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		// Success means only that a non-null response came back. The response body is not
 		// inspected.
 		return (object)(await PostJsonAsync(ResourceStrings.fqv(-1226151209), value)) != null;
-	}
-
-	public async Task DeleteProductCategoryAsync(string tag)
-	{
-		// A null or empty tag returns without sending a request.
-		if (string.IsNullOrEmpty(tag))
-		{
-			return;
-		}
-		await PostJsonAsync(string.Concat(ResourceStrings.fqv(-1226172348), tag, ResourceStrings.fqv(-1226172275)), new { });
 	}
 
 	public async Task<ProductCategory> CreateProductCategoryAsync(ProductCategory category)
@@ -112,24 +63,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		// The id is written onto the caller's instance, and that same instance is returned.
 		category.CategoryId = (string)val2[(object)ResourceStrings.fqv(-1226176951)];
 		return category;
-	}
-
-	public async Task<List<CustomerTag>> GetCustomerTagsAsync()
-	{
-		JToken val = await GetJsonAsync(ResourceStrings.fqv(-1226171786), false, null, false);
-		if (val == null)
-		{
-			// A null response gives an empty list, never null. A non-array response is also read
-			// as empty.
-			return new List<CustomerTag>();
-		}
-		List<CustomerTag> list = new List<CustomerTag>();
-		JArray val2 = val as JArray;
-		foreach (JToken item in (val2 != null) ? val2 : new JArray())
-		{
-			list.Add(ParseCustomerTag(item));
-		}
-		return list;
 	}
 
 	public async Task<OperationLogPageResult> GetOperationLogPageAsync(DateTime? fromDate = null, DateTime? toDate = null, string userName = null, int? module = null, LogLevel? logLevel = null, string keyword = null, string source = null, int pageIndex = 1, int pageSize = 50)

@@ -75,7 +75,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     // ==================== 员工管理 ====================
 
-    public async Task<StaffMember> GetCurrentUserAsync()
+    public async Task<StaffMember> GetMyStaffAsync()
     {
         try
         {
@@ -123,7 +123,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         }
     }
 
-    public async Task<List<StaffMember>> GetStaffAsync()
+    public async Task<List<StaffMember>> ListStaffAsync()
     {
         var body = new JObject
         {
@@ -144,7 +144,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return list;
     }
 
-    public async Task AddStaffAsync(StaffMember staff)
+    public async Task InviteStaffAsync(StaffMember staff)
     {
         // Without an invitee uid nothing is sent, and the caller gets no error.
         if (staff == null || string.IsNullOrEmpty(staff.InviteeUid)) return;
@@ -221,7 +221,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             : null;
     }
 
-    public async Task RemoveStaffAsync(int id)
+    public async Task DeleteByIdAsync(int id)
     {
         await PostJsonAsync(string.Format(ResourceStrings.Get(-1226172822), id), new { });
     }

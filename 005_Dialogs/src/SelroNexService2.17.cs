@@ -74,7 +74,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>提交一组（键, 数值）条目。</summary>
-    public async Task SortCustomerTagsAsync(List<(string id, int sortOrder)> items)
+    public async Task SendItemsAsync(List<(string id, int sortOrder)> items)
     {
         JArray itemsArray = new JArray();
         // One object per pair, in list order. A null list throws.
@@ -104,7 +104,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>编辑角色：提交权限码列表，名称非 null 时一并提交；无返回时为 null。</summary>
-    public async Task<RoleSummary> UpdateRoleAsync(string roleCode, string roleName, List<string> permissionCodes)
+    public async Task<RoleSummary> EditRoleAsync(string roleCode, string roleName, List<string> permissionCodes)
     {
         // A null permission list is sent as an empty array, so the key is always present.
         JObject payload = new JObject
@@ -136,15 +136,8 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    /// <summary>删除角色。</summary>
-    public async Task DeleteRoleAsync(string roleCode)
-    {
-        // Deletion is sent as a PUT to the role path, not as an HTTP DELETE.
-        await PutJsonAsync(ResourceStrings.Get(-1226172318) + roleCode + ResourceStrings.Get(-1226172275), new { });
-    }
-
     /// <summary>新建角色：描述非空时一并提交；无返回时为 null。</summary>
-    public async Task<RoleSummary> CreateRoleAsync(string roleName, List<string> permissionCodes, string description)
+    public async Task<RoleSummary> AddRoleAsync(string roleName, List<string> permissionCodes, string description)
     {
         JObject payload = new JObject
         {
@@ -173,7 +166,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>按关键字搜索顾客（第 1 页，最多 200 条）。</summary>
-    public async Task<List<CustomerInfo>> GetCustomersAsync(string keyword)
+    public async Task<List<CustomerInfo>> ListCustomersAsync(string keyword)
     {
         // Only the first page of 200 is requested, so matches beyond 200 are never returned.
         JObject payload = new JObject

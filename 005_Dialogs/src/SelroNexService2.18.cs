@@ -22,26 +22,14 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     /// <summary>零售后台接口根地址，取自当前环境。</summary>
     private static string RetailerApiBase => DrareriaEnvironment.ApiBaseUrl.TrimEnd('/');
 
-    /// <summary>后台按店铺区分数据；当前店铺 id 存在 cachedToken 里。</summary>
-    private SelroNexService2 Http => this;
-
     private string CustomerApiToken => sessionProvider != null ? sessionProvider.AccessToken : null;
 
     private string OpsGetToken() => CustomerApiToken;
 
     private string OpsPostToken() => CustomerApiToken;
 
-    private string StoreIdOrEmpty() => cachedToken ?? string.Empty;
-
-    private string RequireStoreId()
-    {
-        string storeId = cachedToken;
-        if (string.IsNullOrEmpty(storeId))
-        {
-            throw new InvalidOperationException("尚未选择门店");
-        }
-        return storeId;
-    }
+    /// <summary>当前店铺 id（切换店铺时写入 Http.CurrentStoreId），未选店铺时为空串。</summary>
+    private static string StoreIdOrEmpty() => Http.CurrentStoreId ?? string.Empty;
 
     private string OpsGet(string query = null)
     {
@@ -49,14 +37,40 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return string.IsNullOrEmpty(query) ? url : url + "&" + query;
     }
 
-    private string BuildQueryString(params string[] pairs)
+    /// <summary>有店铺时带上 storeId，否则为空串。</summary>
+    private static string OpsGetOrEmpty()
     {
-        StringBuilder sb = new StringBuilder();
-        for (int i = 0; i + 1 < pairs.Length; i += 2)
+        return string.IsNullOrEmpty(Http.CurrentStoreId) ? string.Empty : "?storeId=" + Uri.EscapeDataString(Http.CurrentStoreId);
+    }
+
+    /// <summary>列表接口只取第一页（最多 200 条）。</summary>
+    private const string PageQuery = "page=1&pageSize=200";
+
+    /// <summary>POST 一个 JSON 体；失败时抛出服务端消息，没有时抛出 failText。</summary>
+    private static async Task PostBySliceAsync(string url, object body, string token, string failText)
+    {
+        HttpResponseMessage resp;
+        try { resp = await Http.PostAsNetAsync(url, body, token).ConfigureAwait(false); }
+        catch (Exception ex) { throw new Exception(ex.Message); }
+        await EnsureSuccessAsync(resp, token, failText).ConfigureAwait(false);
+    }
+
+    /// <summary>PUT 一个 JSON 体；失败时抛出服务端消息，没有时抛出 failText。</summary>
+    private static async Task PutBySliceAsync(string url, object body, string token, string failText)
+    {
+        HttpResponseMessage resp;
+        try { resp = await Http.PutAsNetAsync(url, body, token).ConfigureAwait(false); }
+        catch (Exception ex) { throw new Exception(ex.Message); }
+        await EnsureSuccessAsync(resp, token, failText).ConfigureAwait(false);
+    }
+
+    private static async Task EnsureSuccessAsync(HttpResponseMessage resp, string token, string failText)
+    {
+        using (resp)
         {
-            sb.Append(sb.Length == 0 ? "?" : "&").Append(Uri.EscapeDataString(pairs[i])).Append('=').Append(Uri.EscapeDataString(pairs[i + 1] ?? string.Empty));
+            NetResult<object> result = await Http.HandleNetResponseAsync<object>(resp, null, token).ConfigureAwait(false);
+            if (!result.Success) throw new Exception(result.ErrorMessage ?? failText);
         }
-        return sb.ToString();
     }
 
     /// <summary>经宿主 HTTP 代理发请求，按 {code,msg,data} 信封取出 data。</summary>
@@ -103,61 +117,9 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         ApplyAuthHeaders(request);
         if (body != null)
         {
-            request.Content = body as HttpContent ?? JsonContent(body is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(body));
+            request.Content = Http.JsonContent(body);
         }
         return await http.SendAsync(request).ConfigureAwait(false);
-    }
-
-    private static HttpContent JsonContent(string json) => new StringContent(json ?? string.Empty, Encoding.UTF8, "application/json");
-
-    private Task<HttpResponseMessage> GetAsNetAsync(string url, string token) => SendNetAsync(HttpMethod.Get, url, null);
-
-    private Task<HttpResponseMessage> DeleteAsNetAsync(string url, string token) => SendNetAsync(HttpMethod.Delete, url, null);
-
-    private Task<HttpResponseMessage> PostAsNetAsync(string url, object body, string token) => SendNetAsync(HttpMethod.Post, url, body);
-
-    private Task<HttpResponseMessage> PutAsNetAsync(string url, object body, string token) => SendNetAsync(HttpMethod.Put, url, body);
-
-    private Task<HttpResponseMessage> PatchAsNetAsync(string url, object body, string token) => SendNetAsync(new HttpMethod("PATCH"), url, body);
-
-    /// <summary>一次直连请求的结果；可直接当作解析出的数据使用。</summary>
-    private sealed class NetResult<T>
-    {
-        public bool Success { get; set; }
-        public T Data { get; set; }
-        public string ErrorMessage { get; set; }
-
-        public static implicit operator T(NetResult<T> result) => result == null ? default(T) : result.Data;
-    }
-
-    /// <summary>读出回复正文交给 parse（含失败的状态码，例如 409），2xx 才算成功。</summary>
-    private async Task<NetResult<T>> HandleNetResponseAsync<T>(HttpResponseMessage resp, Func<int, JToken, T> parse, string token)
-    {
-        string text = resp.Content != null ? await resp.Content.ReadAsStringAsync().ConfigureAwait(false) : null;
-        JToken json = null;
-        try
-        {
-            json = string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
-        }
-        catch (JsonException)
-        {
-        }
-        NetResult<T> result = new NetResult<T> { Success = resp.IsSuccessStatusCode };
-        result.Data = parse((int)resp.StatusCode, json);
-        if (!result.Success)
-        {
-            result.ErrorMessage = json is JObject root ? (string)root["message"] ?? (string)root["msg"] : null;
-        }
-        return result;
-    }
-
-    private async Task HandleVoidNetResponseAsync(HttpResponseMessage resp, string token = null)
-    {
-        NetResult<JToken> result = await HandleNetResponseAsync(resp, (status, json) => json, token).ConfigureAwait(false);
-        if (!result.Success)
-        {
-            throw new Exception(result.ErrorMessage ?? ((int)resp.StatusCode).ToString());
-        }
     }
 
     private async Task<JToken> SendJsonAsync(HttpMethod method, string path, object body, string scene)
@@ -176,12 +138,62 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     private Task<JToken> DeleteAsync(string path, string scene) => SendJsonAsync(HttpMethod.Delete, path, null, scene);
 
+    /// <summary>从后台拉取全部支付方式写入缓存；后台没有数据或请求失败时缓存保持为空。</summary>
+    private async Task GetPaymentMethodsFreshAsync(bool includeInactive)
+    {
+        string url = $"{RetailerApiBase}/payment/stores/payment-methods" + OpsGet(includeInactive ? "includeInactive=true" : null);
+        HttpResponseMessage resp;
+        try { resp = await Http.GetAsNetAsync(url, OpsGetToken()).ConfigureAwait(false); }
+        catch { return; }
+        using (resp)
+        {
+            NetResult<List<PaymentMethod>> result = await Http.HandleNetResponseAsync(resp, (status, jt) =>
+                (jt?["data"] as JArray ?? new JArray()).Select(item => new PaymentMethod
+                {
+                    MethodId = (string)item["method_id"] ?? (string)item["methodId"],
+                    Name = (string)item["name"],
+                    Color = (string)item["color"],
+                    SortOrder = (int?)item["sort_order"] ?? (int?)item["sortOrder"] ?? 0,
+                    IsActive = (bool?)item["is_active"] ?? (bool?)item["isActive"] ?? true
+                }).ToList(), OpsGetToken()).ConfigureAwait(false);
+            if (result.Success && result.Data != null && result.Data.Count > 0)
+            {
+                cachedPaymentMethods = result.Data;
+            }
+        }
+    }
+
+    /// <summary>上传本地文件（门店资料），返回文件 key。</summary>
+    private async Task<string> UploadFileAsync(string localPath, string category)
+    {
+        SelroNexFileUploadResult result = await new OssFileUploadService(httpClient).UploadFileAsync(localPath, category).ConfigureAwait(false);
+        return result?.FileKey;
+    }
+
+    /// <summary>data:image/...;base64,... 先落到临时文件再上传。</summary>
+    private async Task<string> UploadDataUrlAsync(string dataUrl, string category)
+    {
+        int comma = dataUrl.IndexOf(',');
+        string header = comma > 0 ? dataUrl.Substring(0, comma) : string.Empty;
+        string extension = header.Contains("png") ? ".png" : header.Contains("gif") ? ".gif" : ".jpg";
+        string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
+        System.IO.File.WriteAllBytes(path, Convert.FromBase64String(dataUrl.Substring(comma + 1)));
+        try
+        {
+            return await UploadFileAsync(path, category).ConfigureAwait(false);
+        }
+        finally
+        {
+            System.IO.File.Delete(path);
+        }
+    }
+
     #endregion
 
     #region 会话
 
     /// <summary>没有店铺时拉一次“我的店铺”，由它写入 cachedToken/cachedShopCode。</summary>
-    private Task RefreshSessionAsync() => GetCurrentUserAsync();
+    private Task RefreshSessionAsync() => GetMyStaffAsync();
 
     private async Task nde(bool force)
     {
@@ -304,44 +316,36 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return ((int?)data?["orderCount"] ?? 0, ReadOptionalDecimal(data, "turnoverCents") ?? 0m, ReadOptionalDecimal(data, "grossProfitCents") ?? 0m);
     }
 
-    private static bool IsCustomerPhoneMatch(Customer customer, string phone)
+    private static List<string> ParsePermissionList(JToken token)
     {
-        if (customer == null || string.IsNullOrEmpty(phone)) return false;
-        return customer.Phone == phone || customer.PrimaryPhone == phone || customer.CorpPhone == phone
-            || (customer.Phones != null && customer.Phones.Any(p => p.Number == phone));
+        return (token as JArray ?? new JArray()).Select(p => p.Type == JTokenType.Object ? (string)p["permission"] ?? (string)p[JsonKeys.Code] : (string)p).ToList();
     }
 
-    private static JObject BuildCustomerPayload(Customer customer)
+    private static PaymentModel ParseReceipt(JToken json)
     {
-        JArray phones = new JArray();
-        foreach (CustomerPhone phone in customer.Phones ?? new List<CustomerPhone>())
-        {
-            phones.Add(new JObject
-            {
-                [ResourceStrings.fqv(-1226150543)] = phone.Number ?? phone.Masked,
-                [ResourceStrings.fqv(-1226177949)] = phone.Label,
-                [ResourceStrings.fqv(-1226177654)] = phone.IsPrimary
-            });
-        }
-        JArray addresses = new JArray();
-        foreach (CustomerAddress address in customer.Addresses ?? new List<CustomerAddress>())
-        {
-            addresses.Add(new JObject
-            {
-                [ResourceStrings.fqv(-1226177949)] = address.Label,
-                [ResourceStrings.fqv(-1226177641)] = address.Detail,
-                [ResourceStrings.fqv(-1226177654)] = address.IsPrimary
-            });
-        }
-        return new JObject
-        {
-            [ResourceStrings.fqv(-1226177881)] = customer.Name ?? string.Empty,
-            [ResourceStrings.fqv(-1226177157)] = customer.Note ?? string.Empty,
-            [ResourceStrings.fqv(-1226152930)] = phones,
-            [ResourceStrings.fqv(-1226152943)] = addresses,
-            [ResourceStrings.fqv(-1226177208)] = JArray.FromObject(customer.TagIds ?? new List<string>())
-        };
+        JToken data = json?["data"];
+        return data == null || data.Type == JTokenType.Null ? null : ParsePaymentDetail(data);
     }
+
+    private static List<OrderPaymentLine> ParseOrderPayments(JArray items)
+    {
+        return items.Select(ParseOrderPaymentLine).Where(p => p != null).ToList();
+    }
+
+    /// <summary>对账订单：data 可为数组，或带 items/records/list 的分页对象；再按下单日期落在区间内筛一次。</summary>
+    private static List<OrderModel> ParseSalesOrders(JToken json, string status, DateTime? from, DateTime? to)
+    {
+        JToken data = json?["data"];
+        JArray rows = data as JArray ?? data?["items"] as JArray ?? data?["records"] as JArray ?? data?["list"] as JArray ?? new JArray();
+        return rows.Select(ParseOrder)
+            .Where(o => o != null
+                && (!from.HasValue || o.CreatedAt.Date >= from.Value.Date)
+                && (!to.HasValue || o.CreatedAt.Date <= to.Value.Date))
+            .ToList();
+    }
+
+    /// <summary>参数可能是订单号或订单 id，取回订单以得到订单号。</summary>
+    private Task<OrderModel> ResolveOrderNoAsync(string orderNoOrId) => GetOrderDetailAsync(orderNoOrId);
 
     #endregion
 
@@ -372,7 +376,10 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
     public Task<Subscription> GetSubscriptionStatusAsync() => GetSubscriptionAsync();
 
-    public Task<List<OrderModel>> GetCustomerOrdersAsync(string customerId) => GetCustomerOrdersByIdAsync(customerId);
+    // The two sort calls name their tuple parts differently from the contract.
+    Task ISelroNexService.SortCustomerTagsAsync(List<(string id, int sortOrder)> orders) => SortCustomerTagsAsync(orders);
+
+    Task ISelroNexService.SortPaymentMethodsAsync(List<(string id, int sortOrder)> orders) => SortPaymentMethodsAsync(orders);
 
     public async Task RechargePointsAsync(string packageId, long pointsAmount, string paymentMethod, string remark)
     {
@@ -432,49 +439,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             ["forceRegenerate"] = forceRegenerate
         });
         return result == null || result.Type == JTokenType.Null ? null : result.ToObject<QuotationGenerateResult>();
-    }
-
-    #endregion
-
-    #region 客户（/SelroNex/Customers）
-
-    public async Task<Customer> CreateCustomerAsync(Customer customer)
-    {
-        JToken result = await PostJsonAsync("/SelroNex/Customers/Create", BuildCustomerPayload(customer));
-        return result == null || result.Type == JTokenType.Null ? null : ParseCustomer(result);
-    }
-
-    public async Task<Customer> UpdateCustomerAsync(Customer customer)
-    {
-        JToken result = await PostJsonAsync("/SelroNex/Customers/" + customer.CustomerId + "/Update", BuildCustomerPayload(customer));
-        return result == null || result.Type == JTokenType.Null ? null : ParseCustomer(result);
-    }
-
-    public async Task SetCustomerFavoriteAsync(string id, bool isFavorite)
-    {
-        await PostJsonAsync("/SelroNex/Customers/" + id + "/Favorite", new JObject { [ResourceStrings.fqv(-1226151867)] = isFavorite });
-    }
-
-    public async Task SetCustomerTagsAsync(string id, List<string> tagIds)
-    {
-        await PostJsonAsync("/SelroNex/Customers/" + id + "/Tags", new JObject { [ResourceStrings.fqv(-1226177208)] = JArray.FromObject(tagIds ?? new List<string>()) });
-    }
-
-    public async Task DeleteCustomerPhoneAsync(string customerId, string phoneId)
-    {
-        await PostJsonAsync("/SelroNex/Customers/" + customerId + "/Phones/" + phoneId + "/Delete", new JObject());
-    }
-
-    /// <summary>返回仍挂着该标签的客户数（已解除）。</summary>
-    public async Task<int> DeleteCustomerTagAsync(string id)
-    {
-        JToken result = await PostJsonAsync("/SelroNex/CustomerTags/" + id + "/Delete", new JObject());
-        return result == null || result.Type != JTokenType.Integer ? 0 : (int)result;
-    }
-
-    public async Task SetCustomerTagActiveAsync(string id, bool isActive)
-    {
-        await PostJsonAsync("/SelroNex/CustomerTags/" + id + "/Active", new JObject { [ResourceStrings.fqv(-1226177843)] = isActive });
     }
 
     #endregion

@@ -306,11 +306,277 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return LogLevel.Routine;
     }
 
+    /// <summary>
+    /// Loads only the first page of up to 5000 customers. Each row number is its 1-based position
+    /// on that page.
+    /// </summary>
+    public async Task<List<CustomerInfo>> GetCustomersAsync(string keyword)
+    {
+        var page = await LocalShopClient.Default
+            .GetCustomerPageAsync(keyword, null, false, 1, 5000)
+            .ConfigureAwait(false);
+        var userNo = await LocalShopClient.Default.GetUserNoAsync().ConfigureAwait(false);
+        var list = new List<CustomerInfo>();
+        if (page.Records != null)
+        {
+            for (int i = 0; i < page.Records.Count; i++)
+            {
+                list.Add(CustomerMapping.ToCustomerInfo(page.Records[i], i + 1, userNo));
+            }
+        }
+        return list;
+    }
+
+    public async Task<CustomerInfo> GetCustomerDetailAsync(string customerId)
+    {
+        var c = await LocalShopClient.Default.GetCustomerAsync(customerId).ConfigureAwait(false);
+        var userNo = await LocalShopClient.Default.GetUserNoAsync().ConfigureAwait(false);
+        // Row number 0 marks a single detail record rather than a list position.
+        return c != null ? CustomerMapping.ToCustomerInfo(c, 0, userNo) : null;
+    }
+
+    /// <summary>
+    /// Reads a single page of up to 5000 orders and parses them as summaries only.
+    /// </summary>
+    public async Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
+    {
+        var page = await LocalShopClient.Default
+            .GetOrderPageAsync(new OrderPageRequest
+            {
+                CustomerIds = new[] { customerId },
+                PageSize = 5000
+            })
+            .ConfigureAwait(false);
+        var list = new List<OrderModel>();
+        if (page.Records != null)
+        {
+            foreach (var j in page.Records) list.Add(ParseOrder(j));
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// Walks every page of the customer's orders and parses each one in full (lines, attachments,
+    /// logs, stages), unlike GetCustomerOrdersByIdAsync, which reads one page of summaries.
+    /// </summary>
+    public async Task<List<OrderModel>> GetCustomerOrdersAsync(string customerId)
+    {
+        var result = new List<OrderModel>();
+        const int pageSize = 5000;
+        int page = 1;
+        while (true)
+        {
+            var data = await LocalShopClient.Default
+                .GetOrderPageAsync(new OrderPageRequest
+                {
+                    CustomerIds = new[] { customerId },
+                    PageSize = pageSize,
+                    CurrentPage = page
+                })
+                .ConfigureAwait(false);
+            if (data.Records != null)
+            {
+                foreach (var j in data.Records) result.Add(ParseOrderDetail(j));
+            }
+            // A page shorter than pageSize ends the loop. When the total is an exact multiple of
+            // the page size, one extra empty page is requested: 10000 orders means full pages 1
+            // and 2, then an empty page 3 stops it.
+            if (data.Records == null || data.Records.Count < pageSize) break;
+            page++;
+        }
+        return result;
+    }
+
     // ====== 搜索 ======
+
+    public async Task<List<Customer>> SearchCustomersAsync(string keyword)
+    {
+        var page = await LocalShopClient.Default
+            .GetCustomerPageAsync(keyword, null, false, 1, 20)
+            .ConfigureAwait(false);
+        var list = new List<Customer>();
+        if (page.Records != null)
+        {
+            for (int i = 0; i < page.Records.Count; i++)
+            {
+                // Id here is the row position (1..20), not the backend customer id. The first
+                // phone in the list is treated as the primary one, and the full number is
+                // preferred over Number.
+                var info = CustomerMapping.ToCustomerInfo(page.Records[i], i + 1);
+                var phone = info.PhoneList != null && info.PhoneList.Count > 0 ? info.PhoneList[0] : null;
+                var phoneNumber = phone != null ? (phone.PhoneFull ?? phone.Number) : null;
+                list.Add(new Customer
+                {
+                    Id = i + 1,
+                    Name = info.Name,
+                    Nickname = info.Nickname,
+                    Gender = info.Gender,
+                    Group = info.Group,
+                    SourceDetail = info.SourceDetail,
+                    Remark = info.Remark,
+                    Mark = info.Remark,
+                    Phone = phoneNumber,
+                    Debt = info.Debt,
+                    Credit = info.Credit,
+                    CreditAmount = info.CreditAmount,
+                    LatestOrderTime = info.LatestOrderTime
+                });
+            }
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// The result holds either no customers or exactly one.
+    /// </summary>
+    public async Task<List<Customer>> FindCustomersByPhoneAsync(string phone)
+    {
+        var c = await LocalShopClient.Default.GetCustomerByPhoneAsync(phone).ConfigureAwait(false);
+        var list = new List<Customer>();
+        if (c != null)
+        {
+            var info = CustomerMapping.ToCustomerInfo(c);
+            var primary = info.PhoneList != null && info.PhoneList.Count > 0 ? info.PhoneList[0] : null;
+            var phoneNumber = primary != null ? (primary.PhoneFull ?? primary.Number) : null;
+            list.Add(new Customer
+            {
+                Id = info.Id,
+                Name = info.Name,
+                Group = info.Group,
+                SourceDetail = info.SourceDetail,
+                Remark = info.Remark,
+                Mark = info.Remark,
+                Phone = phoneNumber
+            });
+        }
+        return list;
+    }
+
+    public async Task<Customer> GetCustomerByIdAsync(string customerId)
+    {
+        var info = await GetCustomerDetailAsync(customerId).ConfigureAwait(false);
+        return info != null
+            ? new Customer { Id = info.Id, Name = info.Name, Group = info.Group, SourceDetail = info.SourceDetail, Remark = info.Remark, Mark = info.Remark }
+            : null;
+    }
 
     private async Task<CustomerInfo> LoadCustomerInfoAsync(string customerId)
     {
         return await GetCustomerDetailAsync(customerId).ConfigureAwait(false);
     }
 
+    // ====== 新建 / 编辑客户 ======
+
+    public async Task<Customer> CreateCustomerAsync(Customer customer)
+    {
+        // The sales member passed on creation is the first member returned, or 0 when the list is
+        // null or empty.
+        var members = await LocalShopClient.Default.GetMembersAsync().ConfigureAwait(false);
+        var saleMemberId = members != null && members.Count > 0 ? members[0].MemberId : 0;
+        var detail = await LocalShopClient.Default.CreateCustomerAsync(customer, saleMemberId).ConfigureAwait(false);
+        // A null reply from the backend gives null, not an exception.
+        if (detail == null) return null;
+        var info = CustomerMapping.ToCustomerInfo(detail);
+        var phone = info.PhoneList != null && info.PhoneList.Count > 0 ? info.PhoneList[0] : null;
+        return new Customer
+        {
+            Id = info.Id,
+            Name = info.Name,
+            Group = info.Group,
+            SourceDetail = info.SourceDetail,
+            Remark = info.Remark,
+            Mark = info.Remark,
+            Phone = phone != null ? (phone.PhoneFull ?? phone.Number) : null
+        };
+    }
+
+    public async Task<Customer> UpdateCustomerAsync(Customer customer)
+    {
+        var detail = await LocalShopClient.Default.UpdateCustomerAsync(customer).ConfigureAwait(false);
+        if (detail == null) return null;
+        var info = CustomerMapping.ToCustomerInfo(detail);
+        var phone = info.PhoneList != null && info.PhoneList.Count > 0 ? info.PhoneList[0] : null;
+        return new Customer
+        {
+            Id = info.Id,
+            Name = info.Name,
+            Group = info.Group,
+            SourceDetail = info.SourceDetail,
+            Remark = info.Remark,
+            Mark = info.Remark,
+            Phone = phone != null ? (phone.PhoneFull ?? phone.Number) : null
+        };
+    }
+
+    // ====== 客户标签 ======
+
+    public Task<List<CustomerTag>> GetCustomerTagsAsync()
+    {
+        return LoadCustomerTagsAsync();
+    }
+
+    private async Task<List<CustomerTag>> LoadCustomerTagsAsync()
+    {
+        // A null tag list from the backend is treated as empty.
+        var list = await LocalShopClient.Default.GetCustomerTagsAsync().ConfigureAwait(false) ?? new List<JObject>();
+        var result = new List<CustomerTag>();
+        foreach (var j in list) result.Add(j.ToCustomerTag());
+        return result;
+    }
+
+    public Task SetCustomerFavoriteAsync(string customerId, bool isFavorite)
+        => LocalShopClient.Default.SetCustomerFavoriteAsync(customerId, isFavorite);
+
+    public Task SetCustomerTagsAsync(string customerId, List<string> tagIds)
+        => LocalShopClient.Default.SetCustomerTagsAsync(customerId, tagIds);
+
+    public Task UpsertCustomerTagAsync(CustomerTag tag)
+        => LocalShopClient.Default.UpsertCustomerTagAsync(tag);
+
+    public Task<int> DeleteCustomerTagAsync(string tagId)
+        => LocalShopClient.Default.DeleteCustomerTagAsync(tagId);
+
+    public Task SetCustomerTagActiveAsync(string tagId, bool isActive)
+        => LocalShopClient.Default.SetCustomerTagActiveAsync(tagId, isActive);
+
+    public Task SortCustomerTagsAsync(List<(string tagId, int newPosition)> updates)
+        => LocalShopClient.Default.SortCustomerTagsAsync(updates);
+
+    // ====== 电话号码 ======
+
+    public async Task<CustomerPhone> AddCustomerPhoneAsync(string customerId, string phone, string label, bool isDefault)
+    {
+        var row = await LocalShopClient.Default.CreateCustomerPhoneAsync(customerId, phone, label, isDefault).ConfigureAwait(false);
+        // Null when the backend returns no row.
+        return row?.ToCustomerPhone();
+    }
+
+    public async Task<CustomerPhone> UpdateCustomerPhoneAsync(string customerId, string phoneId, string phone, string label, bool isDefault)
+    {
+        var row = await LocalShopClient.Default.UpdateCustomerPhoneAsync(customerId, phoneId, phone, label, isDefault).ConfigureAwait(false);
+        return row?.ToCustomerPhone();
+    }
+
+    public Task DeleteCustomerPhoneAsync(string customerId, string phoneId)
+        => LocalShopClient.Default.DeleteCustomerPhoneAsync(customerId, phoneId);
+
+    public Task<string> RevealPhoneAsync(string customerId, int phoneId)
+        => LocalShopClient.Default.RevealPhoneAsync(customerId, phoneId);
+
+    public async Task<string> RevealOrderPhoneAsync(string orderNoOrId)
+    {
+        // The argument may be an order number or an id. It is resolved first, and the reveal call
+        // always uses the resolved OrderNo.
+        var order = await ResolveOrderNoAsync(orderNoOrId).ConfigureAwait(false);
+        // An unknown order throws here instead of returning null.
+        if (order == null) throw new ApplicationException("订单不存在: " + orderNoOrId);
+        return await LocalShopClient.Default.RevealOrderCustomerPhoneAsync(order.OrderNo).ConfigureAwait(false);
+    }
+
+    // ====== 地址簿 ======
+
+    public async Task<CustomerAddress> AddCustomerAddressAsync(string customerId, string label, string detail, bool isPrimary)
+    {
+        return await LocalShopClient.Default.CreateCustomerAddressAsync(customerId, label, detail, isPrimary).ConfigureAwait(false);
+    }
 }

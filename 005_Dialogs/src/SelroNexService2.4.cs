@@ -28,6 +28,10 @@ using Newtonsoft.Json.Linq;
 /// </summary>
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
+    public async Task DeleteProductCategoryAsync(string categoryId)
+    {
+        await this.DeleteAsync("/api/products/categories/" + categoryId, "删除产品分类");
+    }
     public async Task<List<Product>> GetProductsAsync(string keyword = null, string kind = null, bool? isActive = null, string categoryId = null)
     {
         System.Diagnostics.Debug.WriteLine("#SelroNex GetProductsAsync keyword=" + keyword);
@@ -379,6 +383,88 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             list.Add(StoreInfo.FromJson(jToken2));
         }
         return list;
+    }
+    public async Task<StoreInfo> CreateStoreAsync(StoreCreateRequest req)
+    {
+        // Admin submissions always use one upload category. Otherwise the category follows
+        // ApplicationMode, while the endpoint still follows SubmitMode.
+        JToken form = req.SubmitMode == StoreCreateMode.AdminApplication
+            ? await SubmitStoreAsync(ResourceStrings.fqv(-1226153065), req)
+            : await SubmitStoreAsync((req.ApplicationMode == StoreCreateMode.AdminApplication) ? ResourceStrings.fqv(-1226153054) : ResourceStrings.fqv(-1226153001), req);
+        // The store is read from a field nested in the reply. A null reply passes null on to
+        // StoreInfo.FromJson.
+        return StoreInfo.FromJson(form?[ResourceStrings.fqv(-1226153189)]);
+    }
+    /// <summary>
+    /// The licence image is uploaded first because its file key goes into the body. A data URL
+    /// takes precedence over a file path. If neither is set, it throws before any request is sent.
+    /// </summary>
+    private async Task<JToken> SubmitStoreAsync(string uploadCategory, StoreCreateRequest req)
+    {
+        string fileKey;
+        if (!string.IsNullOrEmpty(req.LicenseDataUrl))
+        {
+            fileKey = await this.UploadDataUrlAsync(req.LicenseDataUrl, uploadCategory);
+        }
+        else
+        {
+            if (string.IsNullOrEmpty(req.LicensePath))
+            {
+                throw new InvalidOperationException("营业执照尚未上传, 请先选择图片");
+            }
+            fileKey = await this.UploadFileAsync(req.LicensePath, uploadCategory);
+        }
+        JArray jarray = new JArray();
+        // A null advert array sends an empty JSON array.
+        StoreCreateRequestAdvert[] array = req.Adverts ?? new StoreCreateRequestAdvert[0];
+        int i;
+        for (i = 0; i < array.Length; i++)
+        {
+            StoreCreateRequestAdvert storeCreateRequestAdvert = array[i];
+            jarray.Add(new JObject
+            {
+                { ResourceStrings.fqv(-1226153083), storeCreateRequestAdvert.Type },
+                { ResourceStrings.fqv(-1226176838), storeCreateRequestAdvert.FileKey },
+                { ResourceStrings.fqv(-1226177881), storeCreateRequestAdvert.Title },
+                { ResourceStrings.fqv(-1226151423), storeCreateRequestAdvert.DurationSeconds },
+                { ResourceStrings.fqv(-1226153400), storeCreateRequestAdvert.SortOrder }
+            });
+        }
+        // The contact lists and photos are each joined into one string with the same separator. A
+        // null array becomes an empty string.
+        JObject body = new JObject
+        {
+            { ResourceStrings.fqv(-1226176948), req.Name },
+            { ResourceStrings.fqv(-1226176888), req.BrandName },
+            { ResourceStrings.fqv(-1226177254), req.TemplateId },
+            { ResourceStrings.fqv(-1226177170), req.StreetId },
+            { ResourceStrings.fqv(-1226176854), req.Address },
+            { ResourceStrings.fqv(-1226176851), req.Region },
+            { ResourceStrings.fqv(-1226152881), req.BusinessHours },
+            { ResourceStrings.fqv(-1226177237), req.RentalContact },
+            { ResourceStrings.fqv(-1226150446), req.TenantContact },
+            { ResourceStrings.fqv(-1226151725), string.Join(ResourceStrings.fqv(-1226748895), req.RentalContacts ?? new string[0]) },
+            { ResourceStrings.fqv(-1226151223), string.Join(ResourceStrings.fqv(-1226748895), req.TenantContacts ?? new string[0]) },
+            { ResourceStrings.fqv(-1226151230), req.Logo },
+            { ResourceStrings.fqv(-1226151233), string.Join(ResourceStrings.fqv(-1226748895), req.Photos ?? new string[0]) },
+            { ResourceStrings.fqv(-1226176844), fileKey },
+            { ResourceStrings.fqv(-1226151225), jarray },
+            { ResourceStrings.fqv(-1226176891), Math.Max(req.Color1, 0u) },
+            { ResourceStrings.fqv(-1226176890), Math.Max(req.Color2, 0u) },
+            { ResourceStrings.fqv(-1226176889), Math.Max(req.Color3, 0u) },
+            { ResourceStrings.fqv(-1226176876), req.IndustryType },
+            { ResourceStrings.fqv(-1226176845), req.ScaleType }
+        };
+        // BusinessId is added only when it is not blank, so the key is absent otherwise.
+        if (!string.IsNullOrWhiteSpace(req.BusinessId))
+        {
+            body[ResourceStrings.fqv(-1226176963)] = req.BusinessId;
+        }
+        if (req.SubmitMode == StoreCreateMode.AdminApplication)
+        {
+            return await this.PostAsync("/api/stores/admin-application", body, "创建门店", -1);
+        }
+        return await this.PostAsync("/api/stores/self-application", body, "提交门店自助入驻申请", -1);
     }
     /// <summary>
     /// The extension is lower-cased, so matching ignores case. A path with no extension or an

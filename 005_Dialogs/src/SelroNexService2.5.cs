@@ -167,6 +167,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // Switching stores resets all per-store state before listeners are told, so a handler that
         // reads back sees the new store and a session that is not yet ready.
         this.cachedToken = storeId;
+        Http.CurrentStoreId = storeId;
         // A null or empty id, or an id missing from storeNames, leaves the shop code null rather
         // than keeping the previous store's code.
         this.cachedShopCode = (!string.IsNullOrEmpty(storeId) && this.storeNames.TryGetValue(storeId, out var dst)) ? dst : null;

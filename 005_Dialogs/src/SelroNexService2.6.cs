@@ -34,7 +34,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         }
     }
 
-    public async Task<CustomerAddress> AddCustomerAddressAsync(string customerId, string label, string detail, bool isPrimary)
+    public async Task<CustomerAddress> AddAddressAsync(string customerId, string label, string detail, bool isPrimary)
     {
         // Null label or detail is sent as an empty string. A missing isPrimary in the reply reads
         // as false.
@@ -132,7 +132,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return result;
     }
 
-    public async Task<List<OrderModel>> GetCustomerOrdersByIdAsync(string customerId)
+    public async Task<List<OrderModel>> GetOrdersForCustomerAsync(string customerId)
     {
         if (string.IsNullOrEmpty(customerId))
         {

@@ -14,7 +14,7 @@ using Newtonsoft.Json.Linq;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-	public async Task SetStaffPermissionOverridesAsync(int targetId, List<PermissionOverride> permissions)
+	public async Task SavePermissionOverridesAsync(int targetId, List<PermissionOverride> permissions)
 	{
 		// A null list is sent as an empty array.
 		JObject obj = new JObject
@@ -24,7 +24,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PutJsonAsync(string.Format(ResourceStrings.fqv(-1226151427), targetId), obj);
 	}
 
-	public async Task UpdateProductCategoryAsync(ProductCategory category)
+	public async Task SaveCategoryAsync(ProductCategory category)
 	{
 		// A null category or empty id is skipped silently, with no request.
 		if (category == null || string.IsNullOrEmpty(category.CategoryId))
@@ -42,7 +42,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PostJsonAsync(ResourceStrings.fqv(-1226172348) + category.CategoryId + ResourceStrings.fqv(-1226151268), obj);
 	}
 
-	public async Task<string> RevealOrderPhoneAsync(string itemId)
+	public async Task<string> GetStringFieldAsync(string itemId)
 	{
 		JToken result = await PostJsonAsync(ResourceStrings.fqv(-1226177697) + itemId + ResourceStrings.fqv(-1226172581), new { });
 		return (string)result?[ResourceStrings.fqv(-1226176727)];
@@ -63,7 +63,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		return Volatile.Read(ref retryCount) != version;
 	}
 
-	public async Task<PaymentModel> VoidPaymentAsync(string paymentKey, string note)
+	public async Task<PaymentModel> GetPaymentAsync(string paymentKey, string note)
 	{
 		JObject obj = new JObject
 		{
@@ -117,7 +117,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 		await PostJsonAsync(ResourceStrings.fqv(-1226177606) + resourceId + ResourceStrings.fqv(-1226172225) + subResourceId + ResourceStrings.fqv(-1226172275), new { });
 	}
 
-	public async Task<List<OrderModel>> GetReconciliationAsync(string keyword, DateTime? fromDate, DateTime? toDate, string status, string channel)
+	public async Task<List<OrderModel>> GetOrdersAsync(string keyword, DateTime? fromDate, DateTime? toDate, string status, string channel)
 	{
 		JObject obj = new JObject
 		{

@@ -10,7 +10,7 @@ using SilverUtil;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task<RoleImpactReport> PreviewRoleImpactAsync(string roleId, List<string> productCodes)
+    public async Task<RoleImpactReport> GetRoleImpactReportAsync(string roleId, List<string> productCodes)
     {
         // A null product list is sent as an empty array, so the request body always carries that
         // field.
@@ -27,21 +27,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<StaffInvitationPage> GetStaffInvitationsAsync()
-    {
-        JToken data = await this.GetJsonAsync(ResourceStrings.fqv(-1226173526), false, null, false);
-        // When no data comes back, the caller gets an empty page instead of null.
-        if (data == null)
-        {
-            return new StaffInvitationPage();
-        }
-        return new StaffInvitationPage
-        {
-            Sent = SelroNexService2.ParseStaffInvitations(data[ResourceStrings.fqv(-1226173494)]),
-            Received = SelroNexService2.ParseStaffInvitations(data[ResourceStrings.fqv(-1226173441)])
-        };
-    }
-
     public async Task<CustomerInfo> FindCustomerInfoAsync(string searchText)
     {
         // Only a customer whose CorpPhone equals the search text, ignoring case, is loaded, and
@@ -55,7 +40,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return await LoadCustomerInfoAsync(customer.CustomerId);
     }
 
-    public async Task<List<OrderPaymentLine>> GetOrderPaymentsAsync(string orderId)
+    public async Task<List<OrderPaymentLine>> GetOrderPaymentLinesAsync(string orderId)
     {
         JToken data = await this.GetJsonAsync(string.Concat(ResourceStrings.fqv(-1226177697), orderId, ResourceStrings.fqv(-1226170424)), false, null, false);
         if (data == null)
@@ -113,7 +98,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         return SelroNexService2.ParseOrderDetail(data);
     }
 
-    public async Task ResetStaffPermissionOverridesAsync(int id)
+    public async Task ExecuteFormattedRequestAsync(int id)
     {
         await this.PutJsonAsync(string.Format(ResourceStrings.fqv(-1226172451), id), new { });
     }

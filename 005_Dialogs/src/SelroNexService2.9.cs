@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 internal sealed partial class SelroNexService2 : ISelroNexService
 {
-    public async Task SaveSettingsAsync(ShopSettings settings)
+    public async Task UpdateSettingsAsync(ShopSettings settings)
     {
         if (settings == null) return;
         var body = new JObject
@@ -67,64 +67,6 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         }
         body["payment_methods"] = pmArr;
         await PostJsonAsync("api/selronex/settings", body);
-    }
-
-    public async Task<List<PaymentMethod>> GetPaymentMethodsAsync(bool includeInactive = false)
-    {
-        // When the settings load throws, defaults are returned instead of propagating. The cache
-        // is re-checked below because the load may still leave it null.
-        if (cachedPaymentMethods == null)
-        {
-            try
-            {
-                await GetSettingsAsync();
-            }
-            catch
-            {
-                return BuildDefaultPaymentMethods(includeInactive);
-            }
-        }
-        var all = cachedPaymentMethods;
-        if (all == null) return BuildDefaultPaymentMethods(includeInactive);
-        // OrderBy is stable, so methods with equal SortOrder keep their cached order. Sorting
-        // happens before the active filter so both branches share one order.
-        var ordered = all.OrderBy(m => m.SortOrder).ToList();
-        return includeInactive ? ordered : ordered.Where(m => m.IsActive).ToList();
-    }
-
-    public async Task<StoreInfo> CreateStoreAsync(StoreCreateRequest request)
-    {
-        if (request == null || string.IsNullOrWhiteSpace(request.Name)) return null;
-
-        JToken data;
-        // Multipart is used only when the path points to an existing file. Otherwise the request
-        // falls back to JSON and the avatar file is ignored.
-        if (!string.IsNullOrEmpty(request.AvatarFilePath) && File.Exists(request.AvatarFilePath))
-        {
-            data = await PostStoreFormAsync("api/selronex/stores", request);
-        }
-        else
-        {
-            var jo = new JObject { ["name"] = request.Name.Trim() };
-            // A blank nickname is sent as an explicit JSON null rather than omitted.
-            jo["nickname"] = !string.IsNullOrWhiteSpace(request.Nickname) ? request.Nickname.Trim() : null;
-            jo["address"] = request.Address ?? string.Empty;
-            jo["contact_phone"] = request.ContactPhone ?? string.Empty;
-            // avatar_url is left out entirely when empty, unlike address and phone, which are sent
-            // as empty strings.
-            if (!string.IsNullOrEmpty(request.AvatarUrl)) jo["avatar_url"] = request.AvatarUrl;
-            data = await PostJsonAsync("api/selronex/stores", jo);
-        }
-
-        return data == null ? null : ParseStoreInfo(data);
-    }
-
-    public async Task<List<Customer>> FindCustomersByPhoneAsync(string phone)
-    {
-        var customers = await SearchCustomersAsync(phone);
-        // Server results are filtered again locally by phone. A null search result becomes an
-        // empty list.
-        return customers?.Where(c => IsCustomerPhoneMatch(c, phone)).ToList() ?? new List<Customer>();
     }
 
     public async Task<RoleDetail> GetRoleDetailAsync(string roleName)

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
-using DrareriaCdrConvert.IPCShare;
 using LordaFen;
 using LordaFen.Bridge;
 using LordaFen.Common;
@@ -20,11 +19,7 @@ using DrareriaShared.UI.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Prism.Events;
-using Prism.Ioc;
-using Prism.Modularity;
 using Prism.Regions;
-using Prism.Services.Dialogs;
 using SilverUtil.Configuration;
 
 /// <summary>

@@ -9,7 +9,7 @@ namespace DrareriaShared.UI.Models
         public decimal Amount { get; set; }
         public decimal? BusinessMoney { get; set; }
         public decimal CurrentProfitMoney { get; set; }
-        public DateTime Date { get; set; }
+        public string Date { get; set; }
         public int OrderCount { get; set; }
         public decimal PaidAmount { get; set; }
         public decimal? PreviousProfitMoney { get; set; }

@@ -51,7 +51,7 @@ namespace DrareriaShared.UI.Models
         public int ProductCategoryCount { get; set; }
         public decimal? QuotaAwardMoney { get; set; }
         public string RefreshedAt { get; set; }
-        public decimal SettlementRate { get; set; }
+        public double SettlementRate { get; set; }
         public int SkuCategoryCount { get; set; }
         public int StaffMemberCount { get; set; }
         public List<StageCountItem> StageSummary { get; set; } = new List<StageCountItem>();

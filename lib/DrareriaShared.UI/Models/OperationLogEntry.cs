@@ -19,7 +19,7 @@ namespace DrareriaShared.UI.Models
         public string NewValue { get; set; }
         public string OldValue { get; set; }
         public StaffMemberBrief OperatorMember { get; set; }
-        public string OperatorMemberId { get; set; }
+        public int? OperatorMemberId { get; set; }
         public string OperatorName { get; set; }
         public string Reason { get; set; }
         public DateTime Timestamp { get; set; }

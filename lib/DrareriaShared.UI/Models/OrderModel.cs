@@ -22,7 +22,7 @@ namespace DrareriaShared.UI.Models
         public string ContactPhone { get; set; }
         public int? ContactPhoneId { get; set; }
         public DateTime CreatedAt { get; set; }
-        public string CreatedBy { get; set; }
+        public int CreatedBy { get; set; }
         public StaffMemberBrief Creator { get; set; }
         public string CreatorAccount { get; set; }
         public string CurrentStage { get; set; }
@@ -55,16 +55,16 @@ namespace DrareriaShared.UI.Models
         public string MemberId { get; set; }
         public string No { get; set; }
         public string Order { get; set; }
-        public string OrderDate { get; set; }
-        public DateTime Ordered { get; set; }
+        public DateTime OrderDate { get; set; }
+        public DateTime? Ordered { get; set; }
         public int OrderFlags { get; set; }
         public string OrderId { get; set; }
         public string OrderMode { get; set; }
         public string OrderName { get; set; }
         public string OrderNo { get; set; }
         public decimal PaidAmount { get; set; }
-        public string PaidAt { get; set; }
-        public string PaymentRecords { get; set; }
+        public DateTime? PaidAt { get; set; }
+        public List<PaymentRecordModel> PaymentRecords { get; set; }
         public ObservableCollection<PaymentRecordModel> Payments { get; set; } = new ObservableCollection<PaymentRecordModel>();
         public string PaymentStatus { get; set; }
         public string PreviousStatus { get; set; }

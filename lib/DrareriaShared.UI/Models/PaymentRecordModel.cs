@@ -7,6 +7,9 @@ namespace DrareriaShared.UI.Models
     public class PaymentRecordModel
     {
         public decimal Amount { get; set; }
+        public string ChannelCode { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public bool IsDeleted { get; set; }
         public string Method { get; set; }
         public string Note { get; set; }
         public string OperatorName { get; set; }

@@ -7,7 +7,7 @@ namespace DrareriaShared.UI.Models
     public class PerformanceItem
     {
         public double AvgCycleDays { get; set; }
-        public string MemberId { get; set; }
+        public int MemberId { get; set; }
         public string Nickname { get; set; }
         public int OrderCount { get; set; }
         public int QuotationCount { get; set; }

@@ -14,7 +14,7 @@ namespace DrareriaShared.UI.Models
         public List<string> Descriptions { get; set; } = new List<string>();
         public string FlowNo { get; set; }
         public StaffMemberBrief OperatorMember { get; set; }
-        public string OperatorMemberId { get; set; }
+        public int? OperatorMemberId { get; set; }
         public string OperatorName { get; set; }
         public int? OrderId { get; set; }
         public string StaffNo { get; set; }

@@ -8,15 +8,15 @@ namespace DrareriaShared.UI.Models
     {
         public string Address { get; set; }
         public StoreCreateRequestAdvert[] Adverts { get; set; }
-        public string ApplicationMode { get; set; }
+        public StoreCreateMode ApplicationMode { get; set; }
         public string AvatarFilePath { get; set; }
         public string AvatarUrl { get; set; }
         public string BrandName { get; set; }
         public string BusinessHours { get; set; }
         public string BusinessId { get; set; }
-        public string Color1 { get; set; }
-        public string Color2 { get; set; }
-        public string Color3 { get; set; }
+        public uint Color1 { get; set; }
+        public uint Color2 { get; set; }
+        public uint Color3 { get; set; }
         public string ContactPhone { get; set; }
         public string ErrorMessage { get; set; }
         public string IndustryType { get; set; }
@@ -32,7 +32,7 @@ namespace DrareriaShared.UI.Models
         public string[] RentalContacts { get; set; }
         public string ScaleType { get; set; }
         public string StreetId { get; set; }
-        public string SubmitMode { get; set; }
+        public StoreCreateMode SubmitMode { get; set; }
         public string TemplateId { get; set; }
         public string TenantContact { get; set; }
         public string[] TenantContacts { get; set; }
