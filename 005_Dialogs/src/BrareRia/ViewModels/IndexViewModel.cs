@@ -67,8 +67,8 @@ namespace BrareRia.ViewModels
         {
             _regionManager = regionManager;
             _bannerService = bannerService;
-            InstallCdrPluginCommand = new DelegateCommand(GoToDashboard);
-            NavigateToCdrToolsCommand = new DelegateCommand(InstallCdrPlugin);
+            InstallCdrPluginCommand = new DelegateCommand(InstallCdrPlugin);
+            NavigateToCdrToolsCommand = new DelegateCommand(GoToDashboard);
             NavigateToSettingsCommand = new DelegateCommand(NavigateToSettings);
             NavigateToAboutCommand = new DelegateCommand(NavigateToAbout);
             OpenReleaseNotesCommand = new DelegateCommand(ShowCanvasBoard);
