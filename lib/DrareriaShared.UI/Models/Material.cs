@@ -11,6 +11,7 @@ namespace DrareriaShared.UI.Models
         public bool IsActive { get; set; }
         /// <summary>Still offered by the store.</summary>
         public bool IsAvailable => IsActive;
+        public bool IsInactive => !IsActive;
         public string MaterialId { get; set; }
         /// <summary>The same id as <see cref="MaterialId"/>.</summary>
         public string Id => MaterialId;

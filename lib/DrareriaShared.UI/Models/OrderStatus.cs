@@ -19,6 +19,7 @@ namespace DrareriaShared.UI.Models
         public const string PAID = "PAID";
         public const string SHIPPED = "SHIPPED";
         public const string COMPLETED = Completed;
+        public const string CANCELLED = Cancelled;
 
         private static readonly Dictionary<string, string> Display = new Dictionary<string, string>
         {

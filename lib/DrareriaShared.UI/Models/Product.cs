@@ -18,6 +18,7 @@ namespace DrareriaShared.UI.Models
         public bool IsActive { get; set; }
         /// <summary>Still offered by the store (an inactive product keeps its name on old quotes).</summary>
         public bool IsAvailable => IsActive;
+        public bool IsInactive => !IsActive;
         public string Kind { get; set; }
         public string Name { get; set; }
         public string ProductId { get; set; }

@@ -50,7 +50,7 @@ namespace BrareRia.SelroNex.ViewModels
         private LogLevel? _selectedMinLevel;
         private string? _searchKeyword;
         private List<NameValuePair>? _entityTypeOptions;
-        private List<EnumEntry>? _operatorOptions;
+        private List<OperatorOption>? _operatorOptions;
         private List<LogFilter>? _logLevelOptions;
 
         private ObservableCollection<OperationLogEntry>? _items;
@@ -169,7 +169,7 @@ namespace BrareRia.SelroNex.ViewModels
             private set { _entityTypeOptions = value; }
         }
 
-        public List<EnumEntry>? OperatorOptions
+        public List<OperatorOption>? OperatorOptions
         {
             get { return _operatorOptions; }
             private set { _operatorOptions = value; }
@@ -196,8 +196,8 @@ namespace BrareRia.SelroNex.ViewModels
                 new NameValuePair { Name = "其他", Value = "Other" }
             };
 
-            OperatorOptions = new List<EnumEntry> {
-                new EnumEntry { Name = "全部类型", Value = null }
+            OperatorOptions = new List<OperatorOption> {
+                new OperatorOption { Name = "全部类型", Value = null }
             };
 
             LevelOptions = new List<LogFilter> {
@@ -441,14 +441,14 @@ namespace BrareRia.SelroNex.ViewModels
 
                 // This list replaces the default one, so the null-valued "no operator filter"
                 // entry is recreated first.
-                var options = new List<EnumEntry> {
-                    new EnumEntry { Name = "全部类型", Value = null }
+                var options = new List<OperatorOption> {
+                    new OperatorOption { Name = "全部类型", Value = null }
                 };
 
                 foreach (StaffMember staff in staffList.OrderBy(item => item.StaffNo))
                 {
                     // Staff without a StaffNo are listed by nickname alone.
-                    options.Add(new EnumEntry
+                    options.Add(new OperatorOption
                     {
                         Name = string.IsNullOrEmpty(staff.StaffNo) ? staff.Nickname : $"{staff.StaffNo} {staff.Nickname}",
                         Value = staff.MemberId

@@ -40,8 +40,8 @@ namespace BrareRia.SelroNex.ViewModels
 
         private LoadState _state;
 
-        private readonly ObservableCollection<NameValuePair2> _monthOptions = BuildMonthOptions();
-        private NameValuePair2? _selectedMonth;
+        private readonly ObservableCollection<NameValuePair> _monthOptions = BuildMonthOptions();
+        private NameValuePair? _selectedMonth;
 
         private ObservableCollection<AiUsageItem>? _ranking;
         private LoadState _rankingState;
@@ -269,9 +269,9 @@ namespace BrareRia.SelroNex.ViewModels
 
         public bool IsEmpty => State == LoadState.Empty;
 
-        public ObservableCollection<NameValuePair2> MonthOptions => _monthOptions;
+        public ObservableCollection<NameValuePair> MonthOptions => _monthOptions;
 
-        public NameValuePair2? SelectedMonth
+        public NameValuePair? SelectedMonth
         {
             get => _selectedMonth;
             set
@@ -593,15 +593,15 @@ namespace BrareRia.SelroNex.ViewModels
         /// The current month comes first, followed by the eleven before it. The list is built once
         /// per instance and does not move on if the month changes while it is open.
         /// </summary>
-        private static ObservableCollection<NameValuePair2> BuildMonthOptions()
+        private static ObservableCollection<NameValuePair> BuildMonthOptions()
         {
-            var items = new ObservableCollection<NameValuePair2>();
+            var items = new ObservableCollection<NameValuePair>();
             var baseDate = DateTime.Today;
 
             for (var offset = 0; offset < 12; offset++)
             {
                 var month = baseDate.AddMonths(-offset);
-                items.Add(new NameValuePair2
+                items.Add(new NameValuePair
                 {
                     Name = month.ToString("yyyy-MM"),
                     Value = month.ToString("yyyy-MM")
