@@ -1,5 +1,6 @@
 /// <summary>
-/// How a notice check box looks while unchecked: plain, or marked as a rule the user must accept.
+/// How a notice's checkbox looks while it is not ticked: plain, or marked as the rule that keeps
+/// content from being removed.
 /// </summary>
 internal enum CheckboxStyle
 {

@@ -1,40 +1,41 @@
 using System;
+using System.IO;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO;
 using Corel.Interop.VGCore;
+using SilverUtil.Configuration;
 using Bitmap = System.Drawing.Bitmap;
 using Image = System.Drawing.Image;
 
 /// <summary>
-/// Exports a CorelDRAW shape to an image file within a size limit, reads an image file's pixel
-/// size, and deletes the temporary files left behind.
+/// Exports CorelDRAW shapes to picture files in the client's temp folder, and removes such files.
 /// </summary>
-internal static class ReservedMarker2
+internal static partial class ReservedMarker2
 {
-    public enum ExportFormat
+    internal enum ExportFormat
     {
         Png,
         Jpeg
     }
 
     /// <summary>
-    /// Selects the shape, exports the selection to a new file in the temp folder and scales the
-    /// file down so its long edge is at most maxEdge. Null when there is no document or nothing
-    /// was written. The dpi is the resolution CorelDRAW renders vector shapes at.
+    /// Selects the shape and exports it as a new file named after fileName; returns the file's
+    /// path, or null when there is no document or nothing was written. The resolution and the
+    /// longest edge are what the host renders the export at.
     /// </summary>
-    public static string ExportShape(IVGApplication app, Shape shape, string fileName, ExportFormat format, int dpi, int maxEdge)
+    public static string ExportShape(IVGApplication application, Shape shape, string fileName, ExportFormat format, int resolution, int maxEdge)
     {
-        if (app == null || shape == null || app.ActiveDocument == null)
+        if (application?.ActiveDocument == null || shape == null)
         {
             return null;
         }
-        string folder = Path.Combine(Path.GetTempPath(), "CoraDraw", "ShapeExport");
+
+        string folder = Path.Combine(Path.GetTempPath(), DrareriaEnvironment.CLIENT_TEMP_DIR);
         Directory.CreateDirectory(folder);
-        string name = string.IsNullOrWhiteSpace(fileName) ? "shape" : fileName;
-        string path = Path.Combine(folder, name + "-" + Guid.NewGuid().ToString("N") + (format == ExportFormat.Jpeg ? ".jpg" : ".png"));
+        string path = Path.Combine(folder, (string.IsNullOrWhiteSpace(fileName) ? "shape" : fileName) + "_" + Guid.NewGuid().ToString("N")
+            + (format == ExportFormat.Png ? ".png" : ".jpg"));
         shape.CreateSelection();
-        app.ActiveDocument.Export(path, format == ExportFormat.Jpeg ? cdrFilter.cdrJPEG : cdrFilter.cdrPNG, cdrExportRange.cdrSelection, null, null);
+        application.ActiveDocument.Export(path, format == ExportFormat.Png ? cdrFilter.cdrPNG : cdrFilter.cdrJPEG, cdrExportRange.cdrSelection, null, null);
         if (!File.Exists(path))
         {
             return null;
@@ -80,24 +81,13 @@ internal static class ReservedMarker2
         }
     }
 
-    /// <summary>Deletes the file when it exists; a failure is thrown to the caller.</summary>
+    /// <summary>Deletes the file when it exists; unlike <see cref="DeleteFile"/> a failure is
+    /// thrown to the caller.</summary>
     public static void kyg(string path)
     {
         if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
         {
             File.Delete(path);
-        }
-    }
-
-    /// <summary>Deletes the file when it exists, ignoring a failure.</summary>
-    public static void DeleteFile(string path)
-    {
-        try
-        {
-            kyg(path);
-        }
-        catch (Exception)
-        {
         }
     }
 
@@ -148,6 +138,30 @@ internal static class ReservedMarker2
             {
                 resized.Dispose();
             }
+        }
+    }
+
+    /// <summary>
+    /// Deletes the file when it exists; a blank path or a failed delete is ignored.
+    /// </summary>
+    public static void DeleteFile(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return;
+        }
+        try
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+        catch (IOException)
+        {
+        }
+        catch (UnauthorizedAccessException)
+        {
         }
     }
 }

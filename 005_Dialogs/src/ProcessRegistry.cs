@@ -12,9 +12,11 @@ using System.Windows.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BrareRia.Common;
+using BrareRia.Cdr;
 using Dialogs;
 using System.IO.Pipes;
 using System.Threading.Tasks;
+using SilverUtil.Logging;
 
 sealed class ProcessRegistry : IDisposable
 {
@@ -275,7 +277,7 @@ sealed class ProcessRegistry : IDisposable
             instance.State = ConnectionState.Registered;
         }
 
-        instance.CdrService = new CdrService(new JsonResolverAdapter(instance.CommandClient), instance.Pid, instance.Hwnd, instance.Bitness, instance.CdrVersionMajor);
+        instance.CdrService = new CdrService(new JsonResolverAdapter(instance.CommandClient), instance.Pid, instance.Hwnd);
         // Exceptions from subscribers are swallowed so that one failing handler cannot abort the
         // attach. The same applies wherever instanceAdded, instanceRemoved and eventReceived are
         // raised.
@@ -784,7 +786,7 @@ sealed class ProcessRegistry : IDisposable
             pipe.Flush();
             byte[] buffer = new byte[4096];
             int read;
-            if (PipeIo.asn(pipe, buffer, buffer.Length, deadline, out read) != WaitForPipeRequest.Success)
+            if (PipeIo.asn(pipe, buffer, buffer.Length, deadline, out read) != PipeIo.PipeIoResult.Success)
                 return false;
 
             // The reply must fit in one message of at most 4096 bytes. A trailing CR/LF is
@@ -908,7 +910,7 @@ sealed class ProcessRegistry : IDisposable
                 foreach (int pid in new List<int>(pendingStarts.Keys))
                 {
                     PendingStart pending = pendingStarts[pid];
-                    PingResult result = UpdatePrompter.ResolveUpdateAction(IsProcessAlive(pid), instances.ContainsKey(pid), (now - pending.startedAt).TotalSeconds, pending.warned);
+                    PingResult result = PendingStartCheck.Resolve(IsProcessAlive(pid), instances.ContainsKey(pid), (now - pending.startedAt).TotalSeconds, pending.warned);
                     switch (result)
                     {
                         case PingResult.Idle:

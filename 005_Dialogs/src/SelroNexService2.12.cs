@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CoraShared.UI;
-using CoraShared.UI.Services;
+using DrareriaShared.UI;
+using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
-using CoraShared.UI.Models;
+using DrareriaShared.UI.Models;
 
 /// <summary>
 /// 後台服務（客戶管理、訂單管理）的 API 實作。
@@ -220,7 +220,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             pageSize);
     }
 
-    public async Task<CustomerInfo> GetCustomerDetailAsync(string customerId)
+    public async Task<CustomerInfo> GetCustomerInfoAsync(string customerId)
     {
         var c = await GetCustomerByIdAsync(customerId);
         // Returns null when no customer is found for the id.
@@ -235,7 +235,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
     }
 
-    public async Task<StaffPermissionDetail> GetStaffPermissionsAsync(int staffId)
+    public async Task<StaffPermissionDetail> GetStaffPermissionAsync(int staffId)
     {
         var raw = await GetJsonAsync(string.Format(ApiEndpoints.StaffPermission, staffId), false, null, false);
         // A JSON null body is treated the same as no response.

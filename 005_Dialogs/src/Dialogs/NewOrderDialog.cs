@@ -7,12 +7,13 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using CoraShared.UI.Controls;
-using CoraShared.UI.Models;
-using CoraShared.UI.Services;
+using DrareriaShared.UI.Controls;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using BrareRia.SelroNex.ViewModels;
 using BrareRia.Common;
 using MaterialDesignThemes.Wpf;
+using SilverUtil.Logging;
 
 namespace Dialogs
 {

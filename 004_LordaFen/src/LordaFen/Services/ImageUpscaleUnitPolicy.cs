@@ -227,7 +227,9 @@ namespace LordaFen.Services {
             var result = await SendJsonAsync<JToken>("PUT", $"{ApiStringConfig.PROMPT_COMMUNITY}{Uri.EscapeDataString(templateId)}{ApiStringConfig.PROMPT_FAVORITE}", json, null, false).ConfigureAwait(false);
             // With requireNonNull false, an empty body or null data comes back as null, and that
             // counts as success.
-            return IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
+            bool done = IsSuccessToken(result) || result == null || result.Type == JTokenType.Null;
+            // The caller keeps what this returns as the template's favourite state.
+            return done ? isFavorited : !isFavorited;
         }
 
         public async Task<bool> ImportToPromptFavoritesAsync(string templateId) {

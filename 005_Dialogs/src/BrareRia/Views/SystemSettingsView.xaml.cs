@@ -81,7 +81,7 @@ public sealed partial class SystemSettingsView : UserControl
 
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled     = true;
             settings.Hotkeys.CdrPreview.ModifiersMask = modifiers;
             settings.Hotkeys.CdrPreview.VirtualKey    = vk;
@@ -140,7 +140,7 @@ public sealed partial class SystemSettingsView : UserControl
 
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled      = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask = modifiers;
             settings.Hotkeys.ToolboxToggle.VirtualKey    = vk;
@@ -180,7 +180,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled        = true;
             settings.Hotkeys.CdrPreview.ModifiersMask  = ModControl | ModAlt;
             settings.Hotkeys.CdrPreview.VirtualKey     = VkQ;
@@ -214,7 +214,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled = false;
         }, new[] { MetadataField.Hotkeys });
 
@@ -230,7 +230,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new HotkeySettingsModel();
             settings.Hotkeys.CdrPreview.Enabled        = true;
             settings.Hotkeys.CdrPreview.ModifiersMask  = ModControl | ModAlt;
             settings.Hotkeys.CdrPreview.VirtualKey     = VkQ;
@@ -244,7 +244,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled = false;
         }, new[] { MetadataField.Hotkeys });
 
@@ -260,7 +260,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled       = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask  = ModControl | ModShift;
             settings.Hotkeys.ToolboxToggle.VirtualKey     = VkQ;
@@ -274,7 +274,7 @@ public sealed partial class SystemSettingsView : UserControl
     {
         SettingsStore.UpdateSettings(settings =>
         {
-            settings.Hotkeys ??= new Common.Models.BrareRiaHotkeysModel();
+            settings.Hotkeys ??= new Common.Models.HotkeySettingsModel();
             settings.Hotkeys.ToolboxToggle.Enabled       = true;
             settings.Hotkeys.ToolboxToggle.ModifiersMask  = ModControl | ModShift;
             settings.Hotkeys.ToolboxToggle.VirtualKey     = VkQ;
@@ -294,7 +294,7 @@ public sealed partial class SystemSettingsView : UserControl
         _installButton.IsEnabled = false;
         ShowToast(L10n.T("system.toolbox.install.toast_start"), MessageLevel.Info);
 
-        Common.LocalLogger.Info(
+        SilverUtil.Logging.LocalLogger.Info(
             "SystemSettingsView",
             L10n.T("system.toolbox.install.log_entering_service_method"),
             string.Empty,
@@ -304,7 +304,7 @@ public sealed partial class SystemSettingsView : UserControl
         {
             var success = await BrowserWindow.DownloadRuntimeAsync(true);
 
-            Common.LocalLogger.Info(
+            SilverUtil.Logging.LocalLogger.Info(
                 "SystemSettingsView",
                 string.Format(L10n.T("system.toolbox.install.log_result_format"), success),
                 string.Empty,
@@ -331,7 +331,7 @@ public sealed partial class SystemSettingsView : UserControl
         }
         catch (Exception ex)
         {
-            Common.LocalLogger.Error(
+            SilverUtil.Logging.LocalLogger.Error(
                 "SystemSettingsView",
                 string.Format(L10n.T("system.toolbox.install.log_exception_format"), ex),
                 string.Empty,
