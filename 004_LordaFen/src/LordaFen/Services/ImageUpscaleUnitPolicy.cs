@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Services.CanvasBoard;
+using SilverEnvUtil = SilverUtil.SilverEnvUtil;
 
 namespace LordaFen.Services {
     /// <summary>放大功能的模式、倍率、点数与导出上限规则。</summary>
