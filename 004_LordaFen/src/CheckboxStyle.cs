@@ -1,6 +1,5 @@
 /// <summary>
-/// How a notice's checkbox looks while it is not ticked: plain, or marked as the rule that keeps
-/// content from being removed.
+/// How a notice check box looks while unchecked: plain, or marked as a rule the user must accept.
 /// </summary>
 internal enum CheckboxStyle
 {

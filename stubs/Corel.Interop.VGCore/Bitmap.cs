@@ -48,6 +48,15 @@ namespace Corel.Interop.VGCore
             }
         }
 
+        internal static bool IsPng(string fileName)
+        {
+            byte[] head = new byte[4];
+            using (FileStream stream = File.OpenRead(fileName))
+            {
+                return stream.Read(head, 0, 4) == 4 && head[0] == 0x89 && head[1] == 0x50 && head[2] == 0x4E && head[3] == 0x47;
+            }
+        }
+
         internal static bool IsJpeg(string fileName)
         {
             byte[] head = new byte[2];

@@ -59,19 +59,19 @@ namespace Corel.Interop.VGCore
                 throw new InvalidOperationException(this.Selection.Count == 0 ? "Nothing is selected." : "Only bitmaps can be exported.");
             }
             string source = bitmapShape.Bitmap.SourceFile;
-            if (filter == cdrFilter.cdrPNG)
-            {
-                using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
-                {
-                    image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
-                }
-                return;
-            }
             if (filter == cdrFilter.cdrJPEG && !Bitmap.IsJpeg(source))
             {
                 using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
                 {
                     image.Save(fileName, System.Drawing.Imaging.ImageFormat.Jpeg);
+                }
+                return;
+            }
+            if (filter == cdrFilter.cdrPNG && !Bitmap.IsPng(source))
+            {
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
+                {
+                    image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 return;
             }
