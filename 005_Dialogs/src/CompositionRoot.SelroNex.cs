@@ -1,5 +1,6 @@
 using BrareRia.SelroNex.ViewModels;
 using BrareRia.SelroNex.Views;
+using DrareriaShared.UI.Services;
 using Prism.Regions;
 
 namespace BrareRia
@@ -17,6 +18,8 @@ namespace BrareRia
 
         partial void ComposeSelroNex()
         {
+            // The customer-record client and the store calls send the signed-in user's token.
+            LocalShopClient.Default.TokenProvider = () => session.AccessToken;
             selroNex = new FailoverSelroNexService(new SelroNexService(), new SelroNexService2(http, session));
             upload = new OssFileUploadService(http);
             selroNexQueries = new SelroNexQueries(selroNex);
