@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using BrareRia.ViewModels;
 using BrareRia.Views;
 using Prism.Regions;
@@ -6,7 +8,8 @@ namespace BrareRia
 {
     /// <summary>
     /// The home page's part of the composition: its view model, the home page of the menu
-    /// (MainViewModel.MenuBars[0]) and its buttons that the plug-in's navigation reuses.
+    /// (MainViewModel.MenuBars[0]), its buttons that the plug-in's navigation reuses, and the about
+    /// page (the program and its version) that its About button opens beside the settings.
     /// </summary>
     internal sealed partial class CompositionRoot
     {
@@ -17,6 +20,7 @@ namespace BrareRia
             openCanvasBoard = () => indexViewModel.OpenCanvasBoardCommand.Execute();
             openCdrConvert = () => indexViewModel.OpenCdrConvertCommand.Execute();
             showAboutPage = () => indexViewModel.NavigateToAboutCommand.Execute();
+            ChildPageViewModel.RegisterPage(nameof(ChildPage), () => new TextBlock { Margin = new Thickness(16), Text = "BrareRia " + indexViewModel.AppVersion });
         }
     }
 }
