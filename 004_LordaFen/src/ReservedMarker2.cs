@@ -1,41 +1,40 @@
 using System;
-using System.IO;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.IO;
 using Corel.Interop.VGCore;
-using SilverUtil.Configuration;
 using Bitmap = System.Drawing.Bitmap;
 using Image = System.Drawing.Image;
 
 /// <summary>
-/// Exports CorelDRAW shapes to picture files in the client's temp folder, and removes such files.
+/// Exports a CorelDRAW shape to an image file within a size limit, reads an image file's pixel
+/// size, and deletes the temporary files left behind.
 /// </summary>
-internal static partial class ReservedMarker2
+internal static class ReservedMarker2
 {
-    internal enum ExportFormat
+    public enum ExportFormat
     {
         Png,
         Jpeg
     }
 
     /// <summary>
-    /// Selects the shape and exports it as a new file named after fileName; returns the file's
-    /// path, or null when there is no document or nothing was written. The resolution and the
-    /// longest edge are what the host renders the export at.
+    /// Selects the shape, exports the selection to a new file in the temp folder and scales the
+    /// file down so its long edge is at most maxEdge. Null when there is no document or nothing
+    /// was written. The dpi is the resolution CorelDRAW renders vector shapes at.
     /// </summary>
-    public static string ExportShape(IVGApplication application, Shape shape, string fileName, ExportFormat format, int resolution, int maxEdge)
+    public static string ExportShape(IVGApplication app, Shape shape, string fileName, ExportFormat format, int dpi, int maxEdge)
     {
-        if (application?.ActiveDocument == null || shape == null)
+        if (app == null || shape == null || app.ActiveDocument == null)
         {
             return null;
         }
-
-        string folder = Path.Combine(Path.GetTempPath(), DrareriaEnvironment.CLIENT_TEMP_DIR);
+        string folder = Path.Combine(Path.GetTempPath(), "CoraDraw", "ShapeExport");
         Directory.CreateDirectory(folder);
-        string path = Path.Combine(folder, (string.IsNullOrWhiteSpace(fileName) ? "shape" : fileName) + "_" + Guid.NewGuid().ToString("N")
-            + (format == ExportFormat.Png ? ".png" : ".jpg"));
+        string name = string.IsNullOrWhiteSpace(fileName) ? "shape" : fileName;
+        string path = Path.Combine(folder, name + "-" + Guid.NewGuid().ToString("N") + (format == ExportFormat.Jpeg ? ".jpg" : ".png"));
         shape.CreateSelection();
-        application.ActiveDocument.Export(path, format == ExportFormat.Png ? cdrFilter.cdrPNG : cdrFilter.cdrJPEG, cdrExportRange.cdrSelection, null, null);
+        app.ActiveDocument.Export(path, format == ExportFormat.Jpeg ? cdrFilter.cdrJPEG : cdrFilter.cdrPNG, cdrExportRange.cdrSelection, null, null);
         if (!File.Exists(path))
         {
             return null;
@@ -81,13 +80,24 @@ internal static partial class ReservedMarker2
         }
     }
 
-    /// <summary>Deletes the file when it exists; unlike <see cref="DeleteFile"/> a failure is
-    /// thrown to the caller.</summary>
+    /// <summary>Deletes the file when it exists; a failure is thrown to the caller.</summary>
     public static void kyg(string path)
     {
         if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
         {
             File.Delete(path);
+        }
+    }
+
+    /// <summary>Deletes the file when it exists, ignoring a failure.</summary>
+    public static void DeleteFile(string path)
+    {
+        try
+        {
+            kyg(path);
+        }
+        catch (Exception)
+        {
         }
     }
 
@@ -138,30 +148,6 @@ internal static partial class ReservedMarker2
             {
                 resized.Dispose();
             }
-        }
-    }
-
-    /// <summary>
-    /// Deletes the file when it exists; a blank path or a failed delete is ignored.
-    /// </summary>
-    public static void DeleteFile(string path)
-    {
-        if (string.IsNullOrWhiteSpace(path))
-        {
-            return;
-        }
-        try
-        {
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
         }
     }
 }
