@@ -620,52 +620,26 @@ namespace LordaFen.ViewModels
 
             internal void SubmitFavoriteName()
             {
-                bool saved = false;
-                try
+                // The history id travels in the snapshot, so the favourite can be found again for
+                // this entry.
+                AiImageRequestSnapshot snapshot = CloneSnapshot(Entry.Dto.Snapshot);
+                snapshot.InputAssets = Entry.Dto.Snapshot?.InputAssets ?? new List<AiImageInputAssetRef>();
+                snapshot.Extras["__callRecordToken"] = Entry.Id;
+                var favorite = new AiImageFavoriteEntryVm(new AiImageFavoriteEntryDto
                 {
-                    // The history id travels in the snapshot, so the favourite can be found again
-                    // for this entry.
-                    AiImageRequestSnapshot snapshot = CloneSnapshot(Entry.Dto.Snapshot);
-                    snapshot.InputAssets = Entry.Dto.Snapshot?.InputAssets ?? new List<AiImageInputAssetRef>();
-                    snapshot.Extras["__callRecordToken"] = Entry.Id;
-                    int referenceCount = snapshot.InputAssets.Count(a => a != null && !string.IsNullOrWhiteSpace(a.Path));
-                    var payload = new
-                    {
-                        InterfaceProvider = Entry.ProviderKey,
-                        Name,
-                        Parameters = Newtonsoft.Json.JsonConvert.SerializeObject(snapshot),
-                        ReferenceImageCount = referenceCount,
-                        SchemaVersion = 1
-                    };
-                    JObject response = SendProxyRequest(StringTable.Get(-533177776), StringTable.Get(-533144366), payload, 30000, new[] { 200 });
-                    int code = (response?.Value<int?>(StringTable.Get(-533180142))).GetValueOrDefault();
-                    if (code == 20001)
-                    {
-                        throw new AiImageToolException(response?.Value<string>(StringTable.Get(-533177389)) ?? StringTable.Get(-533160534));
-                    }
-                    if (code != 10000)
-                    {
-                        throw new InvalidOperationException(response?.Value<string>(StringTable.Get(-533177389)) ?? StringTable.Get(-533160363));
-                    }
-                    saved = true;
-                }
-                catch (Exception ex)
-                {
-                    Owner.ShowToastForError(ex is AiImageToolException ? ex.Message : string.Concat(StringTable.Get(-533160378), ex.Message ?? StringTable.Get(-533182466)), true);
-                }
+                    DisplayName = Name,
+                    Snapshot = snapshot,
+                    ReferenceImageCount = snapshot.InputAssets.Count(a => a != null && !string.IsNullOrWhiteSpace(a.Path))
+                });
+                // The same add-favourite call as a draft favourite's; it reloads the first
+                // favourites page, from which the entry's favourite key is taken.
+                new FavoriteRenameContext { favoriteEntry = favorite, prompt = Name, owner = Owner }.SubmitGeneration();
                 Owner.RunOnUiThread(() =>
                 {
                     Entry.IsFavoriteNamingSaving = false;
-                    if (saved)
-                    {
-                        Entry.IsFavoriteNamingOpen = false;
-                        Entry.IsFavorited = true;
-                    }
+                    Entry.IsFavoriteNamingOpen = false;
+                    Owner.ApplyFavoriteKeys();
                 });
-                if (saved)
-                {
-                    Owner.ReloadFavorites(1);
-                }
             }
         }
 
