@@ -12,7 +12,10 @@ using Xunit;
 
 namespace Program.Tests.BrareRia
 {
-	// One class, so the tests that share the token file and the back end run one after another.
+	// One class, so the tests that share the token file and the back end run one after another; it
+	// points DRARERIA_API_BASE_URL at its own back end, so it runs alone.
+	[CollectionDefinition(nameof(SessionLoginTests), DisableParallelization = true)]
+	[Collection(nameof(SessionLoginTests))]
 	public class SessionLoginTests : IDisposable
 	{
 		private static readonly string BaseUrl = PickBaseUrl();
