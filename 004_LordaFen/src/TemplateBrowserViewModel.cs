@@ -892,7 +892,7 @@ internal sealed partial class TemplateBrowserViewModel : ViewModelBase
     /// </summary>
     private static Task<string> UploadInputImageAsync(string localPath)
     {
-        return Task.Run(() => VectorizeProSubmit.UploadImageAndGetTempFileId(localPath, PromptTemplateTabLogger.CategoryName));
+        return Task.Run(() => LordaFen.Services.ImageTools.VectorizeProSubmit.UploadImageAndGetTempFileId(localPath, PromptTemplateTabLogger.CategoryName));
     }
 
     private string ExportShapeImage(Shape shape, string fileName, ReservedMarker2.ExportFormat format, int dpi)

@@ -92,7 +92,7 @@ namespace LordaFen.Views
             {
                 boardList.GetViewModel().OpenBoardRequested = OpenBoard;
             }
-            TaskPoller.GetInstance().dzv(new Action<string, TaskRunState, IReadOnlyList<TaskResultItem>>(OnTaskStatusChanged));
+            TaskPoller.GetInstance().AddTaskStatusListener(new Action<string, TaskRunState, IReadOnlyList<TaskResultItem>>(OnTaskStatusChanged));
             this.Closed += OnClosedRemoveTaskListener;
             // A static hook. The last window constructed receives board deletions.
             CanvasBoardEditingSession.BoardDeleted = OnBoardDeleted;
@@ -2645,10 +2645,10 @@ namespace LordaFen.Views
                     }
                     // PendingTaskId is stamped on the live object, and autosave is scheduled so
                     // the id is persisted. ResumePendingTasks finds it again after the board is
-                    // reopened and makes the same GetImportContext call.
+                    // reopened and makes the same TrackPendingTask call.
                     live.PendingTaskId = taskId;
                     ScheduleAutosave();
-                    TaskPoller.GetInstance().GetImportContext(taskId);
+                    TaskPoller.GetInstance().TrackPendingTask(taskId);
                     return RecordOutcome.Tracked;
                 case PendingRecordRoute.BoardFile:
                     return RecordIntoBoardFile(boardId, placeholder, taskId);
@@ -2765,7 +2765,7 @@ namespace LordaFen.Views
             for (int i = 0; i < taskIds.Count; i++)
             {
                 LocalLogger.Info(StringTable.bgg(-533175100), StringTable.bgg(-533099125) + taskIds[i], string.Empty, 0);
-                TaskPoller.GetInstance().GetImportContext(taskIds[i]);
+                TaskPoller.GetInstance().TrackPendingTask(taskIds[i]);
             }
         }
 
