@@ -1,3 +1,5 @@
+using global::LordaFen.ViewModels;
+using System.Linq;
 using System.Collections.Generic;
 using LordaFen.Utils.Naming;
 using Xunit;
@@ -85,6 +87,32 @@ namespace Program.Tests.LordaFen
 			Assert.Equal(0, NamingTemplateTransfer.ImportInto(target, json, out error));
 			Assert.NotNull(error);
 			Assert.Single(target.Templates);
+		}
+
+		/// <summary>
+		/// In the editor a product field goes before the first size or sequence field, a repeated
+		/// custom name is flagged, and edits make the library dirty until it is saved.
+		/// </summary>
+		[Fact]
+		public void Editor_InsertsBuiltinsBeforeSizeAndFlagsRepeatedNames()
+		{
+			var template = NamingTemplate.CreateNew("订单");
+			template.Segments.Add(NamingSegment.Custom("客户", "甲"));
+			template.Segments.Add(NamingSegment.Size("mm", 0));
+			var vm = new NamingFormatViewModel(template, ".png");
+			vm.MarkClean();
+
+			vm.OpenBuiltinFieldCommand.Execute(null);
+			vm.AddBuiltinFieldCommand.Execute(vm.BuiltinFieldOptions.First(o => o.Kind == NamingBuiltinKind.Product));
+			vm.AddSegmentCommand.Execute(null);
+			vm.DialogSegmentName = "客户";
+			vm.ConfirmActionDialogCommand.Execute(null);
+
+			Assert.Equal(new[] { "客户", "商品", "尺寸", "客户" }, vm.Segments.Select(s => s.Name));
+			Assert.True(vm.Segments[3].IsDuplicate);
+			Assert.False(vm.Segments[1].IsDuplicate);
+			Assert.True(vm.IsDirty);
+			Assert.Equal(4, vm.ToLibrary().Current().Segments.Count);
 		}
 	}
 }

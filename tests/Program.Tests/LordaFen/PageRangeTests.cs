@@ -1,3 +1,7 @@
+using global::LordaFen.ViewModels;
+using DrareriaInterface.Cdr.Models;
+using System.Threading.Tasks;
+using System.Linq;
 using System.Collections.Generic;
 using LordaFen.Utils;
 using Xunit;
@@ -24,6 +28,34 @@ namespace Program.Tests.LordaFen
 
 			Assert.Equal(pages, list);
 			Assert.Equal(message, actual);
+		}
+
+		/// <summary>
+		/// The dialog loads the document's pages, keeps the current page inside them, and confirms a
+		/// custom range only within 1..page count; a failed load leaves nothing to confirm.
+		/// </summary>
+		[Fact]
+		public async Task Dialog_LoadsThePagesAndChecksTheCustomRange()
+		{
+			var info = new CdrPagesInfo { CurrentPage = 7 };
+			for (int i = 1; i <= 5; i++) info.Pages.Add(new CdrPageInfo { Index = i, Width = 210, Height = 297 });
+			var vm = new PageRangeDialogViewModel(PageRangeMode.Custom, 0, 0, () => Task.FromResult(info));
+
+			await vm.LoadAsync();
+			vm.From = 2;
+			vm.To = 4;
+
+			Assert.Equal(5, vm.PageCount);
+			Assert.Equal(5, vm.CurrentPage);
+			Assert.True(vm.CanConfirm);
+			Assert.Equal(new[] { 2, 3, 4 }, vm.Pages.Where(p => p.IsSelected).Select(p => p.Index));
+			vm.To = 6;
+			Assert.False(vm.CanConfirm);
+			Assert.NotEqual(string.Empty, vm.RangeHint);
+
+			var failed = new PageRangeDialogViewModel(PageRangeMode.AllPages, 1, 1, () => Task.FromResult<CdrPagesInfo>(null));
+			await failed.LoadAsync();
+			Assert.False(failed.CanConfirm);
 		}
 	}
 }
