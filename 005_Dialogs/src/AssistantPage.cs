@@ -1,17 +1,16 @@
 /// <summary>
-/// A page of the store module the assistant can point to: its id and its title.
+/// A page of the store module the assistant can point to: its page key and its title.
 /// </summary>
 internal sealed class AssistantPage
 {
-    private readonly string id;
+    private string id;
 
-    public AssistantPage(string id, string title)
+    public string Title { get; set; }
+
+    public void SetPageKey(string pageKey)
     {
-        this.id = id;
-        Title = title;
+        id = pageKey;
     }
-
-    public string Title { get; }
 
     public string bsm()
     {

@@ -205,10 +205,20 @@ internal sealed partial class ChatResponder : IInstallRunner
     private sealed partial class QueryHolder
     {
         public string Term;
+
+        internal bool MatchesPage(AssistantPage page)
+        {
+            return page != null && string.Equals(page.bsm(), Term, StringComparison.Ordinal);
+        }
     }
 
     private sealed partial class SourceHolder
     {
         public string SourceName;
+
+        internal bool MatchesPage(AssistantPage page)
+        {
+            return page != null && string.Equals(page.bsm(), SourceName, StringComparison.Ordinal);
+        }
     }
 }

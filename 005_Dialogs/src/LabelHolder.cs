@@ -11,4 +11,10 @@ internal sealed class LabelHolder
     {
         note = value;
     }
+
+    /// <summary>The page key the suggestion points at.</summary>
+    public string GetNote()
+    {
+        return note;
+    }
 }

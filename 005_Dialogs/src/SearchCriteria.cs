@@ -105,4 +105,13 @@ internal sealed class SearchCriteria
 	public int Version = 1;
 
 	public string Kind = "default";
+
+	/// <summary>Set by ImageAppPackageUtil: the file is a readable image.</summary>
+	public bool IsValid;
+
+	/// <summary>Set by ImageAppPackageUtil: the file was given twice in one batch.</summary>
+	public bool IsDuplicate;
+
+	/// <summary>The bare file name, which Subtitle holds.</summary>
+	public string? FileName => this.Subtitle;
 }

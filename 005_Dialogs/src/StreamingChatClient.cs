@@ -296,7 +296,7 @@ internal sealed class StreamingChatClient : IInstallRunner
             [ResourceStrings.fqv(-1226176101)] = new JObject
             {
                 [ResourceStrings.fqv(-1226176115)] = context?.GetSearchText(),
-                [ResourceStrings.fqv(-1226176070)] = ActivationChecker.GetAppVersion(),
+                [ResourceStrings.fqv(-1226176070)] = AppVersionProvider.GetLocalVersionInfo().GetVersionString(),
                 [ResourceStrings.fqv(-1226176091)] = jArray2
             }
         }.ToString(Formatting.None);

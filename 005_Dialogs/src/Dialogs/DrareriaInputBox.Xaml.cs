@@ -29,7 +29,7 @@ namespace Dialogs
         /// Returns an error message to keep the dialog open, or null or empty to close it. With no
         /// handler set, a valid name closes the dialog at once.
         /// </summary>
-        internal Func<SystemIdentity, Task<string>> SubmitHandler;
+        internal Func<RoleRequest, Task<string>> SubmitHandler;
 
         internal RoleEditorDialog2(DialogMode kind, string existingName, IList<DrareriaShared.UI.Models.RoleSummary> roles)
         {
@@ -41,8 +41,8 @@ namespace Dialogs
 
             NameBox.Text = existingName ?? string.Empty;
 
-            // Roles are offered only when creating and at least one exists. Otherwise Serial is
-            // always null.
+            // Roles are offered only when creating and at least one exists. Otherwise CopyFromCode
+            // is always null.
             if (kind == DialogMode.Create && roles != null && roles.Count > 0)
             {
                 RolePanel.Visibility = Visibility.Visible;
@@ -52,7 +52,7 @@ namespace Dialogs
                     RoleCombo.Items.Add(role.Name);
                 }
                 // Nothing is preselected, so the hint stays visible and an untouched combo gives a
-                // null Serial.
+                // null CopyFromCode.
                 RoleCombo.SelectedIndex = -1;
                 UpdateRoleHint();
             }
@@ -140,10 +140,10 @@ namespace Dialogs
             }
 
             int selectedRole = RoleCombo.SelectedIndex;
-            var result = new SystemIdentity
+            var result = new RoleRequest
             {
-                Uuid = name,
-                Serial = _kind == DialogMode.Create && selectedRole >= 0 && selectedRole < _roles.Count
+                Name = name,
+                CopyFromCode = _kind == DialogMode.Create && selectedRole >= 0 && selectedRole < _roles.Count
                     ? _roles[selectedRole].Code
                     : null
             };

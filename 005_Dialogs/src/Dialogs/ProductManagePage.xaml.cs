@@ -64,9 +64,9 @@ namespace Dialogs
                 }
 
                 // Any kind other than Ad is treated as Product.
-                _viewModel.SelectedKind = product.Kind == SelroNexKind.Ad
-                    ? SelroNexKind.Ad
-                    : SelroNexKind.Product;
+                _viewModel.SelectedKind = product.Kind == Product.KindReady
+                    ? Product.KindReady
+                    : Product.KindTemplate;
                 await SaveProductByKindAsync(product);
             }
             catch (Exception ex)
@@ -135,7 +135,7 @@ namespace Dialogs
             {
                 // Only an existing item of the Ad kind opens the ready editor. A null product,
                 // meaning a new item, always opens the product editor.
-                if (product != null && product.Kind == SelroNexKind.Ad)
+                if (product != null && product.Kind == Product.KindReady)
                 {
                     await ShowReadyEditDialogAsync(product);
                 }
@@ -216,6 +216,7 @@ namespace Dialogs
             try
             {
                 var viewModel = new ReadyEditViewModel(product, _viewModel.SelectedCategory, _viewModel.Categories.ToList(), _selroNexService, _fileUploadService, (_selroNexService as FailoverSelroNexService)?.GetPrimaryStoreName() ?? string.Empty);
+                viewModel.DialogHostIdentifier = "RootDialog";
                 var result = await DialogHost.Show(new DelegateHostView
                 {
                     DataContext = viewModel
@@ -264,7 +265,7 @@ namespace Dialogs
                 var editedProduct = viewModel.BuildProduct();
                 // This editor uploads the image only for the Ad kind. Other kinds are saved
                 // without an upload.
-                if (editedProduct.Kind == SelroNexKind.Ad && !await UploadProductImageAsync(viewModel.LocalImagePath, editedProduct))
+                if (editedProduct.Kind == Product.KindReady && !await UploadProductImageAsync(viewModel.LocalImagePath, editedProduct))
                 {
                     return;
                 }

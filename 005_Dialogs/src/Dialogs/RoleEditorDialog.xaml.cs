@@ -870,6 +870,87 @@ namespace Dialogs
             }
         }
 
+        /// <summary>
+        /// Loads the permission catalog and the roles, and shows the first role (or the one still
+        /// selected); a failure shows the error panel with its retry button.
+        /// </summary>
+        private async Task LoadAsync()
+        {
+            isLoading = true;
+            SetLoading(true);
+            try
+            {
+                catalog = await service.GetPermissionCatalogAsync();
+                permissionChecklist.Catalog = catalog;
+                roles = await service.GetRolesAsync() ?? new List<RoleSummary>();
+                RoleSummary role = roles.FirstOrDefault(r => selectedRole != null && r.Code == selectedRole.Code) ?? roles.FirstOrDefault();
+                selectedRole = role;
+                RefreshRoleList(role);
+                SetLoading(false);
+                await LoadRoleDetailAsync(role);
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex.Message);
+            }
+            finally
+            {
+                isLoading = false;
+            }
+        }
+
+        /// <summary>Rebinds the role list and selects <paramref name="select"/> without treating it as a switch.</summary>
+        private void RefreshRoleList(RoleSummary select)
+        {
+            suppressSelectionChanged = true;
+            try
+            {
+                roleList.ItemsSource = null;
+                roleList.ItemsSource = roles;
+                roleList.SelectedItem = select;
+            }
+            finally
+            {
+                suppressSelectionChanged = false;
+            }
+        }
+
+        /// <summary>删除职务：确认后提交，成功后从列表移除并选中第一个职务。</summary>
+        private async void DeleteButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (selectedRole == null || isBusy)
+            {
+                return;
+            }
+
+            isBusy = true;
+            try
+            {
+                RoleSummary role = selectedRole;
+                object result = await DialogHost.Show(
+                    CreateConfirm("删除职务", "确定删除职务「" + role.Name + "」？", "删除", ResourceStrings.fqv(-1226114150), null, ConfirmTone.Warning),
+                    ResourceStrings.fqv(-1226135241));
+                if (result as string != ResourceStrings.fqv(-1226114770))
+                {
+                    return;
+                }
+
+                if (!await RunWithProgressAsync("正在删除职务「" + role.Name + "」", () => service.DeleteRoleAsync(role.Code), "删除职务失败"))
+                {
+                    return;
+                }
+
+                roles.Remove(role);
+                selectedRole = roles.FirstOrDefault();
+                RefreshRoleList(selectedRole);
+                await LoadRoleDetailAsync(selectedRole);
+            }
+            finally
+            {
+                isBusy = false;
+            }
+        }
+
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();

@@ -1,9 +1,13 @@
 namespace DrareriaShared.UI.Controls
 {
-    /// <summary>The identifiers of the dialog hosts of the main window and of the store window.</summary>
+    /// <summary>
+    /// The identifiers of the dialog hosts: the dialog windows' own host, and the store's order
+    /// host, which the store module shows on under a hidden string id (its lookup gives the id's
+    /// text, so this is that text).
+    /// </summary>
     public static class DialogHostRoot
     {
         public const string MainIdentifier = "RootDialog";
-        public const string SelroNexIdentifier = "SelroNexDialog";
+        public const string SelroNexIdentifier = "-1226114202";
     }
 }

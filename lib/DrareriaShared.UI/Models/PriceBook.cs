@@ -31,8 +31,9 @@ namespace DrareriaShared.UI.Models
         }
 
         /// <summary>
-        /// A book is whole when it has at least one rule, one boundary fewer than rules, and its
-        /// boundaries are positive and rising.
+        /// A book is whole when it has at least one rule and one boundary more than rules: the lower
+        /// limit, the rising splits between the tiers, and null for the open top (tier i covers
+        /// Boundaries[i] to Boundaries[i + 1]).
         /// </summary>
         public bool IsStructurallyValid(out string error)
         {
@@ -40,9 +41,10 @@ namespace DrareriaShared.UI.Models
             if (Rules == null || Rules.Count == 0) { error = "至少需要一个价格档"; return false; }
             if (Rules.Any(r => r == null)) { error = "价格档不完整"; return false; }
             int boundaryCount = Boundaries?.Count ?? 0;
-            if (boundaryCount != Rules.Count - 1) { error = "分档边界数量与价格档不符"; return false; }
-            decimal previous = 0m;
-            for (int i = 0; i < boundaryCount; i++)
+            if (boundaryCount != Rules.Count + 1) { error = "分档边界数量与价格档不符"; return false; }
+            if (Boundaries[0] == null || Boundaries[0].Value < 0m || Boundaries[boundaryCount - 1] != null) { error = "分档边界须从下限起、以不封顶结束"; return false; }
+            decimal previous = Boundaries[0].Value;
+            for (int i = 1; i < boundaryCount - 1; i++)
             {
                 decimal? b = Boundaries[i];
                 if (b == null || b.Value <= previous) { error = "分档边界须为递增的正数"; return false; }

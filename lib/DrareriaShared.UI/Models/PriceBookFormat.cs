@@ -21,7 +21,7 @@ namespace DrareriaShared.UI.Models
         }
 
         /// <summary>
-        /// The range of tier <paramref name="index"/>: above the previous boundary and up to its own.
+        /// The range of tier <paramref name="index"/>: above its boundary and up to the next one.
         /// With <paramref name="plusOneForDecimal"/>, a whole-number lower bound of a quantity book is
         /// shown as the first count it includes.
         /// </summary>
@@ -31,8 +31,9 @@ namespace DrareriaShared.UI.Models
             string unit = MeasureUnit(book.Measure, quantityUnit, book.MeasureDisplayUnit);
             decimal scale = MeasureScale(book.Measure, book.MeasureDisplayUnit);
             var bounds = book.Boundaries;
-            decimal? lower = index > 0 && bounds != null && index - 1 < bounds.Count ? bounds[index - 1] * scale : null;
-            decimal? upper = bounds != null && index >= 0 && index < bounds.Count ? bounds[index] * scale : null;
+            decimal? lower = bounds != null && index >= 0 && index < bounds.Count ? bounds[index] * scale : null;
+            decimal? upper = bounds != null && index >= 0 && index + 1 < bounds.Count ? bounds[index + 1] * scale : null;
+            if (lower == 0m) lower = null;
             if (lower == null && upper == null) return "全部";
             if (lower == null) return "≤ " + Format(upper.Value) + " " + unit;
             if (plusOneForDecimal && book.Measure == PriceMeasure.Quantity && decimal.Truncate(lower.Value) == lower.Value)

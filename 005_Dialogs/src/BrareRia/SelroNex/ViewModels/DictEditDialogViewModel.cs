@@ -1,6 +1,5 @@
 using DrareriaShared.UI.Controls;
 using DrareriaShared.UI.Models;
-using BrareRia.SelroNex.ViewModels.Base;
 using Prism.Commands;
 using Prism.Mvvm;
 using System;
@@ -181,15 +180,15 @@ namespace BrareRia.SelroNex.ViewModels
             // CanSave is checked again here so an execute call that skips CanExecute still cannot
             // close with an invalid name.
             if (!CanSave) return;
-            DialogHostSafe.Close("RootDialog", DictDialogBridge.SaveOkParameter);
+            DialogHostSafe.Close(DialogIds.SelroNexRootDialog, DictDialogBridge.SaveOkParameter);
         }
 
-        private void Cancel() => DialogHostSafe.Close("RootDialog", null);
+        private void Cancel() => DialogHostSafe.Close(DialogIds.SelroNexRootDialog, null);
 
         private void Delete()
         {
             if (!CanDelete) return;
-            DialogHostSafe.Close("RootDialog", DictDialogBridge.SaveDeleteParameter);
+            DialogHostSafe.Close(DialogIds.SelroNexRootDialog, DictDialogBridge.SaveDeleteParameter);
         }
     }
 }

@@ -91,6 +91,9 @@ namespace BrareRia.SelroNex.ViewModels
         // 返回当前文件的字节数。
         public long FileSizeBytes { get; }
 
+        // 返回当前文件是否超过原图上传的单文件上限（与 MaxSizeLabel 的 20MB 一致）。
+        public bool ExceedsMaxSize => FileSizeBytes > 20L * 1024 * 1024;
+
         // 返回当前文件的像素尺寸文本。
         public string PixelText { get; }
 

@@ -14,6 +14,9 @@ namespace BrareRia.SelroNex.ViewModels
 {
     internal sealed class MaterialManageViewModel : BindableBase
     {
+        /// <summary>The dialog host of the material dialog, which its popups are shown on.</summary>
+        internal const string DialogHostName = "RootDialog";
+
         private readonly ISelroNexService _selroNexService;
         private bool _isLoading = true;
         private bool _hasLoaded;

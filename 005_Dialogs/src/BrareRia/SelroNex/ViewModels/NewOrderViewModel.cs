@@ -1240,7 +1240,7 @@ namespace BrareRia.SelroNex.ViewModels
                     // line by position.
                     newLine.SeqNo = Lines.Count + 1;
                     Lines.Add(newLine);
-                    AttachFiles(newLine, dlg.ViewModel().GetSelectedFilePaths());
+                    AttachFiles(newLine, dlg.ViewModel().GetPendingFilePaths());
                 }
             }
             catch (Exception ex)
@@ -1296,7 +1296,7 @@ namespace BrareRia.SelroNex.ViewModels
                     var updatedLine = dlg.ResolveOrderLine(line);
                     // 将结果行替换到原行（保留序号）
                     ReplaceLine(line, updatedLine);
-                    AttachFiles(updatedLine, dlg.ViewModel().GetSelectedFilePaths());
+                    AttachFiles(updatedLine, dlg.ViewModel().GetPendingFilePaths());
                 }
             }
             catch (Exception ex)
@@ -1488,6 +1488,12 @@ namespace BrareRia.SelroNex.ViewModels
             }
             // Cleared even when some files failed, so a later save does not upload them again.
             _localPreviewPaths.Clear();
+        }
+
+        /// <summary>The store the order is made in; the image import checks linked products against it.</summary>
+        internal string __n601259daa9a503e5bacb7717()
+        {
+            return Http.CurrentStoreId;
         }
 
         /// <summary>返回某行关联的全部本地文件（去重）。</summary>

@@ -250,13 +250,13 @@ namespace BrareRia.SelroNex.ViewModels
         {
             // A blank name leaves the dialog open without any message.
             if (string.IsNullOrWhiteSpace(Name)) return;
-            DialogHostSafe.Close("ProductEditDialogHost", true);
+            DialogHostSafe.Close("RootDialog", DialogResults.Save);
         }
 
         private void OnCancel()
         {
-            // Cancel closes with a null result, while save closes with true.
-            DialogHostSafe.Close("ProductEditDialogHost", null);
+            // Cancel closes with a null result, while save closes with DialogResults.Save.
+            DialogHostSafe.Close("RootDialog", null);
         }
     }
 }

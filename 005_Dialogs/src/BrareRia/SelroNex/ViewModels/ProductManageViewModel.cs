@@ -84,7 +84,7 @@ namespace BrareRia.SelroNex.ViewModels
             }
         }
 
-        private string _selectedKind = AdProductKind.Template;
+        private string _selectedKind = Product.KindTemplate;
 
         /// <summary>選択中タブ（TEMPLATE / READY）。</summary>
         public string SelectedKind
@@ -123,8 +123,8 @@ namespace BrareRia.SelroNex.ViewModels
             }
         }
 
-        public bool IsTemplateSelected => SelectedKind == AdProductKind.Template;
-        public bool IsReadySelected => SelectedKind == AdProductKind.Ready;
+        public bool IsTemplateSelected => SelectedKind == Product.KindTemplate;
+        public bool IsReadySelected => SelectedKind == Product.KindReady;
 
         public DelegateCommand<string> SetKindCommand { get; }
 
@@ -171,7 +171,7 @@ namespace BrareRia.SelroNex.ViewModels
                 if (!string.IsNullOrWhiteSpace(SearchText))
                     return "該当する項目がありません。";
 
-                return SelectedKind == AdProductKind.Ready
+                return SelectedKind == Product.KindReady
                     ? "申込み可能な項目がありません。"
                     : "登録されたテンプレートがありません。\n「項目 追加」ボタンから新規登録してください。";
             }

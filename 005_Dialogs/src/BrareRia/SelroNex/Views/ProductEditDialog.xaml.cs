@@ -114,6 +114,30 @@ namespace BrareRia.SelroNex.Views
             });
         }
 
+        /// <summary>
+        /// Whether the box's text with <paramref name="input"/> in place of its selection is still
+        /// a number: digits, and with <paramref name="allowDecimal"/> one decimal point.
+        /// </summary>
+        private static bool IsPriceInputAllowed(TextBox textBox, string input, bool allowDecimal)
+        {
+            string text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, input ?? string.Empty);
+            int points = 0;
+            foreach (char c in text)
+            {
+                if (c == '.' && allowDecimal && ++points == 1)
+                {
+                    continue;
+                }
+
+                if (c < '0' || c > '9')
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
         public void SetPickerOptions(
             IEnumerable<Product> productOptions,
             IEnumerable<Material> materialOptions,
@@ -128,7 +152,7 @@ namespace BrareRia.SelroNex.Views
 
         public void SetAttachments(IEnumerable<OrderAttachment> attachments)
         {
-            ViewModel().AddLinkedFiles(attachments);
+            ViewModel().RefreshLinkChoices(attachments);
         }
 
         public void SetAttachments(IEnumerable<string> scopedOrder)
@@ -225,7 +249,7 @@ namespace BrareRia.SelroNex.Views
                 // All three filter arguments are null. A null result skips the merge, but
                 // PriceBooksChanged is still raised.
                 var productMat = await ViewModel().GetSelroNexService().GetPriceBooksAsync(null, null, null);
-                if (productMat != null) ViewModel().AddLinkedFiles(productMat);
+                if (productMat != null) ViewModel().UpdatePriceBooksSnapshot(productMat);
                 ViewModel().PriceBooksChanged?.Invoke();
             }
             catch (Exception ex)

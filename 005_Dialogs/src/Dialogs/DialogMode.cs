@@ -1,0 +1,9 @@
+namespace Dialogs
+{
+    /// <summary>Whether the role name dialog creates a role or renames one.</summary>
+    internal enum DialogMode
+    {
+        Create,
+        Rename
+    }
+}
