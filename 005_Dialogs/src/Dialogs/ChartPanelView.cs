@@ -10,11 +10,8 @@ using RuntimeBinder = Microsoft.CSharp.RuntimeBinder.Binder;
 
 namespace Dialogs
 {
-    public sealed class ChartPanelView : UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public sealed partial class ChartPanelView : UserControl
     {
-        internal LiveCharts.Wpf.CartesianChart chartView;
-        private bool contentLoaded;
-
         public ChartPanelView()
         {
             this.InitializeComponent();
@@ -74,43 +71,6 @@ namespace Dialogs
                 CallSiteCache.WriteVisibilitySite = CallSite<Func<CallSite, object, Visibility, object>>.Create(RuntimeBinder.SetMember(CSharpBinderFlags.None, ResourceStrings.fqv(-1226119620), typeof(ChartPanelView), new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null), CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null) }));
             }
             CallSiteCache.WriteVisibilitySite.Target(CallSiteCache.WriteVisibilitySite, detail, isHidden ? Visibility.Visible : Visibility.Hidden);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this.contentLoaded)
-            {
-                return;
-            }
-            this.contentLoaded = true;
-            System.Uri  resourceLocater = new System.Uri(ResourceStrings.fqv(-1226119637), System.UriKind.Relative);
-            System.Windows.Application.LoadComponent((object)this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 2)
-            {
-                this.chartView = ((LiveCharts.Wpf.CartesianChart)(target));
-                return;
-            }
-            this.contentLoaded = true;
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 1)
-            {
-                ((StackPanel)(target)).MouseLeftButtonDown += new MouseButtonEventHandler(this.OnItemMouseLeftButtonDown);
-            }
         }
 
         private static class CallSiteCache

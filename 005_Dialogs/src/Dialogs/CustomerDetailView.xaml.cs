@@ -104,7 +104,7 @@ namespace Dialogs
                 vm.PropertyChanged += (s, ev) =>
                 {
                     // ★ viewModel.CustomerOrders가 새로 할당될 때
-                    if (ev.PropertyName == nameof(CustomerDetailViewModel.CustomerOrders))
+                    if (ev.PropertyName == nameof(CustomerDetailViewModel.Orders))
                     {
                     }
                 };

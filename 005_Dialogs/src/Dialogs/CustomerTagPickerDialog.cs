@@ -14,12 +14,11 @@ using DrareriaShared.UI.Services;
 
 namespace Dialogs
 {
-    public sealed partial class CustomerTagPickerDialog : SelroNexDialogBase, IComponentConnector
+    public sealed partial class CustomerTagPickerDialog : SelroNexDialogBase
     {
         private readonly ISelroNexService _service;
         private readonly CustomerTagPickerViewModel _viewModel;
         bool _layoutUpdated;
-        bool _contentLoaded;
 
         internal CustomerTagPickerDialog(ISelroNexService service, IEnumerable<string> selectedTagIds)
         {
@@ -44,6 +43,12 @@ namespace Dialogs
             }
 
             _layoutUpdated = true;
+            RefreshWindowSize();
+        }
+
+        private async void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            await _viewModel.LoadAsync();
             RefreshWindowSize();
         }
 
@@ -74,44 +79,6 @@ namespace Dialogs
             SizeToContent = SizeToContent.Height;
             UpdateLayout();
             SizeToContent = SizeToContent.Manual;
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/BrareRia;component/selronex/views/dialogs/customertagpickerdialog.xaml", UriKind.Relative);
-
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((System.Windows.Controls.Button)target).Click += new System.Windows.RoutedEventHandler(this.OnRefreshClick);
-                    return;
-                case 2:
-                    ((System.Windows.Controls.Button)target).Click += new System.Windows.RoutedEventHandler(this.OnRefreshClick);
-                    return;
-                case 3:
-                    ((System.Windows.Controls.Button)target).Click += new System.Windows.RoutedEventHandler(this.OnCancel);
-                    return;
-                case 4:
-                    ((System.Windows.Controls.Button)target).Click += new System.Windows.RoutedEventHandler(this.OnConfirm);
-                    return;
-            }
-
-            this._contentLoaded = true;
         }
     }
 }

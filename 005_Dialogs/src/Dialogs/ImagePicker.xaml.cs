@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LordaFen.Services;
+using DrareriaShared.UI.Extensions;
 using MD = MaterialDesignThemes.Wpf;
 
 namespace Dialogs
@@ -341,6 +342,19 @@ namespace Dialogs
                 DropCommand.Execute(path);
             else
                 SetCurrentValue(SourceProperty, path);
+        }
+
+        /// <summary>The shell's HTTP client, handed to the plug-in services; null before the shell sets them.</summary>
+        private static IDrareriaHttpClient GetHttpClient()
+        {
+            return LordaFen.AttachBridge.Services?.Http;
+        }
+
+        /// <summary>An image file the tile can show: jpg, jpeg, png, bmp or gif, by extension.</summary>
+        private static bool IsImageFile(string path)
+        {
+            string ext = Path.GetExtension(path ?? string.Empty).ToLowerInvariant();
+            return ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".bmp" || ext == ".gif";
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using DrareriaShared.UI;
 using DrareriaShared.UI.Controls;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
+using DrareriaShared.UI.Extensions;
 using BrareRia.SelroNex.ViewModels;
 
 namespace Dialogs
@@ -33,7 +34,7 @@ namespace Dialogs
 		{
 			if (paymentGrid.SelectedItem is OrderPaymentLine payment && base.DataContext is OrderDetailViewModel viewModel)
 			{
-				viewModel.dnm(payment);
+				viewModel.ViewReceipt(payment);
 			}
 		}
 
@@ -258,7 +259,7 @@ namespace Dialogs
 			{
 				menu.Items.Add(SelroNexIcons.IconMenuItem(ResourceStrings.fqv(-1226116955), ResourceStrings.fqv(-1226119529), delegate
 				{
-					viewModel.dnm(payment);
+					viewModel.ViewReceipt(payment);
 				}));
 				if (viewModel.CanRecordPaymentForOrder)
 				{

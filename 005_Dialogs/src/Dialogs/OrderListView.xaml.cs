@@ -25,7 +25,7 @@ namespace Dialogs
         /// </summary>
         private void WireGrid()
         {
-            OrderGrid.PermissionCheck = caption => (DataContext as OrderListViewModel)?.nnx(caption) == true;
+            OrderGrid.PermissionCheck = caption => (DataContext as OrderListViewModel)?.HasPermission(caption) == true;
 
             OrderGrid.SortRequested = caption =>
                 (DataContext as OrderListViewModel)?.SortCommand.Execute(caption);

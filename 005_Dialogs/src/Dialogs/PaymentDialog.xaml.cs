@@ -1050,6 +1050,63 @@ namespace Dialogs
             LoadPreviewAsync(path, version);
         }
 
+        /// <summary>
+        /// Fetches a voucher that is not a local file (a stored key or web address) and shows it,
+        /// unless another preview has started since.
+        /// </summary>
+        private async void LoadPreviewAsync(string path, int version)
+        {
+            BitmapImage image = await DrareriaShared.UI.Extensions.ImageUtils.LoadBitmapAsync(path, 480);
+            if (version != _previewVersion || image == null)
+            {
+                return;
+            }
+
+            voucherImage.Source = image;
+            voucherImage.Visibility = Visibility.Visible;
+            voucherIcon.Visibility = Visibility.Collapsed;
+            voucherButton.ToolTip = new Image { Source = image, MaxWidth = 320d, MaxHeight = 320d, Stretch = Stretch.Uniform };
+        }
+
+        /// <summary>
+        /// Uploads the voucher picked in this session and keeps its file key as VoucherPath. With
+        /// nothing picked it succeeds at once; a failed upload is reported and stops the save.
+        /// </summary>
+        private async Task<bool> UploadVoucherAsync()
+        {
+            if (string.IsNullOrEmpty(_pickedVoucherPath))
+            {
+                return true;
+            }
+
+            ISelroNexFileUploadService upload = LordaFen.AttachBridge.Services?.Upload;
+            string storeName = (_service as FailoverSelroNexService)?.GetPrimaryStoreName() ?? string.Empty;
+            if (upload == null || string.IsNullOrEmpty(storeName))
+            {
+                MessageBox.Show("无法上传收款凭证：未连接文件服务或未选择门店。", ResourceStrings.fqv(-1226175372), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+
+            try
+            {
+                SelroNexFileUploadResult result = await upload.UploadFileAsync(_pickedVoucherPath, storeName, null);
+                if (result == null || string.IsNullOrEmpty(result.FileKey))
+                {
+                    MessageBox.Show("收款凭证上传失败。", ResourceStrings.fqv(-1226175372), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return false;
+                }
+
+                VoucherPath = result.FileKey;
+                _pickedVoucherPath = null;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("收款凭证上传失败：" + ex.Message, ResourceStrings.fqv(-1226175372), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+        }
+
         private static BitmapImage CreateBitmap(byte[] data, int decodeWidth)
         {
             using (var stream = new MemoryStream(data))

@@ -120,6 +120,42 @@ namespace Dialogs
             NewMaterialPicker.Open(AddMaterialButton);
         }
 
+        /// <summary>A product picked for the new book becomes the book's product.</summary>
+        private void OnPointerItemChanged(Product product)
+        {
+            if (DataContext is PriceBookManageViewModel priceBookManageViewModel)
+            {
+                priceBookManageViewModel.NewProduct = product;
+            }
+        }
+
+        /// <summary>A material picked for the new book becomes the book's material.</summary>
+        private void OnPointerItemChanged(Material material)
+        {
+            if (DataContext is PriceBookManageViewModel priceBookManageViewModel)
+            {
+                priceBookManageViewModel.NewMaterial = material;
+            }
+        }
+
+        /// <summary>A product picked in the filter bar filters the list by it.</summary>
+        private void OnFilterItemChanged(Product product)
+        {
+            if (DataContext is PriceBookManageViewModel priceBookManageViewModel)
+            {
+                priceBookManageViewModel.SelectedProductFilterId = product?.ProductId;
+            }
+        }
+
+        /// <summary>A material picked in the filter bar filters the list by it.</summary>
+        private void OnFilterItemChanged(Material material)
+        {
+            if (DataContext is PriceBookManageViewModel priceBookManageViewModel)
+            {
+                priceBookManageViewModel.SelectedMaterialFilterId = material?.MaterialId;
+            }
+        }
+
         private void OnFilterProductPopup(object sender, RoutedEventArgs e)
         {
             if (!(DataContext is PriceBookManageViewModel priceBookManageViewModel))

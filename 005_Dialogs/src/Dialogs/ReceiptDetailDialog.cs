@@ -16,10 +16,8 @@ using DrareriaShared.UI.Services;
 
 namespace Dialogs
 {
-    public sealed partial class ReceiptDetailDialog : SelroNexDialogBase, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public sealed partial class ReceiptDetailDialog : SelroNexDialogBase
     {
-        bool _contentLoaded;
-
         internal ReceiptDetailDialog(ISelroNexService service, string receiptId)
         {
             InitializeComponent();
@@ -88,6 +86,32 @@ namespace Dialogs
             }
         }
 
+        /// <summary>
+        /// The allocation grid scrolls with the dialog: the wheel goes to the dialog's scroll
+        /// viewer, or to the grid's parent when there is none.
+        /// </summary>
+        private void OnDataGridPreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            if (e.Handled || !(sender is DependencyObject source))
+            {
+                return;
+            }
+
+            ScrollViewer outer = FindParent<ScrollViewer>(source);
+            if (outer != null)
+            {
+                outer.ScrollToVerticalOffset(outer.VerticalOffset - e.Delta);
+                e.Handled = true;
+                return;
+            }
+
+            if (VisualTreeHelper.GetParent(source) is UIElement parent)
+            {
+                e.Handled = true;
+                parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = sender });
+            }
+        }
+
         private void CloseWindow(object sender, RoutedEventArgs e)
         {
             Close();
@@ -96,58 +120,5 @@ namespace Dialogs
         /// <summary>
         /// InitializeComponent
         /// </summary>
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/BrareRia;component/selronex/views/dialogs/chargeoffrecorddetailview.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\AdShop\Views\Dialogs\ChargeOffRecordDetailView.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((System.Windows.Controls.TextBlock)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnOpenRelatedVoucherStateButtonMouseDown);
-                    return;
-                case 2:
-                    ((System.Windows.Controls.Image)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnOpenRelatedVoucherStateButtonMouseDown);
-                    return;
-                case 3:
-                    ((DrareriaShared.UI.Controls.SelroNexDataGrid)(target)).PreviewMouseWheel += new System.Windows.Input.MouseWheelEventHandler(this.OnDataGridPreviewMouseWheel);
-                    return;
-                case 5:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.CloseWindow);
-                    return;
-            }
-
-            this._contentLoaded = true;
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 4)
-            {
-                ((System.Windows.Controls.TextBlock)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.OnRelatedVoucherNoMouseDown);
-            }
-        }
     }
 }

@@ -73,6 +73,20 @@ namespace Dialogs
             }
             return null;
         }
+        // 訂單對帳明細列的雙擊：開啟該訂單
+        private void PrimaryGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject)?.Item is OrderModel order && DataContext is BrareRia.SelroNex.ViewModels.ReconciliationViewModel viewModel)
+                viewModel.ViewCommand.Execute(order);
+        }
+
+        // 付款對帳明細列的雙擊：開啟該收款單
+        private void SecondaryGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject)?.Item is PaymentModel payment && DataContext is BrareRia.SelroNex.ViewModels.ReconciliationViewModel viewModel)
+                viewModel.PrintReceipt(payment);
+        }
+
         // 訂單對帳明細列的右鍵選單
         private void OnPrimaryRowMenu(object item, ContextMenu menu)
         {
@@ -88,10 +102,10 @@ namespace Dialogs
         // 付款對帳明細列的右鍵選單
         private void OnSecondaryRowMenu(object item, ContextMenu menu)
         {
-            // The payment is captured in the click handler and passed to WebDataCommand when the
+            // The payment is captured in the click handler and passed to PrintReceipt when the
             // item is clicked.
             if (item is PaymentModel payment && DataContext is BrareRia.SelroNex.ViewModels.ReconciliationViewModel viewModel)
-                menu.Items.Add(SelroNexIcons.IconMenuItem("檢視工程", "M15,16V8C15,6.89 14.1,6 13,6H3A2,2 0 0,0 1,8V16H3C3,17.66 4.34,19 6,19C7.66,19 9,17.66 9,16H15C15,17.66 16.34,19 18,19C19.66,19 21,17.66 21,16H15M6,17.5A1.5,1.5 0 1,1 6,14.5A1.5,1.5 0 0,1 6,17.5M18,17.5A1.5,1.5 0 1,1 18,14.5A1.5,1.5 0 0,1 18,17.5Z", new RoutedEventHandler((o, routedEventArgs) => viewModel.WebDataCommand.Execute(payment))));
+                menu.Items.Add(SelroNexIcons.IconMenuItem("檢視工程", "M15,16V8C15,6.89 14.1,6 13,6H3A2,2 0 0,0 1,8V16H3C3,17.66 4.34,19 6,19C7.66,19 9,17.66 9,16H15C15,17.66 16.34,19 18,19C19.66,19 21,17.66 21,16H15M6,17.5A1.5,1.5 0 1,1 6,14.5A1.5,1.5 0 0,1 6,17.5M18,17.5A1.5,1.5 0 1,1 18,14.5A1.5,1.5 0 0,1 18,17.5Z", new Action(() => viewModel.PrintReceipt(payment))));
         }
     }
 }

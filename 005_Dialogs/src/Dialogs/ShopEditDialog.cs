@@ -156,6 +156,20 @@ namespace Dialogs
             }
 
             public string AvatarColor => GetAvatarColor(ShopName ?? ResourceStrings.Get(-1226174497));
+
+            /// <summary>The same colour the settings page gives the shop's card.</summary>
+            private static string GetAvatarColor(string name)
+            {
+                return BrareRia.SelroNex.ViewModels.SelroNexSettingsViewModel.PickAvatarColor(name);
+            }
+
+            private void RaiseAvatarChanged()
+            {
+                RaisePropertyChanged(nameof(StoreInitial));
+                RaisePropertyChanged(nameof(AvatarColor));
+                RaisePropertyChanged(nameof(ShowStoreIcon));
+                RaisePropertyChanged(nameof(ShowInitialBadge));
+            }
         }
 
         private readonly ISelroNexService selroNexService;

@@ -14,5 +14,24 @@ namespace DrareriaShared.UI.Controls
             ShowInTaskbar = false;
             ResizeMode = ResizeMode.CanResizeWithGrip;
         }
+
+        /// <summary>
+        /// Shows the dialog modally with its owner dimmed behind it; the owner is restored when the
+        /// dialog closes.
+        /// </summary>
+        public static bool? ShowDialogWithOverlay(Window dialog)
+        {
+            Window owner = dialog.Owner;
+            double opacity = owner?.Opacity ?? 1d;
+            if (owner != null) owner.Opacity = 0.6;
+            try
+            {
+                return dialog.ShowDialog();
+            }
+            finally
+            {
+                if (owner != null) owner.Opacity = opacity;
+            }
+        }
     }
 }

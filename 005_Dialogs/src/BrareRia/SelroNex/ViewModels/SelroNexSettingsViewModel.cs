@@ -188,7 +188,7 @@ namespace BrareRia.SelroNex.ViewModels
         /// Picks a fixed colour for a name, so the same shop always gets the same avatar colour.
         /// For "A": hash = 65, and 65 % 8 = 1 gives "#E57373".
         /// </summary>
-        private static string PickAvatarColor(string name)
+        internal static string PickAvatarColor(string name)
         {
             string[] colors = { "#5B8DEF", "#E57373", "#81C784", "#FFB74D", "#BA68C8", "#4DB6AC", "#F06292", "#A1887F" };
             int hash = 0;

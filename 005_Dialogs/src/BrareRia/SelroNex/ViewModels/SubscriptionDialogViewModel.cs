@@ -81,7 +81,7 @@ namespace BrareRia.SelroNex.ViewModels
 
                 // The plan flagged as current wins; otherwise the first plan is used. With no
                 // plans the name becomes an empty string, not null.
-                var current = _columns.FirstOrDefault(c => c.IsCurrentPlan) ?? _columns.FirstOrDefault();
+                var current = _columns.FirstOrDefault(c => c.IsCurrent) ?? _columns.FirstOrDefault();
                 CurrentPlanName = current?.Name ?? string.Empty;
                 // A successful answer with no plans, or a null Plans list, gives Empty rather than
                 // Loaded.

@@ -27,7 +27,7 @@ namespace BrareRia.SelroNex.Views
             InitializeComponent();
             _viewModel = new SubscriptionDialogViewModel(selroNexService);
             DataContext = _viewModel;
-            _viewModel.LoadCompleted += ViewModel_LoadCompleted;
+            _viewModel.AddLoadCompleted(ViewModel_LoadCompleted);
             // Rows are rebuilt both on Loaded and on LoadCompleted, so whichever comes last draws
             // the table. Before plans arrive, Columns is empty and the panel stays blank.
             Loaded += SubscriptionDialog_Loaded;
