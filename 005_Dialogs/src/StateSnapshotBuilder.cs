@@ -32,7 +32,7 @@ internal static class StateSnapshotBuilder
                         : Newtonsoft.Json.Linq.JValue.CreateNull(),
                     ["Theme"] = param?.Theme ?? LordaFen.AttachBridge.DEFAULT_THEME_MODE,
                     ["UploadCdrSourceFiles"] = param != null && param.UploadCdrSourceFiles,
-                    ["CanvasBoardBackdrop"] = LordaFen.Services.CanvasBoard.CanvasBoardOptions.PersistedName(param?.CanvasBoardBackdrop ?? LordaFen.Services.CanvasBoard.CanvasBackdropKind.DarkPaperTexture)
+                    ["CanvasBoardBackdrop"] = LordaFen.Services.CanvasBoard.CanvasBoardOptions.PersistedName(param?.CanvasBoardBackdrop ?? LordaFen.Services.CanvasBoard.CanvasBoardOptions.DefaultBackdrop)
                 }
             };
         }
