@@ -1,4 +1,8 @@
+using System;
 using LordaFen.Services;
+using LordaFen.Services.CanvasBoard;
+using LordaFen.Services.ImageTools;
+using Newtonsoft.Json.Linq;
 using LordaFen.Utils;
 using Xunit;
 
@@ -53,6 +57,59 @@ namespace Program.Tests.LordaFen
 			ImageCompareGeometry.ZoomTranslation(1, 2, 100, 50, 10, 0, out double tx, out double ty);
 			Assert.Equal(new[] { -80d, -50d }, new[] { tx, ty });
 			Assert.Equal(0.05, ImageCompareGeometry.ClampScale(0.001));
+		}
+
+		[Theory]
+		[InlineData("{\"results\":{\"state\":1,\"image\":\"https://r/1.png\"}}", 1, "https://r/1.png", null)]
+		[InlineData("{\"data\":{\"task_id\":\"t9\"},\"state\":0}", 0, null, "t9")]
+		[InlineData("{\"state\":-3,\"state_detail\":\"bad\"}", -3, null, null)]
+		public void WatermarkReplies_GiveStateImageAndTask(string json, int state, string image, string task)
+		{
+			JObject reply = JObject.Parse(json);
+			Assert.Equal(state, WatermarkRemoveSubmit.ReadState(reply));
+			Assert.Equal(image, WatermarkRemoveSubmit.ReadDirectImageUrl(reply));
+			Assert.Equal(task, WatermarkRemoveSubmit.ReadTaskId(reply));
+			Assert.Equal(state < 0, WatermarkRemoveSubmit.IsFailed(state));
+		}
+
+		[Fact]
+		public void VectorizeReplies_NeedTheirIds()
+		{
+			Assert.Equal("f1", VectorizeProSubmit.ReadTempFileId(JObject.Parse("{\"success\":true,\"data\":{\"temp_file_id\":\"f1\"}}")));
+			Assert.Equal("t1", VectorizeProSubmit.ReadSubmitTaskId(JObject.Parse("{\"error_code\":10000,\"data\":{\"task_id\":\"t1\"}}")));
+			Assert.Throws<Exception>(() => VectorizeProSubmit.ReadSubmitTaskId(JObject.Parse("{\"error_code\":10000,\"data\":{}}")));
+			Assert.Null(VectorizeProSubmit.DescribeUploadBusinessFailure(JObject.Parse("{\"error_code\":10000,\"success\":false}")));
+			Assert.Equal("x", VectorizeProSubmit.DescribeSubmitBusinessFailure(JObject.Parse("{\"success\":true,\"err_msg\":\"x\"}")));
+		}
+
+		[Theory]
+		[InlineData(false, 0, "boom", "boom")]
+		[InlineData(true, 401, null, "登录已过期，请重新登录后再试")]
+		[InlineData(true, 500, null, "服务暂时不可用（HTTP 500），请稍后重试。")]
+		[InlineData(true, 204, null, null)]
+		public void ImageToolHttpFailure_TransportThenLoginThenStatus(bool success, int status, string error, string expected)
+		{
+			Assert.Equal(expected, ImageToolSubmitProtocol.DescribeHttpFailure(success, status, error, "fallback", ImageToolsAdaptive.Http500RetryText));
+		}
+
+		[Theory]
+		[InlineData(ImageUpscaleUnitPolicy.ModeText, 2, 8, 4096)]
+		[InlineData(ImageUpscaleUnitPolicy.ModeText, 4, 12, 4096)]
+		[InlineData(ImageUpscaleUnitPolicy.ModeFast, 4, 15, 2048)]
+		[InlineData(ImageUpscaleUnitPolicy.ModeDetail, 2, 15, 4096)]
+		public void Upscale_PointsAndExportLimitFollowModeAndScale(int mode, int scale, int points, int maxEdge)
+		{
+			Assert.Equal(points, ImageUpscaleUnitPolicy.PointsForModeAndScale(mode, scale));
+			Assert.Equal(maxEdge, ImageUpscaleUnitPolicy.ExportMaxEdgePixelsFor(mode, scale));
+		}
+
+		[Fact]
+		public void Operations_EveryCatalogueOperationReachesItsAdapter()
+		{
+			foreach (OperationSpec spec in OperationCatalog.All)
+			{
+				Assert.True(OperationAdapters.Find(spec.Id) != null, spec.Id);
+			}
 		}
 	}
 }

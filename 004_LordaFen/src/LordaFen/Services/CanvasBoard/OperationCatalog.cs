@@ -164,7 +164,7 @@ public static class OperationCatalog
             Id = WatermarkRemove,
             DisplayName = "消除图片水印",
             Points = 10,
-            Endpoint = "/image_tools/pw/watermark_remove/submit",
+            Endpoint = LordaFen.Services.ImageTools.WatermarkRemoveSubmit.SubmitUrl,
             StatusEndpoint = "cuca-image-completions-query",
             RequiredImages = new[] { ImageRole.Source },
             CanRunWithoutMask = true,
