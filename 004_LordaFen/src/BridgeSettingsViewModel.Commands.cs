@@ -137,4 +137,15 @@ internal sealed partial class BridgeSettingsViewModel
             SetIsRealtimePreviewWithoutNotifyHost(false);
         }
     }
+
+    /// <summary>
+    /// The host reports the manual bridge script through pushes: Esc leaves manual mode, a step
+    /// shows the hint again, and the end shows the result. The newest panel takes them.
+    /// </summary>
+    private void RegisterManualBridgePushes()
+    {
+        LordaFen.AttachBridge.RegisterPush(LordaFen.AttachBridge.PushManualBridgeEscape, _ => DisableManualModeIfSet());
+        LordaFen.AttachBridge.RegisterPush(LordaFen.AttachBridge.PushManualBridgeStep, ResetBridgeState);
+        LordaFen.AttachBridge.RegisterPush(LordaFen.AttachBridge.PushManualBridgeFinished, ShowBridgeResultToast);
+    }
 }

@@ -30,6 +30,7 @@ internal sealed partial class BridgeSettingsViewModel : ViewModelBase
         SelectManualTabCommand = new RelayCommand(SelectManualTab, keepTargetAlive: false);
         // 实时预览开关初始化（异步检测宿主能力）
         InitRealtimePreviewCapability();
+        RegisterManualBridgePushes();
     }
 
     // ════════════════════════════════════════════════════════════════
