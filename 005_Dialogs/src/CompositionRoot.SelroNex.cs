@@ -1,59 +1,20 @@
-using BrareRia.SelroNex.ViewModels;
-using BrareRia.SelroNex.Views;
-using DrareriaShared.UI.Services;
-using Prism.Regions;
-
 namespace BrareRia
 {
     /// <summary>
-    /// The store module's part of the composition: the store service (the online client with the
-    /// offline demo data behind it), the upload service, the plug-in's store lookups, the store page
-    /// of the menu (MainViewModel.MenuBars[2]) and the navigation actions into it. Still open for the
-    /// store module: the design-submit override of FailoverSelroNexService (the new-order dialog) and
-    /// navigateToOrderDetail.
+    /// The store module's services: the store service (the online client with the offline demo data
+    /// behind it), the upload service and the plug-in's store lookups. Still open for the store
+    /// module: the design-submit override of FailoverSelroNexService (the new-order dialog).
     /// </summary>
     internal sealed partial class CompositionRoot
     {
-        private SelroNexWindowViewModel store;
-
         partial void ComposeSelroNex()
         {
-            // The customer-record client and the store calls send the signed-in user's token.
-            LocalShopClient.Default.TokenProvider = () => session.AccessToken;
             selroNex = new FailoverSelroNexService(new SelroNexService(), new SelroNexService2(http, session));
             upload = new OssFileUploadService(http);
             selroNexQueries = new SelroNexQueries(selroNex);
-            store = new SelroNexWindowViewModel(selroNex, session, loginRequests);
-            RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226049049), () => new SelroNexMainView { DataContext = store });
-            navigateToSelroNex = () => ShowStorePage(null);
-            navigateToSelroNexStores = () => ShowStorePage("stores");
-            navigateToSelroNexOrders = () => ShowStorePage("orderlist");
-            openSelroNexInvitations = () =>
-            {
-                ShowStorePage(null);
-                if (store.IsReady)
-                {
-                    store.OpenInvitationsCommand.Execute();
-                    return;
-                }
-
-                mainViewModel.DeferUntilSelroNexReady(() => store.OpenInvitationsCommand.Execute());
-            };
+            ComposeSelroNexWindow();
         }
 
-        /// <summary>
-        /// Brings the shell to the store page; a page key opens that page of the module, now or, while
-        /// the module is still loading, as its pending route.
-        /// </summary>
-        private void ShowStorePage(string pageKey)
-        {
-            WakeUpWindow();
-            SelroNexWindowViewModel.SetPendingRoute(pageKey);
-            mainViewModel.NavigateCommand.Execute(mainViewModel.MenuBars[2]);
-            if (pageKey != null && store.IsReady)
-            {
-                store.NavigateTo(pageKey);
-            }
-        }
+        partial void ComposeSelroNexWindow();
     }
 }

@@ -11,8 +11,8 @@ namespace BrareRia
 {
     /// <summary>
     /// The one place that creates the program's services and view models and joins them. The parts of
-    /// the host features (CompositionRoot.Host.cs), the store module (CompositionRoot.SelroNex.cs), the
-    /// home page (CompositionRoot.Home.cs) and the plug-in (CompositionRoot.Toolbox.cs: the toolbox
+    /// the host features (CompositionRoot.Host.cs), the store module (CompositionRoot.SelroNex.cs, and
+    /// its window in CompositionRoot.SelroNexWindow.cs), the home page (CompositionRoot.Home.cs) and the plug-in (CompositionRoot.Toolbox.cs: the toolbox
     /// services and the local push listener) fill their fields in the partial methods below; a part
     /// still out of the build leaves its fields null.
     /// </summary>
@@ -41,7 +41,7 @@ namespace BrareRia
         private ICdrLicenseGate licenseGate;
         private ICdrTarget cdrTarget;
 
-        // Set by the store module's part: open its window on a page, its invitations, an order.
+        // Set by the store window's part: open its window on a page, its invitations, an order.
         private Action navigateToSelroNex;
         private Action navigateToSelroNexStores;
         private Action navigateToSelroNexOrders;
@@ -93,7 +93,7 @@ namespace BrareRia
 
         /// <summary>
         /// The menu's pages in the order of MainViewModel.MenuBars (home, CDR tools, store, settings;
-        /// the home page's part and the store module's part register theirs), and the user page of the
+        /// the home page's part and the store window's part register theirs), and the user page of the
         /// user card. The pages navigated to by type name (Dashboard,
         /// Settings, ChildPage) need no entry.
         /// </summary>
