@@ -40,5 +40,55 @@ namespace Program.Tests.LordaFen
 		{
 			Assert.Equal(action, BoardSwitchPolicy.Plan(current, requested));
 		}
+
+		[Theory]
+		[InlineData(300, 0, 512)]
+		[InlineData(300, 400, 400)]
+		[InlineData(1, 0, 0)]
+		[InlineData(40000, 0, 16384)]
+		public void ViewportDecodeWidth_RoundsUpToAPowerOfTwoWithinTheImage(double required, int native, int bucket)
+		{
+			Assert.Equal(bucket, CanvasViewportMath.DecodeWidthBucket(required, native));
+		}
+
+		[Fact]
+		public void MaskDocument_UndoAndRedoStrokes()
+		{
+			var document = new MaskDocument();
+			MaskShape pen = MaskShape.CreatePen(10);
+			pen.Points.Add(new MaskPoint(1, 1));
+			document.Add(pen);
+			document.Add(MaskShape.CreatePen(10));
+			document.Add(MaskShape.CreateRectangle(new MaskPoint(0, 0), new MaskPoint(5, 5)));
+			Assert.Equal(2, document.Count);
+			Assert.True(document.Undo());
+			Assert.Equal(1, document.Count);
+			Assert.True(document.Redo());
+			Assert.Equal(2, document.Count);
+		}
+
+		[Theory]
+		[InlineData(false, 0, MaskGateAction.Reject)]
+		[InlineData(true, 0, MaskGateAction.Proceed)]
+		[InlineData(false, 100, MaskGateAction.Proceed)]
+		public void MaskBudget_RejectsANearlyEmptyMaskThatLimitsTheRender(bool doesNotLimit, int painted, MaskGateAction action)
+		{
+			byte[] gray = new byte[64 * 64];
+			for (int i = 0; i < painted; i++) gray[i] = 255;
+			Assert.Equal(action, MaskBudgetPolicy.Decide(doesNotLimit, MaskOverrunHandling.Reject, 64, 64, gray).Action);
+		}
+
+		[Fact]
+		public void OperationGate_AsksForMaskThenSubjectBeforeRunningACutout()
+		{
+			OperationSpec cutout = OperationCatalog.Find(OperationCatalog.Cutout);
+			EditRequest draft = OperationDraft.CreateDefault(cutout);
+			Assert.Equal(GateRefusal.NoMask, OperationGate.Diagnose(cutout, new OperationInputs { HasActiveObject = true, Draft = draft }, false));
+			Assert.Equal(GateRefusal.NoText, OperationGate.Diagnose(cutout, new OperationInputs { HasActiveObject = true, HasMaskStrokes = true, Draft = draft }, false));
+			ParamAccessor.SetString(draft, OperationCatalog.CompleteParamKey, "人物");
+			Assert.Equal(GateRefusal.None, OperationGate.Diagnose(cutout, new OperationInputs { HasActiveObject = true, HasMaskStrokes = true, Draft = draft }, false));
+			Assert.Equal(GateRefusal.Busy, OperationGate.Diagnose(cutout, new OperationInputs { HasActiveObject = true, HasMaskStrokes = true, Draft = draft }, true));
+			Assert.Equal(GateRefusal.NotWired, OperationGate.Diagnose(OperationCatalog.Find(OperationCatalog.Inpaint), new OperationInputs(), false));
+		}
 	}
 }
