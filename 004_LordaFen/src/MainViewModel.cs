@@ -91,6 +91,13 @@ internal sealed partial class MainViewModel : ViewModelBase
             },
             new NamespaceOption
             {
+                Key = "AiChat",
+                NameSpace = GetString(-533154417),
+                Title = "AI 对话",
+                IsEnabled = true,
+            },
+            new NamespaceOption
+            {
                 Key = GetString(-533154631),
                 NameSpace = GetString(-533154646),
                 Title = GetString(-533154663),

@@ -232,7 +232,7 @@ namespace LordaFen.Views
                 {
                     mainViewModel.ToolBtnClickedCommand?.Execute(new Dialogs.NamespaceOption
                     {
-                        NameSpace = "Login"
+                        NameSpace = StringTable.GetString(-533154193)
                     });
                     CoraLogger.LogInfo("已通过工具箱打开登录账号");
                     return;
