@@ -17,21 +17,11 @@ using Controls = DrareriaShared.UI.Controls;
 
 namespace Dialogs
 {
-    internal sealed class ConfirmationDialog : UserControl, System.Windows.Markup.IComponentConnector
+    internal sealed partial class ConfirmationDialog : UserControl
     {
         private Func<Task<bool>> primaryAction;
         private bool dialogCompleted;
         private Window hostWindow;
-        internal ConfirmationDialog rootElement;
-        internal MaterialDesignThemes.Wpf.PackIcon statusIcon;
-        internal System.Windows.Controls.TextBlock titleText;
-        internal System.Windows.Controls.TextBlock messageText;
-        internal System.Windows.Controls.Grid actionPanel;
-        internal System.Windows.Controls.Button primaryButton;
-        internal System.Windows.Controls.TextBlock statusText;
-        internal System.Windows.Controls.StackPanel statusPanel;
-        internal System.Windows.Controls.Button confirmButton;
-        private bool _contentLoaded;
 
         public ConfirmationDialog()
         {
@@ -205,67 +195,6 @@ namespace Dialogs
         private void OnCancelButtonClick(object sender, RoutedEventArgs e)
         {
             MaterialDesignThemes.Wpf.DialogHost.Close(this.HostIdentifier, false);
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/BrareRia;component/views/common/sealingdatadialogview.xaml", UriKind.Relative);
-
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCodeAttribute()]
-        [EditorBrowsableAttribute(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.rootElement = ((ConfirmationDialog)(target));
-                    return;
-                case 2:
-                    this.statusIcon = ((MaterialDesignThemes.Wpf.PackIcon)(target));
-                    return;
-                case 3:
-                    this.titleText = ((System.Windows.Controls.TextBlock)(target));
-                    return;
-                case 4:
-                    this.messageText = ((System.Windows.Controls.TextBlock)(target));
-                    return;
-                case 5:
-                    this.actionPanel = ((System.Windows.Controls.Grid)(target));
-                    return;
-                case 6:
-                    this.primaryButton = ((System.Windows.Controls.Button)(target));
-                    this.primaryButton.Click += new System.Windows.RoutedEventHandler(this.OnPrimaryButtonClick);
-                    return;
-                case 7:
-                    this.statusText = ((System.Windows.Controls.TextBlock)(target));
-                    return;
-                case 8:
-                    this.statusPanel = ((System.Windows.Controls.StackPanel)(target));
-                    return;
-                case 9:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OnPrimaryButtonClick);
-                    return;
-                case 10:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OnCancelButtonClick);
-                    return;
-                case 11:
-                    this.confirmButton = ((System.Windows.Controls.Button)(target));
-                    this.confirmButton.Click += new System.Windows.RoutedEventHandler(this.OnConfirmButtonClick);
-                    return;
-            }
-
-            this._contentLoaded = true;
         }
 
         private void OnControlLoaded(object sender, RoutedEventArgs e)

@@ -12,15 +12,11 @@ using System.Windows.Markup;
 
 namespace Dialogs
 {
-    internal sealed class CountdownDialog : SelroNexDialogBase, IComponentConnector
+    internal sealed partial class CountdownDialog : SelroNexDialogBase
     {
         private readonly DispatcherTimer countdownTimer;
 
         private bool canClose;
-
-        internal Button confirmButton;
-
-        private bool contentLoaded;
 
         private int remainingSeconds = 10;
 
@@ -58,34 +54,6 @@ namespace Dialogs
             {
                 Owner = owner
             });
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!contentLoaded)
-            {
-                contentLoaded = true;
-                Uri resourceLocator = new Uri(ResourceStrings.Get(-1226119569), UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 1)
-            {
-                confirmButton = (Button)target;
-                confirmButton.Click += ConfirmButton_Click;
-            }
-            else
-            {
-                contentLoaded = true;
-            }
         }
 
         private void CountdownTimer_Tick(object? sender, EventArgs e)

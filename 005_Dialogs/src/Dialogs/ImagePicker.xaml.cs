@@ -8,7 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using DrareriaShared.UI.Extensions;
 using LordaFen.Services;
+using SilverUtil.FileUpload;
 using MD = MaterialDesignThemes.Wpf;
 
 namespace Dialogs
@@ -351,6 +353,15 @@ namespace Dialogs
             if (e.Data == null || !e.Data.GetDataPresent(DataFormats.FileDrop)) return null;
             if (!(e.Data.GetData(DataFormats.FileDrop) is string[] files)) return null;
             return files.FirstOrDefault(IsImageFile);
+        }
+
+        /// <summary>The shell's HTTP client, as the plug-in has it; null before the shell hands it in.</summary>
+        private static IDrareriaHttpClient GetHttpClient() => LordaFen.AttachBridge.Services?.Http;
+
+        /// <summary>A file whose extension names an image type.</summary>
+        private static bool IsImageFile(string path)
+        {
+            return FileRecordApi.GuessMimeType(Path.GetExtension(path)).StartsWith("image/", StringComparison.Ordinal);
         }
     }
 }

@@ -7,13 +7,8 @@ using BrareRia.Views;
 
 namespace Dialogs
 {
-    public sealed class SelectionDialog : Window, System.Windows.Markup.IComponentConnector
+    public sealed partial class SelectionDialog : Window
     {
-        internal TextBlock MessageText;
-        internal ItemsControl ItemsList;
-        internal Button CancelButton;
-        internal Button OkButton;
-
         public SelectionDialog(string message, IEnumerable<string> items)
         {
             // InitializeComponent must run first, because Connect is what assigns MessageText and
@@ -113,54 +108,6 @@ namespace Dialogs
             finally
             {
                 (System.Windows.Application.Current?.MainWindow as MainView)?.RestoreOwnerOccupancy();
-            }
-        }
-        private bool contentLoaded;
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (contentLoaded)
-            {
-                return;
-            }
-            contentLoaded = true;
-            var resourceLocator = new System.Uri(ResourceStrings.fqv(-1226297706), UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocator);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((SelectionDialog)target).MouseMove += Window_MouseMove;
-                    break;
-                case 2:
-                    this.MessageText = ((System.Windows.Controls.TextBlock)(target));
-                    break;
-                case 3:
-                    this.ItemsList = ((System.Windows.Controls.ItemsControl)(target));
-                    break;
-                case 4:
-                    this.CancelButton = ((System.Windows.Controls.Button)(target));
-#pragma warning disable CS0618
-                    this.CancelButton.Click += CancelButton_Click;
-#pragma warning restore CS0618
-                    break;
-                case 5:
-                    this.OkButton = ((System.Windows.Controls.Button)(target));
-#pragma warning disable CS0618
-                    this.OkButton.Click += OkButton_Click;
-#pragma warning restore CS0618
-                    break;
-                default:
-                    this.contentLoaded = true;
-                    break;
             }
         }
     }

@@ -14,5 +14,23 @@ namespace DrareriaShared.UI.Controls
             ShowInTaskbar = false;
             ResizeMode = ResizeMode.CanResizeWithGrip;
         }
+
+        /// <summary>
+        /// Shows the dialog modally; its owner's content is dimmed until the dialog closes.
+        /// </summary>
+        protected static bool? ShowDialogWithOverlay(Window dialog)
+        {
+            UIElement content = dialog.Owner?.Content as UIElement;
+            double opacity = content?.Opacity ?? 1d;
+            if (content != null) content.Opacity = 0.5;
+            try
+            {
+                return dialog.ShowDialog();
+            }
+            finally
+            {
+                if (content != null) content.Opacity = opacity;
+            }
+        }
     }
 }
