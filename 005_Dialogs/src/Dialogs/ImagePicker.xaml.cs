@@ -8,8 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using LordaFen.Services;
 using DrareriaShared.UI.Extensions;
+using LordaFen.Services;
+using SilverUtil.FileUpload;
 using MD = MaterialDesignThemes.Wpf;
 
 namespace Dialogs
@@ -344,19 +345,6 @@ namespace Dialogs
                 SetCurrentValue(SourceProperty, path);
         }
 
-        /// <summary>The shell's HTTP client, handed to the plug-in services; null before the shell sets them.</summary>
-        private static IDrareriaHttpClient GetHttpClient()
-        {
-            return LordaFen.AttachBridge.Services?.Http;
-        }
-
-        /// <summary>An image file the tile can show: jpg, jpeg, png, bmp or gif, by extension.</summary>
-        private static bool IsImageFile(string path)
-        {
-            string ext = Path.GetExtension(path ?? string.Empty).ToLowerInvariant();
-            return ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".bmp" || ext == ".gif";
-        }
-
         /// <summary>
         /// Takes the first dropped file that passes IsImageFile; null if there is none.
         /// </summary>
@@ -365,6 +353,15 @@ namespace Dialogs
             if (e.Data == null || !e.Data.GetDataPresent(DataFormats.FileDrop)) return null;
             if (!(e.Data.GetData(DataFormats.FileDrop) is string[] files)) return null;
             return files.FirstOrDefault(IsImageFile);
+        }
+
+        /// <summary>The shell's HTTP client, as the plug-in has it; null before the shell hands it in.</summary>
+        private static IDrareriaHttpClient GetHttpClient() => LordaFen.AttachBridge.Services?.Http;
+
+        /// <summary>A file whose extension names an image type.</summary>
+        private static bool IsImageFile(string path)
+        {
+            return FileRecordApi.GuessMimeType(Path.GetExtension(path)).StartsWith("image/", StringComparison.Ordinal);
         }
     }
 }

@@ -16,21 +16,20 @@ namespace DrareriaShared.UI.Controls
         }
 
         /// <summary>
-        /// Shows the dialog modally with its owner dimmed behind it; the owner is restored when the
-        /// dialog closes.
+        /// Shows the dialog modally; its owner's content is dimmed until the dialog closes.
         /// </summary>
-        public static bool? ShowDialogWithOverlay(Window dialog)
+        protected static bool? ShowDialogWithOverlay(Window dialog)
         {
-            Window owner = dialog.Owner;
-            double opacity = owner?.Opacity ?? 1d;
-            if (owner != null) owner.Opacity = 0.6;
+            UIElement content = dialog.Owner?.Content as UIElement;
+            double opacity = content?.Opacity ?? 1d;
+            if (content != null) content.Opacity = 0.5;
             try
             {
                 return dialog.ShowDialog();
             }
             finally
             {
-                if (owner != null) owner.Opacity = opacity;
+                if (content != null) content.Opacity = opacity;
             }
         }
     }
