@@ -1,12 +1,18 @@
+using System.Threading.Tasks;
+using System.Windows;
 using BrareRia.SelroNex.ViewModels;
 using BrareRia.SelroNex.Views;
+using Dialogs;
+using DrareriaShared.UI.Models;
+using DrareriaShared.UI.Services;
 using Prism.Regions;
 
 namespace BrareRia
 {
     /// <summary>
-    /// The store window's part of the composition: the store page of the menu (MainViewModel.MenuBars[2])
-    /// and the navigation actions into it. Still open for the store module: navigateToOrderDetail.
+    /// The store window's part of the composition: the store page of the menu (MainViewModel.MenuBars[2]),
+    /// the navigation actions into it and to an order, and the new-order dialog that the store
+    /// service opens (FailoverSelroNexService's design-submit override).
     /// </summary>
     internal sealed partial class CompositionRoot
     {
@@ -14,11 +20,19 @@ namespace BrareRia
 
         partial void ComposeSelroNexWindow()
         {
+            // The customer-record client and the store calls send the signed-in user's token.
+            LocalShopClient.Default.TokenProvider = () => session.AccessToken;
+            ((FailoverSelroNexService)selroNex).SetDesignSubmitOverride(ShowNewOrderDialog);
             store = new SelroNexWindowViewModel(selroNex, session, loginRequests);
             RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226049049), () => new SelroNexMainView { DataContext = store });
             navigateToSelroNex = () => ShowStorePage(null);
             navigateToSelroNexStores = () => ShowStorePage("stores");
             navigateToSelroNexOrders = () => ShowStorePage("orderlist");
+            navigateToOrderDetail = orderNo =>
+            {
+                WakeUpWindow();
+                new OrderDetailDialog(selroNex, orderNo).ShowOwned(mainView);
+            };
             openSelroNexInvitations = () =>
             {
                 ShowStorePage(null);
@@ -30,6 +44,39 @@ namespace BrareRia
 
                 mainViewModel.DeferUntilSelroNexReady(() => store.OpenInvitationsCommand.Execute());
             };
+        }
+
+        /// <summary>
+        /// The new-order dialog: empty, an order to edit, or the lines of a design sent from the
+        /// toolbox (added to its order when it names one). Gives the saved order, or null when
+        /// the dialog is cancelled.
+        /// </summary>
+        private async Task<OrderModel> ShowNewOrderDialog(object owner, OrderModel order, DesignSubmitData design)
+        {
+            var dialog = new NewOrderDialog(selroNex) { Owner = owner as Window ?? mainView };
+            if (order == null && !string.IsNullOrEmpty(design?.OrderNo))
+            {
+                order = await selroNex.GetOrderDetailAsync(design.OrderNo);
+            }
+
+            if (order != null)
+            {
+                dialog.LoadOrder(order);
+            }
+
+            if (design?.Lines != null && design.Lines.Count > 0)
+            {
+                if (order != null)
+                {
+                    dialog.AddDesignLines(design.Lines);
+                }
+                else
+                {
+                    dialog.LoadDesignLines(design.Lines);
+                }
+            }
+
+            return dialog.ShowDialog() == true ? dialog.GetCurrentOrder() : null;
         }
 
         /// <summary>

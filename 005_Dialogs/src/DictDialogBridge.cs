@@ -4,7 +4,7 @@
 /// </summary>
 internal static class DictDialogBridge
 {
-    internal static readonly string SaveOkParameter = ResourceStrings.fqv(-1226135258);
+    internal static readonly string SaveOkParameter = DialogResults.Save;
 
     internal static readonly string SaveDeleteParameter = ResourceStrings.fqv(-1226135205);
 }

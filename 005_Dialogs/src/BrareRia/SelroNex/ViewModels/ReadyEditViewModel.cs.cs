@@ -402,8 +402,8 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 return;
             }
-            // "save" tells the host the form was confirmed, while Cancel closes with null.
-            DialogHostSafe.Close(this.DialogHostIdentifier, "save");
+            // DialogResults.Save tells the host the form was confirmed, while Cancel closes with null.
+            DialogHostSafe.Close(this.DialogHostIdentifier, DialogResults.Save);
         }
 
         private void Cancel()
