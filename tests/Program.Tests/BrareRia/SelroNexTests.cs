@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
@@ -97,6 +102,86 @@ namespace Program.Tests.BrareRia
             Assert.False(service.Can(permission));
         }
 
+        // An area book: up to 1 m² at 100 yuan/m² billed at least 0.5 m², above it 80 yuan/m²; 60 yuan
+        // per order at least.
+        private static PriceBook AreaBook() => new PriceBook
+        {
+            ProductId = "P1", MaterialId = "M1", Measure = PriceMeasure.Area, MinChargeFen = 6000,
+            Boundaries = new List<decimal?> { 0m, 1m, null },
+            Rules = new List<PriceRule>
+            {
+                new PriceRule { Calc = PriceCalc.Area, UnitPriceFen = 10000, MinBillable = 0.5m, Step = 0.01m, Rounding = "half_up" },
+                new PriceRule { Calc = PriceCalc.Area, UnitPriceFen = 8000, Step = 0.01m, Rounding = "half_up" }
+            }
+        };
+
+        [Theory]
+        [InlineData(500, 400, "mm", 2, 0, 50, 100, true, false)]
+        [InlineData(500, 400, "mm", 1, 0, 50, 60, true, true)]
+        [InlineData(120, 100, "cm", 1, 1, 96, 96, false, false)]
+        public void A_quote_takes_the_tier_of_its_size_its_minimum_billable_and_the_minimum_charge(
+            double width, double height, string unit, int quantity, int tier, double unitPrice, double amount, bool minBillable, bool minCharge)
+        {
+            QuotePriceResult quote = QuotePriceCalculator.Calculate(AreaBook(), width, height, unit, quantity);
+
+            Assert.True(quote.HasPrice);
+            Assert.Equal(tier, quote.MatchedIndex);
+            Assert.Equal((decimal)unitPrice, quote.UnitPriceYuan);
+            Assert.Equal((decimal)amount, quote.AmountYuan);
+            Assert.Equal(minBillable, quote.MinBillableHit);
+            Assert.Equal(minCharge, quote.MinChargeHit);
+        }
+
+        [Theory]
+        [InlineData(50, 3.00, 150)]
+        [InlineData(200, 2.50, 500)]
+        public void A_quantity_book_prices_each_piece_by_the_tier_of_the_count(int quantity, double unitPrice, double amount)
+        {
+            var book = new PriceBook
+            {
+                Measure = PriceMeasure.Quantity,
+                Boundaries = new List<decimal?> { 0m, 100m, null },
+                Rules = new List<PriceRule> { new PriceRule { Calc = PriceCalc.Once, UnitPriceFen = 300 }, new PriceRule { Calc = PriceCalc.Once, UnitPriceFen = 250 } }
+            };
+
+            QuotePriceResult quote = QuotePriceCalculator.Calculate(book, null, null, "张", quantity);
+
+            Assert.Equal((decimal)unitPrice, quote.UnitPriceYuan);
+            Assert.Equal((decimal)amount, quote.AmountYuan);
+        }
+
+        [Fact]
+        public void A_size_book_gives_no_price_without_a_size_or_with_broken_tiers()
+        {
+            QuotePriceResult noSize = QuotePriceCalculator.Calculate(AreaBook(), null, 400, "mm", 1);
+            PriceBook broken = AreaBook();
+            broken.Boundaries = new List<decimal?> { 0m, null };
+
+            Assert.False(noSize.HasPrice);
+            Assert.False(string.IsNullOrEmpty(noSize.Explanation));
+            Assert.False(QuotePriceCalculator.Calculate(broken, 500, 400, "mm", 1).HasPrice);
+        }
+
+        [Theory]
+        [InlineData("P1", "M1", null, false, false, "Found")]
+        [InlineData("P1", "M2", null, false, false, "NoBook")]
+        [InlineData("P1", null, "亚克力", false, false, "CustomMaterial")]
+        [InlineData(null, "M1", null, false, false, "CustomProduct")]
+        [InlineData("P1", "M1", null, true, false, "ProductStale")]
+        [InlineData("P1", "M1", null, false, true, "MaterialStale")]
+        [InlineData("P2", "M1", null, false, false, "Invalid")]
+        public void The_price_book_of_a_line_is_found_by_its_product_and_material(string productId, string materialId, string materialName, bool productMissing, bool materialMissing, string status)
+        {
+            PriceBook broken = AreaBook();
+            broken.ProductId = "P2";
+            broken.Rules.RemoveAt(1);
+
+            PriceBookLookupResult result = PriceBookLookup.Resolve(new[] { AreaBook(), broken }, productId, materialId, materialName, productMissing, materialMissing);
+
+            Assert.Equal(status, result.Status.ToString());
+            Assert.Equal(status == "Found", result.HasBook);
+        }
+
         [Fact]
         public void Customer_record_reads_cents_as_yuan_the_primary_phone_and_the_creator_as_favourite()
         {
@@ -109,6 +194,114 @@ namespace Program.Tests.BrareRia
             Assert.Equal(123.45m, info.TotalBalance);
             Assert.Equal(2, info.PhoneId);
             Assert.True(info.IsFavorite);
+        }
+    }
+
+    /// <summary>
+    /// The online client reading the back end's replies (a server on this machine), and the demo
+    /// switch that sends the same calls to the demo data instead.
+    /// </summary>
+    [Collection(nameof(SessionLoginTests))]
+    public class SelroNexClientTests : IDisposable
+    {
+        private readonly HttpListener backEnd = new HttpListener();
+        private readonly string baseUrl;
+        private readonly string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
+        private readonly List<string> requests = new List<string>();
+        private Func<string, string> reply;
+
+        public SelroNexClientTests()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
+            LocalShopClient.Default.BaseUrl = baseUrl + "api";
+            Http.CurrentStoreId = "S1";
+            backEnd.Prefixes.Add(baseUrl);
+            backEnd.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = backEnd.GetContext();
+                        lock (requests) requests.Add(context.Request.Url.AbsolutePath);
+                        byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath));
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) when (!backEnd.IsListening)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            backEnd.Close();
+            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
+        }
+
+        private static SelroNexService2 Online()
+        {
+            var session = new UserSessionService(new ChangeNotifier());
+            return new SelroNexService2(new DrareriaHttpClient(session, new AuthSessionManager(session)), session);
+        }
+
+        [Fact]
+        public async Task Orders_of_a_customer_read_amounts_and_the_deposit_from_cents()
+        {
+            JObject order = new JObject
+            {
+                [ResourceStrings.Get(-1226177026)] = "SO-1",
+                [ResourceStrings.Get(-1226176636)] = "C9",
+                [ResourceStrings.Get(-1226174309)] = 12345,
+                [ResourceStrings.Get(-1226177904)] = 5000,
+                [ResourceStrings.Get(-1226150887)] = 1999
+            };
+            reply = path => new JObject { ["code"] = 10000, ["data"] = new JObject { ["records"] = new JArray(order) } }.ToString();
+
+            List<OrderModel> orders = await Online().GetCustomerOrdersByIdAsync("C9");
+
+            OrderModel read = Assert.Single(orders);
+            Assert.Equal("/api/crm/orders/page", Assert.Single(requests));
+            Assert.Equal("SO-1", read.OrderNo);
+            Assert.Equal(123.45m, read.TotalAmount);
+            Assert.Equal(50m, read.PaidAmount);
+            Assert.Equal(19.99m, read.DepositAmount);
+            Assert.Equal(ResourceStrings.Get(-1226150166), read.OrderMode);
+        }
+
+        [Fact]
+        public async Task Demo_mode_answers_from_the_demo_data_and_leaving_it_reads_the_catalogue_online()
+        {
+            JObject product = new JObject
+            {
+                [ResourceStrings.fqv(-1226176966)] = "P7",
+                [ResourceStrings.fqv(-1226177881)] = "灯箱",
+                [ResourceStrings.fqv(-1226153610)] = 1250,
+                [ResourceStrings.fqv(-1226177843)] = false
+            };
+            reply = path => new JObject
+            {
+                [ResourceStrings.fqv(-1226164381)] = 10000,
+                [ResourceStrings.fqv(-1226151058)] = new JObject { [ResourceStrings.fqv(-1226164401)] = new JArray(product) }
+            }.ToString();
+            var store = new FailoverSelroNexService(new SelroNexService(), Online());
+
+            store.SetUsingBackup(true);
+            List<Product> demo = await store.GetProductsAsync();
+            Assert.Empty(requests);
+            Assert.NotEmpty(demo);
+
+            store.SetUsingBackup(false);
+            Product online = Assert.Single(await store.GetProductsAsync());
+            Assert.Equal("/api/products", Assert.Single(requests));
+            Assert.Equal(new object[] { "P7", "灯箱", 1250L, false }, new object[] { online.ProductId, online.Name, online.SalePriceFen, online.IsActive });
         }
     }
 }
