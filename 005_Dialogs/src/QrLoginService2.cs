@@ -11,9 +11,9 @@ internal sealed partial class QrLoginService2 : IQrLoginService
     /// <summary>
     /// A null sessionProvider is accepted. In that case ConsumeQrLoginAsync skips the fse call.
     /// </summary>
-    public QrLoginService2(int timeoutMs, SessionProvider sessionProvider)
+    public QrLoginService2(int port, SessionProvider sessionProvider)
     {
-        client = new LocalServiceClient(timeoutMs);
+        client = new LocalServiceClient(port);
         this.sessionProvider = sessionProvider;
     }
 

@@ -1,12 +1,15 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using LordaFen.Bridge;
 using LordaFen.Services;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Program.Tests.BrareRia
@@ -104,6 +107,69 @@ namespace Program.Tests.BrareRia
 			Assert.Equal(installed, File.Exists(Path.Combine(root, "Modules", "HdPreview", "HdPreview.exe")));
 			Assert.Equal(installed ? "1.2.0" : null, manager.GetInstalledVersion("HdPreview"));
 		}
+
+		// The plug-in page's update check stages an SDK package only when it is newer than the
+		// installed one and matches its hash. The library, always newer, comes after it; the record
+		// of staged files, written as the run ends, tells that the run is over.
+		[Theory]
+		[InlineData("2.0.0", true, true)]
+		[InlineData("1.0.0", true, false)]
+		[InlineData("2.0.0", false, false)]
+		public async Task UpdateCheck_StagesOnlyANewerVerifiedPackage(string remoteSdk, bool hashMatches, bool staged)
+		{
+			string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+			string staging = Path.Combine(baseDir, Key(-1226076057));
+			string record = Path.Combine(baseDir, Key(-1226075105));
+			Directory.CreateDirectory(Path.Combine(baseDir, Key(-1226075621), "1.0.0"));
+			byte[] package = ZipOf("sdk.dll", "sdk");
+			string md5;
+			using (MD5 hash = MD5.Create())
+			{
+				md5 = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", string.Empty).ToLowerInvariant();
+			}
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+			probe.Stop();
+			HttpListener server = new HttpListener();
+			server.Prefixes.Add(url);
+			server.Start();
+			_ = Task.Run(() =>
+			{
+				while (server.IsListening)
+				{
+					HttpListenerContext context = server.GetContext();
+					context.Response.OutputStream.Write(package, 0, package.Length);
+					context.Response.Close();
+				}
+			});
+			JObject components = new JObject
+			{
+				[Key(-1226075636)] = remoteSdk, [Key(-1226075554)] = url + "sdk", [Key(-1226075578)] = hashMatches ? md5 : new string('0', 32),
+				[Key(-1226075181)] = "9.0.0", [Key(-1226075363)] = url + "library", [Key(-1226075391)] = md5
+			};
+			CatalogueClient client = new CatalogueClient { Catalogue = new JObject { [Key(-1226076051)] = 1, [Key(-1226075923)] = components }.ToString() };
+			try
+			{
+				new PackageUpdater(client).StartUpdate();
+				for (int i = 0; i < 100 && !File.Exists(record); i++)
+				{
+					await Task.Delay(100);
+				}
+
+				Assert.True(File.Exists(record));
+				Assert.Equal(staged, File.Exists(Path.Combine(staging, Key(-1226075621), remoteSdk, "sdk.dll")));
+			}
+			finally
+			{
+				server.Close();
+				File.Delete(record);
+				Directory.Delete(staging, true);
+				Directory.Delete(Path.Combine(baseDir, Key(-1226075621)), true);
+			}
+		}
+
+		private static string Key(int id) => ResourceStrings.fqv(id);
 
 		private static byte[] ZipOf(string entryName, string content)
 		{
