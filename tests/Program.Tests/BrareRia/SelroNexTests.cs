@@ -199,14 +199,14 @@ namespace Program.Tests.BrareRia
 
     /// <summary>
     /// The online client reading the back end's replies (a server on this machine), and the demo
-    /// switch that sends the same calls to the demo data instead.
+    /// switch that sends the same calls to the demo data instead. It points DRARERIA_API_BASE_URL at
+    /// its server for one call, so it runs in the session tests' collection, not beside them.
     /// </summary>
     [Collection(nameof(SessionLoginTests))]
     public class SelroNexClientTests : IDisposable
     {
         private readonly HttpListener backEnd = new HttpListener();
         private readonly string baseUrl;
-        private readonly string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
         private readonly List<string> requests = new List<string>();
         private Func<string, string> reply;
 
@@ -216,7 +216,6 @@ namespace Program.Tests.BrareRia
             probe.Start();
             baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
             LocalShopClient.Default.BaseUrl = baseUrl + "api";
             Http.CurrentStoreId = "S1";
             backEnd.Prefixes.Add(baseUrl);
@@ -243,13 +242,14 @@ namespace Program.Tests.BrareRia
         public void Dispose()
         {
             backEnd.Close();
-            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
         }
 
+        // The store calls read here go out on the client's own connection; its session client only
+        // carries the sign-in, so the attached flavour (a token from the local host) will do.
         private static SelroNexService2 Online()
         {
             var session = new UserSessionService(new ChangeNotifier());
-            return new SelroNexService2(new DrareriaHttpClient(session, new AuthSessionManager(session)), session);
+            return new SelroNexService2(new DrareriaHttpClient(session, new TokenAuthenticator(0, new SessionProvider(session))), session);
         }
 
         [Fact]
@@ -299,7 +299,19 @@ namespace Program.Tests.BrareRia
             Assert.NotEmpty(demo);
 
             store.SetUsingBackup(false);
-            Product online = Assert.Single(await store.GetProductsAsync());
+            string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
+            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
+            List<Product> products;
+            try
+            {
+                products = await store.GetProductsAsync();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
+            }
+
+            Product online = Assert.Single(products);
             Assert.Equal("/api/products", Assert.Single(requests));
             Assert.Equal(new object[] { "P7", "灯箱", 1250L, false }, new object[] { online.ProductId, online.Name, online.SalePriceFen, online.IsActive });
         }
