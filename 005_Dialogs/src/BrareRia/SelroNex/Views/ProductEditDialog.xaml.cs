@@ -224,7 +224,7 @@ namespace BrareRia.SelroNex.Views
             {
                 // The identifier must match the DialogHost Identifier in the XAML. Any exception
                 // from showing the panel is swallowed.
-                await DialogHost.Show(panel, "ProductEditDialog");
+                await DialogHost.Show(panel, "StopEditConfirmDialogHost");
             }
             catch
             {
@@ -257,6 +257,11 @@ namespace BrareRia.SelroNex.Views
                 MessageBox.Show("刷新价格体系失败：" + ex.Message, "提示",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private void ApplyReference_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel().ApplyReferenceIfShown();
         }
 
         private void ToggleAttachmentAdd()
