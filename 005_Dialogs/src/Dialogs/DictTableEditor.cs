@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DrareriaShared.UI.Controls;
 using BrareRia.SelroNex.ViewModels;
 using MaterialDesignThemes.Wpf;
 
@@ -49,6 +50,22 @@ namespace Dialogs
             // A null result lets the caller tell cancel apart from a save.
             DialogHost.Close(DialogIds.SelroNexRootDialog, null);
         }
-    }
 
+        // Rows are reordered by dragging their grip (ListDragSort); the copy is what Save sends.
+        private void OnGripDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => ListDragSort.GripDown(sender, e);
+
+        private void OnGripUp(object sender, System.Windows.Input.MouseButtonEventArgs e) => ListDragSort.GripUp(sender, e);
+
+        private void OnGripMove(object sender, System.Windows.Input.MouseEventArgs e) => ListDragSort.GripMove(sender, e);
+
+        private void OnListDragOver(object sender, DragEventArgs e) => ListDragSort.DragOver((ItemsControl)sender, e);
+
+        private void OnListDrop(object sender, DragEventArgs e)
+        {
+            if (ListDragSort.TryDrop((ItemsControl)sender, e, out int oldIndex, out int newIndex))
+            {
+                _items.Move(oldIndex, newIndex);
+            }
+        }
+    }
 }

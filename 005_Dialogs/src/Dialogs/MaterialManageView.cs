@@ -57,5 +57,22 @@ namespace Dialogs
         {
             DialogHost.Close(MaterialManageViewModel.DialogHostName);
         }
+
+        // Rows are reordered by dragging their grip (ListDragSort); the copy is what Save sends.
+        private void OnGripDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => ListDragSort.GripDown(sender, e);
+
+        private void OnGripUp(object sender, System.Windows.Input.MouseButtonEventArgs e) => ListDragSort.GripUp(sender, e);
+
+        private void OnGripMove(object sender, System.Windows.Input.MouseEventArgs e) => ListDragSort.GripMove(sender, e);
+
+        private void OnListDragOver(object sender, DragEventArgs e) => ListDragSort.DragOver((ItemsControl)sender, e);
+
+        private void OnListDrop(object sender, DragEventArgs e)
+        {
+            if (ListDragSort.TryDrop((ItemsControl)sender, e, out int oldIndex, out int newIndex))
+            {
+                materials.Move(oldIndex, newIndex);
+            }
+        }
     }
 }
