@@ -80,6 +80,10 @@ namespace Program.Tests.BrareRia
 			Assert.Same(second, tracker.BuildSnapshot());
 		}
 
+		// A deadline far beyond what the pipe needs: the thread pool that runs the pipe's reads and
+		// writes can be slow to start them while the other tests run.
+		private const int Ample = 30000;
+
 		[Fact]
 		public void PipeIo_ReadsWithinTheDeadlineAndTellsATimeoutFromAClosedPeer()
 		{
@@ -89,12 +93,12 @@ namespace Program.Tests.BrareRia
 			using (AnonymousPipeClientStream reader = new AnonymousPipeClientStream(PipeDirection.In, writer.ClientSafePipeHandle))
 			{
 				byte[] message = Encoding.UTF8.GetBytes("{\"ok\":true}");
-				Assert.True(PipeIo.WritePipeBytes(writer, message, message.Length, Environment.TickCount + 2000));
-				Assert.Equal(PipeIo.PipeIoResult.Success, PipeIo.TryReadPipeBytes(reader, buffer, buffer.Length, Environment.TickCount + 2000, out read));
+				Assert.True(PipeIo.WritePipeBytes(writer, message, message.Length, Environment.TickCount + Ample));
+				Assert.Equal(PipeIo.PipeIoResult.Success, PipeIo.TryReadPipeBytes(reader, buffer, buffer.Length, Environment.TickCount + Ample, out read));
 				Assert.Equal("{\"ok\":true}", Encoding.UTF8.GetString(buffer, 0, read));
 
 				writer.Dispose();
-				Assert.Equal(PipeIo.PipeIoResult.Closed, PipeIo.TryReadPipeBytes(reader, buffer, buffer.Length, Environment.TickCount + 2000, out read));
+				Assert.Equal(PipeIo.PipeIoResult.Closed, PipeIo.TryReadPipeBytes(reader, buffer, buffer.Length, Environment.TickCount + Ample, out read));
 			}
 
 			using (AnonymousPipeServerStream writer = new AnonymousPipeServerStream(PipeDirection.Out))

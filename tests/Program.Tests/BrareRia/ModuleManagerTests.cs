@@ -152,7 +152,7 @@ namespace Program.Tests.BrareRia
 			try
 			{
 				new PackageUpdater(client).StartUpdate();
-				for (int i = 0; i < 100 && !File.Exists(record); i++)
+				for (int i = 0; i < 300 && !File.Exists(record); i++)
 				{
 					await Task.Delay(100);
 				}

@@ -228,9 +228,17 @@ namespace Program.Tests.BrareRia
                     {
                         HttpListenerContext context = backEnd.GetContext();
                         lock (requests) requests.Add(context.Request.Url.AbsolutePath);
-                        byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath));
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
+                        // A request that fails here fails its test, not the test host.
+                        try
+                        {
+                            byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath));
+                            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                            context.Response.Close();
+                        }
+                        catch (Exception)
+                        {
+                            context.Response.Abort();
+                        }
                     }
                 }
                 catch (Exception) when (!backEnd.IsListening)

@@ -13,24 +13,23 @@ using Xunit;
 namespace Program.Tests.BrareRia
 {
 	// One class, so the tests that share the token file and the back end run one after another; it
-	// points DRARERIA_API_BASE_URL at its own back end, so it runs alone.
+	// points DRARERIA_API_BASE_URL at its own back end, so it runs alone. The back end is started once
+	// and kept: the program keeps the URLs it builds from the base URL.
 	[CollectionDefinition(nameof(SessionLoginTests), DisableParallelization = true)]
 	[Collection(nameof(SessionLoginTests))]
 	public class SessionLoginTests : IDisposable
 	{
-		private static readonly string BaseUrl = PickBaseUrl();
-		private readonly HttpListener backEnd = new HttpListener();
-		private Func<string, JObject, string> reply;
+		private static readonly string BaseUrl = StartBackEnd();
+		private static Func<string, JObject, string> reply;
 
 		public SessionLoginTests()
 		{
 			new TokenStore().ClearTokens();
-			StartBackEnd();
 		}
 
 		public void Dispose()
 		{
-			backEnd.Close();
+			reply = null;
 			new TokenStore().ClearTokens();
 		}
 
@@ -158,7 +157,7 @@ namespace Program.Tests.BrareRia
 		}
 
 		// The web back end on this machine; every program URL built from DrareriaEnvironment points here.
-		private static string PickBaseUrl()
+		private static string StartBackEnd()
 		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
@@ -166,31 +165,30 @@ namespace Program.Tests.BrareRia
 			probe.Stop();
 			string url = "http://127.0.0.1:" + port + "/";
 			Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", url);
-			return url;
-		}
-
-		private void StartBackEnd()
-		{
-			backEnd.Prefixes.Add(BaseUrl);
+			HttpListener backEnd = new HttpListener();
+			backEnd.Prefixes.Add(url);
 			backEnd.Start();
 			new Thread(() =>
 			{
-				try
+				while (true)
 				{
-					while (true)
+					HttpListenerContext context = backEnd.GetContext();
+					// A request that fails here fails its test, not the test host.
+					try
 					{
-						HttpListenerContext context = backEnd.GetContext();
 						string text = new StreamReader(context.Request.InputStream).ReadToEnd();
 						JObject body = string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text);
 						byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath, body));
 						context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 						context.Response.Close();
 					}
-				}
-				catch (Exception) when (!backEnd.IsListening)
-				{
+					catch (Exception)
+					{
+						context.Response.Abort();
+					}
 				}
 			}) { IsBackground = true }.Start();
+			return url;
 		}
 	}
 }
