@@ -36,7 +36,7 @@ internal static class NumericInputValidator
         {
             if (candidateChar < '0' || candidateChar > '9')
             {
-                if (!acceptsDecimal && candidateChar == '.')
+                if (acceptsDecimal && candidateChar == '.')
                 {
                     if (++decimalCount > 1)
                     {

@@ -116,26 +116,11 @@ namespace BrareRia.SelroNex.Views
 
         /// <summary>
         /// Whether the box's text with <paramref name="input"/> in place of its selection is still
-        /// a number: digits, and with <paramref name="allowDecimal"/> one decimal point.
+        /// a number (NumericInputValidator).
         /// </summary>
         private static bool IsPriceInputAllowed(TextBox textBox, string input, bool allowDecimal)
         {
-            string text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, input ?? string.Empty);
-            int points = 0;
-            foreach (char c in text)
-            {
-                if (c == '.' && allowDecimal && ++points == 1)
-                {
-                    continue;
-                }
-
-                if (c < '0' || c > '9')
-                {
-                    return false;
-                }
-            }
-
-            return true;
+            return NumericInputValidator.IsValidNumericInput(textBox.Text, textBox.SelectionStart, textBox.SelectionLength, input, allowDecimal);
         }
 
         public void SetPickerOptions(
