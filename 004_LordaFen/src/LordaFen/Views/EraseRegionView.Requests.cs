@@ -12,7 +12,7 @@ namespace LordaFen.Views
     public partial class EraseRegionView
     {
         /// <summary>The local inference module the local erase runs on.</summary>
-        private const string EraseModuleName = "LocalErase";
+        private const string EraseModuleName = EraseLocalPolicy.LocalModuleName;
 
         /// <summary>Sends the erase body to the erase service; the result image's local path.</summary>
         private string RunEraseRequest(string requestJson)
@@ -64,7 +64,7 @@ namespace LordaFen.Views
         /// <summary>Opens the module page where the local erase module is installed.</summary>
         private void StartModuleInstall(IModuleService moduleService)
         {
-            moduleService.NavigateToModulePage(EraseModuleName, "本地擦除");
+            moduleService.NavigateToModulePage(EraseModuleName, EraseLocalPolicy.LocalTitle);
         }
     }
 }

@@ -6,7 +6,6 @@ namespace LordaFen.Services.CanvasBoard
     {
         public const string Folder = "CanvasBoard";
         public const string BoardsFolder = "boards";
-        public const string BoardFileName = "board.json";
         public const string ImageFilePrefix = "img_";
         public const string TempSuffix = ".tmp";
         public const string BoardIdPrefix = "board_";

@@ -34,7 +34,7 @@ namespace LordaFen.Services.CanvasBoard
             // contain no path separators.
             this.SetBoardId(string.IsNullOrWhiteSpace(boardId) ? NewBoardId() : boardId);
             this.boardFolderPath = Path.Combine(BoardsRootOf(rootFolderPath), this.BoardId);
-            this.boardFilePath = Path.Combine(this.boardFolderPath, CanvasBoardPaths.BoardFileName);
+            this.boardFilePath = Path.Combine(this.boardFolderPath, CanvasBoardFileFormat.BoardFileName);
         }
 
         /// <summary>Resolves the root through <see cref="DefaultRootOverride"/> when one is set,
@@ -110,7 +110,7 @@ namespace LordaFen.Services.CanvasBoard
             if (dto == null) return null;
             // Kind is compared ignoring case; every dropped entry except a null one adds to
             // SkippedObjects.
-            if (!string.Equals(dto.Kind, CanvasObjectKindNames.Image, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(dto.Kind, CanvasBoardFileFormat.KindImage, StringComparison.OrdinalIgnoreCase))
             { LocalLogger.Warn("CanvasBoardStore", "skip: item unknown type: " + dto.Kind); result.SkippedObjects++; return null; }
             if (dto.Image == null)
             { LocalLogger.Warn("CanvasBoardStore", "skipped because image block missing: " + dto.Id); result.SkippedObjects++; return null; }
@@ -277,7 +277,7 @@ namespace LordaFen.Services.CanvasBoard
             // and UpsertObject treats as failure.
             if (obj is ImageObject img)
             {
-                dto.Kind = CanvasObjectKindNames.Image;
+                dto.Kind = CanvasBoardFileFormat.KindImage;
                 dto.Image = new CanvasImageDto
                 {
                     ArtifactId = img.ArtifactId,
