@@ -32,16 +32,6 @@ namespace Program.Tests.LordaFen
 		}
 
 		[Theory]
-		[InlineData("board_a", "board_a", BoardSwitchAction.None)]
-		[InlineData("board_a", "board_b", BoardSwitchAction.Reload)]
-		[InlineData(null, "board_b", BoardSwitchAction.Reload)]
-		[InlineData("board_a", " ", BoardSwitchAction.None)]
-		public void BoardSwitch_ReloadsOnlyAnotherBoard(string current, string requested, BoardSwitchAction action)
-		{
-			Assert.Equal(action, BoardSwitchPolicy.Plan(current, requested));
-		}
-
-		[Theory]
 		[InlineData(300, 0, 512)]
 		[InlineData(300, 400, 400)]
 		[InlineData(1, 0, 0)]

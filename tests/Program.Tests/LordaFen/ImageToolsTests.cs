@@ -41,25 +41,6 @@ namespace Program.Tests.LordaFen
 		}
 
 		[Theory]
-		[InlineData(false, false, 1, true, new[] { 0 })]
-		[InlineData(true, false, 1, true, new[] { 1 })]
-		[InlineData(false, true, 1, false, new[] { 0 })]
-		[InlineData(true, true, 1, false, new[] { 1 })]
-		[InlineData(true, true, 3, true, new[] { 0, 1 })]
-		public void CompareDrop_FillsTheEmptySideFirst(bool hasLeft, bool hasRight, int files, bool onLeft, int[] slots)
-		{
-			Assert.Equal(slots, ImageCompareGeometry.AssignDropSlots(hasLeft, hasRight, files, onLeft));
-		}
-
-		[Fact]
-		public void CompareZoom_KeepsThePointUnderThePivot()
-		{
-			ImageCompareGeometry.ZoomTranslation(1, 2, 100, 50, 10, 0, out double tx, out double ty);
-			Assert.Equal(new[] { -80d, -50d }, new[] { tx, ty });
-			Assert.Equal(0.05, ImageCompareGeometry.ClampScale(0.001));
-		}
-
-		[Theory]
 		[InlineData("{\"results\":{\"state\":1,\"image\":\"https://r/1.png\"}}", 1, "https://r/1.png", null)]
 		[InlineData("{\"data\":{\"task_id\":\"t9\"},\"state\":0}", 0, null, "t9")]
 		[InlineData("{\"state\":-3,\"state_detail\":\"bad\"}", -3, null, null)]

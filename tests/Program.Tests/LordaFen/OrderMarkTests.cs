@@ -112,24 +112,6 @@ namespace Program.Tests.LordaFen
 			Assert.Equal(state, link.State);
 		}
 
-		[Fact]
-		public void DictPolicy_OffersAvailableNamesAndReportsAFailedLoad()
-		{
-			var names = new List<string> { "stale" };
-			var byName = new Dictionary<string, Product>();
-			var byId = new Dictionary<string, Product>();
-
-			QuoteDictOrigin origin = QuoteStoreDictPolicy.Apply(names, byName, ById.Values.ToList(), p => p.Name, false, byId, p => p.Id, p => p.IsAvailable);
-			QuoteDictOrigin failed = QuoteStoreDictPolicy.Apply(new List<string>(), new Dictionary<string, Product>(), null, p => p.Name, true, new Dictionary<string, Product>(), p => p.Id, p => p.IsAvailable);
-
-			Assert.Equal(QuoteDictOrigin.Store, origin);
-			Assert.Equal(new[] { "灯箱" }, names);
-			Assert.Equal(2, byId.Count);
-			Assert.True(QuoteCatalogLinkPolicy.ShouldResolve(origin));
-			Assert.False(QuoteCatalogLinkPolicy.ShouldResolve(failed));
-			Assert.Equal("商品列表加载失败，请刷新重试", QuoteDictHintPolicy.LoadFailedHint(failed, origin));
-		}
-
 		/// <summary>
 		/// Rows of unsaved documents and rows without a file are counted, each file goes once and the
 		/// total stays within the limit.

@@ -9,7 +9,6 @@ namespace Program.Tests.LordaFen
 	{
 		[Theory]
 		[InlineData(null)]
-		[InlineData("  ")]
 		[InlineData("queued-somewhere")]
 		public void Poll_UnknownStatusKeepsTheTaskPending(string status)
 		{

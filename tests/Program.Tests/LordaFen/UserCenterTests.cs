@@ -21,14 +21,7 @@ namespace Program.Tests.LordaFen
 
 			Assert.Equal(verdict, result.Verdict);
 			Assert.Equal(verdict == SessionVerdict.LoggedOut, SessionProbe.ShouldRequestQr(result.Verdict));
-		}
-
-		[Fact]
-		public void SessionProbe_LoggedInCarriesTheUser()
-		{
-			SessionProbeResult result = SessionProbe.FromResponse(new HttpProxyResponse { Success = true, StatusCode = 200, Body = "{\"code\":10000,\"data\":{\"user\":{\"uid\":\"u1\"}}}" });
-
-			Assert.Equal("u1", (string)result.UserInfo["uid"]);
+			if (verdict == SessionVerdict.LoggedIn) Assert.Equal("u1", (string)result.UserInfo["uid"]);
 		}
 	}
 }

@@ -1,0 +1,25 @@
+using LordaFen.Services;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Program.Tests.LordaFen
+{
+	public class PromptTemplateTests
+	{
+		/// <summary>
+		/// A template's status is read by name in any case or by its number; anything else counts
+		/// as published, so the template stays usable.
+		/// </summary>
+		[Theory]
+		[InlineData("\"UNLISTED\"", PromptTemplateStatus.Unlisted)]
+		[InlineData("3", PromptTemplateStatus.Deleted)]
+		[InlineData("\"archived\"", PromptTemplateStatus.Published)]
+		[InlineData("null", PromptTemplateStatus.Published)]
+		public void Status_ReadsNamesAndNumbersAndDefaultsToPublished(string status, PromptTemplateStatus expected)
+		{
+			var summary = JsonConvert.DeserializeObject<PromptTemplateSummaryDto>("{\"templateId\":\"t1\",\"status\":" + status + "}");
+
+			Assert.Equal(expected, summary.Status);
+		}
+	}
+}
