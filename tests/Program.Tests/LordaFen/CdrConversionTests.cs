@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using LordaFen.Services.CdrAgent;
 using SilverUtil.SilverPathUtil;
 using Xunit;
@@ -16,9 +15,8 @@ namespace Program.Tests.LordaFen
 		[Fact]
 		public void Settings_AreKeptAndAMissingOutputFolderFallsBackToTheDesktop()
 		{
-			Assembly plugin = typeof(MockChatAgent).Assembly;
-			Type store = plugin.GetType("SettingsStore");
-			Type model = plugin.GetType("LordaFen.Common.Models.CdrFileCvtSettingsModel");
+			Type store = typeof(MockChatAgent).Assembly.GetType("SettingsStore");
+			Type model = store.Assembly.GetType("LordaFen.Common.Models.CdrFileCvtSettingsModel");
 			string file = Path.Combine(new SilverRootPath().RootFolderPath, "Pluginconfig", "2025", "LordaFenSettingsCommon2.json");
 			byte[] kept = File.Exists(file) ? File.ReadAllBytes(file) : null;
 			try
