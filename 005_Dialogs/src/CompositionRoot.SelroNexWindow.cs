@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using BrareRia.SelroNex.ViewModels;
@@ -66,13 +68,17 @@ namespace BrareRia
 
             if (design?.Lines != null && design.Lines.Count > 0)
             {
+                // The lines keep the marks of the designs they came from.
+                List<string> markGuids = design.Lines.Select(line => line.MarkGuid).ToList();
                 if (order != null)
                 {
                     dialog.AddDesignLines(design.Lines);
+                    dialog.ApplyMarkGuidsFromEnd(markGuids);
                 }
                 else
                 {
                     dialog.LoadDesignLines(design.Lines);
+                    dialog.ApplyMarkGuids(markGuids);
                 }
             }
 

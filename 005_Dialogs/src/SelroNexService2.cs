@@ -432,6 +432,11 @@ internal sealed partial class SelroNexService2 : ISelroNexService
                 {
                     lineObj[ResourceStrings.fqv(-1226150433)] = line.LineId;
                 }
+                // The mark of the design a line came from, under the key ParseOrderLine reads it.
+                if (!string.IsNullOrEmpty(line.MarkGuid))
+                {
+                    lineObj[ResourceStrings.fqv(-1226150110)] = line.MarkGuid;
+                }
                 // An explicit image path wins; the copy flag is sent only without a path and only
                 // when a product id exists.
                 if (!string.IsNullOrEmpty(line.ImagePath))
