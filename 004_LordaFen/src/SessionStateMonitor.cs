@@ -117,15 +117,6 @@ internal sealed class SessionStateMonitor : IDisposable
         ApplySnapshot(UserSessionSnapshot.Empty);
     }
 
-    /// <summary>
-    /// A request came back unauthorised: the login is announced as expired, which resets this
-    /// session and sends the user back to the login panel.
-    /// </summary>
-    public void kty()
-    {
-        DrareriaSessionEvents.RaiseLoginExpired();
-    }
-
     private void OnExternalSessionChanged(object sender, EventArgs e)
     {
         RefreshSessionAsync();

@@ -236,7 +236,7 @@ namespace LordaFen.ViewModels
                 throw new InvalidOperationException(httpProxyResponse.ErrorMessage ?? "HTTP 请求失败");
             }
             // Authorization failures get their own exception type so GenerateAiImageAsync can call
-            // authSession.kty() and show the message without a prefix. This check comes after the
+            // authSession.ResetSession() and show the message without a prefix. This check comes after the
             // transport check, so a failed transport never reaches it.
             if (httpProxyResponse.StatusCode == 401 || httpProxyResponse.StatusCode == 403)
             {
