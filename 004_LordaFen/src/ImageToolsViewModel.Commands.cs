@@ -23,22 +23,10 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>The contour offset trace tool shown on this page.</summary>
     public ContourTraceViewModel ContourTrace { get; } = new ContourTraceViewModel();
 
-    /// <summary>The connected CorelDRAW service, or null after a "not connected" toast.</summary>
-    private static ICdrService ConnectedService()
-    {
-        ICdrService service = CdrServiceLocator.Current;
-        if (service == null || !service.IsConnected)
-        {
-            ToastNotifier.ShowToast(service?.GetHostWindowHandle() ?? IntPtr.Zero, "未连接 Cdr", true, 2500);
-            return null;
-        }
-        return service;
-    }
-
     /// <summary>智能抠图（云端）：结果置于原图之上。</summary>
     private async void OnImageCutout()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         IntPtr hwnd = service.GetHostWindowHandle();
         IDrareriaSessionProvider session = AttachBridge.Services?.Session;
@@ -59,7 +47,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>拆分透明素材包。</summary>
     private async void OnImageBreakPngElement()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         await BreakPngSubmit.RunAsync(service, service.GetHostWindowHandle());
     }
@@ -67,7 +55,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>素材提取：本地抠除纯色背景。</summary>
     private async void OnMaterialExtraction()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         IntPtr hwnd = service.GetHostWindowHandle();
         string source = SelectedBitmapExport.Export(service, true, ".png", CutoutUnitPolicy.ExportMaxEdgePixels, out var shapes, out var reason);
@@ -144,7 +132,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>火山引擎放大：按放大规则提交，结果在任务中心。</summary>
     private async void OnImageUpscaleByVolcengine()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         IntPtr hwnd = service.GetHostWindowHandle();
         int scale = ImageUpscaleUnitPolicy.DefaultScale;
@@ -182,7 +170,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>火山引擎超分（Pro，RecoveryImage）：上传后提交，结果在任务中心。</summary>
     private async void OnImageEnhanceByVolcengine()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         IntPtr hwnd = service.GetHostWindowHandle();
         int mode = ImageUpscaleUnitPolicy.DefaultMode;
@@ -225,7 +213,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>擦除区域窗口。</summary>
     private async void OnOpenEraseRegionWindow()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         await EraseRegionSubmit.SubmitFromSelectionAsync(service, service.GetHostWindowHandle(), false);
     }
@@ -233,7 +221,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>框选重绘窗口（擦除窗口的重绘模式）。</summary>
     private async void OnOpenInpaintRegionWindow()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         await EraseRegionSubmit.SubmitFromSelectionAsync(service, service.GetHostWindowHandle(), true);
     }
@@ -241,7 +229,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>PicWish 文字水印去除。</summary>
     private async void OnPicWishPhotoEnhancerText()
     {
-        ICdrService service = ConnectedService();
+        ICdrService service = CdrServiceLocator.RequireConnected();
         if (service == null) return;
         await WatermarkRemoveSubmit.SubmitFromSelectionAsync(service, service.GetHostWindowHandle());
     }
