@@ -95,8 +95,8 @@ internal sealed partial class BridgeSettingsViewModel
     /// </summary>
     private async Task SetManualMode(bool enabled)
     {
-        ICdrService svc = CdrServiceLocator.Current;
-        if (svc == null || !svc.IsConnected)
+        ICdrService svc = CdrServiceLocator.Connected;
+        if (svc == null)
         {
             if (enabled) SetIsManualModeWithoutNotifyHost(false);
             return;
@@ -119,8 +119,8 @@ internal sealed partial class BridgeSettingsViewModel
         int caps = 0;
         try
         {
-            ICdrService svc = CdrServiceLocator.Current;
-            if (svc == null || !svc.IsConnected)
+            ICdrService svc = CdrServiceLocator.Connected;
+            if (svc == null)
             {
                 return;
             }

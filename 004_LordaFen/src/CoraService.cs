@@ -11,8 +11,8 @@ internal static class CoraService
         /// <summary>The active document's pages (sizes in mm); null when CorelDRAW is not connected.</summary>
         public static Task<CdrPagesInfo> LoadPagesAsync()
         {
-            ICdrService svc = CdrServiceLocator.Current;
-            if (svc == null || !svc.IsConnected)
+            ICdrService svc = CdrServiceLocator.Connected;
+            if (svc == null)
             {
                 return Task.FromResult<CdrPagesInfo>(null);
             }
