@@ -83,8 +83,7 @@ namespace LordaFen.Services.CanvasBoard
                 {
                     if (dto == null || dto.Image == null) continue;
                     info.ObjectCount++;
-                    string path = string.IsNullOrWhiteSpace(dto.Image.LocalFile) ? null
-                        : (Path.IsPathRooted(dto.Image.LocalFile) ? dto.Image.LocalFile : Path.Combine(store.BoardFolderPath, dto.Image.LocalFile));
+                    string path = store.ResolveImagePath(dto.Image.LocalFile);
                     // The cover is the first image whose file is still there.
                     if (info.CoverPath == null && path != null && File.Exists(path)) info.CoverPath = path;
                 }

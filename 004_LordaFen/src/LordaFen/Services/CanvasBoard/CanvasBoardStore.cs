@@ -131,7 +131,7 @@ namespace LordaFen.Services.CanvasBoard
             image.IsLocked = dto.IsLocked; image.IsVisible = dto.IsVisible; image.ParentId = dto.ParentId; image.PendingTaskId = dto.PendingTaskId; image.PendingRole = dto.PendingRole; image.ArtifactId = dto.Image.ArtifactId;
             return image;
         }
-        private string ResolveImagePath(string localFile)
+        internal string ResolveImagePath(string localFile)
         {
             if (string.IsNullOrWhiteSpace(localFile)) return null;
             // Relative names resolve against the board folder, matching what ToRelativePath
