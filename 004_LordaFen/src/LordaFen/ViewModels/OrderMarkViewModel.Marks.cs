@@ -45,7 +45,7 @@ namespace LordaFen.ViewModels
         /// Reads the selection's size (mm) for the naming preview; a single tagged shape also loads
         /// its product and material into the mark fields.
         /// </summary>
-        private async void RefreshSelection()
+        private async Task RefreshSelection()
         {
             ICdrService svc = CdrServiceLocator.Connected;
             if (svc == null)
@@ -499,7 +499,7 @@ namespace LordaFen.ViewModels
                 SetStatus("请先在 CorelDRAW 中选择要导出的对象", true);
                 return;
             }
-            RefreshSelection();
+            await RefreshSelection();
             bool toFolder = ExportSaveToFolder && HasCustomExportPath;
             string directory = toFolder ? ExportSaveDirectory : Path.Combine(Path.GetTempPath(), "LordaFenExport");
             Directory.CreateDirectory(directory);
