@@ -10,8 +10,6 @@ namespace LordaFen.Services.AiImage
     /// </summary>
     public static class GptImageCatalog
     {
-        public const string DefaultModelKey = "gpt-image-1";
-
         /// <summary>(key, label, points) of each model, in display order.</summary>
         public static readonly IReadOnlyList<Tuple<string, string, int>> Models = new[]
         {
