@@ -257,17 +257,20 @@ namespace LordaFen.ViewModels
         {
             string directory = GetThumbnailTempDirectory();
             var files = new List<CdrTaggedImageItem>();
-            await Task.Run(() =>
-            {
-                string envelope = tagExt.ExportTaggedImages(MarkTagKey, guids, directory, 256);
-                List<CdrTaggedImageItem> items;
-                string errorCode;
-                if (CdrMarkResponse.TryParseTaggedImages(envelope, out items, out errorCode))
-                {
-                    files.AddRange(items);
-                }
-            });
+            await ExportTaggedImagesAsync(tagExt, guids, directory, files);
             return MarkThumbnailPolicy.BuildMap(files, directory, File.ReadAllBytes);
+        }
+
+        /// <summary>Exports the marks' previews into the directory and adds the files CorelDRAW reports to files.</summary>
+        private static async Task ExportTaggedImagesAsync(ICdrMarkTagExt tagExt, List<string> guids, string directory, List<CdrTaggedImageItem> files)
+        {
+            string envelope = await Task.Run(() => tagExt.ExportTaggedImages(MarkTagKey, guids, directory, 256));
+            List<CdrTaggedImageItem> items;
+            string errorCode;
+            if (CdrMarkResponse.TryParseTaggedImages(envelope, out items, out errorCode))
+            {
+                files.AddRange(items);
+            }
         }
 
         private async Task BindLineToSelectionAsync(OrderLineSummary line)
@@ -346,13 +349,7 @@ namespace LordaFen.ViewModels
             var files = new List<CdrTaggedImageItem>();
             foreach (ThumbnailPageBatch batch in MarkThumbnailPolicy.BuildExportBatches(candidates))
             {
-                List<CdrTaggedImageItem> items;
-                string batchError;
-                string images = await Task.Run(() => tagExt.ExportTaggedImages(MarkTagKey, batch.Guids, directory, 256));
-                if (CdrMarkResponse.TryParseTaggedImages(images, out items, out batchError))
-                {
-                    files.AddRange(items);
-                }
+                await ExportTaggedImagesAsync(tagExt, batch.Guids, directory, files);
             }
             Dictionary<string, byte[]> byGuid = MarkThumbnailPolicy.BuildMap(files, directory, File.ReadAllBytes);
             var previews = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
