@@ -41,20 +41,7 @@ internal sealed partial class ExportViewModel
         }
     }
 
-    private IDrareriaStateStore State
-    {
-        get
-        {
-            try
-            {
-                return AttachBridge.Services?.State;
-            }
-            catch
-            {
-                return null;
-            }
-        }
-    }
+    private IDrareriaStateStore State => AttachBridge.Services?.State;
 
     private NamingTemplateLibrary ReadNamingLibrary()
     {
