@@ -1,4 +1,4 @@
-using System.Globalization;
+using DrareriaShared.UI.Services;
 
 namespace DrareriaShared.UI.Models
 {
@@ -35,16 +35,14 @@ namespace DrareriaShared.UI.Models
             decimal? upper = bounds != null && index >= 0 && index + 1 < bounds.Count ? bounds[index + 1] * scale : null;
             if (lower == 0m) lower = null;
             if (lower == null && upper == null) return "全部";
-            if (lower == null) return "≤ " + Format(upper.Value) + " " + unit;
+            if (lower == null) return "≤ " + DecimalFormatter.FormatDecimal(upper.Value) + " " + unit;
             if (plusOneForDecimal && book.Measure == PriceMeasure.Quantity && decimal.Truncate(lower.Value) == lower.Value)
             {
-                string first = Format(lower.Value + 1m);
-                return upper == null ? "≥ " + first + " " + unit : first + " ~ " + Format(upper.Value) + " " + unit;
+                string first = DecimalFormatter.FormatDecimal(lower.Value + 1m);
+                return upper == null ? "≥ " + first + " " + unit : first + " ~ " + DecimalFormatter.FormatDecimal(upper.Value) + " " + unit;
             }
-            if (upper == null) return "> " + Format(lower.Value) + " " + unit;
-            return Format(lower.Value) + " < x ≤ " + Format(upper.Value) + " " + unit;
+            if (upper == null) return "> " + DecimalFormatter.FormatDecimal(lower.Value) + " " + unit;
+            return DecimalFormatter.FormatDecimal(lower.Value) + " < x ≤ " + DecimalFormatter.FormatDecimal(upper.Value) + " " + unit;
         }
-
-        private static string Format(decimal value) => value.ToString("0.############", CultureInfo.InvariantCulture);
     }
 }

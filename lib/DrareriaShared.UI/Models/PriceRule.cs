@@ -21,7 +21,7 @@ namespace DrareriaShared.UI.Models
         public bool UsesSquareCentimeter => DisplayUnit == "平方厘米";
 
         /// <summary>How many display units make one base unit.</summary>
-        public decimal DisplayUnitScale => UsesCentimeter ? 100m : UsesSquareCentimeter ? 10000m : 1m;
+        public decimal DisplayUnitScale => PriceBookFormat.MeasureScale(null, DisplayUnit);
 
         public decimal DisplayUnitPriceYuan => UnitPriceFen / 100m / DisplayUnitScale;
 
