@@ -23,10 +23,8 @@ namespace DrareriaShared.UI.Models
                 return new QuoteLinkResult(id, name, string.IsNullOrEmpty(id) ? QuoteLinkState.Manual : QuoteLinkState.Linked);
             }
 
-            bool foreign = !string.IsNullOrEmpty(snapshot?.StoreId) && !string.IsNullOrEmpty(storeId)
-                && !string.Equals(snapshot.StoreId, storeId, StringComparison.Ordinal);
             T item = null;
-            if (!foreign && !string.IsNullOrEmpty(id) && byId != null)
+            if (!string.IsNullOrEmpty(id) && !QuoteStoreGuard.ShouldDropForeignId(id, snapshot.StoreId, storeId) && byId != null)
             {
                 byId.TryGetValue(id, out item);
             }
