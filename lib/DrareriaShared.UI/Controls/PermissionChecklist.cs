@@ -61,7 +61,7 @@ namespace DrareriaShared.UI.Controls
             if (_catalog?.Groups == null) return;
             foreach (var group in _catalog.Groups)
             {
-                _panel.Children.Add(new TextBlock { Text = group.GroupName ?? group.Label ?? group.Key, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 4) });
+                _panel.Children.Add(new TextBlock { Text = group.Label ?? group.Key, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 4) });
                 if (group.Tiers == null) continue;
                 foreach (var tier in group.Tiers)
                 {

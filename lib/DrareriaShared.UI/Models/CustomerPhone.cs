@@ -6,7 +6,6 @@ namespace DrareriaShared.UI.Models
 {
     public class CustomerPhone
     {
-        // TODO method Contains ['(string) => ~bool']
         public bool IsPrimary { get; set; }
         public string Label { get; set; }
         public string Masked { get; set; }

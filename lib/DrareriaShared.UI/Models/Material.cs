@@ -18,10 +18,8 @@ namespace DrareriaShared.UI.Models
         public string Name { get; set; }
         public string Remark { get; set; }
         public int SortOrder { get; set; }
-        // TODO method ToCreateJson ['() => argof:this.PostAsync#1', '() => argof:this.PutAsync#1']
         public string Unit { get; set; }
         public DateTime UpdatedAt { get; set; }
-        // TODO method FromJson ['(?) => ret:Task<Material> async', '(JToken) => arg:ERR:Material']
     
 
         /// <summary>Reads a material as the materials endpoint returns it.</summary>

@@ -7,7 +7,6 @@ namespace DrareriaShared.UI.Models
 {
     public class ProductCategory
     {
-        // TODO method AddDishRemindersFromString ['(?)']
         public string CategoryId { get; set; }
         public string Color { get; set; }
         public string Description { get; set; }
@@ -16,19 +15,7 @@ namespace DrareriaShared.UI.Models
         public string Name { get; set; }
         public int ProductCount { get; set; }
         public int SortOrder { get; set; }
-        // TODO method ToJson ['() => argof:Http.JsonContent#0']
     
-
-        /// <summary>Adds the reminders of a text that separates them by commas, semicolons or new lines.</summary>
-        public void AddDishRemindersFromString(string text)
-        {
-            if (string.IsNullOrEmpty(text)) return;
-            foreach (var part in text.Split(new[] { ',', '，', ';', '；', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var item = part.Trim();
-                if (item.Length > 0 && !DishRemindersRaw.Contains(item)) DishRemindersRaw.Add(item);
-            }
-        }
 
         /// <summary>The body that creates or updates this category.</summary>
         public JObject ToJson()

@@ -18,7 +18,6 @@ namespace DrareriaShared.UI.Models
         public bool CanViewProfit { get; set; }
         public string CreatedAt { get; set; }
         public string CurrentUser { get; set; }
-        // TODO method HasPermission ['(?)', '(?) => bool', '(string)']
         public string InviteeUid { get; set; }
         public bool IsActive { get; set; }
         public bool? IsOverflow { get; set; }
@@ -38,7 +37,6 @@ namespace DrareriaShared.UI.Models
         public int StaffId { get; set; }
         public string StaffNo { get; set; }
         public string Uid { get; set; }
-        // TODO method GetRoleDefaultPermissions ['(string) => argof:SelroNexPermission.ExpandTiers#0', '(string) => var']
     
 
         public bool IsCurrentUser { get; set; }

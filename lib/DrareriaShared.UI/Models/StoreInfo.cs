@@ -8,7 +8,6 @@ namespace DrareriaShared.UI.Models
     public class StoreInfo
     {
         public string AvatarUrl { get; set; }
-        // TODO method FirstOrDefault ['(?)']
         public bool IsCurrent { get; set; }
         public bool IsDefault { get; set; }
         public bool IsOwnedByMe { get; set; }
@@ -24,7 +23,6 @@ namespace DrareriaShared.UI.Models
         public string StoreName { get; set; }
         public bool IsSelected { get; set; }
         public string RelationType { get; set; }
-        // TODO method FromJson ['(JToken) => arg:ERR:StoreInfo', '(JToken) => ret:Task<StoreInfo> async']
     
 
         /// <summary>Reads a store as the stores endpoint returns it; null gives null.</summary>

@@ -100,19 +100,6 @@ namespace DrareriaShared.UI.Services
             return sb.ToString();
         }
 
-        /// <summary>The non-empty parts joined by commas.</summary>
-        public static string JoinStr(params string[] parts)
-        {
-            var sb = new StringBuilder();
-            foreach (var part in parts)
-            {
-                if (string.IsNullOrEmpty(part)) continue;
-                if (sb.Length > 0) sb.Append(',');
-                sb.Append(part);
-            }
-            return sb.ToString();
-        }
-
         /// <summary>Reads the two parts of a settings address object; false when it is not one.</summary>
         public static bool TryUnpackAddress(JToken address, out string bloodType, out string rhType)
         {
