@@ -60,7 +60,7 @@ namespace Aliyun.OSS
         public OssObject GetObject(string bucketName, string key)
         {
             HttpWebRequest request = this.CreateRequest("GET", bucketName, key, string.Empty);
-            return new OssObject(bucketName, key, Send(request));
+            return new OssObject(Send(request));
         }
 
         private HttpWebRequest CreateRequest(string method, string bucketName, string key, string contentType)

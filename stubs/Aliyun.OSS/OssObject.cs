@@ -9,17 +9,11 @@ namespace Aliyun.OSS
     {
         private readonly HttpWebResponse response;
 
-        internal OssObject(string bucketName, string key, HttpWebResponse response)
+        internal OssObject(HttpWebResponse response)
         {
-            this.BucketName = bucketName;
-            this.Key = key;
             this.response = response;
             this.Content = response.GetResponseStream();
         }
-
-        public string BucketName { get; }
-
-        public string Key { get; }
 
         public Stream Content { get; }
 

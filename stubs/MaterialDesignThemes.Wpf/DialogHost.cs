@@ -67,7 +67,7 @@ namespace MaterialDesignThemes.Wpf
             {
                 throw new InvalidOperationException("The DialogHost is already open.");
             }
-            host.session = new DialogSession(host, content);
+            host.session = new DialogSession(content);
             host.IsOpen = true;
             return host.session.Task;
         }
@@ -84,23 +84,14 @@ namespace MaterialDesignThemes.Wpf
             {
                 throw new InvalidOperationException("The DialogHost is not open.");
             }
-            host.CloseSession(host.session, parameter);
+            host.closeParameter = parameter;
+            host.IsOpen = false;
         }
 
         /// <summary>The session open on the host with that identifier, or null when it is closed.</summary>
         public static DialogSession GetDialogSession(object dialogIdentifier)
         {
             return Find(dialogIdentifier).session;
-        }
-
-        internal void CloseSession(DialogSession closing, object parameter)
-        {
-            if (closing != this.session || closing.IsEnded)
-            {
-                return;
-            }
-            this.closeParameter = parameter;
-            this.IsOpen = false;
         }
 
         private static DialogHost Find(object dialogIdentifier)
@@ -123,9 +114,9 @@ namespace MaterialDesignThemes.Wpf
             if ((bool)e.NewValue)
             {
                 // Set through IsOpen (or a binding) rather than Show: the session shows DialogContent.
-                if (host.session == null || host.session.IsEnded)
+                if (host.session == null)
                 {
-                    host.session = new DialogSession(host, host.DialogContent);
+                    host.session = new DialogSession(host.DialogContent);
                 }
                 host.closeParameter = null;
                 host.SetValue(ShownContentProperty, host.session.Content);
