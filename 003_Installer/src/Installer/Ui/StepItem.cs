@@ -1,19 +1,16 @@
 namespace Installer.Ui
 {
-	using System.ComponentModel;
-	using System.Runtime.CompilerServices;
+	using GalaSoft.MvvmLight;
 
 	/// <summary>
 	/// One step row of the progress window; the row template follows each change.
 	/// </summary>
-	public sealed class StepItem : INotifyPropertyChanged
+	public sealed class StepItem : ObservableObject
 	{
 		private string label;
 		private string extra;
 		private bool isActive;
 		private bool isDone;
-
-		public event PropertyChangedEventHandler PropertyChanged;
 
 		public string Label
 		{
@@ -37,12 +34,6 @@ namespace Installer.Ui
 		{
 			get { return this.isDone; }
 			set { this.Set(ref this.isDone, value); }
-		}
-
-		private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-		{
-			field = value;
-			this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		}
 	}
 }
