@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -15,10 +14,7 @@ namespace Program.Tests.BrareRia
 		public void HealthPush_SignsTheSessionInAndOut()
 		{
 			UserSessionService session = new UserSessionService();
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = LocalServer.FreePort();
 			new LocalHttpServer(port, new SessionProvider(session)).Start();
 
 			Post(port, "{\"loggedIn\":true,\"token\":\"t1\",\"session\":{\"UserUid\":\"u1\",\"Nickname\":\"Ann\"}}");

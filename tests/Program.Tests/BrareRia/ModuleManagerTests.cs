@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -127,13 +126,7 @@ namespace Program.Tests.BrareRia
 			{
 				md5 = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", string.Empty).ToLowerInvariant();
 			}
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-			probe.Stop();
-			HttpListener server = new HttpListener();
-			server.Prefixes.Add(url);
-			server.Start();
+			HttpListener server = LocalServer.Start(string.Empty, out string url);
 			_ = Task.Run(() =>
 			{
 				while (server.IsListening)

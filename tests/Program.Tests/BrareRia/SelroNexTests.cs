@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
@@ -205,46 +202,21 @@ namespace Program.Tests.BrareRia
     [Collection(nameof(SessionLoginTests))]
     public class SelroNexClientTests : IDisposable
     {
-        private readonly HttpListener backEnd = new HttpListener();
+        private readonly HttpListener backEnd;
         private readonly string baseUrl;
         private readonly List<string> requests = new List<string>();
         private Func<string, string> reply;
 
         public SelroNexClientTests()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            backEnd = LocalServer.Start(string.Empty, out baseUrl);
             LocalShopClient.Default.BaseUrl = baseUrl + "api";
             Http.CurrentStoreId = "S1";
-            backEnd.Prefixes.Add(baseUrl);
-            backEnd.Start();
-            new Thread(() =>
+            LocalServer.Serve(backEnd, request =>
             {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext context = backEnd.GetContext();
-                        lock (requests) requests.Add(context.Request.Url.AbsolutePath);
-                        // A request that fails here fails its test, not the test host.
-                        try
-                        {
-                            byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath));
-                            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                            context.Response.Close();
-                        }
-                        catch (Exception)
-                        {
-                            context.Response.Abort();
-                        }
-                    }
-                }
-                catch (Exception) when (!backEnd.IsListening)
-                {
-                }
-            }) { IsBackground = true }.Start();
+                lock (requests) requests.Add(request.Url.AbsolutePath);
+                return reply(request.Url.AbsolutePath);
+            });
         }
 
         public void Dispose()

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using BrareRia.Services;
 using LordaFen.Services;
@@ -159,35 +156,13 @@ namespace Program.Tests.BrareRia
 		// The web back end on this machine; every program URL built from DrareriaEnvironment points here.
 		private static string StartBackEnd()
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			string url = "http://127.0.0.1:" + port + "/";
+			HttpListener backEnd = LocalServer.Start(string.Empty, out string url);
 			Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", url);
-			HttpListener backEnd = new HttpListener();
-			backEnd.Prefixes.Add(url);
-			backEnd.Start();
-			new Thread(() =>
+			LocalServer.Serve(backEnd, request =>
 			{
-				while (true)
-				{
-					HttpListenerContext context = backEnd.GetContext();
-					// A request that fails here fails its test, not the test host.
-					try
-					{
-						string text = new StreamReader(context.Request.InputStream).ReadToEnd();
-						JObject body = string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text);
-						byte[] bytes = Encoding.UTF8.GetBytes(reply(context.Request.Url.AbsolutePath, body));
-						context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-						context.Response.Close();
-					}
-					catch (Exception)
-					{
-						context.Response.Abort();
-					}
-				}
-			}) { IsBackground = true }.Start();
+				string text = new StreamReader(request.InputStream).ReadToEnd();
+				return reply(request.Url.AbsolutePath, string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text));
+			});
 			return url;
 		}
 	}

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -54,14 +53,7 @@ namespace Program.Tests.Updater
 
 		private static HttpListener StartServer(int status, string body, out string url)
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			url = "http://127.0.0.1:" + port + "/version/";
-			HttpListener listener = new HttpListener();
-			listener.Prefixes.Add(url);
-			listener.Start();
+			HttpListener listener = LocalServer.Start("version/", out url);
 			Task.Run(() =>
 			{
 				HttpListenerContext context = listener.GetContext();
