@@ -2,6 +2,7 @@
 // coordinate unit, its selection, command groups and export of the selected bitmap.
 using System;
 using System.Collections.Generic;
+using System.Drawing.Imaging;
 using System.IO;
 
 namespace Corel.Interop.VGCore
@@ -59,23 +60,18 @@ namespace Corel.Interop.VGCore
                 throw new InvalidOperationException(this.Selection.Count == 0 ? "Nothing is selected." : "Only bitmaps can be exported.");
             }
             string source = bitmapShape.Bitmap.SourceFile;
-            if (filter == cdrFilter.cdrJPEG && !Bitmap.IsJpeg(source))
+            ImageFormat convertTo = filter == cdrFilter.cdrJPEG && !Bitmap.IsJpeg(source) ? ImageFormat.Jpeg
+                : filter == cdrFilter.cdrPNG && !Bitmap.IsPng(source) ? ImageFormat.Png
+                : null;
+            if (convertTo == null)
             {
-                using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
-                {
-                    image.Save(fileName, System.Drawing.Imaging.ImageFormat.Jpeg);
-                }
+                File.Copy(source, fileName, true);
                 return;
             }
-            if (filter == cdrFilter.cdrPNG && !Bitmap.IsPng(source))
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
             {
-                using (System.Drawing.Image image = System.Drawing.Image.FromFile(source))
-                {
-                    image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
-                }
-                return;
+                image.Save(fileName, convertTo);
             }
-            File.Copy(source, fileName, true);
         }
     }
 }
