@@ -85,7 +85,8 @@ namespace SilverUtil.FileUpload
             }
             if (!result.Success)
             {
-                throw new FileRecordException(result.StatusCode, ReadCode(result.ErrorMessage), ReadMessage(result.ErrorMessage) ?? result.ErrorMessage);
+                JObject refusal = TryParse(result.ErrorMessage);
+                throw new FileRecordException(result.StatusCode, ReadCode(refusal), ReadMessage(refusal) ?? result.ErrorMessage);
             }
             JObject envelope;
             try
@@ -96,10 +97,10 @@ namespace SilverUtil.FileUpload
             {
                 throw new FileRecordException(result.StatusCode, 0, "file record answer is not JSON");
             }
-            int code = envelope.Value<int?>("code") ?? 0;
+            int code = ReadCode(envelope);
             if (code != FileRecordApi.SuccessCode)
             {
-                throw new FileRecordException(result.StatusCode, code, envelope.Value<string>("msg") ?? envelope.Value<string>("message"));
+                throw new FileRecordException(result.StatusCode, code, ReadMessage(envelope));
             }
             JToken data = envelope["data"];
             if (data == null || data.Type != JTokenType.Object)
@@ -109,15 +110,13 @@ namespace SilverUtil.FileUpload
             return data;
         }
 
-        private static int ReadCode(string body)
+        private static int ReadCode(JObject envelope)
         {
-            JObject envelope = TryParse(body);
             return envelope == null ? 0 : envelope.Value<int?>("code") ?? 0;
         }
 
-        private static string ReadMessage(string body)
+        private static string ReadMessage(JObject envelope)
         {
-            JObject envelope = TryParse(body);
             return envelope == null ? null : envelope.Value<string>("msg") ?? envelope.Value<string>("message");
         }
 
