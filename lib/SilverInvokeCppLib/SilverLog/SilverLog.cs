@@ -23,7 +23,7 @@ namespace SilverInvokeCppLib.SilverLog
 		/// <summary>
 		/// %LOCALAPPDATA%\Drareria\Log\SilverSystem.log
 		/// </summary>
-		private static readonly string LogFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drareria", "Log");
+		public static readonly string LogFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drareria", "Log");
 
 		private static readonly string LogFilePath = Path.Combine(LogFolderPath, "SilverSystem.log");
 

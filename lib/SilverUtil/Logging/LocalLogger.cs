@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using SilverInvokeCppLib.SilverLog;
 
 namespace SilverUtil.Logging
 {
@@ -21,15 +22,6 @@ namespace SilverUtil.Logging
 
         private static readonly object SyncRoot = new object();
 
-        /// <summary>Folder the daily log files go to.</summary>
-        public static string LogDirectory
-        {
-            get
-            {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drareria", "Log");
-            }
-        }
-
         public static void Write(string category, string message, LogLevel level = LogLevel.Info, string file = "", int line = 0)
         {
             string text = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] [{2}] {3}", DateTime.Now, level, category, message);
@@ -41,7 +33,7 @@ namespace SilverUtil.Logging
             {
                 lock (SyncRoot)
                 {
-                    string dir = LogDirectory;
+                    string dir = SilverLog.LogFolderPath;
                     Directory.CreateDirectory(dir);
                     File.AppendAllText(Path.Combine(dir, "local-" + DateTime.Now.ToString("yyyyMMdd") + ".log"), text + Environment.NewLine, Encoding.UTF8);
                 }
