@@ -15,36 +15,25 @@ internal sealed partial class MessageDialogForm
 
     private void da()
     {
-        Forms.Button okButton = new Forms.Button
-        {
-            Text = "OK",
-            DialogResult = Forms.DialogResult.OK,
-            Location = new Point(299, 162),
-            Size = new Size(75, 23)
-        };
-        this.Controls.Add(okButton);
-        this.AcceptButton = okButton;
+        this.AcceptButton = this.AddButton("OK", Forms.DialogResult.OK, 299);
     }
 
     private void db()
     {
-        Forms.Button yesButton = new Forms.Button
+        this.AcceptButton = this.AddButton("Yes", Forms.DialogResult.Yes, 218);
+        this.CancelButton = this.AddButton("No", Forms.DialogResult.No, 299);
+    }
+
+    private Forms.Button AddButton(string text, Forms.DialogResult result, int left)
+    {
+        Forms.Button button = new Forms.Button
         {
-            Text = "Yes",
-            DialogResult = Forms.DialogResult.Yes,
-            Location = new Point(218, 162),
+            Text = text,
+            DialogResult = result,
+            Location = new Point(left, 162),
             Size = new Size(75, 23)
         };
-        Forms.Button noButton = new Forms.Button
-        {
-            Text = "No",
-            DialogResult = Forms.DialogResult.No,
-            Location = new Point(299, 162),
-            Size = new Size(75, 23)
-        };
-        this.Controls.Add(yesButton);
-        this.Controls.Add(noButton);
-        this.AcceptButton = yesButton;
-        this.CancelButton = noButton;
+        this.Controls.Add(button);
+        return button;
     }
 }

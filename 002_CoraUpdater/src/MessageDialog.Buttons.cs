@@ -15,36 +15,25 @@ internal sealed partial class MessageDialog
 
 	private void cz()
 	{
-		Button okButton = new Button
-		{
-			Text = "OK",
-			DialogResult = DialogResult.OK,
-			Location = new Point(299, 162),
-			Size = new Size(75, 23)
-		};
-		Controls.Add(okButton);
-		AcceptButton = okButton;
+		AcceptButton = AddButton("OK", DialogResult.OK, 299);
 	}
 
 	private void da()
 	{
-		Button yesButton = new Button
+		AcceptButton = AddButton("Yes", DialogResult.Yes, 218);
+		CancelButton = AddButton("No", DialogResult.No, 299);
+	}
+
+	private Button AddButton(string text, DialogResult result, int left)
+	{
+		Button button = new Button
 		{
-			Text = "Yes",
-			DialogResult = DialogResult.Yes,
-			Location = new Point(218, 162),
+			Text = text,
+			DialogResult = result,
+			Location = new Point(left, 162),
 			Size = new Size(75, 23)
 		};
-		Button noButton = new Button
-		{
-			Text = "No",
-			DialogResult = DialogResult.No,
-			Location = new Point(299, 162),
-			Size = new Size(75, 23)
-		};
-		Controls.Add(yesButton);
-		Controls.Add(noButton);
-		AcceptButton = yesButton;
-		CancelButton = noButton;
+		Controls.Add(button);
+		return button;
 	}
 }
