@@ -22,7 +22,7 @@ namespace BrareRia.SelroNex.ViewModels
     /// <summary>
     /// 光影照片销售本地客户端窗口 ViewModel，负责当前前端业务页面切换。
     /// </summary>
-    internal sealed partial class SelroNexWindowViewModel : BindableBase
+    internal sealed class SelroNexWindowViewModel : BindableBase
     {
         private const string DashboardPage = "dashboard";
         private const string OrderListPage = "orderlist";
@@ -77,7 +77,14 @@ namespace BrareRia.SelroNex.ViewModels
         private bool _showInvitationHint;
         private string _invitationHint;
         private int _pendingInvitationCount;
+        /// <summary>
+        /// These statics are shared by every window instance; the last SetCurrent or
+        /// SetPendingRoute call wins.
+        /// </summary>
+        private static Action _readyCallbacks;
         private bool _isDemoMode;
+        private static string _pendingRoute;
+        private static SelroNexWindowViewModel _current;
 
         /// <summary>左侧导航菜单项集合，绑定到窗口底部导航栏。</summary>
         private ObservableCollection<NavItem> _navItems;
@@ -785,6 +792,16 @@ namespace BrareRia.SelroNex.ViewModels
             _readyCallbacks?.Invoke();
         }
 
+        public static void AddReadyCallback(Action callback)
+        {
+            _readyCallbacks += callback;
+        }
+
+        public static void RemoveReadyCallback(Action callback)
+        {
+            _readyCallbacks -= callback;
+        }
+
         private async void ExitDemo()
         {
             var failoverService = _service as FailoverSelroNexService;
@@ -968,6 +985,26 @@ namespace BrareRia.SelroNex.ViewModels
             // Today's figures load without being awaited. Their failure never blocks the page
             // switch.
             _ = RefreshTodayStatsAsync();
+        }
+
+        public static string GetPendingRoute()
+        {
+            return _pendingRoute;
+        }
+
+        public static void SetPendingRoute(string pageKey)
+        {
+            _pendingRoute = pageKey;
+        }
+
+        public static SelroNexWindowViewModel GetCurrent()
+        {
+            return _current;
+        }
+
+        private static void SetCurrent(SelroNexWindowViewModel current)
+        {
+            _current = current;
         }
 
         #region 导航区
