@@ -43,16 +43,8 @@ namespace Dialogs
 
         private void OnManageProductsClick(object sender, RoutedEventArgs e) => this.ManageProducts();
 
-        private void OnLinesGridPreviewMouseWheel(object sender, MouseWheelEventArgs e)
-        {
-            // The lines grid scrolls with the dialog: the wheel is handed on to the parent element.
-            if (e.Handled || !(sender is DependencyObject source) || !(VisualTreeHelper.GetParent(source) is UIElement parent))
-            {
-                return;
-            }
-            e.Handled = true;
-            parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = sender });
-        }
+        // The lines grid scrolls with the dialog: the wheel is handed on to the parent element.
+        private void OnLinesGridPreviewMouseWheel(object sender, MouseWheelEventArgs e) => OrderDetailDialog.ForwardMouseWheel(sender as DependencyObject, e);
 
         internal OrderModel GetCurrentOrder()
         {

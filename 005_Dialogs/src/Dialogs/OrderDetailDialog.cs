@@ -38,7 +38,8 @@ namespace Dialogs
 			}
 		}
 
-		private static void ForwardMouseWheel(DependencyObject source, MouseWheelEventArgs e)
+		/// <summary>Hands the wheel on to the parent element, so a grid scrolls with its dialog.</summary>
+		internal static void ForwardMouseWheel(DependencyObject source, MouseWheelEventArgs e)
 		{
 			if (e.Handled || source == null)
 			{

@@ -86,6 +86,11 @@ namespace Dialogs
             }
         }
 
+        private void CloseWindow(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         /// <summary>
         /// The allocation grid scrolls with the dialog: the wheel goes to the dialog's scroll
         /// viewer, or to the grid's parent when there is none.
@@ -105,20 +110,7 @@ namespace Dialogs
                 return;
             }
 
-            if (VisualTreeHelper.GetParent(source) is UIElement parent)
-            {
-                e.Handled = true;
-                parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = sender });
-            }
+            OrderDetailDialog.ForwardMouseWheel(source, e);
         }
-
-        private void CloseWindow(object sender, RoutedEventArgs e)
-        {
-            Close();
-        }
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
     }
 }
