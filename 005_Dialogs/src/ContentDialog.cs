@@ -4,7 +4,7 @@
 /// </summary>
 internal static class ContentDialog
 {
-    internal const string DialogHostId = "RootDialog";
+    internal const string DialogHostId = DrareriaShared.UI.Controls.DialogHostRoot.MainIdentifier;
 
     internal const string DialogOk = "SAVE";
 }

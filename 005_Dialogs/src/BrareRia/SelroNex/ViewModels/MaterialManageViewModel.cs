@@ -15,7 +15,7 @@ namespace BrareRia.SelroNex.ViewModels
     internal sealed class MaterialManageViewModel : BindableBase
     {
         /// <summary>The dialog host of the material dialog, which its popups are shown on.</summary>
-        internal const string DialogHostName = "RootDialog";
+        internal const string DialogHostName = DrareriaShared.UI.Controls.DialogHostRoot.MainIdentifier;
 
         private readonly ISelroNexService _selroNexService;
         private bool _isLoading = true;
