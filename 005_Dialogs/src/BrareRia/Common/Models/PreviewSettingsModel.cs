@@ -7,10 +7,6 @@ namespace BrareRia.Common.Models
     {
         public int ColumnCount { get; set; } = 4;
 
-        public int ScanInterval { get; set; }
-
-        public System.Windows.Size ShowMinContent { get; set; }
-
         public System.Windows.Thickness ShowCropMargin { get; set; }
 
         public double MultiPreviewWindowWidth { get; set; }
