@@ -74,7 +74,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>提交一组（键, 数值）条目。</summary>
-    public async Task SendItemsAsync(List<(string id, int sortOrder)> items)
+    public async Task SendItemsAsync(List<(string, int)> items)
     {
         JArray itemsArray = new JArray();
         // One object per pair, in list order. A null list throws.
