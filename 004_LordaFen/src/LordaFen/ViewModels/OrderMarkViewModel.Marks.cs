@@ -45,7 +45,7 @@ namespace LordaFen.ViewModels
         /// Reads the selection's size (mm) for the naming preview; a single tagged shape also loads
         /// its product and material into the mark fields.
         /// </summary>
-        private async void RefreshSelection()
+        private async Task RefreshSelection()
         {
             ICdrService svc = CdrServiceLocator.Connected;
             if (svc == null)
@@ -257,17 +257,20 @@ namespace LordaFen.ViewModels
         {
             string directory = GetThumbnailTempDirectory();
             var files = new List<CdrTaggedImageItem>();
-            await Task.Run(() =>
-            {
-                string envelope = tagExt.ExportTaggedImages(MarkTagKey, guids, directory, 256);
-                List<CdrTaggedImageItem> items;
-                string errorCode;
-                if (CdrMarkResponse.TryParseTaggedImages(envelope, out items, out errorCode))
-                {
-                    files.AddRange(items);
-                }
-            });
+            await ExportTaggedImagesAsync(tagExt, guids, directory, files);
             return MarkThumbnailPolicy.BuildMap(files, directory, File.ReadAllBytes);
+        }
+
+        /// <summary>Exports the marks' previews into the directory and adds the files CorelDRAW reports to files.</summary>
+        private static async Task ExportTaggedImagesAsync(ICdrMarkTagExt tagExt, List<string> guids, string directory, List<CdrTaggedImageItem> files)
+        {
+            string envelope = await Task.Run(() => tagExt.ExportTaggedImages(MarkTagKey, guids, directory, 256));
+            List<CdrTaggedImageItem> items;
+            string errorCode;
+            if (CdrMarkResponse.TryParseTaggedImages(envelope, out items, out errorCode))
+            {
+                files.AddRange(items);
+            }
         }
 
         private async Task BindLineToSelectionAsync(OrderLineSummary line)
@@ -346,13 +349,7 @@ namespace LordaFen.ViewModels
             var files = new List<CdrTaggedImageItem>();
             foreach (ThumbnailPageBatch batch in MarkThumbnailPolicy.BuildExportBatches(candidates))
             {
-                List<CdrTaggedImageItem> items;
-                string batchError;
-                string images = await Task.Run(() => tagExt.ExportTaggedImages(MarkTagKey, batch.Guids, directory, 256));
-                if (CdrMarkResponse.TryParseTaggedImages(images, out items, out batchError))
-                {
-                    files.AddRange(items);
-                }
+                await ExportTaggedImagesAsync(tagExt, batch.Guids, directory, files);
             }
             Dictionary<string, byte[]> byGuid = MarkThumbnailPolicy.BuildMap(files, directory, File.ReadAllBytes);
             var previews = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -499,7 +496,7 @@ namespace LordaFen.ViewModels
                 SetStatus("请先在 CorelDRAW 中选择要导出的对象", true);
                 return;
             }
-            RefreshSelection();
+            await RefreshSelection();
             bool toFolder = ExportSaveToFolder && HasCustomExportPath;
             string directory = toFolder ? ExportSaveDirectory : Path.Combine(Path.GetTempPath(), "LordaFenExport");
             Directory.CreateDirectory(directory);
