@@ -410,7 +410,7 @@ namespace LordaFen.Views
             }
 
             if (e.PropertyName == nameof(PromptCommunityWindowViewModel.IsDetailVisible)
-                || e.PropertyName == nameof(PromptCommunityWindowViewModel.CurrentDetail))
+                || e.PropertyName == nameof(PromptCommunityWindowViewModel.SelectedTemplate))
             {
                 // Read now rather than in the deferred call, because IsDetailVisible may change
                 // before ContextIdle runs.
