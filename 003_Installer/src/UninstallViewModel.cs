@@ -11,7 +11,6 @@ internal sealed class UninstallViewModel : ViewModelBase
     private bool _userChecked;
     private bool _isInstalled;
     private bool _canUninstall;
-    private string _installButtonText;
 
     public InstalledCdrInfo InstalledCdrInfo { get; set; }
 
@@ -41,11 +40,7 @@ internal sealed class UninstallViewModel : ViewModelBase
         private set => Set(ref _canUninstall, value);
     }
 
-    public string InstallButtonText
-    {
-        get => _installButtonText;
-        private set => Set(ref _installButtonText, value);
-    }
+    public string InstallButtonText => IsInstalled ? "重新安装" : "安装";
 
     /// <summary>
     /// Reads again whether the plug-in is installed and sets the row's buttons for the mode.
@@ -54,7 +49,7 @@ internal sealed class UninstallViewModel : ViewModelBase
     {
         IsInstalled = File.Exists(InstalledCdrInfo.GetCpgFilePath());
         RaisePropertyChanged(nameof(StatusText));
+        RaisePropertyChanged(nameof(InstallButtonText));
         CanUninstall = !isSetupMode && IsInstalled;
-        InstallButtonText = IsInstalled ? "重新安装" : "安装";
     }
 }
