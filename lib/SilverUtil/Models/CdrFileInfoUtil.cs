@@ -89,26 +89,13 @@ namespace SilverUtil.Models
             return null;
         }
 
+        /// <summary>The first count bytes, or all there are when the stream is shorter; the stream stays open.</summary>
         private static byte[] ReadHead(Stream stream, int count)
         {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
+            using (BinaryReader reader = new BinaryReader(stream, Encoding.ASCII, true))
             {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                {
-                    break;
-                }
-                read += n;
+                return reader.ReadBytes(count);
             }
-            if (read == count)
-            {
-                return buffer;
-            }
-            byte[] shorter = new byte[read];
-            Array.Copy(buffer, shorter, read);
-            return shorter;
         }
 
         /// <summary>"CDR" + '4'..'9' gives versions 4 to 9, "CDR" + 'A'.. gives 10 on.</summary>
