@@ -118,14 +118,10 @@ namespace SilverUtil.SilverPathUtil
             return File.Exists(output);
         }
 
+        /// <summary>Lower-case hex, as PathUtil.GetFileMd5 writes a hash.</summary>
         private static string Hex(byte[] bytes)
         {
-            StringBuilder hex = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes)
-            {
-                hex.Append(b.ToString("x2"));
-            }
-            return hex.ToString();
+            return BitConverter.ToString(bytes).Replace("-", string.Empty).ToLowerInvariant();
         }
     }
 }
