@@ -7,7 +7,7 @@ namespace DrareriaShared.UI.Models
     public class PermissionCatalog
     {
         public List<PermissionGroup> Groups { get; set; } = new List<PermissionGroup>();
-        public Dictionary<string, string> PlanLabels { get; set; }
-        public Dictionary<string, int> PlanTiers { get; set; }
+        public Dictionary<string, string> PlanLabels { get; set; } = new Dictionary<string, string>();
+        public Dictionary<string, int> PlanTiers { get; set; } = new Dictionary<string, int>();
     }
 }
