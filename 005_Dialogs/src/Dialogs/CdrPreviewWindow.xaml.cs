@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using BrareRia.ViewModels;
@@ -16,6 +17,10 @@ namespace Dialogs
         public CdrPreviewWindow()
         {
             InitializeComponent();
+            // ZoomImageViewer registers these properties under looked-up ids, so XAML cannot bind
+            // them by name; their DependencyProperty objects need none.
+            PickerHost.SetBinding(ZoomImageViewer.ImageSourceProperty, new Binding(nameof(CdrFilePreviewViewModel.CdrThumbnail)));
+            PickerHost.SetBinding(ZoomImageViewer.OverlayBackgroundProperty, new Binding(nameof(CdrFilePreviewViewModel.OverlayBackground)));
         }
 
         // Public API
