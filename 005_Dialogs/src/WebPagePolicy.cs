@@ -1,11 +1,12 @@
 /// <summary>
-/// The two addresses and answers the embedded browser treats specially, kept as base64 (XLang.D):
-/// the blank page a page may ask for when it has nothing to show, and BrowserWindowManager's
-/// refusal of an empty address.
+/// The two hidden texts the embedded browser treats specially: the address a page may ask for when
+/// it has nothing to show, and BrowserWindowManager's refusal of an empty address. XLang.D decodes
+/// nothing and returns them as they are, so BrowserServiceAdapter's two branches match nothing, as
+/// with every other hidden text.
 /// </summary>
 internal static class WebPagePolicy
 {
-    /// <summary>about:blank</summary>
+    /// <summary>The fallback address.</summary>
     public const string FallbackUrlTextBase64 = "YWJvdXQ6Ymxhbms=";
 
     /// <summary>The text OpenWindow fails with for an empty address.</summary>
