@@ -910,7 +910,7 @@ sealed class ProcessRegistry : IDisposable
                 foreach (int pid in new List<int>(pendingStarts.Keys))
                 {
                     PendingStart pending = pendingStarts[pid];
-                    PingResult result = PendingStartCheck.Resolve(IsProcessAlive(pid), instances.ContainsKey(pid), (now - pending.startedAt).TotalSeconds, pending.warned);
+                    PingResult result = UpdatePrompter.ResolveUpdateAction(IsProcessAlive(pid), instances.ContainsKey(pid), (now - pending.startedAt).TotalSeconds, pending.warned);
                     switch (result)
                     {
                         case PingResult.Idle:

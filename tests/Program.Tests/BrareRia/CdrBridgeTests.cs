@@ -80,6 +80,17 @@ namespace Program.Tests.BrareRia
 			Assert.Same(second, tracker.BuildSnapshot());
 		}
 
+		[Fact]
+		public void PendingStart_IsDroppedOnceExitedOrRegisteredAndWarnedOnceAfterAMinute()
+		{
+			// The registry's call: alive, registered, seconds waited, already warned.
+			Assert.Equal(PingResult.Idle, UpdatePrompter.ResolveUpdateAction(false, false, 5, false));
+			Assert.Equal(PingResult.Idle, UpdatePrompter.ResolveUpdateAction(true, true, 5, false));
+			Assert.Equal(PingResult.Warn, UpdatePrompter.ResolveUpdateAction(true, false, 61, false));
+			Assert.Equal(PingResult.Prompt, UpdatePrompter.ResolveUpdateAction(true, false, 61, true));
+			Assert.Equal(PingResult.Prompt, UpdatePrompter.ResolveUpdateAction(true, false, 5, false));
+		}
+
 		// A deadline far beyond what the pipe needs: the thread pool that runs the pipe's reads and
 		// writes can be slow to start them while the other tests run.
 		private const int Ample = 30000;
