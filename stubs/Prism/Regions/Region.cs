@@ -12,6 +12,8 @@ namespace Prism.Regions
     {
         private readonly ContentControl host;
         private readonly List<object> views = new List<object>();
+        // The target each view was made for: a view a factory made is found again by that name.
+        private readonly Dictionary<object, string> targets = new Dictionary<object, string>();
         private readonly RegionNavigationJournal journal;
 
         internal Region(string name, ContentControl host)
@@ -72,11 +74,12 @@ namespace Prism.Regions
                 {
                     throw new ArgumentNullException(nameof(target));
                 }
-                object view = this.views.Find(candidate => RegionManager.IsViewFor(candidate, target) && IsNavigationTarget(candidate, context));
+                object view = this.views.Find(candidate => (this.targets[candidate] == target || RegionManager.IsViewFor(candidate, target)) && IsNavigationTarget(candidate, context));
                 if (view == null)
                 {
                     view = RegionManager.CreateView(target);
                     this.views.Add(view);
+                    this.targets[view] = target;
                 }
                 object previous = this.host.Content;
                 if (previous != null && previous != view)
