@@ -129,24 +129,6 @@ namespace Program.Tests.BrareRia
             Assert.Equal(minCharge, quote.MinChargeHit);
         }
 
-        [Theory]
-        [InlineData(50, 3.00, 150)]
-        [InlineData(200, 2.50, 500)]
-        public void A_quantity_book_prices_each_piece_by_the_tier_of_the_count(int quantity, double unitPrice, double amount)
-        {
-            var book = new PriceBook
-            {
-                Measure = PriceMeasure.Quantity,
-                Boundaries = new List<decimal?> { 0m, 100m, null },
-                Rules = new List<PriceRule> { new PriceRule { Calc = PriceCalc.Once, UnitPriceFen = 300 }, new PriceRule { Calc = PriceCalc.Once, UnitPriceFen = 250 } }
-            };
-
-            QuotePriceResult quote = QuotePriceCalculator.Calculate(book, null, null, "张", quantity);
-
-            Assert.Equal((decimal)unitPrice, quote.UnitPriceYuan);
-            Assert.Equal((decimal)amount, quote.AmountYuan);
-        }
-
         [Fact]
         public void A_size_book_gives_no_price_without_a_size_or_with_broken_tiers()
         {

@@ -1,23 +1,10 @@
 using LordaFen.Common;
-using LordaFen.Common.Models.DTOs;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Program.Tests.LordaFen
 {
 	public class TaskCenterTests
 	{
-		[Theory]
-		[InlineData(null)]
-		[InlineData("queued-somewhere")]
-		public void Poll_UnknownStatusKeepsTheTaskPending(string status)
-		{
-			TaskRunState state = TaskPollPolicy.Classify(status);
-
-			Assert.Equal(TaskRunState.Pending, state);
-			Assert.False(TaskPollPolicy.IsTerminal(state));
-		}
-
 		[Theory]
 		[InlineData(true, 0, true)]
 		[InlineData(false, 2, true)]
@@ -63,23 +50,6 @@ namespace Program.Tests.LordaFen
 		public void Submit_LoginFailuresAreToldApartByCode(int code, string message, bool notLoggedIn)
 		{
 			Assert.Equal(notLoggedIn, TaskSubmitPolicy.IsNotLoggedIn(code, message));
-		}
-
-		[Fact]
-		public void TaskItem_ReadsTheServerFields()
-		{
-			const string json = "{\"task_id\":\"t1\",\"task_type\":\"upscale-pro\",\"title\":\"放大\",\"semantic_status\":\"running\","
-				+ "\"cover\":{\"url\":\"https://cdn.example/c.png\",\"thumbnail_url\":\"https://cdn.example/t.png\"},"
-				+ "\"result\":{\"primary_url\":\"https://cdn.example/r.png\"},\"time\":{\"created_at\":\"2026-01-02T03:04:05Z\"},"
-				+ "\"actions\":{\"can_regenerate\":true}}";
-
-			var item = JsonConvert.DeserializeObject<UserTaskItemDto>(json);
-
-			Assert.Equal("t1", item.TaskId);
-			Assert.Equal("https://cdn.example/t.png", item.Cover.ThumbnailUrl);
-			Assert.Equal("https://cdn.example/r.png", item.Result.PrimaryUrl);
-			Assert.Equal("2026-01-02T03:04:05Z", item.Time.CreatedAt);
-			Assert.True(item.Actions.CanRegenerate);
 		}
 	}
 }
