@@ -1,14 +1,15 @@
 /// <summary>
 /// The two hidden texts the embedded browser treats specially: the address a page may ask for when
-/// it has nothing to show, and BrowserWindowManager's refusal of an empty address. XLang.D decodes
+/// it has nothing to show, and BrowserWindowManager's refusal of an empty address. Each holds its own
+/// name, the text being hidden; XLang.D decodes
 /// nothing and returns them as they are, so BrowserServiceAdapter's two branches match nothing, as
 /// with every other hidden text.
 /// </summary>
 internal static class WebPagePolicy
 {
     /// <summary>The fallback address.</summary>
-    public const string FallbackUrlTextBase64 = "YWJvdXQ6Ymxhbms=";
+    public const string FallbackUrlTextBase64 = nameof(FallbackUrlTextBase64);
 
     /// <summary>The text OpenWindow fails with for an empty address.</summary>
-    public const string RejectedUrlTextBase64 = "VVJMIOS4jeiDveS4uuepug==";
+    public const string RejectedUrlTextBase64 = nameof(RejectedUrlTextBase64);
 }
