@@ -44,14 +44,30 @@ namespace DrareriaShared.UI.Models
         /// <summary>The permission codes granted to this member beyond the role's defaults.</summary>
         public List<string> Permissions { get; set; } = new List<string>();
 
-        /// <summary>The owner holds every permission; others hold their role's and their own grants.</summary>
+        /// <summary>The dotted names the store window, the order list and the operation log check, and the codes they stand for.</summary>
+        private static readonly Dictionary<string, string> DottedCodes = new Dictionary<string, string>
+        {
+            ["staff.view"] = SelroNexPermission.StaffView,
+            ["staff.manage"] = SelroNexPermission.StaffManage,
+            ["customer.view"] = SelroNexPermission.CustomerView,
+            ["finance.view"] = SelroNexPermission.SubmissionFinancialView,
+            ["order.create"] = SelroNexPermission.SubmissionCreate,
+            ["order.view_financial"] = SelroNexPermission.SubmissionFinancialView,
+            ["operationlog.view"] = SelroNexPermission.LogView,
+            ["store.view"] = "STORE:VIEW"
+        };
+
+        /// <summary>
+        /// The owner holds every permission; others hold their role's and their own grants. A dotted
+        /// name is answered by its code as well.
+        /// </summary>
         public bool HasPermission(string permission)
         {
             if (string.IsNullOrEmpty(permission)) return true;
             if (IsOwner) return true;
             var granted = new HashSet<string>(SelroNexPermission.ExpandTiers(GetRoleDefaultPermissions(RoleCode ?? Role)));
             if (Permissions != null) granted.UnionWith(SelroNexPermission.ExpandTiers(Permissions));
-            return granted.Contains(permission);
+            return granted.Contains(permission) || DottedCodes.TryGetValue(permission, out string code) && granted.Contains(code);
         }
 
         /// <summary>The permission codes a preset role grants; an unknown role grants none.</summary>

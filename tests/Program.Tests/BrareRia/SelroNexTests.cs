@@ -88,6 +88,9 @@ namespace Program.Tests.BrareRia
         [InlineData("sales_contract", "active", SelroNexPermission.SubmissionCreate, true)]
         [InlineData("sales_contract", "active", SelroNexPermission.SubmissionFinancialView, false)]
         [InlineData("owner", "expired", SelroNexPermission.SubmissionCreate, false)]
+        [InlineData("sales_contract", "active", "order.create", true)]
+        [InlineData("admin", "active", "finance.view", true)]
+        [InlineData("sales_contract", "active", "order.view_financial", false)]
         public void Permissions_follow_the_role_while_the_subscription_is_active(string role, string status, string permission, bool allowed)
         {
             var service = new SelroNexPermissionService(
