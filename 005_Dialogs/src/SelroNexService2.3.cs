@@ -738,9 +738,15 @@ internal sealed partial class SelroNexService2 : ISelroNexService
                 // With no usable object the page is empty, with null Items left at the model
                 // default and all counts at zero.
                 if (data == null) return new StaffInvitationPage();
+                // The current store's invitations are the ones it sent; the others were sent to
+                // this user, as the demo data splits them.
+                var items = ParseStaffInvitations(data["items"] as JArray);
+                Predicate<StaffInvitation> sent = i => i.StoreId != null && i.StoreId == Http.CurrentStoreId;
                 return new StaffInvitationPage
                 {
-                    Items = ParseStaffInvitations(data["items"] as JArray),
+                    Items = items,
+                    Sent = items.FindAll(sent),
+                    Received = items.FindAll(i => !sent(i)),
                     TotalElements = (int?)data[JsonKeys.TotalElements] ?? 0,
                     TotalPages = (int?)data["totalPages"] ?? 0,
                     PageNumber = (int?)data[JsonKeys.PageNumber] ?? 0,

@@ -235,6 +235,21 @@ namespace Program.Tests.BrareRia
             return new SelroNexService2(new DrareriaHttpClient(session, new TokenAuthenticator(0, new SessionProvider(session))), session);
         }
 
+        // Runs one call with DRARERIA_API_BASE_URL pointed at the test's server.
+        private async Task<T> OnBackEnd<T>(Func<Task<T>> call)
+        {
+            string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
+            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
+            try
+            {
+                return await call();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
+            }
+        }
+
         [Fact]
         public async Task Orders_of_a_customer_read_amounts_and_the_deposit_from_cents()
         {
@@ -260,6 +275,20 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Invitations_of_the_current_store_are_sent_and_the_others_received()
+        {
+            reply = path => new JObject
+            {
+                ["code"] = 10000,
+                ["data"] = new JObject { ["items"] = new JArray(new JObject { ["invitationId"] = 1, ["shopId"] = "S1" }, new JObject { ["invitationId"] = 2, ["shopId"] = "S2" }) }
+            }.ToString();
+            StaffInvitationPage page = await OnBackEnd(() => Online().GetStaffInvitationsAsync());
+
+            Assert.Equal(1, Assert.Single(page.Sent).InvitationId);
+            Assert.Equal(2, Assert.Single(page.Received).InvitationId);
+        }
+
+        [Fact]
         public async Task Demo_mode_answers_from_the_demo_data_and_leaving_it_reads_the_catalogue_online()
         {
             JObject product = new JObject
@@ -282,17 +311,7 @@ namespace Program.Tests.BrareRia
             Assert.NotEmpty(demo);
 
             store.SetUsingBackup(false);
-            string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
-            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
-            List<Product> products;
-            try
-            {
-                products = await store.GetProductsAsync();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
-            }
+            List<Product> products = await OnBackEnd(() => store.GetProductsAsync());
 
             Product online = Assert.Single(products);
             Assert.Equal("/api/products", Assert.Single(requests));
