@@ -54,7 +54,7 @@ namespace Dialogs
                     return;
                 }
 
-                this.request.AvatarFilePath = dialog.FileName;
+                this.request.LicensePath = dialog.FileName;
                 this.request.ErrorMessage = null;
             }
         }

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 
 namespace DrareriaShared.UI.Models
 {
-    public class StoreCreateRequest
+    public class StoreCreateRequest : ObservableObject
     {
         public string Address { get; set; }
         public StoreCreateRequestAdvert[] Adverts { get; set; }
@@ -18,11 +18,13 @@ namespace DrareriaShared.UI.Models
         public uint Color2 { get; set; }
         public uint Color3 { get; set; }
         public string ContactPhone { get; set; }
-        public string ErrorMessage { get; set; }
+        private string _errorMessage;
+        public string ErrorMessage { get => _errorMessage; set => SetProperty(ref _errorMessage, value); }
         public string IndustryType { get; set; }
         public bool IsCreating { get; set; }
         public string LicenseDataUrl { get; set; }
-        public string LicensePath { get; set; }
+        private string _licensePath;
+        public string LicensePath { get => _licensePath; set => SetProperty(ref _licensePath, value); }
         public string Logo { get; set; }
         public string Name { get; set; }
         public string Nickname { get; set; }
