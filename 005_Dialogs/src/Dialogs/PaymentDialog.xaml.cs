@@ -903,6 +903,13 @@ namespace Dialogs
                     };
 
                     SavedReceipt = await _service.RecordReceiptAsync(payment);
+                    // An overpayment (409) comes back flagged and was not recorded: it is shown as
+                    // a failure below.
+                    if (SavedReceipt?.IsOverpay == true)
+                    {
+                        SavedReceipt = null;
+                        throw new InvalidOperationException("收款金额超过订单未付余额，未登记。");
+                    }
                     // A null result leaves the dialog open, and the finally block re-enables the
                     // button.
                     if (SavedReceipt != null)
