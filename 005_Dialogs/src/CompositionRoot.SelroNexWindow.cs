@@ -8,6 +8,7 @@ using Dialogs;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
 using Prism.Regions;
+using SilverUtil.Configuration;
 
 namespace BrareRia
 {
@@ -22,8 +23,10 @@ namespace BrareRia
 
         partial void ComposeSelroNexWindow()
         {
-            // The customer-record client and the store calls send the signed-in user's token.
+            // The customer-record client and the store calls send the signed-in user's token, to
+            // the same back end ("api/crm/..." on DrareriaApiBaseUrl).
             LocalShopClient.Default.TokenProvider = () => session.AccessToken;
+            LocalShopClient.Default.BaseUrl = DrareriaEnvironment.Combine("api");
             ((FailoverSelroNexService)selroNex).SetDesignSubmitOverride(ShowNewOrderDialog);
             store = new SelroNexWindowViewModel(selroNex, session, loginRequests);
             RegionManager.RegisterForNavigation(ResourceStrings.Get(-1226049049), () => new SelroNexMainView { DataContext = store });
