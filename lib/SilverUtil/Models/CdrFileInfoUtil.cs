@@ -24,7 +24,7 @@ namespace SilverUtil.Models
             {
                 return null;
             }
-            CdrFileInfo info = new CdrFileInfo { FileName = Path.GetFileName(filePath) };
+            CdrFileInfo info = new CdrFileInfo { FileName = filePath };
             using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 byte[] head = ReadHead(stream, 12);
