@@ -29,9 +29,15 @@ internal static class BusyIndicator
 
     public static void Show(string message) => Show(AttachBridge.HostWindowHandle, message);
 
+    /// <summary>Shows and hides run on the window's own thread, whichever thread calls them.</summary>
     public static void Show(IntPtr ownerHandle, string message)
     {
         Initialize();
+        if (!_window.Dispatcher.CheckAccess())
+        {
+            _window.Dispatcher.BeginInvoke(new Action(() => Show(ownerHandle, message)));
+            return;
+        }
         _window.SetHostHandle(ownerHandle);
         if (ownerHandle != IntPtr.Zero)
         {
@@ -56,6 +62,11 @@ internal static class BusyIndicator
     {
         if (_window == null)
         {
+            return;
+        }
+        if (!_window.Dispatcher.CheckAccess())
+        {
+            _window.Dispatcher.BeginInvoke(new Action(Hide));
             return;
         }
         _window.SetDesiredVisible(false);
