@@ -14,15 +14,15 @@ internal sealed class TagSelectionViewModel : ObservableObject
 	private readonly string headerText;
 
 	/// <summary>
-	/// Previews are looked up by SourcePath. With no dictionary, or no entry for that path, the
-	/// item is built without a preview.
+	/// Previews are looked up by SourcePath. With no dictionary, no path (the mark's preview did not
+	/// come back) or no entry for that path, the item is built without a preview.
 	/// </summary>
 	public TagSelectionViewModel(IEnumerable<CdrDocumentTagInfo> source, string headerText, IDictionary<string, byte[]> previewFrameBytes = null)
 	{
 		this.items = new ObservableCollection<ScanTagItem>(source.Select(delegate(CdrDocumentTagInfo info)
 		{
 			byte[] previewFrameBytes2 = null;
-			bool flag = previewFrameBytes == null || !previewFrameBytes.TryGetValue(info.SourcePath, out previewFrameBytes2);
+			bool flag = previewFrameBytes == null || info.SourcePath == null || !previewFrameBytes.TryGetValue(info.SourcePath, out previewFrameBytes2);
 			ScanTagItem result = (flag ? new ScanTagItem(info) : new ScanTagItem(info, previewFrameBytes2));
 			return result;
 		}));
