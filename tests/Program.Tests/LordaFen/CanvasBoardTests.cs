@@ -31,6 +31,26 @@ namespace Program.Tests.LordaFen
 			}
 		}
 
+		/// <summary>
+		/// Each added image gets its own id, by which the board finds it, and a copy of the images
+		/// carries its token.
+		/// </summary>
+		[Fact]
+		public void AddImage_GivesEachObjectItsOwnIdAndACopyItsToken()
+		{
+			string file = typeof(CanvasBoardTests).Assembly.Location;
+			var scene = new CanvasScene();
+			var first = new ImageObject("a", file, 10, 10);
+			var second = new ImageObject("b", file, 10, 10);
+			scene.Add(first);
+			scene.Add(second);
+
+			Assert.NotEqual(first.Id, second.Id);
+			Assert.Same(second, scene.Find(second.Id));
+			int skipped;
+			Assert.False(string.IsNullOrEmpty(CanvasClipboard.Capture(scene.Objects, o => true, out skipped).Token));
+		}
+
 		[Theory]
 		[InlineData(300, 0, 512)]
 		[InlineData(300, 400, 400)]

@@ -725,7 +725,7 @@ namespace LordaFen.Views
                 // collide.
                 string folder = Path.Combine(Path.GetTempPath(), StringTable.bgg(-533182532), StringTable.bgg(-533174020));
                 Directory.CreateDirectory(folder);
-                string exportPath = Path.Combine(folder, StringTable.bgg(-533072785) + Guid.NewGuid().ToString(StringTable.bgg(-533176604)) + StringTable.bgg(-533181684));
+                string exportPath = Path.Combine(folder, StringTable.bgg(-533072785) + CanvasObject.NewGuidText() + StringTable.bgg(-533181684));
                 CdrTaskResult export = CdrServiceLocator.Target.ExportSelectionAsImage(exportPath);
                 if (!export.Ok)
                 {
@@ -775,9 +775,16 @@ namespace LordaFen.Views
             OpenFileDialog dialog = new OpenFileDialog
             {
                 Title = StringTable.bgg(-533072643),
-                Multiselect = true,
-                Filter = StringTable.bgg(-533072658)
+                Multiselect = true
             };
+            try
+            {
+                dialog.Filter = StringTable.bgg(-533072658);
+            }
+            catch (ArgumentException)
+            {
+                // A filter the dialog refuses is left out; the dialog then lists every file.
+            }
             if (!dialog.ShowDialog(this).GetValueOrDefault())
             {
                 return;

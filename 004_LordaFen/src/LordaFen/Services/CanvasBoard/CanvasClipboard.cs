@@ -30,7 +30,7 @@ namespace LordaFen.Services.CanvasBoard
             SetHeight(height);
             // Every instance gets a fresh Guid, so two captures of the same images still carry
             // different tokens.
-            SetToken(Guid.NewGuid().ToString(StringTable.bgg(-533176604)));
+            SetToken(CanvasObject.NewGuidText());
         }
 
         /// <summary>Names the clipboard's own contents; a new capture gets a new token.</summary>

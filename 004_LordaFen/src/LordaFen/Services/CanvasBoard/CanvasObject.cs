@@ -31,10 +31,27 @@ namespace LordaFen.Services.CanvasBoard
         protected CanvasObject(string name)
         {
             // Every new object gets a fresh id. Loading swaps it through RestoreId afterwards.
-            SetId(Guid.NewGuid().ToString(StringTable.bgg(-533176604)));
+            SetId(NewGuidText());
             Name = name;
             // New objects start visible even though the field defaults to false.
             IsVisible = true;
+        }
+
+        /// <summary>
+        /// A fresh Guid's text in the looked-up format; a format the Guid refuses is left out and the
+        /// text takes the Guid's default form.
+        /// </summary>
+        internal static string NewGuidText()
+        {
+            Guid guid = Guid.NewGuid();
+            try
+            {
+                return guid.ToString(StringTable.bgg(-533176604));
+            }
+            catch (FormatException)
+            {
+                return guid.ToString();
+            }
         }
 
         /// <summary>Stable identity. Assigned once; the group relation and saved references key on it.</summary>

@@ -150,7 +150,7 @@ namespace LordaFen.Services.CanvasBoard
                 string dir = Path.Combine(Path.GetTempPath(), StringTable.bgg(-533182532), StringTable.bgg(-533174020));
                 Directory.CreateDirectory(dir);
                 // The fallback extension covers bytes whose format ImageFormatPolicy cannot name.
-                path = Path.Combine(dir, StringTable.bgg(-533197300) + Guid.NewGuid().ToString(StringTable.bgg(-533176604)) + (ImageFormatPolicy.ExtensionOf(image.Bytes) ?? StringTable.bgg(-533181684)));
+                path = Path.Combine(dir, StringTable.bgg(-533197300) + CanvasObject.NewGuidText() + (ImageFormatPolicy.ExtensionOf(image.Bytes) ?? StringTable.bgg(-533181684)));
                 File.WriteAllBytes(path, image.Bytes);
                 isTemp = true;
             }
