@@ -190,10 +190,18 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// The first call captures Dispatcher.CurrentDispatcher as the UI dispatcher, so it must come
-    /// first from the UI thread.
+    /// The instance captures Dispatcher.CurrentDispatcher as the UI dispatcher, so it is created on
+    /// the toolbox's UI thread even when a worker thread asks first.
     /// </summary>
-    public static TaskPoller GetInstance() => instance ?? (instance = new TaskPoller());
+    public static TaskPoller GetInstance()
+    {
+        Dispatcher ui = instance == null ? LordaFen.Views.CoraToolBoxView.Current?.Dispatcher : null;
+        if (ui != null && !ui.CheckAccess())
+        {
+            return ui.Invoke(new Func<TaskPoller>(GetInstance));
+        }
+        return instance ?? (instance = new TaskPoller());
+    }
 
     /// <summary>
     /// Pending ids and listeners are kept, and GetInstance still returns this object.
