@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using LordaFen.ViewModels;
 using LordaFen.Views;
 
 /// <summary>
@@ -22,7 +23,7 @@ internal sealed partial class ViewRegistry
 
     private static UserControl CreatePanel07() => new AnnotationView();
 
-    private static UserControl CreatePanel08() => new AiGenerateVectorView();
+    private static UserControl CreatePanel08() => new AiGenerateVectorView { DataContext = new AiGenerateVectorViewModel(null) };
 
     private static UserControl CreatePanel09() => new HighVersionView();
 
