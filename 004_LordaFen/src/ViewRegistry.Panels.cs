@@ -3,7 +3,7 @@ using LordaFen.ViewModels;
 using LordaFen.Views;
 
 /// <summary>
-/// The tool panels of the home tab, in the order of the feature catalogue: CDR version
+/// The tool panels of the home tab: CDR version
 /// conversion, fonts, icons, bridges, inner holes, broken characters, dimensions, AI vector,
 /// newer-version files, file management, upscale, batch export with naming, and the plug-in page.
 /// </summary>

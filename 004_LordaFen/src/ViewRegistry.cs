@@ -14,37 +14,36 @@ internal sealed partial class ViewRegistry
     public ViewRegistry()
     {
         // Each entry stores a factory, not a control instance. The caller decides when to invoke
-        // it. Keys are FeatureManager's feature ids: the actions go to the features whose
-        // description names the same job (cut-and-export, split objects, the online AI board, AI
-        // cutout, and the two login-only features to the shell's pages), the rest in catalogue
-        // order.
-        RegisterControl("FrmColorPicker", CreatePanel01);
-        RegisterControl("FrmGetColorChart", CreatePanel02);
-        RegisterControl("FrmTexturePainter", CreatePanel03);
-        RegisterControl("MovePosition", CreatePanel04);
-        RegisterControl("SceneHelper", CreatePanel05);
-        RegisterControl("FrmShadow", CreatePanel06);
-        RegisterControl("FrmImportMockup", CreatePanel07);
-        RegisterControl("FrmChToEn", CreatePanel08);
-        RegisterControl("FrmPasteAsNewLayer", CreatePanel09);
-        RegisterControl("FrmCoverEnhancer", CreatePanel10);
-        RegisterControl("FrmPerspecPower", CreatePanel11);
-        RegisterControl("FrmFontTemplate", CreatePanel12);
-        RegisterControl("FrmCommonReplace", CreatePanel13);
+        // it. Keys are FeatureManager's feature ids: a catalogue feature whose title or description
+        // names the job of a panel or action keys it (high-definition export, split objects, the
+        // online AI board); the others have catalogue entries titled after their jobs.
+        RegisterControl("FrmCdrVersionConvert", CreatePanel01);
+        RegisterControl("FrmFontPicker", CreatePanel02);
+        RegisterControl("FrmIconSearch", CreatePanel03);
+        RegisterControl("FrmBridgeSettings", CreatePanel04);
+        RegisterControl("FrmInnerHoleDirection", CreatePanel05);
+        RegisterControl("FrmBrokenChars", CreatePanel06);
+        RegisterControl("FrmDimensionMark", CreatePanel07);
+        RegisterControl("FrmAiVector", CreatePanel08);
+        RegisterControl("FrmHighVersionOpen", CreatePanel09);
+        RegisterControl("FrmFileManageSite", CreatePanel10);
+        RegisterControl("FrmImageUpscale", CreatePanel11);
+        RegisterControl("FrmAssCutAndExport", CreatePanel12);
+        RegisterControl("FrmPluginPage", CreatePanel13);
 
-        RegisterAction("FrmAssCutAndExport", ServiceCommands.RunExportAsync);
-        RegisterAction("FrmFeature13", ServiceCommands.RunFirstCdrCheck);
-        RegisterAction("FrmFeature14", ServiceCommands.RunSecondCdrCheck);
-        RegisterAction("MoveLayer", ServiceCommands.ShowNestingStatus);
-        RegisterAction("FrmPdfReaderChuck", ServiceCommands.ConvertDocumentAsync);
-        RegisterAction("FrmPoliceThreeRules", ServiceCommands.RunVectorizeProAsync);
+        RegisterAction("FrmSaveCopyToDesktop", ServiceCommands.RunExportAsync);
+        RegisterAction("FrmUndo", ServiceCommands.RunFirstCdrCheck);
+        RegisterAction("FrmRedo", ServiceCommands.RunSecondCdrCheck);
+        RegisterAction("FrmBitmapNesting", ServiceCommands.ShowNestingStatus);
+        RegisterAction("FrmConvertToX4", ServiceCommands.ConvertDocumentAsync);
+        RegisterAction("FrmVectorize", ServiceCommands.RunVectorizeProAsync);
         RegisterAction("FrmAiImageCollection", ServiceCommands.OpenCanvasBoard2);
-        RegisterAction("FrmRoadMapView", ServiceCommands.RunWatermarkRemoveAsync);
-        RegisterAction("FrmPhotoWindow", ServiceCommands.RunEraseRegionAsync);
+        RegisterAction("FrmWatermarkRemove", ServiceCommands.RunWatermarkRemoveAsync);
+        RegisterAction("FrmEraseRegion", ServiceCommands.RunEraseRegionAsync);
         RegisterAction("FrmSplitObjects", ServiceCommands.RunBreakPngAsync);
-        RegisterAction("FrmMockupYou", ServiceCommands.RunFirstNavigationAction);
-        RegisterAction("FrmPrompt", ServiceCommands.RunSecondNavigationAction);
-        RegisterAction("FrmBaoZhong", ServiceCommands.ShowImageCompare);
+        RegisterAction("FrmOpenCdrConvert", ServiceCommands.RunFirstNavigationAction);
+        RegisterAction("FrmThumbnailRepair", ServiceCommands.RunSecondNavigationAction);
+        RegisterAction("FrmImageCompare", ServiceCommands.ShowImageCompare);
     }
 
     public void RegisterControl(string key, Func<UserControl> factory)

@@ -233,7 +233,30 @@ namespace LordaFen.Utils
                 new FeatureItem("FrmPdfReaderChuck", "PDF宝", "\ueafc", 21, false, "PDF导出工具套件"),
                 new FeatureItem("FrmPoliceThreeRules", "设计圣经", "\ue6b6", 23, false, "设计圣经AI"),
                 new FeatureItem("FrmRoadMapView", "设计地图", "\ue677", 24, false, "设计地图AI"),
-                new FeatureItem("FrmBaoZhong", "Pok周杰伦", "\uec72", 25, false, "Pok周杰伦")
+                new FeatureItem("FrmBaoZhong", "Pok周杰伦", "\uec72", 25, false, "Pok周杰伦"),
+                new FeatureItem("FrmCdrVersionConvert", "CDR版本转换", "", 26, false, "批量转换CDR文件版本"),
+                new FeatureItem("FrmFontPicker", "字体选择", "", 27, false, "搜索 · 收藏 · 应用字体"),
+                new FeatureItem("FrmIconSearch", "图标搜索", "", 28, false, "在线图标搜索导入"),
+                new FeatureItem("FrmBridgeSettings", "留位边", "", 29, false, "自动留位|手动留边"),
+                new FeatureItem("FrmInnerHoleDirection", "内孔方向", "", 30, false, "修复内孔方向"),
+                new FeatureItem("FrmBrokenChars", "断字清理", "", 31, false, "查找断裂图元|删除字符框"),
+                new FeatureItem("FrmDimensionMark", "尺寸标注", "", 32, false, "标注宽高尺寸"),
+                new FeatureItem("FrmAiVector", "AI矢量生图", "", 33, false, "提示词生成矢量图"),
+                new FeatureItem("FrmHighVersionOpen", "打开高版本", "", 34, false, "打开高版本CDR文件"),
+                new FeatureItem("FrmFileManageSite", "文件管理", "", 35, false, "打开文件管理网站"),
+                new FeatureItem("FrmImageUpscale", "AI超分放大", "", 36, false, "图像超分辨率放大模型"),
+                new FeatureItem("FrmPluginPage", "插件页", "", 37, false, "画圆 · 插件窗口检查更新"),
+                new FeatureItem("FrmSaveCopyToDesktop", "另存到桌面", "", 38, false, "当前文档另存副本到桌面"),
+                new FeatureItem("FrmUndo", "撤销", "", 39, false, "撤销上一步"),
+                new FeatureItem("FrmRedo", "重做", "", 40, false, "重做撤销的一步"),
+                new FeatureItem("FrmBitmapNesting", "位图排料", "", 41, false, "选中单个位图排料"),
+                new FeatureItem("FrmConvertToX4", "转为X4", "", 42, false, "当前文档另存为X4版本"),
+                new FeatureItem("FrmVectorize", "图片矢量化", "", 43, false, "选中位图矢量化"),
+                new FeatureItem("FrmWatermarkRemove", "去水印", "", 44, false, "选中图片去水印"),
+                new FeatureItem("FrmEraseRegion", "擦除区域", "", 45, false, "擦除图片区域"),
+                new FeatureItem("FrmOpenCdrConvert", "版本转换窗口", "", 46, false, "打开CDR版本转换"),
+                new FeatureItem("FrmThumbnailRepair", "缩略图修复", "", 47, false, "修复CDR缩略图"),
+                new FeatureItem("FrmImageCompare", "图片对比", "", 48, false, "图片对比窗口")
             };
         }
     }
