@@ -1,8 +1,9 @@
 using System.Windows.Controls;
+using LordaFen.ViewModels;
 using LordaFen.Views;
 
 /// <summary>
-/// The tool panels of the home tab, in the order of the feature catalogue: CDR version
+/// The tool panels of the home tab: CDR version
 /// conversion, fonts, icons, bridges, inner holes, broken characters, dimensions, AI vector,
 /// newer-version files, file management, upscale, batch export with naming, and the plug-in page.
 /// </summary>
@@ -22,7 +23,7 @@ internal sealed partial class ViewRegistry
 
     private static UserControl CreatePanel07() => new AnnotationView();
 
-    private static UserControl CreatePanel08() => new AiGenerateVectorView();
+    private static UserControl CreatePanel08() => new AiGenerateVectorView { DataContext = new AiGenerateVectorViewModel(null) };
 
     private static UserControl CreatePanel09() => new HighVersionView();
 
