@@ -16,34 +16,34 @@ internal sealed partial class ViewRegistry
         // Each entry stores a factory, not a control instance. The caller decides when to invoke
         // it. Keys are FeatureManager's feature ids: a catalogue feature whose title or description
         // names the job of a panel or action keys it (high-definition export, split objects, the
-        // online AI board); the others have catalogue entries titled after their jobs.
-        RegisterControl("FrmCdrVersionConvert", CreatePanel01);
-        RegisterControl("FrmFontPicker", CreatePanel02);
-        RegisterControl("FrmIconSearch", CreatePanel03);
-        RegisterControl("FrmBridgeSettings", CreatePanel04);
-        RegisterControl("FrmInnerHoleDirection", CreatePanel05);
-        RegisterControl("FrmBrokenChars", CreatePanel06);
-        RegisterControl("FrmDimensionMark", CreatePanel07);
-        RegisterControl("FrmAiVector", CreatePanel08);
-        RegisterControl("FrmHighVersionOpen", CreatePanel09);
-        RegisterControl("FrmFileManageSite", CreatePanel10);
-        RegisterControl("FrmImageUpscale", CreatePanel11);
+        // online AI board); the others have catalogue entries, under these keys, titled after their jobs.
+        RegisterControl("Panel01", CreatePanel01);
+        RegisterControl("Panel02", CreatePanel02);
+        RegisterControl("Panel03", CreatePanel03);
+        RegisterControl("Panel04", CreatePanel04);
+        RegisterControl("Panel05", CreatePanel05);
+        RegisterControl("Panel06", CreatePanel06);
+        RegisterControl("Panel07", CreatePanel07);
+        RegisterControl("Panel08", CreatePanel08);
+        RegisterControl("Panel09", CreatePanel09);
+        RegisterControl("Panel10", CreatePanel10);
+        RegisterControl("Panel11", CreatePanel11);
         RegisterControl("FrmAssCutAndExport", CreatePanel12);
-        RegisterControl("FrmPluginPage", CreatePanel13);
+        RegisterControl("Panel13", CreatePanel13);
 
-        RegisterAction("FrmSaveCopyToDesktop", ServiceCommands.RunExportAsync);
-        RegisterAction("FrmUndo", ServiceCommands.RunFirstCdrCheck);
-        RegisterAction("FrmRedo", ServiceCommands.RunSecondCdrCheck);
-        RegisterAction("FrmBitmapNesting", ServiceCommands.ShowNestingStatus);
-        RegisterAction("FrmConvertToX4", ServiceCommands.ConvertDocumentAsync);
-        RegisterAction("FrmVectorize", ServiceCommands.RunVectorizeProAsync);
+        RegisterAction("Export", ServiceCommands.RunExportAsync);
+        RegisterAction("FirstCdrCheck", ServiceCommands.RunFirstCdrCheck);
+        RegisterAction("SecondCdrCheck", ServiceCommands.RunSecondCdrCheck);
+        RegisterAction("NestingStatus", ServiceCommands.ShowNestingStatus);
+        RegisterAction("ConvertDocument", ServiceCommands.ConvertDocumentAsync);
+        RegisterAction("VectorizePro", ServiceCommands.RunVectorizeProAsync);
         RegisterAction("FrmAiImageCollection", ServiceCommands.OpenCanvasBoard2);
-        RegisterAction("FrmWatermarkRemove", ServiceCommands.RunWatermarkRemoveAsync);
-        RegisterAction("FrmEraseRegion", ServiceCommands.RunEraseRegionAsync);
+        RegisterAction("WatermarkRemove", ServiceCommands.RunWatermarkRemoveAsync);
+        RegisterAction("EraseRegion", ServiceCommands.RunEraseRegionAsync);
         RegisterAction("FrmSplitObjects", ServiceCommands.RunBreakPngAsync);
-        RegisterAction("FrmOpenCdrConvert", ServiceCommands.RunFirstNavigationAction);
-        RegisterAction("FrmThumbnailRepair", ServiceCommands.RunSecondNavigationAction);
-        RegisterAction("FrmImageCompare", ServiceCommands.ShowImageCompare);
+        RegisterAction("FirstNavigation", ServiceCommands.RunFirstNavigationAction);
+        RegisterAction("SecondNavigation", ServiceCommands.RunSecondNavigationAction);
+        RegisterAction("ImageCompare", ServiceCommands.ShowImageCompare);
     }
 
     public void RegisterControl(string key, Func<UserControl> factory)
