@@ -1,11 +1,12 @@
 using System.Configuration;
+using System.Windows;
 using LordaFen;
 
 namespace BrareRia
 {
     /// <summary>
     /// The plug-in's part: ToolboxServices over the shell's services, assigned to AttachBridge.Services
-    /// so that the toolbox's jobs reach them, and the local push listener that hands pushes to it. The
+    /// so that the toolbox's jobs reach them, the toolbox itself, and the local push listener that hands pushes to it. The
     /// host features' and the store module's parts set the fields they own before this runs; one left
     /// null is a service the program does not have: the local cut-out and erase tools are modules the
     /// shell does not run (the plug-in checks for them); SilverRender renders a CDR file to a picture
@@ -36,6 +37,18 @@ namespace BrareRia
                     showAboutPage?.Invoke();
                 }
             };
+        }
+
+        /// <summary>
+        /// Starts the toolbox in this process as a host does, with no CorelDRAW application object (the
+        /// canvas calls go through the shell's CorelDRAW bridge), and releases it when the shell exits.
+        /// </summary>
+        partial void StartToolbox(Application app)
+        {
+            AttachBridge toolbox = new AttachBridge();
+            toolbox.Init(null, AppVersionProvider.nea());
+            toolbox.ShowMain();
+            app.Exit += (sender, e) => toolbox.ReleaseHoldResources();
         }
 
         partial void StartPushListener()

@@ -13,7 +13,7 @@ namespace BrareRia
     /// The one place that creates the program's services and view models and joins them. The parts of
     /// the host features (CompositionRoot.Host.cs), the store module (CompositionRoot.SelroNex.cs, and
     /// its window in CompositionRoot.SelroNexWindow.cs), the home page (CompositionRoot.Home.cs) and the plug-in (CompositionRoot.Toolbox.cs: the toolbox
-    /// services and the local push listener) fill their fields in the partial methods below; a part
+    /// services, the toolbox and the local push listener) fill their fields in the partial methods below; a part
     /// still out of the build leaves its fields null.
     /// </summary>
     internal sealed partial class CompositionRoot
@@ -64,7 +64,6 @@ namespace BrareRia
             qrLogin = new QrLoginService(new Messages(), session);
             sessionProvider = new SessionProvider(session);
             session.SessionChanged += (sender, e) => sessionProvider.fse();
-            authSession.RefreshInBackground();
 
             ComposeHost();
             ComposeSelroNex();
@@ -74,10 +73,12 @@ namespace BrareRia
 
             RegisterPages();
             mainViewModel = new MainViewModel(regionManager, session, loginRequests, qrLogin);
+            authSession.RefreshInBackground();
             mainView = new MainView { DataContext = mainViewModel };
             app.MainWindow = mainView;
             mainView.Show();
             mainViewModel.NavigateCommand.Execute(mainViewModel.MenuBars[0]);
+            StartToolbox(app);
             StartPushListener();
         }
 
@@ -88,6 +89,8 @@ namespace BrareRia
         partial void ComposeHome();
 
         partial void ComposeToolbox();
+
+        partial void StartToolbox(Application app);
 
         partial void StartPushListener();
 
