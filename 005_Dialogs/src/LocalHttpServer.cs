@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows;
 using LordaFen;
 using DrareriaInterface.Cdr;
 using BrareRia.Common;
@@ -98,7 +99,7 @@ internal sealed class LocalHttpServer
                 RespondJson(ctx, new JObject { ["ok"] = false });
                 return;
             }
-            Task.Run(() => AttachBridge.DispatchPush(op, body));
+            DispatchOnUiThread(op, body);
             RespondJson(ctx, new JObject { ["ok"] = true });
 
         }
@@ -107,6 +108,16 @@ internal sealed class LocalHttpServer
             LocalLogger.Warn(nameof(LocalHttpServer), "HTTP 请求处理异常：" + ex.Message, string.Empty, 0);
             try { RespondJson(ctx, new JObject { ["ok"] = false }); } catch { }
         }
+    }
+
+    /// <summary>The push handlers touch the toolbox's windows, which live on the shell's UI thread.</summary>
+    private static void DispatchOnUiThread(string op, string body)
+    {
+        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+        {
+            try { AttachBridge.DispatchPush(op, body); }
+            catch (Exception ex) { LocalLogger.Warn(nameof(LocalHttpServer), "/push/" + op + "：" + ex.Message, string.Empty, 0); }
+        }));
     }
 
     /// <summary>会话推送：读取登录标记、令牌与会话快照，交给 SessionProvider。</summary>
