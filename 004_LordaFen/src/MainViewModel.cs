@@ -1025,13 +1025,22 @@ internal sealed partial class MainViewModel : ViewModelBase
 
     private static ImageSource LoadImage(string a)
     {
-        var image = new System.Windows.Media.Imaging.BitmapImage();
-        image.BeginInit();
-        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-        image.UriSource = new System.Uri(a, System.UriKind.Absolute);
-        image.EndInit();
-        image.Freeze();
-        return image;
+        try
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.UriSource = new System.Uri(a, System.UriKind.Absolute);
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+        catch (Exception ex)
+        {
+            SilverUtil.Logging.LocalLogger.Write(GetString(-533154911), GetString(-533116311) + ex.Message, SilverUtil.Logging.LogLevel.Info);
+        }
+
+        return null;
     }
 
     private void OnTaskCenterRequested(ValueHolder a)
