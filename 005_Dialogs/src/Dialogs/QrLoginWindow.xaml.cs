@@ -298,7 +298,9 @@ namespace Dialogs {
     private void SetStatus(string status, string tone, string message, bool showMessage) {
       statusText.Text = status;
       System.Windows.Media.Brush brush = ResolveBrush(tone);
-      statusText.Foreground = brush;
+      if ( brush != null ) {
+        statusText.Foreground = brush;
+      }
       SetMessage(message, brush, showMessage);
     }
 
@@ -316,27 +318,42 @@ namespace Dialogs {
       }
 
       messageBorder.Visibility = Visibility.Visible;
-      messageBorder.BorderBrush = brush;
-      messageText.Foreground = brush;
+      if ( brush != null ) {
+        messageBorder.BorderBrush = brush;
+        messageText.Foreground = brush;
+      }
       messageText.Text = message ?? string.Empty;
     }
 
     private static System.Windows.Media.Brush ResolveBrush(string tone) {
       string key = (tone ?? string.Empty).Trim().ToLowerInvariant();
       if ( key == ResourceStrings.fqv(-1226123354) ) {
-        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ResourceStrings.fqv(-1226300762)));
+        return ParseBrush(ResourceStrings.fqv(-1226300762));
       }
       if ( key == ResourceStrings.fqv(-1226060439) ) {
-        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ResourceStrings.fqv(-1226300712)));
+        return ParseBrush(ResourceStrings.fqv(-1226300712));
       }
       if ( key == ResourceStrings.fqv(-1226164395) ) {
-        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ResourceStrings.fqv(-1226300726)));
+        return ParseBrush(ResourceStrings.fqv(-1226300726));
       }
       if ( key == ResourceStrings.fqv(-1226171040) ) {
-        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ResourceStrings.fqv(-1226300676)));
+        return ParseBrush(ResourceStrings.fqv(-1226300676));
       }
       // Any tone not matched above gets this default colour.
-      return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ResourceStrings.fqv(-1226300690)));
+      return ParseBrush(ResourceStrings.fqv(-1226300690));
+    }
+
+    /// <summary>
+    /// The brush of a colour text; null, logged, when the text is no colour, and the status keeps
+    /// the colour it has.
+    /// </summary>
+    private static System.Windows.Media.Brush ParseBrush(string colour) {
+      try {
+        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(colour));
+      } catch ( Exception ex ) {
+        Log("status colour " + colour + ": " + ex.Message);
+        return null;
+      }
     }
 
     private static void Log(string message) {
