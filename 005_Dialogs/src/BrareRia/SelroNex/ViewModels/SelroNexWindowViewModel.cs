@@ -278,6 +278,7 @@ namespace BrareRia.SelroNex.ViewModels
                         // back off.
                         IsReady = true;
                         RefreshDemoMode();
+                        await _service.SetCurrentStoreAsync(selectedStore.StoreId);
                         await ResetSessionAsync(null);
 
                         // The user could not be loaded and the primary store reports ready. One
@@ -326,6 +327,7 @@ namespace BrareRia.SelroNex.ViewModels
                             DisplayStoreNotice(storeNotice);
                         }
 
+                        _readyCallbacks?.Invoke();
                         break;
                 }
             }
