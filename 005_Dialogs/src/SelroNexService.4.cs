@@ -105,7 +105,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> CancelOrderAsync(string orderId, string cancelledBy)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         // The guard keeps a second cancel from overwriting PreviousStatus with Cancelled, which
         // would leave restore without the original status. An unknown id returns null.
         if (order != null && order.Status != OrderStatus.Cancelled)
@@ -140,7 +140,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> RestoreOrderAsync(string orderId)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order != null && order.Status == OrderStatus.Cancelled)
         {
             // If no earlier status was recorded, the order falls back to Pending.
@@ -211,7 +211,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> GetOrderDetailAsync(string orderId)
     {
-        return Task.FromResult(orders.FirstOrDefault(o => o.OrderId == orderId));
+        return Task.FromResult(orders.FirstOrDefault(o => o.OrderNo == orderId));
     }
 
     public Task<OrderModel> CreateOrderAsync(OrderModel order)
@@ -266,7 +266,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> UpdateOrderLineAsync(string orderId, string lineId, object request)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order?.Lines != null)
         {
             // Lines are keyed by LinkedAttachmentId, and the request below may change that key.
@@ -295,7 +295,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> DeleteOrderLineAsync(string orderId, string lineId)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order?.Lines != null)
         {
             var line = order.Lines.FirstOrDefault(l => l.LinkedAttachmentId == lineId);
@@ -310,7 +310,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> UpdateOrderAsync(OrderModel order)
     {
-        var existing = orders.FirstOrDefault(o => o.OrderId == order.OrderId);
+        var existing = orders.FirstOrDefault(o => o.OrderNo == order.OrderNo);
 
         if (existing != null)
         {
@@ -328,7 +328,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     public Task<bool> DeleteOrderAsync(string orderId)
     {
         // Every order with this id is removed. The result is true if at least one was removed.
-        return Task.FromResult(orders.RemoveAll(o => o.OrderId == orderId) > 0);
+        return Task.FromResult(orders.RemoveAll(o => o.OrderNo == orderId) > 0);
     }
 
     public Task<List<CustomerInfo>> GetCustomersAsync(string keyword)

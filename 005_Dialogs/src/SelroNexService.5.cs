@@ -21,7 +21,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             // 更新关联工单状态及日志
             foreach (var allocation in payment.Allocations ?? new List<PaymentAllocation>())
             {
-                var order = orders.FirstOrDefault(o => o.OrderId == allocation.OrderId);
+                var order = orders.FirstOrDefault(o => o.OrderNo == allocation.OrderNo);
                 if (order == null) continue;
 
                 // The void fields are set before this call, so the rebuilt records carry VoidedAt
@@ -56,7 +56,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             payment.VoucherPath = voucherPath;
             foreach (var allocation in payment.Allocations ?? new List<PaymentAllocation>())
             {
-                var order = orders.FirstOrDefault(o => o.OrderId == allocation.OrderId);
+                var order = orders.FirstOrDefault(o => o.OrderNo == allocation.OrderNo);
                 // The recalculation copies Note into each record's Remark, so orders show the new
                 // note.
                 if (order != null) RecalculateOrderPayments(order);
@@ -68,7 +68,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     public Task<List<OrderPaymentLine>> GetOrderPaymentsAsync(string orderId)
     {
         var lines = payments
-            .Where(p => (p.Allocations ?? new List<PaymentAllocation>()).Any(a => a.OrderId == orderId))
+            .Where(p => (p.Allocations ?? new List<PaymentAllocation>()).Any(a => a.OrderNo == orderId))
             .OrderBy(p => p.PaidAt)
             .Select(p => new OrderPaymentLine
             {
@@ -106,7 +106,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         // 累计 Payments
         var records = payments
             .SelectMany(p => p.Allocations ?? new List<PaymentAllocation>(), (p, a) => new { p, a })
-            .Where(x => x.a.OrderId == order.OrderId)
+            .Where(x => x.a.OrderNo == order.OrderNo)
             .OrderBy(x => x.p.PaidAt)
             .Select(x => new PaymentRecordModel
             {
@@ -191,7 +191,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         IEnumerable<OrderModel> query = orders.Where(o => o.PaidAmount > 0).AsEnumerable();
         if (!string.IsNullOrEmpty(keyword))
         {
-            query = query.Where(o => (o.OrderId?.Contains(keyword) == true)
+            query = query.Where(o => (o.OrderNo?.Contains(keyword) == true)
                                      || (o.CustomerName?.Contains(keyword) == true)
                                      || (o.CustomerPhone?.Contains(keyword) == true));
         }

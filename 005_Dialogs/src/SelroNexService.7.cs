@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     // ------------------------------------------------------------------
     public Task<OrderModel> AdvanceOrderStatusAsync(string orderId, string newStatus)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         // Cancelled orders are never changed. Such an order is still returned as it is, and an
         // unknown id returns null.
         if (order != null && order.Status != OrderStatus.Cancelled)
@@ -41,7 +41,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> OverrideOrderStatusAsync(string orderId, string newStatus, string reason)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         // The same cancelled-order rule applies as in AdvanceOrderStatusAsync. A null reason is
         // logged as the fallback text.
         if (order != null && order.Status != OrderStatus.Cancelled)
@@ -62,7 +62,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> SetOrderInvoiceAsync(string orderId, bool invoiced)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         // Only a real change is applied, so setting true twice keeps the original InvoicedAt.
         // Setting false clears it.
         if (order != null && order.Invoiced != invoiced)
@@ -76,7 +76,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     public Task<OrderAttachment> AttachOrderFileAsync(string orderId, string localPath,
         string kind, string fileName, string remark = null)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order == null) return Task.FromResult<OrderAttachment>(null);
 
         var att = new OrderAttachment
@@ -99,7 +99,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task DeleteOrderAttachmentAsync(string orderId, string attachmentId)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order?.Attachments != null)
         {
             var att = order.Attachments.FirstOrDefault(a => a.AttachmentId == attachmentId);
@@ -201,7 +201,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<string> RevealOrderPhoneAsync(string orderId)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         var phone = order?.ContactPhone;
         // The contact phone stored on the order wins. Otherwise the customer's primary phone is
         // used, and the result is null if neither exists.

@@ -384,7 +384,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> AdvanceStageAsync(string orderId)
     {
-        var order = orders.FirstOrDefault(o => o.OrderId == orderId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == orderId);
         if (order?.Stages == null || order.CurrentStage == null) return Task.FromResult<OrderModel>(null);
         // Stages advance in list order, not by their Index values. For stages [sales, cost, quote]
         // with current "cost": cost is approved, quote becomes waiting and is made current.

@@ -15,17 +15,17 @@ namespace Program.Tests.BrareRia
     public class SelroNexTests
     {
         [Fact]
-        public async Task Demo_order_is_created_cancelled_once_and_restored_to_its_status()
+        public async Task Demo_order_is_found_by_its_number_cancelled_once_and_restored_to_its_status()
         {
             var demo = new SelroNexService();
-            OrderModel order = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-1", CustomerName = "测试", CustomerPhone = "13800000001", Status = OrderStatus.Confirmed });
+            OrderModel order = await demo.CreateOrderAsync(new OrderModel { CustomerName = "测试", CustomerPhone = "13800000001", Status = OrderStatus.Confirmed });
 
-            Assert.StartsWith("ORD-", order.OrderNo);
-            Assert.Same(order, await demo.GetOrderDetailAsync("T-1"));
-            await demo.CancelOrderAsync("T-1", "店员");
-            await demo.CancelOrderAsync("T-1", "店员");
+            Assert.Equal("ORD-001", (await demo.GetOrderDetailAsync("ORD-001"))?.OrderNo);
+            Assert.Same(order, await demo.GetOrderDetailAsync(order.OrderNo));
+            await demo.CancelOrderAsync(order.OrderNo, "店员");
+            await demo.CancelOrderAsync(order.OrderNo, "店员");
             Assert.Equal(OrderStatus.Cancelled, order.Status);
-            await demo.RestoreOrderAsync("T-1");
+            await demo.RestoreOrderAsync(order.OrderNo);
             Assert.Equal(OrderStatus.Confirmed, order.Status);
             Assert.Null(order.CancelledAt);
         }
@@ -34,12 +34,12 @@ namespace Program.Tests.BrareRia
         public async Task Demo_receipt_must_match_its_allocations_and_voiding_takes_the_payment_back()
         {
             var demo = new SelroNexService();
-            OrderModel a = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-A", CustomerPhone = "13900000001", TotalAmount = 300m });
-            OrderModel b = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-B", CustomerPhone = "13900000001", TotalAmount = 200m });
+            OrderModel a = await demo.CreateOrderAsync(new OrderModel { CustomerPhone = "13900000001", TotalAmount = 300m });
+            OrderModel b = await demo.CreateOrderAsync(new OrderModel { CustomerPhone = "13900000001", TotalAmount = 200m });
             List<PaymentAllocation> Split() => new List<PaymentAllocation>
             {
-                new PaymentAllocation { OrderNo = a.OrderNo, OrderId = a.OrderId, Amount = 300m },
-                new PaymentAllocation { OrderNo = b.OrderNo, OrderId = b.OrderId, Amount = 200m }
+                new PaymentAllocation { OrderNo = a.OrderNo, Amount = 300m },
+                new PaymentAllocation { OrderNo = b.OrderNo, Amount = 200m }
             };
 
             Assert.Null(await demo.RecordReceiptAsync(new PaymentModel { TotalAmount = 400m, Allocations = Split() }));
