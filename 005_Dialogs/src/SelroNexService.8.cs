@@ -77,7 +77,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     #region 商品档案
 
-    public Task<List<Product>> GetProductsAsync(string keyword = null, string categoryId = null, bool? isActive = null, string unit = null)
+    public Task<List<Product>> GetProductsAsync(string keyword = null, string categoryId = null, bool? isActive = null, string kind = null)
     {
         IEnumerable<Product> query = products.AsEnumerable();
         if (!string.IsNullOrEmpty(keyword))
@@ -92,8 +92,8 @@ internal sealed partial class SelroNexService : ISelroNexService
             query = query.Where(p => p.CategoryId == categoryId);
         if (isActive.HasValue)
             query = query.Where(p => p.IsActive == isActive.Value);
-        if (!string.IsNullOrEmpty(unit))
-            query = query.Where(p => p.Unit == unit);
+        if (!string.IsNullOrEmpty(kind))
+            query = query.Where(p => p.Kind == kind);
         return Task.FromResult(query.OrderBy(p => p.SortOrder).ToList());
     }
 

@@ -32,7 +32,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     {
         await this.DeleteAsync("/api/products/categories/" + categoryId, "删除产品分类");
     }
-    public async Task<List<Product>> GetProductsAsync(string keyword = null, string kind = null, bool? isActive = null, string categoryId = null)
+    public async Task<List<Product>> GetProductsAsync(string keyword = null, string categoryId = null, bool? isActive = null, string kind = null)
     {
         System.Diagnostics.Debug.WriteLine("#SelroNex GetProductsAsync keyword=" + keyword);
         // Only the first page of up to 200 products is requested, and anything beyond that is

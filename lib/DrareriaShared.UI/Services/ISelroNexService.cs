@@ -127,7 +127,7 @@ namespace DrareriaShared.UI.Services
         Task<ProductCategory> CreateProductCategoryAsync(ProductCategory category);
         Task UpdateProductCategoryAsync(ProductCategory category);
         Task DeleteProductCategoryAsync(string id);
-        Task<List<Product>> GetProductsAsync(string categoryId = null, string search = null, bool? isActive = null, string type = null);
+        Task<List<Product>> GetProductsAsync(string keyword = null, string categoryId = null, bool? isActive = null, string kind = null);
         Task<Product> CreateProductAsync(Product product);
         Task UpdateProductAsync(Product product);
         Task DeleteProductAsync(string id);

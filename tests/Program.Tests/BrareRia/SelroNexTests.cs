@@ -205,6 +205,7 @@ namespace Program.Tests.BrareRia
         private readonly HttpListener backEnd;
         private readonly string baseUrl;
         private readonly List<string> requests = new List<string>();
+        private readonly List<(string Query, string Body)> sent = new List<(string Query, string Body)>();
         private Func<string, string> reply;
 
         public SelroNexClientTests()
@@ -214,7 +215,11 @@ namespace Program.Tests.BrareRia
             Http.CurrentStoreId = "S1";
             LocalServer.Serve(backEnd, request =>
             {
-                lock (requests) requests.Add(request.Url.AbsolutePath);
+                lock (requests)
+                {
+                    requests.Add(request.Url.AbsolutePath);
+                    sent.Add((request.Url.Query, new StreamReader(request.InputStream).ReadToEnd()));
+                }
                 return reply(request.Url.AbsolutePath);
             });
         }
@@ -230,6 +235,35 @@ namespace Program.Tests.BrareRia
         {
             var session = new UserSessionService(new ChangeNotifier());
             return new SelroNexService2(new DrareriaHttpClient(session, new TokenAuthenticator(0, new SessionProvider(session))), session);
+        }
+
+        // Runs one online call with DRARERIA_API_BASE_URL pointed at the server.
+        private async Task<T> AtServer<T>(Func<Task<T>> call)
+        {
+            string previousBaseUrl = Environment.GetEnvironmentVariable("DRARERIA_API_BASE_URL");
+            Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", baseUrl);
+            try
+            {
+                return await call();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
+            }
+        }
+
+        [Fact]
+        public async Task Product_lists_filter_by_the_callers_category_and_kind()
+        {
+            reply = path => new JObject { [ResourceStrings.fqv(-1226164381)] = 10000, [ResourceStrings.fqv(-1226151058)] = new JObject() }.ToString();
+
+            List<Product> services = await new SelroNexService().GetProductsAsync(null, null, true, "service");
+            await AtServer(() => Online().GetProductsAsync(null, "C1", true, "product"));
+
+            Assert.Equal(3, services.Count);
+            Assert.All(services, p => Assert.Equal("service", p.Kind));
+            Assert.Contains("&categoryId=C1", sent[0].Query);
+            Assert.Contains("&kind=product", sent[0].Query);
         }
 
         [Fact]
