@@ -418,13 +418,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     public Task<OrderModel> DeleteOrderLineAsync(string orderId, string lineId)
         => PostOrderActionAsync(orderId, "lines/" + lineId + "/delete", null);
 
-    public async Task<OrderAttachment> AttachOrderFileAsync(string id, string quotationId, string fileName, string fileUrl, string mimeType = null)
+    public async Task<OrderAttachment> AttachOrderFileAsync(string id, string fileKey, string kind, string fileName, string mimeType = null)
     {
         JToken result = await PostJsonAsync(ResourceStrings.fqv(-1226177697) + id + "/attachments", new JObject
         {
-            ["quotationId"] = quotationId,
+            [ResourceStrings.Get(-1226177527)] = kind,
             [ResourceStrings.Get(-1226177490)] = fileName,
-            [ResourceStrings.Get(-1226177513)] = fileUrl,
+            [ResourceStrings.Get(-1226177513)] = fileKey,
             ["mimeType"] = mimeType
         });
         return result == null || result.Type == JTokenType.Null ? null : ParseOrderAttachment(result);

@@ -30,8 +30,8 @@ namespace DrareriaShared.UI.Services
             string prefix = "selronex/" + (storeName ?? string.Empty).Trim('/') + "/" + (orderNo ?? string.Empty).Trim('/') + "/";
             SelroNexFileUploadResult uploaded = await uploadService.UploadFileAsync(filePath, prefix, progress).ConfigureAwait(false);
             if (uploaded == null) return null;
-            return await service.AttachOrderFileAsync(orderNo, kind, uploaded.OriginalName ?? Path.GetFileName(filePath),
-                uploaded.StoragePath ?? uploaded.FileKey, mimeType).ConfigureAwait(false);
+            return await service.AttachOrderFileAsync(orderNo, uploaded.StoragePath ?? uploaded.FileKey, kind,
+                uploaded.OriginalName ?? Path.GetFileName(filePath), mimeType).ConfigureAwait(false);
         }
 
         /// <summary>Links an order line to one of the order's attachments.</summary>

@@ -83,7 +83,7 @@ namespace DrareriaShared.UI.Services
         Task<OrderModel> AdvanceOrderStatusAsync(string id, string toStatus);
         Task<OrderModel> OverrideOrderStatusAsync(string id, string toStatus, string reason);
         Task<OrderModel> SetOrderInvoiceAsync(string id, bool invoice);
-        Task<OrderAttachment> AttachOrderFileAsync(string id, string quotationId, string fileName, string fileUrl, string mimeType = null);
+        Task<OrderAttachment> AttachOrderFileAsync(string id, string fileKey, string kind, string fileName, string mimeType = null);
         Task DeleteOrderAttachmentAsync(string id, string attachmentId);
         Task SetCustomerTagActiveAsync(string id, bool isActive);
         Task SortCustomerTagsAsync(List<(string id, int sortOrder)> orders);

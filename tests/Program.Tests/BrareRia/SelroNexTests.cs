@@ -52,6 +52,28 @@ namespace Program.Tests.BrareRia
             Assert.True(receipt.IsVoided);
         }
 
+        private sealed class Upload : ISelroNexFileUploadService
+        {
+            public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
+                => Task.FromResult(new SelroNexFileUploadResult { StoragePath = objectKeyPrefix + "a.pdf", OriginalName = "a.pdf" });
+        }
+
+        [Fact]
+        public async Task An_uploaded_file_is_attached_to_its_order_under_its_key_kind_and_name()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                OrderAttachment attachment = await AttachmentUploader.UploadAttachmentAsync(new SelroNexService(), new Upload(), "ORD-001", file, "S", "design", null, null);
+
+                Assert.Equal(new[] { "selronex/S/ORD-001/a.pdf", "design", "a.pdf" }, new[] { attachment.FilePath, attachment.Kind, attachment.FileName });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         private sealed class Line : IAllocationLine
         {
             public decimal Balance { get; set; }
