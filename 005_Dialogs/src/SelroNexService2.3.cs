@@ -339,9 +339,10 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     // 日结对账（只读；区间 + 按单笔缴款方式筛）
     // ------------------------------------------------------------
     /// <summary>加载商店 App 在指定时间区间创建的订单。</summary>
-    public async Task<List<OrderModel>> GetReconciliationAsync(string storeId, DateTime? from, DateTime? to, string status, string payMethod = null)
+    public async Task<List<OrderModel>> GetReconciliationAsync(string customer, DateTime? from, DateTime? to, string status, string payMethod = null)
     {
-        string url = $"{RetailerApiBase}/order/stores?storeId={Uri.EscapeDataString(storeId ?? "")}";
+        string url = $"{RetailerApiBase}/order/stores?storeId={Uri.EscapeDataString(StoreIdOrEmpty())}";
+        if (!string.IsNullOrEmpty(customer)) url += $"&keyword={Uri.EscapeDataString(customer)}";
         // Only the date part is sent ("yyyy-MM-dd"). A from value of 2024-03-05 18:30 becomes
         // 2024-03-05, and the time of day is dropped for both bounds.
         if (from.HasValue) url += $"&dateFrom={Uri.EscapeDataString(from.Value.ToString("yyyy-MM-dd"))}";
@@ -506,7 +507,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     public async Task<List<DailyTrendPoint>> GetDailyTrendAsync(
-        string startDate = null, string endDate = null, string granularity = null)
+        string granularity = null, string startDate = null, string endDate = null)
     {
         var url = $"{RetailerApiBase}/dashboard/stores/daily-trend?storeId=" + Uri.EscapeDataString(StoreIdOrEmpty());
         if (!string.IsNullOrWhiteSpace(startDate)) url += "&startDate=" + Uri.EscapeDataString(startDate);

@@ -60,7 +60,7 @@ namespace DrareriaShared.UI.Services
         Task<(int todayOrders, decimal todayReceivable, decimal monthCash)> GetTodayStatsAsync();
         Task<DashboardStats> GetDashboardAsync();
         Task<MyTasksSummary> GetMyTasksAsync();
-        Task<List<DailyTrendPoint>> GetDailyTrendAsync(string dateFrom = null, string dateTo = null, string preset = null);
+        Task<List<DailyTrendPoint>> GetDailyTrendAsync(string preset = null, string dateFrom = null, string dateTo = null);
         Task<List<StoreInfo>> GetMyStoresAsync();
         Task<StoreInfo> CreateStoreAsync(StoreCreateRequest request);
         Task<Subscription> GetSubscriptionAsync();

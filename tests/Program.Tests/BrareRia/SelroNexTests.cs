@@ -289,6 +289,27 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Dashboard_trend_sends_its_preset_apart_from_the_dates()
+        {
+            reply = path => "{\"code\":10000,\"data\":[{\"date\":\"2024-03-05\",\"orderCount\":4}]}";
+
+            List<DailyTrendPoint> points = await AtServer(() => Online().GetDailyTrendAsync("30d", null, null));
+
+            Assert.Equal(4, Assert.Single(points).OrderCount);
+            Assert.Equal("?storeId=S1&granularity=30d", sent[0].Query);
+        }
+
+        [Fact]
+        public async Task Reconciliation_asks_for_the_current_store_and_the_customer()
+        {
+            reply = path => "{\"code\":10000,\"data\":[]}";
+
+            await AtServer(() => Online().GetReconciliationAsync("13800000001", null, null, null));
+
+            Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", sent[0].Query);
+        }
+
+        [Fact]
         public async Task Orders_of_a_customer_read_amounts_and_the_deposit_from_cents()
         {
             JObject order = new JObject
