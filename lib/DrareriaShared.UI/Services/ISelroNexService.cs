@@ -60,7 +60,7 @@ namespace DrareriaShared.UI.Services
         Task<(int todayOrders, decimal todayReceivable, decimal monthCash)> GetTodayStatsAsync();
         Task<DashboardStats> GetDashboardAsync();
         Task<MyTasksSummary> GetMyTasksAsync();
-        Task<List<DailyTrendPoint>> GetDailyTrendAsync(string dateFrom = null, string dateTo = null, string preset = null);
+        Task<List<DailyTrendPoint>> GetDailyTrendAsync(string preset = null, string dateFrom = null, string dateTo = null);
         Task<List<StoreInfo>> GetMyStoresAsync();
         Task<StoreInfo> CreateStoreAsync(StoreCreateRequest request);
         Task<Subscription> GetSubscriptionAsync();
@@ -83,7 +83,7 @@ namespace DrareriaShared.UI.Services
         Task<OrderModel> AdvanceOrderStatusAsync(string id, string toStatus);
         Task<OrderModel> OverrideOrderStatusAsync(string id, string toStatus, string reason);
         Task<OrderModel> SetOrderInvoiceAsync(string id, bool invoice);
-        Task<OrderAttachment> AttachOrderFileAsync(string id, string quotationId, string fileName, string fileUrl, string mimeType = null);
+        Task<OrderAttachment> AttachOrderFileAsync(string id, string fileKey, string kind, string fileName, string mimeType = null);
         Task DeleteOrderAttachmentAsync(string id, string attachmentId);
         Task SetCustomerTagActiveAsync(string id, bool isActive);
         Task SortCustomerTagsAsync(List<(string id, int sortOrder)> orders);
@@ -127,7 +127,7 @@ namespace DrareriaShared.UI.Services
         Task<ProductCategory> CreateProductCategoryAsync(ProductCategory category);
         Task UpdateProductCategoryAsync(ProductCategory category);
         Task DeleteProductCategoryAsync(string id);
-        Task<List<Product>> GetProductsAsync(string categoryId = null, string search = null, bool? isActive = null, string type = null);
+        Task<List<Product>> GetProductsAsync(string keyword = null, string categoryId = null, bool? isActive = null, string kind = null);
         Task<Product> CreateProductAsync(Product product);
         Task UpdateProductAsync(Product product);
         Task DeleteProductAsync(string id);

@@ -15,17 +15,17 @@ namespace Program.Tests.BrareRia
     public class SelroNexTests
     {
         [Fact]
-        public async Task Demo_order_is_created_cancelled_once_and_restored_to_its_status()
+        public async Task Demo_order_is_found_by_its_number_cancelled_once_and_restored_to_its_status()
         {
             var demo = new SelroNexService();
-            OrderModel order = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-1", CustomerName = "测试", CustomerPhone = "13800000001", Status = OrderStatus.Confirmed });
+            OrderModel order = await demo.CreateOrderAsync(new OrderModel { CustomerName = "测试", CustomerPhone = "13800000001", Status = OrderStatus.Confirmed });
 
-            Assert.StartsWith("ORD-", order.OrderNo);
-            Assert.Same(order, await demo.GetOrderDetailAsync("T-1"));
-            await demo.CancelOrderAsync("T-1", "店员");
-            await demo.CancelOrderAsync("T-1", "店员");
+            Assert.Equal("ORD-001", (await demo.GetOrderDetailAsync("ORD-001"))?.OrderNo);
+            Assert.Same(order, await demo.GetOrderDetailAsync(order.OrderNo));
+            await demo.CancelOrderAsync(order.OrderNo, "店员");
+            await demo.CancelOrderAsync(order.OrderNo, "店员");
             Assert.Equal(OrderStatus.Cancelled, order.Status);
-            await demo.RestoreOrderAsync("T-1");
+            await demo.RestoreOrderAsync(order.OrderNo);
             Assert.Equal(OrderStatus.Confirmed, order.Status);
             Assert.Null(order.CancelledAt);
         }
@@ -34,12 +34,12 @@ namespace Program.Tests.BrareRia
         public async Task Demo_receipt_must_match_its_allocations_and_voiding_takes_the_payment_back()
         {
             var demo = new SelroNexService();
-            OrderModel a = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-A", CustomerPhone = "13900000001", TotalAmount = 300m });
-            OrderModel b = await demo.CreateOrderAsync(new OrderModel { OrderId = "T-B", CustomerPhone = "13900000001", TotalAmount = 200m });
+            OrderModel a = await demo.CreateOrderAsync(new OrderModel { CustomerPhone = "13900000001", TotalAmount = 300m });
+            OrderModel b = await demo.CreateOrderAsync(new OrderModel { CustomerPhone = "13900000001", TotalAmount = 200m });
             List<PaymentAllocation> Split() => new List<PaymentAllocation>
             {
-                new PaymentAllocation { OrderNo = a.OrderNo, OrderId = a.OrderId, Amount = 300m },
-                new PaymentAllocation { OrderNo = b.OrderNo, OrderId = b.OrderId, Amount = 200m }
+                new PaymentAllocation { OrderNo = a.OrderNo, Amount = 300m },
+                new PaymentAllocation { OrderNo = b.OrderNo, Amount = 200m }
             };
 
             Assert.Null(await demo.RecordReceiptAsync(new PaymentModel { TotalAmount = 400m, Allocations = Split() }));
@@ -50,6 +50,28 @@ namespace Program.Tests.BrareRia
             await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
             Assert.Equal(0m, a.PaidAmount);
             Assert.True(receipt.IsVoided);
+        }
+
+        private sealed class Upload : ISelroNexFileUploadService
+        {
+            public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
+                => Task.FromResult(new SelroNexFileUploadResult { StoragePath = objectKeyPrefix + "a.pdf", OriginalName = "a.pdf" });
+        }
+
+        [Fact]
+        public async Task An_uploaded_file_is_attached_to_its_order_under_its_key_kind_and_name()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                OrderAttachment attachment = await AttachmentUploader.UploadAttachmentAsync(new SelroNexService(), new Upload(), "ORD-001", file, "S", "design", null, null);
+
+                Assert.Equal(new[] { "selronex/S/ORD-001/a.pdf", "design", "a.pdf" }, new[] { attachment.FilePath, attachment.Kind, attachment.FileName });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         private sealed class Line : IAllocationLine
@@ -190,6 +212,7 @@ namespace Program.Tests.BrareRia
         private readonly HttpListener backEnd;
         private readonly string baseUrl;
         private readonly List<string> requests = new List<string>();
+        private readonly List<(string Query, string Body)> sent = new List<(string Query, string Body)>();
         private Func<string, string> reply;
 
         public SelroNexClientTests()
@@ -199,7 +222,11 @@ namespace Program.Tests.BrareRia
             Http.CurrentStoreId = "S1";
             LocalServer.Serve(backEnd, request =>
             {
-                lock (requests) requests.Add(request.Url.AbsolutePath);
+                lock (requests)
+                {
+                    requests.Add(request.Url.AbsolutePath);
+                    sent.Add((request.Url.Query, new StreamReader(request.InputStream).ReadToEnd()));
+                }
                 return reply(request.Url.AbsolutePath);
             });
         }
@@ -230,6 +257,41 @@ namespace Program.Tests.BrareRia
             {
                 Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", previousBaseUrl);
             }
+        }
+
+        [Fact]
+        public async Task Product_lists_filter_by_the_callers_category_and_kind()
+        {
+            reply = path => new JObject { [ResourceStrings.fqv(-1226164381)] = 10000, [ResourceStrings.fqv(-1226151058)] = new JObject() }.ToString();
+
+            List<Product> services = await new SelroNexService().GetProductsAsync(null, null, true, "service");
+            await OnBackEnd(() => Online().GetProductsAsync(null, "C1", true, "product"));
+
+            Assert.Equal(3, services.Count);
+            Assert.All(services, p => Assert.Equal("service", p.Kind));
+            Assert.Contains("&categoryId=C1", sent[0].Query);
+            Assert.Contains("&kind=product", sent[0].Query);
+        }
+
+        [Fact]
+        public async Task Dashboard_trend_sends_its_preset_apart_from_the_dates()
+        {
+            reply = path => "{\"code\":10000,\"data\":[{\"date\":\"2024-03-05\",\"orderCount\":4}]}";
+
+            List<DailyTrendPoint> points = await OnBackEnd(() => Online().GetDailyTrendAsync("30d", null, null));
+
+            Assert.Equal(4, Assert.Single(points).OrderCount);
+            Assert.Equal("?storeId=S1&granularity=30d", sent[0].Query);
+        }
+
+        [Fact]
+        public async Task Reconciliation_asks_for_the_current_store_and_the_customer()
+        {
+            reply = path => "{\"code\":10000,\"data\":[]}";
+
+            await OnBackEnd(() => Online().GetReconciliationAsync("13800000001", null, null, null));
+
+            Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", sent[0].Query);
         }
 
         [Fact]
