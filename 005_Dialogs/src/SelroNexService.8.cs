@@ -93,7 +93,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (isActive.HasValue)
             query = query.Where(p => p.IsActive == isActive.Value);
         if (!string.IsNullOrEmpty(kind))
-            query = query.Where(p => p.Kind == kind);
+            query = query.Where(p => (p.Kind ?? Product.KindTemplate) == kind);
         return Task.FromResult(query.OrderBy(p => p.SortOrder).ToList());
     }
 

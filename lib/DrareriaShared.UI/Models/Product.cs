@@ -29,11 +29,11 @@ namespace DrareriaShared.UI.Models
         public DateTime UpdatedAt { get; set; }
     
 
-        /// <summary>A ready-made product: sold as it is, priced by its sale price.</summary>
-        public const string KindReady = "ready";
+        /// <summary>A ready-made product: sold as it is, priced by its sale price (the new-order dialog's ready products).</summary>
+        public const string KindReady = "custom";
 
-        /// <summary>A template product: made to the customer's size and material.</summary>
-        public const string KindTemplate = "template";
+        /// <summary>A template product: made to the customer's size and material; a product of no kind is one.</summary>
+        public const string KindTemplate = "product";
 
         /// <summary>The category id of products that belong to no category.</summary>
         public const string DefaultCategoryId = "0";

@@ -264,11 +264,12 @@ namespace Program.Tests.BrareRia
         {
             reply = path => new JObject { [ResourceStrings.fqv(-1226164381)] = 10000, [ResourceStrings.fqv(-1226151058)] = new JObject() }.ToString();
 
-            List<Product> services = await new SelroNexService().GetProductsAsync(null, null, true, "service");
+            // The new-order dialog's goods: the demo's products of no kind are template products.
+            List<Product> goods = await new SelroNexService().GetProductsAsync(null, null, true, Product.KindTemplate);
             await OnBackEnd(() => Online().GetProductsAsync(null, "C1", true, "product"));
 
-            Assert.Equal(3, services.Count);
-            Assert.All(services, p => Assert.Equal("service", p.Kind));
+            Assert.Equal(10, goods.Count);
+            Assert.All(goods, p => Assert.Null(p.Kind));
             Assert.Contains("&categoryId=C1", sent[0].Query);
             Assert.Contains("&kind=product", sent[0].Query);
         }
