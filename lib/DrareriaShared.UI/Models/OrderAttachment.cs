@@ -19,6 +19,6 @@ namespace DrareriaShared.UI.Models
         public string ThumbnailUrl { get; set; }
     
 
-        public bool IsInvoice => Kind == "invoice";
+        public bool IsInvoice => Kind == "INVOICE";
 }
 }

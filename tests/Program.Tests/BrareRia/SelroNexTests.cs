@@ -64,9 +64,11 @@ namespace Program.Tests.BrareRia
             string file = Path.GetTempFileName();
             try
             {
-                OrderAttachment attachment = await AttachmentUploader.UploadAttachmentAsync(new SelroNexService(), new Upload(), "ORD-001", file, "S", "design", null, null);
+                OrderAttachment attachment = await AttachmentUploader.UploadAttachmentAsync(new SelroNexService(), new Upload(), "ORD-001", file, "S", "INVOICE", null, null);
 
-                Assert.Equal(new[] { "selronex/S/ORD-001/a.pdf", "design", "a.pdf" }, new[] { attachment.FilePath, attachment.Kind, attachment.FileName });
+                Assert.Equal(new[] { "selronex/S/ORD-001/a.pdf", "INVOICE", "a.pdf" }, new[] { attachment.FilePath, attachment.Kind, attachment.FileName });
+                // The order detail lists it among the invoices, as it attaches them.
+                Assert.True(attachment.IsInvoice);
             }
             finally
             {
