@@ -206,14 +206,14 @@ internal sealed partial class SelroNexService : ISelroNexService
         return Task.FromResult(query.OrderByDescending(o => o.PaidAt ?? o.OrderDate).ToList());
     }
 
-    public Task<List<PaymentModel>> GetPaymentsAsync(DateTime? dateFrom, DateTime? dateTo, string paymentType, string method, bool includeVoided = false)
+    public Task<List<PaymentModel>> GetPaymentsAsync(DateTime? dateFrom, DateTime? dateTo, string method, string customer, bool includeVoided = false)
     {
         var query = (includeVoided ? payments.AsEnumerable() : payments.Where(p => !p.IsVoided));
         if (dateFrom.HasValue) query = query.Where(p => p.PaidAt >= dateFrom.Value);
         if (dateTo.HasValue) query = query.Where(p => p.PaidAt.Date <= dateTo.Value.Date);
-        // "全部" means no type filter.
-        if (!string.IsNullOrEmpty(paymentType) && paymentType != "全部") query = query.Where(p => p.PaymentType == paymentType);
-        if (!string.IsNullOrEmpty(method)) query = query.Where(p => p.Method == method);
+        // "全部" means no method filter.
+        if (!string.IsNullOrEmpty(method) && method != "全部") query = query.Where(p => p.Method == method);
+        if (!string.IsNullOrEmpty(customer)) query = query.Where(p => p.CustomerPhone?.Contains(customer) == true || p.CustomerName?.Contains(customer) == true);
         return Task.FromResult(query.OrderByDescending(p => p.PaidAt).ToList());
     }
 

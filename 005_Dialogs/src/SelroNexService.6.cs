@@ -94,13 +94,13 @@ internal sealed partial class SelroNexService : ISelroNexService
     {
         var today = DateTime.Today;
         DateTime from, to;
-        if (preset == "today")
+        if (preset == "30d")
         {
-            // This range is 30 days inclusive of today. The "week" branch below covers 90.
+            // This range is 30 days inclusive of today. The "90d" branch below covers 90.
             from = today.AddDays(-29);
             to = today;
         }
-        else if (preset == "week")
+        else if (preset == "90d")
         {
             from = today.AddDays(-89);
             to = today;

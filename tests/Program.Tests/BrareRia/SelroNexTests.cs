@@ -285,6 +285,8 @@ namespace Program.Tests.BrareRia
 
             Assert.Equal(4, Assert.Single(points).OrderCount);
             Assert.Equal("?storeId=S1&granularity=30d", sent[0].Query);
+            // The demo reads the dashboard's presets too: the 90-day option is 90 days.
+            Assert.Equal(90, (await new SelroNexService().GetDailyTrendAsync("90d", null, null)).Count);
         }
 
         [Fact]
@@ -295,6 +297,12 @@ namespace Program.Tests.BrareRia
             await OnBackEnd(() => Online().GetReconciliationAsync("13800000001", null, null, null));
 
             Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", sent[0].Query);
+            // The demo's payment list takes the page's method filter ("全部": any) and customer.
+            var demo = new SelroNexService();
+            PaymentModel any = (await demo.GetPaymentsAsync(null, null, "全部", null))[0];
+            List<PaymentModel> ofCustomer = await demo.GetPaymentsAsync(null, null, "全部", any.CustomerPhone);
+            Assert.Contains(ofCustomer, p => p.ReceiptNo == any.ReceiptNo);
+            Assert.All(ofCustomer, p => Assert.Equal(any.CustomerPhone, p.CustomerPhone));
         }
 
         [Fact]
