@@ -348,9 +348,9 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         if (from.HasValue) url += $"&dateFrom={Uri.EscapeDataString(from.Value.ToString("yyyy-MM-dd"))}";
         if (to.HasValue) url += $"&dateTo={Uri.EscapeDataString(to.Value.ToString("yyyy-MM-dd"))}";
         // The single UI value UNPAID widens to "UNPAID,PARTIAL", so partly paid orders are listed
-        // with unpaid ones. Empty or ALL sends no payment filter at all. Any other value is passed
+        // with unpaid ones. Empty or the page's 全部 sends no payment filter at all. Any other value is passed
         // through as it is.
-        if (!string.IsNullOrEmpty(status) && status != "ALL") url += $"&paymentStatus={Uri.EscapeDataString(status == "UNPAID" ? "UNPAID,PARTIAL" : status)}";
+        if (!string.IsNullOrEmpty(status) && status != "全部") url += $"&paymentStatus={Uri.EscapeDataString(status == "UNPAID" ? "UNPAID,PARTIAL" : status)}";
         // A fixed page size of 200 is requested and only one page is fetched, so a larger range
         // returns at most the rows of that first page.
         url += "&pageSize=200";

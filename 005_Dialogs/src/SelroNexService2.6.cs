@@ -81,7 +81,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         {
             ["startTime"] = SelroNexDateHelper.ToUtcFrom(startDate),
             ["endTime"] = SelroNexDateHelper.ToUtcTo(endDate),
-            ["method"] = method == "全部方式" ? string.Empty : (method ?? string.Empty),
+            ["method"] = method == "全部" ? string.Empty : (method ?? string.Empty),
             ["searchKeyword"] = searchKeyword ?? string.Empty,
             ["pageNum"] = 1,
             ["pageSize"] = 500

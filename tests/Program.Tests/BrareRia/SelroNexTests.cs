@@ -294,7 +294,7 @@ namespace Program.Tests.BrareRia
         {
             reply = path => "{\"code\":10000,\"data\":[]}";
 
-            await OnBackEnd(() => Online().GetReconciliationAsync("13800000001", null, null, null));
+            await OnBackEnd(() => Online().GetReconciliationAsync("13800000001", null, null, "全部"));
 
             Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", sent[0].Query);
             // The demo's payment list takes the page's method filter ("全部": any) and customer.
