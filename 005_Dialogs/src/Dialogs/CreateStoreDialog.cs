@@ -42,7 +42,14 @@ namespace Dialogs
         {
             Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
             dialog.Title = ResourceStrings.fqv(-1226125761);
-            dialog.Filter = ResourceStrings.fqv(-1226125780);
+            try
+            {
+                dialog.Filter = ResourceStrings.fqv(-1226125780);
+            }
+            catch (ArgumentException)
+            {
+                // A filter the dialog refuses is left out; the dialog then lists every file.
+            }
             dialog.FilterIndex = 1;
 
             if (dialog.ShowDialog(this).GetValueOrDefault())

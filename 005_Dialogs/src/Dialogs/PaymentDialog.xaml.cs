@@ -943,9 +943,16 @@ namespace Dialogs
         {
             var dialog = new OpenFileDialog
             {
-                Title = ResourceStrings.fqv(-1226116173),
-                Filter = ResourceStrings.fqv(-1226116192)
+                Title = ResourceStrings.fqv(-1226116173)
             };
+            try
+            {
+                dialog.Filter = ResourceStrings.fqv(-1226116192);
+            }
+            catch (ArgumentException)
+            {
+                // A filter the dialog refuses is left out; the dialog then lists every file.
+            }
             if (dialog.ShowDialog().GetValueOrDefault())
             {
                 VoucherPath = dialog.FileName;

@@ -206,9 +206,16 @@ namespace Dialogs
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Title = ResourceStrings.Get(-1226129236),
-                Filter = ResourceStrings.Get(-1226129197),
                 FilterIndex = 1
             };
+            try
+            {
+                openFileDialog.Filter = ResourceStrings.Get(-1226129197);
+            }
+            catch (ArgumentException)
+            {
+                // A filter the dialog refuses is left out; the dialog then lists every file.
+            }
             if (openFileDialog.ShowDialog(this).GetValueOrDefault())
             {
                 FileInfo fileInfo = new FileInfo(openFileDialog.FileName);

@@ -106,7 +106,7 @@ namespace LordaFen.Views
         /// This single instance is reused; ApplyBackgroundColor changes its Color.
         /// </summary>
         private readonly SolidColorBrush backgroundBrush = new SolidColorBrush(
-        (DrawingColor)ColorConverter.ConvertFromString(StringTable.bgg(-533101154)));
+        (DrawingColor)(ConvertColor(StringTable.bgg(-533101154)) ?? default(DrawingColor)));
         /// <summary>
         /// Also checks the disk, so a deleted result file counts as not pending.
         /// </summary>
@@ -547,8 +547,23 @@ namespace LordaFen.Views
             UpdateUndoRedoButtons();
         }
         /// <summary>
+        /// The colour a text names; null for a text that is no colour (a looked-up colour the
+        /// converter refuses), which the view goes on without.
+        /// </summary>
+        private static object ConvertColor(string colorText)
+        {
+            try
+            {
+                return ColorConverter.ConvertFromString(colorText);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+        }
+        /// <summary>
         /// Recolours existing strokes too, so the whole mask always shows a single colour.
-        /// ConvertFromString throws on text it cannot parse.
+        /// A text that is no colour changes nothing.
         /// </summary>
         private void ApplyBrushColor(string colorText)
         {
@@ -556,7 +571,7 @@ namespace LordaFen.Views
             {
                 return;
             }
-            object converted = ColorConverter.ConvertFromString(colorText);
+            object converted = ConvertColor(colorText);
             if (!(converted is DrawingColor))
             {
                 return;
@@ -585,7 +600,7 @@ namespace LordaFen.Views
             {
                 return;
             }
-            object converted = ColorConverter.ConvertFromString(colorText);
+            object converted = ConvertColor(colorText);
             if (converted is DrawingColor)
             {
                 var color = (DrawingColor)converted;
@@ -616,7 +631,14 @@ namespace LordaFen.Views
             }
             var dialog = new SaveFileDialog();
             dialog.Title = StringTable.bgg(-533096370);
-            dialog.Filter = StringTable.bgg(-533096385);
+            try
+            {
+                dialog.Filter = StringTable.bgg(-533096385);
+            }
+            catch (ArgumentException)
+            {
+                // A filter the dialog refuses is left out; the dialog then lists every file.
+            }
             dialog.FileName = BuildMaskFileName();
             SaveFileDialog saveDialog = dialog;
             if (saveDialog.ShowDialog() != true)
