@@ -21,7 +21,6 @@ internal static partial class ShellThumbnailHelper {
     /// Each supported file is requested once per size, so one file costs three cache requests.
     /// </summary>
     private static readonly uint[] ThumbnailSizes = { 48u, 96u, 256u };
-    private static readonly Guid ThumbnailCacheClsid = new Guid(ResourceStrings.fqv(-1226078383));
     /// <summary>
     /// Returns the number of supported files seen, not the number of successful requests. A null
     /// folder list counts as empty. If the cache object cannot be created, everything is logged and
@@ -32,7 +31,7 @@ internal static partial class ShellThumbnailHelper {
         System.Collections.Generic.List<string> folderList = new System.Collections.Generic.List<string>(folders ?? new string[0]);
         IShellThumbnailCache cache = null;
         try {
-            cache = (IShellThumbnailCache)Activator.CreateInstance(Type.GetTypeFromCLSID(ThumbnailCacheClsid));
+            cache = (IShellThumbnailCache)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(ResourceStrings.fqv(-1226078383))));
             foreach (string folder in folderList) {
                 string[] files;
                 // Only the top level of each folder is listed. A folder that cannot be read is
