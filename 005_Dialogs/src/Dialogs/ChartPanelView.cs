@@ -19,6 +19,19 @@ namespace Dialogs
 
         private void OnItemMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            // The legend item's members are read under looked-up names; an item that lacks them is
+            // left as it is.
+            try
+            {
+                ToggleItemVisibility(sender);
+            }
+            catch (RuntimeBinderException)
+            {
+            }
+        }
+
+        private void ToggleItemVisibility(object sender)
+        {
             FrameworkElement element = sender as FrameworkElement;
             if (element?.DataContext == null)
             {
