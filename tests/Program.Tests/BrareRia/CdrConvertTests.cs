@@ -53,5 +53,13 @@ namespace Program.Tests.BrareRia
 			Assert.Equal(RefusalKind.Skipped, result.Kind);
 			Assert.Equal("kept", File.ReadAllText(target));
 		}
+
+		[Fact]
+		public void ThumbnailRefresh_GoesOnWhenTheCacheCannotBeCreated()
+		{
+			// A folder with a file in it: the cache is created before the folders are read.
+			File.WriteAllText(source, "cdr");
+			Assert.Equal(0, ShellThumbnailHelper.RefreshThumbnails(new[] { folder }));
+		}
 	}
 }
