@@ -1,3 +1,4 @@
+using DrareriaShared.UI.Extensions;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -42,14 +43,7 @@ namespace Dialogs
         {
             Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
             dialog.Title = ResourceStrings.fqv(-1226125761);
-            try
-            {
-                dialog.Filter = ResourceStrings.fqv(-1226125780);
-            }
-            catch (ArgumentException)
-            {
-                // A filter the dialog refuses is left out; the dialog then lists every file.
-            }
+            dialog.SetFilterOrNone(ResourceStrings.fqv(-1226125780));
             dialog.FilterIndex = 1;
 
             if (dialog.ShowDialog(this).GetValueOrDefault())

@@ -1,3 +1,4 @@
+using DrareriaShared.UI.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -945,14 +946,7 @@ namespace Dialogs
             {
                 Title = ResourceStrings.fqv(-1226116173)
             };
-            try
-            {
-                dialog.Filter = ResourceStrings.fqv(-1226116192);
-            }
-            catch (ArgumentException)
-            {
-                // A filter the dialog refuses is left out; the dialog then lists every file.
-            }
+            dialog.SetFilterOrNone(ResourceStrings.fqv(-1226116192));
             if (dialog.ShowDialog().GetValueOrDefault())
             {
                 VoucherPath = dialog.FileName;

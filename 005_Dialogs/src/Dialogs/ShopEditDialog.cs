@@ -1,3 +1,4 @@
+using DrareriaShared.UI.Extensions;
 using DrareriaShared.UI.Controls;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
@@ -208,14 +209,7 @@ namespace Dialogs
                 Title = ResourceStrings.Get(-1226129236),
                 FilterIndex = 1
             };
-            try
-            {
-                openFileDialog.Filter = ResourceStrings.Get(-1226129197);
-            }
-            catch (ArgumentException)
-            {
-                // A filter the dialog refuses is left out; the dialog then lists every file.
-            }
+            openFileDialog.SetFilterOrNone(ResourceStrings.Get(-1226129197));
             if (openFileDialog.ShowDialog(this).GetValueOrDefault())
             {
                 FileInfo fileInfo = new FileInfo(openFileDialog.FileName);

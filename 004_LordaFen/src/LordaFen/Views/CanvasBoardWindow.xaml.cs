@@ -1,3 +1,4 @@
+using DrareriaShared.UI.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -777,14 +778,7 @@ namespace LordaFen.Views
                 Title = StringTable.bgg(-533072643),
                 Multiselect = true
             };
-            try
-            {
-                dialog.Filter = StringTable.bgg(-533072658);
-            }
-            catch (ArgumentException)
-            {
-                // A filter the dialog refuses is left out; the dialog then lists every file.
-            }
+            dialog.SetFilterOrNone(StringTable.bgg(-533072658));
             if (!dialog.ShowDialog(this).GetValueOrDefault())
             {
                 return;

@@ -1,3 +1,4 @@
+using DrareriaShared.UI.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -631,14 +632,7 @@ namespace LordaFen.Views
             }
             var dialog = new SaveFileDialog();
             dialog.Title = StringTable.bgg(-533096370);
-            try
-            {
-                dialog.Filter = StringTable.bgg(-533096385);
-            }
-            catch (ArgumentException)
-            {
-                // A filter the dialog refuses is left out; the dialog then lists every file.
-            }
+            dialog.SetFilterOrNone(StringTable.bgg(-533096385));
             dialog.FileName = BuildMaskFileName();
             SaveFileDialog saveDialog = dialog;
             if (saveDialog.ShowDialog() != true)
