@@ -213,8 +213,7 @@ namespace Program.Tests.BrareRia
     {
         private readonly HttpListener backEnd;
         private readonly string baseUrl;
-        private readonly List<string> requests = new List<string>();
-        private readonly List<(string Query, string Body)> sent = new List<(string Query, string Body)>();
+        private readonly List<Uri> requests = new List<Uri>();
         private Func<string, string> reply;
 
         public SelroNexClientTests()
@@ -224,11 +223,7 @@ namespace Program.Tests.BrareRia
             Http.CurrentStoreId = "S1";
             LocalServer.Serve(backEnd, request =>
             {
-                lock (requests)
-                {
-                    requests.Add(request.Url.AbsolutePath);
-                    sent.Add((request.Url.Query, new StreamReader(request.InputStream).ReadToEnd()));
-                }
+                lock (requests) requests.Add(request.Url);
                 return reply(request.Url.AbsolutePath);
             });
         }
@@ -272,8 +267,8 @@ namespace Program.Tests.BrareRia
 
             Assert.Equal(10, goods.Count);
             Assert.All(goods, p => Assert.Null(p.Kind));
-            Assert.Contains("&categoryId=C1", sent[0].Query);
-            Assert.Contains("&kind=product", sent[0].Query);
+            Assert.Contains("&categoryId=C1", requests[0].Query);
+            Assert.Contains("&kind=product", requests[0].Query);
         }
 
         [Fact]
@@ -284,7 +279,7 @@ namespace Program.Tests.BrareRia
             List<DailyTrendPoint> points = await OnBackEnd(() => Online().GetDailyTrendAsync("30d", null, null));
 
             Assert.Equal(4, Assert.Single(points).OrderCount);
-            Assert.Equal("?storeId=S1&granularity=30d", sent[0].Query);
+            Assert.Equal("?storeId=S1&granularity=30d", requests[0].Query);
             // The demo reads the dashboard's presets too: the 90-day option is 90 days.
             Assert.Equal(90, (await new SelroNexService().GetDailyTrendAsync("90d", null, null)).Count);
         }
@@ -296,7 +291,7 @@ namespace Program.Tests.BrareRia
 
             await OnBackEnd(() => Online().GetReconciliationAsync("13800000001", null, null, "全部"));
 
-            Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", sent[0].Query);
+            Assert.Equal("?storeId=S1&keyword=13800000001&pageSize=200", requests[0].Query);
             // The demo's payment list takes the page's method filter ("全部": any) and customer.
             var demo = new SelroNexService();
             PaymentModel any = (await demo.GetPaymentsAsync(null, null, "全部", null))[0];
@@ -321,7 +316,7 @@ namespace Program.Tests.BrareRia
             List<OrderModel> orders = await Online().GetCustomerOrdersByIdAsync("C9");
 
             OrderModel read = Assert.Single(orders);
-            Assert.Equal("/api/crm/orders/page", Assert.Single(requests));
+            Assert.Equal("/api/crm/orders/page", Assert.Single(requests).AbsolutePath);
             Assert.Equal("SO-1", read.OrderNo);
             Assert.Equal(123.45m, read.TotalAmount);
             Assert.Equal(50m, read.PaidAmount);
@@ -369,7 +364,7 @@ namespace Program.Tests.BrareRia
             List<Product> products = await OnBackEnd(() => store.GetProductsAsync());
 
             Product online = Assert.Single(products);
-            Assert.Equal("/api/products", Assert.Single(requests));
+            Assert.Equal("/api/products", Assert.Single(requests).AbsolutePath);
             Assert.Equal(new object[] { "P7", "灯箱", 1250L, false }, new object[] { online.ProductId, online.Name, online.SalePriceFen, online.IsActive });
         }
     }
