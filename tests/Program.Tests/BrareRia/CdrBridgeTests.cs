@@ -2,6 +2,7 @@ using System;
 using System.IO.Pipes;
 using System.Text;
 using BrareRia.Cdr;
+using DrareriaInterface.Cdr.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -41,6 +42,30 @@ namespace Program.Tests.BrareRia
 			Assert.True((bool)reply[Ok]);
 			Assert.Equal("logo", (string)reply[Value][0]["name"]);
 			Assert.Equal(12.5, (double)reply[Value][0]["width"]);
+		}
+
+		[Fact]
+		public void ExportPanel_RequestsCarryFolderNameFormatWidthAndDpiUnderTheirKeys()
+		{
+			AddInBridge bridge = new AddInBridge { Reply = JObject.Parse("{\"result\":{\"ok\":true}}") };
+			CdrServiceProxy proxy = new CdrServiceProxy(() => new CdrService(bridge, 42, new IntPtr(7)));
+			Func<ExportItemOutcome>[] exports =
+			{
+				() => proxy.ExportSelectionItem(1, "/out", "jpg", "logo", "white", 2048, 300),
+				() => proxy.ExportPageWhole(0, "/out", "jpg", "logo", "white", 2048, 300),
+				() => proxy.ExportPageItem(0, 1, "/out", "jpg", "logo", "white", 2048, 300)
+			};
+
+			foreach (Func<ExportItemOutcome> export in exports)
+			{
+				Assert.True(export().IsSuccess);
+				Assert.Equal("/out", (string)bridge.Payload["target_dir"]);
+				Assert.Equal("logo", (string)bridge.Payload["prefix"]);
+				Assert.Equal("jpg", (string)bridge.Payload["format"]);
+				Assert.Equal(2048, (int)bridge.Payload["quality"]);
+				Assert.Equal(300, (int)bridge.Payload["resolution"]);
+				Assert.Null(bridge.Payload["item_id"]);
+			}
 		}
 
 		[Theory]

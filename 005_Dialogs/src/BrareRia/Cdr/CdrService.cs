@@ -957,8 +957,8 @@ namespace BrareRia.Cdr
 
         // 单 item 选区导出，同步返回该 item 的导出结果
         public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportSelectionItem(
-            int index, string itemId, string targetDir, string prefix,
-            string format, int quality, int resolution)
+            int index, string targetDir, string format, string prefix,
+            string background, int quality, int resolution)
         {
             if (_bridge == null)
             {
@@ -970,7 +970,6 @@ namespace BrareRia.Cdr
                 JObject param = new JObject
                 {
                     ["index"] = index,
-                    ["item_id"] = itemId,
                     ["target_dir"] = targetDir,
                     ["prefix"] = prefix,
                     ["format"] = format,
@@ -1004,26 +1003,26 @@ namespace BrareRia.Cdr
 
         // 单页整页导出
         public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportPageWhole(
-            int pageIndex, string itemId, string targetDir, string prefix,
-            string format, int quality, int resolution)
+            int pageIndex, string targetDir, string format, string prefix,
+            string background, int quality, int resolution)
         {
             // Passing -1 as index leaves the index key out, which makes this a whole-page export.
             return ExportByCommand("export_page_whole", pageIndex, -1,
-                itemId, targetDir, prefix, format, quality, resolution);
+                targetDir, prefix, format, quality, resolution);
         }
 
         // 单页子集导出
         public DrareriaInterface.Cdr.Models.ExportItemOutcome ExportPageItem(
-            int pageIndex, int index, string itemId, string targetDir, string prefix,
-            string format, int quality, int resolution)
+            int pageIndex, int index, string targetDir, string format, string prefix,
+            string background, int quality, int resolution)
         {
             return ExportByCommand("export_page_item", pageIndex, index,
-                itemId, targetDir, prefix, format, quality, resolution);
+                targetDir, prefix, format, quality, resolution);
         }
 
         // 统一：发送同步导出指令，回传 ExportItemOutcome；index 小于 0 时不传
         private DrareriaInterface.Cdr.Models.ExportItemOutcome ExportByCommand(
-            string command, int pageIndex, int index, string itemId,
+            string command, int pageIndex, int index,
             string targetDir, string prefix, string format, int quality, int resolution)
         {
             if (_bridge == null)
@@ -1036,7 +1035,6 @@ namespace BrareRia.Cdr
                 JObject param = new JObject
                 {
                     ["page_index"] = pageIndex,
-                    ["item_id"] = itemId,
                     ["target_dir"] = targetDir,
                     ["prefix"] = prefix,
                     ["format"] = format,
