@@ -155,6 +155,12 @@ internal sealed class CdrFileViewModel : ViewModelBase
         {
             return;
         }
+        if (AttachBridge.CdrApplication == null)
+        {
+            var cdr = LordaFen.Common.CdrServiceLocator.RequireConnected();
+            Task.Run(() => cdr?.OpenDocument(ResCdrFilePath));
+            return;
+        }
         AttachBridge.CdrApplication.OpenDocument(ResCdrFilePath);
     }
     private void OpenResFileByLocal()
