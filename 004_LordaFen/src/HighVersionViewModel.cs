@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using DrareriaCdrConvert.Convert;
+using DrareriaInterface.Cdr;
 using LordaFen;
 using LordaFen.Services;
 using GalaSoft.MvvmLight;
@@ -83,12 +84,17 @@ internal sealed partial class HighVersionViewModel : ViewModelBase
         }
         ICdrVersionConverter converter = AttachBridge.Services?.Convert;
         var app = AttachBridge.CdrApplication;
-        if (converter == null || app == null)
+        ICdrService cdr = app == null ? CdrServiceLocator.Connected : null;
+        int version = app != null ? app.VersionMajor : 0;
+        if (cdr != null)
+        {
+            int.TryParse((await Task.Run(() => cdr.GetCdrVersion()))?.Split('.')[0], out version);
+        }
+        if (converter == null || version <= 0)
         {
             ToastNotifier.ShowToast(host, "版本转换服务不可用", true, 2500);
             return;
         }
-        int version = app.VersionMajor;
         string target = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(path) + "-v" + version + ".cdr");
         ConvertResult result;
         try
@@ -107,7 +113,15 @@ internal sealed partial class HighVersionViewModel : ViewModelBase
         }
         try
         {
-            app.OpenDocument(string.IsNullOrEmpty(result.DstPath) ? target : result.DstPath);
+            string opened = string.IsNullOrEmpty(result.DstPath) ? target : result.DstPath;
+            if (app != null)
+            {
+                app.OpenDocument(opened);
+            }
+            else
+            {
+                await Task.Run(() => cdr.OpenDocument(opened));
+            }
         }
         catch (Exception ex)
         {
