@@ -1,5 +1,6 @@
 using System.Windows;
-using LordaFen.Common;
+using LordaFen.Bridge;
+using LordaFen.Services;
 
 namespace LordaFen.Views
 {
@@ -15,8 +16,7 @@ namespace LordaFen.Views
 
         private void MdsrLinkClick(object sender, RoutedEventArgs e)
         {
-            // The model page link goes through the messenger rather than being opened here.
-            ToolboxMessenger.Current.Send(new NamespaceHolder("https://civitai.com/models/25485?modelVersionId=126961"));
+            WebPageOpener.Open(new WebPageOpenRequest { Url = "https://civitai.com/models/25485?modelVersionId=126961" });
         }
     }
 }
