@@ -276,9 +276,9 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> SubmitStageAsync(string stageId, string artworkNote = null)
     {
-        // Only an order whose active stage has this id matches. If none does, the result is null
-        // and nothing is logged.
-        var order = orders.FirstOrDefault(o => o.ActiveStage?.StageId == stageId);
+        // The order detail sends its order number. An unknown number, or an order with no active
+        // stage, gives null and nothing is logged.
+        var order = orders.FirstOrDefault(o => o.OrderNo == stageId);
         if (order?.ActiveStage == null) return Task.FromResult<OrderModel>(null);
         order.ActiveStage.Status = "submitted";
         order.ActiveStage.SubmittedAt = DateTime.Now;
@@ -304,7 +304,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<OrderModel> ReviewStageAsync(string stageId, bool approved, string reason)
     {
-        var order = orders.FirstOrDefault(o => o.ActiveStage?.StageId == stageId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == stageId);
         if (order?.ActiveStage == null) return Task.FromResult<OrderModel>(null);
         order.ActiveStage.Status = approved ? "approved" : "rejected";
         order.ActiveStage.ReviewedAt = DateTime.Now;
@@ -322,7 +322,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     // 节点分配 — 指定将某节点交给某成员
     public Task<OrderModel> AssignStageAsync(string stageId, int assigneeId, int? reviewerId = null, string nextStageCode = null, string stageCode = null, bool removeReviewer = false, bool removeAssignee = false)
     {
-        var order = orders.FirstOrDefault(o => o.ActiveStage?.StageId == stageId);
+        var order = orders.FirstOrDefault(o => o.OrderNo == stageId);
         if (order?.ActiveStage == null && string.IsNullOrEmpty(stageCode))
             return Task.FromResult<OrderModel>(null);
         // Editing another stage needs a stageCode that differs from the current stage and exists

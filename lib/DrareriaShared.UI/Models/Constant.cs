@@ -9,16 +9,16 @@ namespace DrareriaShared.UI.Models
         public const string StageInstalling = "installing";
         public const string StageDelivering = "delivering";
         public const string StageComparing = "comparing";
-        public const string StageFinish = "completed";
+        public const string StageFinish = OrderStatus.Completed;
 
         public const string StageNotEntered = "not_entered";
         public const string StagePending = "waiting";
-        public const string StagePendingDeliver = "pending_deliver";
+        public const string StagePendingDeliver = OrderStatus.Confirmed;
         public const string StagePass = "approved";
         public const string StageStatusUnderReview = "submitted";
         public const string StageStatusCompleted = "completed";
         public const string StageStatusCanceled = "canceled";
-        public const string StageStatusNotSigned = "not_signed";
+        public const string StageStatusNotSigned = OrderStatus.InProgress;
 
         public const string StaffNoStaff1 = "S003";
         public const string StaffNoManager = "S001";

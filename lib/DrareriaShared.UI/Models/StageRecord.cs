@@ -17,8 +17,5 @@ namespace DrareriaShared.UI.Models
         public string StageName { get; set; }
         public string Status { get; set; }
         public DateTime? SubmittedAt { get; set; }
-    
-
-        public string StageId { get; set; }
-}
+    }
 }

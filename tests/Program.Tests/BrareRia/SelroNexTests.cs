@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using DrareriaShared.UI.Models;
@@ -50,6 +51,26 @@ namespace Program.Tests.BrareRia
             await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
             Assert.Equal(0m, a.PaidAmount);
             Assert.True(receipt.IsVoided);
+        }
+
+        private static async Task<List<OrderModel>> DemoOrders(SelroNexService demo)
+            => (await demo.GetOrdersAsync(null, null, null, null, null, false, 1, 100)).Items;
+
+        [Fact]
+        public async Task Demo_orders_in_production_have_stages_that_the_order_detail_submits_reviews_and_assigns()
+        {
+            var demo = new SelroNexService();
+            List<OrderModel> orders = await DemoOrders(demo);
+            Assert.All(orders.Where(o => o.Status == OrderStatus.InProgress), o => Assert.NotNull(o.ActiveStage));
+            OrderModel order = orders.First(o => o.ActiveStage?.Status == Constant.StagePending && o.ActiveStage.Reviewer != null);
+
+            // The order detail's calls, with its order number.
+            Assert.Same(order, await demo.SubmitStageAsync(order.OrderNo, null));
+            Assert.Equal(Constant.StageStatusUnderReview, order.ActiveStage.Status);
+            await demo.ReviewStageAsync(order.OrderNo, true, string.Empty);
+            Assert.Equal(Constant.StagePass, order.ActiveStage.Status);
+            await demo.AssignStageAsync(order.OrderNo, 2, null, null, Constant.StageInstalling, false, false);
+            Assert.Equal(2, order.Stages.Single(s => s.StageCode == Constant.StageInstalling).Assignee.MemberId);
         }
 
         private sealed class Upload : ISelroNexFileUploadService
