@@ -9,11 +9,11 @@ namespace DrareriaShared.UI.Models
     {
         /// <summary>The stage the order is in now: the stage whose code is <see cref="CurrentStage"/>.</summary>
         public StageRecord ActiveStage => Stages?.FirstOrDefault(s => s.StageCode == CurrentStage);
-        public int Amount { get; set; }
+        public decimal Amount => TotalAmount - DiscountAmount;
         public string AssignedTo { get; set; }
         public StaffMemberBrief Assignee { get; set; }
         public ObservableCollection<OrderAttachment> Attachments { get; set; } = new ObservableCollection<OrderAttachment>();
-        public decimal Balance { get; set; }
+        public decimal Balance => Amount - PaidAmount;
         public bool CanCancel { get; set; }
         public DateTime? CancelledAt { get; set; }
         public bool CanHardDelete { get; set; }

@@ -73,6 +73,20 @@ namespace Program.Tests.BrareRia
             Assert.Equal(2, order.Stages.Single(s => s.StageCode == Constant.StageInstalling).Assignee.MemberId);
         }
 
+        [Fact]
+        public async Task Demo_order_owes_its_amount_less_its_payments_until_a_receipt_settles_it()
+        {
+            var demo = new SelroNexService();
+            OrderModel order = (await DemoOrders(demo)).First(o => o.PaidAmount > 0 && o.PaidAmount < o.TotalAmount);
+            decimal rest = order.TotalAmount - order.PaidAmount;
+
+            // The payment dialog lists the customer's unpaid orders.
+            Assert.Contains(order, await demo.GetUnpaidOrdersAsync(order.CustomerId));
+            await demo.RecordReceiptAsync(new PaymentModel { TotalAmount = rest, Method = "CASH", Allocations = { new PaymentAllocation { OrderNo = order.OrderNo, Amount = rest } } });
+            Assert.DoesNotContain(order, await demo.GetUnpaidOrdersAsync(order.CustomerId));
+            Assert.NotNull(order.SettledAt);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
