@@ -26,7 +26,7 @@ namespace DrareriaShared.UI.Models
         public StaffMemberBrief Creator { get; set; }
         public string CreatorAccount { get; set; }
         public string CurrentStage { get; set; }
-        public string Customer { get; set; }
+        public string Customer => CustomerName;
         public string CustomerDisplay { get; set; }
         public string CustomerId { get; set; }
         public string CustomerName { get; set; }
@@ -43,7 +43,7 @@ namespace DrareriaShared.UI.Models
         public bool Invoiced { get; set; }
         public DateTime? InvoicedAt { get; set; }
         public string InvoicedDisplay { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive => !IsDeleted;
         public bool IsDeleted { get; set; }
         public bool IsFormal { get; set; }
         public bool IsQuotation { get; set; }
@@ -64,7 +64,7 @@ namespace DrareriaShared.UI.Models
         public string OrderNo { get; set; }
         public decimal PaidAmount { get; set; }
         public DateTime? PaidAt { get; set; }
-        public List<PaymentRecordModel> PaymentRecords { get; set; }
+        public List<PaymentRecordModel> PaymentRecords => Payments?.ToList();
         public ObservableCollection<PaymentRecordModel> Payments { get; set; } = new ObservableCollection<PaymentRecordModel>();
         public string PaymentStatus { get; set; }
         public string PreviousStatus { get; set; }
@@ -85,7 +85,7 @@ namespace DrareriaShared.UI.Models
         public string StatusDisplay { get; set; }
         public string ThumbnailUrl { get; set; }
         public decimal TotalAmount { get; set; }
-        public int UnpaidAmount { get; set; }
+        public decimal UnpaidAmount => Balance;
         public DateTime? UpdatedAt { get; set; }
         public string Urgency { get; set; }
         public string WechatSourceName { get; set; }

@@ -7,9 +7,9 @@ namespace DrareriaShared.UI.Models
     public class PaymentRecordModel
     {
         public decimal Amount { get; set; }
-        public string ChannelCode { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public bool IsDeleted { get; set; }
+        public string ChannelCode => Method;
+        public DateTime CreatedAt => PaidAt;
+        public bool IsDeleted => !IsActive;
         public string Method { get; set; }
         public string Note { get; set; }
         public string OperatorName { get; set; }

@@ -87,6 +87,19 @@ namespace Program.Tests.BrareRia
             Assert.NotNull(order.SettledAt);
         }
 
+        [Fact]
+        public async Task Demo_dashboard_and_todays_figures_are_computed_from_the_orders_and_their_payments()
+        {
+            var demo = new SelroNexService();
+            DashboardStats stats = await demo.GetDashboardAsync();
+            var today = await demo.GetTodayStatsAsync();
+
+            Assert.True(stats.TodayOrders > 0 && stats.TodayPayment > 0 && stats.MonthRevenue > 0 && stats.MonthPaid > 0);
+            Assert.Equal((stats.TodayOrders, stats.TodayPayment, stats.UnpaidTotal), today);
+            Assert.Equal(stats.MonthPaid, stats.ChannelBreakdown.Sum(c => c.Amount));
+            Assert.True(stats.TopDebtors[0].UnpaidAmount > 0 && stats.TopDebtors[0].CustomerName != null);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
