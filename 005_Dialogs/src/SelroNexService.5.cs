@@ -80,6 +80,7 @@ internal sealed partial class SelroNexService : ISelroNexService
                     : p.OperatorName,
                 TotalAmount = p.TotalAmount,
                 Status = p.PaymentStatus,
+                IsVoided = p.IsVoided,
                 Note = p.Note ?? ""
             })
             .ToList();

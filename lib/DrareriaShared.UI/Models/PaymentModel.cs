@@ -11,7 +11,7 @@ namespace DrareriaShared.UI.Models
         public string CustomerId { get; set; }
         public string CustomerName { get; set; }
         public string CustomerPhone { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive => !IsVoided;
         public bool IsOverpay { get; set; }
         public bool IsShared { get; set; }
         public bool IsVoided { get; set; }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using BrareRia.SelroNex.ViewModels;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
@@ -98,6 +99,23 @@ namespace Program.Tests.BrareRia
             Assert.Equal((stats.TodayOrders, stats.TodayPayment, stats.UnpaidTotal), today);
             Assert.Equal(stats.MonthPaid, stats.ChannelBreakdown.Sum(c => c.Amount));
             Assert.True(stats.TopDebtors[0].UnpaidAmount > 0 && stats.TopDebtors[0].CustomerName != null);
+        }
+
+        [Fact]
+        public async Task Reconciliation_counts_the_active_receipts_and_the_order_detail_reads_a_voided_one_as_voided()
+        {
+            var demo = new SelroNexService();
+            var page = new ReconciliationViewModel(demo);
+            page.SelectedPreset = page.TimePresets.First(p => p.Key == "all");
+            await page.LoadPaymentsAsync();
+            PaymentModel receipt = page.Payments[0];
+            int active = page.Payments.Count;
+
+            await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
+            page.ShowVoidedPayments = true;
+
+            Assert.EndsWith(string.Format("{0}笔有效 · 1条已作废", active - 1), page.PaymentsTotalDisplay);
+            Assert.True((await demo.GetOrderPaymentsAsync(receipt.Allocations[0].OrderNo)).Single(l => l.ReceiptNo == receipt.ReceiptNo).IsVoided);
         }
 
         private sealed class Upload : ISelroNexFileUploadService
