@@ -82,7 +82,8 @@ namespace DrareriaShared.UI.Models
         public ObservableCollection<StageRecord> Stages { get; set; } = new ObservableCollection<StageRecord>();
         public string StageStatus { get; set; }
         public string Status { get; set; }
-        public string StatusDisplay { get; set; }
+        private string _statusDisplay;
+        public string StatusDisplay { get => _statusDisplay ?? OrderStatus.ToDisplay(Status); set => _statusDisplay = value; }
         public string ThumbnailUrl { get; set; }
         public decimal TotalAmount { get; set; }
         public decimal UnpaidAmount => Balance;

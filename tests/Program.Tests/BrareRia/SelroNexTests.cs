@@ -118,6 +118,15 @@ namespace Program.Tests.BrareRia
             Assert.True((await demo.GetOrderPaymentsAsync(receipt.Allocations[0].OrderNo)).Single(l => l.ReceiptNo == receipt.ReceiptNo).IsVoided);
         }
 
+        [Fact]
+        public async Task Order_detail_shows_the_status_of_its_order()
+        {
+            var demo = new SelroNexService();
+            OrderModel order = (await DemoOrders(demo)).First(o => o.Status == OrderStatus.Completed);
+
+            Assert.Equal("已完成", new OrderDetailViewModel(demo, null, order.OrderNo).StatusText);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
