@@ -201,9 +201,9 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (dateFrom.HasValue) query = query.Where(o => (o.PaidAt ?? o.OrderDate) >= dateFrom.Value);
         // dateTo compares dates only, so the whole last day is included.
         if (dateTo.HasValue) query = query.Where(o => (o.PaidAt ?? o.OrderDate).Date <= dateTo.Value.Date);
-        // Any other status value applies no balance filter.
-        if (status == "未付尾款") query = query.Where(o => o.Balance > 0);
-        else if (status == "已结清") query = query.Where(o => o.Balance == 0);
+        // The page's completion filter: any other status value applies no filter.
+        if (status == "进行中") query = query.Where(o => o.Status != OrderStatus.Completed && o.Status != OrderStatus.Cancelled);
+        else if (status == "已完成") query = query.Where(o => o.Status == OrderStatus.Completed);
         return Task.FromResult(query.OrderByDescending(o => o.PaidAt ?? o.OrderDate).ToList());
     }
 

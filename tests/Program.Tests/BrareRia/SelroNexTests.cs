@@ -127,6 +127,22 @@ namespace Program.Tests.BrareRia
             Assert.Equal("已完成", new OrderDetailViewModel(demo, null, order.OrderNo).StatusText);
         }
 
+        [Fact]
+        public void Reconciliation_completion_filter_narrows_the_orders_and_counts_the_completed_ones()
+        {
+            var page = new ReconciliationViewModel(new SelroNexService());
+            page.SelectedPreset = page.TimePresets.First(p => p.Key == "all");
+            int all = page.Orders.Count;
+
+            page.CompletionFilter = "已完成";
+            Assert.All(page.Orders, o => Assert.Equal(OrderStatus.Completed, o.Status));
+            Assert.Equal(page.Orders.Count, page.CompletedCount);
+            int completed = page.CompletedCount;
+            page.CompletionFilter = "进行中";
+            Assert.Equal(0, page.CompletedCount);
+            Assert.InRange(page.Orders.Count, 1, all - completed);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)

@@ -550,7 +550,7 @@ namespace BrareRia.SelroNex.ViewModels
                     // balance counts as unsettled. The completed test matches the same status text
                     // as the CompletionOptions entry.
                     if (o.Balance == 0) settled++;
-                    if (o.Status == "已完成")
+                    if (OrderStatus.ToDisplay(o.Status) == "已完成")
                     {
                         completed++;
                         if (o.Balance == 0) completedSettled++;
