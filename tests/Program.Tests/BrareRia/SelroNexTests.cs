@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using BrareRia.SelroNex.ViewModels;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
@@ -50,6 +52,95 @@ namespace Program.Tests.BrareRia
             await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
             Assert.Equal(0m, a.PaidAmount);
             Assert.True(receipt.IsVoided);
+        }
+
+        private static async Task<List<OrderModel>> DemoOrders(SelroNexService demo)
+            => (await demo.GetOrdersAsync(null, null, null, null, null, false, 1, 100)).Items;
+
+        [Fact]
+        public async Task Demo_orders_in_production_have_stages_that_the_order_detail_submits_reviews_and_assigns()
+        {
+            var demo = new SelroNexService();
+            List<OrderModel> orders = await DemoOrders(demo);
+            Assert.All(orders.Where(o => o.Status == OrderStatus.InProgress), o => Assert.NotNull(o.ActiveStage));
+            OrderModel order = orders.First(o => o.ActiveStage?.Status == Constant.StagePending && o.ActiveStage.Reviewer != null);
+
+            // The order detail's calls, with its order number.
+            Assert.Same(order, await demo.SubmitStageAsync(order.OrderNo, null));
+            Assert.Equal(Constant.StageStatusUnderReview, order.ActiveStage.Status);
+            await demo.ReviewStageAsync(order.OrderNo, true, string.Empty);
+            Assert.Equal(Constant.StagePass, order.ActiveStage.Status);
+            await demo.AssignStageAsync(order.OrderNo, 2, null, null, Constant.StageInstalling, false, false);
+            Assert.Equal(2, order.Stages.Single(s => s.StageCode == Constant.StageInstalling).Assignee.MemberId);
+        }
+
+        [Fact]
+        public async Task Demo_order_owes_its_amount_less_its_payments_until_a_receipt_settles_it()
+        {
+            var demo = new SelroNexService();
+            OrderModel order = (await DemoOrders(demo)).First(o => o.PaidAmount > 0 && o.PaidAmount < o.TotalAmount);
+            decimal rest = order.TotalAmount - order.PaidAmount;
+
+            // The payment dialog lists the customer's unpaid orders.
+            Assert.Contains(order, await demo.GetUnpaidOrdersAsync(order.CustomerId));
+            await demo.RecordReceiptAsync(new PaymentModel { TotalAmount = rest, Method = "CASH", Allocations = { new PaymentAllocation { OrderNo = order.OrderNo, Amount = rest } } });
+            Assert.DoesNotContain(order, await demo.GetUnpaidOrdersAsync(order.CustomerId));
+            Assert.NotNull(order.SettledAt);
+        }
+
+        [Fact]
+        public async Task Demo_dashboard_and_todays_figures_are_computed_from_the_orders_and_their_payments()
+        {
+            var demo = new SelroNexService();
+            DashboardStats stats = await demo.GetDashboardAsync();
+            var today = await demo.GetTodayStatsAsync();
+
+            Assert.True(stats.TodayOrders > 0 && stats.TodayPayment > 0 && stats.MonthRevenue > 0 && stats.MonthPaid > 0);
+            Assert.Equal((stats.TodayOrders, stats.TodayPayment, stats.UnpaidTotal), today);
+            Assert.Equal(stats.MonthPaid, stats.ChannelBreakdown.Sum(c => c.Amount));
+            Assert.True(stats.TopDebtors[0].UnpaidAmount > 0 && stats.TopDebtors[0].CustomerName != null);
+        }
+
+        [Fact]
+        public async Task Reconciliation_counts_the_active_receipts_and_the_order_detail_reads_a_voided_one_as_voided()
+        {
+            var demo = new SelroNexService();
+            var page = new ReconciliationViewModel(demo);
+            page.SelectedPreset = page.TimePresets.First(p => p.Key == "all");
+            await page.LoadPaymentsAsync();
+            PaymentModel receipt = page.Payments[0];
+            int active = page.Payments.Count;
+
+            await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
+            page.ShowVoidedPayments = true;
+
+            Assert.EndsWith(string.Format("{0}笔有效 · 1条已作废", active - 1), page.PaymentsTotalDisplay);
+            Assert.True((await demo.GetOrderPaymentsAsync(receipt.Allocations[0].OrderNo)).Single(l => l.ReceiptNo == receipt.ReceiptNo).IsVoided);
+        }
+
+        [Fact]
+        public async Task Order_detail_shows_the_status_of_its_order()
+        {
+            var demo = new SelroNexService();
+            OrderModel order = (await DemoOrders(demo)).First(o => o.Status == OrderStatus.Completed);
+
+            Assert.Equal("已完成", new OrderDetailViewModel(demo, null, order.OrderNo).StatusText);
+        }
+
+        [Fact]
+        public void Reconciliation_completion_filter_narrows_the_orders_and_counts_the_completed_ones()
+        {
+            var page = new ReconciliationViewModel(new SelroNexService());
+            page.SelectedPreset = page.TimePresets.First(p => p.Key == "all");
+            int all = page.Orders.Count;
+
+            page.CompletionFilter = "已完成";
+            Assert.All(page.Orders, o => Assert.Equal(OrderStatus.Completed, o.Status));
+            Assert.Equal(page.Orders.Count, page.CompletedCount);
+            int completed = page.CompletedCount;
+            page.CompletionFilter = "进行中";
+            Assert.Equal(0, page.CompletedCount);
+            Assert.InRange(page.Orders.Count, 1, all - completed);
         }
 
         private sealed class Upload : ISelroNexFileUploadService
