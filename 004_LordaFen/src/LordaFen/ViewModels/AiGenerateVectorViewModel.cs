@@ -255,10 +255,12 @@ namespace LordaFen.ViewModels
                 // below has an owner. If this block throws first, the catch shows its notice with
                 // IntPtr.Zero.
                 cdrApp = AttachBridge.CdrApplication;
-                doc = cdrApp.ActiveDocument;
+                doc = cdrApp?.ActiveDocument;
                 hostWnd = CdrServiceLocator.Current?.GetHostWindowHandle() ?? (IntPtr)cdrApp.AppWindow.Handle;
+                // In the shell (no application object) the bridge checks the document and imports the result.
+                ICdrService? cdr = cdrApp == null ? CdrServiceLocator.Connected : null;
 
-                if (doc == null)
+                if (doc == null && !(cdr?.GetDocumentInfo()?.Pages > 0))
                 {
                     ToastNotifier.ShowToast(hostWnd, "未找到打开的绘图文档，无法导入矢量图。", true, 2500);
                     return;
@@ -267,8 +269,8 @@ namespace LordaFen.ViewModels
                 BusyIndicator.EnterScope("AI生图导入");
                 // The import, selection and zoom that follow are grouped under one named command
                 // group, so the whole import is a single undo step.
-                doc.BeginCommandGroup("[LordaFen]AI 矢量生图导入");
-                cdrApp.Optimization = true;
+                doc?.BeginCommandGroup("[LordaFen]AI 矢量生图导入");
+                if (cdrApp != null) cdrApp.Optimization = true;
 
                 // 请求 AI 生图并获取下载到本地的矢量图路径
                 var imageUrl = await RequestAiImageFromBackendAsync().ConfigureAwait(true);
@@ -289,11 +291,12 @@ namespace LordaFen.ViewModels
                 // 导入生成的图片文件并设置选中对象及适应窗口
                 if (!string.IsNullOrEmpty(imageUrl))
                 {
-                    doc.ActiveLayer.Import(imageUrl, cdrFilter.cdrAutoSense, null);
+                    if (cdr != null && !CdrImportHelper.ImportAndFitView(cdr, imageUrl)) throw new InvalidOperationException("矢量图导入 CorelDRAW 失败。");
+                    doc?.ActiveLayer.Import(imageUrl, cdrFilter.cdrAutoSense, null);
                     // ToFitSelection zooms to whatever is selected, so the selection is created
                     // before the zoom.
-                    cdrApp.ActiveSelectionRange.CreateSelection();
-                    doc.ActiveWindow.ActiveView.ToFitSelection();
+                    cdrApp?.ActiveSelectionRange.CreateSelection();
+                    doc?.ActiveWindow.ActiveView.ToFitSelection();
                     
                     // 导入成功后，删除临时下载的矢量文件
                     try
