@@ -855,7 +855,9 @@ internal sealed partial class TemplateBrowserViewModel : ViewModelBase
         if (slot == null || slot.IsCapturing) return;
         var owner = GetOwnerWindowHandle();
         var shape = (_app ?? AttachBridge.CdrApplication)?.ActiveSelectionRange?.Shapes.First;
-        if (shape == null)
+        // In the shell (no application object) the selection is exported through the bridge.
+        var cdr = (_app ?? AttachBridge.CdrApplication) == null ? CdrServiceLocator.Connected : null;
+        if (shape == null && (cdr == null || cdr.GetSelectionCount() == 0))
         {
             ToastNotifier.ShowToast(owner, "请先在 CorelDRAW 中选中要作为配图的对象", true, 3000);
             return;
@@ -864,7 +866,8 @@ internal sealed partial class TemplateBrowserViewModel : ViewModelBase
         slot.IsCapturing = true;
         try
         {
-            var path = ExportShapeImage(shape, "prompt_slot_" + slot.SlotIndex, ReservedMarker2.ExportFormat.Png, 300);
+            var path = cdr != null ? LordaFen.Services.ImageTools.SelectedBitmapExport.Export(cdr, false, ".png", 2048, out _, out _)
+                : ExportShapeImage(shape, "prompt_slot_" + slot.SlotIndex, ReservedMarker2.ExportFormat.Png, 300);
             if (string.IsNullOrWhiteSpace(path))
             {
                 ToastNotifier.ShowToast(owner, "导出选中对象失败", true, 3000);
