@@ -110,13 +110,24 @@ internal sealed partial class ImageToolsViewModel
         RunAiEdit(1);
     }
 
-    private void RunAiEdit(int mode)
+    private async void RunAiEdit(int mode)
     {
         Corel.Interop.VGCore.IVGApplication application = AttachBridge.CdrApplication ?? cdrApplication;
         IntPtr hwnd = AttachBridge.HostWindowHandle;
         if (application == null)
         {
-            ToastNotifier.ShowToast(hwnd, "未连接 Cdr", true, 2500);
+            // In the shell: through the bridge; the result at the original's size, to its right.
+            ICdrService service = CdrServiceLocator.RequireConnected();
+            if (service == null) return;
+            hwnd = service.GetHostWindowHandle();
+            string source = SelectedBitmapExport.Export(service, true, ".jpg", service.GetBitmapPixelInfo()?.PixelWidth ?? 4096, out var shapes, out var reason);
+            if (source == null)
+            {
+                ToastNotifier.ShowToast(hwnd, reason, true, 3000);
+                return;
+            }
+            shapes[0].LeftX += shapes[0].Width;
+            await RunAndPlaceAsync(service, hwnd, "图片增强", () => ShapeAiEditor.RequestAiEdit(mode, source), shapes);
             return;
         }
         try

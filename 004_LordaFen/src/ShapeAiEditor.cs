@@ -74,7 +74,12 @@ internal sealed class ShapeAiEditor
         copy.CreateSelection();
         application.ActiveDocument.Export(exportPath, cdrFilter.cdrJPEG, cdrExportRange.cdrSelection, null, null);
         copy.Delete();
+        PlaceBeside(application, shape, selection, RequestAiEdit(mode, exportPath));
+    }
 
+    /// <summary>Sends the exported picture to the edit service; returns the temp file of the picture it gives back.</summary>
+    internal static string RequestAiEdit(int mode, string exportPath)
+    {
         var imageBase64 = Convert.ToBase64String(File.ReadAllBytes(exportPath));
         // Base64 contains no quotes or backslashes, so it is inserted without escaping.
         var body = string.Format("{{\"mode\":{0},\"image\":\"{1}\"}}", mode, imageBase64);
@@ -106,6 +111,11 @@ internal sealed class ShapeAiEditor
         var resultBytes = Convert.FromBase64String((string)json["data"]["aw_picture_file"]);
         var resultPath = CreateTempFilePath();
         File.WriteAllBytes(resultPath, resultBytes);
+        return resultPath;
+    }
+
+    private static void PlaceBeside(IVGApplication application, Shape shape, ShapeRange selection, string resultPath)
+    {
         application.ActiveLayer.Import(resultPath, cdrFilter.cdrAutoSense, null);
 
         // This relies on the imported bitmap being the active selection right after Import.
