@@ -270,7 +270,7 @@ namespace Dialogs
                 {
                     if (entry.IndexOf(@"\0420") > 0)
                     {
-                        string subKey = entry.Substring(30);
+                        string subKey = entry.Substring(5);
                         using (var root = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\ClickOnce\URLAssociations", true))
                         using (var key = root?.OpenSubKey(subKey, true))
                         {
