@@ -63,7 +63,7 @@ internal sealed class CdrFileItemViewModel : BindableBase {
         if (loadedThumbnail == null && versionName == null && versionCode == null) { return; }
         // Without a running Application the results are dropped. Invoke blocks this worker until
         // the UI thread has applied them.
-        System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current == null ? null : System.Windows.Application.Current.Dispatcher; if (dispatcher != null) { dispatcher.Invoke(new Action(() => { Thumbnail = loadedThumbnail; if (versionName != null) { VersionText = versionName; } if (versionCode != null) { SourceVersionCode = versionCode; } })); }
+        System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current == null ? null : System.Windows.Application.Current.Dispatcher; if (dispatcher != null) { dispatcher.Invoke(new Action(() => { Thumbnail = loadedThumbnail; if (versionName != null) { VersionText = versionName; } if (versionCode != null) { SourceVersionCode = versionCode; } changed?.Invoke(); })); }
     }); }
     /// <summary>
     /// A real change also raises the same extra name that SetIsNoConvert raises first, so status

@@ -23,10 +23,10 @@ namespace SilverUtil.Models
 
         public string CdrVersionName { get; }
 
-        /// <summary>The major version as text, e.g. "14".</summary>
+        /// <summary>The version code as text, the major version times 100 as the converter counts, e.g. "1400".</summary>
         public string CdrVersionStr
         {
-            get { return CdrVersionMajor.ToString(CultureInfo.InvariantCulture); }
+            get { return (CdrVersionMajor * 100).ToString(CultureInfo.InvariantCulture); }
         }
 
         /// <summary>Null for a major version that has no known name.</summary>

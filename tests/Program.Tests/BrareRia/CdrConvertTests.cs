@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using DrareriaCdrConvert.Convert;
+using SilverUtil.Models;
 using Xunit;
 
 namespace Program.Tests.BrareRia
@@ -52,6 +53,18 @@ namespace Program.Tests.BrareRia
 
 			Assert.Equal(RefusalKind.Skipped, result.Kind);
 			Assert.Equal("kept", File.ReadAllText(target));
+		}
+
+		// The conversion list marks a file as needing none when its version code is at or below the
+		// target's: an X4 file is marked, a 2022 file stays to convert.
+		[Theory]
+		[InlineData("X4", true)]
+		[InlineData("2022", false)]
+		public void FileVersion_IsReadInTheConvertersCodes(string version, bool noConvert)
+		{
+			int code = int.Parse(CdrVersion.GetCdrVersionByVersionName(version).CdrVersionStr);
+
+			Assert.Equal(noConvert, PatchVersion.Targets["CorelDRAW X4"] >= code);
 		}
 
 		[Fact]
