@@ -7,7 +7,8 @@ namespace DrareriaShared.UI.Models
     public class CustomerTag
     {
         public string Color { get; set; }
-        public bool IsActive { get; set; }
+        /// <summary>Offered in the tag picker; a tag is active unless told otherwise, as the store's replies read it.</summary>
+        public bool IsActive { get; set; } = true;
         public bool IsSpecial { get; set; }
         public string Name { get; set; }
         public string Remark { get; set; }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using BrareRia.SelroNex.ViewModels;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
 using Newtonsoft.Json.Linq;
@@ -50,6 +52,16 @@ namespace Program.Tests.BrareRia
             await demo.VoidPaymentAsync(receipt.ReceiptNo, "错账");
             Assert.Equal(0m, a.PaidAmount);
             Assert.True(receipt.IsVoided);
+        }
+
+        [Fact]
+        public async Task Demo_tag_picker_offers_the_seeded_tags()
+        {
+            var picker = new CustomerTagPickerViewModel(new SelroNexService(), null);
+
+            await picker.LoadAsync();
+
+            Assert.Equal(5, picker.Choices.Count);
         }
 
         private sealed class Upload : ISelroNexFileUploadService
