@@ -34,7 +34,9 @@ namespace DrareriaShared.UI.Models
         public string Role { get; set; }
         public string RoleCode { get; set; }
         public string ShopRole { get; set; }
-        public int StaffId { get; set; }
+        /// <summary>The store's staff id; unset, the member id (the demo's members and the staff dialog's carry only that).</summary>
+        public int StaffId { get => staffId ?? MemberId; set => staffId = value; }
+        private int? staffId;
         public string StaffNo { get; set; }
         public string Uid { get; set; }
     

@@ -64,6 +64,19 @@ namespace Program.Tests.BrareRia
             Assert.Equal(5, picker.Choices.Count);
         }
 
+        [Fact]
+        public async Task Demo_staff_edit_saves_the_member_the_dialog_edited()
+        {
+            var demo = new SelroNexService();
+
+            // The staff dialog's member: the edited member's id, its nickname and role.
+            await demo.UpdateStaffAsync(new StaffMember { MemberId = 2, InviteeUid = string.Empty, Nickname = "丁", Role = "业务员", IsActive = true });
+
+            List<StaffMember> staff = await demo.GetStaffAsync();
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, staff.Select(s => s.MemberId));
+            Assert.Equal("丁", staff[1].Nickname);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
