@@ -72,21 +72,33 @@ namespace DrareriaShared.UI.Models
             return granted.Contains(permission) || DottedCodes.TryGetValue(permission, out string code) && granted.Contains(code);
         }
 
-        /// <summary>The permission codes a preset role grants; an unknown role grants none.</summary>
+        /// <summary>The codes of the permission catalogue's tiers (the demo's), which the role page and the staff dialog tick.</summary>
+        private static readonly string[] CatalogueCodes =
+        {
+            "order_view_all", "order_create", "order_reassign", "cost_input", "quote_create", "price_edit",
+            "flow_execute", "flow_assign", "flow_review", "account_view_own", "account_view_others", "account_settle",
+            "member_manage", "warehouse_view", "invoice_create", "invoice_view", "invoice_manage",
+            "analysis_view", "analysis_staff", "analysis_all"
+        };
+
+        /// <summary>
+        /// The permission codes a preset role grants, with the catalogue's codes of the same grants (a
+        /// leader's as the demo's member permissions give them); an unknown role grants none.
+        /// </summary>
         public static List<string> GetRoleDefaultPermissions(string roleCode)
         {
             switch (roleCode)
             {
                 case "owner":
-                    return new List<string>(SelroNexPermission.All);
+                    return SelroNexPermission.All.Concat(CatalogueCodes).ToList();
                 case "admin":
-                    return SelroNexPermission.All.Where(c => c != SelroNexPermission.StaffManage).ToList();
+                    return SelroNexPermission.All.Concat(CatalogueCodes).Where(c => c != SelroNexPermission.StaffManage && c != "member_manage").ToList();
                 case "leader":
-                    return new List<string> { SelroNexPermission.SubmissionEdit, SelroNexPermission.StageAssign };
+                    return new List<string> { SelroNexPermission.SubmissionEdit, SelroNexPermission.StageAssign, "order_view_all", "account_view_others", "cost_input", "quote_create", "flow_assign" };
                 case "warehouse_keeper":
-                    return new List<string> { SelroNexPermission.SubmissionView, SelroNexPermission.StageSubmit, SelroNexPermission.MaterialManage };
+                    return new List<string> { SelroNexPermission.SubmissionView, SelroNexPermission.StageSubmit, SelroNexPermission.MaterialManage, "order_view_all", "flow_execute", "warehouse_view" };
                 case "sales_contract":
-                    return new List<string> { SelroNexPermission.SubmissionCreate, SelroNexPermission.CustomerShowPhone };
+                    return new List<string> { SelroNexPermission.SubmissionCreate, SelroNexPermission.CustomerShowPhone, "order_create" };
                 default:
                     return new List<string>();
             }

@@ -77,6 +77,20 @@ namespace Program.Tests.BrareRia
             Assert.Equal("丁", staff[1].Nickname);
         }
 
+        [Fact]
+        public async Task Demo_role_page_ticks_each_preset_roles_permissions_in_the_catalogue()
+        {
+            var demo = new SelroNexService();
+            List<string> tiers = (await demo.GetPermissionCatalogAsync()).Groups.SelectMany(g => g.Tiers).Select(t => t.Code).ToList();
+
+            foreach (RoleSummary role in await demo.GetRolesAsync())
+            {
+                // As the role page ticks a catalogue tier.
+                List<string> granted = SelroNexPermission.ExpandTiers((await demo.GetRoleDetailAsync(role.Code)).Permissions);
+                Assert.True(tiers.Count(granted.Contains) > 0, role.Code);
+            }
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
