@@ -113,7 +113,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     private bool IsOwnedByCurrentUser(OrderModel order)
     {
         return orderGroups.TryGetValue(order.OrderNo, out var emp)
-               && emp == currentUserId;
+               && emp == currentOrderGroup;
     }
 
     private CustomerTag FindCustomerTag(string tagId)

@@ -225,6 +225,8 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (string.IsNullOrEmpty(order.ThumbnailUrl))
             order.ThumbnailUrl = BuildThumbnailUrl(order);
         orders.Add(order);
+        // The list shows only the orders of the signed-in member's group.
+        orderGroups[order.OrderNo] = currentOrderGroup;
         // 订单创建时，如果客户不存在则自动创建
         RegisterCustomer(order.CustomerPhone, order.CustomerName);
         return Task.FromResult(order);

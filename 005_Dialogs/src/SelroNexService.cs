@@ -36,6 +36,11 @@ internal sealed partial class SelroNexService : ISelroNexService
     /// The same literal is used as the first order group and as a staff index key.
     /// </summary>
     private string currentUserId = "obnorix";
+    /// <summary>
+    /// The signed-in member's order group. currentUserId starts as the same literal, but the store
+    /// switch writes the chosen store's id into it.
+    /// </summary>
+    private readonly string currentOrderGroup = "obnorix";
     private readonly Dictionary<string, string> orderGroups =
         new Dictionary<string, string>();
     private readonly Dictionary<string, int> StaffIndexByNo =

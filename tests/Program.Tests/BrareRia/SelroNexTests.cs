@@ -55,6 +55,22 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Demo_order_list_lists_a_new_order_and_its_orders_after_switching_stores_and_back()
+        {
+            var demo = new SelroNexService();
+            var list = new OrderListViewModel(demo);
+            List<StoreInfo> stores = await demo.GetMyStoresAsync();
+            await demo.SetCurrentStoreAsync(stores[1].StoreId);
+            await demo.SetCurrentStoreAsync(stores[0].StoreId);
+            OrderModel order = await demo.CreateOrderAsync(new OrderModel { CustomerName = "测试", CustomerPhone = "13800000001", OrderMode = "formal" });
+
+            await list.ReloadOrdersAsync();
+
+            Assert.Equal(16, list.TotalCount);
+            Assert.Contains(list.Orders, o => o.OrderNo == order.OrderNo);
+        }
+
+        [Fact]
         public async Task Demo_tag_picker_offers_the_seeded_tags()
         {
             var picker = new CustomerTagPickerViewModel(new SelroNexService(), null);
