@@ -114,6 +114,8 @@ internal sealed partial class SelroNexService : ISelroNexService
             // it.
             order.PreviousStatus = order.Status;
             order.Status = OrderStatus.Cancelled;
+            // The list leaves it out and the recycle bin lists it.
+            order.PrintStatus = "已作废";
             order.CancelledAt = DateTime.Now;
             order.UpdatedAt = DateTime.Now;
             // Logs may be null on existing orders, so the collection is created when first needed.
@@ -146,6 +148,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             // If no earlier status was recorded, the order falls back to Pending.
             order.Status = string.IsNullOrEmpty(order.PreviousStatus) ? OrderStatus.Pending : order.PreviousStatus;
             order.PreviousStatus = null;
+            order.PrintStatus = null;
             order.CancelledAt = null;
             order.UpdatedAt = DateTime.Now;
             if (order.Logs == null)

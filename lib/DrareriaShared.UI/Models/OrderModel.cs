@@ -14,7 +14,8 @@ namespace DrareriaShared.UI.Models
         public StaffMemberBrief Assignee { get; set; }
         public ObservableCollection<OrderAttachment> Attachments { get; set; } = new ObservableCollection<OrderAttachment>();
         public decimal Balance { get; set; }
-        public bool CanCancel { get; set; }
+        /// <summary>Nothing is paid on it yet: the order list refuses to cancel a paid order.</summary>
+        public bool CanCancel => PaidAmount == 0;
         public DateTime? CancelledAt { get; set; }
         public bool CanHardDelete { get; set; }
         public DateTime? CompletedAt { get; set; }

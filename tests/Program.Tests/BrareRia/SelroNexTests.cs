@@ -71,6 +71,25 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Demo_cancel_moves_an_unpaid_order_to_the_recycle_bin_and_restore_brings_it_back()
+        {
+            var demo = new SelroNexService();
+            var list = new OrderListViewModel(demo);
+            OrderModel unpaid = list.Orders.First(o => o.PaidAmount == 0 && o.Status != OrderStatus.Cancelled);
+            // The list refuses to cancel a paid order only, saying it is paid.
+            Assert.False(list.Orders.First(o => o.PaidAmount > 0).CanCancel);
+            Assert.True(unpaid.CanCancel);
+
+            await demo.CancelOrderAsync(unpaid.OrderNo, null);
+            list.ShowRecycleCommand.Execute();
+            Assert.Equal(unpaid.OrderNo, Assert.Single(list.Orders).OrderNo);
+            list.RestoreOrderCommand.Execute(unpaid);
+            Assert.Empty(list.Orders);
+            list.ShowActiveCommand.Execute();
+            Assert.Contains(list.Orders, o => o.OrderNo == unpaid.OrderNo);
+        }
+
+        [Fact]
         public async Task Demo_tag_picker_offers_the_seeded_tags()
         {
             var picker = new CustomerTagPickerViewModel(new SelroNexService(), null);

@@ -142,8 +142,8 @@ namespace BrareRia.SelroNex.ViewModels
                 {
                     RaisePropertyChanged(nameof(IsActiveMode));
                     RaisePropertyChanged(nameof(StatsDisplay));
-                    // Leaving the recycle bin reloads the list from page 1.
-                    if (!value) ResetAndReloadService();
+                    // Entering or leaving the recycle bin reloads the list from page 1.
+                    ResetAndReloadService();
                 }
             }
         }
