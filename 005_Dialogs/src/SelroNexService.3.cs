@@ -160,8 +160,9 @@ internal sealed partial class SelroNexService : ISelroNexService
         int cancelledCount = all.Count(o => o.PrintStatus == "已作废");
         var visible = all.Where(o => o.PrintStatus != "已作废").ToList();
 
+        // The stage tabs send their own codes ("Ph1" for 待设计), matched by the status they name.
         if (!string.IsNullOrEmpty(status))
-            visible = visible.Where(o => o.Status == status).ToList();
+            visible = visible.Where(o => OrderStatus.ToDisplay(o.Status) == OrderStatus.ToDisplay(status)).ToList();
 
         if (!string.IsNullOrEmpty(design))
             visible = visible.Where(o => o.DesignStatus == design).ToList();

@@ -69,11 +69,21 @@ namespace DrareriaShared.UI.Models
         public ObservableCollection<PaymentRecordModel> Payments { get; set; } = new ObservableCollection<PaymentRecordModel>();
         public string PaymentStatus { get; set; }
         public string PreviousStatus { get; set; }
-        public string PrintStatus { get; set; }
+        /// <summary>
+        /// The order list's status tab code: unset, "A" (已取消) for a cancelled order and "B" (◆ 已交单)
+        /// for a submitted one; the demo's cancel sets "已作废", which puts the order in its recycle bin.
+        /// </summary>
+        public string PrintStatus { get => printStatus ?? (Status == OrderStatus.Cancelled ? "A" : Status == OrderStatus.Submitted ? "B" : null); set => printStatus = value; }
+        private string printStatus;
         public string PrioritySortValue { get; set; }
         public string ProcessingStatus { get; set; }
         public string ProductSummary { get; set; }
-        public string ReceiptNo { get; set; }
+        /// <summary>
+        /// The order's document number; unset, its number after the letter of its mode that the order
+        /// list's mode filter looks for: "A" (☆ 精简) for a quotation, "F" (★ 普通) for a formal order.
+        /// </summary>
+        public string ReceiptNo { get => receiptNo ?? (string.Equals(OrderMode, "quotation", StringComparison.OrdinalIgnoreCase) ? "A" : "F") + OrderNo; set => receiptNo = value; }
+        private string receiptNo;
         public string Remark { get; set; }
         public StaffMemberBrief Reviewer { get; set; }
         public DateTime? SettledAt { get; set; }

@@ -35,7 +35,10 @@ namespace DrareriaShared.UI.Models
             { Completed, "已完成" },
             { Cancelled, "已取消" },
             { PAID, "已付款" },
-            { SHIPPED, "已发货" }
+            { SHIPPED, "已发货" },
+            // The order list's stage tabs send these for the same names.
+            { "Ph1", "待设计" },
+            { "Done", "已完成" }
         };
 
         /// <summary>The display name of a status code; an unknown code is shown as it is.</summary>

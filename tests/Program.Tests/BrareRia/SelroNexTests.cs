@@ -90,6 +90,30 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public void Demo_order_list_tabs_narrow_the_list_by_status_stage_and_mode()
+        {
+            var list = new OrderListViewModel(new SelroNexService());
+            int all = list.TotalCount;
+
+            list.SelectedFilter = "已取消";
+            Assert.NotEmpty(list.Orders);
+            Assert.All(list.Orders, o => Assert.Equal(OrderStatus.Cancelled, o.Status));
+            list.SelectedFilter = "全部";
+            foreach (var stage in new[] { ("待设计", OrderStatus.Pending), ("已完成", OrderStatus.Completed) })
+            {
+                list.SelectedStageFilter = stage.Item1;
+                Assert.NotEmpty(list.Orders);
+                Assert.All(list.Orders, o => Assert.Equal(stage.Item2, o.Status));
+            }
+            list.SelectedStageFilter = string.Empty;
+            // The seeded orders are formal ones.
+            list.SelectedOrderModeFilter = "☆ 精简";
+            Assert.Equal(LoadState.Empty, list.State);
+            list.SelectedOrderModeFilter = "★ 普通";
+            Assert.Equal(all, list.TotalCount);
+        }
+
+        [Fact]
         public async Task Demo_tag_picker_offers_the_seeded_tags()
         {
             var picker = new CustomerTagPickerViewModel(new SelroNexService(), null);
