@@ -92,8 +92,9 @@ internal sealed partial class SelroNexService : ISelroNexService
             query = query.Where(p => p.CategoryId == categoryId);
         if (isActive.HasValue)
             query = query.Where(p => p.IsActive == isActive.Value);
+        // The price books' 品名 (kind "name") are the template products, priced by size and material.
         if (!string.IsNullOrEmpty(kind))
-            query = query.Where(p => (p.Kind ?? Product.KindTemplate) == kind);
+            query = query.Where(p => (p.Kind ?? Product.KindTemplate) == (kind == "name" ? Product.KindTemplate : kind));
         return Task.FromResult(query.OrderBy(p => p.SortOrder).ToList());
     }
 

@@ -150,6 +150,18 @@ namespace Program.Tests.BrareRia
             }
         }
 
+        [Fact]
+        public async Task Demo_price_book_page_loads_its_product_names_and_materials()
+        {
+            var page = new PriceBookManageViewModel(new SelroNexService());
+
+            await page.LoadMasterDataAsync();
+
+            Assert.Equal(10, page.Products.Count);
+            Assert.False(page.HasMasterDataHint);
+            Assert.True(page.NewBookCommand.CanExecute());
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
