@@ -164,7 +164,7 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     private static CustomerPhone CreatePhone(string number, string label, bool primary)
     {
-        return new CustomerPhone { Number = number, Masked = MaskPhone(number), Label = label, IsPrimary = primary };
+        return new CustomerPhone { Number = number, PhoneFull = number, Masked = MaskPhone(number), Label = label, IsPrimary = primary };
     }
 
     private string NextCategoryId()

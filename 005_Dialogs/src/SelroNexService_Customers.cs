@@ -63,6 +63,9 @@ internal sealed partial class SelroNexService : ISelroNexService
         {
             customer.CreatedAt = DateTime.Now;
         }
+        // The customer edit dialog gives a new customer its number in Phone alone.
+        if (customer.Phones?.Count == 0 && !string.IsNullOrEmpty(customer.Phone))
+            customer.Phones.Add(CreatePhone(customer.Phone, "手机", true));
         EnsurePrimaryContacts(customer);
         customers.Add(customer);
         return Task.FromResult<Customer>(customer);

@@ -9,7 +9,9 @@ namespace DrareriaShared.UI.Models
         public bool IsPrimary { get; set; }
         public string Label { get; set; }
         public string Masked { get; set; }
-        public string Number { get; set; }
+        /// <summary>The number shown; the customer detail clears it to mask the number again, so unset it reads <see cref="PhoneFull"/>.</summary>
+        public string Number { get => number ?? PhoneFull; set => number = value; }
+        private string number;
         public int PhoneId { get; set; }
     
 

@@ -162,6 +162,26 @@ namespace Program.Tests.BrareRia
             Assert.True(page.NewBookCommand.CanExecute());
         }
 
+        [Fact]
+        public async Task Demo_customers_are_found_by_phone_after_the_edit_dialog_and_after_a_phone_is_revealed()
+        {
+            var demo = new SelroNexService();
+            // The customer edit dialog's new customer: name, phone and remark.
+            await demo.CreateCustomerAsync(new Customer { Name = "新客户", Phone = "13700000001", Remark = string.Empty });
+            var customers = new CustomerListViewModel(demo) { SearchText = "13700000001" };
+            await customers.LoadCustomersAsync();
+            Assert.Equal("新客户", Assert.Single(customers.Customers).Name);
+
+            CustomerInfo seeded = (await demo.GetCustomersAsync(null)).Last();
+            var detail = new CustomerDetailViewModel(demo, null, seeded.CustomerId);
+            CustomerPhone phone = detail.Master.Phones[0];
+            string number = phone.Number;
+            detail.RevealPhoneCommand.Execute(phone);
+            // The detail masks the number again after five seconds.
+            await Task.Delay(5500);
+            Assert.Equal(seeded.CustomerId, Assert.Single(await demo.FindCustomersByPhoneAsync(number)).CustomerId);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
