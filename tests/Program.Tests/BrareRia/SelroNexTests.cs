@@ -143,6 +143,134 @@ namespace Program.Tests.BrareRia
             Assert.InRange(page.Orders.Count, 1, all - completed);
         }
 
+        [Fact]
+        public async Task Demo_order_list_lists_a_new_order_and_its_orders_after_switching_stores_and_back()
+        {
+            var demo = new SelroNexService();
+            var list = new OrderListViewModel(demo);
+            List<StoreInfo> stores = await demo.GetMyStoresAsync();
+            await demo.SetCurrentStoreAsync(stores[1].StoreId);
+            await demo.SetCurrentStoreAsync(stores[0].StoreId);
+            OrderModel order = await demo.CreateOrderAsync(new OrderModel { CustomerName = "测试", CustomerPhone = "13800000001", OrderMode = "formal" });
+
+            await list.ReloadOrdersAsync();
+
+            Assert.Equal(16, list.TotalCount);
+            Assert.Contains(list.Orders, o => o.OrderNo == order.OrderNo);
+        }
+
+        [Fact]
+        public async Task Demo_cancel_moves_an_unpaid_order_to_the_recycle_bin_and_restore_brings_it_back()
+        {
+            var demo = new SelroNexService();
+            var list = new OrderListViewModel(demo);
+            OrderModel unpaid = list.Orders.First(o => o.PaidAmount == 0 && o.Status != OrderStatus.Cancelled);
+            // The list refuses to cancel a paid order only, saying it is paid.
+            Assert.False(list.Orders.First(o => o.PaidAmount > 0).CanCancel);
+            Assert.True(unpaid.CanCancel);
+
+            await demo.CancelOrderAsync(unpaid.OrderNo, null);
+            list.ShowRecycleCommand.Execute();
+            Assert.Equal(unpaid.OrderNo, Assert.Single(list.Orders).OrderNo);
+            list.RestoreOrderCommand.Execute(unpaid);
+            Assert.Empty(list.Orders);
+            list.ShowActiveCommand.Execute();
+            Assert.Contains(list.Orders, o => o.OrderNo == unpaid.OrderNo);
+        }
+
+        [Fact]
+        public void Demo_order_list_tabs_narrow_the_list_by_status_stage_and_mode()
+        {
+            var list = new OrderListViewModel(new SelroNexService());
+            int all = list.TotalCount;
+
+            list.SelectedFilter = "已取消";
+            Assert.NotEmpty(list.Orders);
+            Assert.All(list.Orders, o => Assert.Equal(OrderStatus.Cancelled, o.Status));
+            list.SelectedFilter = "全部";
+            foreach (var stage in new[] { ("待设计", OrderStatus.Pending), ("已完成", OrderStatus.Completed) })
+            {
+                list.SelectedStageFilter = stage.Item1;
+                Assert.NotEmpty(list.Orders);
+                Assert.All(list.Orders, o => Assert.Equal(stage.Item2, o.Status));
+            }
+            list.SelectedStageFilter = string.Empty;
+            // The seeded orders are formal ones.
+            list.SelectedOrderModeFilter = "☆ 精简";
+            Assert.Equal(LoadState.Empty, list.State);
+            list.SelectedOrderModeFilter = "★ 普通";
+            Assert.Equal(all, list.TotalCount);
+        }
+
+        [Fact]
+        public async Task Demo_tag_picker_offers_the_seeded_tags()
+        {
+            var picker = new CustomerTagPickerViewModel(new SelroNexService(), null);
+
+            await picker.LoadAsync();
+
+            Assert.Equal(5, picker.Choices.Count);
+        }
+
+        [Fact]
+        public async Task Demo_staff_edit_saves_the_member_the_dialog_edited()
+        {
+            var demo = new SelroNexService();
+
+            // The staff dialog's member: the edited member's id, its nickname and role.
+            await demo.UpdateStaffAsync(new StaffMember { MemberId = 2, InviteeUid = string.Empty, Nickname = "丁", Role = "业务员", IsActive = true });
+
+            List<StaffMember> staff = await demo.GetStaffAsync();
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, staff.Select(s => s.MemberId));
+            Assert.Equal("丁", staff[1].Nickname);
+        }
+
+        [Fact]
+        public async Task Demo_role_page_ticks_each_preset_roles_permissions_in_the_catalogue()
+        {
+            var demo = new SelroNexService();
+            List<string> tiers = (await demo.GetPermissionCatalogAsync()).Groups.SelectMany(g => g.Tiers).Select(t => t.Code).ToList();
+
+            foreach (RoleSummary role in await demo.GetRolesAsync())
+            {
+                // As the role page ticks a catalogue tier.
+                List<string> granted = SelroNexPermission.ExpandTiers((await demo.GetRoleDetailAsync(role.Code)).Permissions);
+                Assert.True(tiers.Count(granted.Contains) > 0, role.Code);
+            }
+        }
+
+        [Fact]
+        public async Task Demo_price_book_page_loads_its_product_names_and_materials()
+        {
+            var page = new PriceBookManageViewModel(new SelroNexService());
+
+            await page.LoadMasterDataAsync();
+
+            Assert.Equal(10, page.Products.Count);
+            Assert.False(page.HasMasterDataHint);
+            Assert.True(page.NewBookCommand.CanExecute());
+        }
+
+        [Fact]
+        public async Task Demo_customers_are_found_by_phone_after_the_edit_dialog_and_after_a_phone_is_revealed()
+        {
+            var demo = new SelroNexService();
+            // The customer edit dialog's new customer: name, phone and remark.
+            await demo.CreateCustomerAsync(new Customer { Name = "新客户", Phone = "13700000001", Remark = string.Empty });
+            var customers = new CustomerListViewModel(demo) { SearchText = "13700000001" };
+            await customers.LoadCustomersAsync();
+            Assert.Equal("新客户", Assert.Single(customers.Customers).Name);
+
+            CustomerInfo seeded = (await demo.GetCustomersAsync(null)).Last();
+            var detail = new CustomerDetailViewModel(demo, null, seeded.CustomerId);
+            CustomerPhone phone = detail.Master.Phones[0];
+            string number = phone.Number;
+            detail.RevealPhoneCommand.Execute(phone);
+            // The detail masks the number again after five seconds.
+            await Task.Delay(5500);
+            Assert.Equal(seeded.CustomerId, Assert.Single(await demo.FindCustomersByPhoneAsync(number)).CustomerId);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
