@@ -56,7 +56,7 @@ namespace DrareriaShared.UI.Models
         public string MemberId { get; set; }
         public string No { get; set; }
         public string Order { get; set; }
-        public DateTime OrderDate { get; set; }
+        public DateTime OrderDate => CreatedAt;
         public DateTime? Ordered { get; set; }
         public int OrderFlags { get; set; }
         public string OrderId { get; set; }

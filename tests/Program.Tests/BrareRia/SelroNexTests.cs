@@ -131,6 +131,8 @@ namespace Program.Tests.BrareRia
         public void Reconciliation_completion_filter_narrows_the_orders_and_counts_the_completed_ones()
         {
             var page = new ReconciliationViewModel(new SelroNexService());
+            // The page opens on today's orders.
+            Assert.NotEmpty(page.Orders);
             page.SelectedPreset = page.TimePresets.First(p => p.Key == "all");
             int all = page.Orders.Count;
 
