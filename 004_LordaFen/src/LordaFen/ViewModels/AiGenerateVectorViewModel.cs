@@ -260,7 +260,7 @@ namespace LordaFen.ViewModels
                 // In the shell (no application object) the bridge checks the document and imports the result.
                 ICdrService? cdr = cdrApp == null ? CdrServiceLocator.Connected : null;
 
-                if (doc == null && !(cdr?.GetDocumentInfo()?.Pages > 0))
+                if (doc == null && !(cdr != null && (await Task.Run(() => cdr.GetDocumentInfo()))?.Pages > 0))
                 {
                     ToastNotifier.ShowToast(hostWnd, "未找到打开的绘图文档，无法导入矢量图。", true, 2500);
                     return;
@@ -291,7 +291,7 @@ namespace LordaFen.ViewModels
                 // 导入生成的图片文件并设置选中对象及适应窗口
                 if (!string.IsNullOrEmpty(imageUrl))
                 {
-                    if (cdr != null && !CdrImportHelper.ImportAndFitView(cdr, imageUrl)) throw new InvalidOperationException("矢量图导入 CorelDRAW 失败。");
+                    if (cdr != null && !await Task.Run(() => CdrImportHelper.ImportAndFitView(cdr, imageUrl))) throw new InvalidOperationException("矢量图导入 CorelDRAW 失败。");
                     doc?.ActiveLayer.Import(imageUrl, cdrFilter.cdrAutoSense, null);
                     // ToFitSelection zooms to whatever is selected, so the selection is created
                     // before the zoom.
