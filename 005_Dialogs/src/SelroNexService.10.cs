@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         foreach (var s in order.Stages)
         {
             if (s.Status == "skipped") continue;
-            if (s.StageCode == "completed") s.Status = "completed";
+            if (s.StageCode == Constant.StageFinish) s.Status = "completed";
             else
             {
                 if (s.Status == "qa") s.Status = "skipped";

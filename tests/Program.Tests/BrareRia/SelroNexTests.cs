@@ -58,7 +58,7 @@ namespace Program.Tests.BrareRia
             => (await demo.GetOrdersAsync(null, null, null, null, null, false, 1, 100)).Items;
 
         [Fact]
-        public async Task Demo_orders_in_production_have_stages_that_the_order_detail_submits_reviews_and_assigns()
+        public async Task Demo_orders_in_production_have_stages_that_the_order_detail_submits_reviews_assigns_and_completes()
         {
             var demo = new SelroNexService();
             List<OrderModel> orders = await DemoOrders(demo);
@@ -72,6 +72,8 @@ namespace Program.Tests.BrareRia
             Assert.Equal(Constant.StagePass, order.ActiveStage.Status);
             await demo.AssignStageAsync(order.OrderNo, 2, null, null, Constant.StageInstalling, false, false);
             Assert.Equal(2, order.Stages.Single(s => s.StageCode == Constant.StageInstalling).Assignee.MemberId);
+            // 直接完成 closes the Finish stage as completed.
+            Assert.Equal(Constant.StageStatusCompleted, (await demo.SkipToCompleteAsync(order.OrderNo)).Stages.Last().Status);
         }
 
         [Fact]
