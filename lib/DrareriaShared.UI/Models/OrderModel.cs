@@ -70,10 +70,10 @@ namespace DrareriaShared.UI.Models
         public string PaymentStatus { get; set; }
         public string PreviousStatus { get; set; }
         /// <summary>
-        /// The order list's status tab code: unset, "A" (已取消) for a cancelled order and "B" (◆ 已交单)
-        /// for a submitted one; the demo's cancel sets "已作废", which puts the order in its recycle bin.
+        /// The order list's status tab code: unset, "A" (已取消) for a cancelled order; the demo's cancel
+        /// sets "已作废", which puts the order in its recycle bin.
         /// </summary>
-        public string PrintStatus { get => printStatus ?? (Status == OrderStatus.Cancelled ? "A" : Status == OrderStatus.Submitted ? "B" : null); set => printStatus = value; }
+        public string PrintStatus { get => printStatus ?? (Status == OrderStatus.Cancelled ? "A" : null); set => printStatus = value; }
         private string printStatus;
         public string PrioritySortValue { get; set; }
         public string ProcessingStatus { get; set; }
