@@ -99,7 +99,7 @@ namespace Program.Tests.BrareRia
 
             Assert.True(stats.TodayOrders > 0 && stats.TodayPayment > 0 && stats.MonthRevenue > 0 && stats.MonthPaid > 0);
             Assert.Equal((stats.TodayOrders, stats.TodayPayment, stats.UnpaidTotal), today);
-            Assert.Equal(stats.MonthPaid, stats.ChannelBreakdown.Sum(c => c.Amount));
+            Assert.Equal(stats.MonthPaid, stats.ChannelBreakdown.Where(c => c.Channel != null).Sum(c => c.Amount));
             Assert.True(stats.TopDebtors[0].UnpaidAmount > 0 && stats.TopDebtors[0].CustomerName != null);
         }
 
