@@ -21,7 +21,7 @@ public static partial class BreakPngSubmit
         }
         try
         {
-            bool done = await Task.Run(() => cdrService.BreakPngApply(null));
+            bool done = await Task.Run(() => cdrService.BreakPngApply("{}"));
             LocalLogger.Write(LogCategory, Title + " result=" + done);
             ToastNotifier.ShowToast(hwnd, done ? Title + "完成" : Title + "失败", !done, 3000);
         }
