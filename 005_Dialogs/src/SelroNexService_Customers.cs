@@ -44,7 +44,18 @@ internal sealed partial class SelroNexService : ISelroNexService
 
     public Task<Customer> GetCustomerByIdAsync(string customerId)
     {
-        return Task.FromResult<Customer>(customers.FirstOrDefault(c => c.CustomerId == customerId));
+        Customer customer = customers.FirstOrDefault(c => c.CustomerId == customerId);
+        // The customer detail reads the order count, balance and tags off the record, as the list
+        // derives them from the customer's orders.
+        if (customer != null)
+        {
+            CustomerInfo info = BuildCustomerInfo(customer);
+            customer.TotalOrders = info.TotalOrders;
+            customer.TotalBalance = info.TotalBalance;
+            customer.LastOrderDate = info.LastOrderDate;
+            customer.Tags = info.Tags;
+        }
+        return Task.FromResult<Customer>(customer);
     }
 
     public Task<Customer> CreateCustomerAsync(Customer customer)

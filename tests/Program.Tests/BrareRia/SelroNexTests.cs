@@ -275,6 +275,17 @@ namespace Program.Tests.BrareRia
             Assert.Equal(seeded.CustomerId, Assert.Single(await demo.FindCustomersByPhoneAsync(number)).CustomerId);
         }
 
+        [Fact]
+        public void Demo_customer_detail_shows_the_balance_the_customer_list_shows()
+        {
+            var demo = new SelroNexService();
+            CustomerInfo owing = new CustomerListViewModel(demo).Customers.First(c => c.TotalBalance > 0);
+
+            var detail = new CustomerDetailViewModel(demo, null, owing.CustomerId);
+
+            Assert.Equal(owing.TotalBalance, detail.Customer.TotalBalance);
+        }
+
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
