@@ -46,8 +46,9 @@ namespace DrareriaShared.UI.Models
         public string InvoicedDisplay { get; set; }
         public bool IsActive => !IsDeleted;
         public bool IsDeleted { get; set; }
-        public bool IsFormal { get; set; }
-        public bool IsQuotation { get; set; }
+        public bool IsFormal => !IsQuotation;
+        /// <summary>The new-order dialog saves the mode "quotation", the order detail reads "QUOTATION".</summary>
+        public bool IsQuotation => string.Equals(OrderMode, "quotation", StringComparison.OrdinalIgnoreCase);
         public bool IsReceiptCancelled { get; set; }
         public bool IsUnsettledReceivable { get; set; }
         public bool IsUrgent { get; set; }
