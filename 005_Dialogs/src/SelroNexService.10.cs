@@ -55,7 +55,8 @@ internal sealed partial class SelroNexService : ISelroNexService
             return Task.FromResult<OrderModel>(null);
         if (order.OrderMode == targetMode)
             return Task.FromResult(order);
-        if (targetMode != "VIP")
+        // The order detail's 转为正式 sends "SUBMITTED".
+        if (targetMode != "SUBMITTED")
             return Task.FromResult<OrderModel>(null);
 
         order.OrderMode = targetMode;

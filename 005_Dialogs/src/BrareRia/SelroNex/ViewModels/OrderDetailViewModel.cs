@@ -143,7 +143,7 @@ namespace BrareRia.SelroNex.ViewModels
         #region 订单模式属性（报价/正式）
 
         /// <summary>当前订单是否为报价</summary>
-        public bool IsQuotation => Order?.OrderMode == "QUOTATION";
+        public bool IsQuotation => Order?.IsQuotation == true;
 
         /// <summary>当前订单是否为正式订单</summary>
         public bool IsFormal => !IsQuotation;
