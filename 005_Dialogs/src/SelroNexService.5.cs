@@ -79,6 +79,8 @@ internal sealed partial class SelroNexService : ISelroNexService
                     ? $"{p.OperatorMember.StaffId}（{p.OperatorMember.Name}）"
                     : p.OperatorName,
                 TotalAmount = p.TotalAmount,
+                // The order detail's payment grid shows what the receipt gave this order.
+                Amount = p.Allocations.Where(a => a.OrderNo == orderId).Sum(a => a.Amount),
                 Status = p.PaymentStatus,
                 IsVoided = p.IsVoided,
                 Note = p.Note ?? ""

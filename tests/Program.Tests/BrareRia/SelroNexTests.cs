@@ -117,7 +117,9 @@ namespace Program.Tests.BrareRia
             page.ShowVoidedPayments = true;
 
             Assert.EndsWith(string.Format("{0}笔有效 · 1条已作废", active - 1), page.PaymentsTotalDisplay);
-            Assert.True((await demo.GetOrderPaymentsAsync(receipt.Allocations[0].OrderNo)).Single(l => l.ReceiptNo == receipt.ReceiptNo).IsVoided);
+            OrderPaymentLine line = (await demo.GetOrderPaymentsAsync(receipt.Allocations[0].OrderNo)).Single(l => l.ReceiptNo == receipt.ReceiptNo);
+            Assert.True(line.IsVoided);
+            Assert.Equal(receipt.Allocations[0].Amount, line.Amount);
         }
 
         [Fact]
