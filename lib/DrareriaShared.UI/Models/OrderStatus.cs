@@ -21,7 +21,7 @@ namespace DrareriaShared.UI.Models
         public const string COMPLETED = Completed;
         public const string CANCELLED = Cancelled;
 
-        private static readonly Dictionary<string, string> Display = new Dictionary<string, string>
+        private static readonly Dictionary<string, string> Display = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
         {
             { Draft, "草稿" },
             { Pending, "待设计" },

@@ -72,8 +72,10 @@ namespace Program.Tests.BrareRia
             Assert.Equal(Constant.StagePass, order.ActiveStage.Status);
             await demo.AssignStageAsync(order.OrderNo, 2, null, null, Constant.StageInstalling, false, false);
             Assert.Equal(2, order.Stages.Single(s => s.StageCode == Constant.StageInstalling).Assignee.MemberId);
-            // 直接完成 closes the Finish stage as completed.
-            Assert.Equal(Constant.StageStatusCompleted, (await demo.SkipToCompleteAsync(order.OrderNo)).Stages.Last().Status);
+            // 直接完成 closes the Finish stage as completed, and the order reads 已完成.
+            OrderModel done = await demo.SkipToCompleteAsync(order.OrderNo);
+            Assert.Equal(Constant.StageStatusCompleted, done.Stages.Last().Status);
+            Assert.Equal("已完成", done.StatusDisplay);
         }
 
         [Fact]
