@@ -203,9 +203,12 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (dateFrom.HasValue) query = query.Where(o => (o.PaidAt ?? o.OrderDate) >= dateFrom.Value);
         // dateTo compares dates only, so the whole last day is included.
         if (dateTo.HasValue) query = query.Where(o => (o.PaidAt ?? o.OrderDate).Date <= dateTo.Value.Date);
-        // The page's completion filter: any other status value applies no filter.
-        if (status == "进行中") query = query.Where(o => o.Status != OrderStatus.Completed && o.Status != OrderStatus.Cancelled);
-        else if (status == "已完成") query = query.Where(o => o.Status == OrderStatus.Completed);
+        // Any other status value applies no balance filter. The page's completion filter sends
+        // 进行中/已完成, matched by the status's name.
+        if (status == "未付尾款") query = query.Where(o => o.Balance > 0);
+        else if (status == "已结清") query = query.Where(o => o.Balance == 0);
+        else if (status == "进行中") query = query.Where(o => OrderStatus.ToDisplay(o.Status) != "已完成");
+        else if (status == "已完成") query = query.Where(o => OrderStatus.ToDisplay(o.Status) == "已完成");
         return Task.FromResult(query.OrderByDescending(o => o.PaidAt ?? o.OrderDate).ToList());
     }
 

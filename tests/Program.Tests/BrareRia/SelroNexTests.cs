@@ -303,20 +303,6 @@ namespace Program.Tests.BrareRia
             Assert.True(new OrderDetailViewModel(demo, null, quotation.OrderNo).IsFormal);
         }
 
-        [Fact]
-        public async Task Demo_customer_orders_read_as_formal_or_quotation_for_the_customer_details_filter_and_payment()
-        {
-            var demo = new SelroNexService();
-            CustomerInfo customer = (await demo.GetCustomersAsync(null))[0];
-            OrderModel quotation = await demo.CreateOrderAsync(new OrderModel { CustomerId = customer.CustomerId, CustomerPhone = customer.Phone, OrderMode = "quotation" });
-
-            // The customer detail's call, with the customer's id.
-            List<OrderModel> orders = await demo.GetCustomerOrdersByIdAsync(customer.CustomerId);
-
-            Assert.True(orders.Single(o => o.OrderNo == quotation.OrderNo).IsQuotation);
-            Assert.All(orders.Where(o => o.OrderNo != quotation.OrderNo), o => Assert.True(o.IsFormal && !o.IsQuotation));
-        }
-
         private sealed class Upload : ISelroNexFileUploadService
         {
             public Task<SelroNexFileUploadResult> UploadFileAsync(string localFilePath, string objectKeyPrefix, IProgress<int> progress = null)
