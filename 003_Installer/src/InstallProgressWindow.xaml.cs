@@ -116,9 +116,10 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     {
         SilverLog.WriteSystemLog(SilverLogLevel.Info, $"【{nameof(UninstallPluginSingle)}】 卸载插件：{target.InstalledCdrInfo.CdrName}");
 
+        ProgressWindow window = null;
         try
         {
-            var window = new ProgressWindow(false);
+            window = new ProgressWindow(false);
             window.Owner = this.window;
             window.SetSteps(new[] { "检查环境", "卸载插件", "完成" });
             window.Show();
@@ -152,6 +153,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
         catch (Exception e)
         {
             SilverLog.WriteSystemLog(SilverLogLevel.Error, $"【{nameof(UninstallPluginSingle)}】 卸载时发生异常{e}");
+            window?.ShowError(GetInstallFailureMessage(e));
         }
 
         OnUninstallCompleted();
@@ -333,6 +335,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
             await progressWindow.WaitMinimumDelayAsync();
 
             int removedCount = 0;
+            var failures = new List<string>();
             await Task.Run(() =>
             {
                 foreach (var info in InstalledInfos)
@@ -340,9 +343,17 @@ internal sealed class PluginSetupViewModel : ViewModelBase
                     if (!info.UserChecked)
                         continue;
 
-                    UninstallPlugin(info);
-                    removedCount++;
-                    progressWindow.Dispatcher.Invoke(() => progressWindow.SetProgress(removedCount * 100 / checkedCount));
+                    try
+                    {
+                        UninstallPlugin(info);
+                        removedCount++;
+                    }
+                    catch (Exception ex)
+                    {
+                        failures.Add(info.InstalledCdrInfo.CdrName + "：" + GetInstallFailureMessage(ex));
+                        SilverLog.WriteSystemLog(SilverLogLevel.warn, $"【{nameof(UninstallPlugins)}】 {info.InstalledCdrInfo.CdrName} 卸载失败 {ex}");
+                    }
+                    progressWindow.Dispatcher.Invoke(() => progressWindow.SetProgress((removedCount + failures.Count) * 100 / checkedCount));
                 }
             });
             SilverLog.WriteSystemLog(SilverLogLevel.Info, $"【{nameof(UninstallPlugins)}】 共卸载 {removedCount} 个插件");
@@ -353,7 +364,10 @@ internal sealed class PluginSetupViewModel : ViewModelBase
 
             progressWindow.SetCurrentStep(2);
             await progressWindow.WaitMinimumDelayAsync();
-            progressWindow.ShowSuccess(null);
+            if (failures.Count > 0)
+                progressWindow.ShowError(string.Join("\n", failures));
+            else
+                progressWindow.ShowSuccess(null);
             SilverLog.WriteSystemLog(SilverLogLevel.Info, $"【{nameof(UninstallPlugins)}】 卸载完成...");
         }
         catch (Exception e)
@@ -771,12 +785,12 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 获取安装目录权限，并在插件目录缺失时创建
+    /// 确认 CorelDRAW 安装目录存在，并在插件目录缺失时创建
     /// </summary>
     private void EnsurePluginFolder(UninstallViewModel target)
     {
-        if (!PathUtil.ChangePathFullAccessForUsers(target.InstalledCdrInfo.GetCorelDRWRootPath()))
-            throw new SilverEnvException("无法获取 CorelDRAW 安装目录的访问权限，请以管理员身份运行本工具");
+        if (!Directory.Exists(target.InstalledCdrInfo.GetCorelDRWRootPath()))
+            throw new SilverEnvException("未找到 CorelDRAW 安装目录，请确认 CorelDRAW 已正确安装");
 
         if (!Directory.Exists(target.InstalledCdrInfo.GetCpgPluginFolderPath()))
         {
