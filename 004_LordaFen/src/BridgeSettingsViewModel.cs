@@ -168,11 +168,12 @@ internal sealed partial class BridgeSettingsViewModel : ViewModelBase
         }
         catch { /* 可能宿主直接回数字文本 */ }
         // The fallback keeps only the integer part before the first dot. "7.0" gives 7. Text with
-        // no dot, such as "12", or text starting with a dot gives 0. So does JSON that lacks
-        // "capabilities".
+        // no dot, such as "12", is read whole. Text starting with a dot gives 0. So does JSON that
+        // lacks "capabilities".
         var dot = jsonOrNumber.IndexOf('.');
-        if (dot <= 0) return 0;
-        return int.TryParse(jsonOrNumber.Substring(0, dot).Trim(), out var n) ? n : 0;
+        if (dot == 0) return 0;
+        var head = dot < 0 ? jsonOrNumber : jsonOrNumber.Substring(0, dot);
+        return int.TryParse(head.Trim(), out var n) ? n : 0;
     }
 
     private bool _isManualMode;
