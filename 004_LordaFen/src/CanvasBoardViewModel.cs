@@ -360,6 +360,7 @@ internal sealed class CanvasBoardViewModel : ViewModelBase
 		}
 		base.RaisePropertyChanged("Objects");
 		base.RaisePropertyChanged("ShowOffscreenHint");
+		base.RaisePropertyChanged("HasObjects");
 		this.TitleBarText = CanvasBoardMetaText.Title(scene, selection);
 	}
 
