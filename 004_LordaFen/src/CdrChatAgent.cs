@@ -126,6 +126,7 @@ internal sealed partial class CdrChatAgent : IChatAgent
 
                     // An empty buffer is stored as null, not an empty string.
                     JToken content = result.Buffer.Length > 0 ? (JToken)result.Buffer.ToString() : null;
+                    var historyCount = _messages.Count;
                     // This entry must sit before the tool results in history, which are appended
                     // in the loop below.
                     _messages.Add(new JObject
@@ -139,6 +140,10 @@ internal sealed partial class CdrChatAgent : IChatAgent
                     // built-in tool's display is posted to the captured context.
                     foreach (var call in result.Entries)
                     {
+                        if (cancellationToken.IsCancellationRequested)
+                        {
+                            _messages.RemoveRange(historyCount, _messages.Count - historyCount);
+                        }
                         cancellationToken.ThrowIfCancellationRequested();
                         emitToolName(GetToolDisplayName(call.name));
                         var output = ExecuteToolCall(call, syncContext);
