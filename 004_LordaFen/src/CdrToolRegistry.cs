@@ -751,7 +751,7 @@ internal static partial class CdrToolRegistry
             // If no context came from the selection, a bare "true_size" one is used, so the
             // tracked metadata always matches the "scaleMode" in the reply.
             CdrImportContext metaCtx = ctx ?? new CdrImportContext { ScaleMode = "true_size" };
-            metaCtx.SourceImagePath = tempPath;
+            metaCtx.SourceImagePath = assetPath;
             // The context is registered against the asset path before the page reload is
             // requested.
             TaskPoller.GetInstance().TrackImportContext(assetPath, metaCtx);
