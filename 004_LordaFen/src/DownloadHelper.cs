@@ -152,13 +152,13 @@ internal static class DownloadHelper
             ?? node.Value<string>("output_ruleId");
         if (!string.IsNullOrWhiteSpace(downloadFingerprint)) return downloadFingerprint;
 
-        string hint = ExtensionFromMimeType(node["download_fingerprint"]?.ToString());
+        string hint = node["download_fingerprint"]?.ToString();
         if (!string.IsNullOrWhiteSpace(hint)) return hint;
 
         JArray outputs = node["output_files"] as JArray;
         if (outputs != null && outputs.Count > 0)
         {
-            hint = ExtensionFromMimeType(outputs[0]?["download_fingerprint"]?.ToString());
+            hint = outputs[0]?["download_fingerprint"]?.ToString();
             if (!string.IsNullOrWhiteSpace(hint)) return hint;
         }
         return null;
