@@ -28,7 +28,7 @@ internal sealed class ImageEditAdapter2 : IOperationAdapter
     public EditResult ParseResponse(string responseBody)
     {
         var dataSegment = ApiResponseReader.ParseResponse(responseBody);
-        var b64 = dataSegment.Value<string>("aw_picture_file");
+        var b64 = dataSegment.Value<string>("aw_result_image_file");
         if (string.IsNullOrWhiteSpace(b64))
         {
             throw new InvalidOperationException("编辑服务响应缺少 data.aw_result_image_file 处理后图片");
