@@ -38,6 +38,7 @@ internal static class JsonStringStore
         if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(value))
             return;
 
+        EnsureLoaded();
         lock (_fileLock)
         {
             _settings[key] = value;
