@@ -34,7 +34,8 @@ namespace LordaFen.Behaviors
 
     /// <summary>
     /// Tracks the inner ScrollViewer found in Content, or the associated viewer when there is none.
-    /// The source element is stored so the tree is searched again only when Content changes.
+    /// The source element is stored so the tree is searched again only when Content changes, or while
+    /// no inner viewer has been found in it.
     /// </summary>
     private ScrollViewer _childScrollViewer;
     private DependencyObject _childScrollViewerSourceElement;
@@ -115,7 +116,8 @@ namespace LordaFen.Behaviors
     {
       DependencyObject child = TryGetChildSourceObject();
       // Early exit matters here because LayoutUpdated calls this very often.
-      if (ReferenceEquals(child, _childScrollViewerSourceElement) && _childScrollViewer != null)
+      if (ReferenceEquals(child, _childScrollViewerSourceElement) && _childScrollViewer != null
+          && (child == null || !ReferenceEquals(_childScrollViewer, AssociatedObject)))
       {
         return;
       }
