@@ -369,7 +369,7 @@ namespace LordaFen.Services.CanvasBoard
 
         /// <summary>估算当前选区的蒙版覆盖比例（取值 0~1，按图片面积）。
         /// <para>实现：按 <paramref name="sampleStep"/> 像素步长在每条笔画的外接矩形内做栅格采样，
-        /// 用 <see cref="Contains"/> 判定命中，统计被任一笔画覆盖的采样点占比。</para>
+        /// 用 <see cref="Contains"/> 判定命中，按笔画顺序加选置位、减选清除，统计最终被覆盖的采样点占比。</para>
         /// </summary>
         /// <param name="shapes">蒙版笔画集合。</param>
         /// <param name="imageWidth">图片原始像素宽。</param>
@@ -419,21 +419,22 @@ namespace LordaFen.Services.CanvasBoard
                 int minRow = ClampIndex((int)Math.Floor(bounds.Y / sampleStep), 0, rows - 1);
                 int maxRow = ClampIndex((int)Math.Ceiling(bounds.Bottom / sampleStep), 0, rows - 1);
 
+                bool subtract = shape.Op == MaskShapeOp.Subtract;
                 for (int row = minRow; row <= maxRow; row++)
                 {
                     double py = row * sampleStep;
                     int offset = row * cols;
                     for (int col = minCol; col <= maxCol; col++)
                     {
-                        // Already covered by an earlier stroke, so the containment test is
-                        // skipped.
-                        if (coverage[offset + col])
+                        // An added stroke skips points already covered, and a subtracting
+                        // stroke skips points not covered, so the containment test is skipped.
+                        if (coverage[offset + col] != subtract)
                         {
                             continue;
                         }
                         if (Contains(shape, col * sampleStep, py))
                         {
-                            coverage[offset + col] = true;
+                            coverage[offset + col] = !subtract;
                         }
                     }
                 }
