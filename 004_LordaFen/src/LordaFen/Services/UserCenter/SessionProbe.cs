@@ -63,7 +63,7 @@ namespace LordaFen.Services.UserCenter
             if (code == 10000)
             {
                 // 10000 表示当前本地 token 仍有效。
-                var userInfo = payload["data"]?["user"] as JObject;
+                var userInfo = (payload["data"] as JObject)?["user"] as JObject;
                 if (userInfo != null)
                     return new SessionProbeResult { Verdict = SessionVerdict.LoggedIn, UserInfo = userInfo };
                 // The session still counts as LoggedIn here; only UserInfo is null, and Reason is
