@@ -164,9 +164,9 @@ namespace LordaFen.Utils
 
         public async Task<bool> RefreshFromServerAsync()
         {
-            // Because of ConfigureAwait(false), ReplaceAddedOrder and the FeaturesLoaded handlers
-            // may run on a thread-pool thread. A null result leaves local state untouched.
-            var tools = await PromptTemplateApi.GetNamesAsync().ConfigureAwait(false);
+            // The await resumes on the caller's context, so ReplaceAddedOrder and the FeaturesLoaded
+            // handlers run on the calling (UI) thread. A null result leaves local state untouched.
+            var tools = await PromptTemplateApi.GetNamesAsync();
             if (tools == null)
             {
                 _serverSyncFailed = true;
