@@ -248,6 +248,7 @@ namespace LordaFen.ViewModels
             IVGApplication? cdrApp = null;
             Document? doc = null;
             IntPtr hostWnd = IntPtr.Zero;
+            bool busyScopeEntered = false;
 
             try
             {
@@ -267,6 +268,7 @@ namespace LordaFen.ViewModels
                 }
 
                 BusyIndicator.EnterScope("AI生图导入");
+                busyScopeEntered = true;
                 // The import, selection and zoom that follow are grouped under one named command
                 // group, so the whole import is a single undo step.
                 doc?.BeginCommandGroup("[LordaFen]AI 矢量生图导入");
@@ -330,7 +332,10 @@ namespace LordaFen.ViewModels
 
                 doc?.EndCommandGroup();
                 cdrApp?.ActiveWindow?.Refresh();
-                BusyIndicator.ExitScope();
+                if (busyScopeEntered)
+                {
+                    BusyIndicator.ExitScope();
+                }
             }
         }
 
@@ -393,7 +398,7 @@ namespace LordaFen.ViewModels
                 };
 
                 // 通过 AttachBridge 的 HTTP 服务发送请求。
-                var proxyResp = await AttachBridge.Services.Http.SendHttpRequestAsync(request, 60000).ConfigureAwait(false);
+                var proxyResp = await AttachBridge.Services.Http.SendHttpRequestAsync(request, 60000).ConfigureAwait(true);
 
                 // The checks go in order: transport failure, then 401/403 as an account problem,
                 // then any other non-2xx status, then an empty body.
