@@ -276,7 +276,7 @@ namespace LordaFen.ViewModels
                 key: "more",
                 title: "更多能力",
                 icon: "mdi:apps-box",
-                tabType: ImageAiToolboxTabType.Placeholder,
+                tabType: ImageAiToolboxTabType.InspirationLibrary,
                 subtitle: "继续向右扩展",
                 description: "后续第 3 页及以后都可以按这个模型结构接入独立 ViewModel。",
                 highlights: new[]
