@@ -1719,11 +1719,12 @@ namespace LordaFen.ViewModels
 
         private async void SubmitOrder()
         {
-            // Only a running scan blocks submission. The _isBusy flag is not checked here.
-            if (_isScanningDocument)
+            // A running scan or another busy operation, including a pending submission, blocks submission.
+            if (_isBusy || _isScanningDocument)
             {
                 return;
             }
+            _isBusy = true;
             try
             {
                 await SubmitOrderAsync();
@@ -1731,6 +1732,10 @@ namespace LordaFen.ViewModels
             catch (Exception ex)
             {
                 SetStatus("提交失败: " + ex.Message, true);
+            }
+            finally
+            {
+                _isBusy = false;
             }
         }
 
