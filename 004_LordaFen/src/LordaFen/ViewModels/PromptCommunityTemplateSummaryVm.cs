@@ -412,7 +412,7 @@ namespace LordaFen.ViewModels
                 {
                     request.Proxy.Credentials = CredentialCache.DefaultCredentials;
                 }
-                request.Credentials = CredentialCache.DefaultCredentials;
+                request.Credentials = null;
             }
             catch
             {
