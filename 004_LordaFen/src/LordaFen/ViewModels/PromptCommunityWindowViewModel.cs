@@ -31,6 +31,7 @@ namespace LordaFen.ViewModels
         /// </summary>
         private const int PageSize = 12;
         private int detailLoadVersion;
+        private int? pendingListPageIndex;
         private bool isFavoritesTabSelected;
         private string searchQuery;
         private ProviderKeyOption selectedProvider;
@@ -50,7 +51,7 @@ namespace LordaFen.ViewModels
             this.ProviderOptions.Add(new ProviderKeyOption("gpt_image1", "gpt_image1"));
             this.ProviderOptions.Add(new ProviderKeyOption("wanx_image", "wanx_image"));
             // The setter starts the first page load, so the call at the end of the constructor is
-            // skipped by the loading guard while that load is pending.
+            // queued by the loading guard and runs once that load has finished.
             SelectedProvider = ProviderOptions[0];
             RefreshCommand = new RelayCommand(OnRefresh, CanRefresh);
             PrevPageCommand = new RelayCommand(OnPrevPage, () => CanPrevPage);
@@ -365,9 +366,10 @@ namespace LordaFen.ViewModels
 
         private async Task LoadPageAsync(int pageIndex)
         {
-            // A load already running makes this call return at once without queuing it. A
-            // provider, tab or search change made meanwhile does not reload the list.
-            if (IsListLoading) return;
+            // A load already running makes this call queue its page and return. The newest queued
+            // page is loaded once the running load finishes, so a provider, tab or search change
+            // made meanwhile still reloads the list.
+            if (IsListLoading) { pendingListPageIndex = pageIndex; return; }
             ErrorMessage = string.Empty;
             IsListLoading = true;
             RaisePropertyChanged(nameof(IsEmpty));
@@ -410,6 +412,12 @@ namespace LordaFen.ViewModels
             {
                 IsListLoading = false;
                 RaisePropertyChanged(nameof(IsEmpty));
+                if (pendingListPageIndex.HasValue)
+                {
+                    int nextPageIndex = pendingListPageIndex.Value;
+                    pendingListPageIndex = null;
+                    _ = LoadPageAsync(nextPageIndex);
+                }
             }
         }
 
