@@ -2412,11 +2412,8 @@ namespace LordaFen.Views
                 placeholder.IsSubmitting = false;
                 canvasSurface.RebuildWorld();
             }
-            // Any mask session still open when the request finishes is ended.
-            if (canvasSurface.Session != null)
-            {
-                canvasSurface.EndMaskSession();
-            }
+            // The run's own mask session was ended before the submit began, so a session open
+            // now was started by the user during the wait and is left to the user.
             RefreshEditFlow();
             UpdateSubmittingBadge();
         }
