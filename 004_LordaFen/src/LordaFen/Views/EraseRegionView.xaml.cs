@@ -994,7 +994,7 @@ namespace LordaFen.Views
                 string path = DownloadHelper.SaveToTempFile(result, StringTable.bgg(-533181684)
                 , StringTable.bgg(-533151681));
                 // Tracked so that a later cleanup, or unloading without import, deletes this
-                // result once it is no longer pending.
+                // result once it is neither pending nor in the undo or redo history.
                 TrackTempFile(path);
                 EditSnapshot before = CaptureSnapshot();
                 if (before != null)
@@ -1249,6 +1249,8 @@ namespace LordaFen.Views
             }
             EditSnapshot snapshot = undoSnapshots.Pop();
             RestoreSnapshot(snapshot);
+            pendingResultPath = undoSnapshots.Count > 0 ? snapshot.imagePath : null;
+            UpdateImportButton();
             UpdateUndoRedoButtons();
             return true;
         }
@@ -1265,6 +1267,8 @@ namespace LordaFen.Views
             }
             EditSnapshot snapshot = redoSnapshots.Pop();
             RestoreSnapshot(snapshot);
+            pendingResultPath = snapshot.imagePath;
+            UpdateImportButton();
             UpdateUndoRedoButtons();
             return true;
         }
@@ -1384,8 +1388,9 @@ namespace LordaFen.Views
             tempFiles.Add(path);
         }
         /// <summary>
-        /// Deletes every tracked temp file except the pending result when keepResult is set. The
-        /// kept file stays tracked, so a later call with keepResult false removes it.
+        /// Deletes every tracked temp file except, when keepResult is set, the pending result and
+        /// the files the undo and redo history still show. Kept files stay tracked, so a later
+        /// call with keepResult false removes them.
         /// </summary>
         private void CleanupTempFiles(bool keepResult)
         {
@@ -1402,8 +1407,9 @@ namespace LordaFen.Views
                     tempFiles.Remove(path);
                     continue;
                 }
-                if (keepResult && !string.IsNullOrWhiteSpace(keptPath)
+                if (keepResult && ((!string.IsNullOrWhiteSpace(keptPath)
                 && string.Equals(path, keptPath, StringComparison.OrdinalIgnoreCase))
+                || IsSnapshotPath(path)))
                 {
                     continue;
                 }
@@ -1412,6 +1418,24 @@ namespace LordaFen.Views
                 DeleteTempFile(path);
                 tempFiles.Remove(path);
             }
+        }
+        private bool IsSnapshotPath(string path)
+        {
+            foreach (EditSnapshot snapshot in undoSnapshots)
+            {
+                if (snapshot != null && string.Equals(snapshot.imagePath, path, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            foreach (EditSnapshot snapshot in redoSnapshots)
+            {
+                if (snapshot != null && string.Equals(snapshot.imagePath, path, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
         private void DeleteTempFile(string path)
         {
@@ -1433,7 +1457,10 @@ namespace LordaFen.Views
         }
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            // The handler detaches itself, so cleanup runs on the first unload only.
+            // The handler detaches itself, so cleanup runs on the first unload only. The history
+            // ends with the view, so its files are not kept past this point.
+            undoSnapshots.Clear();
+            redoSnapshots.Clear();
             CleanupTempFiles(imported);
             Unloaded -= OnUnloaded;
         }
