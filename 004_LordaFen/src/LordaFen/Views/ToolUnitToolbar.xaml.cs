@@ -447,7 +447,7 @@ namespace LordaFen.Views {
                 return;
             }
             if (_highlightIndex >= 0 && _highlightIndex < _searchRows.Count) {
-                _searchRows[_highlightIndex].Row.ClearValue(Border.BackgroundProperty);
+                _searchRows[_highlightIndex].Row.Background = Brushes.Transparent;
             }
             _highlightIndex = index;
             if (index >= 0) {
