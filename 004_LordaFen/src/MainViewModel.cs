@@ -853,7 +853,10 @@ internal sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     private void ShowLogin()
     {
-        OnToolBtnClicked(new NamespaceOption { NameSpace = GetString(-533154193) });
+        if (currentNameSpace != GetString(-533154193))
+        {
+            OnToolBtnClicked(new NamespaceOption { NameSpace = GetString(-533154193) });
+        }
         if (((System.Windows.FrameworkElement)(userCenterView))?.DataContext is UserCenterViewModel viewModel)
         {
             viewModel.SwitchToLoginCommand?.Execute(null);
