@@ -87,6 +87,7 @@ internal sealed class NoticeViewModel : GalaSoft.MvvmLight.ViewModelBase
         RaisePropertyChanged(nameof(Checkbox1UncheckedStyle));
         RaisePropertyChanged(nameof(Checkbox2Text));
         RaisePropertyChanged(nameof(Checkbox2Visible));
+        RaisePropertyChanged(nameof(Checkbox2UncheckedStyle));
         RaisePropertyChanged(nameof(IsCloseButtonVisible));
         RaisePropertyChanged(nameof(IsDismissButtonVisible));
 
