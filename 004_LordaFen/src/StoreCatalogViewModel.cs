@@ -271,6 +271,10 @@ internal sealed class StoreCatalogViewModel
             SetMaterialNames(new List<string>());
             SetActiveProducts(new List<Product>());
             SetActiveMaterials(new List<Material>());
+            _productsById = new Dictionary<string, Product>(StringComparer.Ordinal);
+            _productsByName = new Dictionary<string, Product>(StringComparer.Ordinal);
+            _materialsById = new Dictionary<string, Material>(StringComparer.Ordinal);
+            _materialsByName = new Dictionary<string, Material>(StringComparer.Ordinal);
             SetLoadError(false);
             SetProductsEmpty(false);
             SetMaterialsEmpty(false);
@@ -318,6 +322,10 @@ internal sealed class StoreCatalogViewModel
             SetMaterialNames(new List<string>());
             SetActiveProducts(new List<Product>());
             SetActiveMaterials(new List<Material>());
+            _productsById = new Dictionary<string, Product>(StringComparer.Ordinal);
+            _productsByName = new Dictionary<string, Product>(StringComparer.Ordinal);
+            _materialsById = new Dictionary<string, Material>(StringComparer.Ordinal);
+            _materialsByName = new Dictionary<string, Material>(StringComparer.Ordinal);
             SetProductsEmpty(false);
             SetMaterialsEmpty(false);
             IsLoading = false;
