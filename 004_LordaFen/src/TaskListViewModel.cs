@@ -505,10 +505,14 @@ internal sealed partial class TaskListViewModel : ViewModelBase, IDisposable
             await Task.Delay(500 - (int)elapsed).ConfigureAwait(true);
         }
 
+        if (!ReferenceEquals(SelectedTask, item))
+            return;
+
         if (result == null)
         {
             // A non-null empty list ends the loading state while the failure message is shown.
             DetailInputSections = new List<TaskInputSectionDto>();
+            RaisePropertyChanged("IsDetailDataLoading");
             DetailFailureMessage = "加载详情失败，请重试";
             ShowToast("加载详情失败，请重试", isError: true, durationMs: 3000);
             return;
