@@ -273,8 +273,8 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
         {
             var response = await requestSender.dql(page, 8).ConfigureAwait(false);
 
-            // An empty page 1 means the user has no tasks, so the counts are zeroed. An empty
-            // later page changes nothing, and the current rows stay.
+            // An empty page 1 means the user has no tasks, so the counts are zeroed and the server
+            // rows dropped. An empty later page changes nothing, and the current rows stay.
             if (response?.Items == null || response.Items.Count == 0)
             {
                 if (page == 1)
@@ -284,6 +284,13 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
                     completedCount = 0;
                     failedCount = 0;
                     NotifyCountsChanged(previousTotal, previousProcessing, previousCompleted, previousFailed);
+
+                    serverTaskIds.Clear();
+                    await InvokeOnDispatcherAsync(() =>
+                    {
+                        foreach (var stale in tasks.Where(t => t.IsServerTask).ToList())
+                            tasks.Remove(stale);
+                    });
                 }
             }
             else
