@@ -171,7 +171,10 @@ internal sealed class ToolWindowManager
 			return false;
 		}
 		// Returns true once a window exists, even when activation is queued for the UI thread.
-		ToolWindowManager.EnsureUiThread(() => this.BringWindowToFront(sectionKey, floatingToolWindow));
+		if (ToolWindowManager.EnsureUiThread(() => this.BringWindowToFront(sectionKey, floatingToolWindow)))
+		{
+			this.BringWindowToFront(sectionKey, floatingToolWindow);
+		}
 		return true;
 	}
 
