@@ -34,6 +34,11 @@ internal static class SettingsStore
     private static bool sHasPendingStartupSettingsChanges;
 
     /// <summary>
+    /// Flag set when the settings file existed but could not be read, so it must not be overwritten.
+    /// </summary>
+    private static bool sSettingsLoadFailed;
+
+    /// <summary>
     /// Timer that coalesces rapid settings updates into one save.
     /// </summary>
     private static readonly System.Threading.Timer sSettingsSaveTimer = new System.Threading.Timer(state => FlushSettings(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
@@ -152,7 +157,7 @@ internal static class SettingsStore
         {
             // The timer calls this on a thread-pool thread. Returning when nothing is pending
             // makes extra or explicit flushes harmless.
-            if (!sHasPendingStartupSettingsChanges)
+            if (!sHasPendingStartupSettingsChanges || sSettingsLoadFailed)
             {
                 return;
             }
@@ -361,7 +366,8 @@ internal static class SettingsStore
         catch
         {
             // On any read or parse error the defaults are returned and the file is left untouched
-            // until the next save overwrites it.
+            // for the rest of the session.
+            sSettingsLoadFailed = true;
             return new BrareRiaSettingsModel();
         }
     }
