@@ -74,6 +74,8 @@ namespace BrareRia.SelroNex.ViewModels
 
         private CancellationTokenSource revealPhoneCts;
 
+        private CustomerPhone revealingPhone;
+
         /// <summary>
         /// 初始化客户详情视图模型。
         /// </summary>
@@ -863,8 +865,16 @@ namespace BrareRia.SelroNex.ViewModels
 
             // The local flag is flipped before the service call, so the view reflects the change
             // without waiting for the server.
-            this.Customer.IsFavorite = !this.Customer.IsFavorite;
-            await this.service.SetCustomerFavoriteAsync(this.Customer.CustomerId, this.Customer.IsFavorite);
+            CustomerInfo target = this.Customer;
+            target.IsFavorite = !target.IsFavorite;
+            try
+            {
+                await this.service.SetCustomerFavoriteAsync(target.CustomerId, target.IsFavorite);
+            }
+            catch (Exception)
+            {
+                target.IsFavorite = !target.IsFavorite;
+            }
         }
 
         /// <summary>
@@ -898,8 +908,8 @@ namespace BrareRia.SelroNex.ViewModels
             try
             {
                 // Cancelling the previous source makes a pending earlier reveal stop waiting and
-                // return without clearing the number, so only the most recent reveal restores the
-                // masked display.
+                // restore its masked display at once, unless this reveal is for the same phone.
+                this.revealingPhone = phone;
                 this.revealPhoneCts?.Cancel();
                 this.revealPhoneCts = new CancellationTokenSource();
                 CancellationToken token = this.revealPhoneCts.Token;
@@ -921,6 +931,11 @@ namespace BrareRia.SelroNex.ViewModels
                 }
                 catch (TaskCanceledException)
                 {
+                    if (this.revealingPhone != phone)
+                    {
+                        phone.Number = null;
+                    }
+
                     return;
                 }
 
