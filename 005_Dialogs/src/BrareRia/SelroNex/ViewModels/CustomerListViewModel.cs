@@ -94,7 +94,13 @@ namespace BrareRia.SelroNex.ViewModels
         public LoadState State
         {
             get => _state;
-            set => SetProperty(ref _state, value);
+            set
+            {
+                if (SetProperty(ref _state, value))
+                {
+                    RaisePropertyChanged(nameof(IsEmpty));
+                }
+            }
         }
 
         public bool IsEmpty => State == LoadState.Empty;
@@ -170,7 +176,14 @@ namespace BrareRia.SelroNex.ViewModels
 
             // The local flag is flipped first, and the service then stores that new value.
             at.IsFavorite = !at.IsFavorite;
-            await _selroNexService.SetCustomerFavoriteAsync(at.CustomerId, at.IsFavorite);
+            try
+            {
+                await _selroNexService.SetCustomerFavoriteAsync(at.CustomerId, at.IsFavorite);
+            }
+            catch
+            {
+                at.IsFavorite = !at.IsFavorite;
+            }
         }
 
         private async void CreateCustomer()
