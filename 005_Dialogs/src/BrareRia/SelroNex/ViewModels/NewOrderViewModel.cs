@@ -412,7 +412,7 @@ namespace BrareRia.SelroNex.ViewModels
                 UseCustomerPhone = true;
                 SelectedPhoneOption = primaryOption;
             }
-            else if (!IsEditing && PhoneOptions.Count == 0)
+            else if (!IsEditing)
             {
                 SelectedPhoneOption = null;
                 ContactPhoneId = null;
@@ -494,8 +494,15 @@ namespace BrareRia.SelroNex.ViewModels
             // after fetching its stored record.
             if (dlg.ShowDialog() == true && !string.IsNullOrEmpty(dlg.CustomerId))
             {
-                var saved = await _service.GetCustomerByIdAsync(dlg.CustomerId);
-                if (saved != null) ApplyCustomer(saved);
+                try
+                {
+                    var saved = await _service.GetCustomerByIdAsync(dlg.CustomerId);
+                    if (saved != null) ApplyCustomer(saved);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("加载顾客失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
