@@ -122,6 +122,7 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 if (SetProperty(ref _selectedEntityType, value))
                 {
+                    CurrentPage = 1;
                     _ = LoadLogsAsync();
                 }
             }
