@@ -775,10 +775,17 @@ namespace BrareRia.SelroNex.ViewModels
         private async Task EditOrderAsync()
         {
             if (Order == null) return;
-            var updated = await _apiService.ShowNewOrderDialogAsync(GetActiveWindow(), Order, null);
-            // Any non-null result triggers a full reload, which also recomputes permissions and
-            // mode flags.
-            if (updated != null) { await LoadAsync(); }
+            try
+            {
+                var updated = await _apiService.ShowNewOrderDialogAsync(GetActiveWindow(), Order, null);
+                // Any non-null result triggers a full reload, which also recomputes permissions and
+                // mode flags.
+                if (updated != null) { await LoadAsync(); }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"修改失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async Task EditLineAsync(OrderLineModel? line)
@@ -925,8 +932,15 @@ namespace BrareRia.SelroNex.ViewModels
             if (MessageBox.Show(hint, "作废确认", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             // Without a receipt number nothing is sent to the server, and the order is only
             // refreshed.
-            if (!string.IsNullOrEmpty(p.ReceiptNo))
-                await _apiService.VoidPaymentAsync(p.ReceiptNo, null);
+            try
+            {
+                if (!string.IsNullOrEmpty(p.ReceiptNo))
+                    await _apiService.VoidPaymentAsync(p.ReceiptNo, null);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"作废失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             await RefreshOrderAsync();
         }
 
