@@ -357,6 +357,8 @@ namespace BrareRia.SelroNex.ViewModels
             if (defaultPreset != null)
             {
                 defaultPreset.IsSelected = true;
+                FromDate = defaultPreset.From == DateTime.MinValue ? default(DateTime?) : defaultPreset.From;
+                ToDate = defaultPreset.To == DateTime.MinValue ? default(DateTime?) : defaultPreset.To;
             }
 
             _selectedPreset = defaultPreset;
