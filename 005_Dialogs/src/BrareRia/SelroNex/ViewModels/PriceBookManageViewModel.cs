@@ -1774,7 +1774,7 @@ namespace BrareRia.SelroNex.ViewModels
                 string value3 = SimpleUnitOptions.FirstOrDefault((SelectOption x) => x.DisplayUnit == normalized)?.Label ?? SimpleUnitLabel;
                 // An option label starting with 按 yields a suffix for the prompt; any other label
                 // yields an empty one.
-                string text = (value3.StartsWith("按") ? value3.Substring(2) : string.Empty);
+                string text = (value3.StartsWith("按") ? value3.Substring(1) : string.Empty);
                 // Both ratios of the unit multipliers are passed: old over new and new over old.
                 UnitPrompt prompt = UnitPrompt.bui(SimpleUnitLabel, value3, SimpleBasisUnit, text, SimpleUnitPrice, SimpleMinBillable, num / num2, num2 / num, delegate
                 {
@@ -2093,7 +2093,7 @@ namespace BrareRia.SelroNex.ViewModels
                     ApplyMeasureDisplayUnit(targetUnit, convert: false, currentScale, targetScale);
                 }, delegate
                 {
-                    ApplyMeasureDisplayUnit(targetUnit, convert: false, currentScale, currentScale);
+                    RaisePropertyChanged("MeasureDisplayUnit");
                 });
                 // When no prompt is produced, the unit switches without touching the stored
                 // boundaries.
