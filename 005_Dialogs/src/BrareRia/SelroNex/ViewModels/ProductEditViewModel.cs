@@ -947,8 +947,8 @@ namespace BrareRia.SelroNex.ViewModels
             Height = FormatDimension(line.Height);
             Quantity = line.Quantity.ToString();
             Remark = line.Remark ?? string.Empty;
-            UnitPrice = line.UnitPrice.ToString("F0");
-            Amount = line.Amount.ToString("F0");
+            UnitPrice = line.UnitPrice.ToString();
+            Amount = line.Amount.ToString();
             PriceSource = line.PriceSource;
             IsDefaultPrice = line.PriceSource == PriceSource.Auto || line.PriceSource == PriceSource.Default;
             imagePath = line.ImagePath;
@@ -1128,7 +1128,7 @@ namespace BrareRia.SelroNex.ViewModels
             if (SelectedProduct != null)
             {
                 // Product defaults are stored in millimetres and shown in the current unit. For
-                // example, 2400 mm in m gives 2.4, shown as "2". A null default gives a blank
+                // example, 2400 mm in m gives 2.4, shown as "2.4". A null default gives a blank
                 // field.
                 Width = FormatDimension(ConvertDimensionFromMillimetrePersisted(
                     SelectedProduct.DefaultWidth, Unit));
@@ -1286,8 +1286,8 @@ namespace BrareRia.SelroNex.ViewModels
                 consultedQuantity = 1;
             }
             suppressPriceRecalculation = true;
-            UnitPrice = defaultUnitPrice.ToString("F0");
-            Amount = (defaultUnitPrice * consultedQuantity).ToString("F0");
+            UnitPrice = defaultUnitPrice.ToString();
+            Amount = (defaultUnitPrice * consultedQuantity).ToString();
             suppressPriceRecalculation = false;
             IsDefaultPrice = true;
             PriceSource = PriceSource.Default;
@@ -1364,8 +1364,8 @@ namespace BrareRia.SelroNex.ViewModels
 
         private static string FormatDimension(double? value)
         {
-            // F0 keeps whole numbers only, so fractional sizes are rounded for display.
-            return value.HasValue ? value.Value.ToString("F0") : string.Empty;
+            // G15 keeps fractional sizes without floating-point noise.
+            return value.HasValue ? value.Value.ToString("G15") : string.Empty;
         }
 
         private void ConvertDimensions(string from, string to)
