@@ -278,7 +278,19 @@ namespace BrareRia.SelroNex.ViewModels
                 return;
             }
 
-            await _selroNexService.VoidPaymentAsync(_paymentVoucherCode, null);
+            try
+            {
+                await _selroNexService.VoidPaymentAsync(_paymentVoucherCode, null);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    ex.Message,
+                    LanguageHelper.GetStr("RpShopConfirmVoidTitle"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
             // Reloads so IsVoided, StatusText and the Can* flags reflect the void.
             await LoadAsync();
         }
