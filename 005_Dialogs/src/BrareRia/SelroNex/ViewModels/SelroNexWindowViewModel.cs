@@ -513,6 +513,12 @@ namespace BrareRia.SelroNex.ViewModels
                     CloseAssistant();
                 }
             }
+            catch (Exception)
+            {
+                ShowLoadErrorGate = true;
+                IsReady = false;
+                CloseAssistant();
+            }
             finally
             {
                 IsStoreSwitching = false;
@@ -967,6 +973,7 @@ namespace BrareRia.SelroNex.ViewModels
             _storeListView = null;
             _pointsView = null;
             _currentPageKey = null;
+            _backstack.Clear();
 
             // User and subscription load in parallel, and each calls _permission.Update when it
             // finishes. Whichever finishes second sees both results, so permissions reflect both.
@@ -1074,6 +1081,8 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 _backstack.Push(_currentPageKey);
             }
+
+            (GoBackCommand as DelegateCommand)?.RaiseCanExecuteChanged();
 
             _currentPageKey = pageKey;
             CurrentPage = CreatePage(pageKey);
@@ -1203,6 +1212,7 @@ namespace BrareRia.SelroNex.ViewModels
             // Leftover flags from earlier drills would otherwise combine into an empty result.
             orderList.AssignedToMe = orderList.SubmittedByMe = orderList.ReviewingByMe = false;
             orderList.CreatedByMe = orderList.UrgentOnly = orderList.UnassignedOnly = orderList.PendingAdvanceOnly = false;
+            orderList.IsDispatchMode = false;
 
             if (filter == "today")
             {
@@ -1374,6 +1384,7 @@ namespace BrareRia.SelroNex.ViewModels
                 // going back repeatedly walks the stack down instead of bouncing between two
                 // pages.
                 string pageKey = _backstack.Pop();
+                (GoBackCommand as DelegateCommand)?.RaiseCanExecuteChanged();
                 _currentPageKey = pageKey;
                 CurrentPage = CreatePage(pageKey);
                 PageTitle = null;
