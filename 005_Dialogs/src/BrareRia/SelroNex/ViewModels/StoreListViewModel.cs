@@ -143,6 +143,7 @@ internal sealed class StoreListViewModel : BindableBase
         Stores.Add(store);
         StatusMessage = "'" + store.StoreName + "' 매장이 추가되었습니다.";
         RaisePropertyChanged(nameof(HasStores));
+        RaisePropertyChanged(nameof(IsEmpty));
         return Task.FromResult<object>(null);
     }
 
@@ -159,7 +160,15 @@ internal sealed class StoreListViewModel : BindableBase
         SwitchingStore?.Invoke();
         await Task.Delay(600);
 
-        await selroNexService.SetCurrentStoreAsync(store.StoreId);
+        try
+        {
+            await selroNexService.SetCurrentStoreAsync(store.StoreId);
+        }
+        catch
+        {
+            State = LoadState.Error;
+            return;
+        }
 
         // The message uses the chosen store's own name and plan, not the reloaded entry.
         var previousStoreName = store.StoreName;
