@@ -164,7 +164,7 @@ namespace BrareRia.ViewModels
                 CdrVer = "CDRファイルではありませんXX";
                 VersionTextColor = "#FF0000";
             }
-            else if (installedCdrList != null)
+            else if (installedCdrList != null && _xml.CdrVer != null)
             {
                 bool temp = false;
                 foreach (InstalledCdrInfo obj in installedCdrList)
