@@ -110,6 +110,7 @@ namespace BrareRia.ViewModels
             CdrSvgPath = null;
             HdState = ImageSourceKind.Thumbnail;
             cdrFileInfo = null;
+            _hdLoadTask = null;
 
             CdrFilePath = filePath;
             CdrFileName = Path.GetFileName(filePath);
@@ -180,7 +181,7 @@ namespace BrareRia.ViewModels
             {
                 // Background generation. LoadCdrSvgLog marshals its own state changes to the
                 // dispatcher.
-                Task.Run(() => LoadCdrSvgLog());
+                _hdLoadTask = Task.Run(() => LoadCdrSvgLog());
             }
 
 
@@ -582,10 +583,12 @@ namespace BrareRia.ViewModels
         /// </summary>
         private void LoadCdrSvgLog()
         {
+            int? hdTaskId = Task.CurrentId;
             try
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
                     HdState = ImageSourceKind.Loading;
                 });
 
@@ -596,12 +599,17 @@ namespace BrareRia.ViewModels
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        if (!IsCurrentHdLoad(hdTaskId)) return;
                         HdState = ImageSourceKind.Thumbnail;
                     });
                     return;
                 }
 
-                CdrSvgPath = svgPath;
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
+                    CdrSvgPath = svgPath;
+                });
                 // 30 × 1024 × 1024 = 31,457,280 bytes. Larger SVGs skip direct parsing.
                 const long maxVectorPreviewLength = 30L * 1024L * 1024L;
                 long svgLength = new FileInfo(svgPath).Length;
@@ -631,6 +639,7 @@ namespace BrareRia.ViewModels
 
                             Application.Current.Dispatcher.Invoke(() =>
                             {
+                                if (!IsCurrentHdLoad(hdTaskId)) return;
                                 CdrThumbnail = drawingImage;
                                 HdState = ImageSourceKind.Svg;
                             });
@@ -662,6 +671,7 @@ namespace BrareRia.ViewModels
                 // Having an SVG but no image gives Failed, whereas a missing SVG gives Thumbnail.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
                     HdState = ImageSourceKind.Failed;
                 });
             }
@@ -670,6 +680,7 @@ namespace BrareRia.ViewModels
                 LocalLogger.Warn("CdrFilePreview", $"生成失败原因: {ex.Message}", string.Empty);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
                     HdState = ImageSourceKind.Thumbnail;
                 });
             }
@@ -677,6 +688,7 @@ namespace BrareRia.ViewModels
 
         private void LoadCachedPreviewImage(string imagePath)
         {
+            int? hdTaskId = Task.CurrentId;
             try
             {
                 // PNG/WebP 预览统一使用 BitmapImage。
@@ -713,6 +725,7 @@ namespace BrareRia.ViewModels
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        if (!IsCurrentHdLoad(hdTaskId)) return;
                         HdState = ImageSourceKind.Failed;
                     });
                     return;
@@ -729,6 +742,7 @@ namespace BrareRia.ViewModels
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
                     CdrThumbnail = bitmapImage;
                     // Every bitmap result, whether from the cached .webp or the compressed
                     // conversion, is marked Degraded.
@@ -740,15 +754,24 @@ namespace BrareRia.ViewModels
                 LocalLogger.Warn("CdrFilePreview", $"高清缓存图载入失败 {ex.Message}", string.Empty);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (!IsCurrentHdLoad(hdTaskId)) return;
                     HdState = ImageSourceKind.Thumbnail;
                 });
             }
+        }
+        /// <summary>
+        /// True when the given background task is the one started by the latest load.
+        /// </summary>
+        private bool IsCurrentHdLoad(int? taskId)
+        {
+            return _hdLoadTask != null && _hdLoadTask.Id == taskId;
         }
         #endregion
         private readonly IModuleService _moduleService;
         private Action installHdModuleCallbackAction;
         private CdrFileInfo cdrFileInfo;
         private List<InstalledCdrInfo> cdrInfoList;
+        private Task _hdLoadTask;
         ImageSourceKind _hdPreviewState;
         string _cdrSvgPath;
         bool _isHdPreviewAvailable;
