@@ -292,7 +292,7 @@ namespace BrareRia.ViewModels
 
         private void ExecuteUninstallAll()
         {
-            RunPluginInstallerProcess(null, false);
+            RunPluginInstallerProcess("/uninstall", false);
         }
 
         private void ExecuteRefresh()
