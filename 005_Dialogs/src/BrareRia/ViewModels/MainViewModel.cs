@@ -1390,7 +1390,7 @@ namespace BrareRia.ViewModels
                 // The token comes from the shared store and the profile from the manager. Blank or
                 // null values leave the current ones in place.
                 var snapshot = _tokenStore.LoadTokens();
-                if (!string.IsNullOrWhiteSpace(snapshot.AccessToken))
+                if (snapshot != null && !string.IsNullOrWhiteSpace(snapshot.AccessToken))
                 {
                     AccessToken = snapshot.AccessToken;
                 }
