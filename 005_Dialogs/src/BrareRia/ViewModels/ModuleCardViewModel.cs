@@ -205,7 +205,11 @@ internal sealed class ModuleCardViewModel : BindableBase
         }
         set
         {
-            SetProperty(ref isCompatible, value, ResourceStrings.fqv(-1226062826));
+            if (SetProperty(ref isCompatible, value, ResourceStrings.fqv(-1226062826)))
+            {
+                NotifyDerivedProperties();
+                RaisePropertyChanged(nameof(IsPlaceholder));
+            }
         }
     }
 
