@@ -260,20 +260,23 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
             LocalLogger.Write(nameof(ModuleManagerViewModel), $"[Runtime V{requestId}] 카탈로그 모듈 UI Array 적용 시작 스크롤할 모듈: {installedCards.Count} 스크롤 제외됨 {availableCards.Count} / 강조 표시:{installedCards.Count > 0}]", LogLevel.Debug);
 
             // UI 스레드에서 ObservableCollection 변경 보장
+            var applied = false;
             Application.Current.Dispatcher.Invoke(() =>
             {
+                if (requestId != Volatile.Read(ref _currentViewModelVersion)) return;
                 // The collections are replaced whole rather than edited, so each binding sees one
                 // change notification. Invoke blocks the worker thread until the UI thread has
                 // applied them.
                 Modules = availableCards;
                 PendingModules = installedCards;
                 ShowPendingSection = installedCards.Count > 0;
+                applied = true;
             });
 
             // The target is cleared only after a non-empty catalog has been applied. A failed
             // fetch jumps to the catch and an empty catalog skips this, so in both cases the
             // target survives for the next load.
-            if (IsFocusPending(catalogModules.Count, _pendingScrollModuleName))
+            if (applied && IsFocusPending(catalogModules.Count, _pendingScrollModuleName))
             {
                 LocalLogger.Write(nameof(ModuleManagerViewModel), $"[{_pendingScrollModuleName}] 강조표시 리셋 완료", LogLevel.Debug);
                 _pendingScrollModuleName = null;
@@ -285,6 +288,11 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
         {
             // 카탈로그 로딩 실패
             LocalLogger.Write(nameof(ModuleManagerViewModel), $"[카탈로그 로딩 실패] {ex.GetType().Name}: {ex.Message}", LogLevel.Warn);
+        }
+        finally
+        {
+            if (requestId == Volatile.Read(ref _currentViewModelVersion))
+                Application.Current.Dispatcher.Invoke(() => IsLoading = false);
         }
     }
 
@@ -368,6 +376,7 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
         catch (Exception ex)
         {
             LocalLogger.Write(nameof(ModuleManagerViewModel), $"[LoadUpdatedModules] CheckBreafingRelease {ex.Message}", LogLevel.Warn);
+            IsLoading = false;
         }
     }
 
@@ -390,7 +399,8 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
         if (!confirm) return;
 
         // ExecuteCancel cancels through this single field, whichever card it was invoked from.
-        _installCancellation = new CancellationTokenSource();
+        var cancellation = new CancellationTokenSource();
+        _installCancellation = cancellation;
 
         card.State = InstallState.Installing;
         card.IsInstalling = true;
@@ -405,7 +415,7 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
                 card.ProgressMessage = p.Message;
             });
 
-            var result = await _moduleManager.InstallModuleAsync(card.ModuleName, progress, _installCancellation.Token);
+            var result = await _moduleManager.InstallModuleAsync(card.ModuleName, progress, cancellation.Token);
 
             if (result.IsValid())
             {
@@ -436,8 +446,9 @@ internal sealed class ModuleManagerViewModel : BindableBase, INavigationAware
             card.IsInstalling = false;
             card.ProgressPercent = 0;
             card.ProgressMessage = null;
-            _installCancellation?.Dispose();
-            _installCancellation = null;
+            if (ReferenceEquals(_installCancellation, cancellation))
+                _installCancellation = null;
+            cancellation.Dispose();
         }
     }
 
