@@ -134,20 +134,21 @@ internal sealed class BrowserWindowManager
         var allowMaximize = request.GetResizable();
         var activateOnShow = request.GetModal();
 
-        Action showAction = () => CreateWindow(windowId, resolvedUrl, parentHandle, x, y,
+        Func<OperationResult> showAction = () => CreateWindow(windowId, resolvedUrl, parentHandle, x, y,
             width, height, title, allowResize, allowMinimize, allowMaximize, state, activateOnShow);
 
         // 在 UI 线程上创建窗口
+        OperationResult result;
         if (System.Windows.Application.Current.Dispatcher.CheckAccess())
         {
-            showAction();
+            result = showAction();
         }
         else
         {
-            System.Windows.Application.Current.Dispatcher.BeginInvoke(showAction);
+            result = System.Windows.Application.Current.Dispatcher.Invoke(showAction);
         }
 
-        return OperationResult.CreateSuccess(windowId);
+        return result;
 
     }
 
