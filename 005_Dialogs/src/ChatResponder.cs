@@ -34,6 +34,7 @@ internal sealed partial class ChatResponder : IInstallRunner
         if (IsShortKeywordMessage(question))
         {
             await StreamTextAsync(ResourceStrings.Get(-1226175858), onText, cancellation);
+            onDone?.Invoke();
             return;
         }
 
@@ -56,6 +57,7 @@ internal sealed partial class ChatResponder : IInstallRunner
 
         if (references.Count > 0)
             onReferences?.Invoke(references);
+        onDone?.Invoke();
     }
 
     private static bool ContainsPrimaryKeyword(string text)
