@@ -475,7 +475,7 @@ internal sealed class CdrInstance : BindableBase
 
     public bool HasResponse
     {
-        get { return !string.IsNullOrEmpty(lastCommand); }
+        get { return !string.IsNullOrEmpty(lastResponse); }
     }
 }
 
