@@ -68,6 +68,7 @@ namespace Dialogs {
       // check or delay instead of running alongside the new code.
       CancelPolling();
       pollCancellation = new CancellationTokenSource();
+      consumeStarted = false;
       SetStatus(ResourceStrings.fqv(-1226301200), ResourceStrings.fqv(-1226297517), null, false);
       qrImage.Source = null;
       Log(ResourceStrings.fqv(-1226301419) + Messages.avf);
@@ -116,8 +117,8 @@ namespace Dialogs {
         } else if (state == ResourceStrings.fqv(-1226297571)) {
           SetStatus(ResourceStrings.fqv(-1226297528), ResourceStrings.fqv(-1226297489), ResourceStrings.fqv(-1226113154), true);
         } else if (state == ResourceStrings.fqv(-1226297585)) {
-          // The exchange runs at most once per confirmation. The flag is cleared only when the
-          // exchange fails, and polling has already stopped by then.
+          // The exchange runs at most once per confirmation. The flag is cleared when the
+          // exchange fails, and polling has already stopped by then, or when a new code is created.
           if (!consumeStarted) {
             SetStatus(ResourceStrings.fqv(-1226297503), ResourceStrings.fqv(-1226297517), null, false);
             consumeStarted = true;
@@ -253,7 +254,9 @@ namespace Dialogs {
               image.CacheOption = BitmapCacheOption.OnLoad;
               image.UriSource = uri;
               image.EndInit();
-              image.Freeze();
+              if ( !image.IsDownloading ) {
+                image.Freeze();
+              }
               return image;
             }
           }
