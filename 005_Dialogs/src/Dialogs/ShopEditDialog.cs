@@ -312,7 +312,14 @@ namespace Dialogs
 
         private async void OnLoaded(object? sender, RoutedEventArgs e)
         {
-            await LoadSettingsAsync();
+            try
+            {
+                await LoadSettingsAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, ResourceStrings.Get(-1226134860), MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
     }
 }
