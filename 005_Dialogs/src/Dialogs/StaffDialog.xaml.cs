@@ -168,6 +168,16 @@ namespace Dialogs
             DeleteButton.Visibility = staff.IsActive && !_isOwner ? Visibility.Visible : Visibility.Collapsed;
             PermissionChecklist.IsOwner = _isOwner;
 
+            // 等待权限目录就绪后，读取该成员的权限
+            int guard = 0;
+            // Polls for up to 20 × 100 ms (about 2 s) because the constructor starts the catalog
+            // load without awaiting it. If the catalog is still null after that, loading continues
+            // and ApplyChecklist returns early without filling the list.
+            while (_catalog == null && guard++ < 20)
+            {
+                await Task.Delay(100);
+            }
+
             // 选中角色下拉
             string memberRole = staff.Role;
             for (int i = 0; i < RoleComboBox.Items.Count; i++)
@@ -177,16 +187,6 @@ namespace Dialogs
                     RoleComboBox.SelectedIndex = i;
                     break;
                 }
-            }
-
-            // 等待权限目录就绪后，读取该成员的权限
-            int guard = 0;
-            // Polls for up to 20 × 100 ms (about 2 s) because the constructor starts the catalog
-            // load without awaiting it. If the catalog is still null after that, loading continues
-            // and ApplyChecklist returns early without filling the list.
-            while (_catalog == null && guard++ < 20)
-            {
-                await Task.Delay(100);
             }
 
             if (_memberId.HasValue)
@@ -286,7 +286,7 @@ namespace Dialogs
             }
             PermissionChecklist.Values = _effective;
             var readOnlyCodes = new HashSet<string>();
-            if (!_isOwner)
+            if (_isOwner)
             {
                 foreach (var code in _effective.Keys)
                 {
