@@ -55,9 +55,9 @@ namespace Dialogs
                 // In every layout, noText labels PrimaryButton and yesText labels SecondaryButton.
                 // A null value falls back to the built-in text.
                 case DialogAction.OKCancel:
-                    PrimaryButton.Content = noText ?? "확인";
+                    PrimaryButton.Content = noText ?? "중단";
                     PrimaryButton.Visibility = Visibility.Visible;
-                    SecondaryButton.Content = yesText ?? "중단";
+                    SecondaryButton.Content = yesText ?? "확인";
                     break;
 
                 case DialogAction.YesNo:
