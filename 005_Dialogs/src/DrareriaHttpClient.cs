@@ -726,12 +726,24 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
 
     private static HttpMethod ParseMethod(string method)
     {
-        if (string.IsNullOrWhiteSpace(method) || !string.Equals(method, ResourceStrings.fqv(-1226176374), StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(method))
         {
             return HttpMethod.Get;
         }
 
-        return HttpMethod.Post;
+        if (string.Equals(method, ResourceStrings.fqv(-1226176374), StringComparison.OrdinalIgnoreCase))
+        {
+            return HttpMethod.Post;
+        }
+
+        try
+        {
+            return new HttpMethod(method.Trim().ToUpperInvariant());
+        }
+        catch (FormatException)
+        {
+            return HttpMethod.Get;
+        }
     }
 
     private static int NormalizeTimeout(int? timeoutMs)
