@@ -36,6 +36,7 @@ internal sealed class ModuleManager : IDisposable
     /// </summary>
     private readonly ConcurrentDictionary<string, ConcurrentBag<int>> _runningProcesses = new();
     private readonly object _downloadLock = new();
+    private readonly HashSet<string> _installingModules = new();
     private Timer? _cleanupTimer;
     private Action<string>? _onPendingUpdateApplied;
 
@@ -112,6 +113,13 @@ internal sealed class ModuleManager : IDisposable
     /// <returns>模块安装状态</returns>
     public InstallState GetInstallState(string moduleName)
     {
+        lock (_downloadLock)
+        {
+            if (_installingModules.Contains(moduleName))
+            {
+                return InstallState.Installing;
+            }
+        }
         var moduleDir = GetModuleDir(moduleName);
         var regData = LocalModuleStore.GetModule(moduleName);
         var dirExists = Directory.Exists(moduleDir);
@@ -279,8 +287,12 @@ internal sealed class ModuleManager : IDisposable
                 Log($"模块 [{moduleName}] 已在下载中，忽略此次请求", LogLevel.Warn);
                 return CreateFailed(moduleName, "模块正在下载中，请等待当前下载完成");
             }
+            _installingModules.Add(moduleName);
         }
 
+        var placeholderWritten = false;
+        var registered = false;
+        InstallManifest? previousRecord = null;
         try
         {
             var moduleList = await FetchRegistryModulesAsync().ConfigureAwait(false);
@@ -318,13 +330,16 @@ internal sealed class ModuleManager : IDisposable
             lock (_downloadLock)
             {
                 // A placeholder record with an in-progress version is written before the download.
-                // RegisterInstalledModule replaces it on a direct install.
+                // RegisterInstalledModule replaces it on a direct install; otherwise the record
+                // held before is put back when the attempt ends.
+                previousRecord = LocalModuleStore.GetModule(moduleName);
                 LocalModuleStore.SetModule(moduleName, new InstallManifest
                 {
                     Version = "下载中...",
                     InstalledAt = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                     Files = new List<string>()
                 });
+                placeholderWritten = true;
             }
             ReportProgress(progress, ProgressStage.Downloading, 0, $"开始下载 {targetModule.DisplayName}...");
             // Cancellation is only checked between stages. The download call does not take the
@@ -378,7 +393,7 @@ internal sealed class ModuleManager : IDisposable
 
             ZipFile.ExtractToDirectory(tempZipPath, tempInstallDir);
 
-            // While a process started through this class is registered for the module, its files
+            // While a process started through this class for the module still runs, its files
             // stay in place. The extracted folder is kept and its path is recorded in the pending
             // file, and GetModuleEntryPath moves it into place on a later start.
             if (IsModuleInUseByThisProcess(moduleName))
@@ -405,6 +420,7 @@ internal sealed class ModuleManager : IDisposable
             // The extraction folder is moved, not copied, into the module directory, so the
             // directory deletion below only acts on whatever remains.
             RegisterInstalledModule(moduleName, targetModule.Version!, tempInstallDir, platformInfo.Url, platformInfo.Sha256);
+            registered = true;
 
             TryDeleteFile(tempZipPath);
             TryDeleteDirectory(tempInstallDir);
@@ -425,6 +441,24 @@ internal sealed class ModuleManager : IDisposable
             Log($"模块 {moduleName} 下载异常: {ex.Message}", LogLevel.Warn);
             CleanupTempFiles(moduleName);
             return CreateFailed(moduleName, $"下载异常: {ex.Message}");
+        }
+        finally
+        {
+            lock (_downloadLock)
+            {
+                if (placeholderWritten && !registered)
+                {
+                    if (previousRecord != null)
+                    {
+                        LocalModuleStore.SetModule(moduleName, previousRecord);
+                    }
+                    else
+                    {
+                        LocalModuleStore.RemoveModule(moduleName);
+                    }
+                }
+                _installingModules.Remove(moduleName);
+            }
         }
     }
 
@@ -723,11 +757,22 @@ internal sealed class ModuleManager : IDisposable
     /// </summary>
     private bool IsModuleInUseByThisProcess(string moduleName)
     {
-        // A module counts as in use whenever any PID is registered for it. Whether that process is
-        // still running is not checked here.
+        // A module counts as in use whenever any PID registered for it still belongs to a running
+        // process.
         if (_runningProcesses.TryGetValue(moduleName, out var processIds))
         {
-            return processIds.Any(pid => true);
+            return processIds.Any(pid =>
+            {
+                try
+                {
+                    using var p = Process.GetProcessById(pid);
+                    return !p.HasExited;
+                }
+                catch
+                {
+                    return false;
+                }
+            });
         }
         return false;
     }

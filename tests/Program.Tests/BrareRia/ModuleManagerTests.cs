@@ -79,11 +79,11 @@ namespace Program.Tests.BrareRia
 			Directory.Delete(root, true);
 		}
 
-		// A refused package leaves the download's placeholder record without a folder (Error); a
-		// catalogue without this platform's package is refused before anything is recorded.
+		// A refused package takes the download's placeholder record away again, and a catalogue
+		// without this platform's package is refused before anything is recorded.
 		[Theory]
 		[InlineData(true, true, "Installed")]
-		[InlineData(true, false, "Error")]
+		[InlineData(true, false, "NotInstalled")]
 		[InlineData(false, true, "NotInstalled")]
 		public async Task InstallModule_InstallsOnlyAVerifiedPackageForThisPlatform(bool forThisPlatform, bool hashMatches, string state)
 		{
