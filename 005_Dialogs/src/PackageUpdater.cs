@@ -94,7 +94,7 @@ internal sealed class PackageUpdater
         string holdRemoteVersion = components.Value<string>(ResourceStrings.fqv(-1226075775));
         if (!string.IsNullOrWhiteSpace(holdRemoteVersion))
         {
-            int holdComparison = CompareVersions(holdLocalVersion, holdRemoteVersion);
+            int holdComparison = string.IsNullOrWhiteSpace(holdLocalVersion) ? -1 : CompareVersions(holdLocalVersion, holdRemoteVersion);
             if (holdComparison < 0)
             {
                 WriteLog(string.Concat(ResourceStrings.fqv(-1226075741), holdLocalVersion ?? ResourceStrings.fqv(-1226147134), ResourceStrings.fqv(-1226129526), holdRemoteVersion));
@@ -507,6 +507,11 @@ internal sealed class PackageUpdater
                     }
                     using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                     {
+                        if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && existingLength > 0L)
+                        {
+                            File.Delete(filePath);
+                            return await DownloadFileAsync(url, targetDir, fileName).ConfigureAwait(false);
+                        }
                         if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.PartialContent)
                         {
                             return false;
