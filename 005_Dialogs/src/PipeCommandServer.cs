@@ -120,13 +120,13 @@ internal sealed class PipeCommandServer : IDisposable
     }
 
     /// <summary>
-    /// DACL：已验证用户、内置 Users 组可读写并创建实例；当前用户 SID 完全控制。
+    /// DACL：已验证用户、内置 Users 组可读写；当前用户 SID 完全控制。
     /// </summary>
     private static PipeSecurity BuildPipeSecurity()
     {
         var sec = new PipeSecurity();
         const PipeAccessRights rw =
-            PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance;
+            PipeAccessRights.ReadWrite;
 
         sec.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
