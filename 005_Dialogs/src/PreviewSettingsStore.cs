@@ -19,9 +19,9 @@ internal sealed class PreviewSettingsStore
         interval = interval < 4 ? 4 :
                    interval > 24 ? 24 : interval;
         SettingsStore.UpdateSettings(c => c.Preview.ColumnCount = interval, new MetadataField[1]);
-        if (notifyChanged && oldInterval == interval && previewSettingsChangedProvider != null)
+        if (notifyChanged && previewSettingsChangedProvider != null)
         {
-            previewSettingsChangedProvider(null, new PreviewSettingsEventArgs(previewSettings ?? SettingsStore.GetSettings().Preview));
+            previewSettingsChangedProvider(null, new PreviewSettingsEventArgs(SettingsStore.GetSettings().Preview));
         }
     }
 
