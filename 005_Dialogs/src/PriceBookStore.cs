@@ -220,10 +220,10 @@ public static class PriceBookStore
     public static bool RemovePriceBook(string productId)
     {
         if (string.IsNullOrEmpty(productId)) return false;
-        // Only the first matching entry in enumeration order is removed. Other materials bound to
-        // the same product remain.
-        string targetKey = bindings.Where(pair => pair.Value != null && pair.Value.ProductId == productId).Select(pair => pair.Key).FirstOrDefault();
-        return targetKey != null && bindings.Remove(targetKey);
+        // Every entry bound to the product is removed, whichever material it is bound to.
+        List<string> targetKeys = bindings.Where(pair => pair.Value != null && pair.Value.ProductId == productId).Select(pair => pair.Key).ToList();
+        foreach (string targetKey in targetKeys) bindings.Remove(targetKey);
+        return targetKeys.Count > 0;
     }
 
     /// <summary>组装字典 key。</summary>
