@@ -223,10 +223,10 @@ internal sealed partial class SelroNexService : ISelroNexService
                 s.StageCode == Constant.StageSigning &&
                 (s.Status == Constant.StageStatusUnderReview || s.Status == Constant.StageStatusCompleted));
             // The signing stage counts only when it is under review or completed. If there is no
-            // such stage, or it has no assignee, the assignee of the first completed stage is used
-            // instead, and the creator can still end up null.
+            // such stage, or it has no assignee, the assignee of the first completed stage that has
+            // one is used instead, and the creator can still end up null.
             order.Creator = signingStage?.Assignee
-                            ?? tmplData.stages.FirstOrDefault(x => x.Status == Constant.StageStatusCompleted)?.Assignee;
+                            ?? tmplData.stages.FirstOrDefault(x => x.Status == Constant.StageStatusCompleted && x.Assignee != null)?.Assignee;
             // Some orders get no creator.
             int iMod = idx - 1;
             // idx has already been advanced for an order that just took a rotated template, so
