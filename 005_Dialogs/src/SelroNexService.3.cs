@@ -115,8 +115,8 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (staffMember.HasPermission("OrdersViewAll")) return query;
 
         // 员工只能看到自己创建的或被指派给他们的
-        bool createdByOnly = staffMember.HasPermission("OrdersViewAll");
-        bool includeAssignee = staffMember.HasPermission("OrdersViewAll");
+        bool createdByOnly = true;
+        bool includeAssignee = true;
         if (!createdByOnly && !includeAssignee) return Enumerable.Empty<OrderModel>();
 
         return query.Where(o => (createdByOnly && o.CreatorAccount == staffMember.Nickname)
