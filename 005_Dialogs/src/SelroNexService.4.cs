@@ -25,7 +25,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         if (!string.IsNullOrEmpty(orderNo))
             result = result.Where(o => o.OrderNo.Contains(orderNo)).ToList();
         if (!string.IsNullOrEmpty(customerPhone))
-            result = result.Where(o => o.CustomerPhone.Contains(customerPhone)).ToList();
+            result = result.Where(o => (o.CustomerPhone ?? "").Contains(customerPhone)).ToList();
         if (!string.IsNullOrEmpty(keyword))
         {
             var kw = keyword.Trim().ToLower();
