@@ -209,6 +209,10 @@ internal sealed partial class SelroNexService : ISelroNexService
         else if (status == "已结清") query = query.Where(o => o.Balance == 0);
         else if (status == "进行中") query = query.Where(o => OrderStatus.ToDisplay(o.Status) != "已完成");
         else if (status == "已完成") query = query.Where(o => OrderStatus.ToDisplay(o.Status) == "已完成");
+        // "全部" means no method filter.
+        if (!string.IsNullOrEmpty(paymentType) && paymentType != "全部")
+            query = query.Where(o => payments.Any(p => p.Method == paymentType
+                && (p.Allocations ?? new List<PaymentAllocation>()).Any(a => a.OrderNo == o.OrderNo)));
         return Task.FromResult(query.OrderByDescending(o => o.PaidAt ?? o.OrderDate).ToList());
     }
 
