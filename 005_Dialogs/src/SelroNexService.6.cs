@@ -73,7 +73,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     private static List<StageCountItem> BuildStageCounts(List<OrderModel> orders)
     {
         // stages and names are parallel arrays, so they must keep the same length and order. Each
-        // stage's Count matches ProcessingStatus against the code.
+        // stage's Count matches ProcessingStatus against the stage's index as a numeric code.
         var stages = new[] { "ST01", "ST02", "ST03", "ST04" };
         var names = new[] { "待分配", "进行中", "复审中", "已结算" };
         var result = new List<StageCountItem>();
@@ -83,7 +83,7 @@ internal sealed partial class SelroNexService : ISelroNexService
             {
                 StageCode = stages[i],
                 StageName = names[i],
-                Count = orders.Count(o => o.ProcessingStatus == stages[i]),
+                Count = orders.Count(o => o.ProcessingStatus == i.ToString()),
                 Color = StageColors.Fg(stages[i]),
             });
         }
