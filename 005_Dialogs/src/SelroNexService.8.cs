@@ -234,7 +234,7 @@ internal sealed partial class SelroNexService : ISelroNexService
         IEnumerable<PriceBook> query = PriceBookStore.GetAllPriceBooks();
         if (!string.IsNullOrEmpty(productId))
             query = query.Where(p => string.Equals(p.ProductId, productId, StringComparison.OrdinalIgnoreCase));
-        if (!string.IsNullOrEmpty(materialId))
+        if (materialId is not null)
             query = materialId == ""
                 ? query.Where(p => string.IsNullOrEmpty(p.MaterialId))
                 : query.Where(p => string.Equals(p.MaterialId, materialId, StringComparison.OrdinalIgnoreCase));
