@@ -323,7 +323,7 @@ internal sealed partial class SelroNexService : ISelroNexService
     public Task<OrderModel> AssignStageAsync(string stageId, int assigneeId, int? reviewerId = null, string nextStageCode = null, string stageCode = null, bool removeReviewer = false, bool removeAssignee = false)
     {
         var order = orders.FirstOrDefault(o => o.OrderNo == stageId);
-        if (order?.ActiveStage == null && string.IsNullOrEmpty(stageCode))
+        if (order == null || (order.ActiveStage == null && string.IsNullOrEmpty(stageCode)))
             return Task.FromResult<OrderModel>(null);
         // Editing another stage needs a stageCode that differs from the current stage and exists
         // in Stages. Otherwise the call falls through to the next-stage or active-stage branch.
