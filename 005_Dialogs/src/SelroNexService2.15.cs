@@ -74,7 +74,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 			[ResourceStrings.fqv(-1226170477)] = (userName ?? string.Empty),
 			[ResourceStrings.fqv(-1226170494)] = module,
 			[ResourceStrings.fqv(-1226170453)] = ((!logLevel.HasValue) ? string.Empty : GetLogLevelLabel(logLevel.Value)),
-			[ResourceStrings.fqv(-1226164432)] = string.Empty,
+			[ResourceStrings.fqv(-1226164432)] = (keyword ?? string.Empty),
 			[ResourceStrings.fqv(-1226171678)] = (source ?? string.Empty),
 			[ResourceStrings.fqv(-1226171863)] = pageIndex,
 			[ResourceStrings.fqv(-1226171810)] = pageSize
