@@ -16,7 +16,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 
         var cat = new PermissionCatalog();
 
-        var plans = root[" plans"] as JObject;
+        var plans = root["plans"] as JObject;
         if (plans != null)
         {
             foreach (var p in plans.Properties())
