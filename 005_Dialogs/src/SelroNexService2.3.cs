@@ -48,10 +48,9 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         };
 
         HttpResponseMessage resp = null;
-        // A network failure returns an empty address instead of throwing. Only a reply that
-        // arrives but fails raises an exception.
+        // A network failure throws, as does a reply that arrives but fails.
         try { resp = await Http.PutAsNetAsync(url, body, CustomerApiToken); }
-        catch { return new CustomerAddress(); }
+        catch { throw new Exception("网络异常，保存客户地址失败"); }
         using (resp)
         {
             var result = await Http.HandleNetResponseAsync(resp, (s, m) => m, null);
@@ -87,7 +86,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     }
 
     /// <summary>登记一笔款（单笔），内部转发到收据接口。</summary>
-    public Task RecordPaymentAsync(string orderNo, PaymentRecordModel rec)
+    public async Task RecordPaymentAsync(string orderNo, PaymentRecordModel rec)
     {
         // A PaidAt left at default(DateTime) is replaced with local now at the moment of the call.
         var p = new PaymentModel
@@ -101,8 +100,9 @@ internal sealed partial class SelroNexService2 : ISelroNexService
             Allocations = new List<PaymentAllocation> { new PaymentAllocation { OrderNo = orderNo, Amount = rec.Amount } }
         };
         // The single payment becomes a receipt with exactly one allocation of the full amount to
-        // orderNo. The continuation only changes the result type to a plain Task.
-        return RecordReceiptAsync(p).ContinueWith(_ => (object)null);
+        // orderNo. Failures propagate, and an overpay result is raised as an exception.
+        var r = await RecordReceiptAsync(p);
+        if (r != null && r.IsOverpay) throw new Exception("登记失败");
     }
 
     /// <summary>登记一笔收款（一张收据可核销多单）。</summary>
