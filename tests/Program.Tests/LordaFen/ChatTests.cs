@@ -41,6 +41,29 @@ namespace Program.Tests.LordaFen
 			Assert.Contains("c1", http.Requests[1].Body);
 		}
 
+		/// <summary>
+		/// A cancel while a round's tools run leaves no tool call without its result in history,
+		/// so the next message goes out with a history the model accepts.
+		/// </summary>
+		[Fact]
+		public void CdrAgent_ACancelAmidTheToolsLeavesNoUnansweredCall()
+		{
+			var http = new StreamingHttp();
+			http.Streams.Enqueue("data: {\"choices\":[{\"delta\":{\"tool_calls\":[{\"index\":0,\"id\":\"c1\",\"function\":{\"name\":\"cdr_fill\",\"arguments\":\"{}\"}},"
+				+ "{\"index\":1,\"id\":\"c2\",\"function\":{\"name\":\"cdr_fill\",\"arguments\":\"{}\"}}]}}]}\n\ndata: [DONE]\n");
+			http.Streams.Enqueue("data: {\"choices\":[{\"delta\":{\"content\":\"好的\"}}]}\n\ndata: [DONE]\n");
+			var cancel = new CancellationTokenSource();
+			var tool = new CdrToolDefinition { Name = "cdr_fill", Parameters = new JObject(), Execute = args => { cancel.Cancel(); return "filled-ok"; } };
+			SynchronizationContext.SetSynchronizationContext(null);
+			IChatAgent agent = NewCdrAgent(http, new List<CdrToolDefinition> { tool });
+
+			Assert.ThrowsAny<OperationCanceledException>(() => agent.RunAsync("填成红色", t => { }, s => { }, cancel.Token).GetAwaiter().GetResult());
+			agent.RunAsync("你好", t => { }, s => { }, CancellationToken.None).GetAwaiter().GetResult();
+
+			Assert.Equal(2, http.Requests.Count);
+			Assert.DoesNotContain("c1", http.Requests[1].Body);
+		}
+
 		[Fact]
 		public void CdrAgent_AnErrorEventEndsTheRunWithItsMessage()
 		{
