@@ -89,6 +89,13 @@ namespace Program.Tests.LordaFen
 		}
 
 		[Fact]
+		public void EraseAdapter_ReadsTheEditedImageFromTheReply()
+		{
+			EditResult result = OperationAdapters.Find(OperationCatalog.Erase).ParseResponse("{\"code\":10000,\"data\":{\"aw_result_image_file\":\"AQID\"}}");
+			Assert.Equal(new byte[] { 1, 2, 3 }, result.Bytes);
+		}
+
+		[Fact]
 		public void OperationGate_AsksForMaskThenSubjectBeforeRunningACutout()
 		{
 			OperationSpec cutout = OperationCatalog.Find(OperationCatalog.Cutout);
