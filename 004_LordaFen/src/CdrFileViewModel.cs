@@ -270,7 +270,7 @@ internal sealed class CdrFileViewModel : ViewModelBase
     public async Task CheckCvtVersionAsync(CdrVersion cdrVersion)
     {
         CanCvt();
-        if (cdrFileInfo == null)
+        if (cdrFileInfo == null || cdrFileInfo.CdrVer == null)
         {
             ErrCvt(CvtState.Error, "未能读取文件信息");
             return;
