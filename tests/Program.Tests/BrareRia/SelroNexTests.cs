@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using BrareRia.SelroNex.ViewModels;
 using DrareriaShared.UI.Models;
 using DrareriaShared.UI.Services;
+using LordaFen.Bridge;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -465,6 +466,7 @@ namespace Program.Tests.BrareRia
         private readonly HttpListener backEnd;
         private readonly string baseUrl;
         private readonly List<Uri> requests = new List<Uri>();
+        private readonly List<string> methods = new List<string>();
         private Func<string, string> reply;
 
         public SelroNexClientTests()
@@ -474,7 +476,7 @@ namespace Program.Tests.BrareRia
             Http.CurrentStoreId = "S1";
             LocalServer.Serve(backEnd, request =>
             {
-                lock (requests) requests.Add(request.Url);
+                lock (requests) { requests.Add(request.Url); methods.Add(request.HttpMethod); }
                 return reply(request.Url.AbsolutePath);
             });
         }
@@ -520,6 +522,21 @@ namespace Program.Tests.BrareRia
             Assert.All(goods, p => Assert.Null(p.Kind));
             Assert.Contains("&categoryId=C1", requests[0].Query);
             Assert.Contains("&kind=product", requests[0].Query);
+        }
+
+        [Fact]
+        public async Task Store_saves_reach_the_back_end_with_their_own_method()
+        {
+            reply = path => "{\"code\":10000,\"data\":{}}";
+            var session = new UserSessionService(new ChangeNotifier());
+            var client = new DrareriaHttpClient(session, new TokenAuthenticator(0, new SessionProvider(session)));
+
+            // The store's updates go out through this client as PUT (SelroNexService2's PutJsonAsync); a
+            // method other than POST must not turn into GET.
+            HttpProxyResponse response = await client.SendHttpRequestAsync(new HttpProxyRequest { Method = "PUT", Url = baseUrl + "api/crm/roles/R1" });
+
+            Assert.True(response.Success);
+            Assert.Equal("PUT", Assert.Single(methods));
         }
 
         [Fact]
