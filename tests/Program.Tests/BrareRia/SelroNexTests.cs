@@ -135,6 +135,20 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Demo_salesperson_lists_the_orders_they_created_and_the_dispatch_list_takes_orders_without_a_phone()
+        {
+            var demo = new SelroNexService();
+            await demo.CreateOrderAsync(new OrderModel { CustomerName = "到店客" });
+            OrderModel order = await demo.CreateOrderAsync(new OrderModel { CustomerPhone = "13800000009", CreatorAccount = "吴彦祖" });
+
+            OrderPageResult dispatch = await demo.GetDispatchListAsync(null, "13800000009", false, false, false, false, false, false, false, null, null, null, null, false, 1, 100);
+            Assert.Contains(order, dispatch.Items);
+            // 吴彦祖, a salesperson without the view-all permission, signs in.
+            await demo.SetCurrentStoreAsync(ResourceStrings.fqv(-1226146373));
+            Assert.Contains(order, await DemoOrders(demo));
+        }
+
+        [Fact]
         public void Reconciliation_completion_filter_narrows_the_orders_and_counts_the_completed_ones()
         {
             var page = new ReconciliationViewModel(new SelroNexService());
