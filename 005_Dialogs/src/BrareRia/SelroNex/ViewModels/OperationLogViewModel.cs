@@ -91,6 +91,7 @@ namespace BrareRia.SelroNex.ViewModels
                     // 将预设时间范围填充到当前时间筛选
                     FromDate = value.From == default ? null : value.From;
                     ToDate = value.To == default ? null : value.To;
+                    CurrentPage = 1;
                     // Setting FromDate and ToDate does not reload by itself, so the reload happens
                     // once here, after both bounds are set. A default(DateTime) bound in the
                     // preset leaves that side of the range open (null).
@@ -135,6 +136,7 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 if (SetProperty(ref _selectedOperatorMemberId, value))
                 {
+                    CurrentPage = 1;
                     _ = LoadLogsAsync();
                 }
             }
@@ -147,6 +149,7 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 if (SetProperty(ref _selectedMinLevel, value))
                 {
+                    CurrentPage = 1;
                     _ = LoadLogsAsync();
                 }
             }
@@ -159,6 +162,7 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 if (SetProperty(ref _searchKeyword, value))
                 {
+                    CurrentPage = 1;
                     _ = LoadLogsAsync();
                 }
             }
