@@ -1264,8 +1264,8 @@ namespace BrareRia.SelroNex.ViewModels
             // Writes under the suppression flag so the UnitPrice setter does not mark the price as
             // manual. The source is set to Auto only afterwards.
             suppressPriceRecalculation = true;
-            UnitPrice = referencePrice.UnitPriceYuan.ToString("F0");
-            Amount = referencePrice.AmountYuan.ToString("F0");
+            UnitPrice = referencePrice.UnitPriceYuan.ToString();
+            Amount = referencePrice.AmountYuan.ToString();
             suppressPriceRecalculation = false;
             IsDefaultPrice = true;
             PriceSource = PriceSource.Auto;
@@ -1452,7 +1452,7 @@ namespace BrareRia.SelroNex.ViewModels
                 {
                     // Manual example: 15 × 4 gives "60". A price or quantity that cannot be
                     // parsed, or a quantity of zero or less, leaves the amount blank.
-                    Amount = (price * quantityValue).ToString("F0");
+                    Amount = (price * quantityValue).ToString();
                     return;
                 }
             }
