@@ -78,10 +78,10 @@ namespace BrareRia.SelroNex.ViewModels
                 this.ProductId    = existing.ProductId;
                 this.Name         = existing.Name;
                 this.Unit         = existing.Unit ?? "件";
-                // F0 rounds to a whole number, so a stored 12.6 is shown as "13" and saved back as
-                // 13.
-                this.DefaultWidth = existing.DefaultWidth?.ToString("F0") ?? string.Empty;
-                this.DefaultHeight= existing.DefaultHeight?.ToString("F0") ?? string.Empty;
+                // G15 keeps fractional sizes without floating-point noise, so a stored 12.6 is
+                // shown and saved back as 12.6.
+                this.DefaultWidth = existing.DefaultWidth?.ToString("G15") ?? string.Empty;
+                this.DefaultHeight= existing.DefaultHeight?.ToString("G15") ?? string.Empty;
                 // The field is set directly so the price is not re-parsed from text.
                 this._salePriceFen = existing.SalePriceFen;
                 this.Remark       = existing.Remark ?? string.Empty;
