@@ -1213,6 +1213,7 @@ namespace BrareRia.SelroNex.ViewModels
             orderList.AssignedToMe = orderList.SubmittedByMe = orderList.ReviewingByMe = false;
             orderList.CreatedByMe = orderList.UrgentOnly = orderList.UnassignedOnly = orderList.PendingAdvanceOnly = false;
             orderList.IsDispatchMode = false;
+            orderList.IsRecycleBin = false;
 
             if (filter == "today")
             {
