@@ -306,6 +306,20 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public void Line_editor_keeps_the_fen_and_the_fractional_size_of_a_saved_line()
+        {
+            var line = new OrderLineModel { ProductName = "灯箱", Unit = "m", Width = 1.5, Height = 0.75, Quantity = 2, UnitPrice = 12.5m, Amount = 25m, PriceSource = PriceSource.Manual };
+            var editor = new ProductEditViewModel();
+
+            editor.LoadLine(line);
+            OrderLineModel saved = editor.BuildLine(line);
+            Assert.Equal(new object[] { 1.5, 0.75, 12.5m, 25m }, new object[] { saved.Width, saved.Height, saved.UnitPrice, saved.Amount });
+            // A manual price is multiplied out again for a new quantity: 12.5 × 3.
+            editor.Quantity = "3";
+            Assert.Equal(37.5m, editor.BuildLine(line).Amount);
+        }
+
+        [Fact]
         public async Task Demo_quotation_of_the_new_order_dialog_is_made_formal_from_the_order_detail()
         {
             var demo = new SelroNexService();
