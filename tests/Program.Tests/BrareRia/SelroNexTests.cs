@@ -306,6 +306,22 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public async Task Operation_log_filters_start_again_on_the_first_page()
+        {
+            var demo = new SelroNexService();
+            string type = (await demo.GetOperationLogsAsync(null, null, null, null, null, null, 1, 1000)).Items.First(e => e.EntityType != null).EntityType;
+            var log = new OperationLogViewModel(demo, null) { PageSize = 1 };
+
+            log.CurrentPage = 2;
+            log.SelectedEntityType = type;
+            Assert.Equal(1, log.CurrentPage);
+            Assert.NotEmpty(log.Items);
+            log.CurrentPage = 2;
+            log.SearchKeyword = type;
+            Assert.Equal(1, log.CurrentPage);
+        }
+
+        [Fact]
         public void Line_editor_keeps_the_fen_and_the_fractional_size_of_a_saved_line()
         {
             var line = new OrderLineModel { ProductName = "灯箱", Unit = "m", Width = 1.5, Height = 0.75, Quantity = 2, UnitPrice = 12.5m, Amount = 25m, PriceSource = PriceSource.Manual };
