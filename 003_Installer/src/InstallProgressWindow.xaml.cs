@@ -164,10 +164,6 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     /// </summary>
     private void UninstallPlugin(UninstallViewModel target)
     {
-        var pluginFolder = target.InstalledCdrInfo.GetCpgPluginFolderPath();
-        if (Directory.Exists(pluginFolder) && !PathUtil.ChangePathFullAccessForUsers(pluginFolder))
-            throw new SilverEnvException("无法获取插件目录的访问权限，请以管理员身份运行本工具");
-
         string cpgFile = target.InstalledCdrInfo.GetCpgFilePath();
         File.Delete(cpgFile);
         try
