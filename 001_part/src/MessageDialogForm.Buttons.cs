@@ -7,18 +7,18 @@ internal sealed partial class MessageDialogForm
     /// <summary>
     /// The icon embedded in this assembly under that name, or null when there is none.
     /// </summary>
-    private static Image da(string icon)
+    private static Image LoadIcon(string icon)
     {
         Stream stream = typeof(MessageDialogForm).Assembly.GetManifestResourceStream(icon);
         return stream == null ? null : Image.FromStream(stream);
     }
 
-    private void da()
+    private void AddOkButton()
     {
         this.AcceptButton = this.AddButton("OK", Forms.DialogResult.OK, 299);
     }
 
-    private void db()
+    private void AddYesNoButtons()
     {
         this.AcceptButton = this.AddButton("Yes", Forms.DialogResult.Yes, 218);
         this.CancelButton = this.AddButton("No", Forms.DialogResult.No, 299);

@@ -24,7 +24,7 @@ internal sealed partial class MessageDialogForm : Forms.Form
         // forcing a pass.
         this.SuspendLayout();
         // iconBox
-        iconBox.Image = da(icon);
+        iconBox.Image = LoadIcon(icon);
         iconBox.Location = new Point(8, 8);
         iconBox.Size = new Size(48, 48);
         iconBox.TabStop = false;
@@ -37,10 +37,10 @@ internal sealed partial class MessageDialogForm : Forms.Form
         switch (buttons)
         {
             case Forms.MessageBoxButtons.OK:
-                this.da();
+                this.AddOkButton();
                 break;
             case Forms.MessageBoxButtons.YesNo:
-                this.db();
+                this.AddYesNoButtons();
                 break;
         }
         // GUI

@@ -7,18 +7,18 @@ internal sealed partial class MessageDialog
 	/// <summary>
 	/// The named image of CoraUpdater.Properties.Resources (stored as PNG bytes).
 	/// </summary>
-	private static object cz(string name)
+	private static Image LoadIcon(string name)
 	{
 		byte[] data = (byte[])ResourceText.GetResourceManager().GetObject(name, ResourceText.GetResourceCulture());
 		return Image.FromStream(new MemoryStream(data));
 	}
 
-	private void cz()
+	private void AddOkButton()
 	{
 		AcceptButton = AddButton("OK", DialogResult.OK, 299);
 	}
 
-	private void da()
+	private void AddYesNoButtons()
 	{
 		AcceptButton = AddButton("Yes", DialogResult.Yes, 218);
 		CancelButton = AddButton("No", DialogResult.No, 299);

@@ -13,12 +13,12 @@ internal sealed partial class MessageDialog : Form
 	{
 	}
 
-	public MessageDialog(string text, string caption, string archiveId, MessageBoxButtons buttons)
+	public MessageDialog(string text, string caption, string icon, MessageBoxButtons buttons)
 	{
 		Label label = new Label();
 		PictureBox pictureBox = new PictureBox();
 		SuspendLayout();
-		pictureBox.Image = (Image)cz(archiveId);
+		pictureBox.Image = LoadIcon(icon);
 		pictureBox.Location = new Point(8, 8);
 		pictureBox.Size = new Size(48, 48);
 		pictureBox.TabStop = false;
@@ -28,10 +28,10 @@ internal sealed partial class MessageDialog : Form
 		switch (buttons)
 		{
 		case MessageBoxButtons.OK:
-			cz();
+			AddOkButton();
 			break;
 		case MessageBoxButtons.YesNo:
-			da();
+			AddYesNoButtons();
 			break;
 		}
 		base.AutoScaleBaseSize = new Size(5, 13);
