@@ -14,7 +14,7 @@ internal static partial class CallerGuard
     private static short version;
     private static byte[] keyData;
     private static ConcurrentDictionary<int, string> stringCache;
-    private static ag callerFlags;
+    private static CallerFlags callerFlags;
     private static byte[] data;
     private static int length;
 
@@ -63,24 +63,24 @@ internal static partial class CallerGuard
         if (_declType == (typeof(System.RuntimeMethodHandle)))
         {
             _initHash ^= (807 + _skipLocal);
-            callerFlags = ag.Reflection | callerFlags;
+            callerFlags = CallerFlags.Reflection | callerFlags;
         }
         else if (_declType == null)
         {
             if (dw(_trace, _currentFrame))
             {
                 _initHash ^= (24036 - _skipLocal);
-                callerFlags = ag.Trusted | callerFlags;
+                callerFlags = CallerFlags.Trusted | callerFlags;
             }
             else
             {
-                callerFlags |= ag.Unresolved;
+                callerFlags |= CallerFlags.Unresolved;
                 _initHash ^= 37046;
             }
         }
         else
         {
-            callerFlags |= ag.Trusted;
+            callerFlags |= CallerFlags.Trusted;
             _initHash ^= (24036 - _skipLocal);
         }
 

@@ -4,7 +4,7 @@ using System;
 /// How CallerGuard's static constructor judged the frame that first touched it.
 /// </summary>
 [Flags]
-internal enum ag
+internal enum CallerFlags
 {
     Reflection = 1,
     Trusted = 2,
