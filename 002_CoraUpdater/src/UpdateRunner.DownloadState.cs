@@ -7,7 +7,7 @@ internal sealed partial class UpdateRunner
 		/// <summary>
 		/// ProcbarWin.OnComplitedDownload: the installer is downloaded whole.
 		/// </summary>
-		public void at(object sender, EventArgs e)
+		public void OnDownloadCompleted(object sender, EventArgs e)
 		{
 			completed = true;
 		}

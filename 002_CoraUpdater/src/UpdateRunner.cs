@@ -87,22 +87,22 @@ internal sealed partial class UpdateRunner
 			File.Delete(GetDownloadFilePath());
 		}
 		CRSystemVersionInfo cRSystemVersionInfo = GetVersionInfo();
-		string text = ((cRSystemVersionInfo != null) ? (cRSystemVersionInfo.v2?.download_brareria_path) : null);
-		if (string.IsNullOrEmpty(text))
+		string installerUrl = ((cRSystemVersionInfo != null) ? (cRSystemVersionInfo.v2?.download_brareria_path) : null);
+		if (string.IsNullOrEmpty(installerUrl))
 		{
-			text = ((cRSystemVersionInfo != null) ? cRSystemVersionInfo.download_brareria_path : null);
+			installerUrl = ((cRSystemVersionInfo != null) ? cRSystemVersionInfo.download_brareria_path : null);
 		}
-		if (string.IsNullOrEmpty(text))
+		if (string.IsNullOrEmpty(installerUrl))
 		{
 			throw new SilverNetWorkException("Cora Update Url is empty.");
 		}
 		DownloadInfo downloadInfo = new DownloadInfo
 		{
-			Url = text,
+			Url = installerUrl,
 			FileStream = new FileStream(GetDownloadFilePath(), FileMode.Create)
 		};
 		ProcbarWin procbarWin = new ProcbarWin(downloadInfo);
-		procbarWin.OnComplitedDownload += downloadState.at;
+		procbarWin.OnComplitedDownload += downloadState.OnDownloadCompleted;
 		procbarWin.StartDownloadWhenContentRendered = true;
 		procbarWin.ShowDialog();
 		if (!downloadState.completed)
