@@ -22,7 +22,7 @@ using Installer.Ui;
 internal sealed class PluginSetupViewModel : ViewModelBase
 {
     private readonly bool _isSetupMode;
-    private CRSystemVersionInfo _installedCdrInfo;
+    private CRSystemVersionInfo _versionInfo;
     private Window window;
     public bool IsSetupMode => _isSetupMode;
     public string WindowTitle => IsSetupMode ? "Cora插件安装" : "插件管理";
@@ -287,18 +287,18 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     /// </summary>
     private void AllChecked()
     {
-        var checkColor = false;
+        var checkAll = false;
         foreach (var item in _installedInfos)
         {
             if (item.UserChecked)
                 continue;
-            checkColor = true;
+            checkAll = true;
             break;
         }
 
         foreach (var item in _installedInfos)
         {
-            item.UserChecked = checkColor;
+            item.UserChecked = checkAll;
         }
     }
 
@@ -536,10 +536,10 @@ internal sealed class PluginSetupViewModel : ViewModelBase
         {
             try
             {
-                if (_installedCdrInfo == null)
-                    _installedCdrInfo = CRSystemVersionInfo.GetCRSystemVersionInfo();
+                if (_versionInfo == null)
+                    _versionInfo = CRSystemVersionInfo.GetCRSystemVersionInfo();
 
-                var downloadUrl = _installedCdrInfo?.v2?.cpg_download_url;
+                var downloadUrl = _versionInfo?.v2?.cpg_download_url;
                 if (string.IsNullOrEmpty(downloadUrl))
                 {
                     SilverLog.WriteSystemLog(SilverLogLevel.warn, $"【{nameof(DownloadLatestPlugin)}】 未从服务器获取到有效下载地址");
@@ -572,7 +572,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
                     }
                 }
 
-                var latestVersion = _installedCdrInfo?.v2?.latest_cpg_version;
+                var latestVersion = _versionInfo?.v2?.latest_cpg_version;
                 Metrics.Dimensions updateInfo = default(Metrics.Dimensions);
                 await Task.Run(() =>
                 {
