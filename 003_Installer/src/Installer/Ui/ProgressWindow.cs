@@ -86,7 +86,7 @@ namespace Installer.Ui
 			}
 			// 26 per row matches the item template height. For example, 5 steps gives a height of
 			// 290.
-			this.Height = 160 + (double)labels.Length * 26;
+			this.Height = 160 + labels.Length * 26;
 		}
 
 		public void SetCurrentStep(int index)
@@ -120,7 +120,7 @@ namespace Installer.Ui
 			}
 			// 40 is the 20-pixel DockPanel margin on each side. At a width of 460 and 50%, the bar
 			// is 210 wide.
-			this.ProgressBar.Width = (base.ActualWidth - 40d) * (double)percent / 100d;
+			this.ProgressBar.Width = (base.ActualWidth - 40d) * percent / 100d;
 			this.DetailLabel.Text = string.Format("{0}%", percent);
 			if (this.currentStep >= 0 && this.currentStep < this.steps.Count)
 			{
