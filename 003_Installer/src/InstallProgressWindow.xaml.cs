@@ -109,7 +109,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
     public RelayCommand<UninstallViewModel> InstallPluginSingleCommand { get; private set; }
     public RelayCommand<UninstallViewModel> UninstallPluginSingleCommand { get; private set; }
 
-    public ICommand SecondaryButtonCommand => IsSetupMode ? (ICommand)SkipCommand : UninstallPluginCommand;
+    public ICommand SecondaryButtonCommand => IsSetupMode ? SkipCommand : UninstallPluginCommand;
 
     #region Command交互函数
     private async void UninstallPluginSingle(UninstallViewModel target)
@@ -690,12 +690,11 @@ internal sealed class PluginSetupViewModel : ViewModelBase
 
     private bool TryKillCdrProcess(Window window)
     {
-        bool ret = false;
         try
         {
             List<Process> processed = CdrProcessManager.GetAllCdrProcessed();
             if (processed is null || processed.Count == 0)
-                return (ret = true);
+                return true;
 
             var confirm = new ConfirmDialog(true, processed.Count)
             {
@@ -703,7 +702,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
             };
             confirm.ShowDialog();
             if (!confirm.IsConfirmed())
-                return (ret = false);
+                return false;
 
             var checkWin = new ConfirmDialog(false, processed.Count)
             {
@@ -711,7 +710,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
             };
             checkWin.ShowDialog();
             if (!checkWin.IsConfirmed())
-                return (ret = false);
+                return false;
 
             foreach (var item in processed)
             {
@@ -725,13 +724,13 @@ internal sealed class PluginSetupViewModel : ViewModelBase
                     if (!item.WaitForExit(timeoutMs))
                     {
                         SilverLog.WriteSystemLog(SilverLogLevel.warn, $"【{nameof(TryKillCdrProcess)}】 进程 {item.Id} 在 {timeoutMs}ms 内未退出！");
-                        return (ret = false);
+                        return false;
                     }
                 }
                 catch (Exception ex)
                 {
                     SilverLog.WriteSystemLog(SilverLogLevel.warn, $"【{nameof(TryKillCdrProcess)}】 终止 Corel 相关进程失败 {ex}");
-                    return (ret = false);
+                    return false;
                 }
             }
 
@@ -742,7 +741,7 @@ internal sealed class PluginSetupViewModel : ViewModelBase
                 if (processedNew == null || processedNew.Count == 0)
                 {
                     SilverLog.WriteSystemLog(SilverLogLevel.Debug, $"【{nameof(TryKillCdrProcess)}】 检测到 {end.ElapsedMilliseconds} Corel 相关进程已经全部退出");
-                    return (ret = true);
+                    return true;
                 }
 
                 SilverLog.WriteSystemLog(SilverLogLevel.warn, $"【{nameof(TryKillCdrProcess)}】 等待进程退出过程中得到新的进程，处理进程并重新等待中 {processedNew.Count} 个, 正在...");
@@ -768,15 +767,15 @@ internal sealed class PluginSetupViewModel : ViewModelBase
             if (finalCheck != null && finalCheck.Count > 0)
             {
                 SilverLog.WriteSystemLog(SilverLogLevel.Error, $"【{nameof(TryKillCdrProcess)}】 最终检查发现 {finalCheck.Count} 个进程仍未退出，{3000}ms 超时，拒绝卸载");
-                return ret;
+                return false;
             }
 
-            return (ret = true);
+            return true;
         }
         catch (Exception e)
         {
             SilverLog.WriteSystemLog(SilverLogLevel.Error, $"【{nameof(TryKillCdrProcess)}】 结束对应进程失败 {e}");
-            return (ret = false);
+            return false;
         }
     }
 
