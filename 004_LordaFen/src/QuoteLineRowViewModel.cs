@@ -154,11 +154,11 @@ internal sealed class QuoteLineRowViewModel : ViewModelBase
 
     /// <summary>查询界面直接显示的商品名：手填或空。</summary>
     public string ProductDisplay =>
-        string.IsNullOrWhiteSpace(ProductType) ? CoreInvokeRunTimeUtil.R.token_HOLD7hHeb : ProductType;
+        string.IsNullOrWhiteSpace(ProductType) ? CoreInvokeRunTimeUtil.Texts.token_HOLD7hHeb : ProductType;
 
     /// <summary>查询界面直接显示的材料名：手填或空。</summary>
     public string MaterialDisplay =>
-        string.IsNullOrWhiteSpace(Material) ? CoreInvokeRunTimeUtil.R.token_HOLD7hHeb : Material;
+        string.IsNullOrWhiteSpace(Material) ? CoreInvokeRunTimeUtil.Texts.token_HOLD7hHeb : Material;
 
     public bool IsProductUnset => string.IsNullOrWhiteSpace(ProductType);
     public bool IsMaterialUnset => string.IsNullOrWhiteSpace(Material);
@@ -275,7 +275,7 @@ internal sealed class QuoteLineRowViewModel : ViewModelBase
 
     public string InfoLine =>
         ProductDisplay + " / " + MaterialDisplay +
-        (Quantity > 1 ? string.Format(CoreInvokeRunTimeUtil.R.token_HOLD7k8HL, Quantity) : string.Empty);
+        (Quantity > 1 ? string.Format(CoreInvokeRunTimeUtil.Texts.token_HOLD7k8HL, Quantity) : string.Empty);
 
     /// <summary>
     /// Width, Height and Unit each notify SizeDisplay; null sizes go to the formatter as they are.

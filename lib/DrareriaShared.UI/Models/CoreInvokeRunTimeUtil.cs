@@ -6,7 +6,7 @@ namespace DrareriaShared.UI.Models
     /// </summary>
     public static class CoreInvokeRunTimeUtil
     {
-        public static class R
+        public static class Texts
         {
             /// <summary>Shown for a product or material that was not filled in.</summary>
             public const string token_HOLD7hHeb = "token_HOLD7hHeb";
