@@ -35,8 +35,8 @@ namespace DrareriaShared.UI.Models
         public const string RoleView = "ROLE:VIEW";
         public const string StoreEdit = "STORE:EDIT";
         public const string LogView = "LOG:VIEW";
-        public const string CeZs = "DASHBOARD:VIEW";
-        public const string CeKpi = "DASHBOARD:KPI";
+        public const string DashboardView = "DASHBOARD:VIEW";
+        public const string DashboardKpi = "DASHBOARD:KPI";
 
         public static readonly string[] All =
         {
@@ -45,7 +45,7 @@ namespace DrareriaShared.UI.Models
             PricingCompleteOverride, StageSubmit, StageReview, StageAssign, StageAdvance,
             CustomerView, CustomerEdit, CustomerShowPhone, CustomerTagManage, CustomerTagAssign,
             ProductManage, MaterialManage, PriceBookManage, StaffView, StaffManage, RoleView, StoreEdit,
-            LogView, CeZs, CeKpi
+            LogView, DashboardView, DashboardKpi
         };
 
         private static readonly string[] Tiers = { "VIEW", "EDIT", "MANAGE" };

@@ -146,13 +146,13 @@ namespace BrareRia.SelroNex.ViewModels
         /// <summary>
         /// 是否显示金额统计(持有"金额"子权限才显示)
         /// </summary>
-        public bool CanViewFinancial => _hasPermission(SelroNexPermission.CeKpi);
+        public bool CanViewFinancial => _hasPermission(SelroNexPermission.DashboardKpi);
 
         /// <summary>
         /// 是否拥有仪表盘访问权限
         /// </summary>
-        public bool CanViewDashboard => _hasPermission(SelroNexPermission.CeZs)
-            || _hasPermission(SelroNexPermission.CeKpi);
+        public bool CanViewDashboard => _hasPermission(SelroNexPermission.DashboardView)
+            || _hasPermission(SelroNexPermission.DashboardKpi);
 
         /// <summary>
         /// 问候语
