@@ -18,9 +18,4 @@ internal static class BridgeModeRegistry
         bool ignored;
         ManualModes.TryRemove(pid, out ignored);
     }
-
-    public static void bsb(int pid, bool enabled)
-    {
-        SetManualMode(pid, enabled);
-    }
 }

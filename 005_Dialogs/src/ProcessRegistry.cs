@@ -355,7 +355,7 @@ sealed class ProcessRegistry : IDisposable
         if (entry.GetName() == ResourceStrings.fqv(-1226108795))
             try
             {
-                BridgeModeRegistry.bsb(entry.Pid, false);
+                BridgeModeRegistry.SetManualMode(entry.Pid, false);
                 ForegroundWindowTracker.GetInstance()?.GetSession(entry.Pid)?.Flush();
             }
             catch (Exception ex)
