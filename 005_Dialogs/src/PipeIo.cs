@@ -68,14 +68,4 @@ internal static class PipeIo
         write.GetAwaiter().GetResult();
         return true;
     }
-
-    public static bool asn(PipeStream pipe, byte[] buffer, int count, int deadlineTick)
-    {
-        return WritePipeBytes(pipe, buffer, count, deadlineTick);
-    }
-
-    public static PipeIoResult asn(PipeStream pipe, byte[] buffer, int count, int deadlineTick, out int bytesRead)
-    {
-        return TryReadPipeBytes(pipe, buffer, count, deadlineTick, out bytesRead);
-    }
 }

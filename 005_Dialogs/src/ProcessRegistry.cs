@@ -780,13 +780,13 @@ sealed class ProcessRegistry : IDisposable
             pipe.ReadMode = PipeTransmissionMode.Message;
             int deadline = Environment.TickCount + timeoutMs;
             byte[] request = Encoding.UTF8.GetBytes(ResourceStrings.fqv(-1226107209));
-            if (PipeIo.asn(pipe, request, request.Length, deadline) == false)
+            if (PipeIo.WritePipeBytes(pipe, request, request.Length, deadline) == false)
                 return false;
 
             pipe.Flush();
             byte[] buffer = new byte[4096];
             int read;
-            if (PipeIo.asn(pipe, buffer, buffer.Length, deadline, out read) != PipeIo.PipeIoResult.Success)
+            if (PipeIo.TryReadPipeBytes(pipe, buffer, buffer.Length, deadline, out read) != PipeIo.PipeIoResult.Success)
                 return false;
 
             // The reply must fit in one message of at most 4096 bytes. A trailing CR/LF is
