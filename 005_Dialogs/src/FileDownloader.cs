@@ -47,9 +47,4 @@ internal static class FileDownloader
             MessageBox.Show(ex.Message);
         }
     }
-
-    public static void eco(Window owner, string source, string fileName)
-    {
-        Download(owner, source, fileName);
-    }
 }

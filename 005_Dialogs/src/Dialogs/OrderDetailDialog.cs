@@ -143,7 +143,7 @@ namespace Dialogs
 			OrderAttachment attachment = (sender as FrameworkElement)?.Tag as OrderAttachment;
 			if (attachment != null && !string.IsNullOrEmpty(attachment.DownloadUrl))
 			{
-				FileDownloader.eco(Owner, attachment.DownloadUrl, attachment.FileName);
+				FileDownloader.Download(Owner, attachment.DownloadUrl, attachment.FileName);
 			}
 		}
 
@@ -152,7 +152,7 @@ namespace Dialogs
 			OrderLineModel line = (sender as FrameworkElement)?.Tag as OrderLineModel;
 			if (line != null && !string.IsNullOrEmpty(line.LinkedAttachmentUrl))
 			{
-				FileDownloader.eco(Owner, line.LinkedAttachmentUrl, line.LinkedAttachmentName);
+				FileDownloader.Download(Owner, line.LinkedAttachmentUrl, line.LinkedAttachmentName);
 			}
 		}
 
