@@ -36,12 +36,7 @@ internal static class AppVersionProvider
         };
     }
 
-    public static VersionInfo fsr()
-    {
-        return GetLocalVersionInfo();
-    }
-
-    public static string nea()
+    public static string GetLocalVersionString()
     {
         return GetLocalVersionInfo().GetVersionString();
     }
@@ -50,7 +45,7 @@ internal static class AppVersionProvider
     /// Below, equal to or above zero as left is older than, the same as or newer than right.
     /// Version numbers compare by part; anything else by text, ignoring case; null is oldest.
     /// </summary>
-    public static int fsr(string left, string right)
+    public static int CompareVersions(string left, string right)
     {
         Version leftVersion;
         Version rightVersion;

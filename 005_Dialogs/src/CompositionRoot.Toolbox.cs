@@ -46,7 +46,7 @@ namespace BrareRia
         partial void StartToolbox(Application app)
         {
             AttachBridge toolbox = new AttachBridge();
-            toolbox.Init(null, AppVersionProvider.nea());
+            toolbox.Init(null, AppVersionProvider.GetLocalVersionString());
             toolbox.ShowMain();
             app.Exit += (sender, e) => toolbox.ReleaseHoldResources();
         }

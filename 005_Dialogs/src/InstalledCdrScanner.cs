@@ -19,13 +19,13 @@ internal sealed class InstalledCdrScanner : ITextCodec
         try
         {
             List<InstalledCdrInfo> installed = InstalledCdrInfo.GetAllInstalledInfo();
-            string currentVersion = AppVersionProvider.nea();
+            string currentVersion = AppVersionProvider.GetLocalVersionString();
             // Looked up once for all installs, so every entry shares the same payload version and
             // compatibility result.
             string latestPayload = SilverUtil.SilverPathUtil.CpgLayout.GetLatestPayloadVersion(AppDomain.CurrentDomain.BaseDirectory);
             // A null payload makes every install incompatible. Otherwise the result rests on
-            // fsr(latest, current) >= 0.
-            bool payloadCompatible = latestPayload != null && AppVersionProvider.fsr(latestPayload, currentVersion) >= 0;
+            // CompareVersions(latest, current) >= 0.
+            bool payloadCompatible = latestPayload != null && AppVersionProvider.CompareVersions(latestPayload, currentVersion) >= 0;
             foreach (InstalledCdrInfo info in installed)
             {
                 ComponentInstallState state = new ComponentInstallState

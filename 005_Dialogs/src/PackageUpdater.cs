@@ -67,7 +67,7 @@ internal sealed class PackageUpdater
     private async Task ApplyManifestAsync(JObject manifest)
     {
         string requiredAppVersion = manifest.Value<string>(ResourceStrings.fqv(-1226076004));
-        string currentAppVersion = AppVersionProvider.fsr().GetVersionString();
+        string currentAppVersion = AppVersionProvider.GetLocalVersionInfo().GetVersionString();
         if (!string.IsNullOrWhiteSpace(requiredAppVersion) && CompareVersions(currentAppVersion, requiredAppVersion) < 0)
         {
             WriteLog(string.Concat(new string[]
@@ -120,7 +120,7 @@ internal sealed class PackageUpdater
             }
         }
 
-        string systemLocalVersion = AppVersionProvider.fsr().GetVersionString();
+        string systemLocalVersion = AppVersionProvider.GetLocalVersionInfo().GetVersionString();
         string systemRemoteVersion = components.Value<string>(ResourceStrings.fqv(-1226075839));
         if (!string.IsNullOrWhiteSpace(systemRemoteVersion))
         {
