@@ -63,7 +63,7 @@ namespace BrareRia
             http = new DrareriaHttpClient(session, authSession);
             qrLogin = new QrLoginService(new Messages(), session);
             sessionProvider = new SessionProvider(session);
-            session.SessionChanged += (sender, e) => sessionProvider.fse();
+            session.SessionChanged += (sender, e) => sessionProvider.BroadcastSessionState();
 
             ComposeHost();
             ComposeSelroNex();

@@ -48,7 +48,7 @@ internal sealed class LocalHttpServer
             listener.Prefixes.Add($"http://127.0.0.1:{_httpPort}/");
             listener.Start();
             LocalLogger.Info(nameof(LocalHttpServer), $"HTTP 推送监听已启动，端口 {_httpPort}", string.Empty, 0);
-            try { _sessionProvider.fse(); } catch { }
+            try { _sessionProvider.BroadcastSessionState(); } catch { }
 
             while (true)
             {

@@ -9,7 +9,7 @@ internal sealed partial class QrLoginService2 : IQrLoginService
     private readonly SessionProvider sessionProvider;
 
     /// <summary>
-    /// A null sessionProvider is accepted. In that case ConsumeQrLoginAsync skips the fse call.
+    /// A null sessionProvider is accepted. In that case ConsumeQrLoginAsync skips the BroadcastSessionState call.
     /// </summary>
     public QrLoginService2(int port, SessionProvider sessionProvider)
     {
@@ -51,10 +51,10 @@ internal sealed partial class QrLoginService2 : IQrLoginService
         if (result != null && result.Value<bool?>(ResourceStrings.fqv(-1226123354)).GetValueOrDefault())
         {
             QrLoginConsumeResultData data = result[ResourceStrings.fqv(-1226123296)]?.ToObject<QrLoginConsumeResultData>();
-            // fse is called only when the returned data reports success.
+            // BroadcastSessionState is called only when the returned data reports success.
             if (data != null && data.Success && sessionProvider != null)
             {
-                sessionProvider.fse();
+                sessionProvider.BroadcastSessionState();
             }
             return data;
         }

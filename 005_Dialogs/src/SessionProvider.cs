@@ -3,7 +3,7 @@ using LordaFen.Bridge;
 
 /// <summary>
 /// Joins the session pushes of the local listener to the shell's session: a pushed sign-in is
-/// restored into the session manager, a pushed sign-out clears it, and fse announces the current
+/// restored into the session manager, a pushed sign-out clears it, and BroadcastSessionState announces the current
 /// session to the registered browser sessions.
 /// </summary>
 internal sealed class SessionProvider
@@ -18,7 +18,7 @@ internal sealed class SessionProvider
     /// <summary>
     /// Sends the current login state to every registered browser session.
     /// </summary>
-    public void fse()
+    public void BroadcastSessionState()
     {
         ListenerPortRegistry.BroadcastState(sessionManager.HasActiveSession, string.Empty, sessionManager.CreateSnapshot());
     }
