@@ -10,7 +10,7 @@ internal static class CdrPathResolver
     /// "x64" or "x86" for the given spelling; versions before X6 (16) only run as 32-bit. A blank
     /// bitness stays blank.
     /// </summary>
-    public static string ecx(int cdrVersionMajor, string bitness)
+    public static string NormalizeBitness(int cdrVersionMajor, string bitness)
     {
         if (cdrVersionMajor > 0 && cdrVersionMajor < 16)
         {

@@ -13,7 +13,7 @@ internal static class ProcessNameResolver
     /// <summary>
     /// "x86" for a 32-bit process, "x64" for a 64-bit one; empty when the process can't be read.
     /// </summary>
-    public static string eda(int pid)
+    public static string GetProcessBitness(int pid)
     {
         try
         {

@@ -158,9 +158,9 @@ sealed class ProcessRegistry : IDisposable
         CdrInstance existing;
         CdrInstance added = null;
         if (string.IsNullOrWhiteSpace(bitness))
-            bitness = ProcessNameResolver.eda(pid);
+            bitness = ProcessNameResolver.GetProcessBitness(pid);
 
-        bitness = CdrPathResolver.ecx(cdrVersionMajor, bitness);
+        bitness = CdrPathResolver.NormalizeBitness(cdrVersionMajor, bitness);
         lock (sync)
         {
             // If the pid is already registered, only the descriptive fields are refreshed. The
