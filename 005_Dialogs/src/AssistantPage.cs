@@ -12,7 +12,7 @@ internal sealed class AssistantPage
         id = pageKey;
     }
 
-    public string bsm()
+    public string GetPageKey()
     {
         return id;
     }

@@ -210,7 +210,7 @@ internal sealed partial class ChatResponder : IInstallRunner
 
         internal bool MatchesPage(AssistantPage page)
         {
-            return page != null && string.Equals(page.bsm(), Term, StringComparison.Ordinal);
+            return page != null && string.Equals(page.GetPageKey(), Term, StringComparison.Ordinal);
         }
     }
 
@@ -220,7 +220,7 @@ internal sealed partial class ChatResponder : IInstallRunner
 
         internal bool MatchesPage(AssistantPage page)
         {
-            return page != null && string.Equals(page.bsm(), SourceName, StringComparison.Ordinal);
+            return page != null && string.Equals(page.GetPageKey(), SourceName, StringComparison.Ordinal);
         }
     }
 }

@@ -277,11 +277,11 @@ internal sealed class StreamingChatClient : IInstallRunner
             {
                 // Pages without an identifier are not sent, so they can never be matched back into
                 // buttons.
-                if (item != null && !string.IsNullOrEmpty(item.bsm()))
+                if (item != null && !string.IsNullOrEmpty(item.GetPageKey()))
                 {
                     jArray2.Add(new JObject
                     {
-                        [ResourceStrings.fqv(-1226176424)] = item.bsm(),
+                        [ResourceStrings.fqv(-1226176424)] = item.GetPageKey(),
                         [ResourceStrings.fqv(-1226176434)] = (item.Title ?? string.Empty)
                     });
                 }
@@ -328,7 +328,7 @@ internal sealed class StreamingChatClient : IInstallRunner
                 }
 
                 // Matching is ordinal, and the first page with that identifier wins.
-                AssistantPage match = context.GetFilters().FirstOrDefault(page => string.Equals(page.bsm(), sourceId, StringComparison.Ordinal));
+                AssistantPage match = context.GetFilters().FirstOrDefault(page => string.Equals(page.GetPageKey(), sourceId, StringComparison.Ordinal));
                 if (match != null)
                 {
                     LabelHolder label = new LabelHolder
