@@ -78,7 +78,7 @@ internal sealed partial class CdrTargetAdapter : ICdrTarget
                 if (!service.ImportFile(placement.FilePath, context))
                 {
                     LocalLogger.Warn(ResourceStrings.fqv(-1226093638), ResourceStrings.fqv(-1226093790) + (i + 1).ToString() + ResourceStrings.fqv(-1226142187) + placements.Count.ToString() + ResourceStrings.fqv(-1226093747) + placement.DisplayName, string.Empty, 0);
-                    return CdrTaskResult.Fail(i == 0 ? CdrTaskOutcome.Failed : CdrTaskOutcome.Partial, ou.dtb(i, placements.Count, placement.DisplayName));
+                    return CdrTaskResult.Fail(i == 0 ? CdrTaskOutcome.Failed : CdrTaskOutcome.Partial, ImportBatchText.StoppedAt(i, placements.Count, placement.DisplayName));
                 }
             }
             LocalLogger.Info(ResourceStrings.fqv(-1226093638), ResourceStrings.fqv(-1226093702) + placements.Count.ToString() + ResourceStrings.fqv(-1226093715), string.Empty, 0);
