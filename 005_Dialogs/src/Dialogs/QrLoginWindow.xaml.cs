@@ -171,7 +171,7 @@ namespace Dialogs {
 
       DateTimeOffset? expiresAt = AuthTokenSnapshot.ComputeExpiresAtUtc(result.ExpiresInSeconds);
       // A device id returned by the service wins. A blank one keeps the local id.
-      SetLoginResult(AuthSession.eci(result.AccessToken, result.RefreshToken, expiresAt, result.RawResponse, null,
+      SetLoginResult(AuthSession.Create(result.AccessToken, result.RefreshToken, expiresAt, result.RawResponse, null,
           string.IsNullOrWhiteSpace(result.DeviceId) ? deviceId : result.DeviceId));
       // Closing raises Closed, which cancels polling. The caller then reads the session through
       // GetLoginResult.

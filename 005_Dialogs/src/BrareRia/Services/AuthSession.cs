@@ -18,7 +18,7 @@ namespace BrareRia.Services
         /// <summary>
         /// A sign-in with no error message has succeeded. The raw reply is not kept.
         /// </summary>
-        internal static AuthSession eci(string accessToken, string refreshToken, DateTimeOffset? expiresAt, string rawResponse, string errorMessage, string deviceId)
+        internal static AuthSession Create(string accessToken, string refreshToken, DateTimeOffset? expiresAt, string rawResponse, string errorMessage, string deviceId)
         {
             return new AuthSession
             {
