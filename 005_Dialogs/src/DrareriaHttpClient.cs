@@ -411,7 +411,7 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
 
         HttpResponseMessage httpResponse = await SendWithTokenAsync(accessToken).ConfigureAwait(false);
         HttpProxyResponse   result       = await ToProxyResponseAsync(httpResponse).ConfigureAwait(false);
-        if (bba(result.Body, out int errorCode) && errorCode == 20001)
+        if (TryReadErrorCode(result.Body, out int errorCode) && errorCode == 20001)
         {
             bool hadActiveSession = sessionProvider.HasActiveSession;
             bool tokenAttached    = !string.IsNullOrWhiteSpace(accessToken) && IsApiUrl(url);
@@ -423,7 +423,7 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
                 httpResponse = await SendWithTokenAsync(refreshedToken).ConfigureAwait(false);
                 result       = await ToProxyResponseAsync(httpResponse).ConfigureAwait(false);
                 LogInfo(string.Format(ResourceStrings.fqv(-1226069272), result.StatusCode));
-                if (bba(result.Body, out int retryErrorCode) && retryErrorCode == 20001)
+                if (TryReadErrorCode(result.Body, out int retryErrorCode) && retryErrorCode == 20001)
                 {
                     SilverUtil.Logging.LocalLogger.Warn(ResourceStrings.fqv(-1226069503), ResourceStrings.fqv(-1226069460), string.Empty, 0);
                     try
@@ -905,7 +905,7 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
     /// Reads the error code of a reply envelope; false when the body is not JSON or has no numeric
     /// code.
     /// </summary>
-    private static bool bba(string body, out int errorCode)
+    private static bool TryReadErrorCode(string body, out int errorCode)
     {
         errorCode = 0;
         if (string.IsNullOrWhiteSpace(body))
@@ -927,7 +927,7 @@ internal sealed partial class DrareriaHttpClient : IDrareriaHttpClient, IDisposa
 
     private static void HandleErrorCode(HttpProxyResponse response, RequestSessionState session)
     {
-        if (response == null || !bba(response.Body, out int errorCode))
+        if (response == null || !TryReadErrorCode(response.Body, out int errorCode))
         {
             return;
         }
