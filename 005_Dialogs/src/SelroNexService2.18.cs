@@ -195,7 +195,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     /// <summary>没有店铺时拉一次“我的店铺”，由它写入 cachedToken/cachedShopCode。</summary>
     private Task RefreshSessionAsync() => GetMyStaffAsync();
 
-    private async Task nde(bool force)
+    private async Task EnsureSessionAsync(bool force)
     {
         string before = cachedToken;
         if (force || string.IsNullOrEmpty(before))
@@ -212,7 +212,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
     {
         try
         {
-            await nde(false).ConfigureAwait(false);
+            await EnsureSessionAsync(false).ConfigureAwait(false);
         }
         catch
         {

@@ -52,13 +52,13 @@ internal sealed partial class SelroNexService2 : ISelroNexService
 	{
 		try
 		{
-			await nde(true).ConfigureAwait(false);
+			await EnsureSessionAsync(true).ConfigureAwait(false);
 		}
 		catch
 		{
 			return false;
 		}
-		// True only when nde completed and retryCount no longer equals the caller's version.
+		// True only when EnsureSessionAsync completed and retryCount no longer equals the caller's version.
 		// Volatile.Read makes sure the latest value of retryCount is compared.
 		return Volatile.Read(ref retryCount) != version;
 	}
