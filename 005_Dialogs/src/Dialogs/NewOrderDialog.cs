@@ -467,7 +467,7 @@ namespace Dialogs
             {
                 return;
             }
-            ImageDropDialog dialog = new ImageDropDialog(this._viewModel.ProductOptions.Concat(this._viewModel.ReadyProducts).ToList(), this._viewModel.MaterialOptions, this._viewModel.__n601259daa9a503e5bacb7717());
+            ImageDropDialog dialog = new ImageDropDialog(this._viewModel.ProductOptions.Concat(this._viewModel.ReadyProducts).ToList(), this._viewModel.MaterialOptions, this._viewModel.GetCurrentStoreId());
             this._imageDropDialog = dialog;
             this.AttachDropHandlers();
             try

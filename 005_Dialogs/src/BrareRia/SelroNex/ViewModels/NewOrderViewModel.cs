@@ -1498,7 +1498,7 @@ namespace BrareRia.SelroNex.ViewModels
         }
 
         /// <summary>The store the order is made in; the image import checks linked products against it.</summary>
-        internal string __n601259daa9a503e5bacb7717()
+        internal string GetCurrentStoreId()
         {
             return Http.CurrentStoreId;
         }
