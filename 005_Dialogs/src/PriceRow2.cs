@@ -76,7 +76,7 @@ internal sealed class PriceRow2 : BindableBase
             }
 
             string oldUnit = this.displayUnit;
-            UnitPrompt prompt = this.UnitSwitchRequested == null ? null : UnitPrompt.bui(
+            UnitPrompt prompt = this.UnitSwitchRequested == null ? null : UnitPrompt.Create(
                 this.UnitLabel, "元/" + value, this.BasisUnit, value, this.UnitPriceText, this.MinBillableText,
                 UnitScale(oldUnit) / UnitScale(value), UnitScale(value) / UnitScale(oldUnit),
                 delegate

@@ -28,7 +28,7 @@ internal sealed class UnitPrompt
     /// <paramref name="priceRatio"/> turns the price into the new unit, <paramref name="quantityRatio"/>
     /// the minimum billable.
     /// </summary>
-    public static UnitPrompt bui(string oldLabel, string newLabel, string basisUnit, string newUnit, string unitPriceText, string minBillableText, decimal priceRatio, decimal quantityRatio, Action convert, Action keep, Action cancel)
+    public static UnitPrompt Create(string oldLabel, string newLabel, string basisUnit, string newUnit, string unitPriceText, string minBillableText, decimal priceRatio, decimal quantityRatio, Action convert, Action keep, Action cancel)
     {
         decimal? price = Parse(unitPriceText);
         decimal? minimum = Parse(minBillableText);
@@ -58,7 +58,7 @@ internal sealed class UnitPrompt
     /// <paramref name="oldUnit"/>; <paramref name="ratio"/> is what they read as in the new unit
     /// when their stored values are kept.
     /// </summary>
-    public static UnitPrompt bui(string oldUnit, string newUnit, List<decimal> shownBoundaries, decimal ratio, Action convert, Action keep, Action cancel)
+    public static UnitPrompt Create(string oldUnit, string newUnit, List<decimal> shownBoundaries, decimal ratio, Action convert, Action keep, Action cancel)
     {
         List<decimal> splits = (shownBoundaries ?? new List<decimal>()).Where(b => b != 0m).ToList();
         if (splits.Count == 0)
@@ -80,32 +80,32 @@ internal sealed class UnitPrompt
         };
     }
 
-    public string bui()
+    public string GetHeader()
     {
         return header;
     }
 
-    public string buj()
+    public string GetConvertTitle()
     {
         return convertTitle;
     }
 
-    public string buk()
+    public string GetConvertDetail()
     {
         return convertDetail;
     }
 
-    public string bul()
+    public string GetKeepTitle()
     {
         return keepTitle;
     }
 
-    public string bum()
+    public string GetKeepDetail()
     {
         return keepDetail;
     }
 
-    public Action muf()
+    public Action GetCancelAction()
     {
         return cancelAction;
     }

@@ -555,35 +555,35 @@ namespace BrareRia.SelroNex.ViewModels
         {
             get
             {
-                return _unitPrompt?.bui() ?? string.Empty;
+                return _unitPrompt?.GetHeader() ?? string.Empty;
             }
         }
         public string UnitPromptConvertTitle
         {
             get
             {
-                return _unitPrompt?.buj() ?? string.Empty;
+                return _unitPrompt?.GetConvertTitle() ?? string.Empty;
             }
         }
         public string UnitPromptConvertDetail
         {
             get
             {
-                return _unitPrompt?.buk() ?? string.Empty;
+                return _unitPrompt?.GetConvertDetail() ?? string.Empty;
             }
         }
         public string UnitPromptKeepTitle
         {
             get
             {
-                return _unitPrompt?.bul() ?? string.Empty;
+                return _unitPrompt?.GetKeepTitle() ?? string.Empty;
             }
         }
         public string UnitPromptKeepDetail
         {
             get
             {
-                return _unitPrompt?.bum() ?? string.Empty;
+                return _unitPrompt?.GetKeepDetail() ?? string.Empty;
             }
         }
         public string UnitPromptHint
@@ -634,7 +634,7 @@ namespace BrareRia.SelroNex.ViewModels
 
         private void CancelUnitPrompt()
         {
-            _unitPrompt?.muf()?.Invoke();
+            _unitPrompt?.GetCancelAction()?.Invoke();
             if (DialogMode == DialogMode2.UnitPrompt)
             {
                 DialogMode = DialogMode2.Edit;
@@ -1758,7 +1758,7 @@ namespace BrareRia.SelroNex.ViewModels
         {
             get => _simpleDisplayUnit;
             // The new unit is not stored here. It is applied by the prompt's first two actions, or
-            // at once when UnitPrompt.bui returns null. The third action clears SimpleMinBillable
+            // at once when UnitPrompt.Create returns null. The third action clears SimpleMinBillable
             // and keeps the old unit. Until one of these runs, the binding reads back the old
             // unit.
             set
@@ -1776,7 +1776,7 @@ namespace BrareRia.SelroNex.ViewModels
                 // yields an empty one.
                 string text = (value3.StartsWith("按") ? value3.Substring(1) : string.Empty);
                 // Both ratios of the unit multipliers are passed: old over new and new over old.
-                UnitPrompt prompt = UnitPrompt.bui(SimpleUnitLabel, value3, SimpleBasisUnit, text, SimpleUnitPrice, SimpleMinBillable, num / num2, num2 / num, delegate
+                UnitPrompt prompt = UnitPrompt.Create(SimpleUnitLabel, value3, SimpleBasisUnit, text, SimpleUnitPrice, SimpleMinBillable, num / num2, num2 / num, delegate
                 {
                     _simpleDisplayUnit = normalized;
                     RaiseSimpleUnitChanged();
@@ -2085,7 +2085,7 @@ namespace BrareRia.SelroNex.ViewModels
                 // The prompt gets both unit labels, the shown boundaries and the ratio targetScale
                 // / currentScale. The first action converts the stored boundaries and the second
                 // keeps them; both switch to targetUnit.
-                UnitPrompt prompt = UnitPrompt.bui(PriceBookFormat.MeasureUnit(_editBook.Measure, QuantityUnit, _editBook.MeasureDisplayUnit), PriceBookFormat.MeasureUnit(_editBook.Measure, QuantityUnit, targetUnit), displayedBoundaries, targetScale / currentScale, delegate
+                UnitPrompt prompt = UnitPrompt.Create(PriceBookFormat.MeasureUnit(_editBook.Measure, QuantityUnit, _editBook.MeasureDisplayUnit), PriceBookFormat.MeasureUnit(_editBook.Measure, QuantityUnit, targetUnit), displayedBoundaries, targetScale / currentScale, delegate
                 {
                     ApplyMeasureDisplayUnit(targetUnit, convert: true, currentScale, targetScale);
                 }, delegate
