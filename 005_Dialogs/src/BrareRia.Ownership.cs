@@ -186,8 +186,8 @@ internal sealed class ActiveItemTracker : IDisposable
         }
 
         _foregroundPoll = new ChangeNotifier2();
-        _foregroundPoll.fui(new Action<int>(RequestSelection));
-        _foregroundPoll.neh();
+        _foregroundPoll.AddChangedHandler(new Action<int>(RequestSelection));
+        _foregroundPoll.Start();
     }
 
     public void Dispose()
@@ -199,7 +199,7 @@ internal sealed class ActiveItemTracker : IDisposable
         if (poll != null)
         {
             // Unsubscribes before disposing, so the poller stops calling RequestSelection.
-            poll.fuj(new Action<int>(RequestSelection));
+            poll.RemoveChangedHandler(new Action<int>(RequestSelection));
             poll.Dispose();
         }
 

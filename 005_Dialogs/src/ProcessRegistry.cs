@@ -207,7 +207,7 @@ sealed class ProcessRegistry : IDisposable
         if (added != null)
         {
             GetDispatcher()(() => instanceList.Add(added));
-            GetMonitor().RequestSelection(ChangeNotifier2.nei());
+            GetMonitor().RequestSelection(ChangeNotifier2.GetForegroundProcessId());
         }
 
         AttachInstance(pid, pipePrefix);
