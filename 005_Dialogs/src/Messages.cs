@@ -16,9 +16,9 @@ internal sealed class Messages
 {
     public static readonly string WebApiBaseUrl = DrareriaEnvironment.ApiBaseUrl;
     /// <summary>Path of the create call.</summary>
-    public static readonly string avf = "api/commerce/v1/cora/auth/qr/create";
+    public static readonly string CreatePath = "api/commerce/v1/cora/auth/qr/create";
     /// <summary>Path of the status call.</summary>
-    public static readonly string avg = "api/commerce/v1/cora/auth/qr/status";
+    public static readonly string StatusPath = "api/commerce/v1/cora/auth/qr/status";
     private const string ConsumePath = "api/commerce/v1/cora/auth/qr/consume";
     private const string CancelPath = "api/commerce/v1/cora/auth/qr/cancel";
     private const string ProfilePath = "api/commerce/v1/cora/auth/session";
@@ -37,7 +37,7 @@ internal sealed class Messages
 
     public async Task<FileDetailsHolder> CreateQrLoginAsync(CancellationToken cancellationToken)
     {
-        JObject data = await PostAsync(avf, new JObject(), cancellationToken).ConfigureAwait(false);
+        JObject data = await PostAsync(CreatePath, new JObject(), cancellationToken).ConfigureAwait(false);
         if (data == null)
         {
             return null;
@@ -52,7 +52,7 @@ internal sealed class Messages
 
     public async Task<StatusInfo> GetQrLoginStatusAsync(string qrId, CancellationToken cancellationToken)
     {
-        JObject data = await PostAsync(avg, new JObject { ["QrId"] = qrId }, cancellationToken).ConfigureAwait(false);
+        JObject data = await PostAsync(StatusPath, new JObject { ["QrId"] = qrId }, cancellationToken).ConfigureAwait(false);
         if (data == null)
         {
             return null;

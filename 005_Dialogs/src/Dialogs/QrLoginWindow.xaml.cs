@@ -71,7 +71,7 @@ namespace Dialogs {
       consumeStarted = false;
       SetStatus(ResourceStrings.fqv(-1226301200), ResourceStrings.fqv(-1226297517), null, false);
       qrImage.Source = null;
-      Log(ResourceStrings.fqv(-1226301419) + Messages.avf);
+      Log(ResourceStrings.fqv(-1226301419) + Messages.CreatePath);
       try {
         QrLoginCreateResult created = await qrLoginService.CreateQrLoginAsync().ConfigureAwait(true);
         if (created == null || string.IsNullOrWhiteSpace(created.QrId) || string.IsNullOrWhiteSpace(created.QrContent)) {
@@ -99,7 +99,7 @@ namespace Dialogs {
 
     private async Task PollStatusAsync(CancellationToken cancellationToken) {
       while (!cancellationToken.IsCancellationRequested) {
-        Log(ResourceStrings.fqv(-1226297455) + qrId + ResourceStrings.fqv(-1226297434) + Messages.avg);
+        Log(ResourceStrings.fqv(-1226297455) + qrId + ResourceStrings.fqv(-1226297434) + Messages.StatusPath);
         QrLoginStatusResult status = await qrLoginService.GetQrLoginStatusAsync(qrId).ConfigureAwait(true);
         // A missing reply is not final: show a warning and check again after the usual two
         // seconds.
