@@ -28,15 +28,15 @@ internal static class ImageFileParser
         RangeFilter range;
         if (ImageMetadataReader.TryReadImageInfo(path, out info))
         {
-            record.LowerLimit = info.ftc;
-            record.UpperLimit = info.ftd;
+            record.LowerLimit = info.PixelWidth;
+            record.UpperLimit = info.PixelHeight;
             // Only values 1 to 8 are kept; anything else becomes 1, which counts as unrotated
             // below.
-            record.Level = info.ftg >= 1 && info.ftg <= 8 ? info.ftg : 1;
-            record.MinPrice = info.fte;
-            record.MaxPrice = info.ftf;
+            record.Level = info.Orientation >= 1 && info.Orientation <= 8 ? info.Orientation : 1;
+            record.MinPrice = info.DpiX;
+            record.MaxPrice = info.DpiY;
             // Physical size is worked out only when both LowerLimit and UpperLimit are positive.
-            record.IncludeArchived = info.ftc > 0 && info.ftd > 0;
+            record.IncludeArchived = info.PixelWidth > 0 && info.PixelHeight > 0;
             record.Keyword = info.fto;
             record.Tag = info.ftp;
             record.Category = info.ftq;
