@@ -25,82 +25,82 @@ internal static partial class CommandRouter
             return cdr as ICdrMarkTagExt ?? throw new System.NotSupportedException("tag actions are not supported by this editor service");
         }
 
-        public object edw(ICdrService cdr, JObject data) => cdr.GetCdrVersion();
+        public object GetCdrVersion(ICdrService cdr, JObject data) => cdr.GetCdrVersion();
 
-        public object edx(ICdrService cdr, JObject data) => cdr.GetSelection();
+        public object GetSelection(ICdrService cdr, JObject data) => cdr.GetSelection();
 
-        public object edy(ICdrService cdr, JObject data) => cdr.GetSelectedInUnit(Arg(data, "unit", "mm"));
+        public object GetSelectedInUnit(ICdrService cdr, JObject data) => cdr.GetSelectedInUnit(Arg(data, "unit", "mm"));
 
-        public object edz(ICdrService cdr, JObject data) => cdr.GetPages(Arg(data, "unit", "mm"));
+        public object GetPages(ICdrService cdr, JObject data) => cdr.GetPages(Arg(data, "unit", "mm"));
 
-        public object eea(ICdrService cdr, JObject data) => cdr.GetPageShapes(Arg<int>(data, "page"), Arg(data, "unit", "mm"));
+        public object GetPageShapes(ICdrService cdr, JObject data) => cdr.GetPageShapes(Arg<int>(data, "page"), Arg(data, "unit", "mm"));
 
-        public object eeb(ICdrService cdr, JObject data) => cdr.GetDocumentInfo();
+        public object GetDocumentInfo(ICdrService cdr, JObject data) => cdr.GetDocumentInfo();
 
-        public object eec(ICdrService cdr, JObject data) => cdr.GetSelectionCount();
+        public object GetSelectionCount(ICdrService cdr, JObject data) => cdr.GetSelectionCount();
 
-        public object eed(ICdrService cdr, JObject data) => cdr.GetBitmapPixelInfo();
+        public object GetBitmapPixelInfo(ICdrService cdr, JObject data) => cdr.GetBitmapPixelInfo();
 
-        public object eee(ICdrService cdr, JObject data) => cdr.DeleteSelected();
+        public object DeleteSelected(ICdrService cdr, JObject data) => cdr.DeleteSelected();
 
-        public object eef(ICdrService cdr, JObject data) => cdr.DuplicateSelected();
+        public object DuplicateSelected(ICdrService cdr, JObject data) => cdr.DuplicateSelected();
 
-        public object eeg(ICdrService cdr, JObject data) => cdr.MoveSelected(Arg<double>(data, "dx"), Arg<double>(data, "dy"));
+        public object MoveSelected(ICdrService cdr, JObject data) => cdr.MoveSelected(Arg<double>(data, "dx"), Arg<double>(data, "dy"));
 
-        public object eeh(ICdrService cdr, JObject data) => cdr.SetFillColor(Arg<int>(data, "r"), Arg<int>(data, "g"), Arg<int>(data, "b"), Arg<int>(data, "a"));
+        public object SetFillColor(ICdrService cdr, JObject data) => cdr.SetFillColor(Arg<int>(data, "r"), Arg<int>(data, "g"), Arg<int>(data, "b"), Arg<int>(data, "a"));
 
-        public object eei(ICdrService cdr, JObject data) => cdr.ResizeSelected(Arg<double>(data, "width"), Arg<double>(data, "height"));
+        public object ResizeSelected(ICdrService cdr, JObject data) => cdr.ResizeSelected(Arg<double>(data, "width"), Arg<double>(data, "height"));
 
-        public object eej(ICdrService cdr, JObject data) => cdr.ClearSelection();
+        public object ClearSelection(ICdrService cdr, JObject data) => cdr.ClearSelection();
 
-        public object eek(ICdrService cdr, JObject data) => cdr.StretchSelected(Arg<double>(data, "percent"));
+        public object StretchSelected(ICdrService cdr, JObject data) => cdr.StretchSelected(Arg<double>(data, "percent"));
 
-        public object eel(ICdrService cdr, JObject data) => cdr.GroupSelected();
+        public object GroupSelected(ICdrService cdr, JObject data) => cdr.GroupSelected();
 
-        public object eem(ICdrService cdr, JObject data) => cdr.ConvertToCurves();
+        public object ConvertToCurves(ICdrService cdr, JObject data) => cdr.ConvertToCurves();
 
-        public object een(ICdrService cdr, JObject data) => cdr.BreakApart();
+        public object BreakApart(ICdrService cdr, JObject data) => cdr.BreakApart();
 
-        public object eeo(ICdrService cdr, JObject data) => cdr.BrokenElements();
+        public object BrokenElements(ICdrService cdr, JObject data) => cdr.BrokenElements();
 
-        public object eep(ICdrService cdr, JObject data) => cdr.WeldBridges();
+        public object WeldBridges(ICdrService cdr, JObject data) => cdr.WeldBridges();
 
-        public object eeq(ICdrService cdr, JObject data) => cdr.NudgeSelected(Arg<string>(data, "direction"), Arg(data, "distanceMm", 3d), Arg(data, "gapMm", 0.25));
+        public object NudgeSelected(ICdrService cdr, JObject data) => cdr.NudgeSelected(Arg<string>(data, "direction"), Arg(data, "distanceMm", 3d), Arg(data, "gapMm", 0.25));
 
-        public object eer(ICdrService cdr, JObject data) => cdr.SetManualBridgeMode(Arg<bool>(data, "enabled"), Arg<double>(data, "tol_mm"));
+        public object SetManualBridgeMode(ICdrService cdr, JObject data) => cdr.SetManualBridgeMode(Arg<bool>(data, "enabled"), Arg<double>(data, "tol_mm"));
 
-        public object ees(ICdrService cdr, JObject data) => cdr.StartManualBridgeGetArea(Arg<double>(data, "tol_mm"), Arg<int>(data, "direction"));
+        public object StartManualBridgeGetArea(ICdrService cdr, JObject data) => cdr.StartManualBridgeGetArea(Arg<double>(data, "tol_mm"), Arg<int>(data, "direction"));
 
-        public object eet(ICdrService cdr, JObject data) => cdr.MarkBridges((data ?? new JObject()).ToString(Newtonsoft.Json.Formatting.None));
+        public object MarkBridges(ICdrService cdr, JObject data) => cdr.MarkBridges((data ?? new JObject()).ToString(Newtonsoft.Json.Formatting.None));
 
-        public object eeu(ICdrService cdr, JObject data) => cdr.FixInnerHoles(Arg<string>(data, "layerName"));
+        public object FixInnerHoles(ICdrService cdr, JObject data) => cdr.FixInnerHoles(Arg<string>(data, "layerName"));
 
-        public object eev(ICdrService cdr, JObject data) => cdr.CharSplitPrepare();
+        public object CharSplitPrepare(ICdrService cdr, JObject data) => cdr.CharSplitPrepare();
 
-        public object eew(ICdrService cdr, JObject data) => cdr.CharSplitApply(Arg<string>(data, "json"));
+        public object CharSplitApply(ICdrService cdr, JObject data) => cdr.CharSplitApply(Arg<string>(data, "json"));
 
-        public object eex(ICdrService cdr, JObject data) => cdr.SmartGroup(Arg<double>(data, "toleranceDegrees"));
+        public object SmartGroup(ICdrService cdr, JObject data) => cdr.SmartGroup(Arg<double>(data, "toleranceDegrees"));
 
-        public object eey(ICdrService cdr, JObject data) => cdr.SetTextFont(Arg<string>(data, "name"));
+        public object SetTextFont(ICdrService cdr, JObject data) => cdr.SetTextFont(Arg<string>(data, "name"));
 
-        public object eez(ICdrService cdr, JObject data) => cdr.CreateText(Arg<string>(data, "Content"), Arg<double>(data, "X"), Arg<double>(data, "Y"), Arg<string>(data, "FontName"),
+        public object CreateText(ICdrService cdr, JObject data) => cdr.CreateText(Arg<string>(data, "Content"), Arg<double>(data, "X"), Arg<double>(data, "Y"), Arg<string>(data, "FontName"),
             Arg<double>(data, "FontSize"), Arg<bool>(data, "Bold"), Arg<double>(data, "RotationDeg"), Arg<double>(data, "LineSpacingPct"));
 
-        public object efa(ICdrService cdr, JObject data) => cdr.ExportForOcr(Arg<string>(data, "tempFolder"));
+        public object ExportForOcr(ICdrService cdr, JObject data) => cdr.ExportForOcr(Arg<string>(data, "tempFolder"));
 
-        public object efb(ICdrService cdr, JObject data) => cdr.ContourPrepare();
+        public object ContourPrepare(ICdrService cdr, JObject data) => cdr.ContourPrepare();
 
-        public object efc(ICdrService cdr, JObject data) => cdr.ContourApply(Arg<string>(data, "json"));
+        public object ContourApply(ICdrService cdr, JObject data) => cdr.ContourApply(Arg<string>(data, "json"));
 
-        public object efd(ICdrService cdr, JObject data) => cdr.ContourTrace(Arg<string>(data, "json"));
+        public object ContourTrace(ICdrService cdr, JObject data) => cdr.ContourTrace(Arg<string>(data, "json"));
 
-        public object efe(ICdrService cdr, JObject data) => cdr.BreakPngApply(Arg<string>(data, "json"));
+        public object BreakPngApply(ICdrService cdr, JObject data) => cdr.BreakPngApply(Arg<string>(data, "json"));
 
-        public object eff(ICdrService cdr, JObject data) => cdr.DeleteShapesByName(Arg<string>(data, "name"));
+        public object DeleteShapesByName(ICdrService cdr, JObject data) => cdr.DeleteShapesByName(Arg<string>(data, "name"));
 
-        public object efg(ICdrService cdr, JObject data) => cdr.ImportFile(Arg<string>(data, "path"));
+        public object ImportFile(ICdrService cdr, JObject data) => cdr.ImportFile(Arg<string>(data, "path"));
 
-        public object efh(ICdrService cdr, JObject data)
+        public object ImportFileWithContext(ICdrService cdr, JObject data)
         {
             JToken context = data?["context"];
             return context == null || context.Type == JTokenType.Null
@@ -108,66 +108,66 @@ internal static partial class CommandRouter
                 : cdr.ImportFile(Arg<string>(data, "path"), context.ToObject<CdrImportContext>(SnakeCaseJson.SnakeCaseSerializer));
         }
 
-        public object efi(ICdrService cdr, JObject data) => cdr.CreateDocument(Arg<string>(data, "templateName"));
+        public object CreateDocument(ICdrService cdr, JObject data) => cdr.CreateDocument(Arg<string>(data, "templateName"));
 
-        public object efj(ICdrService cdr, JObject data) => cdr.OpenDocument(Arg<string>(data, "filePath"));
+        public object OpenDocument(ICdrService cdr, JObject data) => cdr.OpenDocument(Arg<string>(data, "filePath"));
 
-        public object efk(ICdrService cdr, JObject data) => cdr.SaveDocumentAs(Arg<string>(data, "filePath"), Arg<string>(data, "formatType"), Arg<bool>(data, "forceOverwrite"));
+        public object SaveDocumentAs(ICdrService cdr, JObject data) => cdr.SaveDocumentAs(Arg<string>(data, "filePath"), Arg<string>(data, "formatType"), Arg<bool>(data, "forceOverwrite"));
 
-        public object efl(ICdrService cdr, JObject data) => cdr.SaveDocument();
+        public object SaveDocument(ICdrService cdr, JObject data) => cdr.SaveDocument();
 
-        public object efm(ICdrService cdr, JObject data) => cdr.ReplaceSelection(Arg<string>(data, "path"), Arg(data, "anchor", "exact"));
+        public object ReplaceSelection(ICdrService cdr, JObject data) => cdr.ReplaceSelection(Arg<string>(data, "path"), Arg(data, "anchor", "exact"));
 
-        public object efn(ICdrService cdr, JObject data) => cdr.FitViewToSelection();
+        public object FitViewToSelection(ICdrService cdr, JObject data) => cdr.FitViewToSelection();
 
-        public object efo(ICdrService cdr, JObject data) => cdr.TagSelectedShape(Arg<string>(data, "FilePath"), Arg(data, "Tag", string.Empty), Arg<string>(data, "BuildGroup"), Arg<List<string>>(data, "PackGroups"));
+        public object TagSelectedShape(ICdrService cdr, JObject data) => cdr.TagSelectedShape(Arg<string>(data, "FilePath"), Arg(data, "Tag", string.Empty), Arg<string>(data, "BuildGroup"), Arg<List<string>>(data, "PackGroups"));
 
-        public object efp(ICdrService cdr, JObject data) => cdr.FindTaggedShape(Arg<string>(data, "PackGroup"), Arg<string>(data, "Tag"));
+        public object FindTaggedShape(ICdrService cdr, JObject data) => cdr.FindTaggedShape(Arg<string>(data, "PackGroup"), Arg<string>(data, "Tag"));
 
-        public object efq(ICdrService cdr, JObject data) => cdr.DeleteTaggedShape(Arg<string>(data, "PackGroup"), Arg<string>(data, "Tag"));
+        public object DeleteTaggedShape(ICdrService cdr, JObject data) => cdr.DeleteTaggedShape(Arg<string>(data, "PackGroup"), Arg<string>(data, "Tag"));
 
-        public object efr(ICdrService cdr, JObject data) => cdr.SelectShapesByGuid(Arg<string>(data, "PackGroup"), Arg<List<string>>(data, "GUIDs"), Arg(data, "ClearFirst", true));
+        public object SelectShapesByGuid(ICdrService cdr, JObject data) => cdr.SelectShapesByGuid(Arg<string>(data, "PackGroup"), Arg<List<string>>(data, "GUIDs"), Arg(data, "ClearFirst", true));
 
-        public object efs(ICdrService cdr, JObject data) => TagExt(cdr).GetSelectedTags(Arg(data, "PackGroup", string.Empty));
+        public object GetSelectedTags(ICdrService cdr, JObject data) => TagExt(cdr).GetSelectedTags(Arg(data, "PackGroup", string.Empty));
 
-        public object eft(ICdrService cdr, JObject data) => TagExt(cdr).GetDocumentTags(Arg(data, "PackGroup", string.Empty));
+        public object GetDocumentTags(ICdrService cdr, JObject data) => TagExt(cdr).GetDocumentTags(Arg(data, "PackGroup", string.Empty));
 
-        public object efu(ICdrService cdr, JObject data) => TagExt(cdr).ExportTaggedImages(Arg(data, "PackGroup", string.Empty), Arg<List<string>>(data, "Tags"), Arg<string>(data, "ExportDir"), Arg(data, "ExportSize", 256));
+        public object ExportTaggedImages(ICdrService cdr, JObject data) => TagExt(cdr).ExportTaggedImages(Arg(data, "PackGroup", string.Empty), Arg<List<string>>(data, "Tags"), Arg<string>(data, "ExportDir"), Arg(data, "ExportSize", 256));
 
-        public object efv(ICdrService cdr, JObject data) => TagExt(cdr).TagSelectedShapes(Arg(data, "PackGroup", string.Empty), Arg<string>(data, "Tag"), Arg<List<string>>(data, "GUIDs"), Arg<List<int>>(data, "OrderIndices"));
+        public object TagSelectedShapes(ICdrService cdr, JObject data) => TagExt(cdr).TagSelectedShapes(Arg(data, "PackGroup", string.Empty), Arg<string>(data, "Tag"), Arg<List<string>>(data, "GUIDs"), Arg<List<int>>(data, "OrderIndices"));
 
-        public object efw(ICdrService cdr, JObject data) => cdr.ClearTagsByGuid(Arg<string>(data, "PackGroup"), Arg<List<string>>(data, "GUIDs"), Arg(data, "DeleteShapes", true), Arg(data, "Mode", "all"), Arg<List<string>>(data, "Tags"));
+        public object ClearTagsByGuid(ICdrService cdr, JObject data) => cdr.ClearTagsByGuid(Arg<string>(data, "PackGroup"), Arg<List<string>>(data, "GUIDs"), Arg(data, "DeleteShapes", true), Arg(data, "Mode", "all"), Arg<List<string>>(data, "Tags"));
 
-        public object efx(ICdrService cdr, JObject data) => cdr.ActivatePage(Arg<int>(data, "pageNum"));
+        public object ActivatePage(ICdrService cdr, JObject data) => cdr.ActivatePage(Arg<int>(data, "pageNum"));
 
-        public object efy(ICdrService cdr, JObject data) => cdr.ActivateDocument(Arg<string>(data, "FilePath"));
+        public object ActivateDocument(ICdrService cdr, JObject data) => cdr.ActivateDocument(Arg<string>(data, "FilePath"));
 
-        public object efz(ICdrService cdr, JObject data) => cdr.GetOpenDocuments();
+        public object GetOpenDocuments(ICdrService cdr, JObject data) => cdr.GetOpenDocuments();
 
-        public object ega(ICdrService cdr, JObject data) => cdr.ExportAsImage(Arg<string>(data, "path"), Arg(data, "format", "auto"), Arg(data, "width", 2048), Arg(data, "dpi", 300));
+        public object ExportAsImage(ICdrService cdr, JObject data) => cdr.ExportAsImage(Arg<string>(data, "path"), Arg(data, "format", "auto"), Arg(data, "width", 2048), Arg(data, "dpi", 300));
 
-        public object egb(ICdrService cdr, JObject data) => cdr.ExportSelectionBatch(Arg<string>(data, "Folder"), Arg<string>(data, "NamePrefix"), Arg<string>(data, "Format"), Arg<string>(data, "Quality"),
+        public object ExportSelectionBatch(ICdrService cdr, JObject data) => cdr.ExportSelectionBatch(Arg<string>(data, "Folder"), Arg<string>(data, "NamePrefix"), Arg<string>(data, "Format"), Arg<string>(data, "Quality"),
             Arg<int>(data, "Nudge"), Arg<int>(data, "MaxDim"), Arg<string[]>(data, "NamesList"));
 
-        public object egc(ICdrService cdr, JObject data) => cdr.ExportSelectionItem(Arg<int>(data, "oneBasedIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"), Arg<string>(data, "Format"),
+        public object ExportSelectionItem(ICdrService cdr, JObject data) => cdr.ExportSelectionItem(Arg<int>(data, "oneBasedIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"), Arg<string>(data, "Format"),
             Arg<string>(data, "ExpectedAbsolutePath"), Arg<int>(data, "Quality"), Arg<int>(data, "Nudge"));
 
-        public object egd(ICdrService cdr, JObject data) => cdr.ExportPageWhole(Arg<int>(data, "pageIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"), Arg<string>(data, "Format"),
+        public object ExportPageWhole(ICdrService cdr, JObject data) => cdr.ExportPageWhole(Arg<int>(data, "pageIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"), Arg<string>(data, "Format"),
             Arg<string>(data, "ExpectedAbsolutePath"), Arg<int>(data, "Quality"), Arg<int>(data, "Nudge"));
 
-        public object ege(ICdrService cdr, JObject data) => cdr.ExportPageItem(Arg<int>(data, "pageIndex"), Arg<int>(data, "oneBasedIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"),
+        public object ExportPageItem(ICdrService cdr, JObject data) => cdr.ExportPageItem(Arg<int>(data, "pageIndex"), Arg<int>(data, "oneBasedIndex"), Arg<string>(data, "Name"), Arg<string>(data, "Folder"),
             Arg<string>(data, "Format"), Arg<string>(data, "ExpectedAbsolutePath"), Arg<int>(data, "Quality"), Arg<int>(data, "Nudge"));
 
-        public object egf(ICdrService cdr, JObject data) => cdr.AnnotateDimensions(data?["Request"]?.ToObject<DimensionRequest>(SnakeCaseJson.SnakeCaseSerializer));
+        public object AnnotateDimensions(ICdrService cdr, JObject data) => cdr.AnnotateDimensions(data?["Request"]?.ToObject<DimensionRequest>(SnakeCaseJson.SnakeCaseSerializer));
 
-        public object egg(ICdrService cdr, JObject data) => cdr.Undo();
+        public object Undo(ICdrService cdr, JObject data) => cdr.Undo();
 
-        public object egh(ICdrService cdr, JObject data) => cdr.Redo();
+        public object Redo(ICdrService cdr, JObject data) => cdr.Redo();
 
-        public object egi(ICdrService cdr, JObject data) => cdr.EcutNesting(Arg<string>(data, "OptionsJson"), Arg(data, "Mode", 1), Arg<int>(data, "BatchSize"));
+        public object EcutNesting(ICdrService cdr, JObject data) => cdr.EcutNesting(Arg<string>(data, "OptionsJson"), Arg(data, "Mode", 1), Arg<int>(data, "BatchSize"));
 
-        public object egj(ICdrService cdr, JObject data) => cdr.BeginCdrBatch(Arg(data, "label", string.Empty), Arg(data, "optimizeCanvasDrawing", true));
+        public object BeginCdrBatch(ICdrService cdr, JObject data) => cdr.BeginCdrBatch(Arg(data, "label", string.Empty), Arg(data, "optimizeCanvasDrawing", true));
 
-        public object egk(ICdrService cdr, JObject data) => cdr.EndCdrBatch();
+        public object EndCdrBatch(ICdrService cdr, JObject data) => cdr.EndCdrBatch();
     }
 }
