@@ -1,5 +1,0 @@
-using DrareriaShared.UI.Services;
-
-internal sealed partial class SelroNexService : ISelroNexService
-{
-}
