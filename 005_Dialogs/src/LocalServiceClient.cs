@@ -90,7 +90,7 @@ internal sealed class LocalServiceClient
         Stopwatch stopwatch = Stopwatch.StartNew();
         try
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format(ResourceStrings.fqv(-1226068042), (object)this.port, (object)action));
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format(ResourceStrings.fqv(-1226068042), this.port, action));
             httpWebRequest.Method = ResourceStrings.fqv(-1226176374);
             httpWebRequest.ContentType = ResourceStrings.fqv(-1226153161);
             httpWebRequest.Timeout = timeoutMs;
@@ -136,10 +136,10 @@ internal sealed class LocalServiceClient
             // This runs on success and on failure. A call that times out at 10000 ms therefore
             // also logs the 500 ms warning.
             double totalMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-            LocalLogger.Debug("EDT", string.Format(ResourceStrings.fqv(-1226067983), (object)action, (object)totalMilliseconds), "", 0);
-            if (totalMilliseconds >= (double)warnThresholdMs)
+            LocalLogger.Debug("EDT", string.Format(ResourceStrings.fqv(-1226067983), action, totalMilliseconds), "", 0);
+            if (totalMilliseconds >= warnThresholdMs)
             {
-                LocalLogger.Warn("EDT", string.Format(ResourceStrings.fqv(-1226068222), (object)action, (object)totalMilliseconds), "", 0);
+                LocalLogger.Warn("EDT", string.Format(ResourceStrings.fqv(-1226068222), action, totalMilliseconds), "", 0);
             }
         }
     }
