@@ -39,7 +39,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         // Null label or detail is sent as an empty string. A missing isPrimary in the reply reads
         // as false.
         JObject body = new JObject { ["label"] = label ?? string.Empty, ["detail"] = detail ?? string.Empty, ["isPrimary"] = isPrimary };
-        JToken token = await this.PostJsonAsync("/customers/" + customerId + "/addresses/add", (object)body);
+        JToken token = await this.PostJsonAsync("/customers/" + customerId + "/addresses/add", body);
         if (token == null)
             return null;
         return new CustomerAddress
@@ -61,7 +61,7 @@ internal sealed partial class SelroNexService2 : ISelroNexService
         if (product == null)
             return null;
         JObject body = BuildProductPayload(product);
-        JToken token = await this.PostJsonAsync("/products/AddProduct", (object)body);
+        JToken token = await this.PostJsonAsync("/products/AddProduct", body);
         if (token == null)
             return null;
         // The same instance passed in is updated and returned. A null product or null response
