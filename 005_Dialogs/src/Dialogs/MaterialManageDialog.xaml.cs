@@ -108,10 +108,10 @@ namespace Dialogs
                 var content = new MaterialEditDialogView { DataContext = vm };
                 while (true)
                 {
-                    var dlgResult = await DialogHost.Show(content, "RootDialog");
+                    var dlgResult = await DialogHost.Show(content, ContentDialog.DialogHostId);
                     // The same content and view model are shown again, so the user's edits survive
                     // a failed save. Any result other than "SAVE" ends the loop without saving.
-                    if (!Equals(dlgResult, "SAVE") || await GetViewModel().SaveMaterialAsync(vm.ToMaterial()))
+                    if (!Equals(dlgResult, ContentDialog.DialogOk) || await GetViewModel().SaveMaterialAsync(vm.ToMaterial()))
                         break;
                 }
             }
