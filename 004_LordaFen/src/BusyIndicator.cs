@@ -88,8 +88,4 @@ internal static class BusyIndicator
             Hide();
         }
     }
-
-    public static void bdu(IntPtr ownerHandle, string message) => Show(ownerHandle, message);
-
-    public static void bdu() => Hide();
 }

@@ -81,7 +81,7 @@ internal sealed partial class ImageToolsViewModel
     /// <summary>Runs a tool off the UI thread and places its result file over the selection.</summary>
     private static async Task RunAndPlaceAsync(ICdrService service, IntPtr hwnd, string title, Func<string> run, System.Collections.Generic.List<DrareriaInterface.Cdr.Models.CdrShapeInfo> shapes)
     {
-        BusyIndicator.bdu(hwnd, title + "处理中…");
+        BusyIndicator.Show(hwnd, title + "处理中…");
         try
         {
             string resultPath = await Task.Run(run);
@@ -95,7 +95,7 @@ internal sealed partial class ImageToolsViewModel
         }
         finally
         {
-            BusyIndicator.bdu();
+            BusyIndicator.Hide();
         }
     }
 
@@ -154,7 +154,7 @@ internal sealed partial class ImageToolsViewModel
             ToastNotifier.ShowToast(hwnd, reason, true, 3000);
             return;
         }
-        BusyIndicator.bdu(hwnd, "放大任务提交中…");
+        BusyIndicator.Show(hwnd, "放大任务提交中…");
         try
         {
             byte[] bytes = File.ReadAllBytes(source);
@@ -174,7 +174,7 @@ internal sealed partial class ImageToolsViewModel
         }
         finally
         {
-            BusyIndicator.bdu();
+            BusyIndicator.Hide();
         }
     }
 
@@ -192,7 +192,7 @@ internal sealed partial class ImageToolsViewModel
             ToastNotifier.ShowToast(hwnd, reason, true, 3000);
             return;
         }
-        BusyIndicator.bdu(hwnd, "超分任务提交中…");
+        BusyIndicator.Show(hwnd, "超分任务提交中…");
         try
         {
             string imageUrl = await TempFileUploader.UploadAsync(source, LogCategory, null, null);
@@ -206,7 +206,7 @@ internal sealed partial class ImageToolsViewModel
         }
         finally
         {
-            BusyIndicator.bdu();
+            BusyIndicator.Hide();
         }
     }
 

@@ -413,7 +413,7 @@ namespace LordaFen.ViewModels
         /// <summary>Submits a gpt-image task with the captured settings.</summary>
         private async Task RunGptRequestAsync(IntPtr ownerHandle, string prompt, DraftValues request, IList<NanoSelectedImageItem> images, bool confirmReplace)
         {
-            BusyIndicator.bdu(ownerHandle, StringTable.bgg(-533157472));
+            BusyIndicator.Show(ownerHandle, StringTable.bgg(-533157472));
             try
             {
                 List<string> urls = await UploadReferencesAsync(images.Where(IsNanoReferenceItem).ToList(), GetImageSizeForCount(images.Count));
@@ -446,7 +446,7 @@ namespace LordaFen.ViewModels
             }
             finally
             {
-                BusyIndicator.bdu();
+                BusyIndicator.Hide();
             }
         }
 

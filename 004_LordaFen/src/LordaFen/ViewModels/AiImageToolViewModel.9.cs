@@ -167,7 +167,7 @@ namespace LordaFen.ViewModels
             // A null selection falls back to a default key, which is passed in the model position
             // of the request.
             string apiVersionKey = selectedJimengApiVersion?.Key ?? StringTable.bgg(-533157214);
-            BusyIndicator.bdu(ownerHandle, StringTable.bgg(-533157472));
+            BusyIndicator.Show(ownerHandle, StringTable.bgg(-533157472));
             try
             {
                 string result = await BuildNanoHashAsync(prompt, apiVersionKey, imageSize, items, sizeValue, ownerHandle);
@@ -182,7 +182,7 @@ namespace LordaFen.ViewModels
             finally
             {
                 // The indicator opened before the try is closed here, even when generation throws.
-                BusyIndicator.bdu();
+                BusyIndicator.Hide();
             }
         }
 
@@ -275,7 +275,7 @@ namespace LordaFen.ViewModels
                 lastNanoRequestKey = requestKey;
             }
 
-            BusyIndicator.bdu(ownerHandle, StringTable.bgg(-533157472));
+            BusyIndicator.Show(ownerHandle, StringTable.bgg(-533157472));
             try
             {
                 string result = await BuildNanoHashAsync(prompt, model, imageSize, items, sizeValue, ownerHandle);
@@ -288,7 +288,7 @@ namespace LordaFen.ViewModels
             }
             finally
             {
-                BusyIndicator.bdu();
+                BusyIndicator.Hide();
             }
         }
 

@@ -42,7 +42,7 @@ public static partial class VectorizeProSubmit
             ToastNotifier.ShowToast(hwnd, reason, true, 3000);
             return;
         }
-        BusyIndicator.bdu(hwnd, "矢量化任务提交中…");
+        BusyIndicator.Show(hwnd, "矢量化任务提交中…");
         try
         {
             string taskId = await Task.Run(() => SubmitConvertToVectorTask(UploadImageAndGetTempFileId(imagePath, LogCategory)));
@@ -55,7 +55,7 @@ public static partial class VectorizeProSubmit
         }
         finally
         {
-            BusyIndicator.bdu();
+            BusyIndicator.Hide();
         }
     }
 }

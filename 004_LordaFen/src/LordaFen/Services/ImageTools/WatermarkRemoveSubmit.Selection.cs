@@ -41,7 +41,7 @@ namespace LordaFen.Services.ImageTools {
                 ToastNotifier.ShowToast(hwnd, reason, true, 3000);
                 return;
             }
-            BusyIndicator.bdu(hwnd, "去水印处理中…");
+            BusyIndicator.Show(hwnd, "去水印处理中…");
             try {
                 string resultPath = await Task.Run(async () => {
                     string imageUrl = await TempFileUploader.UploadAsync(sourcePath, "去水印", null, null).ConfigureAwait(false);
@@ -57,7 +57,7 @@ namespace LordaFen.Services.ImageTools {
                 ToastNotifier.ShowToast(hwnd, ex.Message, true, 3500);
             }
             finally {
-                BusyIndicator.bdu();
+                BusyIndicator.Hide();
             }
         }
     }
