@@ -20,8 +20,6 @@ internal static class DpiHelper
         public double ScaleY => Y;
         public double DpiScaleX => X;
         public double DpiScaleY => Y;
-        public double dex => X;
-        public double dey => Y;
         public double UnitToPxX => X;
         public double UnitToPxY => Y;
     }
@@ -46,6 +44,4 @@ internal static class DpiHelper
     public static DpiScale GetDevicePerDipScale(Window window) => FromVisual(window);
 
     public static DpiScale GetForWindow(Window window) => FromVisual(window);
-
-    public static DpiScale dew(Window window) => FromVisual(window);
 }

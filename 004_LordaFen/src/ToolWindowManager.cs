@@ -186,7 +186,7 @@ internal sealed class ToolWindowManager
 			{
 				window.WindowState = WindowState.Normal;
 			}
-			HostWindowBridge.bcv(window);
+			HostWindowBridge.BringToForeground(window);
 			window.Activate();
 			window.DetachDragHandle();
 			LocalLogger.Write(StringTable.bgg(-533135826), StringTable.bgg(-533165913) + key + StringTable.bgg(-533165922), LogLevel.Debug, string.Empty, 0);
@@ -328,18 +328,18 @@ internal sealed class ToolWindowManager
 		ICdrService service = CdrServiceLocator.Current;
 		IntPtr intPtr = (service != null) ? service.GetHostWindowHandle() : IntPtr.Zero;
 		HostWindowBridge.HostBounds rect;
-		if (!HostWindowBridge.bct(intPtr, out rect))
+		if (!HostWindowBridge.GetWindowRect(intPtr, out rect))
 		{
 			LocalLogger.Warn(StringTable.bgg(-533135826), StringTable.bgg(-533165681), string.Empty, 0);
 			return;
 		}
 		// Width and height are kept at 1 or more so that an empty host rectangle still resolves to
 		// a screen.
-		Rectangle workingArea = WinForms.Screen.FromRectangle(new Rectangle(rect.bdb, rect.bdc, Math.Max(1, rect.bdd - rect.bdb), Math.Max(1, rect.bde - rect.bdc))).WorkingArea;
-		DpiHelper.DpiScale dpiScale = DpiHelper.dew(window);
+		Rectangle workingArea = WinForms.Screen.FromRectangle(new Rectangle(rect.Left, rect.Top, Math.Max(1, rect.Right - rect.Left), Math.Max(1, rect.Bottom - rect.Top))).WorkingArea;
+		DpiHelper.DpiScale dpiScale = DpiHelper.GetDpiScale(window);
 		// A scale near zero is treated as 1 to avoid dividing by zero.
-		double num = Math.Abs(dpiScale.dex) < 0.001 ? 1.0 : dpiScale.dex;
-		double num2 = Math.Abs(dpiScale.dey) < 0.001 ? 1.0 : dpiScale.dey;
+		double num = Math.Abs(dpiScale.ScaleX) < 0.001 ? 1.0 : dpiScale.ScaleX;
+		double num2 = Math.Abs(dpiScale.ScaleY) < 0.001 ? 1.0 : dpiScale.ScaleY;
 		// Converts device pixels to WPF units. For example, 1920 at scale 1.5 gives 1280.
 		double num3 = (double)workingArea.Left / num;
 		double num4 = (double)workingArea.Top / num2;

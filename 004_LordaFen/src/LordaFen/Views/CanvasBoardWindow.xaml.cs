@@ -189,10 +189,10 @@ namespace LordaFen.Views
             {
                 return;
             }
-            HostWindowBridge.bcv(window);
+            HostWindowBridge.BringToForeground(window);
             window.Activate();
             window.Focus();
-            HostWindowBridge.bcw(window);
+            HostWindowBridge.EnsureForeground(window);
         }
 
         private void OnWindowLoaded(object sender, RoutedEventArgs e)
@@ -2004,13 +2004,13 @@ namespace LordaFen.Views
                 {
                     return null;
                 }
-                DpiHelper.DpiScale scale = DpiHelper.dew(this);
+                DpiHelper.DpiScale scale = DpiHelper.GetDpiScale(this);
                 // GetMonitorInfo reports the work area in device pixels. Each edge is divided by
                 // the DpiHelper scale components, so the result can be compared with the window's
                 // Left and Top. A component whose magnitude is below 0.001 is replaced by 1, which
                 // avoids a division by zero.
-                double scaleX = Math.Abs(scale.dex) < 0.001 ? 1d : scale.dex;
-                double scaleY = Math.Abs(scale.dey) < 0.001 ? 1d : scale.dey;
+                double scaleX = Math.Abs(scale.ScaleX) < 0.001 ? 1d : scale.ScaleX;
+                double scaleY = Math.Abs(scale.ScaleY) < 0.001 ? 1d : scale.ScaleY;
                 return new Rect(
                     info.WorkArea.Left / scaleX,
                     info.WorkArea.Top / scaleY,
