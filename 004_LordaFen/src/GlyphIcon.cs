@@ -18,6 +18,4 @@ internal static class GlyphIcon
             TextAlignment = TextAlignment.Center
         };
     }
-
-    public static FrameworkElement hbb(string glyph, FontFamily family, double size) => CreateTextGlyph(glyph, family, size);
 }

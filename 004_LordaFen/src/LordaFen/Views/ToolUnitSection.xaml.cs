@@ -25,7 +25,7 @@ namespace LordaFen.Views
             _windowManager = windowManager;
 
             // 图标
-            IconHost.Content    = GlyphIcon.hbb(unit.GetTag(), IconHost.FontFamily, IconHost.FontSize);
+            IconHost.Content    = GlyphIcon.CreateTextGlyph(unit.GetTag(), IconHost.FontFamily, IconHost.FontSize);
             TitleText.Text      = unit.Title;
             ContentHost.Content = unit.GetContent();
 
