@@ -158,7 +158,7 @@ internal sealed partial class ImageToolsViewModel
         try
         {
             byte[] bytes = File.ReadAllBytes(source);
-            ReservedMarker2.dzc(source, out int width, out int height);
+            ReservedMarker2.TryReadImageSize(source, out int width, out int height);
             if (ImageUpscaleUnitPolicy.IsSourceTooSmall(width, height))
             {
                 ToastNotifier.ShowToast(hwnd, "图片过小（" + ImageUpscaleUnitPolicy.FormatPixelSize(width, height) + "），无法放大", true, 3000);

@@ -54,13 +54,8 @@ internal static class ReservedMarker2
         return path;
     }
 
-    public static string dzc(Application app, Shape shape, string namePrefix, ExportFormat format, int maxWidth, int maxHeight)
-    {
-        return ExportShapeToFile(app, shape, namePrefix, format, maxWidth, maxHeight);
-    }
-
     /// <summary>The pixel size from the file's header; false (0 x 0) when it is not an image.</summary>
-    public static bool dzc(string path, out int width, out int height)
+    public static bool TryReadImageSize(string path, out int width, out int height)
     {
         width = 0;
         height = 0;
@@ -81,7 +76,7 @@ internal static class ReservedMarker2
     }
 
     /// <summary>Deletes the file when it exists; a failure is thrown to the caller.</summary>
-    public static void kyg(string path)
+    public static void DeleteIfExists(string path)
     {
         if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
         {
@@ -94,7 +89,7 @@ internal static class ReservedMarker2
     {
         try
         {
-            kyg(path);
+            DeleteIfExists(path);
         }
         catch (Exception)
         {

@@ -322,7 +322,7 @@ namespace LordaFen.ViewModels
                     {
                         // Exported as PNG within 2048 by 2048. A blank path or a file that does
                         // not exist is skipped silently.
-                        string exportedPath = ReservedMarker2.dzc(cdrApplication, shape, StringResources.bgg(-533160185), ReservedMarker2.ExportFormat.Png, 2048, 2048);
+                        string exportedPath = ReservedMarker2.ExportShapeToFile(cdrApplication, shape, StringResources.bgg(-533160185), ReservedMarker2.ExportFormat.Png, 2048, 2048);
                         if (!string.IsNullOrWhiteSpace(exportedPath) && File.Exists(exportedPath))
                         {
                             gptSelectedImages.Add(NanoSelectedImageItem.FromFile(exportedPath, null));
@@ -488,7 +488,7 @@ namespace LordaFen.ViewModels
                     Shape shape = shapes[i];
                     if (shape != null && shape.Type == cdrShapeType.cdrBitmapShape)
                     {
-                        string exportedPath = ReservedMarker2.dzc(cdrApplication, shape, StringResources.bgg(-533163839), ReservedMarker2.ExportFormat.Png, 2048, 2048);
+                        string exportedPath = ReservedMarker2.ExportShapeToFile(cdrApplication, shape, StringResources.bgg(-533163839), ReservedMarker2.ExportFormat.Png, 2048, 2048);
                         if (!string.IsNullOrWhiteSpace(exportedPath) && File.Exists(exportedPath))
                         {
                             // Records where the bitmap came from, meaning document, page, layer,

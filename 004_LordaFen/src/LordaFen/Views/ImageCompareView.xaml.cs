@@ -702,7 +702,7 @@ namespace LordaFen.Views
         {
             int pixelWidth = 0;
             int pixelHeight = 0;
-            ReservedMarker2.dzc(path, out pixelWidth, out pixelHeight);
+            ReservedMarker2.TryReadImageSize(path, out pixelWidth, out pixelHeight);
             // The 8192 long-side limit is also shown in the tooltip text in UpdateSlotInfo, so the
             // two must change together.
             double decodeScale = LordaFen.Utils.ImageCompareGeometry.DecodeScale(pixelWidth, pixelHeight, 8192, 24000000L);
@@ -842,7 +842,7 @@ namespace LordaFen.Views
             tempFiles.Remove(path);
             try
             {
-                ReservedMarker2.kyg(path);
+                ReservedMarker2.DeleteIfExists(path);
             }
             catch (Exception ex)
             {
