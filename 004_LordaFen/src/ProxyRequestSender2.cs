@@ -72,7 +72,7 @@ internal sealed partial class ProxyRequestSender2
 		int? num = jobject.Value<int?>(StringTable.bgg(-533180142));
 		string text = jobject.Value<string>(StringTable.bgg(-533177389)) ?? jobject.Value<string>(StringTable.bgg(-533178674));
 		bool flag;
-		bool hasSuccessFlag = ProxyRequestSender2.dql(jobject[StringTable.bgg(-533177375)], out flag);
+		bool hasSuccessFlag = ProxyRequestSender2.TryReadBool(jobject[StringTable.bgg(-533177375)], out flag);
 		JToken jtoken = jobject[StringTable.bgg(-533177420)];
 		// A reply with none of the five keys read above is not an envelope and is deserialized
 		// whole as T.
@@ -149,7 +149,7 @@ internal sealed partial class ProxyRequestSender2
 	/// <summary>
 	/// One page of the user's tasks (newest first).
 	/// </summary>
-	public Task<UserTaskListResponse> dql(int page, int pageSize)
+	public Task<UserTaskListResponse> GetTasksAsync(int page, int pageSize)
 	{
 		return GetAsync<UserTaskListResponse>(AppendQuery("api/user-tasks", new Dictionary<string, string>
 		{
@@ -161,7 +161,7 @@ internal sealed partial class ProxyRequestSender2
 	/// <summary>
 	/// The detail of one task.
 	/// </summary>
-	public Task<UserTaskDetailDto> dql(string taskId)
+	public Task<UserTaskDetailDto> GetTaskDetailAsync(string taskId)
 	{
 		return GetAsync<UserTaskDetailDto>("api/user-tasks/" + Uri.EscapeDataString(taskId));
 	}
@@ -169,7 +169,7 @@ internal sealed partial class ProxyRequestSender2
 	/// <summary>
 	/// Asks the server to run a task again; the reply names the new task.
 	/// </summary>
-	public Task<RegenerateResponseDto> kxh(string taskId)
+	public Task<RegenerateResponseDto> RegenerateTaskAsync(string taskId)
 	{
 		return PostAsync<RegenerateResponseDto>("api/user-tasks/" + Uri.EscapeDataString(taskId) + "/regenerate", "{}");
 	}
@@ -212,7 +212,7 @@ internal sealed partial class ProxyRequestSender2
 	/// Reads a success flag sent as a JSON boolean or as the text "true"/"false". False when the
 	/// token is missing or of another kind.
 	/// </summary>
-	public static bool dql(JToken token, out bool value)
+	public static bool TryReadBool(JToken token, out bool value)
 	{
 		value = false;
 		if (token == null)

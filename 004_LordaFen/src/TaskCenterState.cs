@@ -57,7 +57,7 @@ internal sealed class TaskCenterState : INotifyPropertyChanged
     }
 
     /// <summary>Task counts changed: badge the menu unless the task centre is open.</summary>
-    public void ksq()
+    public void MarkCountsChanged()
     {
         if (!IsTaskCenterOpen)
         {

@@ -271,7 +271,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
 
         try
         {
-            var response = await requestSender.dql(page, 8).ConfigureAwait(false);
+            var response = await requestSender.GetTasksAsync(page, 8).ConfigureAwait(false);
 
             // An empty page 1 means the user has no tasks, so the counts are zeroed and the server
             // rows dropped. An empty later page changes nothing, and the current rows stay.
@@ -306,7 +306,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
                 foreach (var item in response.Items)
                 {
                     if (item == null || string.IsNullOrWhiteSpace(item.TaskId)) continue;
-                    var viewModel = TaskItemViewModel.isa(item, this);
+                    var viewModel = TaskItemViewModel.FromServerItem(item, this);
                     serverTaskIds.Add(viewModel.TaskId);
                     items.Add(viewModel);
                 }
@@ -418,7 +418,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
         {
             // Page 0 means nothing was loaded yet, so page 1 is polled.
             var page = currentPage > 0 ? currentPage : 1;
-            var response = await requestSender.dql(page, 8).ConfigureAwait(true);
+            var response = await requestSender.GetTasksAsync(page, 8).ConfigureAwait(true);
 
             // A null list leaves counts and rows untouched. An empty list still runs and removes
             // every server row.
@@ -484,7 +484,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
                 }
                 else
                 {
-                    var vm = TaskItemViewModel.isa(item, this);
+                    var vm = TaskItemViewModel.FromServerItem(item, this);
 
                     if (targetIndex < tasks.Count)
                         tasks.Insert(targetIndex, vm);
@@ -519,7 +519,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
 
         try
         {
-            taskCenterState.ksq();
+            taskCenterState.MarkCountsChanged();
         }
         catch
         {
@@ -585,7 +585,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
 
         try
         {
-            var remote = await requestSender.dql(taskId).ConfigureAwait(false);
+            var remote = await requestSender.GetTaskDetailAsync(taskId).ConfigureAwait(false);
             return remote;
         }
         catch (Exception ex)
@@ -603,7 +603,7 @@ internal sealed class TaskPoller : ViewModelBase, IDisposable
         if (string.IsNullOrWhiteSpace(taskId)) return null;
         try
         {
-            var response = await requestSender.kxh(taskId).ConfigureAwait(false);
+            var response = await requestSender.RegenerateTaskAsync(taskId).ConfigureAwait(false);
 
             return response;
         }

@@ -347,7 +347,7 @@ namespace LordaFen.ViewModels.Tasks
         /// 由服务端列表项创建卡片。The poller supplies the placement recorded for the task and
         /// whether its result was already imported.
         /// </summary>
-        internal static TaskItemViewModel isa(UserTaskItemDto item, TaskPoller poller)
+        internal static TaskItemViewModel FromServerItem(UserTaskItemDto item, TaskPoller poller)
         {
             var vm = new TaskItemViewModel(MapServerBizType(item.TaskType, item.Scene), item.Title, item.Description);
             vm.TaskId = item.TaskId;
