@@ -589,12 +589,12 @@ namespace LordaFen.Services.CanvasBoard
 
             public void Apply(List<CanvasObject> items)
             {
-                CanvasScene.gdc(items, this.target, this.toIndex);
+                CanvasScene.MoveToIndex(items, this.target, this.toIndex);
             }
 
             public void Revert(List<CanvasObject> items)
             {
-                CanvasScene.gdc(items, this.target, this.fromIndex);
+                CanvasScene.MoveToIndex(items, this.target, this.fromIndex);
             }
         }
 
@@ -667,12 +667,12 @@ namespace LordaFen.Services.CanvasBoard
 
             public void Apply(List<CanvasObject> items)
             {
-                this.gdp(this.newX, this.newY, this.newWidth, this.newHeight);
+                this.SetGeometry(this.newX, this.newY, this.newWidth, this.newHeight);
             }
 
             public void Revert(List<CanvasObject> items)
             {
-                this.gdp(this.oldX, this.oldY, this.oldWidth, this.oldHeight);
+                this.SetGeometry(this.oldX, this.oldY, this.oldWidth, this.oldHeight);
             }
         }
 
@@ -726,7 +726,7 @@ namespace LordaFen.Services.CanvasBoard
         /// Moves the object to the given index of the z-order list; the index is clamped to the
         /// list. An object that is not in the list is left out.
         /// </summary>
-        private static void gdc(List<CanvasObject> items, CanvasObject obj, int index)
+        private static void MoveToIndex(List<CanvasObject> items, CanvasObject obj, int index)
         {
             if (!items.Remove(obj))
             {
@@ -738,7 +738,7 @@ namespace LordaFen.Services.CanvasBoard
         private sealed partial class ResizeCommand
         {
             /// <summary>Sets the target's absolute geometry.</summary>
-            private void gdp(double x, double y, double width, double height)
+            private void SetGeometry(double x, double y, double width, double height)
             {
                 this.target.X = x;
                 this.target.Y = y;
