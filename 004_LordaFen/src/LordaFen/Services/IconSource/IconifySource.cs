@@ -139,7 +139,7 @@ namespace LordaFen.Services.IconSource
                         System.String license = IconifySource.ReadLicense(collections, prefix);
                         if (LordaFen.Services.IconSource.IconLicenseWhitelist.IsAllowed(license))
                         {
-                            System.Int32 size = IconifySource.lbb(collections, prefix);
+                            System.Int32 size = IconifySource.ReadGridSize(collections, prefix);
                             items.Add(new LordaFen.Services.IconSource.IconItem(id, name, this.Key, license, size, size));
                         }
                     }
@@ -184,7 +184,7 @@ namespace LordaFen.Services.IconSource
         /// The icon set's grid size from its collection info ("height", a number or a list of
         /// numbers); 24 when the info gives none.
         /// </summary>
-        private static System.Int32 lbb(JObject collections, System.String prefix)
+        private static System.Int32 ReadGridSize(JObject collections, System.String prefix)
         {
             JToken height = (collections?[prefix] as JObject)?["height"];
             if (height is JArray list)
