@@ -65,11 +65,11 @@ try
 // next call probes again.
 if (PlatformRegistryInfo.IsWindowsFamily())
 {
-RunOnStaThread(new ThreadStart(state.cuk));
+RunOnStaThread(new ThreadStart(state.ProbeVisualStyles));
 }
 else
 {
-RunOnStaThread(new ThreadStart(state.cul));
+RunOnStaThread(new ThreadStart(state.MarkUnsupported));
 }
 }
 catch
@@ -114,7 +114,7 @@ private static void RunOnStaThread(ThreadStart work)
 ThreadRunState state = new ThreadRunState();
 state.Work = work;
 state.Failure = null;
-Thread thread = new Thread(new ThreadStart(state.cuo));
+Thread thread = new Thread(new ThreadStart(state.RunRecordingFailure));
 // The apartment state must be set before Start; setting it on a started thread throws.
 thread.SetApartmentState(
 ApartmentState.STA);
@@ -174,7 +174,7 @@ public FlagState()
 /// <summary>
 /// Windows: the probe counts as passed once visual styles could be set up on the STA thread.
 /// </summary>
-internal void cuk()
+internal void ProbeVisualStyles()
 {
 InitializeVisualStyles();
 Flag = true;
@@ -183,7 +183,7 @@ Flag = true;
 /// <summary>
 /// Other platforms have no STA user interface.
 /// </summary>
-internal void cul()
+internal void MarkUnsupported()
 {
 Flag = false;
 }
@@ -204,7 +204,7 @@ public ThreadRunState()
 /// Runs the work and records its failure for the waiting caller instead of letting it end the
 /// thread.
 /// </summary>
-internal void cuo()
+internal void RunRecordingFailure()
 {
 try
 {
