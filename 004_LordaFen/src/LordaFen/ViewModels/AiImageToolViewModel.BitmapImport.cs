@@ -35,9 +35,9 @@ namespace LordaFen.ViewModels
             {
                 AiImageToolViewModel.AiImageHistoryEntryVm aiImageHistoryEntryVm = new AiImageToolViewModel.AiImageHistoryEntryVm(HistoryDto);
                 aiImageHistoryEntryVm.RefreshMissingStatus();
-                // Favourite state is derived from knownNanoKeys by the entry's Id rather than
+                // Favourite state is derived from favoritedHistoryIds by the entry's Id rather than
                 // taken from the stored record.
-                aiImageHistoryEntryVm.IsFavorited = Owner.knownNanoKeys.Contains(aiImageHistoryEntryVm.Id);
+                aiImageHistoryEntryVm.IsFavorited = Owner.favoritedHistoryIds.Contains(aiImageHistoryEntryVm.Id);
                 ObservableCollection<AiImageToolViewModel.AiImageHistoryEntryVm> observableCollection = Owner.historyEntries;
                 observableCollection.Insert(0, aiImageHistoryEntryVm);
                 // Newest entry goes first. Trimming from the end keeps the 50 most recent and

@@ -65,7 +65,7 @@ namespace LordaFen.ViewModels
             catch { historyCount = 0; hasMorePages = false; historyIdFilter.Clear(); }
             // Commands are re-evaluated outside the first try, so they also reflect the reset
             // state after a failure.
-            try { clearFavoritesCommand?.RaiseCanExecuteChanged(); historyNextPageCommand?.RaiseCanExecuteChanged(); } catch { }
+            try { historyPrevPageCommand?.RaiseCanExecuteChanged(); historyNextPageCommand?.RaiseCanExecuteChanged(); } catch { }
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace LordaFen.ViewModels
         {
             // Each entry has its own try, so one failure does not stop the rest.
             try { foreach (AiImageHistoryEntryVm a in historyEntries) { try { a.RefreshMissingStatus(); } catch { } } } catch { }
-            try { HistoryCopyCommand?.RaiseCanExecuteChanged(); } catch { }
+            try { regenerateHistoryEntryCommand?.RaiseCanExecuteChanged(); } catch { }
         }
 
         /// <summary>
@@ -192,14 +192,14 @@ namespace LordaFen.ViewModels
             b.Owner = this;
             b.Entry = a;
             if (b.Entry == null) return;
-            // Keys in knownNanoKeys go through the API path only when historyKeyMap holds a
+            // Keys in favoritedHistoryIds go through the API path only when favoriteIdByHistoryId holds a
             // non-blank value; otherwise favorites are reloaded and the naming dialog does not
             // open.
-            if (knownNanoKeys.Contains(b.Entry.Id))
+            if (favoritedHistoryIds.Contains(b.Entry.Id))
             {
                 ApiCallContext c = new ApiCallContext();
                 c.Context = b;
-                if (historyKeyMap.TryGetValue(c.Context.Entry.Id, out c.ReferenceIds) && !string.IsNullOrWhiteSpace(c.ReferenceIds)) { Task.Run(c.SendRequestAndApply); return; }
+                if (favoriteIdByHistoryId.TryGetValue(c.Context.Entry.Id, out c.ReferenceIds) && !string.IsNullOrWhiteSpace(c.ReferenceIds)) { Task.Run(c.SendRequestAndApply); return; }
                 ReloadFavorites(null);
                 return;
             }

@@ -18,34 +18,34 @@ namespace LordaFen.ViewModels
     {
         private void CreateCommands()
         {
-            HistoryOpenCommand = new RelayCommand<AiImageHistoryEntryVm>(ReuseHistoryEntry, e => e != null);
-            HistoryCopyCommand = new RelayCommand<AiImageHistoryEntryVm>(RegenerateHistoryEntry, e => e != null);
-            HistoryDeleteCommand = new RelayCommand<AiImageHistoryEntryVm>(ResumeHistoryEntry, e => e != null);
-            HistoryReuseCommand = new RelayCommand<AiImageHistoryEntryVm>(SaveFavoriteDraftName, e => e != null);
-            HistoryRetryCommand = new RelayCommand<AiImageHistoryEntryVm>(DeleteHistoryEntry, e => e != null);
-            HistoryDownloadCommand = new RelayCommand<AiImageHistoryEntryVm>(RunHistoryEntryAction, e => e != null);
-            ClearHistoryCommand = new RelayCommand(ExecuteCurrentMode);
+            applyHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(ReuseHistoryEntry, e => e != null);
+            regenerateHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(RegenerateHistoryEntry, e => e != null);
+            toggleFavoriteFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(ResumeHistoryEntry, e => e != null);
+            saveFavoriteFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(SaveFavoriteDraftName, e => e != null);
+            cancelFavoriteNamingFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(DeleteHistoryEntry, e => e != null);
+            deleteHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(RunHistoryEntryAction, e => e != null);
+            clearAllHistoryAndFavoritesCommand = new RelayCommand(ExecuteCurrentMode);
 
-            FavoriteOpenCommand = new RelayCommand<AiImageFavoriteEntryVm>(ReuseFavoriteEntry, e => e != null);
-            FavoriteCopyCommand = new RelayCommand<AiImageFavoriteEntryVm>(RegenerateFavoriteEntry, e => e != null);
-            FavoriteDeleteCommand = new RelayCommand<AiImageFavoriteEntryVm>(BeginFavoriteRename, e => e != null);
-            FavoriteReuseCommand = new RelayCommand<AiImageFavoriteEntryVm>(CommitFavoriteRename, e => e != null);
-            FavoriteRetryCommand = new RelayCommand<AiImageFavoriteEntryVm>(CancelFavoriteRename, e => e != null);
-            FavoriteDownloadCommand = new RelayCommand<AiImageFavoriteEntryVm>(DeleteFavoriteEntry, e => e != null);
+            applyFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(ReuseFavoriteEntry, e => e != null);
+            regenerateFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(RegenerateFavoriteEntry, e => e != null);
+            beginRenameFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(BeginFavoriteRename, e => e != null);
+            saveRenameFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(CommitFavoriteRename, e => e != null);
+            cancelRenameFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(CancelFavoriteRename, e => e != null);
+            removeFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(DeleteFavoriteEntry, e => e != null);
 
-            clearFavoritesCommand = new RelayCommand(GoToPreviousHistoryPage, CanGoToPreviousHistoryPage);
+            historyPrevPageCommand = new RelayCommand(GoToPreviousHistoryPage, CanGoToPreviousHistoryPage);
             historyNextPageCommand = new RelayCommand(GoToNextHistoryPage, CanGoToNextHistoryPage);
             favoritePrevPageCommand = new RelayCommand(GoToPreviousFavoritePage, CanGoToPreviousFavoritePage);
-            exportHistoryCommand = new RelayCommand(GoToNextFavoritePage, CanGoToNextFavoritePage);
+            favoriteNextPageCommand = new RelayCommand(GoToNextFavoritePage, CanGoToNextFavoritePage);
 
             copyPromptCommand = new RelayCommand<string>(ShowFavoriteNotice, s => !string.IsNullOrWhiteSpace(s));
             copyNegativePromptCommand = new RelayCommand<string>(ShowHistoryNotice, s => !string.IsNullOrWhiteSpace(s));
 
-            copyPromptCommand2 = new RelayCommand(ShowFavoritesView);
-            pastePromptCommand = new RelayCommand(HideFavoritesView);
+            showFavoritesViewCommand = new RelayCommand(ShowFavoritesView);
+            showHistoryViewCommand = new RelayCommand(HideFavoritesView);
 
             openHistoryPanelCommand = new RelayCommand(ShowHistoryPanel);
-            clearPromptCommand = new RelayCommand(HideHistoryPanel);
+            closeHistoryPanelCommand = new RelayCommand(HideHistoryPanel);
 
             // GetDefaultView returns the view shared by every binding to this collection, so the
             // sort and filter apply everywhere it is shown.
@@ -72,7 +72,7 @@ namespace LordaFen.ViewModels
 
         public RelayCommand HistoryPrevPageCommand
         {
-            get { return clearFavoritesCommand; }
+            get { return historyPrevPageCommand; }
         }
 
         public RelayCommand HistoryNextPageCommand
@@ -87,17 +87,17 @@ namespace LordaFen.ViewModels
 
         public RelayCommand FavoriteNextPageCommand
         {
-            get { return exportHistoryCommand; }
+            get { return favoriteNextPageCommand; }
         }
 
         public RelayCommand ShowFavoritesViewCommand
         {
-            get { return copyPromptCommand2; }
+            get { return showFavoritesViewCommand; }
         }
 
         public RelayCommand ShowHistoryViewCommand
         {
-            get { return pastePromptCommand; }
+            get { return showHistoryViewCommand; }
         }
 
         public RelayCommand OpenHistoryPanelCommand
@@ -107,7 +107,7 @@ namespace LordaFen.ViewModels
 
         public RelayCommand CloseHistoryPanelCommand
         {
-            get { return clearPromptCommand; }
+            get { return closeHistoryPanelCommand; }
         }
 
         public RelayCommand<string> CopyPromptCommand

@@ -175,14 +175,14 @@ namespace LordaFen.ViewModels
 
         public AiImageProviderOption SelectedHistoryProviderFilter
         {
-            get => selectedProviderOption;
+            get => selectedHistoryProviderFilter;
             set
             {
                 // The comparison is by reference, so an equal but distinct option instance still
                 // resets and refreshes.
-                if (!ReferenceEquals(selectedProviderOption, value))
+                if (!ReferenceEquals(selectedHistoryProviderFilter, value))
                 {
-                    selectedProviderOption = value;
+                    selectedHistoryProviderFilter = value;
                     RaisePropertyChanged(nameof(SelectedHistoryProviderFilter));
                     // The page is reset before the views refresh, so a narrower filter never
                     // leaves the view on a page past the new end.
@@ -217,14 +217,14 @@ namespace LordaFen.ViewModels
 
         public bool IsHistoryExpanded
         {
-            get => showFavoritesOnly;
+            get => historyExpanded;
             set
             {
-                if (showFavoritesOnly != value)
+                if (historyExpanded != value)
                 {
-                    showFavoritesOnly = value;
+                    historyExpanded = value;
                     RaisePropertyChanged(nameof(IsHistoryExpanded));
-                    if (showFavoritesOnly)
+                    if (historyExpanded)
                     {
                         // Failures are swallowed so that a toggle from a binding never throws.
                         try { RefreshMissingStatuses(); } catch { }
@@ -255,29 +255,29 @@ namespace LordaFen.ViewModels
         public ICollectionView HistoryEntriesView => historyView;
         public ICollectionView FavoriteEntriesView => favoriteView;
 
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> ApplyHistoryEntryCommand => HistoryOpenCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> RegenerateHistoryEntryCommand => HistoryCopyCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> ToggleFavoriteFromHistoryCommand => HistoryDeleteCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> SaveFavoriteFromHistoryCommand => HistoryReuseCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> CancelFavoriteNamingFromHistoryCommand => HistoryRetryCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> DeleteHistoryEntryCommand => HistoryDownloadCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand ClearAllHistoryAndFavoritesCommand => ClearHistoryCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> ApplyFavoriteCommand => FavoriteOpenCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> RegenerateFavoriteCommand => FavoriteCopyCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> BeginRenameFavoriteCommand => FavoriteDeleteCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> SaveRenameFavoriteCommand => FavoriteReuseCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> CancelRenameFavoriteCommand => FavoriteRetryCommand;
-        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> RemoveFavoriteCommand => FavoriteDownloadCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> ApplyHistoryEntryCommand => applyHistoryEntryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> RegenerateHistoryEntryCommand => regenerateHistoryEntryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> ToggleFavoriteFromHistoryCommand => toggleFavoriteFromHistoryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> SaveFavoriteFromHistoryCommand => saveFavoriteFromHistoryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> CancelFavoriteNamingFromHistoryCommand => cancelFavoriteNamingFromHistoryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageHistoryEntryVm> DeleteHistoryEntryCommand => deleteHistoryEntryCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand ClearAllHistoryAndFavoritesCommand => clearAllHistoryAndFavoritesCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> ApplyFavoriteCommand => applyFavoriteCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> RegenerateFavoriteCommand => regenerateFavoriteCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> BeginRenameFavoriteCommand => beginRenameFavoriteCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> SaveRenameFavoriteCommand => saveRenameFavoriteCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> CancelRenameFavoriteCommand => cancelRenameFavoriteCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand<AiImageFavoriteEntryVm> RemoveFavoriteCommand => removeFavoriteCommand;
 
         private void InitializeOpenPromptCommunityCommand()
         {
             // With false, MVVM Light holds the delegate weakly, so the command works only while
             // this view model is referenced elsewhere.
-            loadMoreCommand = new GalaSoft.MvvmLight.Command.RelayCommand(OpenPromptCommunity, false);
+            openPromptCommunityCommand = new GalaSoft.MvvmLight.Command.RelayCommand(OpenPromptCommunity, false);
         }
 
         // Prompt community.
-        public GalaSoft.MvvmLight.Command.RelayCommand OpenPromptCommunityCommand => loadMoreCommand;
+        public GalaSoft.MvvmLight.Command.RelayCommand OpenPromptCommunityCommand => openPromptCommunityCommand;
 
         private void OpenPromptCommunity()
         {
@@ -390,9 +390,9 @@ namespace LordaFen.ViewModels
 
         private void ClearReuseTemplate()
         {
-            retryCount = 0;
-            errorMessage = null;
-            statusMessage = null;
+            reuseExpectedCount = 0;
+            reuseProviderKey = null;
+            reuseTemplateName = null;
             RaisePropertyChanged(nameof(ReuseExpectedReferenceImageCount));
             RaisePropertyChanged(nameof(HasReuseReferenceImageValidationContext));
             RaisePropertyChanged(nameof(ReuseTemplateName));
@@ -401,26 +401,24 @@ namespace LordaFen.ViewModels
 
         private void SetReuseTemplateContext(string providerKey, int expectedCount, string templateName)
         {
-            // errorMessage holds the template's provider key here, retryCount holds the expected
-            // image count and statusMessage holds the template name.
-            // HasReuseReferenceImageValidationContext depends on errorMessage being non-blank.
-            errorMessage = providerKey;
+            // HasReuseReferenceImageValidationContext depends on reuseProviderKey being non-blank.
+            reuseProviderKey = providerKey;
             // A negative or zero count is stored as 0.
-            retryCount = expectedCount > 0 ? expectedCount : 0;
-            statusMessage = (templateName ?? string.Empty).Trim();
+            reuseExpectedCount = expectedCount > 0 ? expectedCount : 0;
+            reuseTemplateName = (templateName ?? string.Empty).Trim();
             RaisePropertyChanged(nameof(ReuseExpectedReferenceImageCount));
             RaisePropertyChanged(nameof(HasReuseReferenceImageValidationContext));
             RaisePropertyChanged(nameof(ReuseTemplateName));
             MarkReuseTemplateChangedCommand?.RaiseCanExecuteChanged();
         }
 
-        public int ReuseExpectedReferenceImageCount => retryCount;
-        public bool HasReuseReferenceImageValidationContext => !string.IsNullOrWhiteSpace(errorMessage);
+        public int ReuseExpectedReferenceImageCount => reuseExpectedCount;
+        public bool HasReuseReferenceImageValidationContext => !string.IsNullOrWhiteSpace(reuseProviderKey);
         public string ReuseTemplateName
         {
             get
             {
-                var name = (statusMessage ?? string.Empty).Trim();
+                var name = (reuseTemplateName ?? string.Empty).Trim();
                 // A blank or whitespace-only name shows the unnamed-template label.
                 return name.Length > 0 ? name : LordaFen.Common.HomeText.AiUnnamedTemplateLabel;
             }
@@ -429,7 +427,7 @@ namespace LordaFen.ViewModels
         /// <summary>
         /// Created lazily on first access. It can execute only while a template context exists.
         /// </summary>
-        public RelayCommand MarkReuseTemplateChangedCommand => cancelAllCommand ?? (cancelAllCommand = new RelayCommand(
+        public RelayCommand MarkReuseTemplateChangedCommand => markReuseTemplateChangedCommand ?? (markReuseTemplateChangedCommand = new RelayCommand(
             ResetReuseTemplateIfInvalid,
             HasReuseReferenceContext,
             false));
@@ -462,7 +460,7 @@ namespace LordaFen.ViewModels
                 return true;
             }
 
-            if (!string.Equals(errorMessage, SelectedProviderKey, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(reuseProviderKey, SelectedProviderKey, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -472,7 +470,7 @@ namespace LordaFen.ViewModels
             // differ from the number of InputAssets sent. Jimeng counts only when 4.5 is selected,
             // and any other provider counts 0.
             var actual = CountSelectedReferenceImages();
-            if (actual == retryCount)
+            if (actual == reuseExpectedCount)
             {
                 return true;
             }
@@ -481,9 +479,9 @@ namespace LordaFen.ViewModels
             RunOnUiThread(() =>
             {
                 var dialog = new DrareriaUI.Controls.LinkOriginalShapeDialog(
-                    retryCount,
+                    reuseExpectedCount,
                     actual,
-                    statusMessage ?? string.Empty);
+                    reuseTemplateName ?? string.Empty);
                 var owner = GetHostWindow();
                 if (owner != null)
                 {

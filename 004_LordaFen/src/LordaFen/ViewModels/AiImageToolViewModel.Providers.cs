@@ -137,12 +137,12 @@ namespace LordaFen.ViewModels
 
         public ObservableCollection<AiImageSizeOption> QwenAiImageSizeOptions
         {
-            get { return nanoSizeOptions; }
+            get { return qwenSizeOptions; }
             private set
             {
-                if (!ReferenceEquals(nanoSizeOptions, value))
+                if (!ReferenceEquals(qwenSizeOptions, value))
                 {
-                    nanoSizeOptions = value;
+                    qwenSizeOptions = value;
                     RaisePropertyChanged(nameof(QwenAiImageSizeOptions));
                 }
             }
@@ -232,7 +232,7 @@ namespace LordaFen.ViewModels
 
         public RelayCommand PrefillAiImageExampleCommand
         {
-            get { return cancelStartupCommand; }
+            get { return prefillExampleCommand; }
         }
 
         public RelayCommand<AiImageSizeOption> SelectQwenAiImageSizeCommand
@@ -267,7 +267,7 @@ namespace LordaFen.ViewModels
 
         public RelayCommand RequestAiImageLoginCommand
         {
-            get { return prepareCommand; }
+            get { return requestLoginCommand; }
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace LordaFen.ViewModels
         public void ConfigureLoginRequest(Action loginAction)
         {
             this.loginAction = loginAction;
-            prepareCommand.RaiseCanExecuteChanged();
+            requestLoginCommand.RaiseCanExecuteChanged();
         }
 
         private void InitializeProviders()

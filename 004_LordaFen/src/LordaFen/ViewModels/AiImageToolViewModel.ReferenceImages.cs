@@ -70,12 +70,12 @@ namespace LordaFen.ViewModels
 
         public object SelectedProviderView
         {
-            get => selectedItem;
+            get => selectedProviderView;
             private set
             {
-                if (selectedItem != value)
+                if (selectedProviderView != value)
                 {
-                    selectedItem = value;
+                    selectedProviderView = value;
                     RaisePropertyChanged(StringTable.bgg(-533156157));
                 }
             }
@@ -122,12 +122,12 @@ namespace LordaFen.ViewModels
 
         public ObservableCollection<AiImageApiVersionOption> NanoModelOptions
         {
-            get => jimengApiVersionOptions;
+            get => nanoModelOptions;
             private set
             {
-                if (jimengApiVersionOptions != value)
+                if (nanoModelOptions != value)
                 {
-                    jimengApiVersionOptions = value;
+                    nanoModelOptions = value;
                     RaisePropertyChanged(StringTable.bgg(-533156186));
                 }
             }
@@ -135,12 +135,12 @@ namespace LordaFen.ViewModels
 
         public AiImageApiVersionOption SelectedNanoModel
         {
-            get => selectedJimengVersion;
+            get => selectedNanoModel;
             private set
             {
-                if (selectedJimengVersion != value)
+                if (selectedNanoModel != value)
                 {
-                    selectedJimengVersion = value;
+                    selectedNanoModel = value;
                     RaisePropertyChanged(StringTable.bgg(-533156193));
                     RaisePropertyChanged(StringTable.bgg(-533155977));
                     RaisePropertyChanged(StringTable.bgg(-533155988));
@@ -556,9 +556,9 @@ namespace LordaFen.ViewModels
             var draft = new DraftValues();
             draft.FirstDraft(model?.Key ?? StringTable.bgg(-533170163));
             draft.SecondDraft(model?.Label ?? StringTable.bgg(-533169949));
-            draft.Size(string.IsNullOrWhiteSpace(gptModelLabel) ? StringTable.bgg(-533169873) : gptModelLabel);
+            draft.Size(string.IsNullOrWhiteSpace(gptSelectedSize) ? StringTable.bgg(-533169873) : gptSelectedSize);
             draft.Quality(selectedGptSize?.Label ?? string.Empty);
-            draft.Ratio(gptCardTitle);
+            draft.Ratio(gptResolution);
             var request = draft;
             // Style and Background are set only for models that pass IsV25ExtendedModel. Otherwise
             // they keep whatever DraftValues starts with.

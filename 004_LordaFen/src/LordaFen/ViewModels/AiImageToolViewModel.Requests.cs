@@ -138,8 +138,8 @@ namespace LordaFen.ViewModels
             hasMorePages = false;
             historyCount = 0;
             historyIdFilter.Clear();
-            knownNanoKeys.Clear();
-            historyKeyMap.Clear();
+            favoritedHistoryIds.Clear();
+            favoriteIdByHistoryId.Clear();
         }
 
         /// <summary>A model change restores the quality last picked for that model.</summary>
@@ -157,7 +157,7 @@ namespace LordaFen.ViewModels
             RaisePropertyChanged(nameof(IsAiImageLoginRequired));
             RaisePropertyChanged(nameof(IsAiImageGenerating));
             generateCommand.RaiseCanExecuteChanged();
-            prepareCommand.RaiseCanExecuteChanged();
+            requestLoginCommand.RaiseCanExecuteChanged();
         }
 
         private void ShowFavoriteNotice(string prompt)
@@ -202,16 +202,16 @@ namespace LordaFen.ViewModels
 
         private void ApplyFavoriteKeys()
         {
-            knownNanoKeys.Clear();
-            historyKeyMap.Clear();
+            favoritedHistoryIds.Clear();
+            favoriteIdByHistoryId.Clear();
             foreach (var pair in _pendingMetadataToTaskIdMap)
             {
-                knownNanoKeys.Add(pair.Key);
-                historyKeyMap[pair.Key] = pair.Value;
+                favoritedHistoryIds.Add(pair.Key);
+                favoriteIdByHistoryId[pair.Key] = pair.Value;
             }
             foreach (var entry in historyEntries)
             {
-                entry.IsFavorited = knownNanoKeys.Contains(entry.Id);
+                entry.IsFavorited = favoritedHistoryIds.Contains(entry.Id);
             }
             RaisePropertyChanged(nameof(HasFavoriteItems));
         }
@@ -575,8 +575,8 @@ namespace LordaFen.ViewModels
                     }
                     owner.RunOnUiThread(() =>
                     {
-                        owner.knownNanoKeys.Remove(Context.Entry.Id);
-                        owner.historyKeyMap.Remove(Context.Entry.Id);
+                        owner.favoritedHistoryIds.Remove(Context.Entry.Id);
+                        owner.favoriteIdByHistoryId.Remove(Context.Entry.Id);
                         Context.Entry.IsFavorited = false;
                     });
                     owner.ReloadFavorites(null);

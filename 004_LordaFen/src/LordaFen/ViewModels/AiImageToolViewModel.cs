@@ -15,12 +15,12 @@ namespace LordaFen.ViewModels
     {
         private readonly RelayCommand generateCommand;
         private readonly RelayCommand clearHistoryCommand;
-        private readonly RelayCommand cancelStartupCommand;
+        private readonly RelayCommand prefillExampleCommand;
         private readonly RelayCommand<LordaFen.Common.Models.AiImageSizeOption> selectQwenSizeCommand;
         private readonly RelayCommand<LordaFen.Common.Models.AiImageSizeOption> selectJimengSizeCommand;
         private readonly RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption> selectApiVersionCommand;
         private readonly RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption> selectNanoModelCommand;
-        private readonly RelayCommand prepareCommand;
+        private readonly RelayCommand requestLoginCommand;
         private readonly RelayCommand submitNanoCommand;
         private readonly RelayCommand addNanoUploadCommand;
         private readonly RelayCommand addNanoCdrCommand;
@@ -44,16 +44,16 @@ namespace LordaFen.ViewModels
         private Action loginAction;
         private string nanoPromptText = string.Empty;
         private string gptPromptText = string.Empty;
-        private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> nanoSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
+        private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> qwenSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
         private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> jimengSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
-        private ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption> jimengApiVersionOptions = new ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption>();
+        private ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption> nanoModelOptions = new ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption>();
         private ObservableCollection<string> generatedImagePaths = new ObservableCollection<string>();
         private LordaFen.Common.Models.AiImageSizeOption qwenSelectedSize;
         private LordaFen.Common.Models.AiImageSizeOption jimengSelectedSize;
-        private LordaFen.Common.Models.AiImageApiVersionOption selectedJimengVersion;
+        private LordaFen.Common.Models.AiImageApiVersionOption selectedNanoModel;
         private ObservableCollection<AiImageProviderOption> aiImageProviders = new ObservableCollection<AiImageProviderOption>();
         private AiImageProviderOption selectedAiImageProvider;
-        private object selectedItem;
+        private object selectedProviderView;
         private ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption> jimengApiVersions = new ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption>();
         private LordaFen.Common.Models.AiImageApiVersionOption selectedJimengApiVersion;
         private bool isGenerating;
@@ -61,12 +61,12 @@ namespace LordaFen.ViewModels
         private readonly SessionStateMonitor authSession = SessionStateMonitor.GetInstance();
         private readonly ObservableCollection<NanoSelectedImageItem> nanoSelectedImages = new ObservableCollection<NanoSelectedImageItem>();
         /// <summary>
-        /// Shares its table entry with jimengResolution and gptCardTitle. All three resolution
+        /// Shares its table entry with jimengResolution and gptResolution. All three resolution
         /// fields start at the same default.
         /// </summary>
         private string nanoImageSize = StringTable.Get(-533169568);
         /// <summary>
-        /// Shares its table entry with gptModelLabel, gptBackground and the first aspect-ratio
+        /// Shares its table entry with gptSelectedSize, gptBackground and the first aspect-ratio
         /// option.
         /// </summary>
         private string nanoAspectRatio = StringTable.Get(-533169873);
@@ -85,7 +85,7 @@ namespace LordaFen.ViewModels
         private LordaFen.Views.AiImageGptView gptView;
         private AiImageGptViewModel gptViewModel;
         private readonly ObservableCollection<NanoSelectedImageItem> gptSelectedImages = new ObservableCollection<NanoSelectedImageItem>();
-        private string gptModelLabel = StringTable.Get(-533169873);
+        private string gptSelectedSize = StringTable.Get(-533169873);
         private string gptImagesHint = string.Empty;
         private string gptDefaultModel;
         private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> gptSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
@@ -98,7 +98,7 @@ namespace LordaFen.ViewModels
         /// Model keys look up their quality entry regardless of case.
         /// </summary>
         private readonly Dictionary<string, string> gptQualityByModel = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private string gptCardTitle = StringTable.Get(-533169568);
+        private string gptResolution = StringTable.Get(-533169568);
         private string gptBackground = StringTable.Get(-533169873);
         /// <summary>
         /// The first entry is the same table entry as the default in nanoAspectRatio. The initial
@@ -119,47 +119,47 @@ namespace LordaFen.ViewModels
             StringTable.Get(-533156605)
         };
         private readonly AiImageStorage fileStore = new AiImageStorage();
-        private RelayCommand<AiImageHistoryEntryVm> HistoryOpenCommand;
-        private RelayCommand<AiImageHistoryEntryVm> HistoryCopyCommand;
-        private RelayCommand<AiImageHistoryEntryVm> HistoryDeleteCommand;
-        private RelayCommand<AiImageHistoryEntryVm> HistoryReuseCommand;
-        private RelayCommand<AiImageHistoryEntryVm> HistoryRetryCommand;
-        private RelayCommand<AiImageHistoryEntryVm> HistoryDownloadCommand;
-        private RelayCommand ClearHistoryCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteOpenCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteCopyCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteDeleteCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteReuseCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteRetryCommand;
-        private RelayCommand<AiImageFavoriteEntryVm> FavoriteDownloadCommand;
-        private RelayCommand clearFavoritesCommand;
+        private RelayCommand<AiImageHistoryEntryVm> applyHistoryEntryCommand;
+        private RelayCommand<AiImageHistoryEntryVm> regenerateHistoryEntryCommand;
+        private RelayCommand<AiImageHistoryEntryVm> toggleFavoriteFromHistoryCommand;
+        private RelayCommand<AiImageHistoryEntryVm> saveFavoriteFromHistoryCommand;
+        private RelayCommand<AiImageHistoryEntryVm> cancelFavoriteNamingFromHistoryCommand;
+        private RelayCommand<AiImageHistoryEntryVm> deleteHistoryEntryCommand;
+        private RelayCommand clearAllHistoryAndFavoritesCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> applyFavoriteCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> regenerateFavoriteCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> beginRenameFavoriteCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> saveRenameFavoriteCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> cancelRenameFavoriteCommand;
+        private RelayCommand<AiImageFavoriteEntryVm> removeFavoriteCommand;
+        private RelayCommand historyPrevPageCommand;
         private RelayCommand historyNextPageCommand;
         private RelayCommand favoritePrevPageCommand;
-        private RelayCommand exportHistoryCommand;
+        private RelayCommand favoriteNextPageCommand;
         private RelayCommand<string> copyPromptCommand;
         private RelayCommand<string> copyNegativePromptCommand;
-        private RelayCommand copyPromptCommand2;
-        private RelayCommand pastePromptCommand;
+        private RelayCommand showFavoritesViewCommand;
+        private RelayCommand showHistoryViewCommand;
         private RelayCommand openHistoryPanelCommand;
-        private RelayCommand clearPromptCommand;
+        private RelayCommand closeHistoryPanelCommand;
         private readonly ObservableCollection<AiImageHistoryEntryVm> historyEntries = new ObservableCollection<AiImageHistoryEntryVm>();
         private readonly ObservableCollection<AiImageFavoriteEntryVm> favoriteEntries = new ObservableCollection<AiImageFavoriteEntryVm>();
         private readonly ObservableCollection<AiImageProviderOption> providerOptions = new ObservableCollection<AiImageProviderOption>();
         private ICollectionView historyView;
         private ICollectionView favoriteView;
-        private AiImageProviderOption selectedProviderOption;
+        private AiImageProviderOption selectedHistoryProviderFilter;
         private string searchText = string.Empty;
-        private bool showFavoritesOnly;
+        private bool historyExpanded;
         private bool favoritesViewSelected;
         private bool historyPanelVisible;
         /// <summary>
         /// Keys match regardless of case, so keys that differ only in case count as one entry.
         /// </summary>
-        private readonly HashSet<string> knownNanoKeys = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> favoritedHistoryIds = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Map lookups ignore case in the keys.
         /// </summary>
-        private readonly Dictionary<string, string> historyKeyMap = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> favoriteIdByHistoryId = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
         private bool isRefreshingFavorites;
         /// <summary>
         /// Paging starts at page 1, not 0, with 20 entries per page. The favorites paging below
@@ -177,12 +177,12 @@ namespace LordaFen.ViewModels
         private int favoritePageSize = 20;
         private bool favoriteHasNextPage;
         private int? selectedHistoryIndex;
-        private RelayCommand loadMoreCommand;
+        private RelayCommand openPromptCommunityCommand;
         private bool isInitializing;
-        private int retryCount;
-        private string errorMessage;
-        private string statusMessage;
-        private RelayCommand cancelAllCommand;
+        private int reuseExpectedCount;
+        private string reuseProviderKey;
+        private string reuseTemplateName;
+        private RelayCommand markReuseTemplateChangedCommand;
         /// <summary>
         /// requestLoginAction is optional and is handed to ConfigureLoginRequest as given,
         /// including null.
@@ -196,13 +196,13 @@ namespace LordaFen.ViewModels
             dispatcher = Dispatcher.CurrentDispatcher;
             generateCommand = new RelayCommand(new System.Action(RunStartupAsync), new System.Func<bool>(CanGenerate));
             clearHistoryCommand = new RelayCommand(new System.Action(ResetAiImageState));
-            cancelStartupCommand = new RelayCommand(new System.Action(ResetPromptDefaults));
+            prefillExampleCommand = new RelayCommand(new System.Action(ResetPromptDefaults));
             selectQwenSizeCommand = new RelayCommand<LordaFen.Common.Models.AiImageSizeOption>(new System.Action<LordaFen.Common.Models.AiImageSizeOption>(this.SelectQwenSize));
             selectJimengSizeCommand = new RelayCommand<LordaFen.Common.Models.AiImageSizeOption>(new System.Action<LordaFen.Common.Models.AiImageSizeOption>(this.SelectJimengSize));
             selectApiVersionCommand = new RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption>(new System.Action<LordaFen.Common.Models.AiImageApiVersionOption>(this.SelectJimengVersion));
             selectNanoModelCommand = new RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption>(new System.Action<LordaFen.Common.Models.AiImageApiVersionOption>(this.SelectNanoModel));
             // The prepare command stays disabled until HasLoginRequestedHandlers returns true.
-            prepareCommand = new RelayCommand(new System.Action(RaiseLoginRequested), new System.Func<bool>(HasLoginRequestedHandlers));
+            requestLoginCommand = new RelayCommand(new System.Action(RaiseLoginRequested), new System.Func<bool>(HasLoginRequestedHandlers));
             submitNanoCommand = new RelayCommand(new System.Action(GenerateNanoImages), new System.Func<bool>(this.CanGenerateNano));
             addNanoUploadCommand = new RelayCommand(new System.Action(PickNanoFiles), new System.Func<bool>(this.CanGenerateJimeng));
             addNanoCdrCommand = new RelayCommand(new System.Action(ImportSelectedBitmapsWithContext), new System.Func<bool>(this.CanGenerateJimeng));
@@ -424,19 +424,19 @@ namespace LordaFen.ViewModels
         public bool HasGptSelectedImages => gptSelectedImages.Count > 0;
 
         /// <summary>
-        /// This property is backed by gptModelLabel. IsGptResolutionRowEnabled and
+        /// This property is backed by gptSelectedSize. IsGptResolutionRowEnabled and
         /// IsGptAutoRatioHintVisible are computed from that field, so any change to it must also
         /// raise their change notifications, or the resolution row and the auto-ratio hint go
         /// stale.
         /// </summary>
         public string GptSelectedSize
         {
-            get => gptModelLabel;
+            get => gptSelectedSize;
             set
             {
-                if (gptModelLabel != value)
+                if (gptSelectedSize != value)
                 {
-                    gptModelLabel = value;
+                    gptSelectedSize = value;
                     RaisePropertyChanged(StringTable.Get(-533156286));
                     RaisePropertyChanged(StringTable.Get(-533161109));
                     RaisePropertyChanged(StringTable.Get(-533161141));
@@ -518,12 +518,12 @@ namespace LordaFen.ViewModels
 
         public string GptSelectedResolution
         {
-            get => gptCardTitle;
+            get => gptResolution;
             set
             {
-                if (gptCardTitle != value)
+                if (gptResolution != value)
                 {
-                    gptCardTitle = value;
+                    gptResolution = value;
                     RaisePropertyChanged(StringTable.Get(-533161296));
                 }
             }
@@ -551,11 +551,11 @@ namespace LordaFen.ViewModels
         public bool IsGptExtendedVisible => GptImageCatalog.IsV25ExtendedModel(SelectedGptModel?.Key);
 
         /// <summary>
-        /// Ignores case. gptModelLabel starts at the same table entry as this comparison, so a new
+        /// Ignores case. gptSelectedSize starts at the same table entry as this comparison, so a new
         /// instance shows the row disabled and the auto-ratio hint visible until a different size
         /// is set.
         /// </summary>
-        public bool IsGptResolutionRowEnabled => !string.Equals(gptModelLabel, StringTable.Get(-533169873), StringComparison.OrdinalIgnoreCase);
+        public bool IsGptResolutionRowEnabled => !string.Equals(gptSelectedSize, StringTable.Get(-533169873), StringComparison.OrdinalIgnoreCase);
 
         public bool IsGptAutoRatioHintVisible => !IsGptResolutionRowEnabled;
 
