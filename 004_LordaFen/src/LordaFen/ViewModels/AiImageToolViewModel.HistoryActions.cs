@@ -115,7 +115,7 @@ namespace LordaFen.ViewModels
         /// <summary>
         /// 确认后清空历史记录。
         /// </summary>
-        private void ExecuteCurrentMode()
+        private void ConfirmClearHistory()
         {
             ConfirmClearClosure a = new ConfirmClearClosure();
             a.owner = this;
@@ -138,7 +138,7 @@ namespace LordaFen.ViewModels
         /// <summary>
         /// 移除单条历史记录。
         /// </summary>
-        private void RunHistoryEntryAction(AiImageHistoryEntryVm a)
+        private void DeleteHistoryEntry(AiImageHistoryEntryVm a)
         {
             HistoryEntryActionContext b = new HistoryEntryActionContext();
             b.Owner = this;
@@ -186,7 +186,7 @@ namespace LordaFen.ViewModels
         /// <summary>
         /// 处理历史条目的收藏操作。
         /// </summary>
-        private void ResumeHistoryEntry(AiImageHistoryEntryVm a)
+        private void ToggleFavoriteFromHistory(AiImageHistoryEntryVm a)
         {
             FavoriteNamingContext b = new FavoriteNamingContext();
             b.Owner = this;
@@ -225,7 +225,7 @@ namespace LordaFen.ViewModels
         /// <summary>
         /// 清除收藏命名状态。
         /// </summary>
-        private void DeleteHistoryEntry(AiImageHistoryEntryVm a)
+        private void CancelFavoriteNamingFromHistory(AiImageHistoryEntryVm a)
         {
             FavoriteNamingReset b = new FavoriteNamingReset();
             b.Entry = a;
@@ -265,7 +265,7 @@ namespace LordaFen.ViewModels
             // ApplyProviderSnapshot.
             try { ClearReuseTemplate(); int b = 0; try { b = a.Dto?.ReferenceImageCount ?? 0; } catch { b = 0; } SetReuseTemplateContext(a.ProviderKey ?? a.Dto?.Snapshot?.ProviderKey ?? SelectedProviderKey, b, a.DisplayName); } catch { }
             ApplySnapshot(a.Dto.Snapshot, null);
-            RunOnUiThread(CloseHistoryPanelAfterRegenerate);
+            RunOnUiThread(CloseHistoryPanelAfterFavoriteApply);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace LordaFen.ViewModels
         {
             if (a == null) return;
             if (!a.CanRegenerate) { ShowToastForError("收藏参数不完整，无法再生成。", true); return; }
-            ApplySnapshot(a.Dto.Snapshot, null); SubmitCurrentGeneration(); RunOnUiThread(CloseHistoryPanelAfterDelete);
+            ApplySnapshot(a.Dto.Snapshot, null); SubmitCurrentGeneration(); RunOnUiThread(CloseHistoryPanelAfterFavoriteRegenerate);
         }
 
         /// <summary>

@@ -20,11 +20,11 @@ namespace LordaFen.ViewModels
         {
             applyHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(ReuseHistoryEntry, e => e != null);
             regenerateHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(RegenerateHistoryEntry, e => e != null);
-            toggleFavoriteFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(ResumeHistoryEntry, e => e != null);
+            toggleFavoriteFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(ToggleFavoriteFromHistory, e => e != null);
             saveFavoriteFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(SaveFavoriteDraftName, e => e != null);
-            cancelFavoriteNamingFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(DeleteHistoryEntry, e => e != null);
-            deleteHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(RunHistoryEntryAction, e => e != null);
-            clearAllHistoryAndFavoritesCommand = new RelayCommand(ExecuteCurrentMode);
+            cancelFavoriteNamingFromHistoryCommand = new RelayCommand<AiImageHistoryEntryVm>(CancelFavoriteNamingFromHistory, e => e != null);
+            deleteHistoryEntryCommand = new RelayCommand<AiImageHistoryEntryVm>(DeleteHistoryEntry, e => e != null);
+            clearAllHistoryAndFavoritesCommand = new RelayCommand(ConfirmClearHistory);
 
             applyFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(ReuseFavoriteEntry, e => e != null);
             regenerateFavoriteCommand = new RelayCommand<AiImageFavoriteEntryVm>(RegenerateFavoriteEntry, e => e != null);
@@ -38,8 +38,8 @@ namespace LordaFen.ViewModels
             favoritePrevPageCommand = new RelayCommand(GoToPreviousFavoritePage, CanGoToPreviousFavoritePage);
             favoriteNextPageCommand = new RelayCommand(GoToNextFavoritePage, CanGoToNextFavoritePage);
 
-            copyPromptCommand = new RelayCommand<string>(ShowFavoriteNotice, s => !string.IsNullOrWhiteSpace(s));
-            copyNegativePromptCommand = new RelayCommand<string>(ShowHistoryNotice, s => !string.IsNullOrWhiteSpace(s));
+            copyPromptCommand = new RelayCommand<string>(CopyPrompt, s => !string.IsNullOrWhiteSpace(s));
+            copyNegativePromptCommand = new RelayCommand<string>(CopyNegativePrompt, s => !string.IsNullOrWhiteSpace(s));
 
             showFavoritesViewCommand = new RelayCommand(ShowFavoritesView);
             showHistoryViewCommand = new RelayCommand(HideFavoritesView);

@@ -508,17 +508,17 @@ namespace LordaFen.ViewModels
 
         private bool CanRemoveNanoImage(NanoSelectedImageItem item)
         {
-            return CanGenerateJimeng();
+            return CanEditNanoImages();
         }
 
         private bool CanRemoveJimeng45Image(NanoSelectedImageItem item)
         {
-            return CanGenerateGpt();
+            return CanEditJimengImages();
         }
 
         private bool CanRemoveOtherImage(NanoSelectedImageItem item)
         {
-            return CanClearNanoImages();
+            return CanEditGptImages();
         }
 
         private void AddNanoImageFromCdr(string path, CdrShapeInfo shape)
@@ -652,12 +652,12 @@ namespace LordaFen.ViewModels
             IsHistoryPanelVisible = false;
         }
 
-        private void CloseHistoryPanelAfterRegenerate()
+        private void CloseHistoryPanelAfterFavoriteApply()
         {
             IsHistoryPanelVisible = false;
         }
 
-        private void CloseHistoryPanelAfterDelete()
+        private void CloseHistoryPanelAfterFavoriteRegenerate()
         {
             IsHistoryPanelVisible = false;
         }

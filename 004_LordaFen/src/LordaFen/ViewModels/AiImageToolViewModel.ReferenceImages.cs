@@ -158,7 +158,7 @@ namespace LordaFen.ViewModels
             }
         }
 
-        private bool CanGenerateJimeng()
+        private bool CanEditNanoImages()
         {
             return true;
         }
@@ -168,12 +168,12 @@ namespace LordaFen.ViewModels
             return true;
         }
 
-        private bool CanGenerateGpt()
+        private bool CanEditJimengImages()
         {
             return true;
         }
 
-        private bool CanClearImages()
+        private bool CanGenerateJimeng()
         {
             return true;
         }
@@ -392,12 +392,12 @@ namespace LordaFen.ViewModels
             jimengSelectedImages.Remove(item);
         }
 
-        private bool CanClearNanoImages()
+        private bool CanEditGptImages()
         {
             return true;
         }
 
-        private bool CanClearGptImages()
+        private bool CanGenerateGpt()
         {
             return true;
         }

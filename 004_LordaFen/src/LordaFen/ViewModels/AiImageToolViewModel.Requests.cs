@@ -160,12 +160,12 @@ namespace LordaFen.ViewModels
             requestLoginCommand.RaiseCanExecuteChanged();
         }
 
-        private void ShowFavoriteNotice(string prompt)
+        private void CopyPrompt(string prompt)
         {
             CopyText(prompt, "提示词已复制");
         }
 
-        private void ShowHistoryNotice(string negativePrompt)
+        private void CopyNegativePrompt(string negativePrompt)
         {
             CopyText(negativePrompt, "反向提示词已复制");
         }
