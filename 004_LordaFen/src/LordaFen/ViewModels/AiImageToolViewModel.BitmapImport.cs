@@ -173,17 +173,17 @@ namespace LordaFen.ViewModels
 
         private sealed partial class DraftValues
         {
-            private string firstValue;
+            private string modelKey;
 
-            private string secondValue;
+            private string modelName;
 
             private string sizeText;
 
-            private string fourthValue;
+            private string quality;
 
-            private string fifthValue;
+            private string ratio;
 
-            private string sixthValue;
+            private string style;
 
             private string background;
 
@@ -191,24 +191,24 @@ namespace LordaFen.ViewModels
             /// Each draft value is read and written through a pair of overloads: calling with no
             /// argument returns it, and calling with a string sets it.
             /// </summary>
-            public string FirstDraft()
+            public string ModelKey()
             {
-                return firstValue;
+                return modelKey;
             }
 
-            public void FirstDraft(string value)
+            public void ModelKey(string value)
             {
-                firstValue = value;
+                modelKey = value;
             }
 
-            public string SecondDraft()
+            public string ModelName()
             {
-                return secondValue;
+                return modelName;
             }
 
-            public void SecondDraft(string value)
+            public void ModelName(string value)
             {
-                secondValue = value;
+                modelName = value;
             }
         }
 

@@ -31,38 +31,38 @@ namespace LordaFen.ViewModels
         {
             public string Prompt
             {
-                get { return draftTitle; }
-                set { draftTitle = value; }
+                get { return draftPrompt; }
+                set { draftPrompt = value; }
             }
 
             public string GetNegativePrompt()
             {
-                return draftPrompt;
+                return draftNegativePrompt;
             }
 
             public void SetNegativePrompt(string value)
             {
-                draftPrompt = value;
+                draftNegativePrompt = value;
             }
 
             public string GetSecondaryText()
             {
-                return draftNegativePrompt;
+                return draftSecondaryText;
             }
 
             public void SetSecondaryText(string value)
             {
-                draftNegativePrompt = value;
+                draftSecondaryText = value;
             }
 
             public List<string> GetReferenceNames()
             {
-                return draftImages;
+                return draftReferenceNames;
             }
 
             public void SetReferenceNames(List<string> value)
             {
-                draftImages = value;
+                draftReferenceNames = value;
             }
         }
 

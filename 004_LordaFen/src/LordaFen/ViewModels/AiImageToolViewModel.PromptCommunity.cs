@@ -27,8 +27,8 @@ namespace LordaFen.ViewModels
                 return;
             }
 
-            snapshot.ModelKey = state.FirstDraft() ?? string.Empty;
-            snapshot.ModelName = state.SecondDraft() ?? string.Empty;
+            snapshot.ModelKey = state.ModelKey() ?? string.Empty;
+            snapshot.ModelName = state.ModelName() ?? string.Empty;
             snapshot.SizeValue = state.Size() ?? string.Empty;
             snapshot.SizeLabel = state.Quality() ?? string.Empty;
             // Resolution is kept only for the extended model. Otherwise it is cleared, even if it

@@ -111,12 +111,12 @@ namespace LordaFen.ViewModels
 
         public string AiImagePrompt
         {
-            get { return nanoPromptText; }
+            get { return aiImagePrompt; }
             set
             {
-                if (nanoPromptText != value)
+                if (aiImagePrompt != value)
                 {
-                    nanoPromptText = value;
+                    aiImagePrompt = value;
                     RaisePropertyChanged(nameof(AiImagePrompt));
                 }
             }
@@ -124,12 +124,12 @@ namespace LordaFen.ViewModels
 
         public string AiImageNegativePrompt
         {
-            get { return gptPromptText; }
+            get { return aiImageNegativePrompt; }
             set
             {
-                if (gptPromptText != value)
+                if (aiImageNegativePrompt != value)
                 {
-                    gptPromptText = value;
+                    aiImageNegativePrompt = value;
                     RaisePropertyChanged(nameof(AiImageNegativePrompt));
                 }
             }

@@ -554,8 +554,8 @@ namespace LordaFen.ViewModels
         {
             var model = SelectedGptModel;
             var draft = new DraftValues();
-            draft.FirstDraft(model?.Key ?? StringTable.bgg(-533170163));
-            draft.SecondDraft(model?.Label ?? StringTable.bgg(-533169949));
+            draft.ModelKey(model?.Key ?? StringTable.bgg(-533170163));
+            draft.ModelName(model?.Label ?? StringTable.bgg(-533169949));
             draft.Size(string.IsNullOrWhiteSpace(gptSelectedSize) ? StringTable.bgg(-533169873) : gptSelectedSize);
             draft.Quality(selectedGptSize?.Label ?? string.Empty);
             draft.Ratio(gptResolution);
@@ -592,7 +592,7 @@ namespace LordaFen.ViewModels
                 var builder = new StringBuilder(StringTable.bgg(-533159882));
                 builder.Append(prompt?.Trim() ?? string.Empty);
                 builder.Append('|');
-                builder.Append(settings?.FirstDraft() ?? string.Empty);
+                builder.Append(settings?.ModelKey() ?? string.Empty);
                 builder.Append('|');
                 builder.Append(settings?.ComputeAspectRatio() ?? string.Empty);
                 builder.Append('|');

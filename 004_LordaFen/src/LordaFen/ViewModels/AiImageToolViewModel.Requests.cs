@@ -419,7 +419,7 @@ namespace LordaFen.ViewModels
                 List<string> urls = await UploadReferencesAsync(images.Where(IsNanoReferenceItem).ToList(), GetImageSizeForCount(images.Count));
                 var payload = new
                 {
-                    model = request.FirstDraft(),
+                    model = request.ModelKey(),
                     prompt,
                     size = request.Size(),
                     quality = request.Style(),

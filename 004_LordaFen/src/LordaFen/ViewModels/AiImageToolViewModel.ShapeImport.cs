@@ -40,32 +40,32 @@ namespace LordaFen.ViewModels
 
             public string Quality()
             {
-                return fourthValue;
+                return quality;
             }
 
             public void Quality(string value)
             {
-                fourthValue = value;
+                quality = value;
             }
 
             public string Ratio()
             {
-                return fifthValue;
+                return ratio;
             }
 
             public void Ratio(string value)
             {
-                fifthValue = value;
+                ratio = value;
             }
 
             public string Style()
             {
-                return sixthValue;
+                return style;
             }
 
             public void Style(string value)
             {
-                sixthValue = value;
+                style = value;
             }
 
             public string Background
@@ -76,16 +76,16 @@ namespace LordaFen.ViewModels
 
             public bool IsV25Model()
             {
-                return GptImageCatalog.IsV25Model(FirstDraft());
+                return GptImageCatalog.IsV25Model(ModelKey());
             }
 
             public bool IsV25ExtendedModel()
             {
-                return GptImageCatalog.IsV25ExtendedModel(FirstDraft());
+                return GptImageCatalog.IsV25ExtendedModel(ModelKey());
             }
 
             /// <summary>
-            /// The result depends on whether the first draft names an extended model as well as on
+            /// The result depends on whether the model key names an extended model as well as on
             /// the size and ratio.
             /// </summary>
             public string ComputeAspectRatio()
@@ -95,7 +95,7 @@ namespace LordaFen.ViewModels
 
             public string ResolveEndpointUrl()
             {
-                return GptImageCatalog.ResolveEndpoint(FirstDraft());
+                return GptImageCatalog.ResolveEndpoint(ModelKey());
             }
         }
 
@@ -527,10 +527,10 @@ namespace LordaFen.ViewModels
 
         private sealed partial class DraftState
         {
-            private string draftTitle;
             private string draftPrompt;
             private string draftNegativePrompt;
-            private List<string> draftImages;
+            private string draftSecondaryText;
+            private List<string> draftReferenceNames;
         }
     }
 }

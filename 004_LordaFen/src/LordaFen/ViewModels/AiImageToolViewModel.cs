@@ -42,8 +42,8 @@ namespace LordaFen.ViewModels
         private readonly RelayCommand<AiImageProviderOption> selectProviderCommand;
         private readonly Dispatcher dispatcher;
         private Action loginAction;
-        private string nanoPromptText = string.Empty;
-        private string gptPromptText = string.Empty;
+        private string aiImagePrompt = string.Empty;
+        private string aiImageNegativePrompt = string.Empty;
         private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> qwenSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
         private ObservableCollection<LordaFen.Common.Models.AiImageSizeOption> jimengSizeOptions = new ObservableCollection<LordaFen.Common.Models.AiImageSizeOption>();
         private ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption> nanoModelOptions = new ObservableCollection<LordaFen.Common.Models.AiImageApiVersionOption>();
