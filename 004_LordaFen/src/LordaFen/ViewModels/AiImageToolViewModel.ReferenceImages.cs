@@ -200,13 +200,12 @@ namespace LordaFen.ViewModels
                 dialog.Title = StringTable.bgg(-533156018);
                 dialog.Multiselect = true;
                 dialog.Filter = StringTable.bgg(-533156049);
-                var picker = dialog;
-                if (picker.ShowDialog() != true)
+                if (dialog.ShowDialog() != true)
                 {
                     return;
                 }
 
-                AddJimeng45ImagesFromFilePaths(picker.FileNames);
+                AddJimeng45ImagesFromFilePaths(dialog.FileNames);
             }
             catch (Exception ex)
             {
@@ -294,13 +293,12 @@ namespace LordaFen.ViewModels
                 dialog.Title = StringTable.bgg(-533156018);
                 dialog.Multiselect = true;
                 dialog.Filter = StringTable.bgg(-533156049);
-                var picker = dialog;
-                if (picker.ShowDialog() != true)
+                if (dialog.ShowDialog() != true)
                 {
                     return;
                 }
 
-                AddNanoImagesFromFilePaths(picker.FileNames);
+                AddNanoImagesFromFilePaths(dialog.FileNames);
             }
             catch (Exception ex)
             {
@@ -415,13 +413,12 @@ namespace LordaFen.ViewModels
                 dialog.Title = StringTable.bgg(-533156018);
                 dialog.Multiselect = true;
                 dialog.Filter = StringTable.bgg(-533156049);
-                var picker = dialog;
-                if (picker.ShowDialog() != true)
+                if (dialog.ShowDialog() != true)
                 {
                     return;
                 }
 
-                AddGptImagesFromFilePaths(picker.FileNames);
+                AddGptImagesFromFilePaths(dialog.FileNames);
             }
             catch (Exception ex)
             {
@@ -559,16 +556,15 @@ namespace LordaFen.ViewModels
             draft.Size(string.IsNullOrWhiteSpace(gptSelectedSize) ? StringTable.bgg(-533169873) : gptSelectedSize);
             draft.Quality(selectedGptSize?.Label ?? string.Empty);
             draft.Ratio(gptResolution);
-            var request = draft;
             // Style and Background are set only for models that pass IsV25ExtendedModel. Otherwise
             // they keep whatever DraftValues starts with.
-            if (request.IsV25ExtendedModel())
+            if (draft.IsV25ExtendedModel())
             {
-                request.Style(selectedGptQuality?.Value);
-                request.Background = string.IsNullOrWhiteSpace(gptBackground) ? StringTable.bgg(-533169873) : gptBackground;
+                draft.Style(selectedGptQuality?.Value);
+                draft.Background = string.IsNullOrWhiteSpace(gptBackground) ? StringTable.bgg(-533169873) : gptBackground;
             }
 
-            return request;
+            return draft;
         }
 
         /// <summary>

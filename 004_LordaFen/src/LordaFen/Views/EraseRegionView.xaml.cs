@@ -634,14 +634,13 @@ namespace LordaFen.Views
             dialog.Title = StringTable.bgg(-533096370);
             dialog.SetFilterOrNone(StringTable.bgg(-533096385));
             dialog.FileName = BuildMaskFileName();
-            SaveFileDialog saveDialog = dialog;
-            if (saveDialog.ShowDialog() != true)
+            if (dialog.ShowDialog() != true)
             {
                 return;
             }
             try
             {
-                SaveMaskToFile(saveDialog.FileName);
+                SaveMaskToFile(dialog.FileName);
             }
             catch (Exception ex)
             {
@@ -849,12 +848,11 @@ namespace LordaFen.Views
             visualBrush.Stretch = Stretch.Fill;
             visualBrush.AlignmentX = AlignmentX.Left;
             visualBrush.AlignmentY = AlignmentY.Top;
-            VisualBrush brush = visualBrush;
             var visual = new DrawingVisual();
             using (DrawingContext context = visual.RenderOpen())
             {
                 context.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, width, height));
-                context.DrawRectangle(brush, null, new Rect(0, 0, width, height));
+                context.DrawRectangle(visualBrush, null, new Rect(0, 0, width, height));
             }
             var target = new RenderTargetBitmap(width, height, dpi, dpi
             , System.Windows.Media.PixelFormats.Pbgra32);
