@@ -88,16 +88,16 @@ internal static class BridgeHintPresenter
             return;
         }
 
-        if (!HostWindowBridge.TryGetWindowScreenRect(hostHandle, out HostWindowBridge.HostBounds rect))
+        if (!HostWindowBridge.GetWindowRect(hostHandle, out HostWindowBridge.HostBounds rect))
         {
             return;
         }
 
-        DpiHelper.DpiScale scale = DpiHelper.FromVisual(window);
+        DpiHelper.DpiScale scale = DpiHelper.GetDpiScale(window);
         // The host rectangle is in device pixels and WPF uses DIPs, so divide by the DPI scale. A
         // near-zero scale falls back to 1 to avoid dividing by zero.
-        double scaleX = Math.Abs(scale.DpiScaleX) < 0.001 ? 1 : scale.DpiScaleX;
-        double scaleY = Math.Abs(scale.DpiScaleY) < 0.001 ? 1 : scale.DpiScaleY;
+        double scaleX = Math.Abs(scale.ScaleX) < 0.001 ? 1 : scale.ScaleX;
+        double scaleY = Math.Abs(scale.ScaleY) < 0.001 ? 1 : scale.ScaleY;
         double rectLeft = rect.Left / scaleX;
         double rectTop = rect.Top / scaleY;
         double rectWidth = (rect.Right - rect.Left) / scaleX;

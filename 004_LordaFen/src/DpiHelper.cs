@@ -10,21 +10,15 @@ internal static class DpiHelper
     {
         public DpiScale(double x, double y)
         {
-            X = x;
-            Y = y;
+            ScaleX = x;
+            ScaleY = y;
         }
 
-        public double X { get; }
-        public double Y { get; }
-        public double ScaleX => X;
-        public double ScaleY => Y;
-        public double DpiScaleX => X;
-        public double DpiScaleY => Y;
-        public double UnitToPxX => X;
-        public double UnitToPxY => Y;
+        public double ScaleX { get; }
+        public double ScaleY { get; }
     }
 
-    public static DpiScale FromVisual(Visual visual)
+    public static DpiScale GetDpiScale(Visual visual)
     {
         PresentationSource source = visual == null ? null : PresentationSource.FromVisual(visual);
         if (source?.CompositionTarget == null)
@@ -34,14 +28,4 @@ internal static class DpiHelper
         Matrix m = source.CompositionTarget.TransformToDevice;
         return new DpiScale(m.M11, m.M22);
     }
-
-    public static DpiScale GetDpiScale(Window window) => FromVisual(window);
-
-    public static DpiScale GetScale(Window window) => FromVisual(window);
-
-    public static DpiScale GetDpi(Window window) => FromVisual(window);
-
-    public static DpiScale GetDevicePerDipScale(Window window) => FromVisual(window);
-
-    public static DpiScale GetForWindow(Window window) => FromVisual(window);
 }

@@ -93,9 +93,9 @@ internal static class WindowPlacement
             if (hostHwnd != IntPtr.Zero && HostWindowBridge.GetWindowRect(hostHwnd, out HostWindowBridge.HostBounds hostRect)
                 && hostRect.Right > hostRect.Left && hostRect.Bottom > hostRect.Top)
             {
-                var dpiScale = DpiHelper.GetDevicePerDipScale(window);
-                double scaleX = Math.Abs(dpiScale.X) < 0.001 ? 1 : dpiScale.X;
-                double scaleY = Math.Abs(dpiScale.Y) < 0.001 ? 1 : dpiScale.Y;
+                var dpiScale = DpiHelper.GetDpiScale(window);
+                double scaleX = Math.Abs(dpiScale.ScaleX) < 0.001 ? 1 : dpiScale.ScaleX;
+                double scaleY = Math.Abs(dpiScale.ScaleY) < 0.001 ? 1 : dpiScale.ScaleY;
                 Point safePosition = WindowCenterPolicy.Center(
                     new Rect(hostRect.Left / scaleX, hostRect.Top / scaleY,
                             (hostRect.Right - hostRect.Left) / scaleX,
@@ -141,9 +141,9 @@ internal static class WindowPlacement
             var screen = GetTargetScreen(hostHwnd);
             if (screen == null) return false;
 
-            var dpiScale = DpiHelper.GetDevicePerDipScale(window);
-            double scaleX = Math.Abs(dpiScale.X) < 0.001 ? 1 : dpiScale.X;
-            double scaleY = Math.Abs(dpiScale.Y) < 0.001 ? 1 : dpiScale.Y;
+            var dpiScale = DpiHelper.GetDpiScale(window);
+            double scaleX = Math.Abs(dpiScale.ScaleX) < 0.001 ? 1 : dpiScale.ScaleX;
+            double scaleY = Math.Abs(dpiScale.ScaleY) < 0.001 ? 1 : dpiScale.ScaleY;
             var working = screen.WorkingArea;
             var workingRect = new Rect(
                 working.Left / scaleX,

@@ -37,7 +37,7 @@ namespace LordaFen.Views
             try
             {
                 IntPtr owner = LordaFen.Common.CdrServiceLocator.GetCurrentHostHandle();
-                if (owner != IntPtr.Zero && HostWindowBridge.TryGetWindowBounds(owner, out var rect))
+                if (owner != IntPtr.Zero && HostWindowBridge.GetWindowRect(owner, out var rect))
                 {
                     var scale = DpiHelper.GetDpiScale(this);
                     // A scale near zero falls back to 1.0 so the division below cannot blow up.

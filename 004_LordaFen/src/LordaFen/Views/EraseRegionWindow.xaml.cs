@@ -116,10 +116,10 @@ namespace LordaFen.Views
             HostWindowBridge.HostBounds rect;
             if (hwnd != IntPtr.Zero && HostWindowBridge.GetWindowRect(hwnd, out rect))
             {
-                var scale = DpiHelper.GetDpi(this);
+                var scale = DpiHelper.GetDpiScale(this);
                 // A DPI scale near zero is treated as 1 to avoid dividing by zero.
-                var scaleX = Math.Abs(scale.DpiScaleX) < 0.001 ? 1.0 : scale.DpiScaleX;
-                var scaleY = Math.Abs(scale.DpiScaleY) < 0.001 ? 1.0 : scale.DpiScaleY;
+                var scaleX = Math.Abs(scale.ScaleX) < 0.001 ? 1.0 : scale.ScaleX;
+                var scaleY = Math.Abs(scale.ScaleY) < 0.001 ? 1.0 : scale.ScaleY;
                 // The host rectangle is divided by the DPI scale to convert it to WPF units. For
                 // example, a host edge at 1920 with scale 1.5 becomes 1280.
                 var hostLeft = rect.Left / scaleX;

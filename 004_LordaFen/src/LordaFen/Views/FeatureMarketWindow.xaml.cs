@@ -49,9 +49,9 @@ namespace LordaFen.Views
             var handle = CdrServiceLocator.Current?.GetHostWindowHandle() ?? IntPtr.Zero;
             if (HostWindowBridge.GetWindowRect(handle, out var rect))
             {
-                var dpi = DpiHelper.GetDpi(this);
-                var scaleX = Math.Abs(dpi.DpiScaleX) < 0.001 ? 1.0 : dpi.DpiScaleX;
-                var scaleY = Math.Abs(dpi.DpiScaleY) < 0.001 ? 1.0 : dpi.DpiScaleY;
+                var dpi = DpiHelper.GetDpiScale(this);
+                var scaleX = Math.Abs(dpi.ScaleX) < 0.001 ? 1.0 : dpi.ScaleX;
+                var scaleY = Math.Abs(dpi.ScaleY) < 0.001 ? 1.0 : dpi.ScaleY;
                 // Host centre in WPF units. For example, a host spanning 0 to 1920 at scale 1.5
                 // has its centre at 640. A 600-wide window then gets Left 340.
                 var cdrCenterX = (rect.Left + rect.Right) / 2.0 / scaleX;

@@ -274,10 +274,10 @@ namespace LordaFen.Views
                 HostWindowBridge.HostBounds hostRect;
                 if (host != IntPtr.Zero && HostWindowBridge.GetClientScreenRect(host, out hostRect))
                 {
-                    var dpi = DpiHelper.GetForWindow(this);
+                    var dpi = DpiHelper.GetDpiScale(this);
                     // A scale near zero is treated as 1 so the division never produces infinity.
-                    double dpiX = Math.Abs(dpi.X) < 0.001 ? 1.0 : dpi.X;
-                    double dpiY = Math.Abs(dpi.Y) < 0.001 ? 1.0 : dpi.Y;
+                    double dpiX = Math.Abs(dpi.ScaleX) < 0.001 ? 1.0 : dpi.ScaleX;
+                    double dpiY = Math.Abs(dpi.ScaleY) < 0.001 ? 1.0 : dpi.ScaleY;
                     double clientLeft = hostRect.Left / dpiX;
                     double clientTop = hostRect.Top / dpiY;
                     double clientWidth = (hostRect.Right - hostRect.Left) / dpiX;

@@ -264,9 +264,9 @@ namespace LordaFen.Views
                     HostWindowBridge.HostBounds hostRect;
                     if (HostWindowBridge.GetClientScreenRect(hostHandle, out hostRect))
                     {
-                        var dpi = DpiHelper.GetForWindow(this);
-                        double dpiX = Math.Abs(dpi.X) < 0.001 ? 1.0 : dpi.X;
-                        double dpiY = Math.Abs(dpi.Y) < 0.001 ? 1.0 : dpi.Y;
+                        var dpi = DpiHelper.GetDpiScale(this);
+                        double dpiX = Math.Abs(dpi.ScaleX) < 0.001 ? 1.0 : dpi.ScaleX;
+                        double dpiY = Math.Abs(dpi.ScaleY) < 0.001 ? 1.0 : dpi.ScaleY;
 
                         // Under SizeToContent="Height" the Height property is NaN. Before layout
                         // the height therefore falls back to 250, while the width falls back to

@@ -392,7 +392,7 @@ namespace LordaFen.Views
 
                     // Forces a layout pass so ActualWidth and ActualHeight hold the measured size.
                     UpdateLayout();
-                    if (HostWindowBridge.TryGetWindowBounds(hostHandle, out var hostRect))
+                    if (HostWindowBridge.GetWindowRect(hostHandle, out var hostRect))
                     {
                         var dpiScale = DpiHelper.GetDpiScale(this);
                         // Host bounds are in physical pixels while Left and Top are in DIP. A

@@ -76,15 +76,15 @@ namespace LordaFen.Views
                     // Forces layout so ActualWidth and ActualHeight reflect the content before
                     // they are used.
                     UpdateLayout();
-                    if (HostWindowBridge.TryGetWindowRect(ownerHandle, out HostWindowBridge.HostBounds ownerRect))
+                    if (HostWindowBridge.GetWindowRect(ownerHandle, out HostWindowBridge.HostBounds ownerRect))
                     {
-                        DpiHelper.DpiScale scale = DpiHelper.GetScale(this);
+                        DpiHelper.DpiScale scale = DpiHelper.GetDpiScale(this);
                         // Host bounds are in device pixels, while Left and Top are in
                         // device-independent units. A scale near zero is treated as 1 so it is
                         // never divided by. Example: a host 1920 px wide at scale 1.5 is 1280
                         // units wide, so a dialog 980 wide gets Left = host left + 150.
-                        double unitX = Math.Abs(scale.UnitToPxX) < 0.001 ? 1.0 : scale.UnitToPxX;
-                        double unitY = Math.Abs(scale.UnitToPxY) < 0.001 ? 1.0 : scale.UnitToPxY;
+                        double unitX = Math.Abs(scale.ScaleX) < 0.001 ? 1.0 : scale.ScaleX;
+                        double unitY = Math.Abs(scale.ScaleY) < 0.001 ? 1.0 : scale.ScaleY;
                         double width = ResolvePositiveSize(ActualWidth, Width, 980d);
                         double height = ResolvePositiveSize(ActualHeight, Height, 640d);
                         double ownerLeft = ownerRect.Left / unitX;

@@ -232,7 +232,7 @@ public partial class WaitWindow : Window
         try
         {
             IntPtr hostHandle = _hostHandle;
-            if (hostHandle != IntPtr.Zero && HostWindowBridge.TryGetWindowBounds(hostHandle, out HostWindowBridge.HostBounds bounds))
+            if (hostHandle != IntPtr.Zero && HostWindowBridge.GetWindowRect(hostHandle, out HostWindowBridge.HostBounds bounds))
             {
                 DpiHelper.DpiScale dpi = DpiHelper.GetDpiScale(this);
                 // A near-zero scale is treated as 1 to avoid dividing by zero.
