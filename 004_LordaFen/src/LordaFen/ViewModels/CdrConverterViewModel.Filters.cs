@@ -8,20 +8,20 @@ namespace LordaFen.ViewModels
     /// </summary>
     internal sealed partial class CdrConverterViewModel
     {
-        private bool MatchFilter0(CdrFileViewModel c) => true;
+        private bool MatchAll(CdrFileViewModel c) => true;
 
-        private bool MatchFilter1(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Ready;
+        private bool MatchReady(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Ready;
 
-        private bool MatchFilter2(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.WorkingProgress;
+        private bool MatchWorking(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.WorkingProgress;
 
-        private bool MatchFilter3(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Success;
+        private bool MatchSuccess(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Success;
 
-        private bool MatchFilter5(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Error;
+        private bool MatchError(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.Error;
 
-        private bool MatchFilter6(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.FileError;
+        private bool MatchFileError(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.FileError;
 
-        private bool MatchFilter7(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.DataExceedingLimit;
+        private bool MatchDataExceedingLimit(CdrFileViewModel c) => c.CdrFileCvtState == CvtState.DataExceedingLimit;
 
-        private bool MatchFilter8(CdrFileViewModel c) => c.IsChecked;
+        private bool MatchChecked(CdrFileViewModel c) => c.IsChecked;
     }
 }

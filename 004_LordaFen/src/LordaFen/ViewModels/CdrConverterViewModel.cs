@@ -306,15 +306,15 @@ namespace LordaFen.ViewModels
             // StartConvertFilesCommandExecute depends on isCvtedfilter staying at index 4.
             _filterFuncs = new List<Func<CdrFileViewModel, bool>>
             {
-                MatchFilter0,
-                MatchFilter1,
-                MatchFilter2,
-                MatchFilter3,
+                MatchAll,
+                MatchReady,
+                MatchWorking,
+                MatchSuccess,
                 isCvtedfilter,
-                MatchFilter5,
-                MatchFilter6,
-                MatchFilter7,
-                MatchFilter8
+                MatchError,
+                MatchFileError,
+                MatchDataExceedingLimit,
+                MatchChecked
             };
         }
 
