@@ -9,29 +9,29 @@ using LordaFen.Views;
 /// </summary>
 internal sealed partial class ViewRegistry
 {
-    private static UserControl CreatePanel01() => new FileManagerView();
+    private static UserControl CreateFileManagerView() => new FileManagerView();
 
-    private static UserControl CreatePanel02() => new FontPickerView();
+    private static UserControl CreateFontPickerView() => new FontPickerView();
 
-    private static UserControl CreatePanel03() => new IconSearchView();
+    private static UserControl CreateIconSearchView() => new IconSearchView();
 
-    private static UserControl CreatePanel04() => new BridgeSettingsView();
+    private static UserControl CreateBridgeSettingsView() => new BridgeSettingsView();
 
-    private static UserControl CreatePanel05() => new LayerDirectionView();
+    private static UserControl CreateLayerDirectionView() => new LayerDirectionView();
 
-    private static UserControl CreatePanel06() => new CdrCleanupView();
+    private static UserControl CreateCdrCleanupView() => new CdrCleanupView();
 
-    private static UserControl CreatePanel07() => new AnnotationView();
+    private static UserControl CreateAnnotationView() => new AnnotationView();
 
-    private static UserControl CreatePanel08() => new AiGenerateVectorView { DataContext = new AiGenerateVectorViewModel(null) };
+    private static UserControl CreateAiGenerateVectorView() => new AiGenerateVectorView { DataContext = new AiGenerateVectorViewModel(null) };
 
-    private static UserControl CreatePanel09() => new HighVersionView();
+    private static UserControl CreateHighVersionView() => new HighVersionView();
 
-    private static UserControl CreatePanel10() => new FileManagerView2();
+    private static UserControl CreateFileManagerView2() => new FileManagerView2();
 
-    private static UserControl CreatePanel11() => new ImageUpscaleToolsView();
+    private static UserControl CreateImageUpscaleToolsView() => new ImageUpscaleToolsView();
 
-    private static UserControl CreatePanel12() => new ExportView();
+    private static UserControl CreateExportView() => new ExportView();
 
-    private static UserControl CreatePanel13() => new MainHoldView();
+    private static UserControl CreateMainHoldView() => new MainHoldView();
 }

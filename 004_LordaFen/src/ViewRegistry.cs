@@ -17,19 +17,19 @@ internal sealed partial class ViewRegistry
         // it. Keys are FeatureManager's feature ids: a catalogue feature whose title or description
         // names the job of a panel or action keys it (high-definition export, split objects, the
         // online AI board); the others have catalogue entries, under these keys, titled after their jobs.
-        RegisterControl("Panel01", CreatePanel01);
-        RegisterControl("Panel02", CreatePanel02);
-        RegisterControl("Panel03", CreatePanel03);
-        RegisterControl("Panel04", CreatePanel04);
-        RegisterControl("Panel05", CreatePanel05);
-        RegisterControl("Panel06", CreatePanel06);
-        RegisterControl("Panel07", CreatePanel07);
-        RegisterControl("Panel08", CreatePanel08);
-        RegisterControl("Panel09", CreatePanel09);
-        RegisterControl("Panel10", CreatePanel10);
-        RegisterControl("Panel11", CreatePanel11);
-        RegisterControl("FrmAssCutAndExport", CreatePanel12);
-        RegisterControl("Panel13", CreatePanel13);
+        RegisterControl("Panel01", CreateFileManagerView);
+        RegisterControl("Panel02", CreateFontPickerView);
+        RegisterControl("Panel03", CreateIconSearchView);
+        RegisterControl("Panel04", CreateBridgeSettingsView);
+        RegisterControl("Panel05", CreateLayerDirectionView);
+        RegisterControl("Panel06", CreateCdrCleanupView);
+        RegisterControl("Panel07", CreateAnnotationView);
+        RegisterControl("Panel08", CreateAiGenerateVectorView);
+        RegisterControl("Panel09", CreateHighVersionView);
+        RegisterControl("Panel10", CreateFileManagerView2);
+        RegisterControl("Panel11", CreateImageUpscaleToolsView);
+        RegisterControl("FrmAssCutAndExport", CreateExportView);
+        RegisterControl("Panel13", CreateMainHoldView);
 
         RegisterAction("Export", ServiceCommands.RunExportAsync);
         RegisterAction("FirstCdrCheck", ServiceCommands.RunFirstCdrCheck);
