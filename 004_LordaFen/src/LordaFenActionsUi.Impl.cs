@@ -143,7 +143,7 @@ internal static class ServiceCommands
     }
 
     /// <summary>创意板。</summary>
-    public static void OpenCanvasBoard2()
+    public static void OpenCanvasBoard()
     {
         // Does nothing, without logging, when the services or navigation are null.
         AttachBridge.Services?.Navigation?.OpenCanvasBoard();

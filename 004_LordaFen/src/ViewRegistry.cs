@@ -37,7 +37,7 @@ internal sealed partial class ViewRegistry
         RegisterAction("NestingStatus", ServiceCommands.ShowNestingStatus);
         RegisterAction("ConvertDocument", ServiceCommands.ConvertDocumentAsync);
         RegisterAction("VectorizePro", ServiceCommands.RunVectorizeProAsync);
-        RegisterAction("FrmAiImageCollection", ServiceCommands.OpenCanvasBoard2);
+        RegisterAction("FrmAiImageCollection", ServiceCommands.OpenCanvasBoard);
         RegisterAction("WatermarkRemove", ServiceCommands.RunWatermarkRemoveAsync);
         RegisterAction("EraseRegion", ServiceCommands.RunEraseRegionAsync);
         RegisterAction("FrmSplitObjects", ServiceCommands.RunBreakPngAsync);
