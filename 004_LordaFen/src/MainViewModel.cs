@@ -152,9 +152,9 @@ internal sealed partial class MainViewModel : ViewModelBase
         PointsDialogController.Initialize();
     }
 
-    private void OnTaskCenterStateChanged(object a, PropertyChangedEventArgs b)
+    private void OnTaskCenterStateChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (string.IsNullOrWhiteSpace(b.PropertyName) || b.PropertyName == GetString(-533176201))
+        if (string.IsNullOrWhiteSpace(e.PropertyName) || e.PropertyName == GetString(-533176201))
         {
             RaisePropertyChanged(GetString(-533154339));
         }
@@ -185,7 +185,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         uiDispatcher.BeginInvoke(new Action(() => HandleNotice(message)));
     }
 
-    private void OpenTaskCenter(string a)
+    private void OpenTaskCenter(string taskId)
     {
         try
         {
@@ -218,9 +218,9 @@ internal sealed partial class MainViewModel : ViewModelBase
             }
 
             TaskCenterState.GetInstance().Attach();
-            if (!string.IsNullOrWhiteSpace(a))
+            if (!string.IsNullOrWhiteSpace(taskId))
             {
-                LordaFen.Common.ToolboxMessenger.Current.Send(new TextHolder(a));
+                LordaFen.Common.ToolboxMessenger.Current.Send(new TextHolder(taskId));
             }
         }
         catch
@@ -245,11 +245,11 @@ internal sealed partial class MainViewModel : ViewModelBase
         LoginOverlayCommand = new RelayCommand(new Action(OnLoginOverlay), false);
     }
 
-    private void OnToolBtnClicked(object a)
+    private void OnToolBtnClicked(object parameter)
     {
         try
         {
-            var option = a as NamespaceOption;
+            var option = parameter as NamespaceOption;
             if (option == null)
             {
                 return;
@@ -281,17 +281,17 @@ internal sealed partial class MainViewModel : ViewModelBase
         OnToolBtnClicked(option);
     }
 
-    private static bool HasOwnScrollHost(string a)
+    private static bool HasOwnScrollHost(string nameSpace)
     {
-        return a == GetString(-533154486) || a == GetString(-533154807) ||
-                    a == GetString(-533154603) || a == GetString(-533154417) ||
-                    a == GetString(-533154533) || a == GetString(-533154182) ||
-                    a == GetString(-533154193);
+        return nameSpace == GetString(-533154486) || nameSpace == GetString(-533154807) ||
+                    nameSpace == GetString(-533154603) || nameSpace == GetString(-533154417) ||
+                    nameSpace == GetString(-533154533) || nameSpace == GetString(-533154182) ||
+                    nameSpace == GetString(-533154193);
     }
 
-    private void Navigate(NamespaceOption a)
+    private void Navigate(NamespaceOption option)
     {
-        var nameSpace = a.NameSpace;
+        var nameSpace = option.NameSpace;
         if (currentNameSpace != nameSpace)
         {
             UseOuterMenuScrollViewer = !HasOwnScrollHost(nameSpace);
@@ -300,8 +300,8 @@ internal sealed partial class MainViewModel : ViewModelBase
             MenuViewVisibility = Visibility.Visible;
             currentNameSpace = nameSpace;
             SelectedMenuNameSpace = nameSpace;
-            currentRequiresLogin = a.IsEnabled;
-            UpdateLoginOverlay(a.Title);
+            currentRequiresLogin = option.IsEnabled;
+            UpdateLoginOverlay(option.Title);
             if (nameSpace == GetString(-533154486))
             {
                 TaskCenterState.GetInstance().Attach();
@@ -334,7 +334,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    private ContentControl CreateFallbackView(string a, string b)
+    private ContentControl CreateFallbackView(string nameSpace, string reason)
     {
         var panel = new System.Windows.Controls.StackPanel
         {
@@ -373,21 +373,21 @@ internal sealed partial class MainViewModel : ViewModelBase
         return new System.Windows.Controls.ContentControl { Content = panel };
     }
 
-    private System.Windows.Controls.ContentControl CreateMenuView(string a)
+    private System.Windows.Controls.ContentControl CreateMenuView(string nameSpace)
     {
         try
         {
-            if (a == null)
+            if (nameSpace == null)
             {
                 return null;
             }
 
-            if (a == GetString(-533154145) || a == GetString(-533154172) || a == GetString(-533153930))
+            if (nameSpace == GetString(-533154145) || nameSpace == GetString(-533154172) || nameSpace == GetString(-533153930))
             {
-                return CreateFallbackView(a, GetString(-533153945));
+                return CreateFallbackView(nameSpace, GetString(-533153945));
             }
 
-            if (a == GetString(-533194597))
+            if (nameSpace == GetString(-533194597))
             {
                 if (toolUnitHost == null)
                 {
@@ -396,7 +396,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return toolUnitHost;
             }
 
-            if (a == GetString(-533154807))
+            if (nameSpace == GetString(-533154807))
             {
                 if (imageAiToolboxView == null)
                 {
@@ -406,7 +406,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return imageAiToolboxView;
             }
 
-            if (a == GetString(-533154603))
+            if (nameSpace == GetString(-533154603))
             {
                 if (promptTemplateToolsView == null)
                 {
@@ -415,7 +415,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return promptTemplateToolsView;
             }
 
-            if (a == GetString(-533154417))
+            if (nameSpace == GetString(-533154417))
             {
                 if (aiChatView == null)
                 {
@@ -424,7 +424,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return aiChatView;
             }
 
-            if (a == GetString(-533154646))
+            if (nameSpace == GetString(-533154646))
             {
                 if (imageCommonToolsView == null)
                 {
@@ -433,7 +433,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return imageCommonToolsView;
             }
 
-            if (a == GetString(-533154437))
+            if (nameSpace == GetString(-533154437))
             {
                 if (imageUpscaleToolsView == null)
                 {
@@ -442,7 +442,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return imageUpscaleToolsView;
             }
 
-            if (a == GetString(-533154486))
+            if (nameSpace == GetString(-533154486))
             {
                 try
                 {
@@ -464,11 +464,11 @@ internal sealed partial class MainViewModel : ViewModelBase
                     catch
                     {
                     }
-                    return CreateFallbackView(a, ex.GetType().Name);
+                    return CreateFallbackView(nameSpace, ex.GetType().Name);
                 }
             }
 
-            if (a == GetString(-533154182))
+            if (nameSpace == GetString(-533154182))
             {
                 if (toolSettingsView == null)
                 {
@@ -477,7 +477,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return toolSettingsView;
             }
 
-            if (a == GetString(-533154533))
+            if (nameSpace == GetString(-533154533))
             {
                 if (quotationBookView == null)
                 {
@@ -486,7 +486,7 @@ internal sealed partial class MainViewModel : ViewModelBase
                 return quotationBookView;
             }
 
-            if (a == GetString(-533154193))
+            if (nameSpace == GetString(-533154193))
             {
                 if (userCenterView == null)
                 {
@@ -499,8 +499,8 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            SilverUtil.Logging.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), a, ex));
-            return CreateFallbackView(a, ex.Message);
+            SilverUtil.Logging.LocalLogger.Error(GetString(-533154911), string.Format(GetString(-533154028), nameSpace, ex));
+            return CreateFallbackView(nameSpace, ex.Message);
         }
     }
 
@@ -799,13 +799,13 @@ internal sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>应用用户会话快照。</summary>
-    private void ApplySession(UserSessionSnapshot a)
+    private void ApplySession(UserSessionSnapshot snapshot)
     {
-        if (a != null && a.IsLoggedIn)
+        if (snapshot != null && snapshot.IsLoggedIn)
         {
-            var nickname = string.IsNullOrWhiteSpace(a.Nickname) ? a.UserUid : a.Nickname;
+            var nickname = string.IsNullOrWhiteSpace(snapshot.Nickname) ? snapshot.UserUid : snapshot.Nickname;
             UserStatusText = nickname;
-            UserAvatarSource = CreateAvatarImage(a) ?? defaultAvatar;
+            UserAvatarSource = CreateAvatarImage(snapshot) ?? defaultAvatar;
         }
         else
         {
@@ -814,7 +814,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    private void OnSessionChanged(object a, System.EventArgs b)
+    private void OnSessionChanged(object sender, System.EventArgs e)
     {
         // 会话事件可能来自任意线程——统一切回 UI 线程刷新属性。
         if (Application.Current == null)
@@ -825,7 +825,7 @@ internal sealed partial class MainViewModel : ViewModelBase
         dispatcher.BeginInvoke(new Action(RefreshSessionState));
     }
 
-    private void OnLoginExpired(object a, System.EventArgs b)
+    private void OnLoginExpired(object sender, System.EventArgs e)
     {
         dispatcher.BeginInvoke(new Action(ShowLoginExpiredToast));
     }
@@ -871,11 +871,11 @@ internal sealed partial class MainViewModel : ViewModelBase
     /// <summary>
     /// 更新中间红色常驻横条文字，并根据当前状态判断是否显示横条。
     /// </summary>
-    private void UpdateLoginOverlay(string a)
+    private void UpdateLoginOverlay(string title)
     {
-        if (!string.IsNullOrWhiteSpace(a))
+        if (!string.IsNullOrWhiteSpace(title))
         {
-            LoginOverlayTitle = GetString(-533116572) + a;
+            LoginOverlayTitle = GetString(-533116572) + title;
         }
         IsLoginOverlayVisible = (currentRequiresLogin && !IsUserLoggedIn) ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -987,14 +987,14 @@ internal sealed partial class MainViewModel : ViewModelBase
     /// 把登录会话里的头像（优先 base64，其次 URL）复原成可显示的图片源；
     /// 解码失败时返回 null（调用方应回落到默认头像）。
     /// </summary>
-    private ImageSource CreateAvatarImage(UserSessionSnapshot a)
+    private ImageSource CreateAvatarImage(UserSessionSnapshot snapshot)
     {
         try
         {
             // base64 头像优先：本地可直接解码、无网络请求
-            if (!string.IsNullOrWhiteSpace(a?.AvatarBase64))
+            if (!string.IsNullOrWhiteSpace(snapshot?.AvatarBase64))
             {
-                var ms = new System.IO.MemoryStream(Convert.FromBase64String(a.AvatarBase64));
+                var ms = new System.IO.MemoryStream(Convert.FromBase64String(snapshot.AvatarBase64));
                 try
                 {
                     var img = new BitmapImage();
@@ -1008,12 +1008,12 @@ internal sealed partial class MainViewModel : ViewModelBase
                 finally { ms.Dispose(); }
             }
 
-            if (!string.IsNullOrWhiteSpace(a?.Avatar))
+            if (!string.IsNullOrWhiteSpace(snapshot?.Avatar))
             {
                 var img = new BitmapImage();
                 img.BeginInit();
                 img.CacheOption = BitmapCacheOption.OnLoad;
-                img.UriSource = new Uri(a.Avatar);
+                img.UriSource = new Uri(snapshot.Avatar);
                 img.EndInit();
                 return img;
             }
@@ -1026,14 +1026,14 @@ internal sealed partial class MainViewModel : ViewModelBase
         return null;
     }
 
-    private static ImageSource LoadImage(string a)
+    private static ImageSource LoadImage(string url)
     {
         try
         {
             var image = new System.Windows.Media.Imaging.BitmapImage();
             image.BeginInit();
             image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            image.UriSource = new System.Uri(a, System.UriKind.Absolute);
+            image.UriSource = new System.Uri(url, System.UriKind.Absolute);
             image.EndInit();
             image.Freeze();
             return image;
@@ -1046,18 +1046,18 @@ internal sealed partial class MainViewModel : ViewModelBase
         return null;
     }
 
-    private void OnTaskCenterRequested(ValueHolder a)
+    private void OnTaskCenterRequested(ValueHolder message)
     {
-        if (a == null) return;
-        OpenTaskCenter(a.GetValue());
+        if (message == null) return;
+        OpenTaskCenter(message.GetValue());
     }
 
     /// <summary>跨视图导航请求：按 NameSpace 解析为目标栏目并切换，等价于点击该栏目按钮。</summary>
-    private void OnNavigateRequested(NamespaceHolder a)
+    private void OnNavigateRequested(NamespaceHolder message)
     {
-        if (a != null)
+        if (message != null)
         {
-            NavigateByNameSpace(a.NameSpace);
+            NavigateByNameSpace(message.NameSpace);
         }
     }
 

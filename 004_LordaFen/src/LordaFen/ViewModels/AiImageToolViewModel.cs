@@ -254,7 +254,7 @@ namespace LordaFen.ViewModels
         /// and never notify on their own. Their names must be raised here on every change, or
         /// bindings keep showing the old count.
         /// </summary>
-        private void OnNanoImagesChanged(object a, NotifyCollectionChangedEventArgs b)
+        private void OnNanoImagesChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             RaisePropertyChanged(StringTable.Get(-533156600));
             RaisePropertyChanged(StringTable.Get(-533156370));
@@ -269,7 +269,7 @@ namespace LordaFen.ViewModels
         /// Same pattern as the Nano handler, for the Jimeng list and its computed count and flag
         /// properties.
         /// </summary>
-        private void OnJimengImagesChanged(object a, NotifyCollectionChangedEventArgs b)
+        private void OnJimengImagesChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             RaisePropertyChanged(StringTable.Get(-533160876));
             RaisePropertyChanged(StringTable.Get(-533160839));
@@ -282,7 +282,7 @@ namespace LordaFen.ViewModels
         /// Same pattern as the Nano handler, for the GPT list and its computed count and flag
         /// properties.
         /// </summary>
-        private void OnGptImagesChanged(object a, NotifyCollectionChangedEventArgs b)
+        private void OnGptImagesChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             RaisePropertyChanged(StringTable.Get(-533161347));
             RaisePropertyChanged(StringTable.Get(-533156447));
