@@ -135,10 +135,10 @@ namespace LordaFen.Views
         }
 
         private const string LOG_TAG = "CoraToolBoxView";
-        private const string KEY_184 = "logo theme={0} uri={1} width={2}";
-        private const string KEY_185 = "logo load failed theme=";
-        private const string KEY_186 = " uri=";
-        private const string KEY_187 = " error=";
+        private const string LOGO_LOADED_FORMAT = "logo theme={0} uri={1} width={2}";
+        private const string LOGO_LOAD_FAILED = "logo load failed theme=";
+        private const string URI_PART = " uri=";
+        private const string ERROR_PART = " error=";
 
         /// <summary>The home section of the toolbox (its tool units).</summary>
         public ToolUnitHost HomeTab => (DataContext as MainViewModel)?.HomeTab;
@@ -411,11 +411,11 @@ namespace LordaFen.Views
                 bmp.UriSource = new Uri(uri);
                 bmp.EndInit();
                 themeImage.Source = bmp;
-                LocalLogger.Info(LOG_TAG, string.Format(KEY_184, ThemeManager.Current, uri, bmp.PixelWidth), string.Empty, 0);
+                LocalLogger.Info(LOG_TAG, string.Format(LOGO_LOADED_FORMAT, ThemeManager.Current, uri, bmp.PixelWidth), string.Empty, 0);
             }
             catch (Exception ex)
             {
-                LocalLogger.Warn(LOG_TAG, KEY_185 + ThemeManager.Current.ToString() + KEY_186 + uri + KEY_187 + ex, string.Empty, 0);
+                LocalLogger.Warn(LOG_TAG, LOGO_LOAD_FAILED + ThemeManager.Current.ToString() + URI_PART + uri + ERROR_PART + ex, string.Empty, 0);
             }
         }
 
