@@ -437,7 +437,7 @@ namespace LordaFen.ViewModels
             return await TempFileUploader.UploadAsync(filePath, fileName, null, null);
         }
 
-        private async void ImportSelectedBitmapsWithContext()
+        private async void ImportSelectedBitmapsToNano()
         {
             Application cdrApplication = AttachBridge.CdrApplication;
             ICdrService cdrService = CdrServiceLocator.Current;

@@ -409,7 +409,7 @@ namespace LordaFen.ViewModels
             };
         }
 
-        private void ResetPromptDefaults()
+        private void PrefillExamplePrompts()
         {
             AiImagePrompt = "一辆成都现代有轨电车行驶在绿树成荫的道路上，彩灯点缀，清新明亮";
             AiImageNegativePrompt = "低分辨率，错误，最差质量，低质量，残缺，多余手指，比例不良";
@@ -496,7 +496,7 @@ namespace LordaFen.ViewModels
         }
 
         /// <summary>
-        /// Prompts are cleared to empty, not to the sample texts set by ResetPromptDefaults.
+        /// Prompts are cleared to empty, not to the sample texts set by PrefillExamplePrompts.
         /// Results, the error text and the reuse template are also cleared.
         /// </summary>
         private void ResetAiImageState()

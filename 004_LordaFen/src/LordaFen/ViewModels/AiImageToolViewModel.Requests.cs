@@ -218,7 +218,7 @@ namespace LordaFen.ViewModels
 
         /// <summary>Generate button: Jimeng 4.5 runs as a task with its reference images; every
         /// other provider generates directly and the image is placed in CorelDRAW.</summary>
-        private async void RunStartupAsync()
+        private async void RunGenerationAsync()
         {
             if (!HasAiPaintingFeature())
             {

@@ -237,7 +237,7 @@ namespace LordaFen.ViewModels
         /// shows a toast instead of throwing, because an async void method has no caller to catch
         /// an exception.
         /// </summary>
-        private async void ImportSelectedShapes()
+        private async void ImportSelectedBitmapsToJimeng()
         {
             Corel.Interop.VGCore.Application application = AttachBridge.CdrApplication;
             ICdrService cdrService = CdrServiceLocator.Current;

@@ -194,9 +194,9 @@ namespace LordaFen.ViewModels
             // thread, or work queued to this dispatcher will go to a thread without a message
             // loop.
             dispatcher = Dispatcher.CurrentDispatcher;
-            generateCommand = new RelayCommand(new System.Action(RunStartupAsync), new System.Func<bool>(CanGenerate));
+            generateCommand = new RelayCommand(new System.Action(RunGenerationAsync), new System.Func<bool>(CanGenerate));
             clearHistoryCommand = new RelayCommand(new System.Action(ResetAiImageState));
-            prefillExampleCommand = new RelayCommand(new System.Action(ResetPromptDefaults));
+            prefillExampleCommand = new RelayCommand(new System.Action(PrefillExamplePrompts));
             selectQwenSizeCommand = new RelayCommand<LordaFen.Common.Models.AiImageSizeOption>(new System.Action<LordaFen.Common.Models.AiImageSizeOption>(this.SelectQwenSize));
             selectJimengSizeCommand = new RelayCommand<LordaFen.Common.Models.AiImageSizeOption>(new System.Action<LordaFen.Common.Models.AiImageSizeOption>(this.SelectJimengSize));
             selectApiVersionCommand = new RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption>(new System.Action<LordaFen.Common.Models.AiImageApiVersionOption>(this.SelectJimengVersion));
@@ -205,12 +205,12 @@ namespace LordaFen.ViewModels
             requestLoginCommand = new RelayCommand(new System.Action(RaiseLoginRequested), new System.Func<bool>(HasLoginRequestedHandlers));
             submitNanoCommand = new RelayCommand(new System.Action(GenerateNanoImages), new System.Func<bool>(this.CanGenerateNano));
             addNanoUploadCommand = new RelayCommand(new System.Action(PickNanoFiles), new System.Func<bool>(this.CanEditNanoImages));
-            addNanoCdrCommand = new RelayCommand(new System.Action(ImportSelectedBitmapsWithContext), new System.Func<bool>(this.CanEditNanoImages));
+            addNanoCdrCommand = new RelayCommand(new System.Action(ImportSelectedBitmapsToNano), new System.Func<bool>(this.CanEditNanoImages));
             clearNanoCommand = new RelayCommand(new System.Action(ClearNanoSelection), new System.Func<bool>(this.CanEditNanoImages));
             removeNanoImageCommand = new RelayCommand<NanoSelectedImageItem>(new System.Action<NanoSelectedImageItem>(this.RemoveNanoImage), new System.Func<NanoSelectedImageItem, bool>(CanRemoveNanoImage));
             submitJimengCommand = new RelayCommand(new System.Action(GenerateJimengImages), new System.Func<bool>(CanGenerateJimeng));
             addJimengUploadCommand = new RelayCommand(new System.Action(PickJimengFiles), new System.Func<bool>(this.CanEditJimengImages));
-            addJimengCdrCommand = new RelayCommand(new System.Action(ImportSelectedShapes), new System.Func<bool>(this.CanEditJimengImages));
+            addJimengCdrCommand = new RelayCommand(new System.Action(ImportSelectedBitmapsToJimeng), new System.Func<bool>(this.CanEditJimengImages));
             clearJimengCommand = new RelayCommand(new System.Action(ClearJimengSelection), new System.Func<bool>(this.CanEditJimengImages));
             removeJimengImageCommand = new RelayCommand<NanoSelectedImageItem>(new System.Action<NanoSelectedImageItem>(this.RemoveJimengImage), new System.Func<NanoSelectedImageItem, bool>(CanRemoveJimeng45Image));
             submitGptCommand = new RelayCommand(new System.Action(ExecuteGptGenerate), new System.Func<bool>(CanGenerateGpt));
