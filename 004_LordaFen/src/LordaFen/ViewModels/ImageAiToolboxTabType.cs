@@ -7,6 +7,5 @@ public enum ImageAiToolboxTabType
 {
     AiImage,
     ImageEnhance,
-    InspirationLibrary,
-    Placeholder
+    InspirationLibrary
 }
