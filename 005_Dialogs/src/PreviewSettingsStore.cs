@@ -14,7 +14,6 @@ internal sealed class PreviewSettingsStore
 
     public static void SetZoomLevel(int interval, bool notifyChanged)
     {
-        int oldInterval = interval;
         // Clamps to 4 through 24, so 2 becomes 4 and 30 becomes 24.
         interval = interval < 4 ? 4 :
                    interval > 24 ? 24 : interval;
