@@ -201,7 +201,7 @@ namespace LordaFen.ViewModels
             selectJimengSizeCommand = new RelayCommand<LordaFen.Common.Models.AiImageSizeOption>(new System.Action<LordaFen.Common.Models.AiImageSizeOption>(this.SelectJimengSize));
             selectApiVersionCommand = new RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption>(new System.Action<LordaFen.Common.Models.AiImageApiVersionOption>(this.SelectJimengVersion));
             selectNanoModelCommand = new RelayCommand<LordaFen.Common.Models.AiImageApiVersionOption>(new System.Action<LordaFen.Common.Models.AiImageApiVersionOption>(this.SelectNanoModel));
-            // The prepare command stays disabled until HasLoginRequestedHandlers returns true.
+            // The login request command stays disabled until HasLoginRequestedHandlers returns true.
             requestLoginCommand = new RelayCommand(new System.Action(RaiseLoginRequested), new System.Func<bool>(HasLoginRequestedHandlers));
             submitNanoCommand = new RelayCommand(new System.Action(GenerateNanoImages), new System.Func<bool>(this.CanGenerateNano));
             addNanoUploadCommand = new RelayCommand(new System.Action(PickNanoFiles), new System.Func<bool>(this.CanEditNanoImages));
