@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -1419,21 +1420,8 @@ namespace LordaFen.Views
         }
         private bool IsSnapshotPath(string path)
         {
-            foreach (EditSnapshot snapshot in undoSnapshots)
-            {
-                if (snapshot != null && string.Equals(snapshot.imagePath, path, StringComparison.OrdinalIgnoreCase))
-                {
-                    return true;
-                }
-            }
-            foreach (EditSnapshot snapshot in redoSnapshots)
-            {
-                if (snapshot != null && string.Equals(snapshot.imagePath, path, StringComparison.OrdinalIgnoreCase))
-                {
-                    return true;
-                }
-            }
-            return false;
+            return undoSnapshots.Concat(redoSnapshots).Any(snapshot => snapshot != null
+                && string.Equals(snapshot.imagePath, path, StringComparison.OrdinalIgnoreCase));
         }
         private void DeleteTempFile(string path)
         {
