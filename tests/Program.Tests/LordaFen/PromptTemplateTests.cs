@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading.Tasks;
 using LordaFen.Services;
 using Newtonsoft.Json;
 using Xunit;
@@ -20,6 +22,16 @@ namespace Program.Tests.LordaFen
 			var summary = JsonConvert.DeserializeObject<PromptTemplateSummaryDto>("{\"templateId\":\"t1\",\"status\":" + status + "}");
 
 			Assert.Equal(expected, summary.Status);
+		}
+
+		/// <summary>The offline service starts with its first seeded templates as favorites.</summary>
+		[Fact]
+		public async Task FakeService_ListsItsDefaultFavorites()
+		{
+			var page = await new FakePromptCommunityService().GetTemplatesAsync(1, 20, true, null, null);
+
+			Assert.Equal(new[] { "Fake Prompt 01", "Fake Prompt 02", "Fake Prompt 03", "Fake Prompt 04" }, page.Items.Select(t => t.Title));
+			Assert.All(page.Items, t => Assert.True(t.IsCommunityFavorited));
 		}
 	}
 }

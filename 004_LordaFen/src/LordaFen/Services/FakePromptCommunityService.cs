@@ -26,10 +26,10 @@ namespace LordaFen.Services
             // exact ordinal equality.
             favoriteIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                /* drareria_i18n:skip */ "1_000_000_000_000_000_1",
-                /* drareria_i18n:skip */ "1_000_000_000_000_000_2",
-                /* drareria_i18n:skip */ "1_000_000_000_000_000_3",
-                /* drareria_i18n:skip */ "1_000_000_000_000_000_4"
+                /* drareria_i18n:skip */ "1_000_000_000_000_000_0_001",
+                /* drareria_i18n:skip */ "1_000_000_000_000_000_0_002",
+                /* drareria_i18n:skip */ "1_000_000_000_000_000_0_003",
+                /* drareria_i18n:skip */ "1_000_000_000_000_000_0_004"
             };
             // Ids in this set get a fixed disabled detail even without a seeded entry.
             communityFavoriteIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
