@@ -296,7 +296,7 @@ namespace LordaFen
 
         private static string BuildHoldVersionText()
         {
-            return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString();
+            return "{\"bridge\":\"" + Common.DrareriaVersion.Hold.ToString() + "\"}";
         }
 
         /// <summary>The theme name (as ThemeManager.CurrentName gives it) the shell's state reports while none was chosen.</summary>
