@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -36,7 +37,7 @@ namespace LordaFen.Behaviors
 
     /// <summary>
     /// Keyed by the full pack URI, so the light and dark variants of one key are cached as separate
-    /// entries. The cache is shared by all images, which frozen bitmaps allow.
+    /// entries. The cache is shared by all images, which frozen drawings allow.
     /// </summary>
     private static readonly Dictionary<string, ImageSource> Cache =
       new Dictionary<string, ImageSource>();
@@ -150,17 +151,19 @@ namespace LordaFen.Behaviors
 
       try
       {
-        BitmapImage bitmap = new BitmapImage();
-        bitmap.BeginInit();
-        // OnLoad reads the whole resource during EndInit. Freeze then makes the bitmap shareable
-        // across threads and cacheable.
-        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.UriSource = new Uri(uri);
-        bitmap.EndInit();
-        bitmap.Freeze();
+        // The icons are SVG files, which the bitmap decoder cannot read; they are drawn into a
+        // frozen DrawingImage, shareable across threads and cacheable.
+        ImageSource icon;
+        using (StreamReader reader = new StreamReader(Application.GetResourceStream(new Uri(uri)).Stream))
+        {
+          icon = SvgImageFactory.CreateImageSource(reader.ReadToEnd());
+        }
 
-        Cache[uri] = bitmap;
-        return bitmap;
+        if (icon != null)
+        {
+          Cache[uri] = icon;
+        }
+        return icon;
       }
       catch
       {
