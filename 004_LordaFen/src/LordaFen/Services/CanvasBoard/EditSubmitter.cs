@@ -84,8 +84,8 @@ namespace LordaFen.Services.CanvasBoard
                 string submitResponse = await SendAsync(spec.Endpoint, payload).ConfigureAwait(false);
                 EditResult submitted = responseOp.ParseResponse(submitResponse);
                 if (submitted.Kind == EditResultKind.InlineBytes || submitted.Kind == EditResultKind.Url) return submitted;
-                // Any kind other than Image or Url must be a RemoteTask with a task id, or there
-                // is nothing to poll.
+                // Any kind other than InlineBytes or Url must be a RemoteTask with a task id, or
+                // there is nothing to poll.
                 if (submitted.Kind != EditResultKind.RemoteTask || string.IsNullOrWhiteSpace(submitted.TaskId))
                     throw new InvalidOperationException(StringTable.bgg(-533197612) + request.OperationId + StringTable.bgg(-533197265));
                 return await PollUntilAsync(submitted.TaskId, spec, jobOp).ConfigureAwait(false);
@@ -99,8 +99,8 @@ namespace LordaFen.Services.CanvasBoard
         public async Task<byte[]> FetchBytesAsync(EditResult result)
         {
             if (result == null) return null;
-            // Image results return their bytes with no network call. Null, or any kind other than
-            // Url, yields null.
+            // InlineBytes results return their bytes with no network call. Null, or any kind other
+            // than Url, yields null.
             if (result.Kind == EditResultKind.InlineBytes) { return result.Bytes; }
             if (result.Kind != EditResultKind.Url || string.IsNullOrWhiteSpace(result.Url)) { return null; }
             IDrareriaHttpClient client = ResolveClient();
