@@ -322,6 +322,16 @@ namespace Program.Tests.BrareRia
         }
 
         [Fact]
+        public void Demo_settings_page_opens_the_create_store_card()
+        {
+            var settings = new SelroNexSettingsViewModel(new SelroNexService());
+
+            SettingModule card = settings.StoreModules.Single(m => m.Title == "Dükkan Ekle");
+            Assert.Same(settings.CreateStoreCommand, card.OpenCommand);
+            Assert.False(card.IsReadOnly);
+        }
+
+        [Fact]
         public void Line_editor_keeps_the_fen_and_the_fractional_size_of_a_saved_line()
         {
             var line = new OrderLineModel { ProductName = "灯箱", Unit = "m", Width = 1.5, Height = 0.75, Quantity = 2, UnitPrice = 12.5m, Amount = 25m, PriceSource = PriceSource.Manual };

@@ -119,13 +119,13 @@ namespace BrareRia.SelroNex.ViewModels
         }
 
         /// <summary>
-        /// A null permission or a null current user makes a module not openable. Such a module is
-        /// skipped unless showWhenUnavailable is set. If shown, it is read-only and its OpenCommand
-        /// is cleared.
+        /// A null permission needs none, but a null current user makes a module not openable. Such a
+        /// module is skipped unless showWhenUnavailable is set. If shown, it is read-only and its
+        /// OpenCommand is cleared.
         /// </summary>
         private void Add(ObservableCollection<SettingModule> target, SettingModule module, string permission, bool showWhenUnavailable)
         {
-            var canOpen = permission != null && _currentUser != null && _currentUser.HasPermission(permission);
+            var canOpen = _currentUser != null && (permission == null || _currentUser.HasPermission(permission));
             if (!showWhenUnavailable && !canOpen) return;
             module.OpenCommand = canOpen ? module.OpenCommand : null;
             module.IsReadOnly = !canOpen;
@@ -174,8 +174,8 @@ namespace BrareRia.SelroNex.ViewModels
                 Add(StoreModules, new SettingModule { Icon = "🏷", Title = "Etiketler", Description = "Ürün ve siparişleri tamamlayan etiketleri yönetin.", ButtonText = "Aç", OpenCommand = ManageTagsCommand, Group = nameof(StoreModules), Keywords = "etiketler etiket ürün organik style bitmemiş kişisellik özel doğa kköyü aset wpload" }, AppPermissions.StoreEdit, false);
                 Add(StoreModules, new SettingModule { Icon = "💳", Title = "Ödeme metotları", Description = "Ödeme türlerini ve yöntemlerini yönetin.", ButtonText = "Aç", OpenCommand = ManagePaymentMethodsCommand, Group = nameof(StoreModules), Keywords = "ödeme metotları ödeme yöntemi nakit banka kart iban havale eft peşinat ödeme stil doğa kköyü " }, AppPermissions.StoreEdit, false);
                 Add(StoreModules, new SettingModule { Icon = "🛡", Title = "Roller ve izinler", Description = "Rolleri (Sahip, Yönetici, Kullanıcı) düzenleyin; yeni rol ekleyin.", ButtonText = "Aç", OpenCommand = ManageRolesCommand, Group = nameof(StoreModules), Keywords = "roller izinler rol yetki erişim kullanıcı yönetici sahip üretim rolü" }, AppPermissions.RoleView, false);
-                // With a null permission, Add always shows this card read-only and without its
-                // command.
+                // Creating another store needs no permission of this one, so any loaded user may
+                // open this card.
                 Add(StoreModules, new SettingModule { Icon = "🛍", Title = "Dükkan Ekle", Description = "Farklı bir dükkan adıyla yeni bir dükkan oluşturun.", ButtonText = "Yeni aç", OpenCommand = CreateStoreCommand, Group = nameof(StoreModules), Keywords = "dükkan ekle dükkan oluştur dükkan adı ek dükkan" }, null, showWhenUnavailable: true);
 
                 SystemModules.Clear();
