@@ -480,16 +480,30 @@ namespace BrareRia.SelroNex.ViewModels
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            await _service.CancelOrderAsync(order.OrderNo, null);
-            // Reloading afterwards refreshes both the rows and the summary counts.
-            await ReloadOrdersAsync();
+            try
+            {
+                await _service.CancelOrderAsync(order.OrderNo, null);
+                // Reloading afterwards refreshes both the rows and the summary counts.
+                await ReloadOrdersAsync();
+            }
+            catch (Exception ex)
+            {
+                ShowActionFailed("取消订单", ex);
+            }
         }
 
         private async Task RestoreOrderAsync(OrderModel? order)
         {
             if (order is null) return;
-            await _service.RestoreOrderAsync(order.OrderNo);
-            await ReloadOrdersAsync();
+            try
+            {
+                await _service.RestoreOrderAsync(order.OrderNo);
+                await ReloadOrdersAsync();
+            }
+            catch (Exception ex)
+            {
+                ShowActionFailed("恢复订单", ex);
+            }
         }
 
         private async Task HardDeleteAsync(OrderModel? order)
@@ -509,8 +523,22 @@ namespace BrareRia.SelroNex.ViewModels
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            await _service.DeleteOrderAsync(order.OrderNo);
-            await ReloadOrdersAsync();
+            try
+            {
+                await _service.DeleteOrderAsync(order.OrderNo);
+                await ReloadOrdersAsync();
+            }
+            catch (Exception ex)
+            {
+                ShowActionFailed("删除订单", ex);
+            }
+        }
+
+        /// <summary>A cancel, restore or delete that fails is told here and leaves the list as it was.</summary>
+        private static void ShowActionFailed(string action, Exception ex)
+        {
+            MessageBox.Show($"{action}失败：{ex.Message}", "操作失败",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         private void OnPresetCommand(TimePreset? preset)
