@@ -230,6 +230,7 @@ namespace BrareRia.SelroNex.ViewModels
                 // An unchanged value returns early, so toggling to the same state adds no log
                 // entry and sends no save.
                 if (Order == null || Order.Invoiced == value) return;
+                var revert = KeepOrderState();
                 Order.Invoiced = value;
                 // Clearing the flag also clears the timestamp, so InvoicedDisplay cannot show a
                 // stale date.
@@ -239,7 +240,7 @@ namespace BrareRia.SelroNex.ViewModels
                 RaisePropertyChanged(nameof(IsInvoiced));
                 RaisePropertyChanged(nameof(InvoicedDisplay));
                 // Not awaited. SaveOrderAsync catches its own errors.
-                _ = SaveOrderAsync();
+                _ = SaveOrderAsync(revert);
             }
         }
 
@@ -1003,6 +1004,7 @@ namespace BrareRia.SelroNex.ViewModels
             var oldLabel = OrderStatus.ToDisplay(Order.Status);
             var newLabel = OrderStatus.ToDisplay(targetStatus);
 
+            var revert = KeepOrderState();
             Order.Status = targetStatus;
             Order.UpdatedAt = DateTime.Now;
             if (targetStatus == "COMPLETED")
@@ -1023,19 +1025,20 @@ namespace BrareRia.SelroNex.ViewModels
                 Reason = reason,
                 Description = string.IsNullOrEmpty(reason) ? $"强制修改订单状态：{oldLabel} → {newLabel}" : $"强制修改订单状态：{oldLabel} → {newLabel}（原因：{reason}）",
             });
-            await SaveOrderAsync();
+            await SaveOrderAsync(revert);
         }
 
         private async Task CompleteOrderAsync()
         {
             if (Order == null) return;
             if (!CheckDeposit("标记完成")) return;
+            var revert = KeepOrderState();
             Order.Status = "COMPLETED";
             Order.UpdatedAt = DateTime.Now;
             // A repeated completion keeps the first completion time.
             if (!Order.CompletedAt.HasValue) Order.CompletedAt = DateTime.Now;
             Order.Logs?.Add(new OperationLogEntry { Timestamp = DateTime.Now, OperatorName = "当前登录人", Description = "标记完成" });
-            await SaveOrderAsync();
+            await SaveOrderAsync(revert);
         }
 
         private async Task RevertToProductionAsync()
@@ -1043,27 +1046,58 @@ namespace BrareRia.SelroNex.ViewModels
             if (Order == null) return;
             if (MessageBox.Show("确定将订单打回生产中？", "确认操作", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             var oldLabel = OrderStatus.ToDisplay(Order.Status);
+            var revert = KeepOrderState();
             Order.Status = "PRODUCING";
             Order.UpdatedAt = DateTime.Now;
             Order.Logs?.Add(new OperationLogEntry { Timestamp = DateTime.Now, OperatorName = "当前登录人", Description = $"订单状态由「{oldLabel}」打回生产中" });
-            await SaveOrderAsync();
+            await SaveOrderAsync(revert);
         }
 
         /// <summary>保存订单并刷新依赖订单的显示字段</summary>
-        private async Task SaveOrderAsync()
+        private async Task SaveOrderAsync(Action? revert = null)
         {
             try
             {
                 // Unlike RefreshOrderAsync, the returned order is taken as is, including its Logs.
-                // Errors are swallowed, so on failure the local Order keeps its unsaved changes
-                // until the next load.
                 var updated = await _apiService.UpdateOrderAsync(Order);
                 if (updated != null) Order = updated;
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // The server did not take the change, so the screen goes back to the order as it
+                // was before it.
+                revert?.Invoke();
+                RaisePropertyChanged(nameof(IsInvoiced));
+                RaisePropertyChanged(nameof(InvoicedDisplay));
+                MessageBox.Show($"保存失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             // Runs whether or not the save succeeded, so bindings always re-read the current
             // Order.
             RefreshLogs();
+        }
+
+        /// <summary>
+        /// Returns what puts the order's status, completion, invoice and update times and its log
+        /// back as they are now, for SaveOrderAsync to run when the save fails.
+        /// </summary>
+        private Action KeepOrderState()
+        {
+            var order = Order!;
+            var status = order.Status;
+            var updatedAt = order.UpdatedAt;
+            var completedAt = order.CompletedAt;
+            var invoiced = order.Invoiced;
+            var invoicedAt = order.InvoicedAt;
+            int logCount = order.Logs?.Count ?? 0;
+            return () =>
+            {
+                order.Status = status;
+                order.UpdatedAt = updatedAt;
+                order.CompletedAt = completedAt;
+                order.Invoiced = invoiced;
+                order.InvoicedAt = invoicedAt;
+                while (order.Logs?.Count > logCount) order.Logs.RemoveAt(logCount);
+            };
         }
 
         public void OpenOrder(string? orderNo)
