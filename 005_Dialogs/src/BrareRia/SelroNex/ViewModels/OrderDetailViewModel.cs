@@ -972,17 +972,19 @@ namespace BrareRia.SelroNex.ViewModels
             // A missing deposit only prompts the user, and confirming proceeds anyway. This step
             // changes no status; it logs and saves.
             if (!CheckDeposit("标记设计完成")) return;
+            var revert = KeepOrderState();
             Order.UpdatedAt = DateTime.Now;
             Order.Logs?.Add(new OperationLogEntry { Timestamp = DateTime.Now, OperatorName = "当前登录人", Description = "标记设计完成" });
-            await SaveOrderAsync();
+            await SaveOrderAsync(revert);
         }
 
         private async Task MarkConfirmedAsync()
         {
             if (Order == null) return;
+            var revert = KeepOrderState();
             Order.UpdatedAt = DateTime.Now;
             Order.Logs?.Add(new OperationLogEntry { Timestamp = DateTime.Now, OperatorName = "当前登录人", Description = "标记客户已确认" });
-            await SaveOrderAsync();
+            await SaveOrderAsync(revert);
         }
 
         /// <summary>专属header按钮：强制覆盖订单状态（管理员选择目标状态后保存）</summary>
@@ -1054,7 +1056,7 @@ namespace BrareRia.SelroNex.ViewModels
         }
 
         /// <summary>保存订单并刷新依赖订单的显示字段</summary>
-        private async Task SaveOrderAsync(Action? revert = null)
+        private async Task SaveOrderAsync(Action revert)
         {
             try
             {
@@ -1066,7 +1068,7 @@ namespace BrareRia.SelroNex.ViewModels
             {
                 // The server did not take the change, so the screen goes back to the order as it
                 // was before it.
-                revert?.Invoke();
+                revert();
                 RaisePropertyChanged(nameof(IsInvoiced));
                 RaisePropertyChanged(nameof(InvoicedDisplay));
                 MessageBox.Show($"保存失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
