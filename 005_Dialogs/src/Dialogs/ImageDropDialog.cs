@@ -424,7 +424,7 @@ namespace Dialogs
             var selection = new OrderSelectionState();
             selection.SetSelectedIds(orderLines);
             selection.SetIncludeLocked(GetViewModel().UploadOriginal);
-            selection.SetSelectedIds(GetViewModel().Items.Select(item => item.FileName).ToList());
+            selection.SetSelectedIds(GetViewModel().Items.Select(item => item.SourcePath).ToList());
             // The selection becomes the dialog result. Cancel and close paths pass null instead.
             CloseHostDialog(selection);
         }
