@@ -116,8 +116,7 @@ internal sealed class AuthSessionManager : ITextReader
         catch (Exception ex)
         {
             Write($"token refresh failed: {ex.Message}");
-            // Any failure here wipes the stored tokens and starts the 30-second hold-off.
-            ClearSession();
+            // The stored tokens are kept, so a later call can renew once the failure has passed.
             return null;
         }
         finally { AuthTokenClient.TokenLock.Release(); }
