@@ -45,7 +45,8 @@ internal sealed class AuthTokenClient
         body["DeviceId"] = deviceId ?? string.Empty;
         // There are RetryDelays.Length + 1 attempts, so four in all. Attempt N waits
         // RetryDelays[N-1] before the next one, which adds at most 300 + 800 + 1500 = 2600 ms of
-        // waiting. The last attempt never waits and returns null on any failure.
+        // waiting. The last attempt never waits; it rethrows a timeout or network error and
+        // returns null on any other failure.
         for (int attempt = 1; attempt <= RetryDelays.Length + 1; attempt++)
         {
             try
@@ -152,7 +153,7 @@ internal sealed class AuthTokenClient
             {
                 if (attempt > RetryDelays.Length)
                 {
-                    return null;
+                    throw;
                 }
                 LocalLogger.Warn("AuthOAuthApi", string.Format("登录接口第{0}次重试: 请求超时", attempt), string.Empty, 0);
                 await Task.Delay(RetryDelays[attempt - 1]).ConfigureAwait(false);
@@ -161,7 +162,7 @@ internal sealed class AuthTokenClient
             {
                 if (attempt > RetryDelays.Length)
                 {
-                    return null;
+                    throw;
                 }
                 LocalLogger.Warn("AuthOAuthApi", string.Format("登录接口第{0}次重试: {1}", attempt, ex.Message), string.Empty, 0);
                 await Task.Delay(RetryDelays[attempt - 1]).ConfigureAwait(false);

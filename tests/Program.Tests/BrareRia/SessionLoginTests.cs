@@ -16,6 +16,7 @@ namespace Program.Tests.BrareRia
 	[Collection(nameof(SessionLoginTests))]
 	public class SessionLoginTests : IDisposable
 	{
+		private static HttpListener backEnd;
 		private static readonly string BaseUrl = StartBackEnd();
 		private static Func<string, JObject, string> reply;
 
@@ -77,6 +78,13 @@ namespace Program.Tests.BrareRia
 			new TokenStore().SaveTokens(new AuthTokenSnapshot { AccessToken = "a1", RefreshToken = "r1", DeviceId = "d1", ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(-1) });
 			UserSessionService session = new UserSessionService();
 			AuthSessionManager manager = new AuthSessionManager(session);
+
+			// The back end cannot be reached: the renewal fails, the stored sign-in stays.
+			backEnd.Stop();
+			Assert.Null(await manager.ReadTextAsync("test"));
+			Assert.Equal("r1", new TokenStore().LoadTokens().RefreshToken);
+			backEnd.Start();
+			LocalServer.Serve(backEnd, Answer);
 
 			Assert.Equal("a2", await manager.ReadTextAsync("test"));
 			Assert.Equal("d1", refreshBody.Value<string>("DeviceId"));
@@ -156,14 +164,16 @@ namespace Program.Tests.BrareRia
 		// The web back end on this machine; every program URL built from DrareriaEnvironment points here.
 		private static string StartBackEnd()
 		{
-			HttpListener backEnd = LocalServer.Start(string.Empty, out string url);
+			backEnd = LocalServer.Start(string.Empty, out string url);
 			Environment.SetEnvironmentVariable("DRARERIA_API_BASE_URL", url);
-			LocalServer.Serve(backEnd, request =>
-			{
-				string text = new StreamReader(request.InputStream).ReadToEnd();
-				return reply(request.Url.AbsolutePath, string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text));
-			});
+			LocalServer.Serve(backEnd, Answer);
 			return url;
+		}
+
+		private static string Answer(HttpListenerRequest request)
+		{
+			string text = new StreamReader(request.InputStream).ReadToEnd();
+			return reply(request.Url.AbsolutePath, string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text));
 		}
 	}
 }
